@@ -1,0 +1,6 @@
+namespace ZendeVio.Admin.WebApi
+{
+    public partial class OemController : BaseApiController
+    {
+    }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace ZendeVio.Core.Entities;
+
+/// <summary>
+/// Category tree for one partner market. A null ParentId means no parent, and Sort orders the
+/// categories.
+/// </summary>
+public class OemProductCategory : IBaseEntity
+{
+    /// <summary>
+    /// Status is a short: 1 open, 0 closed. MarketId ties each category to a single market.
+    /// </summary>
+    [Key]
+    public long Id { get; set; }
+    /// <summary> 類別父層id </summary>
+    public long? ParentId { get; set; }
+    /// <summary> 排序 </summary>
+    public int Sort { get; set; }
+    /// <summary> 類別名稱 </summary>
+    public string Name { get; set; }
+    /// <summary> 訂單市場id </summary>
+    public long MarketId { get; set; }
+    /// <summary> 1開啟。0關閉 </summary>
+    public short Status { get; set; }
+    /// <summary> 創建者ID </summary>
+    public long CreatorId { get; set; }
+    /// <summary> 創建時間 </summary>
+    public DateTime CreateDatetime { get; set; }
+    /// <summary> 修改者ID </summary>
+    public long? ModifierId { get; set; }
+    /// <summary> 修改時間 </summary>
+    public DateTime? ModifyDatetime { get; set; }
+    /// <summary> 刪除時間 </summary>
+    public DateTime? DeleteDatetime { get; set; }
+}

@@ -1,0 +1,57 @@
+using System;
+
+namespace ZendeVio.Core.Entities;
+
+/// <summary>
+/// Status history row for a partner-held stock unit, using the same status codes as Stock and
+/// StockLog so that the two histories can be compared.
+/// </summary>
+public class OemStockLog : IBaseEntity
+{
+    /// <summary>
+    /// PK
+    /// </summary>
+    public long Id { get; set; }
+    /// <summary>
+    /// OemStock PK
+    /// </summary>
+    public long StockId { get; set; }
+    /// <summary>
+    /// 庫存狀態 <br/>
+    /// 0: 10.倉儲中<br/>
+    /// 1: 15.調貨中<br/>
+    /// 2: 18.待提取<br/>
+    /// 3: 19.租賃中<br/>
+    /// 4: 22.送修中<br/>
+    /// 5: 23.維修完成<br/>
+    /// 6: 26.銷售<br/>
+    /// 7: 29.備品外出<br/>
+    /// 8: 98.報廢<br/>
+    /// 9: 99.遺失<br/>
+    /// 10: 20.後補件<br/>
+    /// 11: 60.歸還中<br/>
+    /// 12: 30.備品未點收<br/>
+    /// 13: 35.維修取件完成<br/>
+    /// 14: 95.建立中<br/>
+    /// 15: 97.刪除<br/>
+    /// </summary>
+    public short Status { get; set; }
+    /// <summary>
+    /// Both order keys are nullable because many status changes, such as repairs or storage, happen
+    /// with no order attached.
+    /// </summary>
+    public long? OrderMainId { get; set; }
+    public long? OrderDetailId { get; set; }
+    /// <summary>
+    /// 廠商請款Flag<br/>
+    /// 0:未請款<br/>
+    /// 1:已請款<br/>
+    /// </summary>
+    public int EN_Verified { get; set; }
+    public string? Memo { get; set; }
+    public long CreatorId { get; set; }
+    public DateTime CreateDatetime { get; set; }
+    public long? ModifierId { get; set; }
+    public DateTime? ModifyDatetime { get; set; }
+    public DateTime? DeleteDatetime { get; set; }
+}

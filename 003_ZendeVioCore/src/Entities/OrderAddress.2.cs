@@ -1,0 +1,48 @@
+using System;
+
+namespace ZendeVio.Core.Entities;
+
+/// <summary>
+/// Delivery or pickup address for a rental order; one order can hold one of each, told apart by
+/// EN_Type.
+/// </summary>
+public class OrderAddress : IBaseEntity
+{
+    /// <summary>
+    /// PK
+    /// </summary>
+    public long Id { get; set; }
+
+    public long OrderId { get; set; }
+    /// <summary>
+    /// 類型介於1-2之間<br/>
+    /// 1:出貨(配送)<br/>
+    /// 2:回收(提取)<br/>
+    /// </summary>
+    public int EN_Type { get; set; }
+    /// <summary>
+    /// Receiver, Mobile and the address parts are required; Phone and Memo may be null.
+    /// </summary>
+    public string Receiver { get; set; } = null!;
+    public string Mobile { get; set; } = null!;
+    public string? Phone { get; set; }
+    /// <summary>
+    /// 地址區用
+    /// </summary>
+    public long StoreId { get; set; }
+    public string ZipCode { get; set; } = null!;
+    public string County { get; set; } = null!;
+    public string City { get; set; } = null!;
+    public string Address { get; set; } = null!;
+    /// <summary>
+    /// 用於貨運區域<br/>
+    /// 如布丁貨運區域/郵局貨運區域
+    /// </summary>
+    public long? FreightAreaId { get; set; }
+    public string? Memo { get; set; }
+    public long CreatorId { get; set; }
+    public DateTime CreateDatetime { get; set; }
+    public long? ModifierId { get; set; }
+    public DateTime? ModifyDatetime { get; set; }
+    public DateTime? DeleteDatetime { get; set; }
+}

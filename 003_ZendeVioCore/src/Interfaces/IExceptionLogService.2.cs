@@ -1,0 +1,13 @@
+using System.Threading.Tasks;
+using ZendeVio.Core.Models.ExceptionLog.Input;
+
+namespace ZendeVio.Core.Interfaces
+{
+    public interface IExceptionLogService
+    {
+        /// <summary>
+        /// A creatorId of -1 is the default when no user is known.
+        /// </summary>
+        Task Create(Create postBody, long creatorId = -1);
+    }
+}
