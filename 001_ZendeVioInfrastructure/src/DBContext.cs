@@ -118,6 +118,9 @@ namespace ZendeVio.Infrastructure
         public virtual DbSet<VStoreRepairingReport> VStoreRepairingReport { get; set; }
         public virtual DbSet<VStoreTransferReport> VStoreTransferReport { get; set; }
         public virtual DbSet<VUserOrderReport> VUserOrderReport { get; set; }
+        public virtual DbSet<FloorFee> FloorFee { get; set; }
+        public virtual DbSet<MarketFloorFee> MarketFloorFee { get; set; }
+        public virtual DbSet<StoreFloorFee> StoreFloorFee { get; set; }
 
         /// <summary>
         /// Left empty: adding keys, relationships or view mappings here changes the model the

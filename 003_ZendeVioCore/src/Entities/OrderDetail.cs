@@ -68,6 +68,8 @@ public class OrderDetail : IBaseEntity
     public decimal DeliveryFloorFee { get; set; } = 0;
     /// <summary> 回收樓層費 </summary>
     public decimal TakebackFloorFee { get; set; } = 0;
+    /// <summary> 發貨點型式。1供應商。2門市。3租轉購。4二手轉新 </summary>
+    public int EN_ShipPlace { get; set; }
     /// <summary> 租賃類型。0租借。1購買。2搭配 </summary>
     public int EN_BuyType { get; set; }
     /// <summary> 1租賃中。2已歸還。3終止 </summary>

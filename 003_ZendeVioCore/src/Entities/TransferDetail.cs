@@ -13,6 +13,7 @@ public class TransferDetail : IBaseEntity
     /// belongs to.
     /// </summary>
     public long ParentProductId { get; set; }
+    public long ParentOrderDetailId { get; set; } = -1;
     public long ProductId { get; set; }
     public int Qty { get; set; }
 
