@@ -8,7 +8,7 @@ using System.Collections;
 using System.Collections.Generic;
 using ZendeVio.Core.Interfaces;
 using Microsoft.Extensions.Configuration;
-using ZendeVio.Core.Models.EmailSender;
+using static ZendeVio.Core.Models.EmailSender;
 
 namespace ZendeVio.Infrastructure.Services
 {

@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using System.Threading.Tasks;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.SmsSender;
+using static ZendeVio.Core.Models.SmsSender;
 
 namespace ZendeVio.Infrastructure.Services
 {

@@ -1,13 +1,11 @@
 namespace ZendeVio.Core.Entities;
 
 /// <summary>
-/// 樓層費: the fee charged for carrying to a floor, set per :.
+/// 樓層費: the fee charged for carrying to a floor, the default for every market and store.
 /// </summary>
 public class FloorFee : IBaseEntity
 {
     public long Id { get; set; }
-
-    public : { get; set; }
 
     public int Floor { get; set; }
 

@@ -55,6 +55,11 @@ namespace ZendeVio.Core.Enums
             待出貨 = 300,
             出貨準備中 = 400,
             訂單中止 = 500,
+            /// <summary>
+            /// 強制終止 and 未成立 end a line like 訂單中止 (see OrderHelper.IsOrderDetailTerminal).
+            /// </summary>
+            強制終止 = 510,
+            未成立 = 520,
             已出貨 = 600,
             使用中 = 700,
             轉續租 = 800,

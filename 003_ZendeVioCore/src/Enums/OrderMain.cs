@@ -23,7 +23,15 @@ namespace ZendeVio.Core.Enums
         {
             直客 = 100,
             通路 = 200,
-            通路轉介 = 300
+            通路轉介 = 300,
+            /// <summary>
+            /// 後台整批匯入的訂單.
+            /// </summary>
+            匯入 = 400,
+            /// <summary>
+            /// 純銷售: a purchase order (RentedFor 訂購), whose lines keep their cost.
+            /// </summary>
+            純銷售 = 500
         }
 
         /// <summary>
@@ -32,7 +40,8 @@ namespace ZendeVio.Core.Enums
         public enum RentedFor
         {
             客人租用 = 100,
-            門市展示 = 200
+            門市展示 = 200,
+            訂購 = 300
         }
 
         /// <summary>

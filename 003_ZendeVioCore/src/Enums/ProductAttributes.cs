@@ -25,5 +25,13 @@ namespace ZendeVio.Core.Enums
             代工_尺寸 = 200
 
         }
+
+        /// <summary>
+        /// 狀態 (EN_Status): only 啟用 rows are offered.
+        /// </summary>
+        public enum StatusCode
+        {
+            啟用 = 1,
+        }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using BarcodeStandard;
 using SkiaSharp;
 
 namespace ZendeVio.Core.Helpers
@@ -21,24 +20,47 @@ namespace ZendeVio.Core.Helpers
 
         /// <summary>
         /// Encodes txt as Code128, black on white, at width by height pixels, and returns PNG bytes
-        /// typed as object.
+        /// typed as object. isSimple adds txt as a label under the bars, in fontSize pixels.
         /// </summary>
-        public static object GetBarCode(string txt, bool showTxt, float fontSize, int width=250, int height=100)
+        public static object GetBarCode(string txt, bool isSimple = false, float fontSize = 0f, int width=250, int height=100)
         {
-            BarcodeStandard.Barcode barcode = new BarcodeStandard.Barcode();
+            bool showLabel = isSimple && fontSize > 0;
+            int labelHeight = showLabel ? (int)Math.Ceiling(fontSize * 1.4f) : 0;
+            int barHeight = Math.Max(1, height - labelHeight);
 
-            // The label settings are set before Encode, which draws the image from them.
-            barcode.IncludeLabel = showTxt;
-            barcode.LabelFont.Size = fontSize;
+            // ZXing draws the bars (with its quiet zone) as a matrix at least width wide.
+            var matrix = new ZXing.OneD.Code128Writer().encode(txt, ZXing.BarcodeFormat.CODE_128, width, barHeight);
 
-            barcode.Encode(BarcodeStandard.Type.Code128, txt, SKColors.Black, SKColors.White, width, height);
-
-            using (var ms = new MemoryStream())
+            using (var bitmap = new SKBitmap(matrix.Width, barHeight + labelHeight))
+            using (var canvas = new SKCanvas(bitmap))
             {
-                barcode.SaveImage(ms, BarcodeStandard.SaveTypes.Png);
-                return ms.ToArray();
-            }
+                canvas.Clear(SKColors.White);
+                using (var bar = new SKPaint { Color = SKColors.Black, IsAntialias = false })
+                {
+                    for (int x = 0; x < matrix.Width; x++)
+                    {
+                        if (matrix[x, 0])
+                        {
+                            canvas.DrawRect(x, 0, 1, barHeight, bar);
+                        }
+                    }
+                    if (showLabel)
+                    {
+                        using (var font = new SKFont(SKTypeface.Default, fontSize))
+                        {
+                            bar.IsAntialias = true;
+                            canvas.DrawText(txt, matrix.Width / 2f, barHeight + fontSize, SKTextAlign.Center, font, bar);
+                        }
+                    }
+                }
+                canvas.Flush();
 
+                using (var image = SKImage.FromBitmap(bitmap))
+                using (var data = image.Encode(SKEncodedImageFormat.Png, 100))
+                {
+                    return data.ToArray();
+                }
+            }
         }
     }
 }

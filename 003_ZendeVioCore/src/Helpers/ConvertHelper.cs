@@ -70,7 +70,7 @@ namespace ZendeVio.Core.Helpers
         /// <param name="pageNum"></param>
         /// <param name="pageSize"></param>
         /// <returns></returns>
-        public static PageList<T> GetPageList<T>(IEnumerable<T> _list, int totalRecord, int pageNum, int pageSize)
+        public static PageList<T> GetPageList<T>(this IEnumerable<T> _list, int totalRecord, int pageNum, int pageSize)
         {
             // The Pager is not stored here. It is computed from these fields each time pager is
             // read.
@@ -301,7 +301,7 @@ namespace ZendeVio.Core.Helpers
         /// Copies each property of ammunition onto the same-named property of target, but only when
         /// the two property types are identical.
         /// </summary>
-        public static void Reflection<T, T1>(T target, T1 ammunition, List<string> ltExcludeColumn = null)
+        public static void Reflection<T, T1>(this T target, T1 ammunition, List<string> ltExcludeColumn = null)
         {
             foreach (PropertyInfo cust in ammunition.GetType().GetProperties())
             {
@@ -332,7 +332,7 @@ namespace ZendeVio.Core.Helpers
         /// Builds a T1 through its public parameterless constructor and copies into it. A null
         /// source gives default(T1).
         /// </summary>
-        public static T1 Reflection<T, T1>(T ammunition, List<string> ltExcludeColumn = null)
+        public static T1 Reflection<T, T1>(this T ammunition, List<string> ltExcludeColumn = null)
         {
             if (ammunition == null) return default(T1);
 

@@ -1,6 +1,6 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.StockService.Output;
 using NPOI.Util;
 using System;
 using System.Collections.Generic;
@@ -43,7 +43,7 @@ namespace ZendeVio.Core.Helpers
                     public List<int> ltStatus { get; set; }
                     public List<OemStock> ltStockAll { get; set; }
                     public List<OemStockRepairing> ltRepairingAll { get; set; }
-                    public List<ListItem> ltSeatWidthAttrAll { get; set; }
+                    public List<Models.ProductAttributes.ListItem> ltSeatWidthAttrAll { get; set; }
 
                     /// <summary>
                     /// 取出該商品目前的預約數量（狀態 200）
@@ -82,7 +82,7 @@ namespace ZendeVio.Core.Helpers
                     /// <summary>
                     /// A null seatWidthAttrId takes this product's stock across all widths.
                     /// </summary>
-                    public List<ZendeVio.Core.Models.StockService.Output.StatusItem> GetltStatusItems(long? seatWidthAttrId)
+                    public List<ZendeVio.Core.Models.StockService.Output.StatusItem> GetltStatusItems(long? seatWidthAttrId = null)
                     {
                         var ltStatusItem = new List<ZendeVio.Core.Models.StockService.Output.StatusItem>();
                         if (this.ltStockAll != null &&
@@ -143,12 +143,12 @@ namespace ZendeVio.Core.Helpers
                     /// <summary>
                     /// 取出該商品的座寬資料
                     /// </summary>
-                    public List<ListItem> GetltSeatWidthAttrs()
+                    public List<Models.ProductAttributes.ListItem> GetltSeatWidthAttrs()
                     {
-                        var ltSeatWidthAttr = new List<ListItem>();
+                        var ltSeatWidthAttr = new List<Models.ProductAttributes.ListItem>();
                         // ltSeatWidthAttrAll must be non-null, and its order sets the order of the
                         // result.
-                        foreach (ListItem itemAttr in this.ltSeatWidthAttrAll)
+                        foreach (Models.ProductAttributes.ListItem itemAttr in this.ltSeatWidthAttrAll)
                         {
                             if (this.ltSeatWidthAttrIds == null ||
                                 this.ltSeatWidthAttrIds.Count == 0 ||

@@ -1,6 +1,6 @@
 using System.Linq;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.OwnerOrder;
+using static ZendeVio.Core.Models.OwnerOrder;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -16,24 +16,24 @@ namespace ZendeVio.Core.Helpers
         /// This must stay in step with OrderDetailTerminalStatuses below.
         /// </summary>
         public static bool IsOrderDetailTerminal(int enStatus) =>
-                        Enums.OrderDetail.Status.訂單明細終止.GetPagerInt() == enStatus
+                        Enums.OrderDetail.Status.訂單中止.GetPagerInt() == enStatus
                      || Enums.OrderDetail.Status.強制終止.GetPagerInt() == enStatus
                      || Enums.OrderDetail.Status.未成立.GetPagerInt() == enStatus;
         public static readonly int[] OrderDetailTerminalStatuses = new[] {
-            Enums.OrderDetail.Status.訂單明細終止.GetPagerInt(),
+            Enums.OrderDetail.Status.訂單中止.GetPagerInt(),
             Enums.OrderDetail.Status.強制終止.GetPagerInt(),
             Enums.OrderDetail.Status.未成立.GetPagerInt() };
         #endregion
 
         public static bool IsShipToStore(int enShippingMethod) =>
-            enShippingMethod == Enums.Order.ShippingMethod.超商取貨.GetPagerInt()
-            || enShippingMethod == Enums.Order.ShippingMethod.超商取貨_代碼.GetPagerInt();
+            enShippingMethod == Enums.OrderMain.ShippingMethod.到店自取及歸還.GetPagerInt()
+            || enShippingMethod == Enums.OrderMain.ShippingMethod.配送至門市展示.GetPagerInt();
         public static string FloorText(int enElevator, int floor)
         {
-            if (enElevator == Enums.Computed.Elevator.有電梯.GetPagerInt())
-                return Enums.Computed.Elevator.有電梯.GetPagerDescription();
-            else if (enElevator == Enums.Computed.Elevator.無電梯.GetPagerInt())
-                return $"{Enums.Computed.Elevator.無電梯.GetPagerDescription()} {floor}F";
+            if (enElevator == Enums.OrderAddress.Elevator.有電梯.GetPagerInt())
+                return Enums.OrderAddress.Elevator.有電梯.GetPagerDescription();
+            else if (enElevator == Enums.OrderAddress.Elevator.無電梯.GetPagerInt())
+                return $"{Enums.OrderAddress.Elevator.無電梯.GetPagerDescription()} {floor}F";
             else
                 return "";
         }
@@ -290,7 +290,7 @@ namespace ZendeVio.Core.Helpers
 
                                 // The COD flags stay false unless the order comes from this
                                 // store-pickup source and the owner store is found.
-                                if (orderMainObj.EN_Source == Enums.Order.Source.貨號_超商取貨.GetPagerInt())
+                                if (orderMainObj.EN_Source == Enums.OrderMain.Source.通路.GetPagerInt())
                                 {
                                     item.IsCodConsumableFee = store.Is_CodConsumableFee == 1;
                                     item.IsCodFreight = store.Is_CodFreight == 1;

@@ -224,10 +224,10 @@ namespace ZendeVio.Core.Helpers
                             .Where(o => o.ParentProductId == MainProductId &&
                                 (mainDetailId == null || o.ParentOrderDetailId == mainDetailId) &&
                                 (
-                                    (enRelationType == Enums.ProductRelation.RelationType.贈品 && o.EN_BuyType == (int)Enums.Product.BuyType.FREE) ||
-                                    (enRelationType == Enums.ProductRelation.RelationType.組合品 && o.EN_BuyType == (int)Enums.Product.BuyType.BUNDLE) ||
-                                    (enRelationType == Enums.ProductRelation.RelationType.耗材 && o.EN_BuyType == (int)Enums.Product.BuyType.CONSUMABLE) ||
-                                    (enRelationType == Enums.ProductRelation.RelationType.加購 && o.EN_BuyType == (int)Enums.Product.BuyType.PLUS)
+                                    (enRelationType == Enums.ProductRelation.RelationType.贈品 && o.EN_BuyType == (int)Enums.OrderDetail.BuyType.贈送_耗材) ||
+                                    (enRelationType == Enums.ProductRelation.RelationType.組合品 && o.EN_BuyType == (int)Enums.OrderDetail.BuyType.租借_組合品) ||
+                                    (enRelationType == Enums.ProductRelation.RelationType.耗材 && o.EN_BuyType == (int)Enums.OrderDetail.BuyType.加租_配件耗材) ||
+                                    (enRelationType == Enums.ProductRelation.RelationType.加購 && o.EN_BuyType == (int)Enums.OrderDetail.BuyType.加購)
                                 )
                             )
                             .OrderBy(o => o.StartDate)

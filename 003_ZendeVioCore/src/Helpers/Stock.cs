@@ -1,6 +1,6 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.StockService.Output;
 using NPOI.Util;
 using System;
 using System.Collections.Generic;
@@ -8,9 +8,9 @@ using System.Linq;
 
 namespace ZendeVio.Core.Helpers
 {
-    public class Stock
+    public class StockHelper
     {
-        public Stock()
+        public StockHelper()
         {
         }
 
@@ -59,14 +59,14 @@ namespace ZendeVio.Core.Helpers
                 /// <summary>
                 /// 座寛屬性集合 NOTE 共用List 查詢效能
                 /// </summary>
-                public List<ListItem> ltSeatWidthAttrAll { get; set; }
+                public List<Models.ProductAttributes.ListItem> ltSeatWidthAttrAll { get; set; }
 
                 /// <summary>
                 /// Groups this product's stock by status, limited to one seat width when
                 /// seatWidthAttrId is given. ltStockAll, ltStockStatus and ltRepairingAll must be
                 /// set whenever matching stock exists.
                 /// </summary>
-                public List<Models.StockService.Output.StatusItem> GetltStatusItems(long? seatWidthAttrId)
+                public List<Models.StockService.Output.StatusItem> GetltStatusItems(long? seatWidthAttrId = null)
                 {
 
                     List<Models.StockService.Output.StatusItem> ltStatusItems = new List<Models.StockService.Output.StatusItem>();
@@ -124,19 +124,19 @@ namespace ZendeVio.Core.Helpers
                 /// quantity and per-status breakdown. A null or empty ltSeatWidthAttrIds keeps
                 /// every width.
                 /// </summary>
-                public List<ListItem> GetltSeatWidthAttrs()
+                public List<Models.ProductAttributes.ListItem> GetltSeatWidthAttrs()
                 {
 
-                    List<ListItem> ltAttrs = new List<ListItem>();
+                    List<Models.ProductAttributes.ListItem> ltAttrs = new List<Models.ProductAttributes.ListItem>();
 
-                    foreach (ListItem attr in ltSeatWidthAttrAll)
+                    foreach (Models.ProductAttributes.ListItem attr in ltSeatWidthAttrAll)
                     {
 
                         if (ltSeatWidthAttrIds == null || ltSeatWidthAttrIds.Count==0 || ltSeatWidthAttrIds.Contains(attr.Id))
                         {
                             // Copied so filling ReservedQty and ltStatus leaves the shared
                             // ListItem untouched for other products.
-                            ListItem attrObj = attr.Copy();
+                            Models.ProductAttributes.ListItem attrObj = attr.Copy();
 
                             List<Entities.Stock> ltStockStatus1 = ltStockAll.Where(o => o.ProductId == productId && o.SeatWidthAttrId == attrObj.Id).ToList();
                             // Widths with no stock of this product are left out entirely.

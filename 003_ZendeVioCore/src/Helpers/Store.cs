@@ -1,31 +1,15 @@
-using ZendeVio.Core.DTO;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Entities.SchoolHealth;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using ProductRelation = ZendeVio.Core.Entities.ProductRelation;
+using Stock = ZendeVio.Core.Entities.Stock;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.InfraStructure;
-using ZendeVio.Core.Models.Base;
-using ZendeVio.Core.Models.Common;
-using ZendeVio.Core.Models.Dashboard;
-using ZendeVio.Core.Models.Dashboard.Input;
-using ZendeVio.Core.Models.Dashboard.Output;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.OrderService.Input;
-using ZendeVio.Core.Models.OrderServiceNew.Input;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.Repairer;
-using ZendeVio.Core.Models.Score.Input;
-using ZendeVio.Core.Models.SchoolHealth.Input;
-using ZendeVio.Core.Models.Store.Input;
-using ZendeVio.Core.Models.Store.Output;
-using ZendeVio.Core.Models.StockService.Input;
-using ZendeVio.Core.Models.StockService.Output;
-using ZendeVio.Core.Models.Tenant.Input;
-using ZendeVio.Core.Models.Tenant.Output;
-using ZendeVio.Core.Models.User.Input;
-using ZendeVio.Core.Models.Warehouse.Input;
-using ZendeVio.Core.Models.Warehouse.Output;
-using ZendeVio.Core.Utilis.Extensions;
-using ZendeVio.Core.Utils;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.Store.Input;
+using static ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.StockService.Input;
+using static ZendeVio.Core.Models.StockService.Output;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -107,7 +91,7 @@ namespace ZendeVio.Core.Helpers
                 /// </summary>
                 /// <param name="seatWidthAttrId"></param>
                 /// <returns></returns>
-                public List<OrderMainItem> GetltOrders(long? seatWidthAttrId)
+                public List<OrderMainItem> GetltOrders(long? seatWidthAttrId = null)
                 {
 
                     //获取设备对应的 SetNo

@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.AuthService.Input;
+using static ZendeVio.Core.Models.AuthService.Input;
 
 
 namespace ZendeVio.Core.Interfaces
@@ -13,7 +13,7 @@ namespace ZendeVio.Core.Interfaces
         /// <summary>
         /// 新增(註冊)使用者
         /// </summary>
-        Task<object> Signup(Signup userInfo, long creatorId, bool verifyPwd = true);
+        Task<Entities.User> Signup(Signup userInfo, long creatorId, bool verifyPwd = true);
 
 
         /// <summary>

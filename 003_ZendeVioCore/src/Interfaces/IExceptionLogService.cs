@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using ZendeVio.Core.Models.ExceptionLog.Input;
+using static ZendeVio.Core.Models.ExceptionLog.Input;
 
 
 namespace ZendeVio.Core.Interfaces

@@ -1,5 +1,5 @@
 using System.Threading.Tasks;
-using ZendeVio.Core.Models.NotifyLog;
+using static ZendeVio.Core.Models.NotifyLog;
 
 
 namespace ZendeVio.Core.Interfaces

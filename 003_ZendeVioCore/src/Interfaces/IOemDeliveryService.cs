@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.Oem;
+using static ZendeVio.Core.Models.Oem;
 using System.Collections.Generic;
 
 namespace ZendeVio.Core.Interfaces

@@ -2,9 +2,9 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.OemStockService;
-using ZendeVio.Core.Models.OemStockService.Input;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.OemStockService;
+using static ZendeVio.Core.Models.OemStockService.Input;
+using static ZendeVio.Core.Models.StockService.Output;
 namespace ZendeVio.Core.Interfaces
 {
     public interface IOemStockService

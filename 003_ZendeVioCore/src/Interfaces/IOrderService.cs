@@ -2,10 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ZendeVio.Core.Entities;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.OrderDetail.Input;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.OrderDetail.Input;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.StockService.Output;
 using ZendeVio.Core.Constants;
 
 namespace ZendeVio.Core.Interfaces
@@ -108,5 +112,11 @@ namespace ZendeVio.Core.Interfaces
         /// 將地址撈出來轉成物件
         /// </summary>
         InvoiceObj ConvertToInvoiceObj(OrderMain orderObj, OrderAddress entity);
+
+        /// <summary>
+        /// 門市展示: adds a flattened sub line, or adds its Qty to the order's live line of the same
+        /// product, seat width, buy type and parent line.
+        /// </summary>
+        Task MergeOrAddDisplayDetail(OrderDetail subObj, long modifierId);
     }
 }

@@ -17,7 +17,7 @@ namespace ZendeVio.Core.Interfaces
         /// Returns one package of the given type; the overload without a type returns every package
         /// of the order.
         /// </summary>
-        Task<PackingMain> GetOneByOrderId(long orderMainId, Packing.Type enType);
+        Task<PackingMain> GetOneByOrderId(long orderMainId, Enums.Packing.Type enType);
 
         Task<List<Models.Packing.Output.PackingItem>> GetOneByOrderId(long orderMainId);
 
@@ -32,7 +32,7 @@ namespace ZendeVio.Core.Interfaces
         Task<PackingMain> Create(
             long orderMainId, 
             DateTime scheduleDate, 
-            Packing.CarryBed enCarryBed, 
+            Enums.Packing.CarryBed enCarryBed, 
             long modifierId);
     }
 }

@@ -1,9 +1,9 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.Customize;
-using ZendeVio.Core.Models.Product;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Core.Models.Customize;
+using static ZendeVio.Core.Models.Product;
+using static ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.ProductRelation;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static ZendeVio.Core.Enums.ProductAttributes;
@@ -34,7 +34,7 @@ namespace ZendeVio.Core.Interfaces
         Task<List<Entities.ProductRelation>> GetProductRelations(List<long> productMainIds, Enums.ProductRelation.RelationType enRelationType);
         Task<List<Models.ProductRelation.ListItem>> GetProductRelationList(long mainProductId, long storeId = -1);
         Task<List<Models.ProductRelation.ListItem>> GetProductRelationList(List<long> productMainIds, long storeId = -1);
-        Task<List<Entities.ProductAttributes>> GetProductAttributes(Enums.ProductAttributes.Type? enType);
+        Task<List<Entities.ProductAttributes>> GetProductAttributes(Enums.ProductAttributes.Type? enType = null);
         /// <summary>
         /// ltStockAll is optional so callers that already hold the stock rows can pass them in
         /// instead of reloading.

@@ -1,6 +1,6 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Order;
 using System.Threading.Tasks;
 
 namespace ZendeVio.Core.Interfaces

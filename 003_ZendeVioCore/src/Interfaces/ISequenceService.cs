@@ -9,10 +9,10 @@ namespace ZendeVio.Core.Interfaces
         /// Produces the next document number for a sequence type; userId is recorded as the
         /// requester.
         /// </summary>
-        Task<string> GetNum(Sequence.Type enType, long userId);
+        Task<string> GetNum(Enums.Sequence.Type enType, long userId);
         /// <summary>
         /// seqKey lets one sequence type keep separate counters per key.
         /// </summary>
-        Task<string> GetNum(Sequence.Type enType, string seqKey, long userId);
+        Task<string> GetNum(Enums.Sequence.Type enType, string seqKey, long userId);
     }
 }

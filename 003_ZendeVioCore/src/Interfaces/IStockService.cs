@@ -1,9 +1,9 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.Stock;
-using ZendeVio.Core.Models.StockService;
-using ZendeVio.Core.Models.StockService.Input;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.Stock;
+using static ZendeVio.Core.Models.StockService;
+using static ZendeVio.Core.Models.StockService.Input;
+using static ZendeVio.Core.Models.StockService.Output;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static ZendeVio.Core.Enums.Stock;
@@ -32,6 +32,11 @@ namespace ZendeVio.Core.Interfaces
         Task<List<Entities.Stock>> GetStocks(long productMainId, Status? enStatus, long storeId = -1);
         Task<List<Entities.Stock>> GetStocks(List<long> productMainIds, Status? enStatus, long storeId = -1);
         Task<List<Entities.Stock>> GetStoreStocks(long storeId = -1);
+        /// <summary>
+        /// Per main stock id, the count of attached stock per product id.
+        /// </summary>
+        Task<Dictionary<long, Dictionary<long, int>>> GetStoreStockAttachedMap(List<Entities.Stock> ltStoreStockAll);
+        Task<Dictionary<long, List<Entities.Stock>>> GetStoreStockAttachedStocks(List<Entities.Stock> ltStoreStockAll);
         /// <summary>
         /// seatWidthAttrId narrows wheelchair stock to one seat width when given.
         /// </summary>

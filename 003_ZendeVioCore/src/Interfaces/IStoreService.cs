@@ -1,7 +1,7 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.Market.Output;
-using ZendeVio.Core.Models.Store.Input;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.Market.Output;
+using static ZendeVio.Core.Models.Store.Input;
+using static ZendeVio.Core.Models.Store.Output;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -19,6 +19,8 @@ namespace ZendeVio.Core.Interfaces
         Task<ZendeVio.Core.Models.Store.Output.GetOne> GetStore(long storeId);
         Task<object> GetDisplayStockList(GetStockList postBody);
         Task<object> GetRentingStockList(GetStockList postBody);
+        Task<object> GetDisplayStockGroups(GetStockList postBody);
+        Task<object> GetRentingStockGroups(GetStockList postBody);
         Task<Store> GetOne(long id);
         Task<Market> GetOneMarket(long id);
         Task<Store> GetByRefCode(string code);

@@ -1,5 +1,5 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.Packing.Output;
+using static ZendeVio.Core.Models.Packing.Output;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 

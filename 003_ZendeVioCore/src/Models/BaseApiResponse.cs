@@ -30,6 +30,10 @@ public class BaseApiResponse
     public bool IsSuccess { get; set; }
     public object Body { get; set; }
     public int Code { get; set; }
+    /// <summary>
+    /// Optional second-level text, from a "Name|detail" exception message.
+    /// </summary>
+    public string Detail { get; set; }
     public string Message => _apiStatus?.GetDisplayValue(Code);
     public string EnMessage => _apiStatus?.GetName(Code);
 }

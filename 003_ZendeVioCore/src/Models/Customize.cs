@@ -34,4 +34,15 @@ public class Customize
         public long AreaId { get; set; }
         public decimal Freightage { get; set; }
     }
+
+    /// <summary>
+    /// Floor fee per floor; StoreId or MarketId is set when that scope's fee replaced the default.
+    /// </summary>
+    public class FloorFee
+    {
+        public long? MarketId { get; set; }
+        public long? StoreId { get; set; }
+        public int Floor { get; set; }
+        public decimal Fee { get; set; }
+    }
 }

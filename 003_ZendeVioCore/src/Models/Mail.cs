@@ -130,6 +130,7 @@ namespace ZendeVio.Core.Models
                 public int EN_PeriodType { get; set; }
                 public int UnitPrice { get; set; }
                 public int Qty { get; set; }
+                public string SeatWidthAttrName { get; set; }
                 public DateTime? StartDate { get; set; }
                 /// <summary>
                 /// Empty string when no date is set, so templates can print it directly.

@@ -43,11 +43,11 @@ namespace ZendeVio.Core.Models
             /// Enum.Parse on the number string means an undefined EN_InvoiceType yields its digits
             /// instead of a name. BillTypeString behaves the same way.
             /// </summary>
-            public string InvoiceTypeString { get { return ((OrderMain.InvoiceType)Enum.Parse(typeof(OrderMain.InvoiceType), this.EN_InvoiceType.ToString())).ToString(); } }
+            public string InvoiceTypeString { get { return ((Enums.OrderMain.InvoiceType)Enum.Parse(typeof(Enums.OrderMain.InvoiceType), this.EN_InvoiceType.ToString())).ToString(); } }
             public string InvoiceTaxNo { get; set; }
             public string InvoiceTitle { get; set; }
             public int EN_BillType { get; set; }
-            public string BillTypeString { get { return ((OrderMain.BillType)Enum.Parse(typeof(OrderMain.BillType), this.EN_BillType.ToString())).ToString(); } }
+            public string BillTypeString { get { return ((Enums.OrderMain.BillType)Enum.Parse(typeof(Enums.OrderMain.BillType), this.EN_BillType.ToString())).ToString(); } }
             public string Receiver { get; set; }
             public string Mobile { get; set; }
             public string ZipCode { get; set; }

@@ -490,13 +490,13 @@ public class OrderDetail
                                                 // every other combination is dropped.
                                                 if (o.MainProductId == this.MainOrderDetailObj.ProductId)
                                                 {
-                                                    if (enBuyType == Enums.OrderDetail.BuyType.贈送_耗材 && o.EN_RelationType == (int)ProductRelation.RelationType.商退_贈送_耗材)
+                                                    if (enBuyType == Enums.OrderDetail.BuyType.贈送_耗材 && o.EN_RelationType == (int)Enums.ProductRelation.RelationType.贈品)
                                                         return true;
-                                                    if (enBuyType == Enums.OrderDetail.BuyType.租借_組合品 && o.EN_RelationType == (int)ProductRelation.RelationType.商退_必須加租_組合品)
+                                                    if (enBuyType == Enums.OrderDetail.BuyType.租借_組合品 && o.EN_RelationType == (int)Enums.ProductRelation.RelationType.組合品)
                                                         return true;
-                                                    if (enBuyType == Enums.OrderDetail.BuyType.加租_配件耗材 && o.EN_RelationType == (int)ProductRelation.RelationType.商退耗_加租耗_配件耗材)
+                                                    if (enBuyType == Enums.OrderDetail.BuyType.加租_配件耗材 && o.EN_RelationType == (int)Enums.ProductRelation.RelationType.耗材)
                                                         return true;
-                                                    if (enBuyType == Enums.OrderDetail.BuyType.加購 && o.EN_RelationType == (int)ProductRelation.RelationType.商退耗_加購)
+                                                    if (enBuyType == Enums.OrderDetail.BuyType.加購 && o.EN_RelationType == (int)Enums.ProductRelation.RelationType.加購)
                                                         return true;
                                                 }
                                                 return false;
@@ -555,7 +555,7 @@ public class OrderDetail
                                 DeliveryFreightage = 0, //無效（主品才有）
                                 TakebackFreightage = 0, //無效（主品才有）
                                 EN_Status = MainOrderDetailObj.EN_Status, //主商品同狀態
-                                EN_RenewStatus = (int)Enums.OrderDetail.RenewStatus.無, //無效（主品才有）
+                                EN_RenewStatus = (int)Enums.OrderDetail.RenewStatus.未確認, //無效（主品才有）
                                 EN_BuyType = (int)enBuyType,
                                 StartDate = MainOrderDetailObj.StartDate,
                                 EndDate = MainOrderDetailObj.EndDate,
@@ -563,7 +563,7 @@ public class OrderDetail
                             // The period comes from the main line for rental orders and for any
                             // buy type other than gifts and add-on purchases. Otherwise it stays
                             // -1. With no OrderMainObj only the buy-type test applies.
-                            if ((this.OrderMainObj != null && this.OrderMainObj.EN_RentedFor == (int)Enums.OrderMain.RentedFor.租借) ||
+                            if ((this.OrderMainObj != null && this.OrderMainObj.EN_RentedFor == (int)Enums.OrderMain.RentedFor.客人租用) ||
                                 (rentObj.EN_BuyType != (int)Enums.OrderDetail.BuyType.贈送_耗材 && rentObj.EN_BuyType != (int)Enums.OrderDetail.BuyType.加購))
                                 rentObj.EN_PeriodType = MainOrderDetailObj.EN_PeriodType;//子商品跟主商品同訂價值期，以主商品為主
                             // Cost is copied only for pure-sales purchase orders; in every other

@@ -1,6 +1,4 @@
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Extensions;
-using ZendeVio.Core.Infrastructure.EntityModels;
 using System.ComponentModel.DataAnnotations;
 using System.Data;
 using System.Text.Json.Serialization;
@@ -147,12 +145,12 @@ namespace ZendeVio.Core.Models
                     {
                         // Items billed to neither USER nor STORE appear in neither split but still
                         // count in Total.
-                        var userList = List.Where(o => o.EN_BillingTarget == (int)OrderOtherEnums.BillingTarget.USER);
+                        var userList = List.Where(o => o.EN_BillingTarget == (int)OrderOtherEnums.BillingTarget.客戶);
                         if (userList != null)
                         {
                             var result = new BillingTarget();
-                            result.Freightage = userList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.FREIGHT).Sum(o => o.Fee);
-                            result.Repair = userList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.REPAIR).Sum(o => o.Fee);
+                            result.Freightage = userList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.運費).Sum(o => o.Fee);
+                            result.Repair = userList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.維修費).Sum(o => o.Fee);
                             // Total covers every fee type for this target, so it can exceed
                             // Freightage + Repair. Example: freight 200, repair 300 and another
                             // fee of 100 give a Total of 600.
@@ -170,12 +168,12 @@ namespace ZendeVio.Core.Models
                 {
                     if (List != null)
                     {
-                        var storeList = List.Where(o => o.EN_BillingTarget == (int)OrderOtherEnums.BillingTarget.STORE);
+                        var storeList = List.Where(o => o.EN_BillingTarget == (int)OrderOtherEnums.BillingTarget.門市);
                         if (storeList != null)
                         {
                             var result = new BillingTarget();
-                            result.Freightage = storeList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.FREIGHT).Sum(o => o.Fee);
-                            result.Repair = storeList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.REPAIR).Sum(o => o.Fee);
+                            result.Freightage = storeList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.運費).Sum(o => o.Fee);
+                            result.Repair = storeList.Where(o => o.EN_Type == (int)OrderOtherEnums.Type.維修費).Sum(o => o.Fee);
                             result.Total = storeList.Sum(o => o.Fee);
                             return result;
                         }

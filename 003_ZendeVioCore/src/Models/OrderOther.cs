@@ -30,7 +30,7 @@ namespace ZendeVio.Core.Models
             public decimal FloorFee { get; set; }
             public string Description { get; set; }
             public int EN_PaymentStatus { get; set; }
-            public string PaymentStatusString { get { return ((OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), this.EN_PaymentStatus.ToString())).ToString(); } }
+            public string PaymentStatusString { get { return ((Enums.OrderMain.PaymentStatus)Enum.Parse(typeof(Enums.OrderMain.PaymentStatus), this.EN_PaymentStatus.ToString())).ToString(); } }
             public DateTime? PaymentDatetime { get; set; }
             public DateTime? RepaireDate { get; set; }
             public int EN_ShippingMethod { get; set; }

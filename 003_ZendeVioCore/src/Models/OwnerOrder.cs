@@ -24,21 +24,21 @@ namespace ZendeVio.Core.Models
             /// throw. The enum then holds the raw number, and ShippingMethodString prints it as
             /// digits. Every EN_ to enum pair in these models behaves the same way.
             /// </summary>
-            public OrderMain.ShippingMethod ShippingMethod { get { return (OrderMain.ShippingMethod)Enum.Parse(typeof(OrderMain.ShippingMethod), EN_ShippingMethod.ToString()); } }
+            public Enums.OrderMain.ShippingMethod ShippingMethod { get { return (Enums.OrderMain.ShippingMethod)Enum.Parse(typeof(Enums.OrderMain.ShippingMethod), EN_ShippingMethod.ToString()); } }
             public string ShippingMethodString { get { return ShippingMethod.ToString(); } }
             public long OwnerStoreId { get; set; }
             public string OwnerStoreName { get; set; }
             public int EN_Status { get; set; }
-            public OrderMain.Status Status { get { return (OrderMain.Status)Enum.Parse(typeof(OrderMain.Status), EN_Status.ToString()); } }
+            public Enums.OrderMain.Status Status { get { return (Enums.OrderMain.Status)Enum.Parse(typeof(Enums.OrderMain.Status), EN_Status.ToString()); } }
             public string StatusString { get { return Status.ToString(); } }
             public int EN_RentedFor { get; set; }
-            public OrderMain.RentedFor RentedFor { get { return (OrderMain.RentedFor)Enum.Parse(typeof(OrderMain.RentedFor), EN_RentedFor.ToString()); } }
+            public Enums.OrderMain.RentedFor RentedFor { get { return (Enums.OrderMain.RentedFor)Enum.Parse(typeof(Enums.OrderMain.RentedFor), EN_RentedFor.ToString()); } }
             public string RentedForString { get { return RentedFor.ToString(); } }
             public int EN_PayMethod { get; set; }
-            public OrderMain.PayMethod PayMethod { get { return (OrderMain.PayMethod)Enum.Parse(typeof(OrderMain.PayMethod), EN_PayMethod.ToString()); } }
+            public Enums.OrderMain.PayMethod PayMethod { get { return (Enums.OrderMain.PayMethod)Enum.Parse(typeof(Enums.OrderMain.PayMethod), EN_PayMethod.ToString()); } }
             public string PayMethodString { get { return PayMethod.ToString(); } }
             public int EN_PaymentStatus { get; set; }
-            public OrderMain.PaymentStatus PaymentStatus { get { return (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), EN_PaymentStatus.ToString()); } }
+            public Enums.OrderMain.PaymentStatus PaymentStatus { get { return (Enums.OrderMain.PaymentStatus)Enum.Parse(typeof(Enums.OrderMain.PaymentStatus), EN_PaymentStatus.ToString()); } }
             public string PaymentStatusString { get { return PaymentStatus.ToString(); } }
             public DateTime CreateDatetime { get; set; }
             public int RenewOrderCount { get; set; }

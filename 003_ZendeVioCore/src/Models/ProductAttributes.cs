@@ -1,4 +1,3 @@
-using ZendeVio.Core.Enums.StockService;
 
 namespace ZendeVio.Core.Models
 {

@@ -28,6 +28,10 @@ namespace ZendeVio.Core.Models
 			public int EN_ProductType { get; set; }
 			public long CategoryId { get; set; }
 			public long? SeatWidthAttrId { get; set; }
+			/// <summary>
+			/// 購物車中對應的子項 (0 when the cart has none)
+			/// </summary>
+			public long CartId { get; set; }
 			public int BuyQty { get; set; }
 			public int AvailableQty { get; set; }
 
@@ -62,11 +66,11 @@ namespace ZendeVio.Core.Models
 						case Enums.OrderDetail.BuyType.加租_配件耗材:
 							// A rental with a period type other than weekly or monthly breaks out
 							// of the switch and also returns -1.
-							if(EN_PeriodType == (int)Enums.OrderMain.PeriodType.週租)
+							if(EN_PeriodType == (int)Enums.OrderDetail.PeriodType.週租)
                             {
 								return this.WeeklyCharge;
                             }
-							else if (EN_PeriodType == (int)Enums.OrderMain.PeriodType.月租)
+							else if (EN_PeriodType == (int)Enums.OrderDetail.PeriodType.月租)
 							{
 								return this.MonthlyCharge;
 							}
@@ -103,11 +107,11 @@ namespace ZendeVio.Core.Models
 					{
 						case Enums.OrderDetail.BuyType.租借_主產品:
 						case Enums.OrderDetail.BuyType.加租_配件耗材:
-							if (EN_PeriodType == (int)Enums.OrderMain.PeriodType.週租)
+							if (EN_PeriodType == (int)Enums.OrderDetail.PeriodType.週租)
 							{
 								return this.WeeklyCost;
 							}
-							else if (EN_PeriodType == (int)Enums.OrderMain.PeriodType.月租)
+							else if (EN_PeriodType == (int)Enums.OrderDetail.PeriodType.月租)
 							{
 								return this.MonthlyCost;
 							}

@@ -10,6 +10,13 @@ namespace ZendeVio.Core.Models
 			public long ProductId { get; set; }
 			public string? PropertyNo { get; set; }
 			public long? SeatWidthAttrId { get; set; }
+			public long? OrderMainId { get; set; }
+			public long? OrderDetailId { get; set; }
+			/// <summary>
+			/// 附屬設備數量 by ProductId, and the ids of the stocks attached to this one
+			/// </summary>
+			public Dictionary<long, int> AttachedByProductId { get; set; }
+			public List<long> AttachedStockIds { get; set; }
 		}
 
 		public class Input

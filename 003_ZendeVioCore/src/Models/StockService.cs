@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.User;
+using static ZendeVio.Core.Enums.User;
 
 namespace ZendeVio.Core.Models
 {
@@ -87,6 +87,19 @@ namespace ZendeVio.Core.Models
 				public int RepairingCount { get; set; }
 				public int RepairingCost { get; set; }
 				public DateTime? ModifyDatetime { get; set; }
+
+				/// <summary>
+				/// 同組附屬設備 (set children shipped with this main stock)
+				/// </summary>
+				public List<AttachedStockItem> AttachedStocks { get; set; }
+			}
+
+			public class AttachedStockItem
+			{
+				public long Id { get; set; }
+				public string PropertyNo { get; set; }
+				public long ProductId { get; set; }
+				public string ProductName { get; set; }
 			}
 
 			public class HistoryItem

@@ -3,7 +3,7 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.AuthService.Input;
+using static ZendeVio.Core.Models.AuthService.Input;
 using ZendeVio.Core.Su;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -11,6 +11,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
 using System.Transactions;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Core.Services
 {
@@ -30,7 +31,7 @@ namespace ZendeVio.Core.Services
             _smsModelService = smsModelService;
         }
 
-        public async Task<object> Signup(Signup userInfo, long creatorId, bool verifyPwd = true)
+        public async Task<User> Signup(Signup userInfo, long creatorId, bool verifyPwd = true)
         {
             Debug.AppendLog("===== AuthService.Signup =====");
 

@@ -1,10 +1,11 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.ExceptionLog.Input;
+using static ZendeVio.Core.Models.ExceptionLog.Input;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Threading.Tasks;
+using ExceptionLog = ZendeVio.Core.Entities.ExceptionLog;
 
 namespace ZendeVio.Core.Services
 {

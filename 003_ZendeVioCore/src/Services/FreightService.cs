@@ -4,8 +4,16 @@ using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Core.Models.Freight;
+using static ZendeVio.Core.Models.Freight;
 using ZendeVio.Core.Enums;
+using Freight = ZendeVio.Core.Entities.Freight;
+using FreightArea = ZendeVio.Core.Entities.FreightArea;
+using FreightType = ZendeVio.Core.Entities.FreightType;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using Order = ZendeVio.Core.Models.Freight.Order;
+using PostCode = ZendeVio.Core.Models.PostCode;
 
 namespace ZendeVio.Core.Services;
 
@@ -111,7 +119,7 @@ public class FreightService : IFreightService
     public async Task CheckFloor(int enShippingMethod, IEnumerable<long> freightTypeIds, int enElevator, int floor)
     {
         // 配送到府
-        if (enShippingMethod != (int)SwEnum.ShippingMethod.Delivery)
+        if (enShippingMethod != (int)Enums.OrderMain.ShippingMethod.到府收送)
             return;
 
         // 床架類型檢查
@@ -121,11 +129,11 @@ public class FreightService : IFreightService
             return;
 
         // 有電梯的狀況
-        if (enElevator == (int)SwEnum.ElevatorStatus.HaveElevator)
+        if (enElevator == (int)Enums.OrderAddress.Elevator.有電梯)
             return;
 
         // 無電梯的狀況
-        if (enElevator == (int)SwEnum.ElevatorStatus.NoElevator)
+        if (enElevator == (int)Enums.OrderAddress.Elevator.無電梯)
         {
             var ltFloors = await _floorFeeRepo.ReadOnly().Where(r => r.DeleteDatetime == null).Select(r => r.Floor).ToListAsync();
             if (ltFloors.Contains(floor))
@@ -144,7 +152,7 @@ public class FreightService : IFreightService
     private static void FillFloorFee<T>(List<T> list, Func<T, DateTime?> dateOf, Func<T, long> freightTypeOf, Func<T, string> nameOf, long bedFreightTypeId, List<Models.Customize.FloorFee> ltFloorFees, int enElevator, int floor, Action<T, decimal> setFee)
     {
         // Any status other than NoElevator, including HaveElevator, adds no floor fee.
-        if (enElevator != (int)SwEnum.ElevatorStatus.NoElevator)
+        if (enElevator != (int)Enums.OrderAddress.Elevator.無電梯)
             return;
         // A floor missing from the list and a zero or negative fee both mean no floor fee.
         var fee = ltFloorFees.FirstOrDefault(o => o.Floor == floor)?.Fee ?? 0M;
@@ -195,7 +203,7 @@ public class FreightService : IFreightService
     /// </summary>
     public async Task<List<Models.FreightType.Output>> GetFreightTypes()
     {
-        var types = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)SwEnum.FreightTypeStatus.Normal).ToListAsync();
+        var types = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)Enums.FreightType.Status.上架).ToListAsync();
         var freights = await _freightRepo.ReadOnly().Where(r => r.DeleteDatetime == null).ToListAsync();
 
         // 組裝
@@ -290,13 +298,13 @@ public class FreightService : IFreightService
         var result = new List<Output>();
 
         // 類型
-        var types = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)SwEnum.FreightTypeStatus.Normal).ToListAsync();
+        var types = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)Enums.FreightType.Status.上架).ToListAsync();
 
         // 查詢出所有自訂的運費價格
         var freights = await GetCustomizeFreight(storeId, marketId);
 
         // 配送地區
-        var areas = await _freightAreaRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)SwEnum.FreightAreaStatus.Normal).ToListAsync();
+        var areas = await _freightAreaRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)Enums.FreightArea.Status.上架).ToListAsync();
 
         // 組
         foreach (var type in types)
@@ -374,7 +382,7 @@ public class FreightService : IFreightService
             }
 
             // 到府
-            if (freightOrderObj.EN_ShippingMethod == (int)SwEnum.ShippingMethod.Delivery)
+            if (freightOrderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.到府收送)
             {
                 // 查出郵遞區號是否在指定地區內，如果是則取出金額
                 if (freightOrderObj.ZipCode != null && freightOrderObj.ZipCode.Length > 0)
@@ -470,10 +478,11 @@ public class FreightService : IFreightService
         Velvevio.Debug.AppendLog("======================== FreightService.UpdateOrderDetailsFreightage ========================");
 
         // 只更新出租商品，排除門市自取的
-        if (orderObj.EN_ShippingMethod != (int)SwEnum.ShippingMethod.StoreBring && orderObj.EN_Type != (int)SwEnum.OrderType.Sales)
+        if (orderObj.EN_ShippingMethod != (int)Enums.OrderMain.ShippingMethod.到店自取及歸還 && orderObj.EN_Type != (int)Enums.OrderMain.Type.續租)
         {
-            // Only top-level lines with ParentProductId -1 carry freight. Sales orders and store
-            // pickup orders are left untouched.
+            // Only top-level lines with ParentProductId -1 carry freight. Renewal orders (their
+            // takeback freight is set by UpdateRenewTakebackFreightage) and store pickup orders
+            // are left untouched.
             var ltOrderDetails = await _orderDetailRepo.Where(r => r.OrderId == orderObj.Id && r.ParentProductId == -1 && r.DeleteDatetime == null).ToListAsync();
             if (ltOrderDetails != null && ltOrderDetails.Count > 0)
             {
@@ -486,13 +495,13 @@ public class FreightService : IFreightService
                 }
 
                 // 到府
-                if (orderObj.EN_ShippingMethod == (int)SwEnum.ShippingMethod.Delivery)
+                if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.到府收送)
                 {
                     var ltOrderAddresses = await _orderAddressRepo.Where(r => r.DeleteDatetime == null && r.OrderId == orderObj.Id).ToListAsync();
 
                     // 取得郵遞區號
-                    var deliveryZipCode = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)SwEnum.OrderAddressType.Delivery);
-                    var takebackZipCode = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)SwEnum.OrderAddressType.Takeback);
+                    var deliveryZipCode = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)Enums.OrderAddress.Type.出貨);
+                    var takebackZipCode = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)Enums.OrderAddress.Type.回收);
 
                     // 查詢會員店家歸屬
                     var storeId = (long)-1;
@@ -554,11 +563,11 @@ public class FreightService : IFreightService
                     var bedFreightTypeId = await _sysConfigService.GetBedFreightTypeId(); // 床架運費類型
                     var ltFloorFees = await GetFloorFees(orderObj.OwnerStoreId, storeId); // 樓層費用
                     // 送
-                    var deliveryAddress = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)SwEnum.OrderAddressType.Delivery);
+                    var deliveryAddress = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)Enums.OrderAddress.Type.出貨);
                     if (deliveryAddress != null)
                         FillFloorFee(ltOrderDetails, o => o.StartDate, o => o.FreightTypeId, o => o.ProductName, bedFreightTypeId, ltFloorFees, deliveryAddress.EN_Elevator, deliveryAddress.Floor, (o, fee) => o.DeliveryFloorFee = fee);
                     // 取
-                    var takebackAddress = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)SwEnum.OrderAddressType.Takeback);
+                    var takebackAddress = ltOrderAddresses.FirstOrDefault(o => o.EN_Type == (int)Enums.OrderAddress.Type.回收);
                     if (takebackAddress != null)
                         FillFloorFee(ltOrderDetails, o => o.EndDate, o => o.FreightTypeId, o => o.ProductName, bedFreightTypeId, ltFloorFees, takebackAddress.EN_Elevator, takebackAddress.Floor, (o, fee) => o.TakebackFloorFee = fee);
 
@@ -581,7 +590,7 @@ public class FreightService : IFreightService
                     // 儲存
                     await _orderDetailRepo.UpdateRangeAsync(ltOrderDetails, modifierId);
                 }
-                else if (OrderHelper.IsShipToStore(orderObj.EN_ShippingMethod) || orderObj.EN_ShippingMethod == (int)SwEnum.ShippingMethod.ExpressDelivery || orderObj.EN_ShippingMethod == (int)SwEnum.ShippingMethod.EasyCard)
+                else if (OrderHelper.IsShipToStore(orderObj.EN_ShippingMethod) || orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.龜山工廠自取及歸還 || orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.中和公司自取及歸還)
                 {
                     // 儲存
                     await _orderDetailRepo.UpdateRangeAsync(ltOrderDetails, modifierId);
@@ -602,12 +611,12 @@ public class FreightService : IFreightService
         // First throws when nothing matches.
         var ltMainOrders = await _orderMainRepo.ReadOnly().Where(o => o.OrderNum.Contains(mainOrderNum)).OrderBy(o => o.Id).ToListAsync();
         var masterOrder = ltMainOrders.First();
-        if (masterOrder.EN_ShippingMethod != (int)SwEnum.ShippingMethod.Delivery)
+        if (masterOrder.EN_ShippingMethod != (int)Enums.OrderMain.ShippingMethod.到府收送)
             return new List<RenewTakeback>();
         // Only orders created before this renewal count, so the current order's own charges are
         // not subtracted.
         var ltOrderIds = ltMainOrders.Where(o => o.Id < beforeOrderId).Select(o => o.Id).ToList();
-        var ltDetails = await _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_BuyType == (int)SwEnum.BuyType.Rent && ltOrderIds.Contains(r.OrderId)).ToListAsync();
+        var ltDetails = await _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_BuyType == (int)Enums.OrderDetail.BuyType.租借_主產品 && ltOrderIds.Contains(r.OrderId)).ToListAsync();
 
         // 群組
         var ltGroups = (from d in ltDetails
@@ -648,9 +657,9 @@ public class FreightService : IFreightService
         var renewFloorFees = new Dictionary<long, decimal>();
 
         // 電梯狀態
-        var takebackAddress = await _orderAddressRepo.ReadOnly().FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.EN_Type == (int)SwEnum.OrderAddressType.Delivery && r.OrderId == masterOrder.Id);
+        var takebackAddress = await _orderAddressRepo.ReadOnly().FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.EN_Type == (int)Enums.OrderAddress.Type.出貨 && r.OrderId == masterOrder.Id);
         // The elevator status and the floor come from the master order's Delivery address.
-        if (takebackAddress != null && takebackAddress.EN_Elevator == (int)SwEnum.ElevatorStatus.NoElevator)
+        if (takebackAddress != null && takebackAddress.EN_Elevator == (int)Enums.OrderAddress.Elevator.無電梯)
         {
             var bedFreightTypeId = await _sysConfigService.GetBedFreightTypeId(); // 床架運費類型
             var ltFloorFees = await GetFloorFees(storeId, marketId); // 樓層費用
@@ -697,12 +706,12 @@ public class FreightService : IFreightService
         // 是否計算?
         if (renewMain.IsChargeTakebackFreight)
         {
-            var ltMainDetails = ltDetails.Where(o => o.EN_BuyType == (int)SwEnum.BuyType.Rent && o.EndDate.HasValue).ToList();
+            var ltMainDetails = ltDetails.Where(o => o.EN_BuyType == (int)Enums.OrderDetail.BuyType.租借_主產品 && o.EndDate.HasValue).ToList();
             // 此次商品的結束日期不一定會等於原本預定的結束日期，例如店家有調整結束日期的狀況，因此要統整出商品本次續租單的結束日期清單
             var renewEndDates = ltMainDetails.GroupBy(o => o.ProductId).ToDictionary(g => g.Key, g => g.Select(o => o.EndDate).Max().Value);
 
             // 配送地郵遞區號
-            var deliveryAddress = await _orderAddressRepo.ReadOnly().FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.EN_Type == (int)SwEnum.OrderAddressType.Delivery && r.OrderId == renewMain.Id);
+            var deliveryAddress = await _orderAddressRepo.ReadOnly().FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.EN_Type == (int)Enums.OrderAddress.Type.出貨 && r.OrderId == renewMain.Id);
 
             // 續租運費計算
             var renewTakebacks = await CalculateRenewTakeback(renewMain.OrderNum, renewMain.Id, renewEndDates, deliveryAddress?.ZipCode, storeId, marketId);

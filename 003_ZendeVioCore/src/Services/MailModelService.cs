@@ -4,14 +4,13 @@ using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.ExceptionLog.Input;
-using ZendeVio.Core.Models.Mail.OrderDetail;
-using ZendeVio.Core.Models.Mail.OrderMain;
-using ZendeVio.Core.Models.Notify;
-using ZendeVio.Core.Models.Sms;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.ExceptionLog.Input;
+using static ZendeVio.Core.Models.Mail.OrderDetail;
+using static ZendeVio.Core.Models.Mail.OrderMain;
+using static ZendeVio.Core.Models.Store.Output;
 using ZendeVio.Core.Su;
 using MimeKit;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Core.Services
 
@@ -57,7 +56,7 @@ namespace ZendeVio.Core.Services
             bool isCodFreight = false;
             // These COD flags are true only when the order has an owner store, that store is found
             // and the source is 線下. In every other case both stay false.
-            if (mainObj.OwnerStoreId > 0 && storeObj != null && mainObj.EN_Source == (int)Enums.OrderMain.Source.線下)
+            if (mainObj.OwnerStoreId > 0 && storeObj != null && mainObj.EN_Source == (int)Enums.OrderMain.Source.通路)
             {
                 isCodConsumableFee = storeObj.Is_CodConsumableFee == 1;
                 isCodFreight = storeObj.Is_CodFreight == 1;
@@ -182,7 +181,7 @@ namespace ZendeVio.Core.Services
             }
 
             // The IsPayMethod100 block is kept only for the one online card-payment method.
-            if (orderObj.EN_PayMethod != (int)Enums.OrderMain.PayMethod.FRS_FPG藍新_線上刷卡)
+            if (orderObj.EN_PayMethod != (int)Enums.OrderMain.PayMethod.ATM轉帳)
             {
                 mailBody.RemoveBlock("IsPayMethod100");
             }
@@ -238,7 +237,7 @@ namespace ZendeVio.Core.Services
                     mailBody.ReplaceString("{DeliveryStoreAddress}", "");
                 }
             }
-            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.配送到府)
+            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.到府收送)
             {
                 mailBody.ReplaceString("{ShippingMethod}", "到府收送");
                 mailBody.RemoveBlock("IsShippingMethod100");
@@ -250,14 +249,14 @@ namespace ZendeVio.Core.Services
                 mailBody.ReplaceString("{DeliveryZipCode}", deliveryObj.ZipCode);
                 mailBody.ReplaceString("{DeliveryAddress}", deliveryObj.Address);
             }
-            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.自取_龜山公司)
+            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.龜山工廠自取及歸還)
             {
                 mailBody.ReplaceString("{ShippingMethod}", "龜山工廠自取及歸還");
                 mailBody.RemoveBlock("IsShippingMethod100");
                 mailBody.RemoveBlock("IsShippingMethod200");
                 mailBody.RemoveBlock("IsShippingMethod400");
             }
-            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.自取_中和公司)
+            else if (orderObj.EN_ShippingMethod == (int)Enums.OrderMain.ShippingMethod.中和公司自取及歸還)
             {
                 mailBody.ReplaceString("{ShippingMethod}", "中和公司自取及歸還");
                 mailBody.RemoveBlock("IsShippingMethod100");

@@ -1,6 +1,7 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
+using NotifyLog = ZendeVio.Core.Entities.NotifyLog;
 
 namespace ZendeVio.Core.Services;
 

@@ -4,14 +4,8 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Oem;
-using ZendeVio.Core.Models.OemOrderMains;
-using ZendeVio.Core.Models.Order.Output;
-using ZendeVio.Core.Models.OrderAddress;
-using ZendeVio.Core.Models.OrderDetail;
-using ZendeVio.Core.Models.OrderLog;
+using static ZendeVio.Core.Models.Oem;
 using Microsoft.EntityFrameworkCore;
-using Query = ZendeVio.Core.Models.Oem.Query;
 
 namespace ZendeVio.Core.Services;
 

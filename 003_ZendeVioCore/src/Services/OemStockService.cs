@@ -1,29 +1,22 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Extensions;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Helpers.OemHelper.Stock;
+using static ZendeVio.Core.Helpers.OemHelper.Stock;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.OemStockService;
-using ZendeVio.Core.Models.OrderService;
-using ZendeVio.Core.Models.OrderService.Input;
-using ZendeVio.Core.Models.PackingService;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.ProductService;
-using ZendeVio.Core.Models.RepairingService;
-using ZendeVio.Core.Models.StockService;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.OemStockService;
+using static ZendeVio.Core.Models.StockService;
+using static ZendeVio.Core.Models.StockService.Output;
 using ZendeVio.Core.Su;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using Models.StockService.Input;
 using System.Security.Claims;
 using System.Transactions;
 using TransactionScope = System.Transactions.TransactionScope;
+using Stock = ZendeVio.Core.Enums.Stock;
 
 namespace ZendeVio.Core.Services
 {
@@ -114,7 +107,7 @@ namespace ZendeVio.Core.Services
             // product whose model has no 清潔 charge is simply absent from this list.
             var ltDBCharge = await _oemChargeRepo.ReadOnly()
                 .Where(r => r.DeleteDatetime == null
-                    && r.EN_Type == (int)OemCharge.Type.清潔)
+                    && r.EN_Type == (int)Enums.Oem.ChargeType.清消)
                 .Join(
                     _productRepo.ReadOnly().Where(r => ltStocks.Select(o => o.ProductId).Contains(r.Id)),
                     charge => charge.ModelNo,
@@ -159,7 +152,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.已回收,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.待確認清消,
                             Memo = "已回收到佳醫，等待清潔指示"
                         });
                     }
@@ -186,7 +179,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = charge,
-                            EN_Type = (int)OemStockEventLog.Type.清潔中,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.開始清消,
                             Memo = "開始清消"
                         });
                     }
@@ -201,7 +194,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.維修待確認,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.待確認維修,
                             Memo = item.Memo
                         });
                     }
@@ -213,7 +206,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.維修中,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.開始維修,
                             Memo = "開始維修"
                         });
                     }
@@ -225,7 +218,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.報廢待確認,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.待確認報廢,
                             Memo = item.Memo
                         });
                     }
@@ -237,7 +230,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.確認報廢,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.轉報廢,
                             Memo = "確認報廢"
                         });
                     }
@@ -249,7 +242,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.非維修,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.轉可租用,
                             Memo = "轉可租用"
                         });
                     }
@@ -261,7 +254,7 @@ namespace ZendeVio.Core.Services
                             StockId = stock.Id,
                             EventDate = DateTime.Now,
                             Charge = 0,
-                            EN_Type = (int)OemStockEventLog.Type.租轉售,
+                            EN_Type = (int)Enums.Oem.Stock.EventType.待確認售出,
                             Memo = item.Memo
                         });
                     }
@@ -309,7 +302,7 @@ namespace ZendeVio.Core.Services
             // on to the caller.
             var orders = await _orderMainRepo.ReadOnly().Where(r => entities.Select(o => o.OrderMainId).Contains(r.Id)).ToListAsync();
             var packings = await _packingMainRepo.ReadOnly()
-                .Where(r => r.EN_Type == (int)PackingMain.Type.出貨
+                .Where(r => r.EN_Type == (int)Enums.Packing.Type.代工
                     && orders.Select(o => o.Id).Contains(r.OrderMainId))
                 .ToListAsync();
             #endregion 出租單
@@ -516,7 +509,7 @@ namespace ZendeVio.Core.Services
                     ProductCode = entity.ProductCode,
                     IsWheelchair = ltWheelchairCategoryIds.Contains((long)entity.CategoryId!),
                     ltStatus = new List<StatusItem>(),
-                    ltSeatWidthAttrs = new List<ListItem>()
+                    ltSeatWidthAttrs = new List<Models.ProductAttributes.ListItem>()
                 };
 
                 var transform = new TransformTo.StatusItem()
@@ -575,21 +568,21 @@ namespace ZendeVio.Core.Services
                 .Select(r => r.EN_Type)
                 .FirstOrDefaultAsync();
 
-            bool isConfirmClean = (stock.Status == (int)Stock.Status.已回收 && lastEventQtype == (int)OemStockEventLog.Type.待清潔);
-            bool isNoClean = (stock.Status == (int)Stock.Status.已回收 && lastEventQtype == (int)OemStockEventLog.Type.非清潔);
+            bool isConfirmClean = (stock.Status == (int)Stock.Status.已回收 && lastEventQtype == (int)Enums.Oem.Stock.EventType.已確認清消);
+            bool isNoClean = (stock.Status == (int)Stock.Status.已回收 && lastEventQtype == (int)Enums.Oem.Stock.EventType.不清消轉可租用);
             bool isConfirmRepair = false;
             // Repair is confirmable only when exactly one unverified 待維修 event exists. Zero or two
             // or more leave the flag false. The scrap check below follows the same rule.
             if (stock.Status == (int)Stock.Status.維修待確認 && ltEventLogs != null)
             {
-                if (ltEventLogs.Count(o => o.EN_Type == (int)OemStockEventLog.Type.待維修) == 1)
+                if (ltEventLogs.Count(o => o.EN_Type == (int)Enums.Oem.Stock.EventType.已確認維修) == 1)
                     isConfirmRepair = true;
             }
 
             bool isConfirmUnusable = false;
             if (stock.Status == (int)Stock.Status.報廢待確認 && ltEventLogs != null)
             {
-                if (ltEventLogs.Count(o => o.EN_Type == (int)OemStockEventLog.Type.報廢) == 1)
+                if (ltEventLogs.Count(o => o.EN_Type == (int)Enums.Oem.Stock.EventType.已確認報廢) == 1)
                     isConfirmUnusable = true;
             }
 
@@ -663,7 +656,7 @@ namespace ZendeVio.Core.Services
             List<Models.Stock.Input.MaintainStock> ltPostBody = postBody.List;
             // Only rows that are checked and of stock type 正庫 are processed. If none remain,
             // nothing is written.
-            ltPostBody = ltPostBody.Where(o => o.IsChecked && o.EN_StockType == (int)OemStock.Type.正庫).ToList();
+            ltPostBody = ltPostBody.Where(o => o.IsChecked && o.EN_StockType == (int)Enums.Stock.Type.代工).ToList();
             if(ltPostBody==null || ltPostBody.Count <= 0) return;
 
             var status = postBody.Status;
@@ -688,7 +681,7 @@ namespace ZendeVio.Core.Services
                     })
                     .ToListAsync();
                 ltAvailable = reserved.GroupBy(o => o.StockId)
-                    .Where(g => g.OrderByDescending(o => o.Id).First().EN_Type == (int)OemStockEventLog.Type.非清潔)
+                    .Where(g => g.OrderByDescending(o => o.Id).First().EN_Type == (int)Enums.Oem.Stock.EventType.不清消轉可租用)
                     .Select(g => g.Key)
                     .ToList();
             }

@@ -3,25 +3,20 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.OrderDetail.Input;
-using ZendeVio.Core.Models.OrderDetail.Output;
-using ZendeVio.Core.Models.OrderDetail.TransformTo;
-using ZendeVio.Core.Models.Product.Output.ForCustomer;
-using ZendeVio.Core.Models.ProductRelation;
-using ZendeVio.Core.Services.Base;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.OrderDetail.Input;
 using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using static ZendeVio.Core.Enums.Order;
 using static ZendeVio.Core.Enums.OrderDetail;
-using static ZendeVio.Core.Enums.OrderRenewRecord;
-using static ZendeVio.Core.Enums.ProductMain;
 using static ZendeVio.Core.Enums.User;
 using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
 using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
 using User = ZendeVio.Core.Entities.User;
 using ProductMain = ZendeVio.Core.Entities.ProductMain;
 using Create = ZendeVio.Core.Models.OrderDetail.Input.Create;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
 
 namespace ZendeVio.Core.Services
 {
@@ -180,7 +175,7 @@ namespace ZendeVio.Core.Services
             // Only paid or delivering details reserve a product; other statuses do not block it.
             return await _orderDetailRepo.ReadOnly()
                 .Where(r => r.DeleteDatetime == null
-                    && (r.EN_Status == (int)OrderDetailStatus.AlreadyPay || r.EN_Status == (int)OrderDetailStatus.Delivering)
+                    && (r.EN_Status == (int)Enums.OrderDetail.Status.待出貨 || r.EN_Status == (int)Enums.OrderDetail.Status.出貨準備中)
                     && productMainIds.Contains(r.ProductId))
                 .Join(
                     _orderMainRepo.ReadOnly()
@@ -207,20 +202,20 @@ namespace ZendeVio.Core.Services
             // Runs only when no detail is left outside Cancel; an order with no details at all
             // also counts, so an empty order is moved to Delivered. Orders already Delivered or
             // Cancel are left alone, so a cancelled main is never reopened.
-            if (details.Count(o => o.EN_Status != (int)OrderDetailStatus.Cancel) == 0
-                && orderMainObj.EN_Status != (int)OrderMainStatus.Delivered
-                && orderMainObj.EN_Status != (int)OrderMainStatus.Cancel)
+            if (details.Count(o => o.EN_Status != (int)Enums.OrderDetail.Status.訂單中止) == 0
+                && orderMainObj.EN_Status != (int)Enums.OrderMain.Status.已出貨
+                && orderMainObj.EN_Status != (int)Enums.OrderMain.Status.訂單中止)
             {
-                orderMainObj.EN_Status = (int)OrderMainStatus.Delivered;
+                orderMainObj.EN_Status = (int)Enums.OrderMain.Status.已出貨;
                 await _orderMainRepo.UpdateAsync(orderMainObj, modifierId);
                 Velvevio.Debug.AppendLog($">>UPDATE ORDER MAIN<< {JsonHelper.ToJson(orderMainObj)}", true);
             }
             // Checked after the Delivered step and on its own, so a single Refunding detail always
             // wins and overwrites the status just set. Both branches may save, giving two updates
             // in one call.
-            if (details.Count(o => o.EN_Status == (int)OrderDetailStatus.Refunding) > 0)
+            if (details.Count(o => o.EN_Status == (int)Enums.OrderDetail.Status.轉退租) > 0)
             {
-                orderMainObj.EN_Status = (int)OrderMainStatus.Refunding;
+                orderMainObj.EN_Status = (int)Enums.OrderMain.Status.待結案;
                 await _orderMainRepo.UpdateAsync(orderMainObj, modifierId);
                 Velvevio.Debug.AppendLog($">>UPDATE ORDER MAIN<< {JsonHelper.ToJson(orderMainObj)}", true);
             }
@@ -256,10 +251,10 @@ namespace ZendeVio.Core.Services
                         && (r.SeatWidthAttrId ?? -1) == postSeatWidthAttrId
                         && r.StartDate == postBody.StartDate
                         && r.EndDate == postBody.EndDate
-                        && r.EN_Status != (int)OrderDetailStatus.Cancel
-                        && r.EN_Status != (int)OrderDetailStatus.Returned
-                        && r.EN_Status != (int)OrderDetailStatus.Void
-                        && r.EN_Status != (int)OrderDetailStatus.Unpaid
+                        && r.EN_Status != (int)Enums.OrderDetail.Status.訂單中止
+                        && r.EN_Status != (int)Enums.OrderDetail.Status.已結案
+                        && r.EN_Status != (int)Enums.OrderDetail.Status.強制終止
+                        && r.EN_Status != (int)Enums.OrderDetail.Status.未成立
                         );
                 if (p != null)
                 {
@@ -283,19 +278,19 @@ namespace ZendeVio.Core.Services
                 // Copies matching properties from the post body first. The assignments after this
                 // point overwrite those values, so a client cannot set them.
                 ConvertHelper.Reflection(orderDetailObj, postBody);
-                if (userObj.Type == (int)UserType.Merchant)
+                if (userObj.Type == (int)Enums.User.Type.通路轉介)
                 {
                     // 配對窗口之商城供應商，產品出租成本
                     orderDetailObj.Cost = (int)Math.Round(orderDetailObj.UnitPrice * 0.1, MidpointRounding.AwayFromZero);
                 }
-                else if (userObj.Type == (int)UserType.Operator && mainObj.EN_RentedFor == (int)RentedForType.MySelf)
+                else if (userObj.Type == (int)Enums.User.Type.通路 && mainObj.EN_RentedFor == (int)Enums.OrderMain.RentedFor.門市展示)
                 {
                     // 訂單承租對象是自己，商品出租價格計算後的成本
-                    if (orderDetailObj.EN_PeriodType == (int)RentPeriodType.Week)
+                    if (orderDetailObj.EN_PeriodType == (int)Enums.OrderDetail.PeriodType.週租)
                     {
                         orderDetailObj.Cost = productObj.WeeklyCost;
                     }
-                    else if (orderDetailObj.EN_PeriodType == (int)RentPeriodType.Month)
+                    else if (orderDetailObj.EN_PeriodType == (int)Enums.OrderDetail.PeriodType.月租)
                     {
                         orderDetailObj.Cost = productObj.MonthlyCost;
                     }
@@ -313,16 +308,16 @@ namespace ZendeVio.Core.Services
                 orderDetailObj.DepositRefund = 0;
                 orderDetailObj.DeliveryFreightage = 0;
                 orderDetailObj.TakebackFreightage = 0;
-                orderDetailObj.EN_RenewStatus = (int)RenewStatus.DoNothing;
-                orderDetailObj.EN_BuyType = (int)BuyType.Renting;
+                orderDetailObj.EN_RenewStatus = (int)Enums.OrderDetail.RenewStatus.未確認;
+                orderDetailObj.EN_BuyType = (int)Enums.OrderDetail.BuyType.租借_主產品;
                 // For orders of other sources, ship place and status stay as copied from the post
                 // body.
-                if (mainObj.EN_Source == (int)Source.Manual)
+                if (mainObj.EN_Source == (int)Enums.OrderMain.Source.匯入)
                 {
                     // 後台手動匯入訂單，商品寄送方式預設「到宅」
-                    orderDetailObj.EN_ShipPlace = (int)ShipPlace.CustomerHome;
+                    orderDetailObj.EN_ShipPlace = (int)Enums.OrderDetail.ShipPlace.renrabex;
                     // 已付款
-                    orderDetailObj.EN_Status = (int)OrderDetailStatus.AlreadyPay;
+                    orderDetailObj.EN_Status = (int)Enums.OrderDetail.Status.待出貨;
                 }
                 // Saved before the relation details are built, so the main detail has its Id when
                 // GetRelationOrderDetails links children to it.
@@ -399,7 +394,7 @@ namespace ZendeVio.Core.Services
                 new OrderAddress
                 {
                     OrderId = postBody.OrderId,
-                    EN_Type = (int)Enums.OrderAddress.Type.Delivery,
+                    EN_Type = (int)Enums.OrderAddress.Type.出貨,
                     Receiver = postBody.Receiver,
                     Mobile = postBody.Mobile,
                     Phone = postBody.Phone,
@@ -415,7 +410,7 @@ namespace ZendeVio.Core.Services
                 new OrderAddress
                 {
                     OrderId = postBody.OrderId,
-                    EN_Type = (int)Enums.OrderAddress.Type.Withdrawal,
+                    EN_Type = (int)Enums.OrderAddress.Type.回收,
                     Receiver = postBody.Receiver,
                     Mobile = postBody.Mobile,
                     Phone = postBody.Phone,
@@ -506,7 +501,7 @@ namespace ZendeVio.Core.Services
         public async Task<InvoiceObj> GetInvoiceObj(OrderMain orderObj)
         {
             OrderAddress? entity = await _orderAddressRepo.ReadOnly()
-                .FirstOrDefaultAsync(r => r.OrderId == orderObj.Id && r.DeleteDatetime == null && r.EN_Type == (int)Enums.OrderAddress.Type.Invoice);
+                .FirstOrDefaultAsync(r => r.OrderId == orderObj.Id && r.DeleteDatetime == null && r.EN_Type == (int)Enums.OrderAddress.Type.發票);
 
             return ConvertToInvoiceObj(orderObj, entity);
         }
@@ -527,6 +522,27 @@ namespace ZendeVio.Core.Services
             invoiceObj.EN_BillType = orderObj.EN_BillType;
             invoiceObj.MobileBarcode = orderObj.MobileBarcode;
             return invoiceObj;
+        }
+
+        public async Task MergeOrAddDisplayDetail(OrderDetail subObj, long modifierId)
+        {
+            var existing = await _orderDetailRepo.Where(r => r.DeleteDatetime == null
+                                                        && r.OrderId == subObj.OrderId
+                                                        && r.ProductId == subObj.ProductId
+                                                        && r.SeatWidthAttrId == subObj.SeatWidthAttrId
+                                                        && r.EN_BuyType == subObj.EN_BuyType
+                                                        && r.ParentOrderDetailId == subObj.ParentOrderDetailId)
+                                                 .OrderBy(r => r.Id)
+                                                 .FirstOrDefaultAsync();
+            if (existing != null)
+            {
+                existing.Qty += subObj.Qty;
+                await _orderDetailRepo.UpdateAsync(existing, modifierId);
+            }
+            else
+            {
+                await _orderDetailRepo.AddAsync(subObj, modifierId);
+            }
         }
     }
 }

@@ -3,17 +3,23 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.OrderDetail;
-using ZendeVio.Core.Models.OrderMain;
-using ZendeVio.Core.Models.Packing.Input;
-using ZendeVio.Core.Models.Packing.Output;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.OrderDetail;
+using static ZendeVio.Core.Models.OrderMain;
+using static ZendeVio.Core.Models.Packing.Output;
+using static ZendeVio.Core.Models.Store.Output;
 using ZendeVio.Core.Su;
 using Microsoft.EntityFrameworkCore;
 using static ZendeVio.Core.Enums.Packing;
 using static ZendeVio.Core.Helpers.OrderHelper;
 using OrderMain = ZendeVio.Core.Entities.OrderMain;
 using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMainItem = ZendeVio.Core.Models.Packing.Output.OrderMainItem;
+using TransformTo = ZendeVio.Core.Helpers.OrderHelper.TransformTo;
+using OrderDetailStock = ZendeVio.Core.Entities.OrderDetailStock;
+using Stock = ZendeVio.Core.Entities.Stock;
+using Store = ZendeVio.Core.Entities.Store;
+using PackingMain = ZendeVio.Core.Entities.PackingMain;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
 
 namespace ZendeVio.Core.Services
 {
@@ -130,7 +136,7 @@ namespace ZendeVio.Core.Services
             // soft-deleted is left out. One order can have several rental slips, which is why a
             // list is returned. No match gives an empty list rather than NotFound.
             var result = await _packingMainRepo.ReadOnly()
-               .Where(r => r.DeleteDatetime == null && r.EN_Type == (int)Packing.Type.訂單 && r.OrderMainId == orderMainId)
+               .Where(r => r.DeleteDatetime == null && r.EN_Type == (int)Packing.Type.租賃 && r.OrderMainId == orderMainId)
                .Join(_orderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null),
                 packing => packing.OrderMainId,
                 order => order.Id,
@@ -192,7 +198,7 @@ namespace ZendeVio.Core.Services
                 Memo = entity.Memo
             };
 
-            if (entity.EN_Type == (int)Packing.Type.訂單)
+            if (entity.EN_Type == (int)Packing.Type.租賃)
             {
                 // OrderMainId points into a different table for each slip type: rental orders, OEM
                 // orders or sales orders. Any other type returns only the header fields, with no
@@ -200,7 +206,7 @@ namespace ZendeVio.Core.Services
                 var orderMain = await _orderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
                 await GetPacking(resObj, entity, orderMain);
             }
-            else if (entity.EN_Type == (int)Packing.Type.OEM)
+            else if (entity.EN_Type == (int)Packing.Type.代工)
             {
                 var oemOrderMain = await _oemOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
                 await GetPacking(resObj, entity, oemOrderMain);
@@ -233,7 +239,7 @@ namespace ZendeVio.Core.Services
                     // The COD consumable-fee and freight flags apply only to DM orders. For any
                     // other source they stay false even when the store has them set. They are
                     // copied to the order, the detail charge and every item, so all three agree.
-                    if (orderMainObj.EN_Source == (int)Enums.OrderMain.Source.DM訂單)
+                    if (orderMainObj.EN_Source == (int)Enums.OrderMain.Source.通路)
                     {
                         isCodConsumableFee = storeResult.Is_CodConsumableFee == 1;
                         isCodFreight = storeResult.Is_CodFreight == 1;
@@ -326,7 +332,7 @@ namespace ZendeVio.Core.Services
                 // none leaves SeatWidthAttrName unset.
                 if (entity.SeatWidthAttrId > 0)
                 {
-                    var s = ltAttributesAll.FirstOrDefault(o => o.EN_Type == (int)Enums.ProductAttributes.Type.Seatwidth && o.Id == entity.SeatWidthAttrId);
+                    var s = ltAttributesAll.FirstOrDefault(o => o.EN_Type == (int)Enums.ProductAttributes.Type.座寬 && o.Id == entity.SeatWidthAttrId);
                     if (s != null)
                     {
                         entity.SeatWidthAttrName = s.Name;
@@ -435,7 +441,7 @@ namespace ZendeVio.Core.Services
                 entity.Reflection(item);
                 if (entity.SeatWidthAttrId > 0)
                 {
-                    var s = ltAttributesAll.Where(o => o.EN_Type == (int)Enums.ProductAttributes.Type.Seatwidth && o.Id == entity.SeatWidthAttrId).FirstOrDefault();
+                    var s = ltAttributesAll.Where(o => o.EN_Type == (int)Enums.ProductAttributes.Type.座寬 && o.Id == entity.SeatWidthAttrId).FirstOrDefault();
                     if (s != null)
                     {
                         entity.SeatWidthAttrName = s.Name;
@@ -471,11 +477,11 @@ namespace ZendeVio.Core.Services
 
             var resObj = new PackingMain()
             {
-                EN_Type = (int)Packing.Type.訂單,
+                EN_Type = (int)Packing.Type.租賃,
                 OrderMainId = orderMainId,
                 PackingNum = packingNum,
                 ScheduleDate = scheduleDate,
-                EN_Status = (int)Packing.Status.預計出貨,
+                EN_Status = (int)Packing.Status.待出貨,
                 Is_CarryBed = (int)enCarryBed,
                 Memo = "訂單轉出貨單"
             };

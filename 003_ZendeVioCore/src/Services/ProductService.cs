@@ -1,5 +1,18 @@
-using ZendeVio.Core.Models.Customize;
-using ZendeVio.Core.Models.ProductAttributes;
+using ZendeVio.Core.Entities;
+using ZendeVio.Core.Enums;
+using ZendeVio.Core.Helpers;
+using ZendeVio.Core.Interfaces;
+using ZendeVio.Core.Middlewares;
+using ZendeVio.Core.Su;
+using Microsoft.EntityFrameworkCore;
+using static ZendeVio.Core.Models.Customize;
+using static ZendeVio.Core.Models.ProductAttributes;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
+using ProductRelation = ZendeVio.Core.Entities.ProductRelation;
+using Stock = ZendeVio.Core.Entities.Stock;
+using Store = ZendeVio.Core.Entities.Store;
+using ProductMain = ZendeVio.Core.Entities.ProductMain;
 
 namespace ZendeVio.Core.Services
 {
@@ -276,7 +289,7 @@ namespace ZendeVio.Core.Services
             return ltRes;
         }
 
-        public async Task<List<ProductRelation>> GetProductRelations(List<long> productMainIds, ProductRelation.RelationType enRelationType)
+        public async Task<List<ProductRelation>> GetProductRelations(List<long> productMainIds, Enums.ProductRelation.RelationType enRelationType)
         {
             var ltRes = await _relationRepo.ReadOnly()
                 .Where(r => r.DeleteDatetime == null && productMainIds.Contains(r.MainProductId) && r.EN_RelationType == (int)enRelationType
@@ -285,7 +298,7 @@ namespace ZendeVio.Core.Services
             return ltRes;
         }
 
-        public async Task<List<ProductRelation.ListItem>> GetProductRelationList(long mainProductId, long storeId = -1)
+        public async Task<List<Models.ProductRelation.ListItem>> GetProductRelationList(long mainProductId, long storeId = -1)
         {
             return await GetProductRelationList(new List<long>() { mainProductId }, storeId);
         }
@@ -295,14 +308,14 @@ namespace ZendeVio.Core.Services
         /// <param name="productMainIds"></param>
         /// <param name="storeId"></param>
         /// <returns></returns>
-        public async Task<List<ProductRelation.ListItem>> GetProductRelationList(List<long> productMainIds, long storeId = -1)
+        public async Task<List<Models.ProductRelation.ListItem>> GetProductRelationList(List<long> productMainIds, long storeId = -1)
         {
            // Each item pairs a relation row with the product it points to, so price and display
            // fields come from the component product.
            var entities =  await _productRepo.ReadOnly().Where(r => r.DeleteDatetime == null)
                 .Join(_relationRepo.ReadOnly().Where(r => r.DeleteDatetime == null && productMainIds.Contains(r.MainProductId)),
                     product => product.Id, relation => relation.ProductId,
-                    (_product, _relation) => new ProductRelation.ListItem
+                    (_product, _relation) => new Models.ProductRelation.ListItem
                     {
                         Id = _relation.Id,
                         MainProductId = _relation.MainProductId,
@@ -336,7 +349,7 @@ namespace ZendeVio.Core.Services
                 var productPrcies = await GetCustomizeProductPrices(entities.Select(o => o.ProductId).ToList(), storeId);
                 if (productPrcies != null && productPrcies.Count > 0)
                 {
-                    foreach (ProductRelation.ListItem item in entities)
+                    foreach (Models.ProductRelation.ListItem item in entities)
                     {
                         var productPrice = productPrcies.FirstOrDefault(o => o.ProductId == item.ProductId);
                         if (productPrice != null)
@@ -366,15 +379,15 @@ namespace ZendeVio.Core.Services
         /// </summary>
         /// <param name="enType"></param>
         /// <returns></returns>
-        public async Task<List<ProductAttributes>> GetProductAttributes(ProductAttributes.Type? enType)
+        public async Task<List<ProductAttributes>> GetProductAttributes(Enums.ProductAttributes.Type? enType = null)
         {
             // Only enabled, non-deleted attributes are returned. A null enType returns every type.
             return await _attributesRepo.ReadOnly()
-                .Where(r => (enType == null || r.EN_Type == (int)enType) && r.DeleteDatetime == null && r.EN_Status == (int)ProductAttributes.StatusCode.啟用)
+                .Where(r => (enType == null || r.EN_Type == (int)enType) && r.DeleteDatetime == null && r.EN_Status == (int)Enums.ProductAttributes.StatusCode.啟用)
                 .ToListAsync();
         }
 
-        public async Task<List<ListItem>> GetltAttributes(ProductAttributes.Type? enType, List<Stock>? ltStockAll = null)
+        public async Task<List<ListItem>> GetltAttributes(Enums.ProductAttributes.Type? enType, List<Stock>? ltStockAll = null)
         {
             // Results are ordered by Sort, then by Name. StockQty counts every given stock row
             // that carries this attribute as its seat width, whatever its status. It is 0 when no
@@ -418,7 +431,7 @@ namespace ZendeVio.Core.Services
             var product = await this.GetOne(productMainId);
             if (product != null && await this.IsWheelchair(product.CategoryId))
             {
-                return await this.GetltAttributes(ProductAttributes.Type.座寬, ltStockAll);
+                return await this.GetltAttributes(Enums.ProductAttributes.Type.座寬, ltStockAll);
             }
 
             return null;
@@ -489,21 +502,21 @@ namespace ZendeVio.Core.Services
 
                 long wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
                 // 取 座寬屬性
-                var x = await GetltAttributes(ProductAttributes.Type.座寬);
+                var x = await GetltAttributes(Enums.ProductAttributes.Type.座寬);
                 #endregion
 
                 #region 封裝
-                var ltItems = new List<Product.ListItem>();
+                var ltItems = new List<Models.Product.ListItem>();
                 foreach (var entity in dt)
                 {
-                    var t = new Product.ListItem();
+                    var t = new Models.Product.ListItem();
                     // Fields shared by name are copied from the entity onto the list item. The
                     // stock and seat-width fields are filled in afterwards.
                     ConvertHelper.Reflection(t, entity);
 
                     if (ltStockAll != null)
                     {
-                        t.Stocks = new List<Product.StockItem>();
+                        t.Stocks = new List<Models.Product.StockItem>();
                         var productStocks = ltStockAll.Where(o => o.ProductId == entity.Id).ToList();
 
                         #region 取 座寬列表
@@ -512,7 +525,7 @@ namespace ZendeVio.Core.Services
                         // its loaded stock.
                         if (wheelchairCateId == entity.CategoryId)
                         {
-                            t.SeatWidthAttrs = new List<Product.AttributesItem>();
+                            t.SeatWidthAttrs = new List<Models.Product.AttributesItem>();
                             foreach (ListItem g in x)
                             {
                                 // The seat-width filter from the query is applied again here. A
@@ -522,7 +535,7 @@ namespace ZendeVio.Core.Services
                                 {
                                     if (productStocks != null && productStocks.Count > 0)
                                     {
-                                        var attrObj = new Product.AttributesItem
+                                        var attrObj = new Models.Product.AttributesItem
                                         {
                                             Id = g.Id,
                                             Name = g.Name

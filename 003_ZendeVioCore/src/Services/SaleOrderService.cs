@@ -3,8 +3,9 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Order;
 using Microsoft.EntityFrameworkCore;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
 
 namespace ZendeVio.Core.Services
 {
@@ -42,7 +43,7 @@ namespace ZendeVio.Core.Services
         /// <summary>
         /// 取得訂單的地址
         /// </summary>
-        public async Task<SaleOrderAddress?> GetOrderAddress(long orderId, OrderAddress.Type enType)
+        public async Task<SaleOrderAddress?> GetOrderAddress(long orderId, Enums.OrderAddress.Type enType)
         {
             // Addresses are told apart by EN_Type alone. With no ordering, if several live rows
             // share one type, the one returned is not fixed.
@@ -50,7 +51,7 @@ namespace ZendeVio.Core.Services
         }
         public async Task<DeliveryObj> GetDeliveryObj(long orderId)
         {
-            SaleOrderAddress? entity = await GetOrderAddress(orderId, OrderAddress.Type.出貨);
+            SaleOrderAddress? entity = await GetOrderAddress(orderId, Enums.OrderAddress.Type.出貨);
             return ConvertToDeliveryObj(entity);
         }
         /// <summary>
@@ -67,7 +68,7 @@ namespace ZendeVio.Core.Services
         }
         public async Task<InvoiceObj> GetInvoiceObj(SaleOrderMain orderObj)
         {
-            SaleOrderAddress? entity = await GetOrderAddress(orderObj.Id, OrderAddress.Type.發票);
+            SaleOrderAddress? entity = await GetOrderAddress(orderObj.Id, Enums.OrderAddress.Type.發票);
             return ConvertToInvoiceObj(orderObj, entity);
         }
         public InvoiceObj ConvertToInvoiceObj(SaleOrderMain orderObj, SaleOrderAddress? entity)

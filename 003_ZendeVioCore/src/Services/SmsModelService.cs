@@ -6,6 +6,7 @@ using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Su;
 using ExceptionLogCreate = ZendeVio.Core.Models.ExceptionLog.Input.Create;
 using NotifyLogCreate = ZendeVio.Core.Models.NotifyLog.Create;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Core.Services
 {

@@ -3,17 +3,18 @@ using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.ProductCategory.Output;
 using ZendeVio.Core.Su;
-using ZendeVio.Core.Utils;
 using Microsoft.EntityFrameworkCore;
-using SixLabors.ImageSharp;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection.Metadata;
 using System.Threading.Tasks;
+using Stock = ZendeVio.Core.Entities.Stock;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using Store = ZendeVio.Core.Entities.Store;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
 
 namespace ZendeVio.Core.Services
 {
@@ -328,7 +329,7 @@ namespace ZendeVio.Core.Services
                     ReservedQty = 0,
                     IsWheelchair = value.CategoryId == wheelchairCateId
                 };
-                var helperTransform = new Helpers.Stock.TransformTo.StatusItem
+                var helperTransform = new Helpers.StockHelper.TransformTo.StatusItem
                 {
                     ltStockStatus = ltStatus,
                     productId = item.Id,
@@ -414,8 +415,8 @@ namespace ZendeVio.Core.Services
             return _stockRepo.ReadOnly()
                                          .Where(r => r.DeleteDatetime == null
                                                   && r.StoreId == storeId
-                                                  && r.Status != (int)Enums.Stock.Status.已出租
-                                                  && !_orderDetailRepo.ReadOnly().Any(d => d.DeleteDatetime == null && d.Id == r.OrderDetailId && d.EN_Status != (int)Enums.OrderDetail.Status.已歸還));
+                                                  && r.Status != (int)Enums.Stock.Status.出租中
+                                                  && !_orderDetailRepo.ReadOnly().Any(d => d.DeleteDatetime == null && d.Id == r.OrderDetailId && d.EN_Status != (int)Enums.OrderDetail.Status.已結案));
         }
 
         /// <summary>

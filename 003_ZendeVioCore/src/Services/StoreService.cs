@@ -3,8 +3,8 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Store.Input;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.Store.Input;
+using static ZendeVio.Core.Models.Store.Output;
 using ZendeVio.Core.Su;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -12,6 +12,12 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Store = ZendeVio.Core.Entities.Store;
+using Market = ZendeVio.Core.Entities.Market;
+using Stock = ZendeVio.Core.Entities.Stock;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderDetailStock = ZendeVio.Core.Entities.OrderDetailStock;
 
 namespace ZendeVio.Core.Services
 {
@@ -638,7 +644,7 @@ namespace ZendeVio.Core.Services
             // with a slash.
             var _referrerUrl = $"{webRoot}storeref/{_referrerCodeEncode}";
 
-            byte[] bytes = QRCodeHelper.GetQRCode(_referrerUrl, size, drawQuietZones);
+            byte[] bytes = (byte[])QRCodeHelper.GetQRCode(_referrerUrl, size, drawQuietZones);
 
             return new
             {
@@ -663,7 +669,7 @@ namespace ZendeVio.Core.Services
             var extension = ".png";
             var fullFile = $"{_uploadDirectory}/{date}/{fileId}{extension}";
 
-            FileHelper.SaveImg(new MemoryStream(src), fullFile);
+            FileHelper.SaveImg(new MemoryStream(src), fullFile, null, null, 90);
 
             // The returned path always starts with /upload/, whatever _uploadDirectory is.
             return $"/upload/{date}/{fileId}{extension}";

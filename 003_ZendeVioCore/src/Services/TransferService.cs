@@ -1,15 +1,21 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Stock;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.OrderDetail;
-using ZendeVio.Core.Models.OrderMain;
-using ZendeVio.Core.Models.Packing.Output;
+using static ZendeVio.Core.Models.OrderDetail;
+using static ZendeVio.Core.Models.OrderMain;
+using static ZendeVio.Core.Models.Packing.Output;
 using Microsoft.EntityFrameworkCore;
 using OrderModel = ZendeVio.Core.Models.Packing.Output.OrderMainItem;
 using TransferModel = ZendeVio.Core.Models.Packing.Output.PackingItem;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderDetailStock = ZendeVio.Core.Entities.OrderDetailStock;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
+using Stock = ZendeVio.Core.Entities.Stock;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Core.Services
 {
@@ -89,12 +95,12 @@ namespace ZendeVio.Core.Services
             var transferObj = new TransferModel()
             {
                 Id = transferMainObj.Id,
-                EN_PackingType = (int)Sheet.PackingType.調撥_工單,
+                EN_PackingType = (int)Enums.Packing.Type.租賃,
                 OrderMainId = transferMainObj.OrderMainId,
                 PackingNum = transferMainObj.TransferNum,
                 ScheduleDate = transferMainObj.TransferDate,
                 ShippingDate = transferMainObj.TransferDate,
-                EN_Status = (int)Packing.Status.準備完工,
+                EN_Status = (int)Enums.Packing.Status.已出貨,
                 Memo = transferMainObj.Memo
             };
 
@@ -117,7 +123,7 @@ namespace ZendeVio.Core.Services
                 }
             }
 
-            transferObj.OrderObj.Delivery = await _orderService.GetDeliveryObj(transferMainObj.OrderMainId, OrderAddress.Type.出貨);
+            transferObj.OrderObj.Delivery = await _orderService.GetDeliveryObj(transferMainObj.OrderMainId, Enums.OrderAddress.Type.出貨);
 
             #endregion
 
@@ -177,7 +183,7 @@ namespace ZendeVio.Core.Services
                 // attribute. Otherwise it is left unset.
                 if (entity.SeatWidthAttrId != null && entity.SeatWidthAttrId > 0)
                 {
-                    var seatWidthAttr = ltProductAttrsAll.FirstOrDefault(o => o.EN_Type == (int)ProductAttributes.Type.Seat屁股寬 && o.Id == entity.SeatWidthAttrId);
+                    var seatWidthAttr = ltProductAttrsAll.FirstOrDefault(o => o.EN_Type == (int)Enums.ProductAttributes.Type.座寬 && o.Id == entity.SeatWidthAttrId);
 
                     if (seatWidthAttr != null)
                     {
@@ -200,25 +206,25 @@ namespace ZendeVio.Core.Services
 
                 #region 贈送明細
 
-                entity.ltGifts = item.ltSubDetails(OrderDetail.BuyType.贈送_耗材);
+                entity.ltGifts = item.ltSubDetails(Enums.OrderDetail.BuyType.贈送_耗材);
 
                 #endregion
 
                 #region 組合品明細
 
-                entity.ltBundles = item.ltSubDetails(OrderDetail.BuyType.租借_組合品);
+                entity.ltBundles = item.ltSubDetails(Enums.OrderDetail.BuyType.租借_組合品);
 
                 #endregion
 
                 #region 配件耗材明細
 
-                entity.ltSupplies = item.ltSubDetails(OrderDetail.BuyType.加租_配件耗材);
+                entity.ltSupplies = item.ltSubDetails(Enums.OrderDetail.BuyType.加租_配件耗材);
 
                 #endregion
 
                 #region 加購明細
 
-                entity.ltAdditions = item.ltSubDetails(OrderDetail.BuyType.加購);
+                entity.ltAdditions = item.ltSubDetails(Enums.OrderDetail.BuyType.加購);
 
                 #endregion
 

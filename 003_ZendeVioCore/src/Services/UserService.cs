@@ -4,11 +4,13 @@ using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.Store.Output;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using static ZendeVio.Core.Enums.User;
 using User = ZendeVio.Core.Entities.User;
+using Store = ZendeVio.Core.Entities.Store;
+using UserStoreChangeLog = ZendeVio.Core.Entities.UserStoreChangeLog;
 
 namespace ZendeVio.Core.Services;
 
@@ -104,7 +106,7 @@ public class UserService : IUserService
 
     /// <summary>
     /// Returns null, not an empty query, when neither marketId nor storeId is positive, so callers
-    /// must check for null. 可牛 users are always left out.
+    /// must check for null. 直客 users are always left out.
     /// </summary>
     public IQueryable<long> GetStoreUser(long marketId, long storeId)
     {
@@ -115,7 +117,7 @@ public class UserService : IUserService
             // soft-deleted drops out of market results. Both filters apply together when both ids
             // are positive.
             q = _userRepo.ReadOnly()
-                .Where(r => r.DeleteDatetime == null && r.Type != (short)Enums.User.Type.可牛 && (
+                .Where(r => r.DeleteDatetime == null && r.Type != (short)Enums.User.Type.直客 && (
                     (marketId <= 0 || (marketId > 0 && _storeRepo.ReadOnly().Where(s => s.DeleteDatetime == null && s.MarketId == marketId).Select(s => s.Id).Contains(r.StoreId))) &&
                     (storeId <= 0 || (storeId > 0 && r.StoreId == storeId))
                 ))

@@ -79,6 +79,70 @@ namespace ZendeVio.Core.Su {
             }
         }
 
+        private static string _DataRoot = null;
+        /// <summary>
+        /// Folder of the program's data (uploads, logs); set once at start-up. Callers append
+        /// paths to it, so it ends with a separator.
+        /// </summary>
+        public static string DataRoot => _DataRoot;
+
+        public static void SetDataRoot(string DataRoot) {
+            if (!DataRoot.EndsWith("\\") && !DataRoot.EndsWith("/")) {
+                DataRoot += Path.DirectorySeparatorChar;
+            }
+            _DataRoot = DataRoot;
+        }
+
+        /// <summary>
+        /// Connection string for contexts built outside dependency injection.
+        /// </summary>
+        public static string DBConnectionString { get; set; }
+
+        /// <summary>
+        /// Sets a cookie on the current response; isExpire deletes it instead.
+        /// </summary>
+        public static void AddCookie(string name, string value, bool isExpire = false) {
+            var context = Velvevio.HttpContext.Current;
+            if (context == null) {
+                return;
+            }
+            if (isExpire) {
+                context.Response.Cookies.Delete(name, new Microsoft.AspNetCore.Http.CookieOptions { Path = "/" });
+            } else {
+                context.Response.Cookies.Append(name, value ?? "", new Microsoft.AspNetCore.Http.CookieOptions { Path = "/", HttpOnly = true, IsEssential = true });
+            }
+        }
+
+        /// <summary>
+        /// The cookie's value on the current request, or null when it is not sent.
+        /// </summary>
+        public static string ReadCookie(string name) {
+            return Velvevio.HttpContext.Current?.Request.Cookies[name];
+        }
+
+        /// <summary>
+        /// Appends msg to today's file of that log name (directory, or LogRoot/name/ when none
+        /// is given), and removes that folder's files older than removeFilesBeforeDays days.
+        /// </summary>
+        public static void AddOneDayLog(string name, string msg, int removeFilesBeforeDays = 3, bool isThrowException = false, string directory = null) {
+            try {
+                if (string.IsNullOrEmpty(directory)) {
+                    if (_LogRoot == null) {
+                        return;
+                    }
+                    directory = _LogRoot + name + Path.DirectorySeparatorChar;
+                }
+                Directory.CreateDirectory(directory);
+                var fileName = Path.Combine(directory, name + "_" + DateTime.Now.ToString("yyyyMMdd") + ".log");
+                AppendLog(fileName, DateTime.Now.ToString("HH:mm:ss:fff") + ", " + msg, false, false, isThrowException);
+                FileUtility.RemoveOldFile(directory, DateTime.Now.AddDays(-removeFilesBeforeDays), isThrowException);
+            } catch (Exception) {
+                if (isThrowException) {
+                    throw;
+                }
+            }
+        }
+
         public static bool VerifyComplexity(string str) {
             // Requires 6 to 15 characters, with at least one digit and one letter.
             Regex validcode = new Regex("^(?=.*\\d)(?=.*[a-zA-Z]).{6,15}$");

@@ -132,12 +132,12 @@ public class EFRepository<T> : IRepository<T>
 
     /// <summary>
     /// Soft delete: the row stays and only DeleteDatetime and ModifierId change. An unknown id
-    /// throws EntityIdNotFound.
+    /// throws NotFound.
     /// </summary>
     public async Task MarkDeleteByIdAsync(long id, long modifierId)
     {
         var target = await GetByKeyAsync(id) ??
-                     throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EntityIdNotFound);
+                     throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         target.DeleteDatetime = DateTime.Now;
         target.ModifierId = modifierId;
