@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 ZV_DB=zendevio_test bash db/start.sh --reset
+bash stubs/start.sh
 dotnet test ZendeVio.sln "$@"

@@ -299,9 +299,9 @@ namespace ZendeVio.Core.Helpers
 
         /// <summary>
         /// Copies each property of ammunition onto the same-named property of target, but only when
-        /// the two property types are identical.
+        /// the two property types are identical. Returns target, so callers may assign the result.
         /// </summary>
-        public static void Reflection<T, T1>(this T target, T1 ammunition, List<string> ltExcludeColumn = null)
+        public static T Reflection<T, T1>(this T target, T1 ammunition, List<string> ltExcludeColumn = null)
         {
             foreach (PropertyInfo cust in ammunition.GetType().GetProperties())
             {
@@ -327,6 +327,7 @@ namespace ZendeVio.Core.Helpers
                     }
                 }
             }
+            return target;
         }
         /// <summary>
         /// Builds a T1 through its public parameterless constructor and copies into it. A null

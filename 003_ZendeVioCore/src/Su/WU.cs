@@ -13,7 +13,8 @@ namespace ZendeVio.Core.Su {
             if (!LogRoot.EndsWith("\\") && !LogRoot.EndsWith("/")) {
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LogRootError);
             }
-            _LogRoot = LogRoot;
+            // Callers may write the root with backslashes; it is kept in this machine's form.
+            _LogRoot = Template.ToLocalPath(LogRoot);
         }
 
         public static void AddLog(string msg, string FileName, string SubPath = "", bool isThrowException = false) {
@@ -90,7 +91,7 @@ namespace ZendeVio.Core.Su {
             if (!DataRoot.EndsWith("\\") && !DataRoot.EndsWith("/")) {
                 DataRoot += Path.DirectorySeparatorChar;
             }
-            _DataRoot = DataRoot;
+            _DataRoot = Template.ToLocalPath(DataRoot);
         }
 
         /// <summary>
