@@ -134,21 +134,21 @@ namespace ZendeVio.Web
 
         private void InitSu(IApplicationBuilder app, IWebHostEnvironment env)
         {
-            Velvevio.Template.TemplateRoot = env.WebRootPath + @"\Template\";
-            Velvevio.Template.FrontEndAssetsFileRoot = env.WebRootPath + @"\assets\";
-            Velvevio.Template.FrontEndAssetsUrlRoot = @"\assets\";
+            Velvevio.Template.TemplateRoot = env.WebRootPath + "/Template/";
+            Velvevio.Template.FrontEndAssetsFileRoot = env.WebRootPath + "/assets/";
+            Velvevio.Template.FrontEndAssetsUrlRoot = "/assets/";
             Velvevio.Mail.IsSendWithGmail = true;
             // Only the exact string "true" turns debug on; "True" or a missing key leaves it off.
             Core.Su.Debug.IsDebug = Configuration.GetValue<string>("DebugMode") == "true";
             string dataDirectory = Path.GetFullPath(Configuration.GetValue<string>("DataDirectory"));
             // Paths are joined by plain concatenation, so DataDirectory must end with a separator.
             // The Log folder is created before it is set as the log root.
-            Directory.CreateDirectory(dataDirectory + "Log\\");
+            Directory.CreateDirectory(dataDirectory + "Log/");
             Velvevio.WU.SetDataRoot(dataDirectory);
-            Velvevio.WU.SetLogRoot(dataDirectory + @"Log\");
+            Velvevio.WU.SetLogRoot(dataDirectory + "Log/");
             Velvevio.HttpContext.Configure(app);
-            Core.Su.Template.TemplateRoot = env.WebRootPath + @"\Template\";
-            Core.Su.WU.SetLogRoot(dataDirectory + @"Log\");
+            Core.Su.Template.TemplateRoot = env.WebRootPath + "/Template/";
+            Core.Su.WU.SetLogRoot(dataDirectory + "Log/");
         }
     }
     #endregion

@@ -1,5 +1,5 @@
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.EmailSender;
+using static ZendeVio.Core.Models.EmailSender;
 using ZendeVio.Infrastructure.Services;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;

@@ -1,5 +1,4 @@
 using ZendeVio.Core.Constants;
-using ZendeVio.Core.Entitys;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

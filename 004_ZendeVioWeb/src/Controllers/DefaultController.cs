@@ -2,7 +2,6 @@ using ZendeVio.Core.Constants;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Web.Helpers;
-using ZendeVio.Web.ViewModels;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
@@ -73,7 +72,7 @@ namespace ZendeVio.Web.Controllers
             // files outside it.
             if (!FileExistsUnder(Velvevio.Template.TemplateRoot, Velvevio.Template.TemplateRoot + "\\" + file + ".html"))
             {
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
             }
             await Init(file + ".html");
             return new ContentResult();
@@ -101,7 +100,7 @@ namespace ZendeVio.Web.Controllers
             {
                 if (!FileExistsUnder(Velvevio.Template.TemplateRoot, $"{Velvevio.Template.TemplateRoot}\\{dir}\\{file}.html"))
                 {
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
                 }
 
                 // Templates whose names start with "@" use the print layout in place of the normal
@@ -155,7 +154,7 @@ namespace ZendeVio.Web.Controllers
 
                 if (!AllowFileExts.Any(x => x == ext))
                 {
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._999_ERR_UNDEFINED_AND_JUST_HIDE);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.Exception);
                 }
 
                 // For .js the template root is checked only for being under root, not for

@@ -2,12 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.OrderDetail;
-using ZendeVio.Core.Enums.ProductRelation;
+using static ZendeVio.Core.Enums.OrderDetail;
+using static ZendeVio.Core.Enums.ProductRelation;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Models.ProductRelation;
-using ZendeVio.Web.Models.Cart.Output;
+using static ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Web.Models.Cart.Output;
 using Microsoft.AspNetCore.Mvc;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using Stock = ZendeVio.Core.Entities.Stock;
 
 namespace ZendeVio.Web.Helpers;
 
@@ -92,7 +94,7 @@ public class Cart
                 cartObj.StoreStockQty = stockUtilObj.StoreStockQty;
                 // For a suite, stock is worked out a second time with no relations, giving the
                 // suite's own quantity apart from its related items.
-                if (cartObj.EN_ProductType == (long)ProductType.Suite)
+                if (cartObj.EN_ProductType == (long)Core.Enums.Product.ProductType.組合)
                 {
                     //計算商品庫存(主商品 => 組合商品)
                     var suiteStockUtilObj = new ProductHelper.StockUtil.Item()
@@ -113,16 +115,16 @@ public class Cart
                 }
 
                 //加入商品清單
-                cartObj.ltGifts = stockUtilObj.GetltRelationItems(RelationType.Gift);
-                cartObj.ltSupplies = stockUtilObj.GetltRelationItems(RelationType.Supplies);
-                cartObj.ltAdditions = stockUtilObj.GetltRelationItems(RelationType.Addition);
-                cartObj.ltBundles = stockUtilObj.GetltRelationItems(RelationType.Bundle);
+                cartObj.ltGifts = stockUtilObj.GetltRelationItems(RelationType.贈品);
+                cartObj.ltSupplies = stockUtilObj.GetltRelationItems(RelationType.耗材);
+                cartObj.ltAdditions = stockUtilObj.GetltRelationItems(RelationType.加購);
+                cartObj.ltBundles = stockUtilObj.GetltRelationItems(RelationType.組合品);
 
                 //設定購物車的相關商品至ListItem
-                SettingCartRelationItems(cartObj.CartId, cartObj.ltGifts, BuyType.Gift);
-                SettingCartRelationItems(cartObj.CartId, cartObj.ltBundles, BuyType.Bundle);
-                SettingCartRelationItems(cartObj.CartId, cartObj.ltSupplies, BuyType.Supplies);
-                SettingCartRelationItems(cartObj.CartId, cartObj.ltAdditions, BuyType.Addition);
+                SettingCartRelationItems(cartObj.CartId, cartObj.ltGifts, BuyType.贈送_耗材);
+                SettingCartRelationItems(cartObj.CartId, cartObj.ltBundles, BuyType.租借_組合品);
+                SettingCartRelationItems(cartObj.CartId, cartObj.ltSupplies, BuyType.加租_配件耗材);
+                SettingCartRelationItems(cartObj.CartId, cartObj.ltAdditions, BuyType.加購);
 
                 //座寬規格清單
                 cartObj.ltSeatWidthAttrs = stockUtilObj.GetltSeatWidthAttrs();

@@ -1,5 +1,5 @@
 using System.Security.Claims;
-using ZendeVio.Core.Enums.User;
+using static ZendeVio.Core.Enums.User;
 using ZendeVio.Core.Helpers;
 using Velvevio;
 
@@ -20,24 +20,24 @@ public class ClaimHelper
         {
             var claims = _principal.FindFirst(ClaimTypes.Sid);
             // A missing or non-numeric Sid claim gives 0, so this never returns null.
-            return long.TryParse(claims?.GetValue("Value").ToString(), out var value) ? value : 0;
+            return long.TryParse(claims?.Value, out var value) ? value : 0;
         }
     }
 
     public string Name
     {
         // Null when the principal has no such claim.
-        get { return _principal.FindFirst(ClaimTypes.Name)?.GetValue("Value").ToString(); }
+        get { return _principal.FindFirst(ClaimTypes.Name)?.Value; }
     }
 
     public string Email
     {
-        get { return _principal.FindFirst(ClaimTypes.Email)?.GetValue("Value").ToString(); }
+        get { return _principal.FindFirst(ClaimTypes.Email)?.Value; }
     }
 
     public string Role
     {
-        get { return _principal.FindFirst(ClaimTypes.Role)?.GetValue("Value").ToString(); }
+        get { return _principal.FindFirst(ClaimTypes.Role)?.Value; }
     }
 
     public static string _cookie_ReferrerCode = "_ar_referrerCode";

@@ -18,7 +18,7 @@ namespace ZendeVio.Web.Helpers
         {
             // Every period type other than Weekly uses the monthly price. Zero is a valid price. A
             // negative value means the product has no price for that period.
-            var unitPrice = enPeriodType == (int)ZendeVio.Core.Enums.Order.PeriodType.Weekly
+            var unitPrice = enPeriodType == (int)ZendeVio.Core.Enums.OrderDetail.PeriodType.週租
                 ? productObj.WeeklyCharge
                 : productObj.MonthlyCharge;
 
@@ -33,7 +33,7 @@ namespace ZendeVio.Web.Helpers
                     productObj.ProductCode + ", EN_PeriodType: " + enPeriodType.ToString());
 
                 throw new CustomException<ZendeVio.Core.Enums.ApiStatus>(
-                    ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.ProductNotCharging);
+                    ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.PriceError);
             }
             return unitPrice;
         }
@@ -48,7 +48,7 @@ namespace ZendeVio.Web.Helpers
             var unitPrice = GetRentalUnitPrice(productObj, enPeriodType);
             // Cost follows the same weekly/monthly rule but is not range checked. The price check
             // runs first, so an unpriced product throws before its cost is read.
-            var cost = enPeriodType == (int)ZendeVio.Core.Enums.Order.PeriodType.Weekly
+            var cost = enPeriodType == (int)ZendeVio.Core.Enums.OrderDetail.PeriodType.週租
                 ? productObj.WeeklyCost
                 : productObj.MonthlyCost;
             return (unitPrice, cost);
@@ -97,9 +97,9 @@ namespace ZendeVio.Web.Helpers
                                 ltDetailItemAll = mainItem.Details.List,
                                 ltProductAll = ltProductAll
                             };
-                            mainDetailOutput.ltGifts = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.Gift);
-                            mainDetailOutput.ltBundles = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.Bundle);
-                            mainDetailOutput.ltSupplies = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.Supply);
+                            mainDetailOutput.ltGifts = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材);
+                            mainDetailOutput.ltBundles = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.租借_組合品);
+                            mainDetailOutput.ltSupplies = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材);
 
                             mainOutput.Details.Add(mainDetailOutput);
                         }
@@ -120,7 +120,7 @@ namespace ZendeVio.Web.Helpers
                     // The renew button shows only if some remaining line still has renew status
                     // NotSent.
                     mainOutput.ShowRenewBtn = false;
-                    if (mainOutput.Details.Any(o => o.EN_RenewStatus == (int)ZendeVio.Core.Enums.OrderDetail.RenewStatus.NotSent))
+                    if (mainOutput.Details.Any(o => o.EN_RenewStatus == (int)ZendeVio.Core.Enums.OrderDetail.RenewStatus.未確認))
                     {
                         mainOutput.ShowRenewBtn = true;
                     }
@@ -202,12 +202,12 @@ namespace ZendeVio.Web.Helpers
                     var mainItem = new ZendeVio.Core.Models.OrderMain.FullItem();
                     ZendeVio.Core.Helpers.ConvertHelper.Reflection(mainItem, entity);
 
-                    var addressObj = ltOrderAddressAll.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.OrderAddress.AddrType.Receive && o.OrderId == entity.Id);
+                    var addressObj = ltOrderAddressAll.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.OrderAddress.Type.出貨 && o.OrderId == entity.Id);
                     if (addressObj != null)
                     {
                         // The receiver name is filled only for personal rentals that have a
                         // receive address.
-                        if (entity.EN_RentedFor == (int)ZendeVio.Core.Enums.Order.RentedFor.Personal)
+                        if (entity.EN_RentedFor == (int)ZendeVio.Core.Enums.OrderMain.RentedFor.客人租用)
                         {
                             mainItem.DeliveryReceiver = addressObj.Receiver;
                         }
@@ -248,10 +248,10 @@ namespace ZendeVio.Web.Helpers
                         };
 
                         //組合商品文案
-                        outputItem.ltGifts = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.Gift);
-                        outputItem.ltBundles = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.Bundle);
-                        outputItem.ltSupplies = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.Supply);
-                        outputItem.ltAdditions = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.Addition);
+                        outputItem.ltGifts = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材);
+                        outputItem.ltBundles = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.租借_組合品);
+                        outputItem.ltSupplies = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                        outputItem.ltAdditions = opt.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.加購);
 
                         //指定商品的庫存
                         if (ltDetailStockAll != null)
@@ -313,13 +313,13 @@ namespace ZendeVio.Web.Helpers
                             MainOrderDetailObj = mainOrderDetailObj,
                             WheelchairCateId = this.WheelchairCateId,
                             ltRelationsAll = ltRelationsAll,
-                            ltRelationsGifts = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Gift ? ltCartRelations : null,
-                            ltRelationsBundles = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Bundle ? ltCartRelations : null,
-                            ltRelationsSupplies = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Supply ? ltCartRelations : null,
-                            ltRelationsAdditions = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Addition ? ltCartRelations : null,
+                            ltRelationsGifts = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材 ? ltCartRelations : null,
+                            ltRelationsBundles = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.租借_組合品 ? ltCartRelations : null,
+                            ltRelationsSupplies = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材 ? ltCartRelations : null,
+                            ltRelationsAdditions = (int)enBuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.加購 ? ltCartRelations : null,
 
                             FlattenParentProductId = this.FlattenParentProductId,
-                            IsStoreDisplayMain = orderMainObj.EN_RentedFor == (int)ZendeVio.Core.Enums.Order.RentedFor.Store
+                            IsStoreDisplayMain = orderMainObj.EN_RentedFor == (int)ZendeVio.Core.Enums.OrderMain.RentedFor.門市展示
                         };
                         var ltRelationOrderDetails = opt.GetRelationOrderDetails(enBuyType);
 
@@ -379,11 +379,11 @@ namespace ZendeVio.Web.Helpers
                                 // An Addition line, or an item that is not recovered, counts as
                                 // used up. Its stock is logged as Damaged5000 and the line ends
                                 // terminal. Other items are logged PickedUp400 and stay rented.
-                                var isRecycle = orderDetailObj.EN_BuyType == (short)ZendeVio.Core.Enums.OrderDetail.BuyType.Addition ||
-                                                cartRelationItem.EN_Recovery == (short)ZendeVio.Core.Enums.ProductMain.Recovery.No;
+                                var isRecycle = orderDetailObj.EN_BuyType == (short)ZendeVio.Core.Enums.OrderDetail.BuyType.加購 ||
+                                                cartRelationItem.EN_Recovery == (short)ZendeVio.Core.Enums.Product.Recovery.否;
 
                                 //指定出庫商品的 出倉單 (Stock)
-                                if (cartRelationItem.EN_ProductType == (short)ZendeVio.Core.Enums.ProductMain.ProductType.Main
+                                if (cartRelationItem.EN_ProductType == (short)ZendeVio.Core.Enums.Product.ProductType.單品
                                      && cartRelationItem.Stocks != null)
                                 {
                                     foreach (var stockObj in cartRelationItem.Stocks)
@@ -403,8 +403,8 @@ namespace ZendeVio.Web.Helpers
 
                                                 //儲存單件去化狀態
                                                 var en_stock = isRecycle
-                                                    ? (short)ZendeVio.Core.Enums.Stock.StockStatus.Damaged5000
-                                                    : (short)ZendeVio.Core.Enums.Stock.StockStatus.PickedUp400;
+                                                    ? (short)ZendeVio.Core.Enums.Stock.Status.零配件出售
+                                                    : (short)ZendeVio.Core.Enums.Stock.Status.出租中;
                                                 ltCreateStockLogs.Add(new ZendeVio.Core.Models.StockService.Input.Create()
                                                 {
                                                     StockId = storeStockObj.Id,
@@ -422,11 +422,11 @@ namespace ZendeVio.Web.Helpers
 
                                 //去化狀態
                                 orderDetailObj.EN_Status =
-                                    orderDetailObj.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Addition
-                                    ? (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.TerminalStatus
+                                    orderDetailObj.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.加購
+                                    ? (short)ZendeVio.Core.Enums.OrderDetail.Status.已結案
                                     : isRecycle
-                                        ? (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.TerminalStatus
-                                        : (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.RentedStatus;
+                                        ? (short)ZendeVio.Core.Enums.OrderDetail.Status.已結案
+                                        : (short)ZendeVio.Core.Enums.OrderDetail.Status.使用中;
                             }
                         }
 
@@ -546,7 +546,7 @@ namespace ZendeVio.Web.Helpers
                                     // price and cost, taken from the new main line's period type.
                                     // All other children renew at 0.
                                     if (productObj.EN_RenewCharged == 1
-                                        && enBuyType == ZendeVio.Core.Enums.OrderDetail.BuyType.Supply)
+                                        && enBuyType == ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材)
                                     {
                                         // This can throw ProductNotCharging partway through the
                                         // loop. Lines handled earlier are then already in
@@ -578,15 +578,15 @@ namespace ZendeVio.Web.Helpers
                                         DeliveryFreightage = 0,
                                         TakebackFreightage = 0,
                                         EN_Status = mainOrderDetailObj.EN_Status,
-                                        EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.NotSent,
+                                        EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.未確認,
                                         EN_BuyType = (int)enBuyType,
                                         StartDate = mainOrderDetailObj.StartDate,
                                         EndDate = mainOrderDetailObj.EndDate
                                     };
                                     // Gifts and Additions have no rental period, so they get -1.
                                     // Other buy types follow the main line's period.
-                                    if (orderDetailObj.EN_BuyType != (short)ZendeVio.Core.Enums.OrderDetail.BuyType.Gift &&
-                                        orderDetailObj.EN_BuyType != (short)ZendeVio.Core.Enums.OrderDetail.BuyType.Addition)
+                                    if (orderDetailObj.EN_BuyType != (short)ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材 &&
+                                        orderDetailObj.EN_BuyType != (short)ZendeVio.Core.Enums.OrderDetail.BuyType.加購)
                                     {
                                         orderDetailObj.EN_PeriodType = mainOrderDetailObj.EN_PeriodType;
                                     }
@@ -600,8 +600,8 @@ namespace ZendeVio.Web.Helpers
                                     ltCreateOrderDetails.Add(orderDetailObj);
 
                                     //更新原始的 OrderDetailObj
-                                    originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.RenewSent;
-                                    originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.Sent;
+                                    originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.Status.轉續租;
+                                    originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.續租;
                                     ltUpdateOrderDetails.Add(originalDetailObj);
                                 }
 
@@ -667,14 +667,14 @@ namespace ZendeVio.Web.Helpers
                                 });
 
                                 //更新原始的 OrderDetailObj
-                                originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.RecycleStatus;
-                                originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.Returned;
+                                originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.Status.轉退租;
+                                originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.歸還;
                             }
                             else
                             {
                                 //不允許回收時，將訂單改為訂單完結
-                                originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.DetailStatus.TerminalStatus;
-                                originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.Returned;
+                                originalDetailObj.EN_Status = (short)ZendeVio.Core.Enums.OrderDetail.Status.已結案;
+                                originalDetailObj.EN_RenewStatus = (short)ZendeVio.Core.Enums.OrderDetail.RenewStatus.歸還;
                             }
 
                             ltUpdateOrderDetails.Add(originalDetailObj);

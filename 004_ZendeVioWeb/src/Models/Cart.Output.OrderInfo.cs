@@ -1,8 +1,8 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.Freight;
-using ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Freight;
+using static ZendeVio.Core.Models.Order;
 using System.Threading.Tasks;
 
 namespace ZendeVio.Web.Models
@@ -224,7 +224,7 @@ namespace ZendeVio.Web.Models
                     order = await _freightService.HandleOrderFreightage(order, storeId, marketId);
                     // The check uses the shipping method on the order the service returned. For
                     // store pickup, the delivery store id is reset to -1.
-                    if (order.EN_ShippingMethod == (int)Core.Enums.Order.ShippingMethod.Store)
+                    if (order.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還)
                     {
                         Delivery.StoreId = -1;
                     }
@@ -402,17 +402,17 @@ namespace ZendeVio.Web.Models
                         // Gift lines cost 0.
                         switch ((Core.Enums.OrderDetail.BuyType)(Enum.Parse(typeof(Core.Enums.OrderDetail.BuyType), EN_BuyType.ToString())))
                         {
-                            case Core.Enums.OrderDetail.BuyType.Rental:
-                            case Core.Enums.OrderDetail.BuyType.Repair:
-                                if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Weekly)
+                            case Core.Enums.OrderDetail.BuyType.租借_主產品:
+                            case Core.Enums.OrderDetail.BuyType.加租_配件耗材:
+                                if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.週租)
                                     return WeeklyCharge;
-                                else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Monthly)
+                                else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.月租)
                                     return MonthlyCharge;
                                 return -1;
-                            case Core.Enums.OrderDetail.BuyType.Purchase:
+                            case Core.Enums.OrderDetail.BuyType.加購:
                                 return SalePrice;
-                            case Core.Enums.OrderDetail.BuyType.Library:
-                            case Core.Enums.OrderDetail.BuyType.Gift:
+                            case Core.Enums.OrderDetail.BuyType.租借_組合品:
+                            case Core.Enums.OrderDetail.BuyType.贈送_耗材:
                                 return 0;
                             default:
                                 return -1;
@@ -425,11 +425,11 @@ namespace ZendeVio.Web.Models
                     {
                         // Cost is set only for Rental. Repair lines are priced like rentals in
                         // UnitPrice but have a cost of 0 here, and so does any other period type.
-                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.Rental)
+                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
                         {
-                            if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Weekly)
+                            if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.週租)
                                 return WeeklyCost;
-                            else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Monthly)
+                            else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.月租)
                                 return MonthlyCost;
                         }
                         return 0;
@@ -582,14 +582,14 @@ namespace ZendeVio.Web.Models
                     foreach (Core.Enums.ProductRelation.RelationType enType in Enum.GetValues(typeof(Core.Enums.ProductRelation.RelationType)))
                     {
                         var ltRelations = ltRelationsAll.Where(o => o.MainProductId == ProductId && o.EN_RelationType == (int)enType);
-                        if (enType == Core.Enums.ProductRelation.RelationType.Supply || enType == Core.Enums.ProductRelation.RelationType.Addition)
+                        if (enType == Core.Enums.ProductRelation.RelationType.耗材 || enType == Core.Enums.ProductRelation.RelationType.加購)
                         {
                             List<Core.Models.ProductRelation.ListItem> ltSelectedItems = null;
-                            if (enType == Core.Enums.ProductRelation.RelationType.Supply)
+                            if (enType == Core.Enums.ProductRelation.RelationType.耗材)
                             {
                                 ltSelectedItems = this.ltSupplies;
                             }
-                            if (enType == Core.Enums.ProductRelation.RelationType.Addition)
+                            if (enType == Core.Enums.ProductRelation.RelationType.加購)
                             {
                                 ltSelectedItems = this.ltAdditions;
                             }
@@ -643,14 +643,14 @@ namespace ZendeVio.Web.Models
                     {
                         var ltRelations = ltRelationsAll.Where(o => o.MainProductId == ProductId && o.EN_RelationType == (int)enType);
                         // 需求組裝
-                        if (enType == Core.Enums.ProductRelation.RelationType.Supply || enType == Core.Enums.ProductRelation.RelationType.Addition)
+                        if (enType == Core.Enums.ProductRelation.RelationType.耗材 || enType == Core.Enums.ProductRelation.RelationType.加購)
                         {
                             List<Core.Models.ProductRelation.ListItem> ltSelectedItems = null;
-                            if (enType == Core.Enums.ProductRelation.RelationType.Supply)
+                            if (enType == Core.Enums.ProductRelation.RelationType.耗材)
                             {
                                 ltSelectedItems = this.ltSupplies;
                             }
-                            if (enType == Core.Enums.ProductRelation.RelationType.Addition)
+                            if (enType == Core.Enums.ProductRelation.RelationType.加購)
                             {
                                 ltSelectedItems = this.ltAdditions;
                             }
@@ -706,11 +706,11 @@ namespace ZendeVio.Web.Models
                 /// check, so they stay changed when it throws. Other period types copy only the
                 /// fees, and SalePrice is never set here.
                 /// </summary>
-                public void SetttingPrice(ProductMain productObj)
+                public void SetttingPrice(Core.Entities.ProductMain productObj)
                 {
                     ConsumableFee = productObj.ConsumableFee;
                     Deposit = productObj.Deposit;
-                    if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Weekly)
+                    if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.週租)
                     {
                         if (productObj.WeeklyCharge < 0)
                         {
@@ -719,12 +719,12 @@ namespace ZendeVio.Web.Models
                             throw new Core.Middlewares.CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PriceError);
                         }
                         WeeklyCharge = productObj.WeeklyCharge;
-                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.Rental)
+                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
                         {
                             WeeklyCost = productObj.WeeklyCost;
                         }
                     }
-                    else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Monthly)
+                    else if (EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.月租)
                     {
                         if (productObj.MonthlyCharge < 0)
                         {
@@ -733,7 +733,7 @@ namespace ZendeVio.Web.Models
                             throw new Core.Middlewares.CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PriceError);
                         }
                         MonthlyCharge = productObj.MonthlyCharge;
-                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.Rental)
+                        if (EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
                         {
                             MonthlyCost = productObj.MonthlyCost;
                         }
@@ -744,7 +744,7 @@ namespace ZendeVio.Web.Models
                 /// stock calculation for each relation type. Chosen supplies and add-ons must all
                 /// be configured relations, or RelationErrorCart is thrown.
                 /// </summary>
-                public void SetdcAvailableQtys(ProductMain productObj, Dictionary<long, int> dcAvailableQtys, List<Core.Models.ProductRelation.ListItem> ltRelationAll, List<Stock> ltAvailableStockAll, List<OrderDetail> ltReservedDetailAll)
+                public void SetdcAvailableQtys(Core.Entities.ProductMain productObj, Dictionary<long, int> dcAvailableQtys, List<Core.Models.ProductRelation.ListItem> ltRelationAll, List<Stock> ltAvailableStockAll, List<Core.Entities.OrderDetail> ltReservedDetailAll)
                 {
                     var ltMustRelation = new List<Core.Models.ProductRelation.ListItem>();
                     if (ltRelationAll != null)
@@ -752,7 +752,7 @@ namespace ZendeVio.Web.Models
                         // Only Suit relations feed the main product's own stock figure. They are
                         // sorted by Sort and then ProductId so the order does not depend on the
                         // input.
-                        ltMustRelation = ltRelationAll.Where(o => o.EN_RelationType == (int)Core.Enums.ProductRelation.RelationType.Suit)
+                        ltMustRelation = ltRelationAll.Where(o => o.EN_RelationType == (int)Core.Enums.ProductRelation.RelationType.組合品)
                                 .OrderBy(o => o.Sort).ThenBy(o => o.ProductId).ToList();
                     }
                     Core.Helpers.ProductHelper.StockUtil.Item stockObj = new Core.Helpers.ProductHelper.StockUtil.Item()
@@ -790,14 +790,14 @@ namespace ZendeVio.Web.Models
                         {
                             var ltRelations = ltRelationAll.Where(o => o.MainProductId == ProductId && o.EN_RelationType == (int)enType)
                                 .OrderBy(o => o.Sort).ThenBy(o => o.ProductId).ToList();
-                            if (enType == Core.Enums.ProductRelation.RelationType.Supply || enType == Core.Enums.ProductRelation.RelationType.Addition)
+                            if (enType == Core.Enums.ProductRelation.RelationType.耗材 || enType == Core.Enums.ProductRelation.RelationType.加購)
                             {
                                 List<Core.Models.ProductRelation.ListItem> ltSelectedItems = null;
-                                if (enType == Core.Enums.ProductRelation.RelationType.Supply)
+                                if (enType == Core.Enums.ProductRelation.RelationType.耗材)
                                 {
                                     ltSelectedItems = this.ltSupplies;
                                 }
-                                if (enType == Core.Enums.ProductRelation.RelationType.Addition)
+                                if (enType == Core.Enums.ProductRelation.RelationType.加購)
                                 {
                                     ltSelectedItems = this.ltAdditions;
                                 }

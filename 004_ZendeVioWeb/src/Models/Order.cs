@@ -1,7 +1,7 @@
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Freight;
+using static ZendeVio.Core.Models.Freight;
 using ZendeVio.Web.Models;
 using System;
 using System.Collections.Generic;

@@ -252,14 +252,14 @@ namespace ZendeVio.Web.Models
                 foreach (Core.Enums.ProductRelation.RelationType enType in Enum.GetValues(typeof(Core.Enums.ProductRelation.RelationType)).Cast<Core.Enums.ProductRelation.RelationType>())
                 {
                     var ltRelation = ltRelationAll.Where(o => o.MainProductId == this.ProductId && o.EN_RelationType == (int)enType);
-                    if (enType == Core.Enums.ProductRelation.RelationType.Supplies || enType == Core.Enums.ProductRelation.RelationType.Addition)
+                    if (enType == Core.Enums.ProductRelation.RelationType.耗材 || enType == Core.Enums.ProductRelation.RelationType.加購)
                     {
                         List<Core.Models.ProductRelation.ListItem> ltClientRelation = null;
-                        if (enType == Core.Enums.ProductRelation.RelationType.Supplies)
+                        if (enType == Core.Enums.ProductRelation.RelationType.耗材)
                         {
                             ltClientRelation = ltRelationsSupplies;
                         }
-                        if (enType == Core.Enums.ProductRelation.RelationType.Addition)
+                        if (enType == Core.Enums.ProductRelation.RelationType.加購)
                         {
                             ltClientRelation = ltRelationsAdditions;
                         }
@@ -314,14 +314,14 @@ namespace ZendeVio.Web.Models
                 foreach (Core.Enums.ProductRelation.RelationType enType in Enum.GetValues(typeof(Core.Enums.ProductRelation.RelationType)).Cast<Core.Enums.ProductRelation.RelationType>())
                 {
                     var ltRelation = ltRelationAll.Where(o => o.MainProductId == this.ProductId && o.EN_RelationType == (int)enType);
-                    if (enType == Core.Enums.ProductRelation.RelationType.Supplies || enType == Core.Enums.ProductRelation.RelationType.Addition)
+                    if (enType == Core.Enums.ProductRelation.RelationType.耗材 || enType == Core.Enums.ProductRelation.RelationType.加購)
                     {
                         List<Core.Models.ProductRelation.ListItem> ltClientRelation = null;
-                        if (enType == Core.Enums.ProductRelation.RelationType.Supplies)
+                        if (enType == Core.Enums.ProductRelation.RelationType.耗材)
                         {
                             ltClientRelation = ltRelationsSupplies;
                         }
-                        if (enType == Core.Enums.ProductRelation.RelationType.Addition)
+                        if (enType == Core.Enums.ProductRelation.RelationType.加購)
                         {
                             ltClientRelation = ltRelationsAdditions;
                         }
@@ -389,7 +389,7 @@ namespace ZendeVio.Web.Models
                 this.ConsumableFee = productObj.ConsumableFee;
                 this.Deposit = productObj.Deposit;
 
-                if (this.EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Weekly)
+                if (this.EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.週租)
                 {
                     // A negative charge throws PriceError. A zero charge is accepted and gives a
                     // free rental line.
@@ -401,7 +401,7 @@ namespace ZendeVio.Web.Models
                     this.WeeklyCharge = productObj.WeeklyCharge;
                     // Cost is refreshed from the product only for buy-out items. Otherwise Cost
                     // takes whatever WeeklyCost already holds on this item.
-                    if (this.EN_BuyType == (int)Core.Enums.Product.BuyType.BuyOut)
+                    if (this.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.加購)
                     {
                         this.WeeklyCost = productObj.WeeklyCost;
                     }
@@ -409,7 +409,7 @@ namespace ZendeVio.Web.Models
                     this.UnitPrice = this.WeeklyCharge;
                     this.Cost = this.WeeklyCost;
                 }
-                else if (this.EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.Monthly)
+                else if (this.EN_PeriodType == (int)Core.Enums.OrderDetail.PeriodType.月租)
                 {
                     if (productObj.MonthlyCharge < 0)
                     {
@@ -419,7 +419,7 @@ namespace ZendeVio.Web.Models
                     this.MonthlyCharge = productObj.MonthlyCharge;
                     // This follows the same rule as the weekly branch. Only buy-out items reload
                     // MonthlyCost before it is copied into Cost.
-                    if (this.EN_BuyType == (int)Core.Enums.Product.BuyType.BuyOut)
+                    if (this.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.加購)
                     {
                         this.MonthlyCost = productObj.MonthlyCost;
                     }

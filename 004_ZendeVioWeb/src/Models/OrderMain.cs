@@ -241,8 +241,8 @@ namespace ZendeVio.Web.Models
 			public DateTime CreateDatetime { get; set; }
 			public string Remark { get; set; }
 			public DetailItemCharge Details { get; set; }
-			public Order.DeliveryObj Delivery { get; set; }
-			public Order.InvoiceObj Invoice { get; set; }
+			public Core.Models.Order.DeliveryObj Delivery { get; set; }
+			public Core.Models.Order.InvoiceObj Invoice { get; set; }
 			public int Contracts { get; set; }
 			/// <summary>
 			/// Unlike ConsumableFee and Freightage below, this does not guard against a null
@@ -500,7 +500,7 @@ namespace ZendeVio.Web.Models
 					return ShippingMethod.ToString();
 				}
 			}
-			public Order.DeliveryObj Delivery { get; set; }
+			public Core.Models.Order.DeliveryObj Delivery { get; set; }
 			public List<OrderDetail.ListTypeItem> Details { get; set; }
 			/// <summary>
 			/// Earliest start date among detail lines that have one. If there are no lines, it

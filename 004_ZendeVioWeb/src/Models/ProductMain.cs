@@ -65,10 +65,10 @@ namespace ZendeVio.Web.Models
                 /// Related products are grouped by role: gifts, supplies, additions and bundles.
                 /// RenewOrder.Detail keeps gifts, bundles and supplies under the same names.
                 /// </summary>
-                public List<ProductRelation.ListItem> ltGifts { get; set; }
-                public List<ProductRelation.ListItem> ltSupplies { get; set; }
-                public List<ProductRelation.ListItem> ltAdditions { get; set; }
-                public List<ProductRelation.ListItem> ltBundles { get; set; }
+                public List<Core.Models.ProductRelation.ListItem> ltGifts { get; set; }
+                public List<Core.Models.ProductRelation.ListItem> ltSupplies { get; set; }
+                public List<Core.Models.ProductRelation.ListItem> ltAdditions { get; set; }
+                public List<Core.Models.ProductRelation.ListItem> ltBundles { get; set; }
                 public List<Core.Models.ProductAttributes.ListItem> ltSeatWidthAttrs { get; set; }
 
                 public bool IsElectricBed { get; set; }

@@ -36,7 +36,7 @@ namespace Velvevio
                         Debug.AppendLog("AddMailAddress Error For '" + text + "', EX: " + ex.ToString());
                         // The first invalid address stops the whole call, so no mail is sent.
                         // Addresses added before it stay on the message.
-                        throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.InvalidEmailAddress);
+                        throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.AddMailAddressError);
                     }
                 }
             }
@@ -55,7 +55,7 @@ namespace Velvevio
                         catch (Exception ex2)
                         {
                             Debug.AppendLog("AddMailAddress Error For '" + text2 + "', EX: " + ex2.ToString());
-                            throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.InvalidEmailAddress);
+                            throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.AddMailAddressError);
                         }
                     }
                 }
@@ -75,7 +75,7 @@ namespace Velvevio
                         catch (Exception ex3)
                         {
                             Debug.AppendLog("AddMailAddress Error For '" + text3 + "', EX: " + ex3.ToString());
-                            throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.InvalidEmailAddress);
+                            throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.AddMailAddressError);
                         }
                     }
                 }
@@ -255,7 +255,7 @@ namespace Velvevio
             catch (Exception ex)
             {
                 Debug.AppendLog("Mail.SendMail_TLS " + ex.Message);
-                throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.FailSendEmail);
+                throw new ZendeVio.Core.Middlewares.CustomException<ZendeVio.Core.Enums.ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.SendMailError);
             }
         }
     }

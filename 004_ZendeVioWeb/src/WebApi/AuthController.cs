@@ -2,18 +2,19 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.AuthService.Input;
-using ZendeVio.Core.Models.UserStoreChangeLog.Input;
+using static ZendeVio.Core.Models.AuthService.Input;
+using static ZendeVio.Core.Models.UserStoreChangeLog.Input;
 using ZendeVio.Core.Services;
 using ZendeVio.Web.Helpers;
-using ZendeVio.Web.Models.Auth.Input;
-using ZendeVio.Web.Models.Store.Output;
-using ZendeVio.Web.Models.User.Output;
+using static ZendeVio.Web.Models.Auth.Input;
+using static ZendeVio.Web.Models.Store.Output;
+using static ZendeVio.Web.Models.User.Output;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
-using static ZendeVio.Core.Su;
+using ZendeVio.Core.Su;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -56,20 +57,20 @@ namespace ZendeVio.Web.WebApi
             try
             {
                 if (postBody.Username == null || postBody.Username.Trim().Length == 0)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserNameEmpty);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UsernameError);
 
                 if (postBody.Pwd == null || postBody.Pwd.Trim().Length == 0)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordEmpty);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordError);
 
                 var user = await _userRepo.SingleOrDefaultAsync(r => r.DeleteDatetime == null && r.Username == postBody.Username.Trim());
                 if (user == null)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserNotFound);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotExistUser);
 
                 if (CryptographicHelper.GetSHA256Hash(user.Salt + postBody.Pwd.ToLower().Trim()) != user.Hash)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordEmpty);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordError);
 
                 if (user.Status == 0)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserDisabled);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.LoginFail);
 
                 var referrerCode = WU.ReadCookie(ClaimHelper._cookie_ReferrerCode);
                 var store = await _storeService.GetByRefCode(referrerCode);
@@ -77,7 +78,7 @@ namespace ZendeVio.Web.WebApi
                 {
                     await _userService.CreateStoreChangeLog(new Core.Models.UserStoreChangeLog.Input.Create()
                     {
-                        enType = Core.Enums.UserStoreChangeLog.Type.QRCode,
+                        enType = Core.Enums.UserStoreChangeLog.Type.QRCode掃描,
                         UserId = user.Id,
                         LastStoreId = user.StoreId,
                         FinalStoreId = store.Id,
@@ -119,7 +120,7 @@ namespace ZendeVio.Web.WebApi
             {
                 Debug.AppendLog(ex.ToString());
 
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserDisabled);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.LoginFail);
             }
         }
 
@@ -158,7 +159,7 @@ namespace ZendeVio.Web.WebApi
                 {
                     await _userService.CreateStoreChangeLog(new Core.Models.UserStoreChangeLog.Input.Create()
                     {
-                        enType = Core.Enums.UserStoreChangeLog.Type.QRCode,
+                        enType = Core.Enums.UserStoreChangeLog.Type.QRCode掃描,
                         UserId = newUserId.Id,
                         LastStoreId = -1,
                         FinalStoreId = store.Id,
@@ -210,7 +211,7 @@ namespace ZendeVio.Web.WebApi
 
                         await _userService.CreateStoreChangeLog(new Core.Models.UserStoreChangeLog.Input.Create()
                         {
-                            enType = Core.Enums.UserStoreChangeLog.Type.QRCode,
+                            enType = Core.Enums.UserStoreChangeLog.Type.QRCode掃描,
                             UserId = userToScan.Id,
                             LastStoreId = userToScan.StoreId,
                             FinalStoreId = store2.Id,
@@ -226,7 +227,7 @@ namespace ZendeVio.Web.WebApi
                 return dto;
             }
 
-            throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.TokenForbbiden);
+            throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotLogin);
         }
 
         [HttpPatch]
@@ -234,7 +235,7 @@ namespace ZendeVio.Web.WebApi
         {
             var user = await _userRepo.SingleOrDefaultAsync(r => r.DeleteDatetime == null && r.Id == _user.Id);
             if (user == null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserNotFound);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotExistUser);
 
             //全站權限,只能在後台調整
             patchBody.Status = user.Status;
@@ -271,13 +272,13 @@ namespace ZendeVio.Web.WebApi
 
             User? user = await _userRepo.SingleOrDefaultAsync(r => r.DeleteDatetime == null && r.Id == _user.Id);
             if (user == null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserNotFound);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotExistUser);
 
             if (patchBody.Password2 == null || patchBody.Password2.Trim().Length == 0)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordEmpty);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordError);
 
             if (!Core.Su.WU.VerifyComplexity(patchBody.Password2.ToLower().Trim()))
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordEmpty);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.PasswordError);
 
             if (patchBody.Password2 != null && patchBody.Password2.Trim().Length > 0)
             {
@@ -308,21 +309,21 @@ namespace ZendeVio.Web.WebApi
         public async Task<IActionResult> VerifyCaptcha([FromBody] Verify postBody)
         {
             if (postBody.Username == null || postBody.Username.Trim().Length == 0)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UserNameEmpty);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UsernameError);
             if (postBody.Captcha == null || postBody.Captcha.Trim().Length == 0)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.VerificationWrong);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.CaptchaError);
 
             var user = await _userRepo.SingleOrDefaultAsync(r => r.Username == postBody.Username);
             if (user == null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.AccountEmpty);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.UsernameError);
 
             //檢查驗證碼到期
             if (user.CaptchaExpireTime < DateTime.Now) 
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.VerificationExpired);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.CaptchaExpire);
 
             //檢查驗證碼相符
             if (user.Captcha != postBody.Captcha) 
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.VerificationWrong);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.CaptchaError);
 
             return Ok();
         }

@@ -10,14 +10,15 @@ using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Customize;
+using static ZendeVio.Core.Models.Customize;
 using ZendeVio.Web.Helpers;
-using ZendeVio.Web.Models.Cart;
-using ZendeVio.Web.Models.Cart.Input;
-using ZendeVio.Web.Models.Cart.Output;
+using static ZendeVio.Web.Models.Cart;
+using static ZendeVio.Web.Models.Cart.Input;
+using static ZendeVio.Web.Models.Cart.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Cart = ZendeVio.Core.Entities.Cart;
+using User = ZendeVio.Core.Models.User;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -63,7 +64,7 @@ public class CartController : BaseApiController
         // Throws when there is no login. GetUser can still return null, and every caller then
         // skips its work and falls through to its default result.
         if (_user == null || _user.Id <= 0)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE100_NotLogin);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
 
         var userObj = await _userService.GetUser(_user.Id);
         return userObj;
@@ -92,35 +93,35 @@ public class CartController : BaseApiController
         if (userObj != null)
         {
             // Only store users price and stock against their own store. Everyone else uses -1.
-            var storeId = userObj.enType == User.EnType.Store ? userObj.StoreId : -1L;
+            var storeId = userObj.enType == Core.Enums.User.Type.通路 ? userObj.StoreId : -1L;
             
             var productObj = await _productService.GetOne(postBody.ProductId, storeId, true);
             if (productObj == null || productObj.Id <= 0)
             {
                 await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.NotExistProduct, 商品不存在");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE704_NotExistProduct);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
             }
             // Checking BuyQty > 0 here also keeps the divisor of the merge scaling below from
             // being zero.
             if (postBody.BuyQty <= 0)
             {
                 await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_BuyQty, 租借數量錯誤");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE751_CartError_BuyQty);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_BuyQty);
             }
             if (postBody.EN_PeriodType <= 0)
             {
                 await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_PeriodType, 計費方式錯誤");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE752_CartError_PeriodType);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_PeriodType);
             }
             if (postBody.StartDate <= DateTime.MinValue)
             {
                 await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_StartDate, 租借日期（起）錯誤");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE753_CartError_StartDate);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_StartDate);
             }
             if (postBody.EndDate <= DateTime.MinValue)
             {
                 await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_EndDate, 租借日期（迄）錯誤");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE754_CartError_EndDate);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_EndDate);
             }
 
             var wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
@@ -129,13 +130,13 @@ public class CartController : BaseApiController
                 if (postBody.SeatWidthAttrId == null || postBody.SeatWidthAttrId <= 0)
                 {
                     await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_SeatWidth, 座寬錯誤");
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE755_CartError_SeatWidth);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_SeatWidth);
                 }
             }
 
             // Any positive supply or addition quantity satisfies a required addition, as does the
             // air-mattress flag.
-            if (productObj.EN_RequiredAddition == (int)Product.RequiredAdditionType.Yes)
+            if (productObj.EN_RequiredAddition == (int)Core.Enums.Product.RequiredAddition.必選)
             {
                 var buyAirMattress = postBody.IsAddedAirMattress;
                 if (postBody.ltSupplies != null)
@@ -151,29 +152,29 @@ public class CartController : BaseApiController
                 if (!buyAirMattress)
                 {
                     await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_RequiredAddition, 加租或加購項目錯誤(未選項目)");
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE756_CartError_RequiredAddition);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_RequiredAddition);
                 }
             }
 
             // Combo rules: each supply quantity is 0 or equal to BuyQty, and the total is at least
             // BuyQty. With BuyQty 2, supplies [2,0,2] pass, [0,0] fails the sum, and [1,2] fails
             // the equality.
-            if (productObj.EN_ProductType == (int)ProductMain.EnProductType.Combo)
+            if (productObj.EN_ProductType == (int)Core.Enums.Product.ProductType.組合)
             {
                 if (postBody.ltSupplies == null)
                 {
                     await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_ComboAdditionQty, 組合品未送附屬品(ltSupplies=null)");
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE758_CartError_ComboAdditionQty);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_ComboAdditionQty);
                 }
                 if (postBody.ltSupplies.Any(o => o.BuyQty != 0 && o.BuyQty != postBody.BuyQty))
                 {
                     await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_ComboAdditionQty, 組合品加租部件數量須為0或等於台數");
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE758_CartError_ComboAdditionQty);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_ComboAdditionQty);
                 }
                 if (postBody.ltSupplies.Sum(o => o.BuyQty) < postBody.BuyQty)
                 {
                     await CreateExceptionLog(userObj.Id, "CartController.AddToCart", "ASE.CartError_ComboAdditionQty, 組合品每台至少1件加租部件");
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE758_CartError_ComboAdditionQty);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CartError_ComboAdditionQty);
                 }
             }
             
@@ -230,7 +231,7 @@ public class CartController : BaseApiController
                 foreach (var cand in candidates)
                 {
                     var candRelations = await _cartRepo.Where(r => r.DeleteDatetime == null && r.ParentCartId == cand.Id && r.UserId == userId).ToListAsync();
-                    var candAdditions = candRelations.Where(r => r.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Supplies || r.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Addition).ToList();
+                    var candAdditions = candRelations.Where(r => r.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材 || r.EN_BuyType == (int)ZendeVio.Core.Enums.OrderDetail.BuyType.加購).ToList();
                     var candIds = candAdditions.Select(r => r.ProductId).OrderBy(x => x).ToList();
 
                     // 加購集合必須一致
@@ -275,7 +276,7 @@ public class CartController : BaseApiController
                     // Gifts are rebuilt after Qty is updated, because AddRelationItem multiplies
                     // BundleQty by the parent's current Qty.
                     var ltProductRelationList = await _productService.GetProductRelationList(merged.ProductId, storeId);
-                    await AddRelationItem(merged, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.Gift, wheelchairCateId);
+                    await AddRelationItem(merged, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.贈品, wheelchairCateId);
                     // Each posted quantity is scaled to the merged total. A supply of 2 for BuyQty
                     // 2 becomes 2*5/2 = 5. Integer division truncates, but the ratio check above
                     // makes the result exact for positive entries.
@@ -295,11 +296,11 @@ public class CartController : BaseApiController
                         .ToList();
                     // Zero-quantity entries are scaled too, but AddAdditionRelationItem drops
                     // them.
-                    await AddAdditionRelationItem(merged, scaledSupplies, ZendeVio.Core.Enums.OrderDetail.BuyType.Supplies);
-                    await AddAdditionRelationItem(merged, scaledAdditions, ZendeVio.Core.Enums.OrderDetail.BuyType.Addition);
-                    if (productObj.EN_ProductType == (int)ProductMain.EnProductType.Combo)
+                    await AddAdditionRelationItem(merged, scaledSupplies, ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                    await AddAdditionRelationItem(merged, scaledAdditions, ZendeVio.Core.Enums.OrderDetail.BuyType.加購);
+                    if (productObj.EN_ProductType == (int)Core.Enums.Product.ProductType.組合)
                     {
-                        await AddRelationItem(merged, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.Component, wheelchairCateId);
+                        await AddRelationItem(merged, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.組合品, wheelchairCateId);
                     }
                 }
                 else
@@ -308,7 +309,7 @@ public class CartController : BaseApiController
                     var entity = new Cart
                     {
                         ParentCartId = -1,
-                        EN_BuyType = (int)ZendeVio.Core.Enums.OrderDetail.BuyType.Product,
+                        EN_BuyType = (int)ZendeVio.Core.Enums.OrderDetail.BuyType.租借_主產品,
                         ProductId = postBody.ProductId,
                         Qty = postBody.BuyQty,
                         EN_PeriodType = postBody.EN_PeriodType,
@@ -323,15 +324,15 @@ public class CartController : BaseApiController
                     await _cartRepo.AddAsync(entity, userId);
                     
                     var ltProductRelationList = await _productService.GetProductRelationList(entity.ProductId, storeId);
-                    await AddRelationItem(entity, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.Gift, wheelchairCateId);
+                    await AddRelationItem(entity, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.贈品, wheelchairCateId);
                     // 先加租部件
-                    await AddAdditionRelationItem(entity, postBody.ltSupplies, ZendeVio.Core.Enums.OrderDetail.BuyType.Supplies);
+                    await AddAdditionRelationItem(entity, postBody.ltSupplies, ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材);
                     // 再加附件
-                    await AddAdditionRelationItem(entity, postBody.ltAdditions, ZendeVio.Core.Enums.OrderDetail.BuyType.Addition);
+                    await AddAdditionRelationItem(entity, postBody.ltAdditions, ZendeVio.Core.Enums.OrderDetail.BuyType.加購);
                     
-                    if (productObj.EN_ProductType == (int)ProductMain.EnProductType.Combo)
+                    if (productObj.EN_ProductType == (int)Core.Enums.Product.ProductType.組合)
                     {
-                        await AddRelationItem(entity, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.Component, wheelchairCateId);
+                        await AddRelationItem(entity, ltProductRelationList, ZendeVio.Core.Enums.ProductRelation.RelationType.組合品, wheelchairCateId);
                     }
                 }
 
@@ -381,12 +382,12 @@ public class CartController : BaseApiController
                         CategoryId = item.CategoryId
                     };
 
-                    // Gift relations become GiftAccessory rows. Every other relation type passed
-                    // here becomes a GiftComponent row.
-                    var buyType = ZendeVio.Core.Enums.OrderDetail.BuyType.GiftComponent;
-                    if (enRelationType == ZendeVio.Core.Enums.ProductRelation.RelationType.Gift)
+                    // Gift relations become gift rows. Every other relation type passed here
+                    // becomes a bundle row.
+                    var buyType = ZendeVio.Core.Enums.OrderDetail.BuyType.租借_組合品;
+                    if (enRelationType == ZendeVio.Core.Enums.ProductRelation.RelationType.贈品)
                     {
-                        buyType = ZendeVio.Core.Enums.OrderDetail.BuyType.GiftAccessory;
+                        buyType = ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材;
                     }
                     var tmp = setttingRelationItem(postItem, cartItem, buyType, wheelchairCateId);
                     await _cartRepo.AddAsync(tmp, _user.Id!.Value);
@@ -441,7 +442,7 @@ public class CartController : BaseApiController
             // the COD flags come from stored data.
             resObj = new OrderInfo()
             {
-                EN_RentedFor = (int)ZendeVio.Core.Enums.Order.RentedForType.Personal,
+                EN_RentedFor = (int)ZendeVio.Core.Enums.OrderMain.RentedFor.客人租用,
                 TenantName = "",
                 Email = "",
                 TenantMobile = "",
@@ -449,8 +450,8 @@ public class CartController : BaseApiController
                 TenantCounty = "",
                 TenantCity = "",
                 TenantAddress = "",
-                EN_PayMethod = (int)ZendeVio.Core.Enums.Order.PayMethodType.Empty,
-                EN_ShippingMethod = (int)ZendeVio.Core.Enums.Order.ShippingMethod.Empty,
+                EN_PayMethod = 0 /* 未選 */,
+                EN_ShippingMethod = 0 /* 未選 */,
                 Delivery = new ZendeVio.Core.Models.Order.DeliveryObj()
                 {
                     MarketId = -1,
@@ -468,8 +469,8 @@ public class CartController : BaseApiController
                 IsCodFreight = userObj.isCodFreight,
                 Invoice = new ZendeVio.Core.Models.Order.InvoiceObj()
                 {
-                    EN_InvoiceType = (int)ZendeVio.Core.Enums.Order.InvoiceType.Empty,
-                    EN_BillType = (int)ZendeVio.Core.Enums.Order.BillType.Empty,
+                    EN_InvoiceType = 0 /* 未選 */,
+                    EN_BillType = 0 /* 未選 */,
                     Receiver =  "",
                     Mobile = "",
                     ZipCode =  "",
@@ -497,7 +498,7 @@ public class CartController : BaseApiController
         if (userObj != null)
         {
             var userIdForShift = _user.Id!.Value;
-            var storeId = userObj.enType == User.EnType.Store ? userObj.StoreId : -1L;
+            var storeId = userObj.enType == Core.Enums.User.Type.通路 ? userObj.StoreId : -1L;
             // Before listing, any top-level line starting earlier than tomorrow is moved to start
             // tomorrow. It keeps its period count, so the rental length stays the same.
             var newStart = DateTime.Today.AddDays(1);
@@ -617,7 +618,7 @@ public class CartController : BaseApiController
                 var ltCustomizeProductPrices = await _productService.GetCustomizeProductPrices(ltProductIds, storeId);
                 
                 // 庫存設定 & 門店庫存
-                var ltStockAll = await _stockService.GetStocks(ltProductIds, ZendeVio.Core.Enums.Stock.Status.Normal, -1);
+                var ltStockAll = await _stockService.GetStocks(ltProductIds, ZendeVio.Core.Enums.Stock.Status.可租用, -1);
                 // Store stock is looked up with -1 for non-store users, as with pricing.
                 var ltStoreStockAll = await _stockService.GetStoreStocks(storeId);
                 
@@ -629,7 +630,7 @@ public class CartController : BaseApiController
                 // 電動床類別ID
                 var electricBedCateId = await _sysConfigService.GetCateId_ElectricBed();
                 // 輪椅座寬屬性
-                var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.SeatWidth, null);
+                var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.座寬, null);
                 
                 var cart = new ZendeVio.Web.Helpers.Cart()
                 {
@@ -664,11 +665,11 @@ public class CartController : BaseApiController
     public async Task<IActionResult> Delete([FromQuery] long id)
     {
         if (_user == null || _user.Id <= 0)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE401_JWTError);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
         
         var cart = await _cartRepo.FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.UserId == (long)_user.Id! && r.Id == id);
         if (cart == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE404_DataNotFound);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         // Children are removed together with their parent so that no orphan rows remain. Both
         // queries are limited to the caller's own rows.
@@ -688,7 +689,7 @@ public class CartController : BaseApiController
     public async Task<object> GetCartItemsQty()
     {
         if (_user == null || _user.Id <= 0)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ASE401_JWTError);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
         
         // Only top-level lines are counted, so gifts, components, supplies and additions never add
         // to the badge number.
@@ -726,7 +727,7 @@ public class CartController : BaseApiController
                 }
             }
 
-            var storeId = userObj.enType == User.EnType.Store ? userObj.StoreId : -1L;
+            var storeId = userObj.enType == Core.Enums.User.Type.通路 ? userObj.StoreId : -1L;
             // 注意這裡的門店與市場值必須取自使用者資料，非常非常重要，絕對不要去vuejs掛前端參數決定最後價格
             await dto.HandleFreightage(_freightService, storeId, userObj.MarketId);
 
@@ -747,7 +748,7 @@ public class CartController : BaseApiController
         var userObj = await CheckAndGetUser();
         if (userObj != null)
         {
-            var storeId = userObj.enType == User.EnType.Store ? userObj.StoreId : -1L;
+            var storeId = userObj.enType == Core.Enums.User.Type.通路 ? userObj.StoreId : -1L;
             // The floor thresholds and fees are looked up by the caller's store and market, not by
             // request input.
             var ltFloorFees = await _freightService.GetFloorFees(storeId, userObj.MarketId);

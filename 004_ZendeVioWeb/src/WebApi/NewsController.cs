@@ -3,13 +3,14 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Web.Models.News.Output;
+using static ZendeVio.Web.Models.News.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using News = ZendeVio.Core.Entities.News;
 
 namespace ZendeVio.Web.WebApi
 {

@@ -3,11 +3,7 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Models;
-using ZendeVio.Web.DataTableOptions;
-using ZendeVio.Web.Extensions;
-using ZendeVio.Web.Models.OrderMain;
-using ZendeVio.Web.Models.OrderMain.ExportTable;
-using ZendeVio.Web.Models.Shared;
+using static ZendeVio.Web.Models.OrderMain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
@@ -19,10 +15,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Threading.Tasks;
 using BuyType = ZendeVio.Core.Enums.OrderDetail.BuyType;
-using Item = ZendeVio.Web.Models.ProductStock.Item;
 using ListItem = ZendeVio.Web.Models.OrderMain.ListItem;
-using Option = ZendeVio.Core.Models.Option;
-using Result = ZendeVio.Core.Models.Result;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -34,12 +27,11 @@ public partial class OrderController : BaseApiController
     /// keyword filter.
     /// </summary>
     [HttpGet]
-    [Route("[controller]")]
     public async Task<IActionResult> OnGetList(
         [FromQuery] int? status,
         [FromQuery] string keyword,
         [FromQuery(Name = "currentPage")] int currentPage = 1,
-        [FromQuery(Name = "pageSize")] int pageSize = Option.DefaultPageSize
+        [FromQuery(Name = "pageSize")] int pageSize = 20
     )
     {
         var query = (await QueryOrderMainQueryWithUser()).Where(r =>
@@ -90,7 +82,7 @@ public partial class OrderController : BaseApiController
                 List = new(),
             };
 
-            foreach (var itemInner in ltDetailAll.Where(r => r.OrderId == entity.Id).OrderBy(x => x.StartRentDate).ThenBy(x => x.EndRentDate).ThenBy(x => x.ProdName))
+            foreach (var itemInner in ltDetailAll.Where(r => r.OrderId == entity.Id).OrderBy(x => x.StartDate).ThenBy(x => x.EndDate).ThenBy(x => x.ProductName))
             {
                 var itemInnerResult = new Models.OrderDetail.ListItem();
                 ConvertHelper.Reflection(itemInnerResult, itemInner);
@@ -102,10 +94,10 @@ public partial class OrderController : BaseApiController
                     ltDetailAll = ltDetailAll.Where(x=>x.OrderId == itemInner.OrderId).ToList()
                 };
 
-                itemInnerResult.ltGifts = mainDetail.ltSubDetails(BuyType.Gift);
-                itemInnerResult.ltBundles = mainDetail.ltSubDetails(BuyType.Bundle);
-                itemInnerResult.ltSupplies = mainDetail.ltSubDetails(BuyType.Supplies);
-                itemInnerResult.ltAdditions = mainDetail.ltSubDetails(BuyType.ExtraCharge);
+                itemInnerResult.ltGifts = mainDetail.ltSubDetails(BuyType.贈送_耗材);
+                itemInnerResult.ltBundles = mainDetail.ltSubDetails(BuyType.租借_組合品);
+                itemInnerResult.ltSupplies = mainDetail.ltSubDetails(BuyType.加租_配件耗材);
+                itemInnerResult.ltAdditions = mainDetail.ltSubDetails(BuyType.加購);
 
                 item.Details.List.Add(itemInnerResult);
             }
@@ -116,6 +108,6 @@ public partial class OrderController : BaseApiController
         }
 
         // The count from before paging goes in, not the length of ltData.
-        return ConvertHelper.GetPageList(ltData, count, currentPage, pageSize);
+        return Ok(ConvertHelper.GetPageList(ltData, count, currentPage, pageSize));
     }
 }

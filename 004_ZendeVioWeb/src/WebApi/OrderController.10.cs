@@ -1,9 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Logging;
-using ZendeVio.Core.Aspects.Validation;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Extensions;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +20,9 @@ using NPOI.SS.Formula.Functions;
 using NPOI.POIFS.Properties;
 using static NPOI.POIFS.Crypt.CryptoFunctions;
 using NPOI.SS.Formula;
-using ZendeVio.Core.Common;
+using User = ZendeVio.Core.Models.User;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using Stock = ZendeVio.Core.Entities.Stock;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -31,6 +31,7 @@ public partial class OrderController : BaseApiController
     /// <summary>
     /// 新租借帶走的庫存：其原保留明細轉成「展示」（整筆或拆出部分），並同步父子明細狀態。
     /// </summary>
+    [NonAction]
     public async Task AutoConvertReservedItemsToDisplayedAsync(long storeId, List<OrderDetailStock> ltNewOrderDetailStocks = null, User userObj = null)
     {
         // A null or empty list returns at once: nothing is queried, updated or cleared.
@@ -42,8 +43,8 @@ public partial class OrderController : BaseApiController
             var orderMainsOrigin = await _orderMainRepo.Where(r =>
                                     r.DeleteDatetime == null && // avoid querying deleted data
                                     r.OwnerStoreId == storeId &&
-                                    r.EN_RentedFor == (int)EN_RentedFor.Rented &&
-                                    r.EN_Status != (int)EN_OrderMainStatus.Cancelled
+                                    r.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.門市展示 &&
+                                    r.EN_Status != (int)Core.Enums.OrderMain.Status.訂單中止
                                 ).Join(_orderDetailRepo.Where(r => r.DeleteDatetime == null),
                         main => main.Id, detail => detail.OrderId, (main, detail) => new { main = main, detail = detail })
                         .Join(_orderDetailStockRepo.Where(r =>
@@ -162,14 +163,14 @@ public partial class OrderController : BaseApiController
                 {
                     var byOrder = siblingDetails.Where(o => o.OrderId == orderId).ToList();
                     // parent 的所有 children 都已展示 → parent 也轉展示
-                    var activeParents = byOrder.Where(o => o.ParentProductId == -1 && o.EN_Status == (int)EN_RentalStatus.Active).ToList();
+                    var activeParents = byOrder.Where(o => o.ParentProductId == -1 && o.EN_Status == (int)Core.Enums.OrderDetail.Status.使用中).ToList();
                     foreach (var parent in activeParents)
                     {
                         var children = byOrder.Where(o => o.ParentOrderDetailId == parent.Id).ToList();
                         // A parent with no children is never closed here.
-                        if (children.Count > 0 && children.All(c => c.EN_Status == (int)EN_RentalStatus.Displayed))
+                        if (children.Count > 0 && children.All(c => c.EN_Status == (int)Core.Enums.OrderDetail.Status.已結案))
                         {
-                            parent.EN_Status = (int)EN_RentalStatus.Displayed;
+                            parent.EN_Status = (int)Core.Enums.OrderDetail.Status.已結案;
                             parentsToClose.Add(parent);
                             Velvevio.Debug.AppendLog($">>UPDATE ORDER DETAIL (Parent auto-close)<< {JsonHelper.ToJson(parent)}");
                         }
@@ -185,13 +186,13 @@ public partial class OrderController : BaseApiController
                 foreach (var orderId in touchedOrderMainIds)
                 {
                     var byOrder = siblingDetails.Where(o => o.OrderId == orderId).ToList();
-                    var displayedParents = byOrder.Where(o => o.ParentProductId == -1 && o.EN_Status == (int)EN_RentalStatus.Displayed).ToList();
+                    var displayedParents = byOrder.Where(o => o.ParentProductId == -1 && o.EN_Status == (int)Core.Enums.OrderDetail.Status.已結案).ToList();
                     foreach (var parent in displayedParents)
                     {
-                        var children = byOrder.Where(o => o.ParentOrderDetailId == parent.Id && o.EN_Status != (int)EN_RentalStatus.Displayed).ToList();
+                        var children = byOrder.Where(o => o.ParentOrderDetailId == parent.Id && o.EN_Status != (int)Core.Enums.OrderDetail.Status.已結案).ToList();
                         foreach (var child in children)
                         {
-                            child.EN_Status = (int)EN_RentalStatus.Displayed;
+                            child.EN_Status = (int)Core.Enums.OrderDetail.Status.已結案;
                             childrenToDisplay.Add(child);
                             Velvevio.Debug.AppendLog($">>UPDATE ORDER DETAIL (child follow parent close)<< {JsonHelper.ToJson(child)}");
                         }
@@ -207,7 +208,7 @@ public partial class OrderController : BaseApiController
             foreach (var item in orderMainsOrigin)
             {
                 if (processedGroupOrderIds.Contains(item.main.Id)) { continue; }
-                var rt = await TryClearRentedAndDamageFee(item.main);
+                var rt = await UpdateOrderMainEntity(item.main, userObj);
                 // A false result leaves the main unrecorded. A later row for the same main retries
                 // it, and its group is skipped for now.
                 if (rt == false) { continue; }
@@ -219,7 +220,7 @@ public partial class OrderController : BaseApiController
                 foreach (var groupMain in ltGroupOrderMain)
                 {
                     if (processedGroupOrderIds.Contains(groupMain.Id)) { continue; }
-                    await TryClearRentedAndDamageFee(groupMain);
+                    await UpdateOrderMainEntity(groupMain, userObj);
                     processedGroupOrderIds.Add(groupMain.Id);
                 }
             }

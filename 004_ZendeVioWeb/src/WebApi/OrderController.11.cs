@@ -1,19 +1,12 @@
 using ZendeVio.Core.Constants;
-using ZendeVio.Core.DTO;
-using ZendeVio.Core.DTO.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Exceptions;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.ExportJson;
-using ZendeVio.Infrastructure.Helpers;
 using ZendeVio.Web.Helpers;
 using ZendeVio.Web.Models;
-using ZendeVio.Web.Models.Cart.Input;
-using ZendeVio.Web.Models.Cart.Output;
-using ZendeVio.Web.Models.Order.Input;
-using ZendeVio.Web.Models.Order.Output;
-using AutoMapper;
+using static ZendeVio.Web.Models.Cart.Input;
+using static ZendeVio.Web.Models.Cart.Output;
+using static ZendeVio.Web.Models.Order.Input;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -21,26 +14,18 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
-using ZendeVio.Core.DTO.Email.Input;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Core.DTO.Order;
-using ZendeVio.Core.DTO.Order.Input;
-using ZendeVio.Core.DTO.Order.Output;
-using ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Core.Models.ProductRelation;
 using System.Transactions;
     
-using Common = ZendeVio.Core.Common;
 using Helpers = ZendeVio.Web.Helpers;
-using ZendeVio.Web.Helpers.Order;
-using ZendeVio.Core.DTO.RenewOrder;
+using static ZendeVio.Web.Helpers.Order;
 
 
 
 namespace ZendeVio.Web.WebApi
 {
-    [ApiController]
-    [Route(Prefixs.WebApi + Prefixs.V1 + "[controller]")]
     public partial class OrderController : BaseApiController
     {
         /// <summary>

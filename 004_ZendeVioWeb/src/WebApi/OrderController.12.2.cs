@@ -8,12 +8,11 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Infrastructure.Repository.Interface;
-using ZendeVio.Infrastructure.Services.Interface;
+using static ZendeVio.Core.Models.Order;
 using ZendeVio.Web.Models;
-using ZendeVio.Web.Models.Exception;
 using Velvevio;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -22,6 +21,7 @@ public partial class OrderController : BaseApiController
     #region 訂單修改
     // File: Web/Controllers/WebApi/OrderController.cs
     // Method: HandleRenewFreightage
+    [NonAction]
     public async Task<RenewOrder.Main> HandleRenewFreightage(RenewOrder.Main orderObj, Core.Models.User userObj)
     {
         Debug.AppendLog($"-------------------------- HandleRenewFreightage Start ------ShippingMethod: {orderObj.EN_ShippingMethod}--------------------", true);
@@ -40,7 +40,7 @@ public partial class OrderController : BaseApiController
             }
 
             // 如果是送取型，則需要重新計算取貨費用
-            if (orderObj.EN_ShippingMethod != (int)Order.ShippingMethod.PickUp)
+            if (orderObj.EN_ShippingMethod != (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還)
             {
                 // The order must exist before its linked orders can be looked up.
                 OrderMain? mainOrderObj = await _orderService.CheckAndGetOrderMain(orderObj.Id);
@@ -60,10 +60,10 @@ public partial class OrderController : BaseApiController
 
                 OrderMain orderMainObj = ltOrderMains.First();
                 // 主訂單為送取時，依所有訂單的明細重新計算取貨費用
-                if (orderMainObj.EN_ShippingMethod == (int)Order.DeliveryMethod.Ship)
+                if (orderMainObj.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到府收送)
                 {
                     // 取出所有訂單蒐集成的明細
-                    List<OrderDetail>? ltDetailTemp = await _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_BuyType == (int)Order.BuyType.Rent && ltOrderMains.Select(o => o.Id).Contains(r.OrderId)).ToListAsync();
+                    List<OrderDetail>? ltDetailTemp = await _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品 && ltOrderMains.Select(o => o.Id).Contains(r.OrderId)).ToListAsync();
                     // This collapses the rental lines of all linked orders into one line per
                     // product. The line keeps the highest line Id, the earliest start, the latest
                     // end and the summed freight. For example, charges of 500 and 300 for one
@@ -110,21 +110,21 @@ public partial class OrderController : BaseApiController
                             newn.StartDate = detailAll.StartDate;
                             newn.TakebackFreightage = detailAll.TakebackFreightage;
 
-                            if (newn.EN_RenewStatus == (int)User.RenewStatus.Renewed)
+                            if (newn.EN_RenewStatus == (int)Core.Enums.OrderDetail.RenewStatus.續租)
                             {
                                 // A renewed line is grouped under its new return date, so the
                                 // freight lookup uses the renewed end date instead of the stored
                                 // one.
                                 newn.EndDate = existingDetail.RenewEndDate;
-                                if (userObj.enType == User.Type.Customer || (int)userObj.enType == (int)User.Type.Custodian)
+                                if (userObj.enType == Core.Enums.User.Type.直客 || (int)userObj.enType == (int)Core.Enums.User.Type.通路轉介)
                                 {
                                     // 明細狀態：業務簽核
-                                    newn.EN_Status = (int)User.DetailStatus.Sales;
+                                    newn.EN_Status = (int)Core.Enums.OrderDetail.Status.待確認;
                                 }
-                                else if ((int)userObj.enType == (int)User.Type.Sales)
+                                else if ((int)userObj.enType == (int)Core.Enums.User.Type.通路)
                                 {
                                     // 明細狀態：等待外務簽核
-                                    newn.EN_Status = (int)User.DetailStatus.Service;;
+                                    newn.EN_Status = (int)Core.Enums.OrderDetail.Status.已確認;;
                                 }
                             }
                             
@@ -153,17 +153,18 @@ public partial class OrderController : BaseApiController
                     
                     // 計算費用
                     var ltFreight = await _freightService.GetFreight(userObj.StoreId, userObj.MarketId);
+                    // 回收地址所在的運費區域
+                    long takebackAreaId = orderObj.Delivery?.FreightAreaId ?? await _freightService.GetFreightAreaId(orderObj.Delivery?.ZipCode);
                     // If no freight table is returned, all lines keep the 0 set above.
                     if(ltFreight != null)
                     {
-                        // Each distinct return date is priced once. Of the rates whose period
-                        // covers that date, the highest Freightage wins. A rate with a null
-                        // EndDate is open-ended.
+                        // Each distinct return date is priced once. Of the rates of the takeback
+                        // area, the highest Freightage wins.
                         foreach (var dateObj in ItemList)
                         {
                             // 1. 使用 FirstOrDefault 直接取得運費資料，若無資料就返回 null
                             Core.Models.Freight.Output? freigt = ltFreight
-                                .Where(o => dateObj.dd >= o.StartDate && (dateObj.dd <= o.EndDate || o.EndDate == null))
+                                .Where(o => o.AreaId == takebackAreaId)
                                 .OrderByDescending(o => o.Freightage)
                                 .FirstOrDefault();
 
@@ -171,7 +172,7 @@ public partial class OrderController : BaseApiController
                             {
                                 // Every return date must have a rate. If any date has none, the
                                 // whole recalculation is rejected.
-                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NoDate);
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                             }
                             
                             // 2. 將運費塞入第一筆符合運費類型的明細

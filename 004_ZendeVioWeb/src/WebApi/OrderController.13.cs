@@ -3,22 +3,19 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using System.Threading.Tasks;
-using ZendeVio.Core.Framework;
 using Microsoft.AspNetCore.Mvc;
 using System.Security.Claims;
 using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
+using static ZendeVio.Core.Helpers.ConvertHelper;
 using System.Net.Http;
 using ZendeVio.Core;
-using ZendeVio.Web.Models.Order;
-using ZendeVio.Infrastructure.Options;
+using static ZendeVio.Web.Models.Order;
 using Microsoft.Extensions.Options;
-using ZendeVio.Web.Models.Product;
-using EnumsNET;
 using System.Text.Json;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Exceptions;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -89,7 +86,7 @@ public partial class OrderController : BaseApiController
             var orderAddress = entitiesOrderAddress.FirstOrDefault(r => r.OrderId == entity.Id);
             // Only the order's first address is used. The receiver is set only when the order is
             // rented on someone's behalf.
-            if (orderAddress != null && entity.EN_RentedFor == (int)OrderMain.RentedForType.OnBehalf)
+            if (orderAddress != null && entity.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.客人租用)
             {
                 //代領取
                 item.DeliveryReceiver = orderAddress.Receiver;
@@ -101,7 +98,7 @@ public partial class OrderController : BaseApiController
             // Id is the final tie-breaker, so the order is fixed even when every other key
             // matches. A product with no parent code sorts as null, which comes before any string.
             // A product with no seat width sorts as 0.
-            foreach (var detail in entitiesAll.Where(r => r.OrderId == entity.Id).OrderBy(r => r.PackageType).ThenBy(r => r.Datetime1).ThenBy(r => r.Datetime2).ThenBy(r => dcParentProductCode.ContainsKey(r.ProductId) ? dcParentProductCode[r.ProductId] : null, StringComparer.InvariantCulture).ThenBy(r => r.PackageType).ThenBy(r => r.ParentName, StringComparer.InvariantCulture).ThenBy(r => dcSeatWidthCm.ContainsKey(r.ProductId) ? dcSeatWidthCm[r.ProductId] : 0).ThenBy(r => r.Id).ToList())
+            foreach (var detail in entitiesAll.Where(r => r.OrderId == entity.Id).OrderBy(r => r.EN_BuyType).ThenBy(r => r.StartDate).ThenBy(r => r.EndDate).ThenBy(r => dcParentProductCode.ContainsKey(r.ProductId) ? dcParentProductCode[r.ProductId] : null, StringComparer.InvariantCulture).ThenBy(r => r.EN_BuyType).ThenBy(r => r.ProductName, StringComparer.InvariantCulture).ThenBy(r => dcSeatWidthCm.ContainsKey(r.ProductId) ? dcSeatWidthCm[r.ProductId] : 0).ThenBy(r => r.Id).ToList())
             {
                 //主detail，禮品、組合、耗材、選配
                 var mainDetail = new Models.OrderDetail.ListItem();
@@ -116,10 +113,10 @@ public partial class OrderController : BaseApiController
                     mainDetailItem = detail,
                     ltDetailAll = ltAll
                 };
-                mainDetail.ltGifts = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.Gift);
-                mainDetail.ltBundles = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.Combination);
-                mainDetail.ltSupplies = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.Supplies);
-                mainDetail.ltAdditions = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.OptionalPackage);
+                mainDetail.ltGifts = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.贈送_耗材);
+                mainDetail.ltBundles = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.租借_組合品);
+                mainDetail.ltSupplies = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                mainDetail.ltAdditions = childDetail.ltSubDetails(Core.Enums.OrderDetail.BuyType.加購);
 
                 item.Details.List.Add(mainDetail);
             }

@@ -10,21 +10,15 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Properties;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Utils;
-using ZendeVio.Infrastructure.Repositories;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Services.Transaction.Input;
-using RequestOrderPayByPoint = ZendeVio.Web.Models.Order.RequestPayByPoint;
-using ZendeVio.Web.Models.OrderMain;
-using ZendeVio.Web.Models.OrderDetail;
-using ZendeVio.Web.Models.Product;
-using ZendeVio.Web.Models.Cost;
-using ZendeVio.Core.Models.Store.Output;
-using ZendeVio.Core.Models.Cost.Output;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Web.Models.OrderMain;
+using static ZendeVio.Web.Models.OrderDetail;
+using static ZendeVio.Core.Models.Store.Output;
 using ApiStatus = ZendeVio.Core.Enums.ApiStatus;
 using BuyType = ZendeVio.Core.Enums.OrderDetail.BuyType;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
 
 
 namespace ZendeVio.Web.WebApi
@@ -60,7 +54,7 @@ namespace ZendeVio.Web.WebApi
             bool isCodFreight = false;
             // The COD fee flags are read only for store-sourced orders with a positive owner store
             // that was found. Otherwise both stay false.
-            if (order.OwnerStoreId > 0 && storeQuery != null && order.EN_Source == (int)ZendeVio.Core.Enums.OrderMain.Source.Store)
+            if (order.OwnerStoreId > 0 && storeQuery != null && order.EN_Source == (int)ZendeVio.Core.Enums.OrderMain.Source.通路)
             {
                 isCodConsumableFee = storeQuery.Is_CodConsumableFee == 1;
                 isCodFreight = storeQuery.Is_CodFreight == 1;
@@ -110,7 +104,7 @@ namespace ZendeVio.Web.WebApi
                     // SeatWidthAttrName is left unset.
                     if (detailItem.SeatWidthAttrId > 0)
                     {
-                        var seat = allProducts.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.Default
+                        var seat = allProducts.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.座寬
                          && o.Id == detailItem.SeatWidthAttrId);
                         if (seat != null)
                             detailItem.SeatWidthAttrName = seat.Name;
@@ -119,15 +113,15 @@ namespace ZendeVio.Web.WebApi
                     // this line match.
                     var subs = detailList.Where(o => o.ParentOrderDetailId == item.Id).ToList();
                     var details = new OrderHelper.TransformTo.SubDetail { mainDetailItem = item, ltDetailAll = subs };
-                    detailItem.ltGifts = details.ltSubDetails(BuyType.Gift);
-                    detailItem.ltBundles = details.ltSubDetails(BuyType.Bundle);
-                    detailItem.ltSupplies = details.ltSubDetails(BuyType.Supply);
-                    detailItem.ltAdditions = details.ltSubDetails(BuyType.Addition);
+                    detailItem.ltGifts = details.ltSubDetails(BuyType.贈送_耗材);
+                    detailItem.ltBundles = details.ltSubDetails(BuyType.租借_組合品);
+                    detailItem.ltSupplies = details.ltSubDetails(BuyType.加租_配件耗材);
+                    detailItem.ltAdditions = details.ltSubDetails(BuyType.加購);
                     orderObj.Details.List.Add(detailItem);
                 }
             }
 
-            orderObj.Delivery = await _orderService.GetDeliveryObj(orderObj.Id, ZendeVio.Core.Enums.OrderAddress.Type.CustomerDelivery);
+            orderObj.Delivery = await _orderService.GetDeliveryObj(orderObj.Id, ZendeVio.Core.Enums.OrderAddress.Type.出貨);
             orderObj.Invoice = await _orderService.GetInvoiceObj(order);
 
             // Contracts with a DeleteDatetime are left out of the count.

@@ -1,34 +1,32 @@
-using Dapper;
-using AppCore.Extesions;
-using AppCore.Utilities;
 using ZendeVio.Core;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Order;
-using ZendeVio.Core.Enums.OrderDetail;
-using ZendeVio.Core.Enums.ProductWish;
-using ZendeVio.Core.Enums.Save;
+using static ZendeVio.Core.Enums.Order;
+using static ZendeVio.Core.Enums.OrderDetail;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Enums;
-using ZendeVio.Core.Models.Invoice;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.OrderFilter;
-using ZendeVio.Core.Models.Product;
-using ZendeVio.Core.Services.Common;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Product;
 using ZendeVio.Web.Filters;
-using ZendeVio.Web.Models.Order;
-using ZendeVio.Web.Models.RenewOrder;
+using static ZendeVio.Web.Models.Order;
+using static ZendeVio.Web.Models.RenewOrder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Schema;
 using System.Collections.Generic;
 using System.Data;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
 
 namespace ZendeVio.Web.WebApi
 {
     public partial class OrderController : BaseApiController
     {
+        /// <summary>
+        /// 依頁籤取得訂單清單（租用中、即將結束租用、轉退租）
+        /// </summary>
+        private Task<List<Core.Models.OrderMain.FullItem>> GetOrderListWithType(ListType enListType, long? orderId = null)
+            => QueryOrderMain(enListType, orderId);
+
         /// <summary>
         /// orderId null loads all of the user's orders; a zero or negative id matches no order.
         /// </summary>
@@ -40,7 +38,7 @@ namespace ZendeVio.Web.WebApi
 
             // The earlier < 800 bound caps both branches, so History keeps main status 600–799 and
             // every other list type keeps 700–799.
-            if(enListType == ListType.History)
+            if(enListType == ListType.租用中)
             {
                 queryMain = queryMain.Where(r => r.EN_Status >= 600);
             }
@@ -58,14 +56,14 @@ namespace ZendeVio.Web.WebApi
             // A ListType not named below leaves the items unfiltered by date and status.
             switch (enListType)
             {
-                case ListType.History:
+                case ListType.租用中:
                     // Keeps only items with status 700 that end more than three days after today.
                     queryDetail = queryDetail.Where(r => r.EndDate > DateTime.Today && r.EndDate > DateTime.Today.AddDays(3) && r.EN_Status == 700);
                     break;
-                case ListType.Renewable:
+                case ListType.即將結束租用:
                     queryDetail = queryDetail.Where(r => r.EndDate >= DateTime.Today && r.EndDate <= DateTime.Today.AddDays(3) && (r.EN_Status == 700 && r.EN_RenewStatus != 100) || r.EndDate < DateTime.Today && r.EN_RenewStatus == 0);
                     break;
-                case ListType.Ended:
+                case ListType.轉退租:
                     queryDetail = queryDetail.Where(r => r.EndDate < DateTime.Today && (r.EN_Status == 700 && r.EN_RenewStatus == 200) || r.EN_Status == 900);
                     break;
             }
@@ -109,7 +107,7 @@ namespace ZendeVio.Web.WebApi
             // the result count.
             foreach (var item in res)
             {
-                item.Delivery = await _orderService.GetDeliveryObj(item.Id, Core.Enums.OrderAddress.Type.Delivery);
+                item.Delivery = await _orderService.GetDeliveryObj(item.Id, Core.Enums.OrderAddress.Type.出貨);
             }
             return res;
         }

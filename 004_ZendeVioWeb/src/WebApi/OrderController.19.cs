@@ -1,13 +1,18 @@
 using System.Net.Http.Headers;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Extensions;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
+using User = ZendeVio.Core.Models.User;
+using ExceptionLog = ZendeVio.Core.Models.ExceptionLog;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -114,7 +119,7 @@ public partial class OrderController : BaseApiController
         // A null _user or a non-positive Id is treated as no token at all. The request fails with
         // TokenNotFound before any lookup is made.
         if (_user == null || _user.Id <= 0)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.TokenNotFound);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
 
         // The result is returned as is. This method adds no check of its own if the lookup finds
         // nothing for a valid Id.

@@ -1,8 +1,7 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Interfaces.Services;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Core.Models.ProductRelation;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using ApiStatus = ZendeVio.Core.Enums.ApiStatus;
@@ -47,7 +46,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 // Store display orders (200) may be created only by a store admin.
-                if (postBody.EN_RentedFor == 200 && userObj.enType != Core.Enums.User.Type.StoreAdmin)
+                if (postBody.EN_RentedFor == 200 && userObj.enType != Core.Enums.User.Type.通路)
                 {
                     await CreateExceptionLog(userObj.Id, "OrderController.Create", "ASE.InvalidRentedFor, 非通路身分不可建立門市展示訂單, enType: " + userObj.enType.ToString());
                     throw new CustomException<ApiStatus>(ApiStatusEnum.InvalidRentedFor);
@@ -75,7 +74,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 // Email is required only for customer and store accounts.
-                if (userObj.enType == Core.Enums.User.Type.Customer || userObj.enType == Core.Enums.User.Type.Store)
+                if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路)
                 {
                     if (postBody.Email is null)
                     {
@@ -85,7 +84,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 // Store admins may omit the tenant zip code and address.
-                if (userObj.enType != Core.Enums.User.Type.StoreAdmin)
+                if (userObj.enType != Core.Enums.User.Type.通路)
                 {
                     if (postBody.TenantZipCode is null || postBody.TenantZipCode.Length == 0)
                     {
@@ -125,11 +124,11 @@ namespace ZendeVio.Web.WebApi
 
                 #region 出貨到施工站的關聯商品檢查(居家照顧床)相關檢查
                 // Store-scoped lookups use the admin's own StoreId. Other users get -1.
-                long storeUserId = userObj.enType == Core.Enums.User.Type.StoreAdmin ? userObj.StoreId : -1;
+                long storeUserId = userObj.enType == Core.Enums.User.Type.通路 ? userObj.StoreId : -1;
                 // Only a store admin renting for a tenant chooses the ship place. Everyone else,
                 // and every store display order, is fixed at 100. So store-stock shipping (200) is
                 // reachable only through that one case.
-                int orderShipPlace = userObj.enType == Core.Enums.User.Type.StoreAdmin && postBody.EN_RentedFor == 100 ? postBody.EN_ShipPlace : 100;
+                int orderShipPlace = userObj.enType == Core.Enums.User.Type.通路 && postBody.EN_RentedFor == 100 ? postBody.EN_ShipPlace : 100;
 
                 // Only reachable when the ship place comes from the body.
                 if (orderShipPlace <= 0)
@@ -144,7 +143,7 @@ namespace ZendeVio.Web.WebApi
                 // This fails only when none of the cart products are published. A single
                 // unpublished product is caught per item in the loop below.
                 List<long> productMainIds = postBody.ltCartItems.Select(x => x.ProductId).ToList();
-                List<ProductMain>? ltProductForRent = await _productService.GetList(productMainIds, -1, Core.Enums.Product.Status.Published);
+                List<ProductMain>? ltProductForRent = await _productService.GetList(productMainIds, -1, Core.Enums.Product.Status.上架);
 
                 if (ltProductForRent is null || ltProductForRent.Count == 0)
                 {
@@ -278,7 +277,7 @@ namespace ZendeVio.Web.WebApi
                     // list stays empty and store stock is used instead.
                     if (!isStoreShipPlace)
                     {
-                        List<Stock>? ltStockAvailableAll = await _stockService.GetStocks(productIdsAll, Core.Enums.Stock.Status.Enable, -1);
+                        List<Stock>? ltStockAvailableAll = await _stockService.GetStocks(productIdsAll, Core.Enums.Stock.Status.可租用, -1);
                         ltCentralAvailableStockAll = ltStockAvailableAll ?? new List<Stock>();
                     }
 
@@ -488,10 +487,10 @@ namespace ZendeVio.Web.WebApi
                             }
 
                             // 關聯商品的產編檢查
-                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.Combine);
-                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.Bundle);
-                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.Supply);
-                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.Addition);
+                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.贈送_耗材);
+                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.租借_組合品);
+                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                            await checkRelationsStocks(cartItem, ltStoreStockAll, ltDetailStockAll, Core.Enums.OrderDetail.BuyType.加購);
                         }
                     }
                     else
@@ -500,7 +499,7 @@ namespace ZendeVio.Web.WebApi
                         Dictionary<string, int> dcCentralAllocated = new Dictionary<string, int>();
                         Dictionary<string, (string ProductName, int RequiredQty, int AvailableQty)> dcShortage = new Dictionary<string, (string, int, int)>();
 
-                        List<Core.Models.ProductAttributes.ListItem>? ltSeatWidthAttrForMsg = await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.SeatWidth);
+                        List<Core.Models.ProductAttributes.ListItem>? ltSeatWidthAttrForMsg = await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.座寬);
 
                         foreach (Models.Cart.Output.CartItem cartItem in postBody.ltCartItems)
                         {
@@ -521,7 +520,7 @@ namespace ZendeVio.Web.WebApi
                             foreach (Models.Cart.ProductQtyItem productItem in ltAllocItems)
                             {
                                 // 只檢查 Main（租賃庫存）商品
-                                if (productItem.enProductType != Core.Enums.Product.ProductType.Main || productItem.Qty <= 0) continue;
+                                if (productItem.enProductType != Core.Enums.Product.ProductType.單品 || productItem.Qty <= 0) continue;
 
                                 // A null or non-positive seat width on the item counts every stock
                                 // and reservation of the product, whatever its seat width.
@@ -617,7 +616,7 @@ namespace ZendeVio.Web.WebApi
                     if (isAllowShipToStore)
                     {
                         // Only store admins may choose 100 outside store-stock shipping.
-                        if (userObj.enType == Core.Enums.User.Type.StoreAdmin) ltAllowedShipping.Add(100);
+                        if (userObj.enType == Core.Enums.User.Type.通路) ltAllowedShipping.Add(100);
                         ltAllowedShipping.Add(300);
                         ltAllowedShipping.Add(400);
                     }
@@ -642,7 +641,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 // Store admins skip all invoice checks.
-                if (userObj.enType != Core.Enums.User.Type.StoreAdmin)
+                if (userObj.enType != Core.Enums.User.Type.通路)
                 {
                     if (postBody.Invoice.EN_InvoiceType != 100 && postBody.Invoice.EN_InvoiceType != 200)
                     {
@@ -771,7 +770,7 @@ namespace ZendeVio.Web.WebApi
 
                         // Status and source depend on the user type. Customer and store accounts
                         // copy the full tenant block from the body.
-                        if (userObj.enType == Core.Enums.User.Type.Customer || userObj.enType == Core.Enums.User.Type.Store)
+                        if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路)
                         {
                             entityMain.EN_Status = 100;
                             entityMain.TenantName = postBody.TenantName;
@@ -783,7 +782,7 @@ namespace ZendeVio.Web.WebApi
                             entityMain.TenantAddress = postBody.TenantAddress;
                             entityMain.Email = postBody.Email;
                             entityMain.TenantRelation = postBody.TenantRelation;
-                            if (userObj.enType == Core.Enums.User.Type.Store)
+                            if (userObj.enType == Core.Enums.User.Type.通路)
                             {
                                 entityMain.EN_Source = 300;
                             }
@@ -794,7 +793,7 @@ namespace ZendeVio.Web.WebApi
                         }
                         else
                         {
-                            if (userObj.enType == Core.Enums.User.Type.StoreAdmin)
+                            if (userObj.enType == Core.Enums.User.Type.通路)
                             {
                                 entityMain.EN_Status = 210;
                                 entityMain.EN_Source = 200;
@@ -869,7 +868,7 @@ namespace ZendeVio.Web.WebApi
 
                         // The invoice address row (type 300) is added for every non-admin order,
                         // whatever the bill type.
-                        if (userObj.enType != Core.Enums.User.Type.StoreAdmin)
+                        if (userObj.enType != Core.Enums.User.Type.通路)
                         {
                             //訂單運送地址(發票寄送地址)
                             ltAddress.Add(new OrderAddress
@@ -958,11 +957,11 @@ namespace ZendeVio.Web.WebApi
                             };
 
                             // 設定訂單明細檔狀態
-                            if (userObj.enType == Core.Enums.User.Type.Customer)
+                            if (userObj.enType == Core.Enums.User.Type.直客)
                             {
                                 orderDetailObj.EN_Status = 100;
                             }
-                            else if (userObj.enType == Core.Enums.User.Type.Store)
+                            else if (userObj.enType == Core.Enums.User.Type.通路)
                             {
                                 // Store accounts get a cost of 10% of the unit price, rounded away
                                 // from zero. Example: 1234 gives 123.
@@ -970,7 +969,7 @@ namespace ZendeVio.Web.WebApi
                                 // 租借商品：經銷商的成本變成商品的10%
                                 orderDetailObj.Cost = (int)Math.Round(cartItem.UnitPrice * 0.1, MidpointRounding.AwayFromZero);
                             }
-                            else if (userObj.enType == Core.Enums.User.Type.StoreAdmin)
+                            else if (userObj.enType == Core.Enums.User.Type.通路)
                             {
                                 // A store admin's cost is copied only for tenant rentals. Display
                                 // orders keep no cost.
@@ -1010,26 +1009,26 @@ namespace ZendeVio.Web.WebApi
                             foreach (Core.Enums.OrderDetail.BuyType enBuyType in Enum.GetValues(typeof(Core.Enums.OrderDetail.BuyType)))
                             {
                                 // 不檢查主商品
-                                if (enBuyType == Core.Enums.OrderDetail.BuyType.Main)
+                                if (enBuyType == Core.Enums.OrderDetail.BuyType.租借_主產品)
                                 {
                                     continue;
                                 }
 
                                 List<ListItem>? ltCartRelations = null;
 
-                                if (enBuyType == Core.Enums.OrderDetail.BuyType.Combine)
+                                if (enBuyType == Core.Enums.OrderDetail.BuyType.贈送_耗材)
                                 {
                                     ltCartRelations = cartItem.ltGifts;
                                 }
-                                if (enBuyType == Core.Enums.OrderDetail.BuyType.Bundle)
+                                if (enBuyType == Core.Enums.OrderDetail.BuyType.租借_組合品)
                                 {
                                     ltCartRelations = cartItem.ltBundles;
                                 }
-                                if (enBuyType == Core.Enums.OrderDetail.BuyType.Supply)
+                                if (enBuyType == Core.Enums.OrderDetail.BuyType.加租_配件耗材)
                                 {
                                     ltCartRelations = cartItem.ltSupplies;
                                 }
-                                if (enBuyType == Core.Enums.OrderDetail.BuyType.Addition)
+                                if (enBuyType == Core.Enums.OrderDetail.BuyType.加購)
                                 {
                                     ltCartRelations = cartItem.ltAdditions;
                                 }

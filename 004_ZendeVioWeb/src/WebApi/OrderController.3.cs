@@ -3,50 +3,29 @@ using Microsoft.AspNetCore.Identity;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Localization;
 using Microsoft.Extensions.Options;
-using Microsoft.IdentityModel.Tokens;
 using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Service;
-using ZendeVio.Core.Enums.StockService;
-using ZendeVio.Core.Enums.User;
-using ZendeVio.Core.Enums.OrderDetail;
-using ZendeVio.Core.Enums.ConfigParam;
-using ZendeVio.Core.Enums.ProductRelation;
-using ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.User;
+using static ZendeVio.Core.Enums.OrderDetail;
+using static ZendeVio.Core.Enums.ProductRelation;
+using static ZendeVio.Core.Enums.Product;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Extensions;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Product;
-using ZendeVio.Core.Models.ConfigParam.Input.Search;
-using ZendeVio.Core.Models.Stock;
-using ConfigService = ZendeVio.Core.Models.ConfigParam.Input.ConfigService;
-using ZendeVio.Infrastructure.Persistense;
-using ZendeVio.Core.Enums.OrderMain;
-using ZendeVio.Core.Models.OrderMain.Input.Search;
-using InputOrderMainSearch = ZendeVio.Core.Models.OrderMain.Input.Search;
-using InputOrderMainCreate = ZendeVio.Core.Models.OrderMain.Input.Create;
+using static ZendeVio.Core.Models.Product;
+using static ZendeVio.Core.Models.Stock;
+using static ZendeVio.Core.Enums.OrderMain;
 using InputOrderDetail = ZendeVio.Core.Models.OrderDetail.Input;
-using InputProductRelationSearch = ZendeVio.Core.Models.ProductRelation.Input.Search;
 using ListItem = ZendeVio.Core.Models.ProductRelation.ListItem;
-using ZendeVio.Core.Models.DataSync;
-using ZendeVio.Web.Models.Cart.Output;
-using static ZendeVio.Core.Models.ProductRelation.Input.Search;
-using ZendeVio.Core.Models.Store;
-using static ZendeVio.Core.Models.StockService.Input.Search;
+using static ZendeVio.Web.Models.Cart.Output;
+using static ZendeVio.Core.Models.Store;
 using InputStock = ZendeVio.Core.Models.StockService.Input;
 using InputStockCreate = ZendeVio.Core.Models.StockService.Input.Create;
-using ZendeVio.Core.Models.Coupon.Input.Search;
-using ZendeVio.Core.Enums.Coupon;
-using ZendeVio.Core.Models.OrderMainCoupon.Input.Search;
-using ZendeVio.Core.Models.OrderMainCoupon.Input.Create;
-using ZendeVio.Core.Models.CouponCodes;
-using ZendeVio.Core.Models.TransferMain.Input.Search;
-using ZendeVio.Core.Enums.TransferMain;
-using ZendeVio.Core.Models.HandoverRecord.Input.Create;
-using ZendeVio.Core.Entities.AppSetting;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using User = ZendeVio.Core.Models.User;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -82,14 +61,14 @@ namespace ZendeVio.Web.WebApi
                 // and a BundleQty of 3 need 6 units. Gifts, supplies and any item with BundleQty 0
                 // use BuyQty as it stands.
                 int need = (obj.BundleQty > 0 && 
-                            obj.EN_RelationType != (int)EN_ProductRelationType.Supplies &&
-                            obj.EN_RelationType != (int)EN_ProductRelationType.Gifts) ? main.Qty * obj.BundleQty : obj.BuyQty;
+                            obj.EN_RelationType != (int)Core.Enums.ProductRelation.RelationType.耗材 &&
+                            obj.EN_RelationType != (int)Core.Enums.ProductRelation.RelationType.贈品) ? main.Qty * obj.BundleQty : obj.BuyQty;
                 if(need <= 0)
                     continue;
 
                 // 來自前端已選的 Stocks
                 if(obj.Stocks == null || obj.Stocks.Count < need)
-                    throw new CustomException<ApiStatus>(ApiStatus.ASE_PickQtyError);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PickQtyError);
 
                 // Only the first need picks count, and repeated ids collapse in the set. A list
                 // that names one unit twice therefore comes up short and fails the stock check
@@ -103,7 +82,7 @@ namespace ZendeVio.Web.WebApi
 
                 // 此列表庫存不足
                 if (picked.Count < need)
-                    throw new CustomException<ApiStatus>(ApiStatus.ASE_StockNotEnough);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
 
                 // 取實際需要的數量
                 List<ZendeVio.Core.Entities.Stock> pickedNeeded = picked.Take(need).ToList();
@@ -141,28 +120,28 @@ namespace ZendeVio.Web.WebApi
             // Any other buy type leaves the list null and nothing is checked.
             switch (enBuyType)
             {
-                case BuyType.Gifts:
+                case BuyType.贈送_耗材:
                     ltRelations = cartItemObj.ltGifts;
                     break;
-                case BuyType.Bundle:
+                case BuyType.租借_組合品:
                     ltRelations = cartItemObj.ltBundles;
                     break;
-                case BuyType.Supplies:
+                case BuyType.加租_配件耗材:
                     ltRelations = cartItemObj.ltSupplies;
                     break;
-                case BuyType.Addition:
+                case BuyType.加購:
                     ltRelations = cartItemObj.ltAdditions;
                     break;
             }
             if(ltRelations!=null && ltRelations.Count>0)
                 foreach (var relationObj in ltRelations)
                 {
-                    if(relationObj.EN_ProductType == (short)EN_ProductType.RentalProduct)
+                    if(relationObj.EN_ProductType == (short)Core.Enums.Product.ProductType.單品)
                     {
                         // Only rental products are checked. Gifts and bundles need BundleQty times
                         // the main Qty (3 × 2 = 6), while supplies and additions need BuyQty. The
                         // number of picks must equal this exactly, not just reach it.
-                        int relationQty = ((enBuyType == BuyType.Gifts || enBuyType == BuyType.Bundle) ? (relationObj.BundleQty * cartItemObj.Qty) : relationObj.BuyQty);
+                        int relationQty = ((enBuyType == BuyType.贈送_耗材 || enBuyType == BuyType.租借_組合品) ? (relationObj.BundleQty * cartItemObj.Qty) : relationObj.BuyQty);
                         if(relationQty > 0)
                         {
                             string logPrefix = "======OrderController.Create======checkRelationsStock, " + enBuyType.ToString() +", ";
@@ -170,17 +149,17 @@ namespace ZendeVio.Web.WebApi
                             if (relationObj.Stocks == null || relationObj.Stocks.Count == 0)
                             {
                                 Velvevio.Debug.AppendLog(logPrefix + "ASE.PickQtyError, 未選擇出貨產編", true, null);
-                                throw new CustomException<ApiStatus>(ApiStatus.ASE_PickQtyError);
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PickQtyError);
                             }
                             if (relationQty != relationObj.Stocks.Count)
                             {
                                 Velvevio.Debug.AppendLog(logPrefix + "ASE.PickQtyError, 已選擇的數量與租借數量不符", true, null);
-                                throw new CustomException<ApiStatus>(ApiStatus.ASE_PickQtyError);
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PickQtyError);
                             }
                             if(ltStoreStockAll==null || ltStoreStockAll.Count == 0)
                             {
                                 Velvevio.Debug.AppendLog(logPrefix + "ASE.Shipment_StockError, 無門市庫存資料", true, null);
-                                throw new CustomException<ApiStatus>(ApiStatus.Shipment_StockError);
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_StockError);
                             }
 
                             // 查找上一次的子單庫存設定，避免前端沒有選擇同一借商品此次租借不同產編的商品(上一此子單沒選的)
@@ -205,7 +184,7 @@ namespace ZendeVio.Web.WebApi
                                 if(targetStoreStockObj==null)
                                 {
                                     Velvevio.Debug.AppendLog(logPrefix + "ASE.Shipment_StockError, 無可出貨產編: " + stockObj.PropertyNo, true, null);
-                                    throw new CustomException<ApiStatus>(ApiStatus.Shipment_StockError);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_StockError);
                                 }
                                 // The property number sent with the pick must match the store
                                 // record for that id, so an id paired with a different unit's
@@ -213,7 +192,7 @@ namespace ZendeVio.Web.WebApi
                                 if(targetStoreStockObj.PropertyNo != stockObj.PropertyNo)
                                 {
                                     Velvevio.Debug.AppendLog(logPrefix + "ASE.Shipment_StockError, 出貨產編有誤: " + targetStoreStockObj.PropertyNo + " ≠ " + stockObj.PropertyNo, true, null);
-                                    throw new CustomException<ApiStatus>(ApiStatus.Shipment_StockError);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_StockError);
                                 }
 
 
@@ -225,7 +204,7 @@ namespace ZendeVio.Web.WebApi
                                 if ( exsitOrderDetailStockObj == null)
                                 {
                                     Velvevio.Debug.AppendLog(logPrefix + "ASE.Shipment_StockError, 找不到原始子訂單（展示用）: " + stockObj.PropertyNo, true, null);
-                                    throw new CustomException<ApiStatus>(ApiStatus.Shipment_StockError);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_StockError);
                                 }
                             }
                             #endregion
@@ -263,7 +242,7 @@ namespace ZendeVio.Web.WebApi
             }
 
             // 子訂單出貨庫存處理
-            if (cartItem.EN_ProductType == (short)EN_ProductType.RentalProduct && 
+            if (cartItem.EN_ProductType == (short)Core.Enums.Product.ProductType.單品 && 
                 cartItem.Stocks!=null && cartItem.Stocks.Count>0 &&
                 ltStoreStockAll != null && ltStoreStockAll.Count>0)
             {
@@ -288,7 +267,7 @@ namespace ZendeVio.Web.WebApi
                         ltCreateStockLogs.Add(new InputStockCreate
                         {
                             StockId = availableStockObj.Id,
-                            Status = (int)EN_Stock_Status.RentedOutAll,
+                            Status = (int)Core.Enums.Stock.Status.出租中,
                             Memo = "調撥-門市庫存轉客人租用",
                             OrderMainId = orderMainObj.Id,
                             OrderDetailId = orderDetailObj.Id,
@@ -301,7 +280,7 @@ namespace ZendeVio.Web.WebApi
 
             #region 調撥狀態改為租賃中
             //  更改：子訂單被加入調撥單(租借中)
-            orderDetailObj.EN_Status = (short)EN_OrderDetail_BuyStatus.Renting;
+            orderDetailObj.EN_Status = (short)Core.Enums.OrderDetail.Status.使用中;
             // Runs on every call, whether or not a transfer or any stock unit was found.
             await _orderDetailRepo.UpdateAsync(orderDetailObj, -1 * userObj.Id);
             Velvevio.Debug.AppendLog(">>UPDATE ORDER DETAIL<<, " + JsonHelper.ToJson(orderDetailObj), true, null);
@@ -311,134 +290,29 @@ namespace ZendeVio.Web.WebApi
         // 調整 庫存
         private async Task AdjustmentStoreOrders(long storeId, User userObj, List<OrderDetailStock> ltNewOrderDetailStocks)
         {
-            // 包含站內調撥單、租借中的訂單(已連結出貨庫)、以及直接到客代租借的訂單(沒有連結到出貨庫)
-
-            InputStock.Search? stockSearchInput = new()
-            {
-                ImmuData = new() { EN_User_Type = userObj.Type, EN_User_StoreId = userObj.StoreId },
-                ltStockId = ltNewOrderDetailStocks.Select(o => o.StockId),
-                IsLockRowOnOrderStock = true,
-                IncludeProductData = false,
-                IncludeOrderData = true,
-                IncludeUserData = true, 
-                Paging = new PagingOption{
-                    EN_PagingType = EN_PagingType.None,
-                }
-            };
-            // Asks for row locks on the order stock and turns paging off, so every matching row
-            // for the new units comes back in one read.
-            IEnumerable<OrderStockListItem> ltOrderDetailStocks = await _stockService.SearchAllListByAdmin(stockSearchInput);
-
-            // 租借中的訂子商品(100=已歸還客戶既可在我們庫存, 700=租借中)，無論是調撥單調撥出去的或租借出去的，應調整原來的訂單
-            List<OrderDetail> ltRefreshOrderDetails = ltOrderDetailStocks.Where(
-                o =>
-                    // 出貨單直接由客戶租借的訂子
-                    ( o.OrderMain.EN_Source == (short)EN_OrderMain_Source.User &&
-                        o.OrderDetail.EN_Status != (short)EN_OrderDetail_BuyStatus.Renting) ||
-                    // 調撥
-                    ( o.OrderMain.EN_Source == (short)EN_OrderMain_Source.Station && 
-                        o.TransferDetail!=null && 
-                        // 調撥單關聯至子單且
-                        o.OrderMain.OwnerStoreId == storeId && 
-                        // 原始子訂單被關聯至 調撥點 是在此站，以及此站原始子訂單未被還貨(100=已歸還從租借中, 200=時間到取回租借中, 700=租借中)
-                        (int)o.TransferDetail.EN_Status != (int)EN_TransferDetail_Status.Received &&
-                        // 應待調撥中(300),已調撥出去(400)
-                        (int)o.TransferMain.EN_Status != (int)EN_TransferMain_Status.WaitTransfer && (int)o.TransferMain.EN_Status != (int)EN_TransferMain_Status.Transferred
-                )
-            )
-            .Select(x => x.OrderDetail)
-            .ToList();
-
-            // 如果 之前沒出貨，不用管，(取庫) 之後已出貨(出庫) 就是要將 未來的訂單也要調整
-            HashSet<long?> ltProccessedOrderIds = ltOrderDetailStocks.Where(
-                o =>
-                    // 沒有出貨單 (沒有連結到出貨庫)
-                    ( o.OrderMain.EN_Source == (short)EN_OrderMain_Source.Station &&
-                            o.TransferDetail!=null &&
-                                (  (int)o.TransferDetail.EN_Status == (int)EN_TransferDetail_Status.Received ||
-                                   (int)o.TransferMain.EN_Status == (int)EN_TransferMain_Status.WaitTransfer || (int)o.TransferMain.EN_Status == (int)EN_TransferMain_Status.Transferred  ) )
-            )
-            .Select(o => o.OrderMain.Id).ToHashSet();
-            // Station rows that have a transfer detail are split two ways. Rows that are not yet
-            // received, whose transfer is neither WaitTransfer nor Transferred, and whose order
-            // belongs to this store have their sub-order refreshed. Rows that are received or in
-            // either of those transfer states add their order id instead, for any store.
-            // User-source rows are refreshed only while their sub-order is not Renting.
-            ValidationFormHelper validationForm = new ValidationFormHelper();
-            await _orderService.Refresh(
-                    new Core.Models.OrderMain.Input.Refresh()
-                    {
-                        ImmuData = new()
-                        {
-                            EN_User_Type = userObj.Type,
-                            EN_User_StoreId = userObj.StoreId
-                        },
-                        ltIDs = ltProccessedOrderIds,
-                        // 沒有出貨單 (沒有連結到出貨庫)，只訂要扣自己的庫存
-                        ltOpTypes = new HashSet<EN_OrderMain_OpType>() {
-                            EN_OrderMain_OpType.None,
-                            EN_OrderMain_OpType.StationTransfer_Request, 
-                            EN_OrderMain_OpType.StationTransfer_Agree,
-                            EN_OrderMain_OpType.StationTransfer_First_Step,
-                            EN_OrderMain_OpType.StationTransfer_Ship,
-                            EN_OrderMain_OpType.StationTransfer_Received, 
-                            EN_OrderMain_OpType.Ordering,    // 20250915 追加：送出訂單時 也會發出 StockQtyRefresh，需與調撥單相同處理，以更新庫存
-                            EN_OrderMain_OpType.Confirmed
-                            },
-                        ltOrderDetails = ltRefreshOrderDetails
-                    }, validationForm
-            );
-
-            // On failure, the unit ids, the rows found and both refresh sets are logged before the
-            // form is passed to HideIfOkay.
-            if(!validationForm.IsValid())
-            {
-                Velvevio.Debug.AppendLog(JsonExtension.ToJson(new{
-                                ImmuData = new{
-                                    EN_User_Type = userObj.Type,
-                                    EN_User_StoreId = userObj.StoreId,
-                                    EN_HttpRequest_From = EN_HttpRequest_From.User
-                                },
-                                ltNewOrderDetailStocks = ltNewOrderDetailStocks.Select(o => o.StockId),
-                            }), true, null);
-
-                Velvevio.Debug.AppendLog(JsonExtension.ToJson(new
-                            {
-                                StockLogs = ltOrderDetailStocks.Select(t => new
-                                {
-                                    t.StockId,
-                                    t.OrderDetailId,
-                                    t.OrderMain.Id,
-                                    t.OrderMain.EN_Source,
-                                    t.OrderDetail.EN_Status,
-                                    t.TransferDetail
-                                })
-                            }), true, null);
-                
-                Velvevio.Debug.AppendLog(JsonExtension.ToJson(new{
-                                ltProccessedOrderIds = ltProccessedOrderIds,
-                                ltRefreshOrderDetails = ltRefreshOrderDetails
-                            }), true, null);
-
-                await validationForm.HideIfOkay(_localizer);
-            }
+            // 門市展示的庫存被新租借帶走：原展示明細轉結案，主單明細都結案時一併結案
+            await AutoConvertReservedItemsToDisplayedAsync(storeId, ltNewOrderDetailStocks, userObj);
         }
 
         //Model分權
+        /// <summary>
+        /// Limits orders to the signed-in user: customers (100) and vendors (300) see orders they
+        /// placed, store users (200) see only source-200 orders owned by their store; any other
+        /// user type sees none.
+        /// </summary>
         private async Task<IQueryable<OrderMain>> QueryOrderMainQueryWithUser()
         {
-            User userObj = await CheckAndGetUser();
-            // Admins and users see only their own orders. Store users see user-source orders of
-            // their own store and never station transfers. Any other user type gets no rows, and
-            // soft-deleted orders are always excluded.
-            return _orderMainRepo.ReadOnly().Where(r =>
-                r.DeleteDatetime == null &&
-                (
-                    (userObj.Type == (int)EN_User_Type.Admin && r.UserId == userObj.Id) ||  // 管理員，只看自己的訂單
-                    (userObj.Type == (int)EN_User_Type.User && r.UserId == userObj.Id) ||   // 一般使用者，只看自己的訂單
-                    (userObj.Type == (int)EN_User_Type.Store && r.EN_Source == (int)EN_OrderMain_Source.User && r.OwnerStoreId == userObj.StoreId)   // 看店家，看地點是自己且本來租借的訂單，不包含調撥單
-                )
-            );
+            var userObj = await CheckAndGetUser();
+
+            IQueryable<OrderMain> query = _orderMainRepo.ReadOnly()
+                                                        .Where(r => r.DeleteDatetime == null &&
+                                                        (//顧客
+                                                        userObj.Type == 100 && r.UserId == userObj.Id ||
+                                                        //廠商
+                                                        userObj.Type == 300 && r.UserId == userObj.Id ||
+                                                        //門市
+                                                        userObj.Type == 200 && r.EN_Source == 200 && r.OwnerStoreId == userObj.StoreId));
+            return query;
         }
 
         // 清單查詢
@@ -455,7 +329,7 @@ namespace ZendeVio.Web.WebApi
 
             // 關鍵字搜尋
             if (!string.IsNullOrWhiteSpace(keyword))
-                query = query.Where(r => r.OrderNumber.Contains(keyword));
+                query = query.Where(r => r.OrderNum.Contains(keyword));
 
             var totalCount = await query.CountAsync();
 
@@ -468,18 +342,18 @@ namespace ZendeVio.Web.WebApi
                 .Select(o => new
                 {
                     o.Id,
-                    o.OrderNumber,
-                    o.RentStartDate,
-                    o.RentEndDate,
+                    o.OrderNum,
+                    o.TenantName,
+                    o.EN_RentedFor,
                     o.EN_Status,
-                    o.TotalAmount,
+                    o.EN_PaymentStatus,
                     o.CreateDatetime
                 })
                 .ToListAsync();
 
             return new
             {
-                error = ApiStatus.OK.Key(),
+                error = (int)ApiStatus.ApiStatusEnum.Success,
                 list,
                 pageingInfo = new { totalCount, currentPage, pageSize }
             };
@@ -493,10 +367,10 @@ namespace ZendeVio.Web.WebApi
             // has no orders.
             List<int> ltOrderMainStatusCount = new List<int>
             {
-                (int)EN_OrderMain_Status.Booking,
-                (int)EN_OrderMain_Status.Confirmed,
-                (int)EN_OrderMain_Status.Renting,
-                (int)EN_OrderMain_Status.Checkouted
+                (int)Core.Enums.OrderMain.Status.詢問中,
+                (int)Core.Enums.OrderMain.Status.待出貨,
+                (int)Core.Enums.OrderMain.Status.使用中,
+                (int)Core.Enums.OrderMain.Status.已結案
             };
 
             var qzAll = await QueryOrderMainQueryWithUser();
@@ -521,7 +395,7 @@ namespace ZendeVio.Web.WebApi
 
             return new
             {
-                error = ApiStatus.OK.Key(),
+                error = (int)ApiStatus.ApiStatusEnum.Success,
                 qzAll = qzMap
             };
         }
@@ -529,16 +403,94 @@ namespace ZendeVio.Web.WebApi
         [HttpGet]
         public async Task<object> GetOne([FromQuery] long id)
         {
-            User user = await CheckAndGetUser();
-            OrderMain? qz = await _orderService.GetOne(user, id);
-            string? qzUrl = OrderUrlResolver.Resolve(ConfigService.QzOrderUrl, configCache.cfgList, qz);
+            var userObj = await CheckAndGetUser();
 
-            return new
+            if (userObj != null)
             {
-                error = ApiStatus.OK.Key(),
-                detail = qz,
-                urlPath = qzUrl
-            };
+                var query = await QueryOrderMainQueryWithUser();
+
+                var entity = await query.FirstOrDefaultAsync(x => x.Id == id);
+
+                if (entity == null)
+                {
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
+                }
+
+                var storeWithMarket = await _storeService.GetStoreWithMarket(entity.OwnerStoreId);
+                bool isCodConsumableFee = false;
+                bool isCodFreight = false;
+                // Cash-on-delivery flags come from the store only for store-sourced orders (source
+                // 200) with a positive owner store id; otherwise both stay false.
+                if (entity.OwnerStoreId > 0 && storeWithMarket != null && entity.EN_Source == 200)
+                {
+                    isCodConsumableFee = storeWithMarket.Is_CodConsumableFee == 1;
+                    isCodFreight = storeWithMarket.Is_CodFreight == 1;
+                }
+
+                //主訂單
+                ZendeVio.Web.Models.OrderMain.Item orderObj = new ZendeVio.Web.Models.OrderMain.Item();
+                ConvertHelper.Reflection(orderObj, entity);
+                orderObj.IsCodConsumableFee = isCodConsumableFee;
+                orderObj.IsCodFreight = isCodFreight;
+                orderObj.Details = new Models.OrderMain.DetailItemCharge()
+                {
+                    List = new List<Models.OrderDetail.Item>(),
+                    IsCodConsumableFee = isCodConsumableFee,
+                    IsCodFreight = isCodFreight
+                };
+
+                //子訂單
+                var ltDetailAll = await _orderService.GetOrderDetails(id);
+                if (ltDetailAll != null && ltDetailAll.Count > 0)
+                {
+                    var ltAttributes = await _productService.GetProductAttributes();
+                    // Only top-level details (ParentProductId -1) become list rows, ordered by
+                    // start date, end date and then product name; child details are attached below
+                    // under each parent.
+                    foreach (var item in ltDetailAll.Where(o => o.ParentProductId == -1).ToList()
+                                                .OrderBy(o => o.StartDate).ThenBy(o => o.EndDate).ThenBy(o => o.ProductName))
+                    {
+                        ZendeVio.Web.Models.OrderDetail.Item detailItem = new Models.OrderDetail.Item();
+                        ConvertHelper.Reflection(detailItem, item);
+                        detailItem.IsCodConsumableFee = isCodConsumableFee;
+                        if (detailItem.SeatWidthAttrId > 0)
+                        {
+                            // Seat width names come from attributes of type 100; an unknown id
+                            // leaves the name unset.
+                            var attr = ltAttributes.FirstOrDefault(o => o.EN_Type == 100 && o.Id == detailItem.SeatWidthAttrId);
+                            if (attr != null) { detailItem.SeatWidthAttrName = attr.Name; }
+                        }
+
+                        // Children are matched by parent product id, so two top-level details of
+                        // one product would both receive the same child rows.
+                        var ltDetailsSub = ltDetailAll.Where(o => o.ParentProductId == item.ProductId).ToList();
+
+                        ZendeVio.Core.Helpers.OrderHelper.TransformTo.SubDetail subDetail = new();
+                        subDetail.mainDetailItem = item;
+                        subDetail.ltDetailAll = ltDetailsSub;
+                        detailItem.ltGifts = subDetail.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材);
+                        detailItem.ltBundles = subDetail.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.租借_組合品);
+                        detailItem.ltSupplies = subDetail.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                        detailItem.ltAdditions = subDetail.ltSubDetails(ZendeVio.Core.Enums.OrderDetail.BuyType.加購);
+
+                        orderObj.Details.List.Add(detailItem);
+                    }
+                }
+
+                //外部取得配送Obj
+                orderObj.Delivery = await _orderService.GetDeliveryObj(orderObj.Id);
+
+                //外部取得發票Obj
+                orderObj.Invoice = await _orderService.GetInvoiceObj(entity);
+
+                //取得契約書數量
+                orderObj.Contracts = await _orderContractRepo.ReadOnly().Where(r => r.OrderId == orderObj.Id && r.DeleteDatetime == null).CountAsync();
+
+                return orderObj;
+            }
+
+            // A null user yields a null body rather than an error.
+            return null;
         }
     }
 }

@@ -1,19 +1,18 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.OrderAddress;
-using ZendeVio.Core.Enums.ProductAttributes;
-using ZendeVio.Core.Enums.ProductRelation;
-using ZendeVio.Core.Extensions;
+using static ZendeVio.Core.Enums.OrderAddress;
+using static ZendeVio.Core.Enums.ProductAttributes;
+using static ZendeVio.Core.Enums.ProductRelation;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Helpers.ProductHelper;
+using static ZendeVio.Core.Helpers.ProductHelper;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Models.ProductRelation;
-using ZendeVio.Web.Models.OrderDetail;
-using ZendeVio.Web.Models.OrderMain;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Web.Models.OrderDetail;
+using static ZendeVio.Web.Models.OrderMain;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -22,6 +21,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using User = ZendeVio.Core.Models.User;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -34,7 +34,7 @@ namespace ZendeVio.Web.WebApi
         public async Task<dynamic> GetOrder([FromQuery] long id)
         {
             User? userObj = await CheckAndGetUser();
-            if (userObj != null && userObj.enType == User.Type.Store)
+            if (userObj != null && userObj.enType == Core.Enums.User.Type.通路)
             {
                 var entity = await (await QueryOrderMainQueryWithUser()).FirstOrDefaultAsync(x => x.Id == id);
                 if (entity == null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
@@ -42,11 +42,11 @@ namespace ZendeVio.Web.WebApi
                 var orderObj = new ZendeVio.Web.Models.OrderMain.Item();
                 ConvertHelper.Reflection(orderObj, entity);
 
-                orderObj.Delivery = await _orderService.GetDeliveryObj(entity.Id, ZendeVio.Core.Enums.OrderAddress.Type.Delivery);
+                orderObj.Delivery = await _orderService.GetDeliveryObj(entity.Id, ZendeVio.Core.Enums.OrderAddress.Type.出貨);
                 orderObj.IsCodConsumableFee = userObj.isCodConsumableFee;
                 orderObj.IsCodFreight = userObj.isCodFreight;
                 orderObj.BedFreightTypeId = await _sysConfigService.GetBedFreightTypeId();
-                orderObj.Details = new DetailItemCharge()
+                orderObj.Details = new Models.OrderMain.DetailItemCharge()
                 {
                     List = new List<ZendeVio.Web.Models.OrderDetail.Item>(),
                     IsCodConsumableFee = userObj.isCodConsumableFee,
@@ -65,17 +65,17 @@ namespace ZendeVio.Web.WebApi
                     }
                     productMainIds = productMainIds.Distinct().ToList();
                     var ltProductAll = await _productService.GetList(productMainIds, storeId);
-                    var ltAvailablesStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.Available);
+                    var ltAvailablesStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.可租用);
                     var ltExpectedDetailAll = await _orderService.GetReservedOrderDetails(productMainIds, entity.Id);
                     var wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
-                    var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.SeatWidth);
+                    var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.座寬);
 
-                    var isStoreDisplay = entity.EN_RentedFor == (int)RentedFor.Store;
+                    var isStoreDisplay = entity.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.門市展示;
                     var dcParentProductCode = await OrderHelper.GetParentProductCodes(_productService, ltDetailAll);
                     var dcSeatWidthCm = await OrderHelper.GetSeatWidthCmMap(_productService);
                     foreach (var detail in ltDetailAll
                         .Where(o => o.ParentProductId == -1 || (o.ParentProductId > 0 && o.ParentOrderDetailId == -1))
-                        .Where(o => isStoreDisplay || o.EN_BuyType == (int)BuyType.Rent || o.EN_BuyType == (int)BuyType.LooseRent)
+                        .Where(o => isStoreDisplay || o.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品 || o.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.加租_配件耗材)
                         .OrderBy(o => o.EN_Status)
                         .ThenBy(o => o.StartDate)
                         .ThenBy(o => o.EndDate)
@@ -113,10 +113,10 @@ namespace ZendeVio.Web.WebApi
                                     ltSeatWidthAttrAll = ltSeatWidthAttrAll
                                 };
                                 detailItem.AvailableQty = stockUtilObj.AvailableQty;
-                                detailItem.ltRelationsGifts = stockUtilObj.GetltRelationItems(RelationType.Gift);
-                                detailItem.ltRelationsSupplies = stockUtilObj.GetltRelationItems(RelationType.Supply);
-                                detailItem.ltRelationsAdditions = stockUtilObj.GetltRelationItems(RelationType.Addition);
-                                detailItem.ltRelationsBundles = stockUtilObj.GetltRelationItems(RelationType.Bundle);
+                                detailItem.ltRelationsGifts = stockUtilObj.GetltRelationItems(RelationType.贈品);
+                                detailItem.ltRelationsSupplies = stockUtilObj.GetltRelationItems(RelationType.耗材);
+                                detailItem.ltRelationsAdditions = stockUtilObj.GetltRelationItems(RelationType.加購);
+                                detailItem.ltRelationsBundles = stockUtilObj.GetltRelationItems(RelationType.組合品);
                                 detailItem.ltSeatWidthAttrs = stockUtilObj.GetltSeatWidthAttrs();
                                 if (detailItem.ltSeatWidthAttrs != null && detailItem.ltSeatWidthAttrs.Count > 0)
                                 {
@@ -155,7 +155,7 @@ namespace ZendeVio.Web.WebApi
                 var orderObj = await (await QueryOrderMainQueryWithUser()).FirstOrDefaultAsync(o => o.Id == orderIdValue || -o.Id == orderIdValue);
                 if (orderObj == null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
-            string filename = FileHelper._UploadImageAsJpg(null, null, 90, Request, _uploadDirectory);
+            string filename = (string)FileHelper._UploadImageAsJpg(null, null, 90, Request, _uploadDirectory);
 
             if (type == "receipt")
             {
@@ -243,13 +243,13 @@ namespace ZendeVio.Web.WebApi
             if (userObj != null)
             {
                 var entity = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null
-                && ((userObj.enType == User.Type.WebSite && r.UserId == userObj.Id) || (userObj.enType == User.Type.Customer && r.UserId == userObj.Id) || (userObj.enType == User.Type.Store && r.OwnerStoreId == userObj.StoreId)));
+                && ((userObj.enType == Core.Enums.User.Type.直客 && r.UserId == userObj.Id) || (userObj.enType == Core.Enums.User.Type.通路轉介 && r.UserId == userObj.Id) || (userObj.enType == Core.Enums.User.Type.通路 && r.OwnerStoreId == userObj.StoreId)));
                 if (entity == null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
-                entity.EN_PaymentStatus = (int)PaymentStatus.ReceiptReturned;
+                entity.EN_PaymentStatus = (int)Core.Enums.OrderMain.PaymentStatus.待確認;
                 entity.PaymentDatetime = DateTime.Now;
-                if (entity.EN_Status == (int)Status.ContractSent)
+                if (entity.EN_Status == (int)Core.Enums.OrderMain.Status.待付款)
                 {
-                    entity.EN_Status = (int)Status.Paid;
+                    entity.EN_Status = (int)Core.Enums.OrderMain.Status.待確認;
                 }
                 await _orderMainRepo.UpdateAsync(entity, _user.Id.Value);
             }

@@ -2,8 +2,7 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Web.Common.Extensions;
-using ZendeVio.Web.Models.Order.Input;
+using static ZendeVio.Web.Models.Order.Input;
 using ApiStatus = ZendeVio.Core.Enums.ApiStatus;
 using Order = ZendeVio.Core.Enums.Order;
 using OrderDetailEnums = ZendeVio.Core.Enums.OrderDetail;
@@ -23,8 +22,7 @@ using OrderModels = ZendeVio.Web.Models.Order;
 using OrdeItemrDetailModels = ZendeVio.Web.Models.OrderDetail.Item;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using Su = ZendeVio.Core.Helpers.StringUtils;
-using ZendeVio.Core.Services.Order;
+using Su = ZendeVio.Core.Su;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -39,7 +37,7 @@ namespace ZendeVio.Web.WebApi
         {
             // Unpaid means allocated beyond UNALLOCATED with payment status still UNPAID.
             IQueryable<OrderMain> query = (await QueryOrderMainQueryWithUser())
-                .Where(r => r.EN_Status > (int)Order.STATUS.UNALLOCATED && r.EN_PaymentStatus == (int)Order.PaymentStatus.UNPAID);
+                .Where(r => r.EN_Status > (int)Core.Enums.OrderMain.Status.詢問中 && r.EN_PaymentStatus == (int)Core.Enums.OrderMain.PaymentStatus.待付款);
 
             Su.Debug.AppendLog("\r\n=========================================================================== \r\n待付款: \r\n===========================================================================");
 
@@ -47,7 +45,7 @@ namespace ZendeVio.Web.WebApi
 
             // Only live details already at DELIVERED or later are loaded. The id filter becomes an
             // IN list, so an empty order list yields no details.
-            IQueryable<OrderDetail> detailQuery = _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && ltMainAll.Select(o => o.Id).Contains(r.OrderId) && r.EN_Status >= (int)OrderDetailEnums.Status.DELIVERED);
+            IQueryable<OrderDetail> detailQuery = _orderDetailRepo.ReadOnly().Where(r => r.DeleteDatetime == null && ltMainAll.Select(o => o.Id).Contains(r.OrderId) && r.EN_Status >= (int)OrderDetailEnums.Status.已出貨);
             List<OrderDetail> ltDetailAll = await detailQuery.ToListAsync();
             List<VOrderDetailWithStock>? ltDetailStockAll = null;
             // With no details the stock view is not queried, and FullOrderMain receives null
@@ -76,7 +74,7 @@ namespace ZendeVio.Web.WebApi
         public async Task<object> GetRentedList()
         {
             Su.Debug.AppendLog("\r\n=========================================================================== \r\n租用中: \r\n===========================================================================");
-            var ltMainFullItems = await GetOrderListWithType(Order.ListType.RENTED);
+            var ltMainFullItems = await GetOrderListWithType(Order.ListType.租用中);
             List<WebOrderMain.ListTypeItem> list = await OrderItemsForListType(ltMainFullItems);
             return list;
         }
@@ -84,7 +82,7 @@ namespace ZendeVio.Web.WebApi
         public async Task<object> GetExpiringList()
         {
             Su.Debug.AppendLog("\r\n=========================================================================== \r\n即將結束租用: \r\n===========================================================================");
-            var ltMainFullItems = await GetOrderListWithType(Order.ListType.TO_END_RENT);
+            var ltMainFullItems = await GetOrderListWithType(Order.ListType.即將結束租用);
             Su.Debug.AppendLog("ltMainAll: " + ltMainFullItems.Count);
             List<WebOrderMain.ListTypeItem> list = await OrderItemsForListType(ltMainFullItems);
             Su.Debug.AppendLog("Result: " + list.Count);
@@ -94,10 +92,139 @@ namespace ZendeVio.Web.WebApi
         public async Task<object> GetReturnableList()
         {
             Su.Debug.AppendLog("\r\n=========================================================================== \r\n轉退租: \r\n===========================================================================");
-            List<CoreOrderMain.FullItem> ltMainAll = await GetOrderListWithType(Order.ListType.INTO_RESOLVE);
+            List<CoreOrderMain.FullItem> ltMainAll = await GetOrderListWithType(Order.ListType.轉退租);
             List<WebOrderMain.ListTypeItem> list = await OrderItemsForListType(ltMainAll);
             return list;
         }
+        #region 續租單
+
+        [HttpGet]
+        public async Task<object> GetRenewOrder([FromQuery] long orderId, [FromQuery] int listType)
+        {
+          Velvevio.Debug.AppendLog("========================== GetRenewOrder Start ==========================");
+
+          var userObj = await CheckAndGetUser();
+
+          if (userObj != null)
+          {
+            // Enum.Parse on the integer text takes any number, including one with no named member. An
+            // unknown listType therefore reaches GetOrderListWithType and does not throw here.
+            var listTypeEnum = (Core.Enums.Order.ListType)System.Enum.Parse(
+              typeof(Core.Enums.Order.ListType), listType.ToString());
+            var ltOrder = await GetOrderListWithType(listTypeEnum, orderId);
+            if (ltOrder == null || ltOrder.Count() == 0)
+              throw new Core.Middlewares.CustomException<Core.Enums.ApiStatus>(
+                Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
+
+            #region Buisness Logic
+
+            var orderObj = ltOrder.First();
+            var ltProductIds = new List<long>();
+
+            // 撈出非耗材商品有用到的所有 Ids
+            if (orderObj.Details.List != null)
+            {
+              // The ids gathered here cover the main items plus their gifts, bundles, supplies and
+              // additions. All of them are fetched in one call, and the loop then matches against that
+              // list in memory.
+              ltProductIds = orderObj.Details.List.Select(o => o.ProductId).ToList();
+              foreach (var item in orderObj.Details.List)
+              {
+                if (item.ltGifts != null)
+                  ltProductIds.AddRange(item.ltGifts.Select(o => o.ProductId));
+
+                if (item.ltBundles != null)
+                  ltProductIds.AddRange(item.ltBundles.Select(o => o.ProductId));
+
+                if (item.ltSupplies != null)
+                  ltProductIds.AddRange(item.ltSupplies.Select(o => o.ProductId));
+
+                if (item.ltAdditions != null)
+                  ltProductIds.AddRange(item.ltAdditions.Select(o => o.ProductId));
+              }
+            }
+
+            // 撈出所有可能會用到的商品清單 (訂單關聯商品可能已下架)
+            var ltProductAll = await _productService.GetList(ltProductIds, userObj.StoreId);
+
+            // 撈出可能會有用到的 Attributes
+            var ltAttributesAll = await _productService.GetProductAttributes();
+
+            // 建立續租單
+            var renewOrder = new Models.RenewOrder.Main();
+            // The order's fields are copied over by matching property names first. The delivery,
+            // invoice and details set below replace whatever that copy put in those properties.
+            Core.Helpers.ConvertHelper.Reflection<Models.RenewOrder.Main, Core.Models.OrderMain.FullItem>(renewOrder, orderObj);
+
+            // 撈出「配送資訊」、「發票資訊」
+            renewOrder.Delivery = await _orderService.GetDeliveryObj(orderObj.Id, Core.Enums.OrderAddress.Type.出貨);
+            renewOrder.Invoice = await _orderService.GetInvoiceObj(orderObj.Id);
+
+            // 建立續租明細
+            renewOrder.Details = new List<Models.RenewOrder.Detail>();
+            if (ltProductAll != null && orderObj.Details.List != null)
+            {
+              var lastlyEndDate = orderObj.Details.List
+                .Where(o => o.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
+                .Max(o => o.EndDate.Value);
+              renewOrder.LastlyEndDate = lastlyEndDate;
+              // The renewal is always applied from tomorrow, whatever LastlyEndDate is.
+              renewOrder.ApplyDate = System.DateTime.Today.AddDays(1);
+
+              // 抓出「有效的」主商品
+              var ltMainItems = orderObj.Details.List
+                .Where(o => o.EN_Status < (int)Core.Enums.OrderDetail.Status.訂單中止 && o.ParentProductId == -1)
+                .OrderBy(o => o.StartDate).ThenBy(o => o.EndDate).ThenBy(o => o.ProductName)
+                .ToList();
+              foreach (var item in ltMainItems)
+              {
+                var detail = new Models.RenewOrder.Detail();
+                Core.Helpers.ConvertHelper.Reflection<Models.RenewOrder.Detail, Core.Models.OrderDetail.DetailItem>(detail, item);
+
+                #region 更新一些資料
+                // 更新「座寬」名稱
+                if (detail.SeatWidthAttrId > 0)
+                {
+                  var attrObj = ltAttributesAll.FirstOrDefault(o =>
+                    o.EN_Type == (int)Core.Enums.ProductAttributes.Type.座寬 && o.Id == detail.SeatWidthAttrId);
+                  if (attrObj != null)
+                    detail.SeatWidthAttrName = attrObj.Name;
+                }
+
+                detail.EN_RenewStatus = (int)Core.Enums.OrderDetail.RenewStatus.未確認;
+                // The renewal starts the day after the old rental ends. An item ending on the 10th
+                // renews from the 11th, and its end date follows from that start and the item's period
+                // type.
+                detail.RenewStartDate = item.EndDate.Value.AddDays(1);
+                detail.RenewEndDate = Core.Helpers.OrderHelper.GetEndDate(detail.RenewStartDate.Value, item.EN_PeriodType);
+                #endregion
+
+                // 只有回收的主商品會產續租單
+                var productObj = ltProductAll.Where(o => o.Id == item.ProductId).FirstOrDefault();
+                // Only main items whose product is marked for recovery make it into the renewal order.
+                // A product that is no longer in the store list drops out silently here, and no error
+                // is raised.
+                if (productObj != null && productObj.EN_Recovery == 1)
+                {
+                  detail.ltGifts = Helpers.Order.GetRenewRelationItems(item.ltGifts, ltProductAll);
+                  detail.ltBundles = Helpers.Order.GetRenewRelationItems(item.ltBundles, ltProductAll);
+                  detail.ltSupplies = Helpers.Order.GetRenewRelationItems(item.ltSupplies, ltProductAll);
+                  renewOrder.Details.Add(detail);
+                }
+              }
+            }
+
+            #endregion
+
+            Velvevio.Debug.AppendLog("========================== GetRenewOrder End ==========================");
+
+            return renewOrder;
+          }
+
+          return null;
+        }
+        #endregion
+
         /// <summary>
         /// Shared by all list endpoints. It returns an empty list when no user is logged in, and
         /// product data is limited to the user's store.
@@ -161,7 +288,7 @@ namespace ZendeVio.Web.WebApi
                     if (ltProductsObj == null || ltProductsObj.Count == 0)
                     {
                         // 找不到商品資料
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Noexistent);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                     }
                     foreach (RenewOrder.Detail item in orderObj.Details)
                     {
@@ -169,7 +296,7 @@ namespace ZendeVio.Web.WebApi
                         if (productObj == null)
                         {
                             // 找不到租賃商品訂單
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ProductActivityNotExist);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                         }
                         // Unit prices always come from the store's product data, never from the
                         // request. Each detail is priced by its own PeriodType.
@@ -182,7 +309,7 @@ namespace ZendeVio.Web.WebApi
                                 if (productObj == null)
                                 {
                                     // 找不到租賃商品訂單
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ProductActivityNotExist);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                                 }
                                 // Supplies whose EN_RenewCharged is 0 are free on renewal.
                                 if (productObj.EN_RenewCharged == 0)
@@ -222,7 +349,7 @@ namespace ZendeVio.Web.WebApi
                 ProductMain productObj = await _productService.GetOne(pid, storeId, true);
                 if (productObj == null)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Noexistent);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
                 OrdeItemrDetailModels res = new OrdeItemrDetailModels();
                 if (productObj != null)
@@ -232,7 +359,7 @@ namespace ZendeVio.Web.WebApi
                     res.ProductId = productObj.Id;
                     res.ProductName = productObj.Name;
                     res.Qty = 1;
-                    res.EN_BuyType = (int)OrderDetailEnums.BuyType.RENT;
+                    res.EN_BuyType = (int)OrderDetailEnums.BuyType.租借_主產品;
 
                     // The main product and all related products are looked up together for stock
                     // and reservations. Distinct keeps a related item that repeats the main
@@ -246,14 +373,14 @@ namespace ZendeVio.Web.WebApi
                         productMainIds.AddRange(ltRelationAll.Select(o => o.ProductId).ToList());
                         productMainIds = productMainIds.Distinct().ToList();
                     }
-                    List<Stock> ltStockAll = await _stockService.GetStocks(productMainIds, StockEnums.Status.NORMAL);
+                    List<Stock> ltStockAll = await _stockService.GetStocks(productMainIds, StockEnums.Status.可租用);
                     // oid is passed through so the reservation lookup can take the current order
                     // into account.
                     List<OrderDetail> ltReservedDetailAll = await _orderService.GetReservedOrderDetails(productMainIds, oid);
 
                     long wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
 
-                    List<ProductAttributes.ListItem> ltSeatWidthAttrAll = await _productService.GetltAttributes(ProductAttributesEnums.Type.SeatWidth);
+                    List<ProductAttributes.ListItem> ltSeatWidthAttrAll = await _productService.GetltAttributes(ProductAttributesEnums.Type.座寬);
                     StockUtil.Item stockUtilItem = new StockUtil.Item()
                     {
                         MainProductId = productObj.Id,
@@ -271,10 +398,10 @@ namespace ZendeVio.Web.WebApi
                     // give 3. If every width is 0, the overall value stays.
                     res.AvailableQty = stockUtilItem.AvailableQty;
 
-                    res.ltRelationsGifts = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.GIFT);
-                    res.ltRelationsSupplies = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.SUPPLIES);
-                    res.ltRelationsAdditions = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.ADDITION);
-                    res.ltRelationsBundles = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.BUNDLE);
+                    res.ltRelationsGifts = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.贈品);
+                    res.ltRelationsSupplies = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.耗材);
+                    res.ltRelationsAdditions = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.加購);
+                    res.ltRelationsBundles = stockUtilItem.GetltRelationItems(ProductRelationEnums.RelationType.組合品);
                     res.ltSeatWidthAttrs = stockUtilItem.GetltSeatWidthAttrs();
                     if (res.ltSeatWidthAttrs != null && res.ltSeatWidthAttrs.Count > 0)
                     {

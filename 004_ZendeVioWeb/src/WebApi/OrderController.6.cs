@@ -6,6 +6,7 @@ using ZendeVio.Core.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Transactions;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -27,17 +28,17 @@ public partial class OrderController : BaseApiController
             OrderMain? orderMainObj = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMainObj is null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ContentNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
             // This check and the store check both throw UnAuth, so callers cannot tell a wrong
             // status from another store's order.
-            if (orderMainObj.EN_Status != (byte)OrderStatusEnum.CartPost) //只有訂單編輯中，才可以刪除訂購單
+            if (orderMainObj.EN_Status != (int)Core.Enums.OrderMain.Status.待確認) //只有訂單編輯中，才可以刪除訂購單
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.UnAuth);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
             }
             if (orderMainObj.OwnerStoreId != storeId)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.UnAuth);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
             }
 
             using TransactionScope tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
@@ -45,12 +46,12 @@ public partial class OrderController : BaseApiController
                 // Async flow is enabled on the scope so the ambient transaction follows these
                 // awaits.
                 var OrderDetails = await _orderDetailRepo.Where(r => r.OrderId == orderMainObj!.Id && r.DeleteDatetime == null).ToListAsync();
-                await _orderDetailRepo.MarkDeleteRangeAsync(OrderDetails!, userId: -userObj.Id);
+                await _orderDetailRepo.MarkDeleteRangeAsync(OrderDetails!, modifierId: -userObj.Id);
 
                 var OrderAddressList = await _orderAddressRepo.Where(r => r.OrderId == orderMainObj!.Id && r.DeleteDatetime == null).ToListAsync();
-                await _orderAddressRepo.MarkDeleteRangeAsync(OrderAddressList!, userId: -userObj.Id);
+                await _orderAddressRepo.MarkDeleteRangeAsync(OrderAddressList!, modifierId: -userObj.Id);
 
-                await _orderMainRepo.MarkDeleteAsync(orderMainObj, userId: -userObj.Id);
+                await _orderMainRepo.MarkDeleteAsync(orderMainObj, modifierId: -userObj.Id);
 
                 // If anything above throws, the scope is disposed without Complete and all three
                 // mark-deletes roll back together.

@@ -1,23 +1,24 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Extensions;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
 using ZendeVio.Web.Helpers;
-using ZendeVio.Web.Helpers.Auth;
-using ZendeVio.Web.Helpers.Order;
+using static ZendeVio.Web.Helpers.Order;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Transactions;
-using ZendeVio.Web.Models.Order.Input;
-using ZendeVio.Web.Models.Order.Output;
+using static ZendeVio.Web.Models.Order.Input;
 using ZendeVio.Infrastructure.Services;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using System.Linq;
-using Su = ZendeVio.Core.Debug;
+using Su = ZendeVio.Core.Su;
 using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
 using Stock = ZendeVio.Core.Entities.Stock;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using Store = ZendeVio.Core.Entities.Store;
+using User = ZendeVio.Core.Models.User;
 
 namespace ZendeVio.Web.WebApi;
 
@@ -46,13 +47,13 @@ public partial class OrderController : BaseApiController
             //已送單
             if (orderMainObj.EN_Status != 210)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Unauthorized);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
 
             //非訂單擁有者
             if (orderMainObj.OwnerStoreId != storeId)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Unauthorized);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
 
 
@@ -267,7 +268,7 @@ public partial class OrderController : BaseApiController
             }
 
             //可用庫存（中央倉on hand）
-            List<Stock>? ltCentralAvailableStockAll = await _stockService.GetStocks(productIdsAll, Core.Enums.Stock.Status.Normal);
+            List<Stock>? ltCentralAvailableStockAll = await _stockService.GetStocks(productIdsAll, Core.Enums.Stock.Status.可租用);
             // A null stock result counts as no stock, so every single-type line with a positive
             // quantity becomes a shortage.
             ltCentralAvailableStockAll = ltCentralAvailableStockAll ?? new List<Stock>();
@@ -300,7 +301,7 @@ public partial class OrderController : BaseApiController
 
             // 庫存不足訊息需區分座寬；座寬名稱一次查好
             List<Core.Models.ProductAttributes.ListItem>? ltSeatWidthAttrForMsg =
-                await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.Seatwidth);
+                await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.座寬);
 
             //本次編輯已分配給各商品的數量，同商品多行需扣除先前分配
             //key：productId_seatWidthAttrId
@@ -313,7 +314,7 @@ public partial class OrderController : BaseApiController
                 var productObj = ltProductAll.First(o => o.Id == detailItem.ProductId);
 
                 // Only single-type products with a positive quantity are checked against stock.
-                if (productObj.EN_ProductType == (int)ProductType.EnumType.Single
+                if (productObj.EN_ProductType == (int)Core.Enums.Product.ProductType.單品
                     && detailItem.Qty > 0)
                 {
                     //中央倉on hand
@@ -395,7 +396,7 @@ public partial class OrderController : BaseApiController
 
 
             //檢查樓層與郵遞區號
-            if (patchBody.EN_ShippingMethod == (int)ShippingMethod.EnumType.Delivery)
+            if (patchBody.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到府收送)
             {
                 // A delivery needs a zip code. Other shipping methods skip this check.
                 if (patchBody.Delivery.ZipCode == null || patchBody.Delivery.ZipCode.Length == 0)
@@ -484,7 +485,7 @@ public partial class OrderController : BaseApiController
                 {
                     deliveryObj.StoreId = patchBody.Delivery.StoreId;
                 }
-                else if (patchBody.EN_ShippingMethod == (int)ShippingMethod.EnumType.Delivery)
+                else if (patchBody.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到府收送)
                 {
                     // Every method except ship-to-store stores -1 as the store id.
                     deliveryObj.StoreId = -1; //同TransformTo.Delivery
@@ -501,14 +502,14 @@ public partial class OrderController : BaseApiController
                         deliveryObj.EN_Elevator = patchBody.Delivery.EN_Elevator;
                         // Floor is stored only when the elevator answer is Yes, otherwise -1. The
                         // elevator and floor are written only for orders holding a bed.
-                        deliveryObj.Floor = patchBody.Delivery.EN_Elevator == (int)Delivery.ElevatorEnum.Yes ? patchBody.Delivery.Floor : -1;
+                        deliveryObj.Floor = patchBody.Delivery.EN_Elevator == (int)Core.Enums.OrderAddress.Elevator.有電梯 ? patchBody.Delivery.Floor : -1;
                     }
                 }
-                else if (patchBody.EN_ShippingMethod == (int)ShippingMethod.EnumType.StoreTakeBack)
+                else if (patchBody.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還)
                 {
                     deliveryObj.StoreId = -1;
                 }
-                else if (patchBody.EN_ShippingMethod == (int)ShippingMethod.EnumType.Pickup)
+                else if (patchBody.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.龜山工廠自取及歸還)
                 {
                     deliveryObj.StoreId = -1;
                 }
@@ -562,7 +563,7 @@ public partial class OrderController : BaseApiController
                 {
                     Su.Debug.AppendLog("===== " + item.ProductId + ", " + item.ProductCode + " x " + item.Qty);
 
-                    bool isRentedForStore = orderMainObj.EN_RentedFor == (int)RentedFor.EnumType.Store;
+                    bool isRentedForStore = orderMainObj.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.門市展示;
 
                     // 主項 diff 更新：拿 detail.Id 在既有 dict 找舊 row，相同產品就沿用同行（保 Id 不變）；
                     // 不存在才新建
@@ -592,8 +593,8 @@ public partial class OrderController : BaseApiController
                     // A new composite product on a store-display order is flattened. Its own row
                     // is never saved, and its related rows are held back to be merged after the
                     // loop.
-                    bool flattenForStoreDisplay = isAddNew && orderMainObj.EN_RentedFor == (int)RentedFor.EnumType.Store &&
-                        productObj?.EN_ProductType == (int)ProductType.EnumType.Compose;
+                    bool flattenForStoreDisplay = isAddNew && orderMainObj.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.門市展示 &&
+                        productObj?.EN_ProductType == (int)Core.Enums.Product.ProductType.組合;
 
                     orderDetailObj.ProductCode = item.ProductCode;
                     orderDetailObj.ProductName = item.ProductName;
@@ -616,19 +617,19 @@ public partial class OrderController : BaseApiController
                     orderDetailObj.DeliveryFloorFee = item.DeliveryFloorFee;
                     orderDetailObj.TakebackFloorFee = item.TakebackFloorFee;
                     // The line status depends on the acting user's store type, not on the order.
-                    orderDetailObj.EN_Status = userObj.Type == (int)Store.Type.Market ? 200 : 100;
+                    orderDetailObj.EN_Status = userObj.Type == (int)Core.Enums.User.Type.通路 ? 200 : 100;
                     orderDetailObj.EN_RenewStatus = 0;
                     orderDetailObj.EN_BuyType = item.EN_BuyType;
                     orderDetailObj.SeatWidthAttrId = item.SeatWidthAttrId;
 
                     //partner報單-成本看售價，預設「四捨五入」
-                    if (userObj.Type == (int)Store.Type.Partner)
+                    if (userObj.Type == (int)Core.Enums.User.Type.通路轉介)
                     {
                         // Worked example: UnitPrice 1260 gives Cost 126. UnitPrice 1265 gives
                         // 126.5, which rounds away from zero to 127.
                         orderDetailObj.Cost = (int)Math.Round(item.UnitPrice * 0.1, MidpointRounding.AwayFromZero);
                     }
-                    else if (userObj.Type == (int)Store.Type.Market && orderMainObj.EN_RentedFor == (int)RentedFor.EnumType.Tenant)
+                    else if (userObj.Type == (int)Core.Enums.User.Type.通路 && orderMainObj.EN_RentedFor == (int)Core.Enums.OrderMain.RentedFor.客人租用)
                     {
                         orderDetailObj.Cost = item.Cost;
                     }
@@ -651,25 +652,25 @@ public partial class OrderController : BaseApiController
                     //新增主項的關聯項（贈品、搭售、耗材、加購）
                     foreach (Core.Enums.OrderDetail.BuyType enBuyType in (Core.Enums.OrderDetail.BuyType[])Enum.GetValues(typeof(Core.Enums.OrderDetail.BuyType)))
                     {
-                        // BuyType.None is skipped. Every other buy type takes its own relation
+                        // The main rental type is skipped. Every other buy type takes its own relation
                         // list from the request line, and a type with no matching list passes
                         // null.
-                        if (enBuyType != Core.Enums.OrderDetail.BuyType.None)
+                        if (enBuyType != Core.Enums.OrderDetail.BuyType.租借_主產品)
                         {
                             List<Core.Models.ProductRelation.ListItem>? ltCartRelations = null;
-                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.Gifts)
+                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.贈送_耗材)
                             {
                                 ltCartRelations = item.ltRelationsGifts;
                             }
-                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.Bundles)
+                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.租借_組合品)
                             {
                                 ltCartRelations = item.ltRelationsBundles;
                             }
-                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.Supplies)
+                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.加租_配件耗材)
                             {
                                 ltCartRelations = item.ltRelationsSupplies;
                             }
-                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.Additions)
+                            if ((int)enBuyType == (int)Core.Enums.OrderDetail.BuyType.加購)
                             {
                                 ltCartRelations = item.ltRelationsAdditions;
                             }

@@ -1,20 +1,12 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Entities.Iot;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.OrderDetail;
+using static ZendeVio.Core.Enums.OrderDetail;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Infrastructure.Caches;
 using ZendeVio.Web.Models;
-using ZendeVio.Web.Models.CreateTransaction;
-using ZendeVio.Web.Models.Export;
-using ZendeVio.Web.Models.Order;
-using ZendeVio.Web.Models.OrderItem;
-using ZendeVio.Web.Models.PayBack;
-using ZendeVio.Web.Models.SmartOrder.OrdersItem;
-using ZendeVio.Web.Models.User;
-using ZendeVio.Web.Models.Order.Modal;
-using ZendeVio.Web.Helpers.Order.TransformTo;
+using static ZendeVio.Web.Models.Order;
+using static ZendeVio.Web.Models.User;
+using static ZendeVio.Web.Helpers.Order.TransformTo;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -24,6 +16,11 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
+using Sequence = ZendeVio.Core.Entities.Sequence;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -35,7 +32,7 @@ namespace ZendeVio.Web.WebApi
         /// <remarks>
         /// EN_RenewStatus = ("續租100"、"歸還200")
         /// </remarks>
-        [HttpPatch("v2/Renew", Name = "StoreRenewOrderV2")]
+        [HttpPatch(Name = "StoreRenewOrderV2")]
         public async Task<IActionResult> Renew([FromBody] Models.RenewOrder.Main patchBody)
         {
             var userObj = await CheckAndGetUser();
@@ -43,28 +40,28 @@ namespace ZendeVio.Web.WebApi
             {
                 // 主訂單
                 var mainObj = await _orderMainRepo.FirstOrDefaultAsync(r => r.DeleteDatetime == null && (
-                    (userObj.enType == User.Type.Member && r.UserId == userObj.Id) ||
-                    (userObj.enType == User.Type.Franchisee && r.UserId == userObj.Id) ||
-                    (userObj.enType == User.Type.Store && r.OwnerStoreId == userObj.StoreId)) &&
+                    (userObj.enType == Core.Enums.User.Type.直客 && r.UserId == userObj.Id) ||
+                    (userObj.enType == Core.Enums.User.Type.通路轉介 && r.UserId == userObj.Id) ||
+                    (userObj.enType == Core.Enums.User.Type.通路 && r.OwnerStoreId == userObj.StoreId)) &&
                     r.Id == patchBody.Id);
-                if (mainObj == null) { Velvevio.Debug.AppendLog("OrderMain == null, id: " + patchBody.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CaseNotFound); }
+                if (mainObj == null) { Velvevio.Debug.AppendLog("OrderMain == null, id: " + patchBody.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound); }
                 var ltAddress = await _orderService.GetOrderAddressList(mainObj.Id);
                 // 子訂單
                 var ltDetailAll = await _orderDetailRepo.Where(r =>
                     r.OrderId == patchBody.Id &&
                     r.DeleteDatetime == null)
                     .ToListAsync();
-                if (ltDetailAll == null) { Velvevio.Debug.AppendLog("OrderDetail == null, OrderId: " + patchBody.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CaseNotFound); }
+                if (ltDetailAll == null) { Velvevio.Debug.AppendLog("OrderDetail == null, OrderId: " + patchBody.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound); }
                 // check
                 var bodyOrderDetails = patchBody.Details;
                 if (bodyOrderDetails == null || bodyOrderDetails.Count == 0)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SubObjectNull);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
                 foreach (var item in bodyOrderDetails)
                 {
                     var detailObj = ltDetailAll.FirstOrDefault(o => o.Id == item.Id);
-                    if (detailObj == null) { Velvevio.Debug.AppendLog("detailObj == null, id: " + item.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CaseNotFound); }
+                    if (detailObj == null) { Velvevio.Debug.AppendLog("detailObj == null, id: " + item.Id); throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound); }
                 }
                 // 商品清單
                 var ltProductAll = await _productService.GetList(ltDetailAll.Select(x => x.ProductId).ToList(), userObj.StoreId, null);
@@ -74,21 +71,21 @@ namespace ZendeVio.Web.WebApi
                 {
                     if (ltProductAll == null || ltProductAll.Count == 0)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CaseNotFound);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                     }
                     foreach (var item in ltRenewDetails)
                     {
                         var productObj = ltProductAll.FirstOrDefault(o => o.Id == item.ProductId);
                         if (productObj == null)
                         {
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ProductNotFound);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                         }
-                        if (item.PeriodType == OrderDetail.PeriodType.Weekly)
+                        if (item.PeriodType == Core.Enums.OrderDetail.PeriodType.週租)
                         {
                             item.UnitPrice = productObj.WeeklyCharge;
                             item.Cost = productObj.WeeklyCost;
                         }
-                        else if (item.PeriodType == OrderDetail.PeriodType.Monthly)
+                        else if (item.PeriodType == Core.Enums.OrderDetail.PeriodType.月租)
                         {
                             item.UnitPrice = productObj.MonthlyCharge;
                             item.Cost = productObj.MonthlyCost;
@@ -100,13 +97,13 @@ namespace ZendeVio.Web.WebApi
                                 productObj = ltProductAll.FirstOrDefault(o => o.Id == obj.ProductId);
                                 if (productObj == null)
                                 {
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ProductNotFound);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                                 }
-                                if (item.PeriodType == OrderDetail.PeriodType.Weekly)
+                                if (item.PeriodType == Core.Enums.OrderDetail.PeriodType.週租)
                                 {
                                     obj.UnitPrice = productObj.WeeklyCharge;
                                 }
-                                else if (item.PeriodType == OrderDetail.PeriodType.Monthly)
+                                else if (item.PeriodType == Core.Enums.OrderDetail.PeriodType.月租)
                                 {
                                     obj.UnitPrice = productObj.MonthlyCharge;
                                 }
@@ -120,7 +117,7 @@ namespace ZendeVio.Web.WebApi
                 {
                     if (ltProductAll == null || ltProductAll.Count == 0)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CaseNotFound);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                     }
                     foreach (var item in ltReturnDetails)
                     {
@@ -130,13 +127,13 @@ namespace ZendeVio.Web.WebApi
                             if (detailObj.EndDate.Value.AddDays(3) < DateTime.Today)
                             {
                                 Velvevio.Debug.AppendLog("超出可退租期限(D+3)，只能續租, id: " + item.Id);
-                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.OverReturnDeadline);
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAllowReturn);
                             }
                         }
                         var productObj = ltProductAll.FirstOrDefault(o => o.Id == item.ProductId);
                         if (productObj == null)
                         {
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ProductNotFound);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                         }
                     }
                 }
@@ -154,7 +151,7 @@ namespace ZendeVio.Web.WebApi
                     OrderMain? _renewOrderMainObj = null;
                     if (ltRenewDetails != null && ltRenewDetails.Count > 0)
                     {
-                        var renewOrderNum = await _sequenceService.GetNum(Sequence.Type.RenewOrder, mainObj.OrderNum, -userObj.Id);
+                        var renewOrderNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.RenewOrder, mainObj.OrderNum, -userObj.Id);
                         Velvevio.Debug.AppendLog("orderNum: " + renewOrderNum);
 
                         _renewOrderMainObj = new OrderMain
@@ -167,7 +164,7 @@ namespace ZendeVio.Web.WebApi
                             EN_PayMethod = patchBody.EN_PayMethod,
                             EN_ShippingMethod = 9999,
                             EN_PaymentStatus = 100,
-                            EN_Status = userObj.enType == User.Type.Store ? 700 : 210,
+                            EN_Status = userObj.enType == Core.Enums.User.Type.通路 ? 700 : 210,
                             EN_Source = mainObj.EN_Source,
                             EN_InvoiceType = patchBody.Invoice.EN_InvoiceType,
                             InvoiceTaxNo = patchBody.Invoice.InvoiceTaxNo,
@@ -208,7 +205,7 @@ namespace ZendeVio.Web.WebApi
                             });
                         }
                         // 非門店才帶入發票地址
-                        if (userObj.enType != User.Type.Store)
+                        if (userObj.enType != Core.Enums.User.Type.通路)
                         {
                             _ltCreateOrderAddress.Add(new OrderAddress
                             {
@@ -234,7 +231,7 @@ namespace ZendeVio.Web.WebApi
                         // 一般品回收單
                         if (ltReturnDetails.Any(o => o.FreightTypeId != bedFreightTypeId))
                         {
-                            var recycleNum = await _sequenceService.GetNum(Sequence.Type.Recycle, -userObj.Id);
+                            var recycleNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Recycle, -userObj.Id);
                             _recycleMainReturnObj = new RecycleMain
                             {
                                 EN_Type = 100,
@@ -252,7 +249,7 @@ namespace ZendeVio.Web.WebApi
                         // 床的回收單
                         if (ltReturnDetails.Any(o => o.FreightTypeId == bedFreightTypeId))
                         {
-                            var recycleNum = await _sequenceService.GetNum(Sequence.Type.Recycle, -userObj.Id);
+                            var recycleNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Recycle, -userObj.Id);
                             _recycleMainRenewObj = new RecycleMain
                             {
                                 EN_Type = 100,
@@ -309,12 +306,12 @@ namespace ZendeVio.Web.WebApi
                                     SeatWidthAttrId = detailObj.SeatWidthAttrId,
                                 };
                                 // 同意續租的商品成本
-                                if (userObj.enType == User.Type.Franchisee || mainObj.EN_Source == 300)
+                                if (userObj.enType == Core.Enums.User.Type.通路轉介 || mainObj.EN_Source == 300)
                                 {
                                     // 加盟店: 成本為租金換算
                                     renewOrderDetailObj.Cost = (int)Math.Round(item.UnitPrice * 0.1, MidpointRounding.AwayFromZero);
                                 }
-                                else if (userObj.enType == User.Type.Store || mainObj.EN_Source == 200)
+                                else if (userObj.enType == Core.Enums.User.Type.通路 || mainObj.EN_Source == 200)
                                 {
                                     if (mainObj.EN_RentedFor == 100)
                                     {
@@ -337,9 +334,9 @@ namespace ZendeVio.Web.WebApi
                                     ltCreateOrderDetails = new List<OrderDetail>(),
                                     ltUpdateOrderDetails = new List<OrderDetail>()
                                 };
-                                transformToRenew.GetProductRelationOrderDetails(OrderDetail.BuyType.小配件組裝);
-                                transformToRenew.GetProductRelationOrderDetails(OrderDetail.BuyType.配件組裝);
-                                transformToRenew.GetProductRelationOrderDetails(OrderDetail.BuyType.耗材贈品);
+                                transformToRenew.GetProductRelationOrderDetails(Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                                transformToRenew.GetProductRelationOrderDetails(Core.Enums.OrderDetail.BuyType.租借_組合品);
+                                transformToRenew.GetProductRelationOrderDetails(Core.Enums.OrderDetail.BuyType.贈送_耗材);
                                 if(transformToRenew.ltCreateOrderDetails.Count > 0){
                                     await _orderDetailRepo.AddRangeAsync(transformToRenew.ltCreateOrderDetails, -userObj.Id);
                                 }
@@ -366,7 +363,7 @@ namespace ZendeVio.Web.WebApi
                                         {
                                             // _recycleMainRenewObj == null, 表示這個service 沒有床, 可以criticalError了
                                             Velvevio.Debug.AppendLog("品項為床，但無床的回收單!");
-                                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleMainVsBed);
+                                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_RecycleError);
                                         }
                                         else
                                         {
@@ -380,7 +377,7 @@ namespace ZendeVio.Web.WebApi
                                         {
                                             // _recycleMainReturnObj == null, 表示這個service 沒有一般品, 可以criticalError了
                                             Velvevio.Debug.AppendLog("品項為一般品，但無一般品的出貨單!");
-                                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleMainVsBed);
+                                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_RecycleError);
                                         }
                                         else
                                         {
@@ -408,9 +405,9 @@ namespace ZendeVio.Web.WebApi
                                         ltCreateRecycleDetails = new List<RecycleDetail>(),
                                         ltUpdateOrderDetails = new List<OrderDetail>()
                                     };
-                                    transformToRecycle.GetReturnRelationOrderDetails(OrderDetail.BuyType.小配件組裝);
-                                    transformToRecycle.GetReturnRelationOrderDetails(OrderDetail.BuyType.配件組裝);
-                                    transformToRecycle.GetReturnRelationOrderDetails(OrderDetail.BuyType.耗材贈品);
+                                    transformToRecycle.GetReturnRelationOrderDetails(Core.Enums.OrderDetail.BuyType.加租_配件耗材);
+                                    transformToRecycle.GetReturnRelationOrderDetails(Core.Enums.OrderDetail.BuyType.租借_組合品);
+                                    transformToRecycle.GetReturnRelationOrderDetails(Core.Enums.OrderDetail.BuyType.贈送_耗材);
                                     if(transformToRecycle.ltCreateRecycleDetails.Count > 0){
                                         await _recycleDetailRepo.AddRangeAsync(transformToRecycle.ltCreateRecycleDetails, -userObj.Id);
                                     }
@@ -487,7 +484,7 @@ namespace ZendeVio.Web.WebApi
                 {
                     id = ex.Message;
                     Velvevio.Debug.AppendLog(ex.ToString());
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.FailedInInsertIntoMethod); // 455;
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CreateFailure); // 455;
                 }
                 return Ok();
             }

@@ -3,9 +3,10 @@ using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Web.Models.ProductCategory.Output;
+using static ZendeVio.Web.Models.ProductCategory.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -74,7 +75,7 @@ namespace ZendeVio.Web.WebApi
             if (entity == null)
             {
                 // return not found
-                throw new CustomException<ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.DataNotFound);
+                throw new CustomException<ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // return response

@@ -3,21 +3,18 @@ using System.Text.Json;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Interfaces.SingPass;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Web.Models.ProductMain.Output;
+using static ZendeVio.Web.Models.ProductMain.Output;
 using System.Security.Cryptography;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Helpers.ProductHelper;
-using ZendeVio.Web.Libraries;
-using ZendeVio.Core.Helpers.Extention;
+using static ZendeVio.Core.Helpers.ProductHelper;
 using static ZendeVio.Core.Enums.ProductRelation;
 using static ZendeVio.Core.Enums.ProductAttributes;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Web.Models.Stock.Output;
+using static ZendeVio.Core.Models.ProductAttributes;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -79,7 +76,7 @@ namespace ZendeVio.Web.WebApi
             var user = await CheckAndGetUser();
             // -1 selects the main store. Only Trustee users get their own store.
             long storeId = -1;
-            if(user != null && user.enType == ZendeVio.Core.Enums.User.Type.Trustee)
+            if(user != null && user.enType == ZendeVio.Core.Enums.User.Type.通路)
             {
                 storeId = user.StoreId;
             }
@@ -96,7 +93,7 @@ namespace ZendeVio.Web.WebApi
                 .Where(r => r.DeleteDatetime == null &&
                 categories.Contains(r.CategoryId) &&
                 (periodType == -1 ||
-                    (periodType > 0 && (periodType == (int)ZendeVio.Core.Enums.Purchase.Period.Weekly && r.WeeklyCharge > 0 || periodType == (int)ZendeVio.Core.Enums.Purchase.Period.Monthly && r.MonthlyCharge > 0))
+                    (periodType > 0 && (periodType == (int)ZendeVio.Core.Enums.OrderDetail.PeriodType.週租 && r.WeeklyCharge > 0 || periodType == (int)ZendeVio.Core.Enums.OrderDetail.PeriodType.月租 && r.MonthlyCharge > 0))
             ) &&
                 (keyword == null || (r.ProductCode.ToLower().Contains(keyword.ToLower()) || r.Name.ToLower().Contains(keyword.ToLower()) ||
                     r.Brief.ToLower().Contains(keyword.ToLower()) || r.Content.ToLower().Contains(keyword.ToLower()))) && r.Status == 1)
@@ -121,7 +118,7 @@ namespace ZendeVio.Web.WebApi
             }
 
             // get all stocks
-            var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.Available, storeId);
+            var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.可租用, storeId);
 
             // get all reserved order details
             var ltReservedDetailAll = await _orderService.GetReservedOrderDetails(productMainIds);
@@ -163,13 +160,13 @@ namespace ZendeVio.Web.WebApi
             // DataNotFound.
             if(user != null)
             {
-                var storeId = user.enType == ZendeVio.Core.Enums.User.Type.Trustee ? user.StoreId : -1;
+                var storeId = user.enType == ZendeVio.Core.Enums.User.Type.通路 ? user.StoreId : -1;
                 Velvevio.Debug.AppendLog("storeId: " + storeId.ToString());
 
                 var productObj = await _productService.GetOne(id, storeId);
                 if (productObj == null)
                 {
-                    throw new CustomException<ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.DataNotFound);
+                    throw new CustomException<ApiStatus>(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
                 }
 
                 // return response
@@ -195,7 +192,7 @@ namespace ZendeVio.Web.WebApi
                     }
 
                     // get all stocks
-                    var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.Available, storeId);
+                    var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.可租用, storeId);
                     // Store stock is read for the chosen store, alongside the available stock for
                     // the product and its relations.
                     var ltStoreStockAll = await _stockService.GetStoreStocks(storeId);
@@ -205,7 +202,7 @@ namespace ZendeVio.Web.WebApi
 
                     // get some cate info in cache in advance
                     var wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
-                    var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.SeatWidth);
+                    var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.座寬);
 
                     // calculate available qty and the list of relational products
                     var stockUtil = new StockUtil.Item
@@ -222,10 +219,10 @@ namespace ZendeVio.Web.WebApi
                     };
                     dto.AvailableQty = stockUtil.AvailableQty; 
                     dto.StoreStockQty = stockUtil.StoreStockQty; 
-                    dto.ltGifts = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.Gift);
-                    dto.ltSupplies = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.Supplies);
-                    dto.ltAdditions = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.Additions);
-                    dto.ltBundles = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.Package);
+                    dto.ltGifts = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.贈品);
+                    dto.ltSupplies = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.耗材);
+                    dto.ltAdditions = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.加購);
+                    dto.ltBundles = stockUtil.GetltRelationItems(ZendeVio.Core.Enums.ProductRelation.RelationType.組合品);
                     dto.ltSeatWidthAttrs = stockUtil.GetltSeatWidthAttrs();
                     // When any seat width has stock, the product quantity becomes the smallest
                     // positive seat-width quantity. For example, widths with 3, 0 and 5 give 3.

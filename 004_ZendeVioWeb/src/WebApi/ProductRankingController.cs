@@ -1,8 +1,9 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.ProductRelation;
-using ZendeVio.Web.Models.ProductMain.Output;
+using static ZendeVio.Core.Models.ProductRelation;
+using static ZendeVio.Web.Models.ProductMain.Output;
+using ListItem = ZendeVio.Web.Models.ProductMain.Output.ListItem;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System;
@@ -81,7 +82,7 @@ namespace ZendeVio.Web.WebApi
 
             var ltEntity = await _productMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null
                  && ltRankingAll.Select(r => r.MainId).Contains(r.Id)
-                 && r.Status == (int)Core.Enums.StoreProduct.Status.Shelve
+                 && r.Status == (int)Core.Enums.Product.Status.上架
                 ).OrderBy(r => r.Sort).ThenByDescending(r => r.Id).ToListAsync();
 
             //撈取出庫存儲存格
@@ -94,7 +95,7 @@ namespace ZendeVio.Web.WebApi
             {
                 ltMainId.AddRange(ltProductRelation.Select(o => o.ProductId).ToList());
             }
-            var ltStock = await _stockService.GetStocks(ltMainId, Core.Enums.Stock.Status.Available, currentStoreId);
+            var ltStock = await _stockService.GetStocks(ltMainId, Core.Enums.Stock.Status.可租用, currentStoreId);
 
             //撈取出預留的訂單明細
             var ltReservedDetail = await _orderService.GetReservedOrderDetails(ltMainId);

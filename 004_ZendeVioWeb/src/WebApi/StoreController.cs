@@ -1,14 +1,13 @@
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.Market.Output;
-using ZendeVio.Core.Models.Stock;
-using ZendeVio.Core.Models.Stock.Input;
-using ZendeVio.Core.Models.Store.Input;
-using ZendeVio.Core.Models.Store.Output;
-using ZendeVio.Infrastructure.Common;
+using static ZendeVio.Core.Models.Market.Output;
+using static ZendeVio.Core.Models.Stock;
+using static ZendeVio.Core.Models.Stock.Input;
+using static ZendeVio.Core.Models.Store.Input;
+using static ZendeVio.Core.Models.Store.Output;
 using ZendeVio.Web.Filters;
-using ZendeVio.Web.Models.Store.Output;
+using static ZendeVio.Web.Models.Store.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
@@ -24,6 +23,9 @@ using System.Security.Claims;
 using System.Text.Json.Nodes;
 using System.Threading.Tasks;
 using static System.Net.Mime.MediaTypeNames;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderDetailStock = ZendeVio.Core.Entities.OrderDetailStock;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Web.WebApi
 {
@@ -207,7 +209,7 @@ namespace ZendeVio.Web.WebApi
                 //有商品的場合，同時租用組合商品中的配件，用"()"標識
                 var dcAttachedByMainStockId = await _stockService.GetStoreStockAttachedMap(ltStoreStockAll);
                 // This call may return null; the bundle branch checks for that before using it.
-                var relations = await _productService.GetProductRelations(prodMainList.Select(o=>o.Id).ToList(), ZendeVio.Core.Enums.ProductRelation.RelationType.Combination);
+                var relations = await _productService.GetProductRelations(prodMainList.Select(o=>o.Id).ToList(), ZendeVio.Core.Enums.ProductRelation.RelationType.組合品);
 
                 //庫存商品列表,將組合商品及單一商品合併。
                 List<StockItem> ltStockItem = new List<StockItem>();
@@ -218,7 +220,7 @@ namespace ZendeVio.Web.WebApi
                     List<ListItem> ltStock = new List<ListItem>();
                     List<StockItem> ltSetStocks = new List<StockItem>();
                     //商品類型(100:單一商品，200:組合商品)
-                    if (prodObj.EN_ProductType == (byte)EN_ProductType.Single)
+                    if (prodObj.EN_ProductType == (byte)Core.Enums.Product.ProductType.單品)
                     {
                         //單一商品
                         ltStock = ltStoreStockAll.Where(o => o.ProductId == prodObj.Id

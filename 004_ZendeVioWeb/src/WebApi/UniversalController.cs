@@ -5,9 +5,10 @@ using ZendeVio.Core.Models;
 using ZendeVio.Core.Enums;
 using RentOrderEnum = ZendeVio.Core.Enums.OrderMain;
 using OrderEnum = ZendeVio.Core.Enums.OrderDetail;
-using OfferEnum = ZendeVio.Core.Enums.Offer;
 using Microsoft.Extensions.Configuration;
 using ZendeVio.Core.Helpers;
+using FreightArea = ZendeVio.Core.Models.FreightArea;
+using FreightType = ZendeVio.Core.Models.FreightType;
 
 namespace ZendeVio.Web.WebApi
 {
