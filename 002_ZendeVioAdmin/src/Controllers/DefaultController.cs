@@ -41,7 +41,7 @@ namespace ZendeVio.Admin.Controllers
         /// </summary>
         [Route("login")]
         [HttpGet]
-        [AdminAuthorizeFilter(Auth.Code.allow)]
+        [AdminAuthorizeFilter(Auth.Code.NotLogin)]
         public IActionResult Login()
         {
             Init("", "login.html");
@@ -69,7 +69,7 @@ namespace ZendeVio.Admin.Controllers
             }
 
             // A missing template is only logged; the response is still the empty ContentResult.
-            var path = Velvevio.Template.TemplateRoot + @"\" + file + ".html";
+            var path = Velvevio.Template.ToLocalPath(Velvevio.Template.TemplateRoot + @"\" + file + ".html");
             if (!System.IO.File.Exists(path))
             {
                 Velvevio.Debug.AppendLog("## Admin ## A.Not Exists: " + Velvevio.Template.TemplateRoot + @"\" + file + ".html", true);
@@ -99,7 +99,7 @@ namespace ZendeVio.Admin.Controllers
                 return chkFile;
             }
 
-            var path = $@"{Velvevio.Template.TemplateRoot}\{dir}\{file}.html";
+            var path = Velvevio.Template.ToLocalPath($@"{Velvevio.Template.TemplateRoot}\{dir}\{file}.html");
             if (!System.IO.File.Exists(path))
             {
                 Velvevio.Debug.AppendLog($@"## Admin ## B.Not Exists: " + $@"{Velvevio.Template.TemplateRoot}\{dir}\{file}.html", true);
@@ -142,7 +142,7 @@ namespace ZendeVio.Admin.Controllers
                 return chkFile;
             }
 
-            var path = $@"{Velvevio.Template.TemplateRoot}\{dir}\{file}\{parameter}.html";
+            var path = Velvevio.Template.ToLocalPath($@"{Velvevio.Template.TemplateRoot}\{dir}\{file}\{parameter}.html");
             if (!System.IO.File.Exists(path))
             {
                 // Unlike the shorter routes, a missing template here returns null without logging.
@@ -187,6 +187,8 @@ namespace ZendeVio.Admin.Controllers
             //判斷檔案
             if (file.Contains('.'))
             {
+                // The callers join folders with '\'; this machine's separator is used instead.
+                path = Velvevio.Template.ToLocalPath(path);
                 var filePath = Velvevio.Template.AdminAssetsFileRoot + path + file;
                 var fileExt = Path.GetExtension(file).ToLower();
 
@@ -218,7 +220,7 @@ namespace ZendeVio.Admin.Controllers
                 bool allowThisExt = AllowFileExts.Any(x => x == fileExt);
                 if (!allowThisExt)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum._404);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
 
                 var mimeType = "";

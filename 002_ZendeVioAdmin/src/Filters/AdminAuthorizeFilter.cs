@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
@@ -50,7 +50,7 @@ namespace ZendeVio.Admin.Filters
             [你是誰][非登入自動放行(你是誰也不重要)]
              */
             if (_roles != null &&
-                _roles.Contains(Code.AutoIn))
+                _roles.Contains(Code.NotLogin))
             {
                 return;
             }
@@ -61,6 +61,12 @@ namespace ZendeVio.Admin.Filters
              */
             if (!(authContext.HttpContext.User.Identity?.IsAuthenticated ?? false))
             {
+                // API calls get a bare 401, as the cookie events in AuthService give them.
+                if (authContext.HttpContext.Request.Path.StartsWithSegments("/api"))
+                {
+                    authContext.Result = new UnauthorizedResult();
+                    return;
+                }
                 // Sends the user back to Login with the full requested URL encoded in ref, so the
                 // user returns there after signing in.
                 authContext.Result = new RedirectResult(authContext.HttpContext.Request.Scheme + "://" + authContext.HttpContext.Request.Host.ToString() + "/Login?ref=" + authContext.HttpContext.Request.GetEncodedUrl());
@@ -82,7 +88,7 @@ namespace ZendeVio.Admin.Filters
             [你是誰][有登入(你是誰也不重要)]自動放行[非登入自動放行(你是誰也不重要)](含系統管理員放行)
              */
             if (_roles != null &&
-                _roles.Contains(Code.AutoInAny))
+                _roles.Contains(Code.Login))
             {
                 return;
             }
@@ -90,7 +96,7 @@ namespace ZendeVio.Admin.Filters
             /*
              [你是誰][系統管理員(你是誰也不重要)]自動放行
              */
-            if (authContext.HttpContext.User.IsInRole(Code.Admin.ToString()))
+            if (authContext.HttpContext.User.IsInRole(Code.系統管理員.ToString()))
             {
                 return;
             }

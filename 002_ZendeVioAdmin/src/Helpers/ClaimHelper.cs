@@ -23,7 +23,7 @@ namespace ZendeVio.Admin.Helpers
 
                 // A missing claim or a value that does not parse gives 0, so callers have to treat
                 // 0 as no user.
-                if (long.TryParse(claim?.GetValue("Value").ToString(), out long id))
+                if (long.TryParse(claim?.Value, out long id))
                 {
                     return id;
                 }

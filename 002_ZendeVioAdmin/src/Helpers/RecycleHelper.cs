@@ -1,5 +1,5 @@
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Enums.Stock;
 
 namespace ZendeVio.Admin.Helpers
 {
@@ -33,13 +33,13 @@ namespace ZendeVio.Admin.Helpers
             // OriginalId is matched only when it is above 0, so lines with no original don't pick
             // up unrelated logs.
             var relatedLogs = ltStockLogAll.Where(l =>
-                l.Status == (int)StockLogStatus.ReturnToPending &&
+                l.Status == (int)Core.Enums.Stock.Status.已回收 &&
                 l.OrderDetailId.HasValue &&
                 (l.OrderDetailId.Value == orderDetail.Id ||
                  (orderDetail.OriginalId > 0 && l.OrderDetailId.Value == orderDetail.OriginalId))
             ).ToList();
 
-            // True only when every unit has at least one ReturnToPending log for this line or its
+            // True only when every unit has at least one 已回收 (returned, waiting for cleaning) log for this line or its
             // original.
             return ltStockIds.All(sid =>
                 relatedLogs.Any(l => l.StockId == sid)
@@ -94,9 +94,9 @@ namespace ZendeVio.Admin.Helpers
                 .Select(g => new { status = g.Key, count = g.Count() })
                 .ToList();
 
-            // True only when all sub-lines share the single status Cancelled.
+            // True only when all sub-lines share the single status 訂單中止.
             if (ltSubOrderDetail_StatusCount.Count == 1 &&
-                ltSubOrderDetail_StatusCount[0].status == (int)Core.Enums.OrderDetail.Status.Cancelled)
+                ltSubOrderDetail_StatusCount[0].status == (int)Core.Enums.OrderDetail.Status.訂單中止)
             {
                 return true;
             }

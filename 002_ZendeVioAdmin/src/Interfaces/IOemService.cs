@@ -1,5 +1,5 @@
-using ZendeVio.Admin.Models.Oem;
-using ZendeVio.Admin.Models.Oem.Report.OemBill;
+using static ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Oem.Report.OemBill;
 using ZendeVio.Core.Entities;
 
 namespace ZendeVio.Admin.Interfaces
@@ -10,7 +10,7 @@ namespace ZendeVio.Admin.Interfaces
         /// A null status leaves the status filter out.
         /// </summary>
         Task<List<OemProductMain>> GetProductList(List<long> productMainIds, Core.Enums.Product.Status? status = null);
-        Task<List<Core.Entities.ProductAttributes>> GetProductAttributes(Core.Enums.ProductAttributes.Type? enType);
+        Task<List<Core.Entities.ProductAttributes>> GetProductAttributes(Core.Enums.ProductAttributes.Type? enType = null);
         /// <summary>
         /// An optional stock list can be passed in; the shown interface does not say what a null
         /// list does.
@@ -41,5 +41,10 @@ namespace ZendeVio.Admin.Interfaces
         Models.Oem.Report.InvoiceObj GetShipmentBillInvoiceObj(List<ResultItem> entities, Market market);
         Models.Oem.Report.InvoiceObj GetCleanBillInvoiceObj(List<ResultItem> entities, Market market);
         Models.Oem.Report.InvoiceObj GetRepairBillInvoiceObj(List<RepairItem> entities, Market market);
+        /// <summary>
+        /// Soft-deletes a recycle that is still waiting to be collected; the result's Value is a
+        /// JSON object carrying HttpStatusCode, Code and Message.
+        /// </summary>
+        Task<Microsoft.AspNetCore.Mvc.JsonResult> DeleteRecycle(long id, long modifierId);
     }
 }

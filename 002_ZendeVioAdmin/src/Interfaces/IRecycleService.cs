@@ -1,4 +1,4 @@
-using ZendeVio.Admin.Models.Recycle.Service;
+using static ZendeVio.Admin.Models.Recycle.Service;
 
 namespace ZendeVio.Admin.Interfaces
 {

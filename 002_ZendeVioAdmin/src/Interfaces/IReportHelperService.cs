@@ -1,4 +1,4 @@
-using ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Export;
 using ZendeVio.Core.Entities;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;

@@ -1,11 +1,11 @@
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.Maintenance;
-using ZendeVio.Admin.Models.Report.Operating;
-using ZendeVio.Admin.Models.Report.Rental;
-using ZendeVio.Admin.Models.Report.SaleOrder;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.ReportService.RentToSale;
-using ZendeVio.Admin.Models.ReportService.RepairHistory;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.Maintenance;
+using static ZendeVio.Admin.Models.Report.Operating;
+using static ZendeVio.Admin.Models.Report.Rental;
+using static ZendeVio.Admin.Models.Report.SaleOrder;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.ReportService.RentToSale;
+using static ZendeVio.Admin.Models.ReportService.RepairHistory;
 using ZendeVio.Core.Entities;
 using NPOI.XSSF.UserModel;
 using ResultItem = ZendeVio.Admin.Models.ReportService.RentToSale.ResultItem;
@@ -76,7 +76,7 @@ namespace ZendeVio.Admin.Interfaces
         /// <summary>
         /// Dates bound the exported period and are passed separately from the query.
         /// </summary>
-        object ExportMaintenance(Admin.Models.Report.Maintenance.ResultItem resObj, DateTime startDate,
+        MemoryStream ExportMaintenance(Admin.Models.Report.Maintenance.ResultItem resObj, DateTime startDate,
             DateTime endDate);
 
         IOrderedQueryable<ResultItem> RentToSaleQuery(Admin.Models.ReportService.RentToSale.Query postBody);

@@ -1,4 +1,4 @@
-using ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store;
 using ZendeVio.Core.Entities;
 using NPOI.XSSF.UserModel;
 using Query = ZendeVio.Admin.Models.Report.Store.Query;

@@ -1,7 +1,5 @@
-using ZendeVio.Admin.Models.Market;
-using ZendeVio.Core.Enums.Order;
+using static ZendeVio.Core.Enums.Order;
 using ZendeVio.Core.Models;
-using static ZendeVio.Admin.Models.Order;
 
 namespace ZendeVio.Admin.Models
 {

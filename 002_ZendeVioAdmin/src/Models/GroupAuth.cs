@@ -1,5 +1,4 @@
 using ZendeVio.Core.Models;
-using static ZendeVio.Admin.Models.Order;
 
 namespace ZendeVio.Admin.Models
 {

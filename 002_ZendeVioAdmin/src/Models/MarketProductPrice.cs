@@ -1,5 +1,4 @@
-using ZendeVio.Core.Enums.Product;
-using static ZendeVio.Admin.Models.Order;
+using static ZendeVio.Core.Enums.Product;
 
 namespace ZendeVio.Admin.Models
 {

@@ -1,6 +1,5 @@
-using ZendeVio.Core.Enums.Order;
+using static ZendeVio.Core.Enums.Order;
 using ZendeVio.Core.Models;
-using static ZendeVio.Admin.Models.Order;
 
 namespace ZendeVio.Admin.Models
 {

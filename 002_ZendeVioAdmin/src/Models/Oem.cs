@@ -431,7 +431,7 @@ namespace ZendeVio.Admin.Models
 				public long StockId { get; set; }
 				public string PropertyNo { get; set; }
 				public short EN_StockStatus { get; set; }
-				public string StockStatusString { get => Helpers.EnumHelper<Stock.Status>.GetDisplayValue((Stock.Status)EN_StockStatus); }
+				public string StockStatusString { get => Helpers.EnumHelper<Enums.Stock.Status>.GetDisplayValue((Enums.Stock.Status)EN_StockStatus); }
 				public int? EN_LastEventType { get; set; }
 				/// <summary>
 				/// Returns an empty string when there is no last event. Otherwise the raw value is
@@ -572,7 +572,7 @@ namespace ZendeVio.Admin.Models
 					/// An undefined EN_RepairingStatus parses without error and shows as its
 					/// number.
 					/// </summary>
-					public string RepairingStatusString { get => ((Stock.RepairingStatus)Enum.Parse(typeof(Stock.RepairingStatus), EN_RepairingStatus.ToString())).ToString(); }
+					public string RepairingStatusString { get => ((Enums.Stock.RepairingStatus)Enum.Parse(typeof(Enums.Stock.RepairingStatus), EN_RepairingStatus.ToString())).ToString(); }
 					public int Cost { get; set; }
 					
 					/// <summary>
@@ -610,7 +610,7 @@ namespace ZendeVio.Admin.Models
 					/// <summary>
 					/// for CollectionItem's fields
 					/// </summary>
-					public string StockStatusString { get => Helpers.EnumHelper<Stock.Status>.GetDisplayValue((Stock.Status)EN_StockStatus); }
+					public string StockStatusString { get => Helpers.EnumHelper<Enums.Stock.Status>.GetDisplayValue((Enums.Stock.Status)EN_StockStatus); }
 					/// <summary>
 					/// for CollectionItem's fields
 					/// </summary>
@@ -677,19 +677,19 @@ namespace ZendeVio.Admin.Models
 
 						switch (ChargeType)
 						{
-							case Enums.Oem.ChargeType.其他:
+							case Enums.Oem.ChargeType.清消:
 								r = ChargeName.ToString();
 								break;
 
-							case Enums.Oem.ChargeType.送貨到府運費:
+							case Enums.Oem.ChargeType.出貨:
 								r = "送貨到府運費(" + ProductCode + ")";
 								break;
 
-							case Enums.Oem.ChargeType.到府收貨運費:
+							case Enums.Oem.ChargeType.收回:
 								r = "到府收貨運費(" + ProductCode + ")";
 								break;
 
-							case Enums.Oem.ChargeType.租借:
+							case Enums.Oem.ChargeType.維修:
 								// Builds the label from the enum member's name, so renaming that
 								// member changes the text printed on the invoice.
 								r = "輔具" + ChargeTypeString + "費";

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.Product;
-using ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.Product;
+using static ZendeVio.Core.Models.ProductAttributes;
 
 namespace ZendeVio.Admin.Models
 {

@@ -70,7 +70,7 @@ namespace ZendeVio.Admin.Models
                 /// </summary>
                 public string StatusString
                 {
-                    get { return EnumHelper<Stock.Status>.GetDisplayValue((Stock.Status)Status); }
+                    get { return EnumHelper<Core.Enums.Stock.Status>.GetDisplayValue((Core.Enums.Stock.Status)Status); }
                 }
                 public DateTime CreateDatetime { get; set; } = default!;
                 public DateTime? ModifyDatetime { get; set; } = default!;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.ProductAttributes;
 
 namespace ZendeVio.Admin.Models
 {

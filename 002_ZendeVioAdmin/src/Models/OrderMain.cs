@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.OrderMain;
+using static ZendeVio.Core.Enums.OrderMain;
 using ZendeVio.Core.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 

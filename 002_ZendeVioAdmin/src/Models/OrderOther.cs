@@ -1,9 +1,9 @@
-using ZendeVio.Core.Enums.OrderOther;
+using static ZendeVio.Core.Enums.OrderOther;
 using ZendeVio.Core.Models;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.ComponentModel;
-using ZendeVio.Core.Enums.Report;
-using ZendeVio.Core.Enums.OrderMain;
+using static ZendeVio.Core.Enums.Report;
+using static ZendeVio.Core.Enums.OrderMain;
 
 namespace ZendeVio.Admin.Models
 {

@@ -1,5 +1,5 @@
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.OrderDetail;
+using static ZendeVio.Core.Models.OrderDetail;
 using type = ZendeVio.Core.Enums.Packing.Type;
 using status = ZendeVio.Core.Enums.Packing.Status;
 using orderType = ZendeVio.Core.Enums.OrderMain.Type;
@@ -343,8 +343,8 @@ namespace ZendeVio.Admin.Models
                 public List<Core.Entities.OrderOther> OrderOthers { get; set; }
 
                 /// <summary>
-                /// Only Morning shipments sum freight from their order details and only
-                /// OemMarketing shipments use OemFreightage; every other packing type reports zero
+                /// Only rental (租賃) shipments sum freight from their order details and only
+                /// OEM (代工) shipments use OemFreightage; every other packing type reports zero
                 /// freight.
                 /// </summary>
                 public decimal Freightage
@@ -353,12 +353,12 @@ namespace ZendeVio.Admin.Models
                     {
                         decimal Total = 0;
 
-                        if (EN_PackingType == (int)type.Morning)
+                        if (EN_PackingType == (int)type.租賃)
                         {
                             if (OrderDetails != null)
                                 Total += OrderDetails.Sum(o => o.Freightage);
                         }
-                        else if (EN_PackingType == (int)type.OemMarketing)
+                        else if (EN_PackingType == (int)type.代工)
                         {
                             //加入產品銷售項目運費成本加總
                             Total = OemFreightage;

@@ -1,6 +1,6 @@
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.Product;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Product;
 using System.Transactions;
 using type = ZendeVio.Core.Enums.Packing.Type;
 using status = ZendeVio.Core.Enums.Packing.Status;

@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Product;
 using ZendeVio.Core.Models;
 
 namespace ZendeVio.Admin.Models;

@@ -1,5 +1,5 @@
 using ZendeVio.Admin.Models;
-using ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Product;
 
 namespace ZendeVio.Admin.Models;
 

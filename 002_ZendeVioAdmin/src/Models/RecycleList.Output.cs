@@ -1,8 +1,8 @@
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.OrderMain;
-using ZendeVio.Core.Enums.Recycle;
-using ZendeVio.Core.Enums.Stock;
-using ZendeVio.Core.Models.OrderDetail;
+using static ZendeVio.Core.Enums.OrderMain;
+using static ZendeVio.Core.Enums.Recycle;
+using static ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Models.OrderDetail;
 
 namespace ZendeVio.Admin.Models;
 
@@ -362,6 +362,11 @@ public partial class Recycle
         {
             public long StockId { get; set; }
             public string PropertyNo { get; set; }
+            /// <summary>
+            /// The order and order line the unit is currently assigned to, if any.
+            /// </summary>
+            public long? OrderMainId { get; set; }
+            public long? OrderDetailId { get; set; }
             public short EN_Status { get; set; }
             /// <summary>
             /// Read-only display text for EN_Status using the stock status enum.

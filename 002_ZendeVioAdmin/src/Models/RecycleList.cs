@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.Recycle;
+using static ZendeVio.Core.Enums.Recycle;
 
 namespace ZendeVio.Admin.Models;
 

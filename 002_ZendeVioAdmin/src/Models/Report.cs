@@ -5,16 +5,15 @@ namespace ZendeVio.Admin.Models
     using ZendeVio.Core.Enums;
     using ZendeVio.Core.Helpers;
     using ZendeVio.Core.Models;
-    using ZendeVio.Core.Models.OrderDetail;
-    using ZendeVio.Core.Models.Stock;
-    using ZendeVio.Core.Types;
+    using static ZendeVio.Core.Models.OrderDetail;
+    using static ZendeVio.Core.Models.Stock;
     using System;
     using System.Collections.Generic;
     using System.ComponentModel.DataAnnotations;
     using System.Linq;
-    using OrderMain = ZendeVio.Core.Enums.OrderMain;
-    using OrderDetail = ZendeVio.Core.Enums.OrderDetail;
-    using OrderOther = ZendeVio.Core.Enums.OrderOther;
+    using EnOrderMain = ZendeVio.Core.Enums.OrderMain;
+    using EnOrderDetail = ZendeVio.Core.Enums.OrderDetail;
+    using EnOrderOther = ZendeVio.Core.Enums.OrderOther;
 
     /// <summary>
     /// 報表
@@ -188,7 +187,7 @@ namespace ZendeVio.Admin.Models
                             // For a number with no named member it returns an unnamed value whose
                             // ToString is the number itself, so no exception is thrown for unknown
                             // codes.
-                            OrderMain.Type type = (OrderMain.Type)Enum.Parse(typeof(OrderMain.Type), EN_Type.ToString());
+                            EnOrderMain.Type type = (EnOrderMain.Type)Enum.Parse(typeof(EnOrderMain.Type), EN_Type.ToString());
                             return type.ToString();
                         }
                     }
@@ -197,9 +196,9 @@ namespace ZendeVio.Admin.Models
                     public string Email { get; set; }
                     public int EN_RentedFor { get; set; }
 
-                    public OrderMain.RentedFor RentedFor
+                    public EnOrderMain.RentedFor RentedFor
                     {
-                        get { return (OrderMain.RentedFor)Enum.Parse(typeof(OrderMain.RentedFor), EN_RentedFor.ToString()); }
+                        get { return (EnOrderMain.RentedFor)Enum.Parse(typeof(EnOrderMain.RentedFor), EN_RentedFor.ToString()); }
                     }
 
                     public string RentedForString
@@ -213,7 +212,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.PayMethod type = (OrderMain.PayMethod)Enum.Parse(typeof(OrderMain.PayMethod), EN_PayMethod.ToString());
+                            EnOrderMain.PayMethod type = (EnOrderMain.PayMethod)Enum.Parse(typeof(EnOrderMain.PayMethod), EN_PayMethod.ToString());
                             return type.ToString();
                         }
                     }
@@ -223,7 +222,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.ShippingMethod type = (OrderMain.ShippingMethod)Enum.Parse(typeof(OrderMain.ShippingMethod), EN_ShippingMethod.ToString());
+                            EnOrderMain.ShippingMethod type = (EnOrderMain.ShippingMethod)Enum.Parse(typeof(EnOrderMain.ShippingMethod), EN_ShippingMethod.ToString());
                             return type.ToString();
                         }
                     }
@@ -240,9 +239,9 @@ namespace ZendeVio.Admin.Models
                     public string OwnerStoreName { get; set; }
                     public int EN_BillType { get; set; }
 
-                    public OrderMain.BillType BillType
+                    public EnOrderMain.BillType BillType
                     {
-                        get { return (OrderMain.BillType)Enum.Parse(typeof(OrderMain.BillType), EN_BillType.ToString()); }
+                        get { return (EnOrderMain.BillType)Enum.Parse(typeof(EnOrderMain.BillType), EN_BillType.ToString()); }
                     }
 
                     public string BillTypeString
@@ -251,9 +250,9 @@ namespace ZendeVio.Admin.Models
                     }
                     public int EN_InvoiceType { get; set; }
 
-                    public OrderMain.InvoiceType InvoiceType
+                    public EnOrderMain.InvoiceType InvoiceType
                     {
-                        get { return (OrderMain.InvoiceType)Enum.Parse(typeof(OrderMain.InvoiceType), EN_InvoiceType.ToString()); }
+                        get { return (EnOrderMain.InvoiceType)Enum.Parse(typeof(EnOrderMain.InvoiceType), EN_InvoiceType.ToString()); }
                     }
 
                     public string InvoiceTypeString
@@ -272,15 +271,15 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.PaymentStatus type = (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), EN_PaymentStatus.ToString());
+                            EnOrderMain.PaymentStatus type = (EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), EN_PaymentStatus.ToString());
                             return type.ToString();
                         }
                     }
                     public int EN_Source { get; set; }
 
-                    public OrderMain.Source Source
+                    public EnOrderMain.Source Source
                     {
-                        get { return (OrderMain.Source)Enum.Parse(typeof(OrderMain.Source), EN_Source.ToString()); }
+                        get { return (EnOrderMain.Source)Enum.Parse(typeof(EnOrderMain.Source), EN_Source.ToString()); }
                     }
 
                     public string SourceString
@@ -294,16 +293,16 @@ namespace ZendeVio.Admin.Models
                     public DateTime CreateDatetime { get; set; }
                     public int EN_BuyType { get; set; }
 
-                    public OrderDetail.BuyType BuyType
+                    public EnOrderDetail.BuyType BuyType
                     {
-                        get { return (OrderDetail.BuyType)Enum.Parse(typeof(OrderDetail.BuyType), EN_BuyType.ToString()); }
+                        get { return (EnOrderDetail.BuyType)Enum.Parse(typeof(EnOrderDetail.BuyType), EN_BuyType.ToString()); }
                     }
 
                     public string BuyTypeString
                     {
                         // The display name comes from the enum's Display attribute, not its member
                         // name, so it can differ from the name used in BuyType.
-                        get { return EnumHelper<OrderDetail.BuyType>.GetDisplayValue((OrderDetail.BuyType)EN_BuyType); }
+                        get { return EnumHelper<EnOrderDetail.BuyType>.GetDisplayValue((EnOrderDetail.BuyType)EN_BuyType); }
                     }
                     /// <summary>
                     /// This is the product id.
@@ -330,7 +329,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.PeriodType type = (OrderDetail.PeriodType)Enum.Parse(typeof(OrderDetail.PeriodType), EN_PeriodType.ToString());
+                            EnOrderDetail.PeriodType type = (EnOrderDetail.PeriodType)Enum.Parse(typeof(EnOrderDetail.PeriodType), EN_PeriodType.ToString());
                             return type.ToString();
                         }
                     }
@@ -374,7 +373,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.Status type = (OrderDetail.Status)Enum.Parse(typeof(OrderDetail.Status), EN_DetailStatus.ToString());
+                            EnOrderDetail.Status type = (EnOrderDetail.Status)Enum.Parse(typeof(EnOrderDetail.Status), EN_DetailStatus.ToString());
                             return type.ToString();
                         }
                     }
@@ -384,7 +383,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.ShipPlace type = (OrderDetail.ShipPlace)Enum.Parse(typeof(OrderDetail.ShipPlace), EN_ShipPlace.ToString());
+                            EnOrderDetail.ShipPlace type = (EnOrderDetail.ShipPlace)Enum.Parse(typeof(EnOrderDetail.ShipPlace), EN_ShipPlace.ToString());
                             return type.ToString();
                         }
                     }
@@ -440,7 +439,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderOther.Type type = (OrderOther.Type)Enum.Parse(typeof(OrderOther.Type), EN_Type.ToString());
+                            EnOrderOther.Type type = (EnOrderOther.Type)Enum.Parse(typeof(EnOrderOther.Type), EN_Type.ToString());
                             return type.ToString();
                         }
                     }
@@ -789,7 +788,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.PeriodType type = (OrderDetail.PeriodType)Enum.Parse(typeof(OrderDetail.PeriodType), EN_PeriodType.ToString());
+                            EnOrderDetail.PeriodType type = (EnOrderDetail.PeriodType)Enum.Parse(typeof(EnOrderDetail.PeriodType), EN_PeriodType.ToString());
                             return type.ToString();
                         }
                     }
@@ -822,14 +821,14 @@ namespace ZendeVio.Admin.Models
                     public int EN_BuyType { get; set; }
                     public string BuyTypeString
                     {
-                        get { return EnumHelper<OrderDetail.BuyType>.GetDisplayValue((OrderDetail.BuyType)EN_BuyType); }
+                        get { return EnumHelper<EnOrderDetail.BuyType>.GetDisplayValue((EnOrderDetail.BuyType)EN_BuyType); }
                     }
                     public int EN_Status { get; set; }
                     public string StatusString
                     {
                         get
                         {
-                            OrderDetail.Status type = (OrderDetail.Status)Enum.Parse(typeof(OrderDetail.Status), EN_Status.ToString());
+                            EnOrderDetail.Status type = (EnOrderDetail.Status)Enum.Parse(typeof(EnOrderDetail.Status), EN_Status.ToString());
                             return type.ToString();
                         }
                     }
@@ -930,6 +929,10 @@ namespace ZendeVio.Admin.Models
                     /// This is the id of the other-charge row that carries this freight.
                     /// </summary>
                     public long OtherId { get; set; }
+                    /// <summary>
+                    /// True on a floor-fee row, which is listed and grouped apart from the freight itself.
+                    /// </summary>
+                    public bool IsFloorFee { get; set; }
                 }
 
                 public class RepairingItem
@@ -958,7 +961,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.PaymentStatus type = (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), EN_PaymentStatus.ToString());
+                            EnOrderMain.PaymentStatus type = (EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), EN_PaymentStatus.ToString());
                             return type.ToString();
                         }
                     }
@@ -968,7 +971,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderOther.Type type = (OrderOther.Type)Enum.Parse(typeof(OrderOther.Type), EN_Type.ToString());
+                            EnOrderOther.Type type = (EnOrderOther.Type)Enum.Parse(typeof(EnOrderOther.Type), EN_Type.ToString());
                             return type.ToString();
                         }
                     }
@@ -1055,7 +1058,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.PeriodType type = (OrderDetail.PeriodType)Enum.Parse(typeof(OrderDetail.PeriodType), EN_PeriodType.ToString());
+                            EnOrderDetail.PeriodType type = (EnOrderDetail.PeriodType)Enum.Parse(typeof(EnOrderDetail.PeriodType), EN_PeriodType.ToString());
                             return type.ToString();
                         }
                     }
@@ -1077,7 +1080,7 @@ namespace ZendeVio.Admin.Models
 
                     public String BuyTypeString
                     {
-                        get { return EnumHelper<OrderDetail.BuyType>.GetDisplayValue((OrderDetail.BuyType)EN_BuyType); }
+                        get { return EnumHelper<EnOrderDetail.BuyType>.GetDisplayValue((EnOrderDetail.BuyType)EN_BuyType); }
                     }
                     public int EN_Status { get; set; }
 
@@ -1085,7 +1088,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.Status type = (OrderDetail.Status)Enum.Parse(typeof(OrderDetail.Status), EN_Status.ToString());
+                            EnOrderDetail.Status type = (EnOrderDetail.Status)Enum.Parse(typeof(EnOrderDetail.Status), EN_Status.ToString());
                             return type.ToString();
                         }
                     }
@@ -1268,7 +1271,7 @@ namespace ZendeVio.Admin.Models
                                     productName = "輔具耗材費";
                                 }
                             }
-                            else if (this.EN_BuyType == 100 || this.EN_BuyType == 300 || this.EN_BuyType == 400)
+                            else if (this.EN_BuyType == 100 || this.EN_BuyType == 300 || this.EN_BuyType == 150)
                             {
                                 // The rent suffix is appended to the code.
                                 productName += " 租金";
@@ -1337,7 +1340,7 @@ namespace ZendeVio.Admin.Models
                         get
                         {
                             // An unknown code gives its number as the label.
-                            var buyType = (OrderDetail.BuyType)Enum.Parse(typeof(OrderDetail.BuyType), EN_BuyType.ToString());
+                            var buyType = (EnOrderDetail.BuyType)Enum.Parse(typeof(EnOrderDetail.BuyType), EN_BuyType.ToString());
                             // Only the text before the first '_' is used, so enum names that share
                             // a prefix show the same label.
                             return buyType.ToString().Split('_')[0];
@@ -1444,13 +1447,13 @@ namespace ZendeVio.Admin.Models
                         // This starts from 0.
                         decimal result = 0;
 
-                        // Void-buyout rows (買斷_作廢) are charged unit price × qty, with no period
+                        // Purchase rows (加購) are charged unit price × qty, with no period
                         // count. All other rows are charged rent as unit price × periods × qty.
                         // Consumables, deposits and freight are then added for every row. Damage
                         // compensation is not part of this total.
-                        result += this.ltDetails.Where(o => o.BuyType != Core.Enums.OrderDetail.BuyType.買斷_作廢).Sum(o => o.RentalFee);
-                        // Void buyouts (買斷_作廢) take BuyFee, which has no period count.
-                        result += this.ltDetails.Where(o => o.BuyType == Core.Enums.OrderDetail.BuyType.買斷_作廢).Sum(o => o.BuyFee);
+                        result += this.ltDetails.Where(o => o.BuyType != Core.Enums.OrderDetail.BuyType.加購).Sum(o => o.RentalFee);
+                        // Purchases (加購) take BuyFee, which has no period count.
+                        result += this.ltDetails.Where(o => o.BuyType == Core.Enums.OrderDetail.BuyType.加購).Sum(o => o.BuyFee);
                         // Consumables are per unit, so they are multiplied by qty.
                         result += this.ltDetails.Sum(o => o.ConsumableFee * o.Qty);
                         // Deposits are per unit, so they are multiplied by qty.
@@ -1595,7 +1598,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.ShippingMethod type = (OrderMain.ShippingMethod)Enum.Parse(typeof(OrderMain.ShippingMethod), EN_ShippingMethod.ToString());
+                            EnOrderMain.ShippingMethod type = (EnOrderMain.ShippingMethod)Enum.Parse(typeof(EnOrderMain.ShippingMethod), EN_ShippingMethod.ToString());
                             return type.ToString();
                         }
                     }
@@ -1605,7 +1608,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.Status type = (OrderMain.Status)Enum.Parse(typeof(OrderMain.Status), EN_Status.ToString());
+                            EnOrderMain.Status type = (EnOrderMain.Status)Enum.Parse(typeof(EnOrderMain.Status), EN_Status.ToString());
                             return type.ToString();
                         }
                     }
@@ -1692,9 +1695,9 @@ namespace ZendeVio.Admin.Models
                     }
                     public int DepositRefund { get; set; }
                     public int EN_BuyType { get; set; }
-                    public OrderDetail.BuyType BuyType
+                    public EnOrderDetail.BuyType BuyType
                     {
-                        get { return (OrderDetail.BuyType)Enum.Parse(typeof(OrderDetail.BuyType), EN_BuyType.ToString()); }
+                        get { return (EnOrderDetail.BuyType)Enum.Parse(typeof(EnOrderDetail.BuyType), EN_BuyType.ToString()); }
                     }
                     /// <summary>
                     /// For example, price 800, 2 periods and qty 1 give 1,600.
@@ -1715,7 +1718,7 @@ namespace ZendeVio.Admin.Models
                         // This is the buyout price.
                         get
                         {
-                            // Used only for void-buyout rows in ReceivableAmt, so it has no period
+                            // Used only for purchase (加購) rows in ReceivableAmt, so it has no period
                             // count.
                             return UnitPrice * Qty;
                         }
@@ -1738,7 +1741,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.Source type = (OrderMain.Source)Enum.Parse(typeof(OrderMain.Source), EN_Source.ToString());
+                            EnOrderMain.Source type = (EnOrderMain.Source)Enum.Parse(typeof(EnOrderMain.Source), EN_Source.ToString());
                             return type.ToString();
                         }
                     }
@@ -1748,7 +1751,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.RentedFor type = (OrderMain.RentedFor)Enum.Parse(typeof(OrderMain.RentedFor), EN_RentedFor.ToString());
+                            EnOrderMain.RentedFor type = (EnOrderMain.RentedFor)Enum.Parse(typeof(EnOrderMain.RentedFor), EN_RentedFor.ToString());
                             return type.ToString();
                         }
                     }
@@ -1765,7 +1768,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            return ((OrderMain.ShippingMethod)Enum.Parse(typeof(OrderMain.ShippingMethod), this.EN_ShippingMethod.ToString())).ToString();
+                            return ((EnOrderMain.ShippingMethod)Enum.Parse(typeof(EnOrderMain.ShippingMethod), this.EN_ShippingMethod.ToString())).ToString();
                         }
                     }
                     public string Remark { get; set; }
@@ -1966,7 +1969,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.Type type = (OrderMain.Type)Enum.Parse(typeof(OrderMain.Type), this.EN_Type.ToString());
+                            EnOrderMain.Type type = (EnOrderMain.Type)Enum.Parse(typeof(EnOrderMain.Type), this.EN_Type.ToString());
                             return type.ToString();
                         }
                     }
@@ -1976,7 +1979,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.PayMethod type = (OrderMain.PayMethod)Enum.Parse(typeof(OrderMain.PayMethod), this.EN_PayMethod.ToString());
+                            EnOrderMain.PayMethod type = (EnOrderMain.PayMethod)Enum.Parse(typeof(EnOrderMain.PayMethod), this.EN_PayMethod.ToString());
                             return type.ToString();
                         }
                     }
@@ -1986,7 +1989,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderMain.PaymentStatus type = (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), this.EN_PaymentStatus.ToString());
+                            EnOrderMain.PaymentStatus type = (EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), this.EN_PaymentStatus.ToString());
                             return type.ToString();
                         }
                     }
@@ -2018,7 +2021,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.PeriodType type = (OrderDetail.PeriodType)Enum.Parse(typeof(OrderDetail.PeriodType), this.EN_PeriodType.ToString());
+                            EnOrderDetail.PeriodType type = (EnOrderDetail.PeriodType)Enum.Parse(typeof(EnOrderDetail.PeriodType), this.EN_PeriodType.ToString());
                             return type.ToString();
                         }
                     }
@@ -2057,7 +2060,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            OrderDetail.Status type = (OrderDetail.Status)Enum.Parse(typeof(OrderDetail.Status), this.EN_Status.ToString());
+                            EnOrderDetail.Status type = (EnOrderDetail.Status)Enum.Parse(typeof(EnOrderDetail.Status), this.EN_Status.ToString());
                             return type.ToString();
                         }
                     }
@@ -2223,9 +2226,9 @@ namespace ZendeVio.Admin.Models
                     /// <summary>
                     /// This is parsed from the stored code.
                     /// </summary>
-                    public OrderOther.Type Type
+                    public EnOrderOther.Type Type
                     {
-                        get { return (OrderOther.Type)Enum.Parse(typeof(OrderOther.Type), EN_Type.ToString()); }
+                        get { return (EnOrderOther.Type)Enum.Parse(typeof(EnOrderOther.Type), EN_Type.ToString()); }
                     }
                     public string TypeString
                     {
@@ -2241,7 +2244,7 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            return ((OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), this.EN_PaymentStatus.ToString())).ToString();
+                            return ((EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), this.EN_PaymentStatus.ToString())).ToString();
                         }
                     }
                     public DateTime? PaymentDatetime { get; set; }
@@ -2255,10 +2258,10 @@ namespace ZendeVio.Admin.Models
                     {
                         get
                         {
-                            // This parses into OrderOther.ShippingMethod, not
-                            // OrderMain.ShippingMethod, so the codes are read against the
+                            // This parses into EnOrderOther.ShippingMethod, not
+                            // EnOrderMain.ShippingMethod, so the codes are read against the
                             // other-charge enum.
-                            return ((OrderOther.ShippingMethod)Enum.Parse(typeof(OrderOther.ShippingMethod), this.EN_ShippingMethod.ToString())).ToString();
+                            return ((EnOrderOther.ShippingMethod)Enum.Parse(typeof(EnOrderOther.ShippingMethod), this.EN_ShippingMethod.ToString())).ToString();
                         }
                     }
                     public int EN_Verified { get; set; }
@@ -2500,7 +2503,7 @@ namespace ZendeVio.Admin.Models
                 {
                     get
                     {
-                        OrderMain.Type type = (OrderMain.Type)Enum.Parse(typeof(OrderMain.Type), EN_Type.ToString());
+                        EnOrderMain.Type type = (EnOrderMain.Type)Enum.Parse(typeof(EnOrderMain.Type), EN_Type.ToString());
                         return type.ToString();
                     }
                 }
@@ -2512,7 +2515,7 @@ namespace ZendeVio.Admin.Models
                 {
                     get
                     {
-                        OrderMain.Source type = (OrderMain.Source)Enum.Parse(typeof(OrderMain.Source), EN_Source.ToString());
+                        EnOrderMain.Source type = (EnOrderMain.Source)Enum.Parse(typeof(EnOrderMain.Source), EN_Source.ToString());
                         return type.ToString();
                     }
                 }
@@ -2527,7 +2530,7 @@ namespace ZendeVio.Admin.Models
                         // is not a defined member.
                         if (EN_PayMethod > 0 )
                         {
-                            OrderMain.PayMethod type = (OrderMain.PayMethod)Enum.Parse(typeof(OrderMain.PayMethod), EN_PayMethod.ToString());
+                            EnOrderMain.PayMethod type = (EnOrderMain.PayMethod)Enum.Parse(typeof(EnOrderMain.PayMethod), EN_PayMethod.ToString());
                             return type.ToString();
                         }
                         // This is shown for a 0 code.
@@ -2544,7 +2547,7 @@ namespace ZendeVio.Admin.Models
                         // A value of 0 shows "--", the same convention as the pay method above.
                         if (EN_ShippingMethod> 0 )
                         {
-                            OrderMain.ShippingMethod type = (OrderMain.ShippingMethod)Enum.Parse(typeof(OrderMain.ShippingMethod), EN_ShippingMethod.ToString());
+                            EnOrderMain.ShippingMethod type = (EnOrderMain.ShippingMethod)Enum.Parse(typeof(EnOrderMain.ShippingMethod), EN_ShippingMethod.ToString());
                             return type.ToString();
                         }
                         // This is shown for a 0 code.
@@ -2562,7 +2565,7 @@ namespace ZendeVio.Admin.Models
                     {
                         if (EN_PaymentStatus > 0)
                         {
-                            OrderMain.PaymentStatus type = (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), EN_PaymentStatus.ToString());
+                            EnOrderMain.PaymentStatus type = (EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), EN_PaymentStatus.ToString());
                             return type.ToString();
                         }
                         // This is shown for a 0 code.
@@ -2591,7 +2594,7 @@ namespace ZendeVio.Admin.Models
                     {
                         if (EN_PeriodType > 0)
                         {
-                            OrderDetail.PeriodType type = (OrderDetail.PeriodType)Enum.Parse(typeof(OrderDetail.PeriodType), EN_PeriodType.ToString());
+                            EnOrderDetail.PeriodType type = (EnOrderDetail.PeriodType)Enum.Parse(typeof(EnOrderDetail.PeriodType), EN_PeriodType.ToString());
                             return type.ToString();
                         }
                         // This is shown for a 0 code.
@@ -2642,7 +2645,7 @@ namespace ZendeVio.Admin.Models
                         // A value of 0 shows "--" before the display-name lookup is attempted.
                         if (EN_BuyType > 0)
                         {
-                            return EnumHelper<OrderDetail.BuyType>.GetDisplayValue((OrderDetail.BuyType)EN_BuyType);
+                            return EnumHelper<EnOrderDetail.BuyType>.GetDisplayValue((EnOrderDetail.BuyType)EN_BuyType);
                         }
                         // This is shown for a 0 code.
                         return "--";
@@ -2656,7 +2659,7 @@ namespace ZendeVio.Admin.Models
                     {
                         if (EN_Status > 0)
                         {
-                            OrderDetail.Status type = (OrderDetail.Status)Enum.Parse(typeof(OrderDetail.Status), EN_Status.ToString());
+                            EnOrderDetail.Status type = (EnOrderDetail.Status)Enum.Parse(typeof(EnOrderDetail.Status), EN_Status.ToString());
                             return type.ToString();
                         }
                         // This is shown for a 0 code.
@@ -2720,12 +2723,9 @@ namespace ZendeVio.Admin.Models
                     // This is the rent reported.
                     get
                     {
-                        var source = (OrderMain.Source)Enum.Parse(typeof(OrderMain.Source), EN_Source.ToString());
-                        
-                        // For renewals, both offline and online, a buy type 100 row reports its
+                        // For renewal orders (order type 續租), a buy type 100 row reports its
                         // cost as rent rather than its price. All other rows report TotalPrice.
-                        // Enum.Parse throws if EN_Source has no matching named member.
-                        if (source == OrderMain.Source.線下續租 || source == OrderMain.Source.線上續租)
+                        if (EN_Type == (int)EnOrderMain.Type.續租)
                         {
                             // This is cost-based rent for renewals of buy type 100.
                             if (EN_BuyType == 100)
@@ -2822,7 +2822,7 @@ namespace ZendeVio.Admin.Models
                 {
                     get
                     {
-                        OrderMain.PayMethod type = (OrderMain.PayMethod)Enum.Parse(typeof(OrderMain.PayMethod), EN_PayMethod.ToString());
+                        EnOrderMain.PayMethod type = (EnOrderMain.PayMethod)Enum.Parse(typeof(EnOrderMain.PayMethod), EN_PayMethod.ToString());
                         return type.ToString();
                     }
                 }
@@ -2832,7 +2832,7 @@ namespace ZendeVio.Admin.Models
                 {
                     get
                     {
-                        OrderMain.PaymentStatus type = (OrderMain.PaymentStatus)Enum.Parse(typeof(OrderMain.PaymentStatus), EN_PaymentStatus.ToString());
+                        EnOrderMain.PaymentStatus type = (EnOrderMain.PaymentStatus)Enum.Parse(typeof(EnOrderMain.PaymentStatus), EN_PaymentStatus.ToString());
                         return type.ToString();
                     }
                 }

@@ -1,5 +1,6 @@
-using ZendeVio.Core.Enums.OrderMain;
-using ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Enums.OrderMain;
+using static ZendeVio.Core.Enums.Stock;
+using Status = ZendeVio.Core.Enums.Stock.Status;
 using ZendeVio.Core.Helpers;
 
 namespace ZendeVio.Admin.Models

@@ -1,5 +1,4 @@
-using ZendeVio.Core.Enums.OrderMain;
-using ZendeVio.Core.Enums.OrderSub;
+using static ZendeVio.Core.Enums.OrderMain;
 
 namespace ZendeVio.Admin.Models
 {

@@ -1,4 +1,4 @@
-using ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Product;
 
 namespace ZendeVio.Admin.Models
 {

@@ -1,5 +1,5 @@
-using ZendeVio.Core.Enums.Product;
-using ZendeVio.Core.Enums.Store;
+using static ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Store;
 
 namespace ZendeVio.Admin.Models
 {

@@ -1,6 +1,6 @@
-using ZendeVio.Core.Enums.OrderMain;
-using ZendeVio.Core.Enums.Product;
-using ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Enums.OrderMain;
+using static ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Stock;
 
 namespace ZendeVio.Admin.Models
 {

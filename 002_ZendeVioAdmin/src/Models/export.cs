@@ -1,7 +1,6 @@
-using ZendeVio.Core.Enums.Market;
+using static ZendeVio.Core.Enums.Market;
 using ZendeVio.Core.Models;
 using System.Collections.Generic;
-using static ZendeVio.Admin.Models.Market.Order;
 
 namespace ZendeVio.Admin.Models
 {

@@ -5,11 +5,11 @@ using System.Threading.Tasks;
 using ZendeVio.Core.Constants;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Core.Exceptions;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
+using Member = ZendeVio.Core.Entities.Member;
 
 namespace ZendeVio.Admin.Services
 {
@@ -45,8 +45,8 @@ namespace ZendeVio.Admin.Services
             Member? query = await GetMemberById(memberId);
             if (query == null)
             {
-                // Unknown or deleted members are refused as Forbidden rather than not found.
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Forbidden);
+                // Unknown or deleted members are refused as NotAuth (401) rather than not found.
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
             // Any MarketId of zero or below is reported as -1, e.g. 0 gives -1 and 7 gives 7.
             long marketId = -1;

@@ -1,18 +1,25 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Oem;
-using ZendeVio.Admin.Models.Oem.Report;
-using ZendeVio.Admin.Models.Oem.Report.OemBill;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Oem.Report;
+using static ZendeVio.Admin.Models.Oem.Report.OemBill;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Oem;
-using ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.Oem;
+using static ZendeVio.Core.Enums.Product;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.ProductAttributes;
+using static ZendeVio.Core.Models.ProductAttributes;
+using ListItem = ZendeVio.Core.Models.ProductAttributes.ListItem;
+using Market = ZendeVio.Core.Entities.Market;
+using PostCode = ZendeVio.Core.Models.PostCode;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.AspNetCore.Mvc;
+using Newtonsoft.Json.Linq;
+using System.Net;
+using System.Transactions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -106,7 +113,7 @@ namespace ZendeVio.Admin.Services
 
         public async Task<OemProductMain> GetProductMain(long productMainId)
         {
-            return await _productRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == productMainId && r.DeleteDatetime == null && r.Status == (int)Status.Enable);
+            return await _productRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == productMainId && r.DeleteDatetime == null && r.Status == (int)Status.上架);
         }
 
         public async Task<List<ListItem>> GetltSeatWidthAttrs(long productMainId, List<OemStock> ltStockAll = null)
@@ -116,7 +123,7 @@ namespace ZendeVio.Admin.Services
             // other product returns null, not an empty list.
             if (productMain != null && await IsWheelchair(productMain.CategoryId))
             {
-                return await GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.SeatWidth, ltStockAll);
+                return await GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.座寬, ltStockAll);
             }
             
             return null;
@@ -143,7 +150,7 @@ namespace ZendeVio.Admin.Services
                     // market has none, every line keeps the zero set above.
                     if (list == null || list.Count == 0) //查無地區
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_MarketCarrierAreaNotFound);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.FreightAreaError);
                     }
 
                     foreach (OemOrderDetail detailItem in ltDetails)
@@ -159,7 +166,7 @@ namespace ZendeVio.Admin.Services
                             FreightObj dt = list.Where(o => o.TypeId == productObj.FreightTypeId).OrderByDescending(o => o.Freightage).FirstOrDefault();
                             if (dt == null)
                             {
-                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_MarketCarrierAreaNotFound); //查無地區                        
+                                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.FreightAreaError); //查無地區                        
                             }
                             detailItem.Freightage = dt.Freightage;
                         }
@@ -172,11 +179,11 @@ namespace ZendeVio.Admin.Services
 
         public async Task<List<FreightObj>> GetFreights(long marketId)
         {
-            List<OemFreightType> ltFreightTypes = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)OemFreightType.Status.Enable && r.MarketId == marketId).ToListAsync();
+            List<OemFreightType> ltFreightTypes = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)Core.Enums.FreightType.Status.上架 && r.MarketId == marketId).ToListAsync();
             // Freight rows are not filtered by market here. They are narrowed to the market only
             // through the type and area joins below.
             List<OemFreight> ltFreights = await _freightRepo.ReadOnly().Where(r => r.DeleteDatetime == null).ToListAsync();
-            List<OemFreightArea> ltFreightAreas = await _freightAreaRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)OemFreightArea.Status.Enable && r.MarketId == marketId).OrderBy(r => r.Name).ToListAsync();
+            List<OemFreightArea> ltFreightAreas = await _freightAreaRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Status == (int)Core.Enums.FreightArea.Status.上架 && r.MarketId == marketId).OrderBy(r => r.Name).ToListAsync();
 
             List<FreightObj> tempList = new List<FreightObj>();
             foreach(OemFreightType type in ltFreightTypes) //貨運 type
@@ -258,7 +265,7 @@ namespace ZendeVio.Admin.Services
                         FreightObj list = cnt.Where(o => o.Zip == zipCode && ltProducts.Select(x => x.FreightTypeId).Contains(o.TypeId)).OrderByDescending(o => o.Freightage).FirstOrDefault();
                         if (list == null)
                         {
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_MarketCarrierAreaNotFound); //查無地區                        
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.FreightAreaError); //查無地區                        
                         }
 
                         freightage = list.Freightage;
@@ -276,7 +283,7 @@ namespace ZendeVio.Admin.Services
             OemOrderMain orderMain = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMain == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFoundObject);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             return orderMain;
@@ -287,13 +294,13 @@ namespace ZendeVio.Admin.Services
             OemOrderMain orderMain = await _orderMainRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMain == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFoundObject);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             return orderMain;
         }
 
-        public async Task ChangeVerified(List<UpdateVerified> postData, Report.Verified enVerified, long modifierId)
+        public async Task ChangeVerified(List<UpdateVerified> postData, Core.Enums.Report.Verified enVerified, long modifierId)
         {
             try
             {
@@ -306,7 +313,7 @@ namespace ZendeVio.Admin.Services
                     List<IGrouping<short, UpdateVerified>> ltTypes = postData.GroupBy(o => o.ChargeType).ToList();
                     foreach (IGrouping<short, UpdateVerified> item in ltTypes)
                     {
-                        if (item.Key == (int)ChargeType.Reservation)
+                        if (item.Key == (int)ChargeType.清消)
                         {
                             // Ids that are not found simply produce fewer rows. Nothing is thrown
                             // for missing records.
@@ -318,7 +325,7 @@ namespace ZendeVio.Admin.Services
 
                             await _stockEventLogRepo.UpdateRangeAsync(ltStockEventLogs, modifierId);
                         }
-                        else if (item.Key == (int)ChargeType.ShippingOrder)
+                        else if (item.Key == (int)ChargeType.出貨)
                         {
                             List<PackingMain> ltPackingMains = await _packingMainRepo.Where(r => item.ToList().Select(o => o.ChargeTypeId).Contains(r.Id)).ToListAsync();
                             foreach (PackingMain packing in ltPackingMains)
@@ -328,7 +335,7 @@ namespace ZendeVio.Admin.Services
 
                             await _packingMainRepo.UpdateRangeAsync(ltPackingMains, modifierId);
                         }
-                        else if(item.Key == (int)ChargeType.ReclaimOrder)
+                        else if(item.Key == (int)ChargeType.收回)
                         {
                             List<RecycleMain> ltRecycleMains = await _recycleMainRepo.Where(r => item.ToList().Select(o => o.ChargeTypeId).Contains(r.Id)).ToListAsync();
                             foreach (RecycleMain recycle in ltRecycleMains)
@@ -338,7 +345,7 @@ namespace ZendeVio.Admin.Services
 
                             await _recycleMainRepo.UpdateRangeAsync(ltRecycleMains, modifierId);
                         }
-                        else if (item.Key == (int)ChargeType.Repair)
+                        else if (item.Key == (int)ChargeType.維修)
                         {
                             List<OemStockRepairing> ltStockRepairings = await _stockRepairingRepo.Where(r => item.ToList().Select(o => o.ChargeTypeId).Contains(r.Id)).ToListAsync();
                             foreach (OemStockRepairing repairing in ltStockRepairings)
@@ -368,20 +375,20 @@ namespace ZendeVio.Admin.Services
                 List<FreightObj> ltFreightAll = await GetFreights(postBody.MarketId);
 
                 //出貨單
-                var queryPacking = _shipMainListRepo.ReadOnly().Where(r => r.EN_PackingType == (int)Packing.Type.SHIPMENT
-                    && ((r.EN_Status == (int)Packing.Status.Completed && r.ReceivedDate >= postBody.StartDate && r.ReceivedDate < ((DateTime)postBody.EndDate).AddDays(1)) ||
-                    (r.EN_Status == (int)Packing.Status.Reviewed || r.EN_Status == (int)Packing.Status.Signed) && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1))
+                var queryPacking = _shipMainListRepo.ReadOnly().Where(r => r.EN_PackingType == (int)Core.Enums.Packing.Type.代工
+                    && ((r.EN_Status == (int)Core.Enums.Packing.Status.已出貨 && r.ReceivedDate >= postBody.StartDate && r.ReceivedDate < ((DateTime)postBody.EndDate).AddDays(1)) ||
+                    (r.EN_Status == (int)Core.Enums.Packing.Status.申請出貨中止 || r.EN_Status == (int)Core.Enums.Packing.Status.確認出貨中止) && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1))
                     && (postBody.Verified == -1 || r.EN_Verified == postBody.Verified)
                 ).Select(r => new ResultItem()
                 {
-                    ChargeType = ChargeType.ShippingOrder,
-                    IsCancel = r.EN_Status == (int)Packing.Status.Completed ? false : true,
+                    ChargeType = ChargeType.出貨,
+                    IsCancel = r.EN_Status == (int)Core.Enums.Packing.Status.已出貨 ? false : true,
                     ChargeTypeId = r.Id,
                     ChargeTypeNum = r.PackingNum,
                     OrderMainId = r.OrderMainId,
                     MarketId = (long)r.OemMarketId,
                     ScheduleDate = r.ScheduleDate,
-                    EventDate = r.EN_Status == (int)Packing.Status.Completed ? ((DateTime)r.ReceivedDate).Date : ((DateTime)r.ScheduleDate).Date,
+                    EventDate = r.EN_Status == (int)Core.Enums.Packing.Status.已出貨 ? ((DateTime)r.ReceivedDate).Date : ((DateTime)r.ScheduleDate).Date,
                     Receiver = r.Receiver,
                     ZipCode = r.ZipCode,
                     FreightTypeId = r.OemFreightTypeId,
@@ -436,18 +443,18 @@ namespace ZendeVio.Admin.Services
                 }
 
                 //回收單
-                var queryRecycle = _recycleMainListRepo.ReadOnly().Where(r => r.EN_RecycleType == (int)Recycle.Type.SHIPMENT && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1) && (r.EN_Status == (int)Recycle.Status.FINISH || r.EN_Status == (int)Recycle.Status.CONFIRM || r.EN_Status == (int)Recycle.Status.CANCEL)
+                var queryRecycle = _recycleMainListRepo.ReadOnly().Where(r => r.EN_RecycleType == (int)Core.Enums.Recycle.Type.代工 && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1) && (r.EN_Status == (int)Core.Enums.Recycle.Status.已回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.申請中止回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.確認中止回收)
                     && (postBody.Verified == -1 || r.EN_Verified == postBody.Verified)    
                 ).Select(r => new ResultItem()
                 {
-                    ChargeType = ChargeType.ReclaimOrder,
-                    IsCancel = r.EN_Status == (int)Recycle.Status.FINISH ? false : true,
+                    ChargeType = ChargeType.收回,
+                    IsCancel = r.EN_Status == (int)Core.Enums.Recycle.Status.已回收 ? false : true,
                     ChargeTypeId = r.Id,
                     ChargeTypeNum = r.RecycleNum,
                     OrderMainId = r.OrderMainId,
                     MarketId = (long)r.OemMarketId,
                     ScheduleDate = ((DateTime)r.ScheduleDate).Date,
-                    EventDate = (r.EN_Status == (int)Recycle.Status.FINISH && r.ScheduleDate != null) ? ((DateTime)r.ScheduleDate).Date : ((DateTime)r.ApplyDate).Date,
+                    EventDate = (r.EN_Status == (int)Core.Enums.Recycle.Status.已回收 && r.ScheduleDate != null) ? ((DateTime)r.ScheduleDate).Date : ((DateTime)r.ApplyDate).Date,
                     Receiver = r.Receiver,
                     ZipCode = r.ZipCode,
                     FreightTypeId = r.FreightTypeId,
@@ -518,7 +525,7 @@ namespace ZendeVio.Admin.Services
                     && (postBody.Verified == -1 || r.EN_Verified == postBody.Verified)
                 ).Select(r => new ResultItem()
                 {
-                    ChargeType = ChargeType.Reservation,
+                    ChargeType = ChargeType.清消,
                     ChargeTypeId = r.Id,
                     OrderMainId = -1,
                     MarketId = r.MarketId,
@@ -646,7 +653,7 @@ namespace ZendeVio.Admin.Services
             {
                 list.Add(new InvoiceItem()
                 {
-                    ChargeType = ChargeType.Repair,
+                    ChargeType = ChargeType.維修,
                     ProductCode = "--",
                     ModelNo = "",
                     Qty = 1,
@@ -663,6 +670,49 @@ namespace ZendeVio.Admin.Services
             invoice.Buyer = buyer;
             invoice.List = list;
             return invoice;
+        }
+
+        /// <summary>
+        /// Soft-deletes a take-back (recycle) order with its lines and their stock rows. Only a
+        /// recycle still 待回收 with no scheduled date may go; the result's Value is a JSON object
+        /// whose HttpStatusCode is 200 on success, 404 when the recycle is missing and 400 when it
+        /// can no longer be changed.
+        /// </summary>
+        public async Task<JsonResult> DeleteRecycle(long id, long modifierId)
+        {
+            RecycleMain recycleMain = await _recycleMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
+            if (recycleMain == null)
+            {
+                return RecycleResult(HttpStatusCode.NotFound, ApiStatus.ApiStatusEnum.NotFound);
+            }
+            if (recycleMain.EN_Status != (int)Core.Enums.Recycle.Status.待回收 || recycleMain.ScheduleDate != null)
+            {
+                return RecycleResult(HttpStatusCode.BadRequest, ApiStatus.ApiStatusEnum.RecycleModifyError);
+            }
+
+            List<RecycleDetail> ltDetails = await _recycleDetailRepo.Where(r => r.RecycleId == id && r.DeleteDatetime == null).ToListAsync();
+            List<long> ltDetailIds = ltDetails.Select(o => o.Id).ToList();
+            List<RecycleDetailStock> ltDetailStocks = await _recycleDetailStockRepo.Where(r => ltDetailIds.Contains(r.RecycleDetailId) && r.DeleteDatetime == null).ToListAsync();
+
+            using (var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
+            {
+                await _recycleDetailStockRepo.MarkDeleteRangeAsync(ltDetailStocks, modifierId);
+                await _recycleDetailRepo.MarkDeleteRangeAsync(ltDetails, modifierId);
+                await _recycleMainRepo.MarkDeleteAsync(recycleMain, modifierId);
+                tran.Complete();
+            }
+
+            return RecycleResult(HttpStatusCode.OK, ApiStatus.ApiStatusEnum.Success);
+        }
+
+        private static JsonResult RecycleResult(HttpStatusCode httpStatusCode, ApiStatus.ApiStatusEnum code)
+        {
+            return new JsonResult(new JObject
+            {
+                ["HttpStatusCode"] = (int)httpStatusCode,
+                ["Code"] = (int)code,
+                ["Message"] = EnumHelper<ApiStatus.ApiStatusEnum>.GetDisplayValue(code)
+            });
         }
     }
 }

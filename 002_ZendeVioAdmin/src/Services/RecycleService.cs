@@ -1,5 +1,5 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Recycle.Service;
+using static ZendeVio.Admin.Models.Recycle.Service;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;

@@ -1,5 +1,5 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Export;
 using ZendeVio.Core.Constants;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;

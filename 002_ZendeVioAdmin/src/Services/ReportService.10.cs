@@ -1,18 +1,11 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Report.Rental.Request;
-using ZendeVio.Admin.Models.Report.Rental.Result;
+using static ZendeVio.Admin.Models.Report.Rental.Result;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Tools.Result;
-using ZendeVio.Infrastructure.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json.Linq;
-using QuestPDF.Drawing;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,7 +19,7 @@ namespace ZendeVio.Admin.Services
         /// <summary>
         /// Builds one report item per view row, in input order; an empty input gives an empty list.
         /// </summary>
-        public async Task<List<ListItem>> List(List<VOrderRentalReport> entities)
+        public async Task<List<ListItem>> GetRentalList(List<VOrderRentalReport> entities)
         {
             var orderDetailIds = entities.Select(o => o.OrderDetailId).ToList();
             // Original detail ids are added so the single stock query also returns the units of
@@ -99,9 +92,9 @@ namespace ZendeVio.Admin.Services
 
 
 
-                // Tenant, contact and price fields are filled only for long-term rentals; other
+                // Tenant, contact and price fields are filled only for customer rentals (客人租用); other
                 // rentals show "--" for contacts and leave the price fields unset.
-                if (m.RentedFor == Core.Enums.OrderMain.RentedFor.LongtermRent)
+                if (m.RentedFor == Core.Enums.OrderMain.RentedFor.客人租用)
                 {
                     m.TenantName = entity.TenantName;
                     m.TenantMobile = entity.TenantMobile;
@@ -131,22 +124,22 @@ namespace ZendeVio.Admin.Services
                     m.TakebackMobile = "--";
                 }
 
-                // Invoice details and email are copied only for store-machine or phone orders; for
+                // Invoice details and email are copied only for direct-customer (直客) orders; for
                 // other sources these fields stay unset.
-                if (m.Source == Core.Enums.OrderMain.Source.StoreMachine || m.Source == Core.Enums.OrderMain.Source.Phone)
+                if (m.Source == Core.Enums.OrderMain.Source.直客)
                 {
                     m.Email = entity.Email;
 
-                    // Tax number and invoice title apply only to business invoices.
-                    if (m.InvoiceType == Core.Enums.OrderMain.InvoiceType.Business)
+                    // Tax number and invoice title apply only to 三聯式 invoices.
+                    if (m.InvoiceType == Core.Enums.OrderMain.InvoiceType.三聯式)
                     {
                         m.InvoiceTaxNo = entity.InvoiceTaxNo;
                         m.InvoiceTitle = entity.InvoiceTitle;
                     }
 
-                    // Triple bills carry receiver, mobile and address; every other bill type
+                    // Paper (紙本) bills carry receiver, mobile and address; every other bill type
                     // carries the mobile barcode instead.
-                    if (m.BillType == Core.Enums.OrderMain.BillType.Triple)
+                    if (m.BillType == Core.Enums.OrderMain.BillType.紙本)
                     {
                         m.InvoiceReceiver = entity.InvoiceReceiver;
                         m.InvoiceMobile = entity.InvoiceMobile;

@@ -1,7 +1,8 @@
 using System.Collections.Generic;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.Rental.Result;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.Rental.Result;
+using ListItem = ZendeVio.Admin.Models.Report.Rental.Result.ListItem;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 
@@ -77,7 +78,7 @@ namespace ZendeVio.Admin.Services
             sheet.SetColumnWidth(i, ltTitle[i].Width * 256);
         }
 
-        var headerStyle = Velvevio.ExcelUtil.HeaderCellStyle(sheet, HorizontalAlignment.Center, fontHeight: 12, isBold: true);
+        var headerStyle = Velvevio.ExcelUtil.HeaderCellStyle(sheet, HorizontalAlignment.Center, fontSize: 12, isBold: true);
         sheet.CreateRow(0);
         var row = sheet.CreateRow(0); // 建立標題列
         for (int i = 0; i < ltTitle.Count; i++)
@@ -88,9 +89,9 @@ namespace ZendeVio.Admin.Services
         // A null or empty list produces a sheet that has only the header row.
         if (ltRes != null && ltRes.Count > 0)
         {
-            var bodyStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Left, fontHeight: 12);
-            var bodyCenterStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Center, fontHeight: 12);
-            var bodyRightStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Right, fontHeight: 12);
+            var bodyStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Left, fontSize: 12);
+            var bodyCenterStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Center, fontSize: 12);
+            var bodyRightStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Right, fontSize: 12);
             var dataFormat_1 = xssfworkbook.CreateDataFormat();
             var bodyRightNum_1000Style = Velvevio.ExcelUtil.BodyNumericCellStyle(dataFormat_1, "#,##0", sheet);
 
@@ -176,9 +177,9 @@ namespace ZendeVio.Admin.Services
                 // Quantities and amounts use the "#,##0" format, so 1200 displays as 1,200.
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyRightNum_1000Style, item.Qty, cellIdx, cellType: CellType.Numeric);
                 cellIdx++;
-                // The unit price is numeric only for Rental orders. Every other purpose gets an
+                // The unit price is numeric only for customer rentals (客人租用). Every other purpose gets an
                 // empty text cell.
-                if (item.RentedFor == Core.Enums.OrderMain.RentedFor.Rental)
+                if (item.RentedFor == Core.Enums.OrderMain.RentedFor.客人租用)
                 {
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyRightNum_1000Style, item.UnitPrice, cellIdx, cellType: CellType.Numeric);
                 }
@@ -187,19 +188,19 @@ namespace ZendeVio.Admin.Services
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, "", cellIdx);
                 }
                 propertyNoList = "";
-                // The period is shown only for Rent and Lease lines. It is the quantity plus the
+                // The period is shown only for main-product rental and add-on rental lines. It is the quantity plus the
                 // first character of the period type. For example, PeriodQty 3 with a period type
                 // string gives "3" followed by that string's first character. Substring(0, 1)
                 // throws if PeriodTypeString is empty.
-                if (item.BuyType == Core.Enums.OrderDetail.BuyType.Rent || (int)item.BuyType == (int)Core.Enums.OrderDetail.BuyType.Lease)
+                if (item.BuyType == Core.Enums.OrderDetail.BuyType.租借_主產品 || (int)item.BuyType == (int)Core.Enums.OrderDetail.BuyType.加租_配件耗材)
                 {
                     propertyNoList = item.PeriodQty.ToString("N0") + item.PeriodTypeString.Substring(0, 1);
                 }
                 cellIdx++;
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyCenterStyle, propertyNoList, cellIdx);
-                // Consumable fee, deposit and freight are filled only for Rental orders. Otherwise
+                // Consumable fee, deposit and freight are filled only for customer rentals. Otherwise
                 // three blank cells keep the column count unchanged.
-                if (item.RentedFor == Core.Enums.OrderMain.RentedFor.Rental)
+                if (item.RentedFor == Core.Enums.OrderMain.RentedFor.客人租用)
                 {
                     cellIdx++;
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyRightNum_1000Style, item.ConsumableFee, cellIdx, cellType: CellType.Numeric);
@@ -219,9 +220,9 @@ namespace ZendeVio.Admin.Services
                 }
                 cellIdx++;
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, item.ShipPlaceString, cellIdx, cellType: CellType.String);
-                // Payment method, payment status and invoice format apply only to Official and APP
+                // Payment method, payment status and invoice format apply only to direct-customer (直客)
                 // orders. Other sources show "--" in all three columns.
-                if (item.Source == Core.Enums.OrderMain.Source.Official || (int)item.Source == (int)Core.Enums.OrderMain.Source.APP)
+                if (item.Source == Core.Enums.OrderMain.Source.直客)
                 {
                     cellIdx++;
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyCenterStyle, item.PayMethodString, cellIdx);
@@ -240,9 +241,9 @@ namespace ZendeVio.Admin.Services
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyCenterStyle, "--", cellIdx);
                 }
 
-                // The tax number and company name are shown only for Official or APP orders with a
-                // triplicate invoice. Everything else shows "--" in both columns.
-                if ((item.Source == Core.Enums.OrderMain.Source.Official || (int)item.Source == (int)Core.Enums.OrderMain.Source.APP) && item.InvoiceType == Core.Enums.OrderMain.InvoiceType.Triplicate)
+                // The tax number and company name are shown only for direct-customer orders with a
+                // 三聯式 invoice. Everything else shows "--" in both columns.
+                if ((item.Source == Core.Enums.OrderMain.Source.直客) && item.InvoiceType == Core.Enums.OrderMain.InvoiceType.三聯式)
                 {
                     cellIdx++;
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, item.InvoiceTaxNo, cellIdx);
@@ -256,10 +257,10 @@ namespace ZendeVio.Admin.Services
                     cellIdx++;
                     Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, "--", cellIdx);
                 }
-                // The bill type is shown for Official and APP orders, and "--" for every other
+                // The bill type is shown for direct-customer orders, and "--" for every other
                 // source.
                 propertyNoList = "--";
-                if (item.Source == Core.Enums.OrderMain.Source.Official || (int)item.Source == (int)Core.Enums.OrderMain.Source.APP)
+                if (item.Source == Core.Enums.OrderMain.Source.直客)
                 {
                     propertyNoList = item.BillTypeString;
                 }
@@ -267,11 +268,11 @@ namespace ZendeVio.Admin.Services
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyCenterStyle, propertyNoList, cellIdx);
 
                 propertyNoList = "--";
-                if (item.Source == Core.Enums.OrderMain.Source.Official || (int)item.Source == (int)Core.Enums.OrderMain.Source.APP)
+                if (item.Source == Core.Enums.OrderMain.Source.直客)
                 {
-                    // The mobile barcode carrier is shown only for this bill type. Other bill
+                    // The mobile barcode carrier is shown only for the electronic (電子) bill type. Other bill
                     // types and sources show "--".
-                    if (item.BillType == Core.Enums.OrderMain.BillType.PceloudMobileBarcode)
+                    if (item.BillType == Core.Enums.OrderMain.BillType.電子)
                     {
                         propertyNoList = item.MobileBarcode;
                     }
@@ -279,11 +280,11 @@ namespace ZendeVio.Admin.Services
                 cellIdx++;
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, propertyNoList, cellIdx);
 
-                if (item.Source == Core.Enums.OrderMain.Source.Official || (int)item.Source == (int)Core.Enums.OrderMain.Source.APP)
+                if (item.Source == Core.Enums.OrderMain.Source.直客)
                 {
                     // Invoice recipient name, phone and address apply only to paper invoices. All
                     // other cases write three "--" cells.
-                    if (item.BillType == Core.Enums.OrderMain.BillType.Paper)
+                    if (item.BillType == Core.Enums.OrderMain.BillType.紙本)
                     {
                         cellIdx++;
                         Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, item.InvoiceReceiver, cellIdx);
@@ -358,7 +359,7 @@ namespace ZendeVio.Admin.Services
             sheet.SetColumnWidth(i, ltTitle[i].Width * 256);
         }
 
-        var headerStyle = Velvevio.ExcelUtil.HeaderCellStyle(sheet, HorizontalAlignment.Center, fontHeight: 12, isBold: true);
+        var headerStyle = Velvevio.ExcelUtil.HeaderCellStyle(sheet, HorizontalAlignment.Center, fontSize: 12, isBold: true);
         sheet.CreateRow(0);
         var row = sheet.CreateRow(0); // 建立標題列
         for (int i = 0; i < ltTitle.Count; i++)
@@ -370,7 +371,7 @@ namespace ZendeVio.Admin.Services
         // With no channels, only the header row is written.
         if (ltRes != null && ltRes.Count > 0)
         {
-            var bodyStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Left, fontHeight: 12);
+            var bodyStyle = Velvevio.ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Left, fontSize: 12);
             var dataFormat_1 = xssfworkbook.CreateDataFormat();
             var bodyRightNum_1000Style = Velvevio.ExcelUtil.BodyNumericCellStyle(dataFormat_1, "#,##0", sheet);
 
@@ -390,7 +391,7 @@ namespace ZendeVio.Admin.Services
                 // is more than one store. For example, with idx 1 and three stores, the merge
                 // covers rows 1 to 3 of column 0.
                 Velvevio.ExcelUtil.SetCell(sheet, row, bodyStyle, item.Name, cellIdx, 
-                    isMergedRegion: (item.List.Count > 1), firstRow: idx, lastRow: idx + item.List.Count - 1, firstCol: cellIdx, lastCol: cellIdx);
+                    withMerged: (item.List.Count > 1), firstRow: idx, lastRow: idx + item.List.Count - 1, firstCol: cellIdx, lastCol: cellIdx);
 
                 // idx advances once per store, so the next channel starts on the row right after
                 // this channel's last store.

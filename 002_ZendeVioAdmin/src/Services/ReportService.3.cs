@@ -1,8 +1,8 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.ReportService.RepairHistory;
+using static ZendeVio.Admin.Models.ReportService.RepairHistory;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Enums.ProductAttributes;
+using static ZendeVio.Core.Enums.ProductAttributes;
 using static ZendeVio.Admin.Models.ReportService.RepairHistory.ResultItem;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
@@ -132,7 +132,7 @@ namespace ZendeVio.Admin.Services
                         // The attribute type is checked as well as the id, so only a seat width
                         // attribute is used as the label.
                         ProductAttributes? seatWidthAttr = ltAttributesAll
-                            .Where(o => o.EN_Type == (int)AttributesType.座幅
+                            .Where(o => o.EN_Type == (int)AttributesType.座寬
                                 && o.Id == entity.SeatWidthAttrId).FirstOrDefault();
                         if (seatWidthAttr != null)
                         {

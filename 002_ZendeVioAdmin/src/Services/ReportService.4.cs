@@ -6,12 +6,11 @@ using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Models;
 using ZendeVio.Core;
 using Velvevio;
-using ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Export;
 using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
 using System.Reflection;
-using ZendeVio.Core.Extensions;
-using ZendeVio.Admin.Models.ReportService.RepairHistory;
+using static ZendeVio.Admin.Models.ReportService.RepairHistory;
 
 namespace ZendeVio.Admin.Services
 {
@@ -22,7 +21,7 @@ namespace ZendeVio.Admin.Services
             List<ItemsTitle> cols, List<object> ltStockStatus)
         {
             #region 查詢後即時產生工作表
-            Debug.AppendLog($"==== {MethodBase.GetCurrentMethod().Name} ====", enforce: true);
+            Debug.AppendLog($"==== {MethodBase.GetCurrentMethod().Name} ====", true);
 
             //NPOI產生Excel
             //建立工作表

@@ -1,9 +1,9 @@
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.ReportService;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.ReportService;
 using RepairHistory = ZendeVio.Admin.Models.ReportService.RepairHistory;
-using ZendeVio.Admin.Models.Report.Maintenance;
+using static ZendeVio.Admin.Models.Report.Maintenance;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
@@ -84,7 +84,7 @@ namespace ZendeVio.Admin.Services
                     colStart++;
                     // RepairingCost is written as a numeric cell so the "#,##0" thousands format
                     // applies; e.g. 12345 shows as 12,345.
-                    ExcelUtil.SetCell(sheet, row, cellStyleMoney, item.RepairingCost, colStart, value_type: CellType.Numeric);
+                    ExcelUtil.SetCell(sheet, row, cellStyleMoney, item.RepairingCost, colStart, cellType: CellType.Numeric);
                 }
 
                 rowStart++;
@@ -93,7 +93,7 @@ namespace ZendeVio.Admin.Services
                 cellStyleTitle = ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Right, 0, 10, -1, false, BorderStyle.None, BorderStyle.None, BorderStyle.None, BorderStyle.None);
                 // The footer cell is merged across every column, from column 0 to cols.Count - 1.
                 ExcelUtil.SetCell(sheet, row, cellStyleTitle, DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss") + " 製表", 0,
-                    is_custom: true, rowstart: rowStart, rowend: rowStart, colstart: 0, colend: cols.Count - 1, page_row_col: 20);
+                    withMerged: true, firstRow: rowStart, lastRow: rowStart, firstCol: 0, lastCol: cols.Count - 1, rowHeight: 20);
             }
             #endregion
         }
@@ -337,7 +337,7 @@ namespace ZendeVio.Admin.Services
         /// <param name="startDate"></param>
         /// <param name="endDate"></param>
         /// <returns></returns>
-        public object ExportMaintenance(ResultItem resObj, DateTime startDate, DateTime endDate)
+        public MemoryStream ExportMaintenance(ResultItem resObj, DateTime startDate, DateTime endDate)
         {
             var xssf = new XSSFWorkbook();
             // Sheets are created in this order, which is also the tab order in the workbook.
@@ -485,7 +485,7 @@ namespace ZendeVio.Admin.Services
                 rowStart++;
                 sheet.CreateRow(rowStart);
                 row = sheet.GetRow(rowStart);
-                cellStyleTitle = ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Right, isTitle: true);
+                cellStyleTitle = ExcelUtil.BodyCellStyle(sheet, HorizontalAlignment.Right, isBold: true);
                 colStart = 0;
                 ExcelUtil.SetCell(sheet, row, cellStyleTitle, "總計", colStart);
 

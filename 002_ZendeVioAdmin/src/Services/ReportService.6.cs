@@ -1,15 +1,9 @@
-using ZendeVio.Core.Comm;
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report;
-using ZendeVio.Admin.Models.Report.Maintenance;
-using RowModel = ZendeVio.Admin.Models.Rows;
-using ZendeVio.Admin.Models.Sql;
-using ZendeVio.Admin.Library;
-using ZendeVio.Admin.Library.Report;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report;
+using static ZendeVio.Admin.Models.Report.Maintenance;
 using ZendeVio.Admin.Interfaces;
-using Su = ZendeVio.Admin.Library.Velsanor;
-using ZendeVio.Core.Tables;
+using Su = Velvevio;
 
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -91,7 +85,7 @@ namespace ZendeVio.Admin.Services
                 // skipped, and the sheet has only the header with no total.
                 sheet.CreateRow(rowIndex);
                 newRow = sheet.GetRow(rowIndex);
-                XSSFCellStyle newBodyCellStyle = Su.ExcelUtil.BodyCellStyle(sheet , HorizontalAlignment.Right , bold: true);
+                XSSFCellStyle newBodyCellStyle = Su.ExcelUtil.BodyCellStyle(sheet , HorizontalAlignment.Right , isBold: true);
                 columnIndex = 0;
                 Su.ExcelUtil.SetCell(sheet , newRow , newBodyCellStyle , "總計" , columnIndex);
                 // The totals come from each status's own record list in ltStatus, not from summing

@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.SaleOrder;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.SaleOrder;
 using Velvevio;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
@@ -14,21 +14,13 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZendeVio.Admin.Models.ReportService.RentToSale;
+using static ZendeVio.Admin.Models.ReportService.RentToSale;
+using Query = ZendeVio.Admin.Models.Report.SaleOrder.Query;
 
 namespace ZendeVio.Admin.Services
 {
-    public class ReportService : IReportService
+    public partial class ReportService : IReportService
     {
-        private readonly IRepository<ProductCategory> _categoryRepo;
-        private readonly IRepository<StockRepairing> _stockRepairingRepo;
-
-        private readonly IRepository<VSaleOrdersReport> _saleOrdersReportRepo; //銷售報表
-
-        private readonly IProductService _productService;
-
-        private readonly IReportHelperService _reportHelperService;
-
         /// <summary>
         /// Fills display names on the given items in place and returns them in the same order. A
         /// null or empty input gives an empty list. An item whose category is not found, or is
@@ -76,7 +68,7 @@ namespace ZendeVio.Admin.Services
                     {
                         // Matching on the SeatWidth type as well as the id stops an attribute of
                         // another type with the same id from supplying the name.
-                        var seatWidthAttribute = ltAttributesAll.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.SeatWidth && o.Id == entity.SeatWidthAttrId);
+                        var seatWidthAttribute = ltAttributesAll.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.座寬 && o.Id == entity.SeatWidthAttrId);
                         if (seatWidthAttribute != null)
                         {
                             entity.SeatWidthAttrName = seatWidthAttribute.Name;
@@ -437,7 +429,7 @@ namespace ZendeVio.Admin.Services
                 var bodyRightPriceStyle = ExcelUtil.BodyNumericCellStyle(dataFormat, "$#,##0", sheet, isBold: true);
                 // The label is merged over columns 0 to 4 so that the totals sit under the Qty and
                 // Subtotal headers. It has no borders, unlike the body rows.
-                ExcelUtil.SetCell(sheet, row, bodyRightStyle, "合計", 0, true, index, index, 0, 4, fontSize: 25);
+                ExcelUtil.SetCell(sheet, row, bodyRightStyle, "合計", 0, true, index, index, 0, 4, rowHeight: 25);
                 ExcelUtil.SetCell(sheet, row, bodyRightNumStyle, qtyTotal, 5, false, 0, 0, 0, 0, CellType.Numeric, 25);
                 ExcelUtil.SetCell(sheet, row, bodyRightPriceStyle, subTotal, 6, false, 0, 0, 0, 0, CellType.Numeric, 25);
             }

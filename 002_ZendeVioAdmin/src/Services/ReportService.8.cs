@@ -1,10 +1,8 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Report.Operating;
-using ZendeVio.Admin.Models.Report.Transaction;
+using static ZendeVio.Admin.Models.Report.Operating;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Report.Operating;
-using ZendeVio.Core.Enums.Report.Transaction;
+using static ZendeVio.Core.Enums.Report.Operating;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Mvc;
@@ -14,9 +12,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Dynamic;
@@ -47,7 +42,7 @@ namespace ZendeVio.Admin.Services
 
                     // Rental rows start with zero freight. The order-freight pass below is the
                     // only place that fills these fields in.
-                    item.enResultType = ResultType.Rentral;
+                    item.enResultType = ResultType.訂單;
                     item.TakebackFreightage = 0;
                     item.DeliveryFreightage = 0;
 
@@ -77,7 +72,7 @@ namespace ZendeVio.Admin.Services
                     {
                         var d = new Models.Report.Operating.Resultltem();
                         ConvertHelper.Reflection(d, item);
-                        d.enResultType = ResultType.Rentral;
+                        d.enResultType = ResultType.訂單;
                         // A freight-only row is bucketed by the month its freight was verified,
                         // not by revenue date. If FreightVerifiedMonth is null, RevenueMonth is
                         // null too, so the row appears in the list but falls in no summary month.
@@ -128,7 +123,7 @@ namespace ZendeVio.Admin.Services
 
                         if (item.EN_Type == 100) //補收運費
                         {
-                            d.enResultType = ResultType.Other;
+                            d.enResultType = ResultType.其它_運費;
                             d.OtherFreightage = item.Fee;
                             d.ProductCode = "補收運費";
 
@@ -136,7 +131,7 @@ namespace ZendeVio.Admin.Services
                         }
                         else if (item.EN_Type == 200) //加收維修費
                         {
-                            d.enResultType = ResultType.Other;
+                            d.enResultType = ResultType.其它_維修費;
                             d.RepaireFee = item.Fee;
                             d.ProductCode = "加收維修費";
 

@@ -68,7 +68,7 @@ namespace ZendeVio.Admin.Services
             // The month range title is merged over columns 0 to 2 of row 0. That is why the header
             // row starts at row 1 on this sheet.
             Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyle, "營收月份：" + postBody.StartMonth.ToString("yyyy/MM") + " ~ " + postBody.EndMonth.ToString("yyyy/MM"),
-                                      columnIndex: 0, isMerge: true, firstRow: lastRowNo, lastRow: lastRowNo, firstCol: 0, lastCol: 2, cellType: null, size: 16);
+                                      cellIndex: 0, withMerged: true, firstRow: lastRowNo, lastRow: lastRowNo, firstCol: 0, lastCol: 2, cellType: null, rowHeight: 16);
 
             lastRowNo++;
             //=====================
@@ -121,12 +121,12 @@ namespace ZendeVio.Admin.Services
                     string endDate = "*";
                     // A bought item has no rental period, so its start date stays "*". Any other
                     // buy type shows the start date, or an empty cell when StartDate is null.
-                    if(item.EN_BuyType != (int)Models.Enum.BuyType.Buy) {
+                    if(item.EN_BuyType != (int)Core.Enums.OrderDetail.BuyType.加購) {
                         startDateString = item.StartDate == null ? "" : ((DateTime)item.StartDate).ToString("yyyy-MM-dd");
                     }
                     // An end date is shown only for these three buy types. Every other type keeps
                     // "*", and a null EndDate on these three gives an empty cell.
-                    if(item.EN_BuyType == (int)Models.Enum.BuyType.RentalWithPurchaseOption || item.EN_BuyType == (int)Models.Enum.BuyType.EquityTransfer || item.EN_BuyType == (int)Models.Enum.BuyType.EquityTransferToRent) {
+                    if(item.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品 || item.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_組合品 || item.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.加租_配件耗材) {
                         endDate = item.EndDate == null ? "" : ((DateTime)item.EndDate).ToString("yyyy-MM-dd");
                     }
                     Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleCenter, startDateString, colIndex);colIndex++;
@@ -173,29 +173,29 @@ namespace ZendeVio.Admin.Services
                 // Merges columns 0 to 13 so the "合計" label sits left of the first money column.
                 // The money totals start at column 14, so lastCol must stay at 13 while the
                 // columns before 租金 keep their order.
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "合計", columnIndex: 0, isMerge: true,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "合計", cellIndex: 0, withMerged: true,
                                       firstRow: lastRowNo, lastRow: lastRowNo, firstCol: 0, lastCol: 13, cellType: null, 25);
                 // Columns 14 to 18 must line up with 租金, 營收, 運費, 維修費 and 加購 in itemsTitle. Moving
                 // or adding a header before them shifts every detail cell, but these hard-coded
                 // indexes would not shift with them.
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPrice), columnIndex: 14, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPrice), cellIndex: 14, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: CellType.Numeric, 25);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent), columnIndex: 15, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent), cellIndex: 15, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: CellType.Numeric, 25);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalFreightage), columnIndex: 16, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalFreightage), cellIndex: 16, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: CellType.Numeric, 25);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.RepaireFee), columnIndex: 17, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.RepaireFee), cellIndex: 17, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: CellType.Numeric, 25);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPurchase), columnIndex: 18, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPurchase), cellIndex: 18, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: CellType.Numeric, 25);
 
                 // Fills columns 19 to 23 as one blank merged block so the totals row has a flat
                 // tail. The last header column, 24, is left outside this merge.
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "", columnIndex: 19, isMerge: true,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "", cellIndex: 19, withMerged: true,
                                       firstRow: lastRowNo, lastRow: lastRowNo, firstCol: 19, lastCol: 23, cellType: null, 25);
             }
         }
@@ -281,23 +281,23 @@ namespace ZendeVio.Admin.Services
                 cellStyleRightWithFotmat = Velvevio.ExcelUtil.BodyNumericCellStyle(dataFomat, "$#,##0", sheet, true, BorderStyle.None, BorderStyle.None, BorderStyle.None, BorderStyle.None);
                 // Unlike the detail sheet, this label is not merged, because the money columns
                 // start right at column 1.
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "合計", columnIndex: 0, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRight, "合計", cellIndex: 0, withMerged: false,
                                       firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent), columnIndex: 1, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent), cellIndex: 1, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalFreightage), columnIndex: 2, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalFreightage), cellIndex: 2, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRepaireFee), columnIndex: 3, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRepaireFee), cellIndex: 3, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
 
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPurchase), columnIndex: 4, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalPurchase), cellIndex: 4, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
 
                 // The grand total adds the four amounts of every row, so it always equals the sum
                 // of the per-row 合計 values above.
-                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent + o.TotalFreightage + o.TotalRepaireFee + o.TotalPurchase), columnIndex: 5, isMerge: false,
+                Velvevio.ExcelUtil.SetCell(sheet, rowInstance, cellStyleRightWithFotmat, ltRes.Sum(o => o.TotalRent + o.TotalFreightage + o.TotalRepaireFee + o.TotalPurchase), cellIndex: 5, withMerged: false,
                                      firstRow: 0, lastRow: 0, firstCol: 0, lastCol: 0, cellType: null);
             }
         }

@@ -1,18 +1,7 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Report.OEM.Order;
-using ZendeVio.Admin.Models.Report.OEM.Product;
-using ZendeVio.Admin.Models.Report.OEM.Rental;
-using ZendeVio.Admin.Models.Report.OEM.Sale;
-using ZendeVio.Admin.Models.Report.Order;
-using ZendeVio.Admin.Models.Report.Product;
-using ZendeVio.Admin.Models.Report.Rental;
-using ZendeVio.Admin.Models.Report.Sale;
-using ZendeVio.Admin.Models.Stock.Query;
-using ZendeVio.Core.BaseModels;
+using static ZendeVio.Admin.Models.Report.Rental;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;
 using NPOI.HSSF.Util;
@@ -138,6 +127,7 @@ namespace ZendeVio.Admin.Services
             return query;
         }
 
+#if RENTAL_LIST_PER_STOCK_UNIT // other version: it reads columns that VOrderRentalReport lacks; ReportService.10.cs holds the built GetRentalList
         public async Task<List<Models.Report.Rental.Result.ListItem>> GetRentalList(List<VOrderRentalReport> entities)
         {
             var result = new List<Models.Report.Rental.Result.ListItem>();
@@ -252,6 +242,8 @@ namespace ZendeVio.Admin.Services
 
             return result;
         }
+
+#endif
 
         public List<Models.Report.Rental.Result.MarketItem> GetRentalStoreList(List<VOrderRentalReport> list)
         {

@@ -1,7 +1,5 @@
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Report.Store.Criteria;
-using ZendeVio.Admin.Models.Report.Store.Result;
-using ZendeVio.Core.Data;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using Microsoft.EntityFrameworkCore;
@@ -57,6 +55,8 @@ namespace ZendeVio.Admin.Services
 					var item = new ReportStoreBill();
 
 					ZendeVio.Core.Helpers.ConvertHelper.Reflection(item, r);
+					// Reflection skips ParentProductId (long in the view, long? here), so it is copied by hand.
+					item.ParentProductId = r.ParentProductId;
 
 					ltallOrders.Add(item);
 

@@ -1,14 +1,15 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Order;
-using ZendeVio.Core.Enums.OrderOther;
-using ZendeVio.Core.Extensions;
+using static ZendeVio.Core.Enums.Order;
+using static ZendeVio.Core.Enums.OrderOther;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.FreightArea;
+using static ZendeVio.Core.Models.FreightArea;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
+using FreightArea = ZendeVio.Core.Models.FreightArea;
 using Microsoft.EntityFrameworkCore;
 using NPOI.OpenXmlFormats.Dml.Chart;
 using NPOI.Util;
@@ -38,7 +39,7 @@ namespace ZendeVio.Admin.Services
 
                 // One query loads the receiving addresses for all the orders at once, excluding
                 // deleted ones.
-                var ltAddress = await _orderAddressRepo.ReadOnly().Where(r => ltOrderOthers.Select(o => o.OrderId).Contains(r.OrderId) && r.DeleteDatetime == null && r.EN_Type == (short)EnAddressType.收貨地).ToListAsync();
+                var ltAddress = await _orderAddressRepo.ReadOnly().Where(r => ltOrderOthers.Select(o => o.OrderId).Contains(r.OrderId) && r.DeleteDatetime == null && r.EN_Type == (short)Core.Enums.OrderAddress.Type.回收).ToListAsync();
 
                 foreach (var item in ltOrderOthers)
                 {
@@ -70,7 +71,7 @@ namespace ZendeVio.Admin.Services
 
                         string tenantName = order.TenantName;
                         // Store-display rentals show a fixed label instead of the tenant name.
-                        if (order.EN_RentedFor == (short)EnRentedFor.門市展示)
+                        if (order.EN_RentedFor == (short)Core.Enums.OrderMain.RentedFor.門市展示)
                         {
                             tenantName = "門市展示";
                         }
@@ -300,7 +301,7 @@ namespace ZendeVio.Admin.Services
             // This list is built from the unfiltered rentals, so a main product still counts when
             // its own verification state does not match the filter.
             var ltMainProductIds = ltAllRentals
-                .Where(o => o.EN_BuyType == (short)EnBuyType.Rent && o.ConsumableFee > 0)
+                .Where(o => o.EN_BuyType == (short)Core.Enums.OrderDetail.BuyType.租借_主產品 && o.ConsumableFee > 0)
                 .Select(o => o.ProductId)
                 .ToList();
 

@@ -4,6 +4,7 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using Microsoft.EntityFrameworkCore;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.Services;
 public partial class StoreReportService: IStoreReportService
@@ -103,7 +104,7 @@ public partial class StoreReportService: IStoreReportService
     /// <returns></returns>
     public async Task<object> GetRentalInvoiceList(Models.Report.Store.Query postBody)
     {
-        Velvevio.Debug.AppendLog($"=================================== 租賃發票開立申請單 {nameof(StoreReportService)}.{nameof(GetInvoiceList)} ====================================");
+        Velvevio.Debug.AppendLog($"=================================== 租賃發票開立申請單 {nameof(StoreReportService)}.{nameof(GetRentalInvoiceList)} ====================================");
         var ltAll = await GetRentals(postBody, false, enVerifiedType.rental);
 
         var store = await _storeService.GetOne(postBody.StoreId);

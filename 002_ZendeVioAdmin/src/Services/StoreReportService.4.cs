@@ -1,8 +1,7 @@
-using ZendeVio.Admin.Helper;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
 using NPOI.XSSF.UserModel;
@@ -21,13 +20,13 @@ namespace ZendeVio.Admin.Services
             {
                 Velvevio.Debug.AppendLog("=================================== 運費發票開立申請單 StoreReportService.GetFreightageInvoiceList ====================================", true);
                 // Freightage comes from two sources. This one covers rentals verified for
-                // freightage across all inspections.
-                var ltFreightageRentals = await GetRentals(postBody, onlyFirstInspect: false, verifiedType: enVerifiedType.freightage);
+                // freightage in the verified month.
+                var ltFreightageRentals = await GetRentals(postBody, skipVerifiedMonCheck: false, verifiedType: enVerifiedType.freightage);
                 var ltFreightageItems = await GetOrderFreightageItems(postBody.MarketId, ltFreightageRentals);
 
-                // The second source is other freightage, looked up only for orders of rentals
-                // verified on their first inspection.
-                var ltAllRentals = await GetRentals(postBody, onlyFirstInspect: true, verifiedType: enVerifiedType.rental);
+                // The second source is other freightage, looked up for the orders of rentals
+                // read without the verified-month filter.
+                var ltAllRentals = await GetRentals(postBody, skipVerifiedMonCheck: true, verifiedType: enVerifiedType.rental);
                 var ltOrderId = ltAllRentals.Select(o => o.OrderId).Distinct().ToList();
                 var ltOtherFreightages = await GetOtherFreightage(ltOrderId, postBody);
                 ltFreightageItems.AddRange(await GetOtherFreightageItems(ltAllRentals, ltOtherFreightages));
@@ -135,7 +134,7 @@ namespace ZendeVio.Admin.Services
             try
             {
                 Velvevio.Debug.AppendLog("=================================== 耗材費發票開立申請單 StoreReportService.GetConsumableFeeInvoiceList ====================================", true);
-                var ltAllRentals = await GetRentals(postBody, onlyFirstInspect: true, verifiedType: enVerifiedType.rental);
+                var ltAllRentals = await GetRentals(postBody, skipVerifiedMonCheck: true, verifiedType: enVerifiedType.rental);
                 var ltConsumableFeeItems = await GetOrderConsumableFeeItems(postBody.MarketId, postBody.Verified, postBody.VerifiedMon, ltAllRentals);
                 var ltOrderId = ltAllRentals.Select(o => o.OrderId).Distinct().ToList();
                 var ltOtherFees = await GetConsumableFees(ltOrderId, postBody);
@@ -211,18 +210,18 @@ namespace ZendeVio.Admin.Services
 
                 var market = await _storeService.GetOneMarket(postBody.MarketId);
                 var store = await _storeService.GetOne(postBody.StoreId);
-                // This list covers all inspections. It feeds the rental sheet and the rental and
+                // This list keeps the verified-month filter. It feeds the rental sheet and the rental and
                 // addition invoice sheets.
-                var ltAllRentals = await GetRentals(postBody, onlyFirstInspect: false, verifiedType: enVerifiedType.rental);
+                var ltAllRentals = await GetRentals(postBody, skipVerifiedMonCheck: false, verifiedType: enVerifiedType.rental);
 
                 // 運費
-                var ltRentals = await GetRentals(postBody, onlyFirstInspect: false, verifiedType: enVerifiedType.freightage);
+                var ltRentals = await GetRentals(postBody, skipVerifiedMonCheck: false, verifiedType: enVerifiedType.freightage);
                 var ltFreightageItems = await GetOrderFreightageItems(postBody.MarketId, ltRentals);
 
-                // This first-inspection list matches the one used by GetFreightageInvoiceList and
+                // This list, read without the verified-month filter, matches the one used by GetFreightageInvoiceList and
                 // GetConsumableFeeInvoiceList. That keeps the export's freightage and consumable
                 // figures consistent with those invoice lists.
-                var ltAll = await GetRentals(postBody, onlyFirstInspect: true, verifiedType: enVerifiedType.rental);
+                var ltAll = await GetRentals(postBody, skipVerifiedMonCheck: true, verifiedType: enVerifiedType.rental);
                 var orderIds = ltAll.Select(o => o.OrderId).Distinct().ToList();
                 var ltOtherFreightages = await GetOtherFreightage(orderIds, postBody);
                 ltFreightageItems.AddRange(await GetOtherFreightageItems(ltAll, ltOtherFreightages));
@@ -250,7 +249,7 @@ namespace ZendeVio.Admin.Services
 
                 // 耗材費
                 var ltConsumableFeeItems = await GetOrderConsumableFeeItems(postBody.MarketId, postBody.Verified, postBody.VerifiedMon, ltAll);
-                // The order ids come from the first-inspection rentals, the same set used for
+                // The order ids come from the rentals read without the verified-month filter, the same set used for
                 // other freightage.
                 var ltOtherFees = await GetConsumableFees(orderIds, postBody);
                 ltConsumableFeeItems.AddRange(GetStoreConsumableFeeItems(ltAll, ltOtherFees));

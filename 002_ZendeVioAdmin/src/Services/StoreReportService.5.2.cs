@@ -1,12 +1,12 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Helper;
 using ZendeVio.Core.Interfaces;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Velvevio;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.Services;
 
@@ -156,11 +156,11 @@ public partial class StoreReportService : IStoreReportService
                 ExcelUtil.SetCell(sheet, row, xssfCellBody_L,
                     string.Join(",", orderItem.StockPropertyNos), cellIndex, false, 0, 0, 0, 0, null, 16);
 
-                // The type column is left blank for buy types 100 and 400. Every other type shows
+                // The type column is left blank for buy types 100 and 150. Every other type shows
                 // BuyTypeString.
                 var buyType = "";
                 if (orderItem.EN_BuyType != 100 &&
-                    orderItem.EN_BuyType != 400)
+                    orderItem.EN_BuyType != 150)
                 {
                     buyType = orderItem.BuyTypeString;
                 }
@@ -191,13 +191,13 @@ public partial class StoreReportService : IStoreReportService
                 cellIndex++;
                 ExcelUtil.SetCell(sheet, row, xssfCellBody_C, firstDate, cellIndex, false, 0, 0, 0, 0, null, 16);
 
-                // Billing start and end dates are shown only for buy types 100, 300 and 400. Other
+                // Billing start and end dates are shown only for buy types 100, 300 and 150. Other
                 // types get "*", and a null date gives a blank cell.
                 string startDate = "*";
                 string endDate = "*";
                 if (orderItem.EN_BuyType == 100 ||
                     orderItem.EN_BuyType == 300 ||
-                    orderItem.EN_BuyType == 400)
+                    orderItem.EN_BuyType == 150)
                 {
                     startDate = orderItem.StartDate != null ? ((DateTime)orderItem.StartDate).ToString("yyyy-MM-dd") : "";
                     endDate = orderItem.EndDate != null ? ((DateTime)orderItem.EndDate).ToString("yyyy-MM-dd") : "";

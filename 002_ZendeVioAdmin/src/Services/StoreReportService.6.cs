@@ -3,17 +3,17 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Infrastructure.Service;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Velvevio;
-using static ZendeVio.Admin.Models.Enum.Enum;
+using Market = ZendeVio.Core.Entities.Market;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.Services;
 

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZendeVio.Admin.Enums;
 using ZendeVio.Core.Models;
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using NPOI.HSSF.UserModel;
 using NPOI.HSSF.Util;
 using NPOI.SS.UserModel;
@@ -14,6 +13,8 @@ using NPOI.XSSF.UserModel;
 using Velvevio;
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Core.Entities;
+using Market = ZendeVio.Core.Entities.Market;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.Services
 {
@@ -237,7 +238,7 @@ namespace ZendeVio.Admin.Services
 			var headerRow = sheet.GetRow(rowId);
 			for (int i = 0; i < cols.Count; i++)
 			{
-				Velvevio.ExcelUtil.SetCell(sheet, headerRow, cs, cols[i].Name, i, false, 0, 0, 0, 0, null, rowHeightInPix:16);
+				Velvevio.ExcelUtil.SetCell(sheet, headerRow, cs, cols[i].Name, i, false, 0, 0, 0, 0, null, rowHeight: 16);
 			}
 
 			// With a null or empty list, the sheet ends at the column header row and has no total
@@ -265,11 +266,11 @@ namespace ZendeVio.Admin.Services
 
 					int cellId = 0;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.ProductCode, 
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;// 1
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.SeatWidthAttrName,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix:16); // 座寬
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16); // 座寬
 
 					string buyType = "";
 					// Buy types 100 and 150 leave the type cell blank.
@@ -280,19 +281,19 @@ namespace ZendeVio.Admin.Services
 
 					cellId++;// 2
 					Velvevio.ExcelUtil.SetCell(sheet, row, centerContentCs, buyType,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16); // 類型
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16); // 類型
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.TenantName,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.DeliveryReceiver,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.OwnerStoreName,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					string firstDate = "*";
 
@@ -303,7 +304,7 @@ namespace ZendeVio.Admin.Services
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, centerContentCs, firstDate,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					string firstDatePeriod = "*";
 					string lastDatePeriod = "*";
@@ -319,19 +320,19 @@ namespace ZendeVio.Admin.Services
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, centerContentCs, firstDatePeriod,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, centerContentCs, lastDatePeriod,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, centerContentCs, item.StatusString,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, numContentCs, item.Qty, 
-						rowIdx: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeightInPix: 16); // 數量
+						cellIndex: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeight: 16); // 數量
 
 					string period = "";
 					// Builds the quantity plus the first character of PeriodTypeString, e.g.
@@ -342,15 +343,15 @@ namespace ZendeVio.Admin.Services
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, rightContentCs, period,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16); // 租借週期 
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16); // 租借週期 
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, moneyContentCs, item.TotalPrice,
-						rowIdx: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, moneyContentCs, item.TotalCost,
-						rowIdx: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeightInPix: 16); // 轉租支出
+						cellIndex: cellId, false, 0, 0, 0, 0, CellType.Numeric, rowHeight: 16); // 轉租支出
 
 					// The receivable total sums TotalCost, the 對帳金額 column, not TotalPrice.
 					totalCost += item.TotalCost;
@@ -362,11 +363,11 @@ namespace ZendeVio.Admin.Services
 
                     cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, orderNum,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16);
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16);
 
 					cellId++;
 					Velvevio.ExcelUtil.SetCell(sheet, row, contentCs, item.Memo,
-						rowIdx: cellId, false, 0, 0, 0, 0, rowHeightInPix: 16); // 備註
+						cellIndex: cellId, false, 0, 0, 0, 0, rowHeight: 16); // 備註
 				}
 
                 rowId++;

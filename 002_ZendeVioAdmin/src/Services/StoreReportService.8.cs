@@ -1,14 +1,12 @@
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Static;
-using ZendeVio.Core.Util;
 using ZendeVio.Infrastructure;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
 using System.Linq.Expressions;
-using Su = Admin.NetCore.Helpers.Util;
+using Su = Velvevio;
 
 namespace ZendeVio.Admin.Services
 {
@@ -18,7 +16,7 @@ namespace ZendeVio.Admin.Services
         /// Any negative Verified skips the status filter. An empty orderIds list matches nothing,
         /// so the result is empty.
         /// </summary>
-        private async Task<List<OrderOther>> Get_OrderOthers_BySearch(Query postBody, List<long> orderIds)
+        private async Task<List<OrderOther>> GetConsumableFees(List<long> orderIds, Query postBody)
         {
             DateTime? startVerifiedMon = null;
             var endVerifiedMon = DateTime.MinValue;
@@ -52,9 +50,9 @@ namespace ZendeVio.Admin.Services
 
 
         /// <summary>
-        /// Same filters as Get_OrderOthers_BySearch, except EN_Type is 100.
+        /// Same filters as GetConsumableFees, except EN_Type is 100.
         /// </summary>
-        private async Task<List<OrderOther>> Get_Rentaltems_ByStatisticsSearch(Query postBody, List<long> orderIds)
+        private async Task<List<OrderOther>> GetOtherFreightage(List<long> orderIds, Query postBody)
         {
             DateTime? startVerifiedMon = null;
             var endVerifiedMon = DateTime.MinValue;

@@ -1,11 +1,14 @@
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Report.Store;
-using ZendeVio.Admin.Models.Report.Store.Result;
+using static ZendeVio.Admin.Models.Report.Store;
+using static ZendeVio.Admin.Models.Report.Store.Result;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Providers;
 using ZendeVio.Core.Services;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
+using ProductMain = ZendeVio.Core.Entities.ProductMain;
 using Microsoft.EntityFrameworkCore;
 using Velvevio;
 using System;

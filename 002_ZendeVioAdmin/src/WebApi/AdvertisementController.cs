@@ -1,19 +1,19 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Advertisement.Input;
+using static ZendeVio.Admin.Models.Advertisement.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Advertisement = ZendeVio.Core.Entities.Advertisement;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.AdministratorRead)]
+    [AdminAuthorizeFilter(Code.形象圖管理)]
     public class AdvertisementController : BaseApiController
     {
         private readonly IAdminService _adminService;

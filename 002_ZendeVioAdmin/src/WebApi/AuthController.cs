@@ -1,10 +1,10 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.Auth.Input;
-using ZendeVio.Admin.Models.GroupMain.Output;
-using ZendeVio.Admin.Models.Universal.Output;
+using static ZendeVio.Admin.Models.Auth.Input;
+using static ZendeVio.Admin.Models.GroupMain.Output;
+using static ZendeVio.Admin.Models.Universal.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -14,6 +14,9 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Velvevio;
 using System.Security.Claims;
+using Market = ZendeVio.Core.Entities.Market;
+using Member = ZendeVio.Core.Entities.Member;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -52,13 +55,13 @@ namespace ZendeVio.Admin.WebApi
         private bool IsAuth(Code auth)
         {
             if (HttpContext?.User == null) return false;
-            return (auth == Code.Anonymous || auth == Code.None) ?
+            return auth == Code.NotLogin ?
                 true :
-                HttpContext.User.IsInRole(Code.SystemManager.ToString()) || HttpContext.User.IsInRole(auth.ToString()!);
+                HttpContext.User.IsInRole(Code.系統管理員.ToString()) || HttpContext.User.IsInRole(auth.ToString()!);
         }
 
         [HttpPost]
-        [AdminAuthorizeFilter(Code.Anonymous)]
+        [AdminAuthorizeFilter(Code.NotLogin)]
         public async Task<object> Login([FromBody] Login postBody)
         {
             Debug.AppendLog("===== Admin.WebApi.AuthController.Login =====");
@@ -67,7 +70,7 @@ namespace ZendeVio.Admin.WebApi
             if (postBody.Username == null || postBody.Password == null || postBody.Username.Trim().Length == 0 || postBody.Password.Trim().Length == 0)
             {
                 Debug.AppendLog("AuthController Login(), Username is required.");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFailed);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFail);
             }
 
             var member = await _memberRepo.FirstOrDefaultAsync(r => r.Username.ToLower() == postBody.Username.Trim().ToLower()
@@ -76,12 +79,12 @@ namespace ZendeVio.Admin.WebApi
             if (member == null)
             {
                 Debug.AppendLog("AuthController Login(), Not Exists. " + postBody.Username);
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFailed);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFail);
             }
             if (member.Hash != CryptographicHelper.GetSHA256Hash(member.Salt + postBody.Password.ToLower().Trim()))
             {
                 Debug.AppendLog("AuthController Login(), Password not match.");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFailed);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFail);
             }
             if (member.MarketId > 0)
             {
@@ -89,7 +92,7 @@ namespace ZendeVio.Admin.WebApi
                 if (marketEntity == null)
                 {
                     Debug.AppendLog("AuthController Login(), market is stop. marketId: " + member.MarketId);
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFailed);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.LoginFail);
                 }
             }
             member.LastLoginDate = DateTime.Now;
@@ -105,7 +108,7 @@ namespace ZendeVio.Admin.WebApi
             var claims = new List<Claim>()
             {
                 new Claim(ClaimTypes.Sid, member.Id.ToString()),
-                new Claim(ClaimTypes.Role, Code.Anonymous.ToString())
+                new Claim(ClaimTypes.Role, Code.NotLogin.ToString())
             };
 
             foreach (var auth in authCodes)
@@ -176,7 +179,7 @@ namespace ZendeVio.Admin.WebApi
         /// 取得權限會員列表
         /// </summary>
         /// <param name="code">權限代碼</param>
-        [AdminAuthorizeFilter(Code.Member_Read)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> GetAuthMemberList([FromQuery] int code)
         {
@@ -206,7 +209,7 @@ namespace ZendeVio.Admin.WebApi
         /// 取得權限會群組列表
         /// </summary>
         /// <param name="code">權限代碼</param>
-        [AdminAuthorizeFilter(Code.Member_Read)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> GetAuthGroupList([FromQuery] int code)
         {
@@ -232,7 +235,7 @@ namespace ZendeVio.Admin.WebApi
         /// 取得群組會員列表
         /// </summary>
         /// <param name="id">群組編號</param>
-        [AdminAuthorizeFilter(Code.Member_Read)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> GetGroupMemberList([FromQuery] int id)
         {
@@ -275,7 +278,7 @@ namespace ZendeVio.Admin.WebApi
             throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
 
-        [AdminAuthorizeFilter(Code.Member_Read)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> GetAuthCodeCount()
         {
@@ -297,7 +300,7 @@ namespace ZendeVio.Admin.WebApi
         [HttpGet]
         public object IsAuthModifyProduct()
         {
-            return IsAuth(Code.Production_Write);
+            return IsAuth(Code.輔具_輔具管理);
         }
 
         /// <summary>
@@ -307,7 +310,7 @@ namespace ZendeVio.Admin.WebApi
         [HttpGet]
         public object IsAuthModifyStockRepairing()
         {
-            return IsAuth(Code.Stock_Repairing_Write);
+            return IsAuth(Code.輔具_庫存管理);
         }
     }
 }

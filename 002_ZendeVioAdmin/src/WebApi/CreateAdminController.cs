@@ -1,19 +1,20 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Member = ZendeVio.Core.Entities.Member;
 
 namespace ZendeVio.Admin.WebApi
 {
     /// <summary>
     /// [Admin][WebApi] 建立管理員
     /// </summary>
-    [AdminAuthorizeFilter([Code.Super])]
+    [AdminAuthorizeFilter([Code.系統管理員])]
     public class CreateAdminController : BaseApiController
     {
         /// <summary>
@@ -49,11 +50,11 @@ namespace ZendeVio.Admin.WebApi
 
             if (isAdmin)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Member_error_701);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.UsernameRepeat);
             }
 
-            // The stored hash is SHA-256 of salt followed by this value, so login must prepend the
-            // same salt before hashing.
+            // The stored hash is SHA-256 of salt followed by this value lower-cased and trimmed,
+            // the way login hashes the password it is given.
             string hash = "CHANGE_ME_DEFAULT_PASSWORD";
 
             string salt = CryptographicHelper.GetRandomNumber(6);
@@ -64,7 +65,7 @@ namespace ZendeVio.Admin.WebApi
                 Name = "預設管理員",
                 Status = 1,
                 Salt = salt,
-                Hash = CryptographicHelper.GetSHA256Hash(salt + hash),
+                Hash = CryptographicHelper.GetSHA256Hash(salt + hash.ToLower().Trim()),
                 MarketId = -1,
             };
             // The member must be saved first so its generated Id is available for the permission

@@ -1,21 +1,22 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.ExceptionLog.Output;
+using static ZendeVio.Admin.Models.ExceptionLog.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using NPOI.Util;
+using Member = ZendeVio.Core.Entities.Member;
 
 namespace ZendeVio.Admin.WebApi
 {
     /// <summary>
     /// [Admin][WebApi] 管理例外訊息
     /// </summary>
-    [AdminAuthorizeFilter([Code.Analysis])]
+    [AdminAuthorizeFilter([Code.系統管理員])]
     public class ExceptionLogController : BaseApiController
     {
         private readonly IRepository<ExceptionLog> _exceptionLogRepo;
@@ -87,7 +88,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
             return entity;
         }
@@ -104,7 +105,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Member_error_100);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             List<string> admins = await _sysConfigService.GetAdminAccounts();
@@ -128,7 +129,7 @@ namespace ZendeVio.Admin.WebApi
             }
             else
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Member_error_401);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
 
             return Ok();

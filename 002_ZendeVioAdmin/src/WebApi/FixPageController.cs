@@ -1,10 +1,10 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.FixPage.Input;
-using ZendeVio.Admin.Models.FixPage.Output;
+using static ZendeVio.Admin.Models.FixPage.Input;
+using static ZendeVio.Admin.Models.FixPage.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -16,7 +16,7 @@ namespace ZendeVio.Admin.WebApi
     /// <summary>
     /// [Admin][WebApi] 固定內容
     /// </summary>
-    [AdminAuthorizeFilter([Code.FixPage])]
+    [AdminAuthorizeFilter([Code.固定頁管理])]
     public class FixPageController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -71,7 +71,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             Item model = entity.Reflection<FixPage, Item>();
@@ -104,7 +104,7 @@ namespace ZendeVio.Admin.WebApi
             FixPage? entity = await _fixPageRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // Overwrites properties present on the Update model; rows already marked deleted
@@ -121,7 +121,7 @@ namespace ZendeVio.Admin.WebApi
             FixPage? entity = await _fixPageRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // Soft delete: sets the delete mark instead of removing the row, which is why every

@@ -1,23 +1,25 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.FreightArea.Input;
-using ZendeVio.Admin.Models.FreightArea.Output;
+using static ZendeVio.Admin.Models.FreightArea.Input;
+using static ZendeVio.Admin.Models.FreightArea.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using FreightArea = ZendeVio.Core.Entities.FreightArea;
+using PostCode = ZendeVio.Core.Models.PostCode;
 
 namespace ZendeVio.Admin.WebApi
 {
     /// <summary>
     /// [Admin][WebApi] 郵遞區號運費區間
     /// </summary>
-    [AdminAuthorizeFilter([Code.FreightArea])]
+    [AdminAuthorizeFilter([Code.輔具_運費管理])]
     public class FreightAreaController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -65,7 +67,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             Item model = entity.Reflection<FreightArea, Item>();
@@ -101,7 +103,7 @@ namespace ZendeVio.Admin.WebApi
             FreightArea? entity = await _freightAreaRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             entity.Reflection(patchBody);
@@ -119,7 +121,7 @@ namespace ZendeVio.Admin.WebApi
             FreightArea? entity = await _freightAreaRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound_404);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // Soft delete; the area disappears from GetList and Get but the row stays.

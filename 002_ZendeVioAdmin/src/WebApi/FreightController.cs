@@ -1,21 +1,22 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.Freight.Input;
-using ZendeVio.Admin.Models.Freight.Output;
+using static ZendeVio.Admin.Models.Freight.Input;
+using static ZendeVio.Admin.Models.Freight.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Freight = ZendeVio.Core.Entities.Freight;
 
 namespace ZendeVio.Admin.WebApi;
 
 /// <summary>
 /// 運費管理
 /// </summary>
-[AdminAuthorizeFilter(Code.FreightCtrlList)]
+[AdminAuthorizeFilter(Code.輔具_運費管理)]
 public class FreightController : BaseApiController {
     private readonly IRepository<Freight> _freightRepo;
 

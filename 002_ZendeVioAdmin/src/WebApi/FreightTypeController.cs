@@ -1,15 +1,17 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.FreightType.Input;
-using ZendeVio.Admin.Models.FreightType.Output;
+using static ZendeVio.Admin.Models.FreightType.Input;
+using static ZendeVio.Admin.Models.FreightType.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Freight = ZendeVio.Core.Entities.Freight;
+using FreightType = ZendeVio.Core.Entities.FreightType;
 
 namespace ZendeVio.Admin.WebApi;
 
@@ -38,7 +40,7 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 取得運送方式列表
     /// </summary>
-    [AdminAuthorizeFilter(Code.FreightCtrlList, Code.DirectShoppingSecondCtrl)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理, Code.輔具_運費管理)]
     [HttpGet]
     public async Task<object> GetList() {
         var entities = await _freightTypeRepo.ReadOnly()
@@ -74,14 +76,14 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 取得運送方式資料
     /// </summary>
-    [AdminAuthorizeFilter(Code.FreightCtrlList)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理)]
     [HttpGet]
     public async Task<object> Get([FromQuery] long id) {
         // A retired method is treated the same as a missing one and returns 404.
         var entity = await _freightTypeRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
 
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         var result = ConvertHelper.Reflection<FreightType, Item>(entity);
         // Creator and modifier names are looked up separately, because the entity holds only their
@@ -95,7 +97,7 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 新增運送方式資料
     /// </summary>
-    [AdminAuthorizeFilter(Code.FreightCtrlList)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理)]
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] Create postBody) {
         var entity = new FreightType();
@@ -110,13 +112,13 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 更新運送方式資料
     /// </summary>
-    [AdminAuthorizeFilter(Code.FreightCtrlList)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理)]
     [HttpPatch]
     public async Task<IActionResult> Update([FromBody] Update patchBody) {
         var entity = await _freightTypeRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
 
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         // Request fields overwrite the loaded entity by property name. Properties the body shares
         // with the entity, including Id, take the body's values.
@@ -130,7 +132,7 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 刪除運送方式資料
     /// </summary>
-    [AdminAuthorizeFilter(Code.FreightCtrlList)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理)]
     [HttpDelete]
     public async Task<IActionResult> Delete([FromQuery] long id) {
         // Only a live method can be retired. Deleting the same id twice returns 404 the second
@@ -138,7 +140,7 @@ public class FreightTypeController : BaseApiController {
         var entity = await _freightTypeRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
 
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         
         // 把有關聯的物件轉 delete
         var storeFreights = await _storeFreightRepo.Where(r => r.DeleteDatetime == null && r.TypeId == id).ToListAsync();

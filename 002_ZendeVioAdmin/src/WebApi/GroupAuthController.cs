@@ -1,7 +1,7 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.GroupAuth.Input;
+using static ZendeVio.Admin.Models.GroupAuth.Input;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -21,7 +21,7 @@ public class GroupAuthController : BaseApiController {
     /// <summary>
     /// 取得群組權限列表
     /// </summary>
-    [AdminAuthorizeFilter(Code.RoleManageCtrl)]
+    [AdminAuthorizeFilter(Code.權限管理)]
     [HttpGet]
     public async Task<object> GetList([FromQuery] long groupId) {
         var result = await _groupAuthRepo.ReadOnly()
@@ -36,7 +36,7 @@ public class GroupAuthController : BaseApiController {
     /// <summary>
     /// 更新群組權限
     /// </summary>
-    [AdminAuthorizeFilter(Code.RoleManageCtrl, Code.RoleManageAppCtrl)]
+    [AdminAuthorizeFilter(Code.權限管理, Code.權限管理)]
     [HttpPost]
     public async Task<IActionResult> Update([FromBody] Update patchBody) {
         // DeleteDatetime is not filtered here, so a retired row is found and reused rather than

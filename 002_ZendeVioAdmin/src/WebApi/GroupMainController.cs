@@ -2,13 +2,13 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Admin.Models.GroupMain.Input;
+using static ZendeVio.Admin.Models.GroupMain.Input;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.GroupMain.Output;
+using static ZendeVio.Admin.Models.GroupMain.Output;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -30,7 +30,7 @@ namespace ZendeVio.Admin.WebApi
             _memberGroupRepo = memberGroupRepo;
         }
 
-        [AdminAuthorizeFilter(Core.Enums.Auth.Code.GroupMain)]
+        [AdminAuthorizeFilter(Core.Enums.Auth.Code.群組管理)]
         [HttpGet]
         public async Task<object> GetList()
         {
@@ -55,13 +55,13 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// Either code grants access, so editors can open a group without list rights.
         /// </summary>
-        [AdminAuthorizeFilter(Core.Enums.Auth.Code.GroupMain, Core.Enums.Auth.Code.GroupMainEdit)]
+        [AdminAuthorizeFilter(Core.Enums.Auth.Code.群組管理, Core.Enums.Auth.Code.群組管理)]
         [HttpGet]
         public async Task<object> Get([FromQuery] long id)
         {
             var entity = await _groupMainRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
-                throw new CustomException<ApiStatus>(ApiStatus.DataNonExistent);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             var item = entity.Reflection<GroupMain, Item>();
             // Creator and editor names are resolved separately for display. They are not stored on
@@ -71,7 +71,7 @@ namespace ZendeVio.Admin.WebApi
             return item;
         }
 
-        [AdminAuthorizeFilter(Core.Enums.Auth.Code.GroupMain)]
+        [AdminAuthorizeFilter(Core.Enums.Auth.Code.群組管理)]
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Create postBody)
         {
@@ -82,7 +82,7 @@ namespace ZendeVio.Admin.WebApi
                           r.Name == postBody.Name
             );
             if (any)
-                throw new CustomException<ApiStatus>(ApiStatus.IsExist);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.GroupNameRepeat);
 
             var entity = new GroupMain();
             entity.Reflection(postBody);
@@ -90,7 +90,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Core.Enums.Auth.Code.GroupMain)]
+        [AdminAuthorizeFilter(Core.Enums.Auth.Code.群組管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Update patchBody)
         {
@@ -98,13 +98,13 @@ namespace ZendeVio.Admin.WebApi
             // be saved.
             var entity = await _groupMainRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (entity == null)
-                throw new CustomException<ApiStatus>(ApiStatus.DataNonExistent);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             entity.Reflection(patchBody);
             await _groupMainRepo.UpdateAsync(entity, _admin.Id);
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Core.Enums.Auth.Code.GroupMain)]
+        [AdminAuthorizeFilter(Core.Enums.Auth.Code.群組管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery] long id)
         {
@@ -120,7 +120,7 @@ namespace ZendeVio.Admin.WebApi
             }
             var entity = await _groupMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
-                throw new CustomException<ApiStatus>(ApiStatus.DataNonExistent);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             // Give the retired row a new name: a 14-digit local timestamp, then "$", then the old
             // name. This keeps it apart from any later active group that reuses the name.

@@ -1,7 +1,7 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.MarketFreight;
+using static ZendeVio.Admin.Models.MarketFreight;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Mvc;
@@ -9,7 +9,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ZendeVio.Admin.WebApi;
 
-[AdminAuthorizeFilter(Code.縮法設定管理_編輯)]
+[AdminAuthorizeFilter(Code.輔具_運費管理)]
 public class MarketFreightController : BaseApiController
 {
     private readonly IRepository<MarketFreight> _marketFreightRepo;

@@ -1,8 +1,8 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.MarketProductPrice.Input;
-using ZendeVio.Admin.Models.MarketProductPrice.Output;
+using static ZendeVio.Admin.Models.MarketProductPrice.Input;
+using static ZendeVio.Admin.Models.MarketProductPrice.Output;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code._3100)]
+    [AdminAuthorizeFilter(Code.門市_通路管理)]
     public class MarketProductPriceController : BaseApiController
     {
         private readonly IRepository<Market> _marketRepo;
@@ -91,10 +91,10 @@ namespace ZendeVio.Admin.WebApi
         {
             var mainObj = await _marketRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == postBody.MarketId && r.DeleteDatetime == null);
             if (mainObj is null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
 
             if (postBody.List == null || postBody.List.Count == 0)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._800);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.InvalidParameter);
 
             var dbData = await _marketProductPriceRepo.ReadOnly().Where(r =>
                r.DeleteDatetime == null && r.MarketId == postBody.MarketId).ToListAsync();
@@ -145,7 +145,7 @@ namespace ZendeVio.Admin.WebApi
             // Exists?
             var mainObj = await _marketProductPriceRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (mainObj is null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
 
             // Fields from the request are copied onto the tracked entity before UpdateAsync stores
             // it.
@@ -163,7 +163,7 @@ namespace ZendeVio.Admin.WebApi
             // Exists?
             var mainObj = await _marketProductPriceRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (mainObj is null)
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
 
             // The row gets a delete mark, and every query here leaves out rows that have a
             // DeleteDatetime.
@@ -183,7 +183,7 @@ namespace ZendeVio.Admin.WebApi
                 // Exists?
                 var mainObj = await _marketProductPriceRepo.FirstOrDefaultAsync(r => r.Id == item.Id && r.DeleteDatetime == null);
                 if (mainObj is null)
-                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum._404);
+                    throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
 
                 ConvertHelper.Reflection(mainObj, item);
                 ltUpdates.Add(mainObj);

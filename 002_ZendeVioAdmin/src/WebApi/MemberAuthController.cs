@@ -2,14 +2,14 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.MemberAuth.Input;
+using static ZendeVio.Admin.Models.MemberAuth.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.Member)]
+    [AdminAuthorizeFilter(Code.帳號管理)]
     public class MemberAuthController : BaseApiController
     {
         private readonly IRepository<MemberAuth>            _memberAuthRepo;

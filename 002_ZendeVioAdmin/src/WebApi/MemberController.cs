@@ -3,15 +3,18 @@ using Microsoft.EntityFrameworkCore;
 
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Member.Input;
-using ZendeVio.Admin.Models.Member.Output;
+using static ZendeVio.Admin.Models.Member.Input;
+using static ZendeVio.Admin.Models.Member.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Su;
+using Market = ZendeVio.Core.Entities.Market;
+using Member = ZendeVio.Core.Entities.Member;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -42,7 +45,7 @@ namespace ZendeVio.Admin.WebApi
             _sysConfigService   = sysConfigService;
         }
 
-        [AdminAuthorizeFilter(Code.Member)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> GetList([FromQuery]int currentPage, [FromQuery]int pageSize, [FromQuery]long marketId = -1, [FromQuery]string? keyword = null, [FromQuery]int? status = null)
         {
@@ -77,7 +80,7 @@ namespace ZendeVio.Admin.WebApi
                     if (entity.MarketId > 0) {
                         var market  = markets.FirstOrDefault(o => o.Id == entity.MarketId);
                         if (market is not null)
-                            item.MarketName = market.Name + (market.Status == MarketStatus.Disable ? "(停用)" : "");
+                            item.MarketName = market.Name + (market.Status == (short)Core.Enums.Market.Status.停用 ? "(停用)" : "");
                     }
 
                 items.Add(item);
@@ -86,13 +89,13 @@ namespace ZendeVio.Admin.WebApi
             return ConvertHelper.GetPageList(items, total, currentPage, pageSize);
         }
 
-        [AdminAuthorizeFilter(Code.Member)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpGet]
         public async Task<object> Get([FromQuery]long id)
         {
             var entity  = await _adminService.GetMemberById(id);
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.NotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             
             var item    = ConvertHelper.Reflection<Member, Item>(entity);
                 item.CreatorName  = await _adminService.GetMemberName(entity.CreatorId);
@@ -112,22 +115,22 @@ namespace ZendeVio.Admin.WebApi
             return item;
         }
         
-        [AdminAuthorizeFilter(Code.Member)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpPost]
         public async Task<IActionResult> Create([FromBody]Create postBody)
         {
             Velvevio.Debug.AppendLog("===== Admin.WebApi.MemberController.Create =====");
             Velvevio.Debug.AppendLog($"Username: {postBody.Username}");
             if (postBody.Username is null || postBody.Password is null || postBody.Username.Trim().Length == 0 || postBody.Password.Trim().Length == 0) {
-                throw new CustomException<ApiStatus>(ApiStatus.Required);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
 
             if (! WU.VerifyComplexity(postBody.Password.ToLower().Trim()))
-                throw new CustomException<ApiStatus>(ApiStatus.ServerError_WrongMemeberPassword);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PasswordFail);
 
             var isAccountExists = await _memberRepo.ReadOnly().AnyAsync(r => r.DeleteDatetime == null && r.Username == postBody.Username.Trim());
             if (isAccountExists) {
-                throw new CustomException<ApiStatus>(ApiStatus.AccountExists);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.UsernameRepeat);
             }
 
             var entity = new Member();
@@ -140,7 +143,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
         
-        [AdminAuthorizeFilter(Code.Member)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody]Update patchBody)
         {
@@ -148,12 +151,12 @@ namespace ZendeVio.Admin.WebApi
             Velvevio.Debug.AppendLog($"Id: {patchBody.Id}");
             var entity  = await _memberRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.NotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             entity = ConvertHelper.Reflection(entity, patchBody);
             if (patchBody.Password2 is not null && patchBody.Password2.Trim().Length > 0) {
                 if (! WU.VerifyComplexity(patchBody.Password2.ToLower().Trim()))
-                    throw new CustomException<ApiStatus>(ApiStatus.ServerError_WrongMemeberPassword);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PasswordFail);
 
                 entity.Salt = CryptographicHelper.GetRandomNumber(6);
                 entity.Hash = CryptographicHelper.GetSHA256Hash(entity.Salt + patchBody.Password2.ToLower().Trim());
@@ -164,13 +167,13 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.Member)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery]long id)
         {
             var entity  = await _memberRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.NotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             
             // set to unable union check
             entity.Username = DateTime.Now.ToString("yyyyMMddHHmmss") + "$" + entity.Username;
@@ -188,7 +191,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.AdminPasswordChange)]
+        [AdminAuthorizeFilter(Code.帳號管理)]
         [HttpPatch]
         public async Task<IActionResult> UpdatePw([FromBody]UpdatePw patchBody)
         {
@@ -196,17 +199,17 @@ namespace ZendeVio.Admin.WebApi
             Velvevio.Debug.AppendLog($"Id: {_admin.Id}");
             var entity  = await _memberRepo.FirstOrDefaultAsync(r => r.Id == _admin.Id && r.DeleteDatetime == null);
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.NotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             var pw = CryptographicHelper.GetSHA256Hash(entity.Salt + patchBody.originalPW.ToLower().Trim());
             if (pw != entity.Hash)
-                throw new CustomException<ApiStatus>(ApiStatus.ServerError_WrongMemeberPassword);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PasswordError);
 
             if (patchBody.newPW != patchBody.confirmPW)
-                throw new CustomException<ApiStatus>(ApiStatus.Not_Match);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PasswordNotMatch);
 
             if (! WU.VerifyComplexity(patchBody.newPW.ToLower().Trim()))
-                throw new CustomException<ApiStatus>(ApiStatus.ServerError_WrongMemeberPassword2);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PasswordFail);
 
             entity.Salt = CryptographicHelper.GetRandomNumber(6);
             entity.Hash = CryptographicHelper.GetSHA256Hash(entity.Salt + patchBody.newPW.ToLower().Trim());

@@ -2,14 +2,14 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.MemberGroup.Input;
+using static ZendeVio.Admin.Models.MemberGroup.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.Market, Code.MarketManager)]
+    [AdminAuthorizeFilter(Code.群組管理, Code.群組管理)]
     public class MemberGroupController : BaseApiController
     {
         private readonly IRepository<MemberGroup>  _memberGroupRepo;

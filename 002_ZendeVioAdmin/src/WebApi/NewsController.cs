@@ -1,22 +1,23 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.News.Input;
-using ZendeVio.Admin.Models.News.Output;
+using static ZendeVio.Admin.Models.News.Input;
+using static ZendeVio.Admin.Models.News.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using News = ZendeVio.Core.Entities.News;
 
 namespace ZendeVio.Admin.WebApi
 {
     /// <summary>
     /// Only admins holding the Topic permission code reach these actions.
     /// </summary>
-    [AdminAuthorizeFilter(Code.Topic)]
+    [AdminAuthorizeFilter(Code.新聞發佈管理)]
     public class NewsController : BaseApiController
     {
         private readonly IAdminService _adminService;

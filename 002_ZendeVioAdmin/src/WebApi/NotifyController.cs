@@ -1,7 +1,7 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.Notify;
+using static ZendeVio.Admin.Models.Notify;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
@@ -12,11 +12,11 @@ namespace ZendeVio.Admin.WebApi
     /// <summary>
     /// 通知管理
     /// </summary>
-    [AdminAuthorizeFilter(Code.NotificationModal)]
+    [AdminAuthorizeFilter(Code.訂單_訂單管理)]
     public class NotifyController : BaseApiController
     {
         /// <summary>
-        /// Only admins holding the NotificationModal permission code reach this controller.
+        /// Only admins holding the 訂單_訂單管理 permission code reach this controller.
         /// </summary>
         private readonly IMailModelService _mailModelService;
         private readonly ISmsModelService _smsModelService;
@@ -47,7 +47,7 @@ namespace ZendeVio.Admin.WebApi
                     // The full exception is logged, but the caller only sees
                     // PaymentMailSendFailed.
                     Debug.AppendLog(ex.ToString());
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PaymentMailSendFailed);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendMailError);
                 }
             }
             Debug.AppendLog("NotifyController.SendPaymentMail.....END..");
@@ -76,7 +76,7 @@ namespace ZendeVio.Admin.WebApi
                     // Every failure is reduced to PaymentSMSSendFailed after the exception is
                     // logged.
                     Debug.AppendLog(ex.ToString());
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PaymentSMSSendFailed);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
                 }
             }
             Debug.AppendLog("NotifyController.SendPaymentSMS.....END..");

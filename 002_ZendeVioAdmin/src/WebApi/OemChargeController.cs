@@ -1,10 +1,10 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemCharge.Input;
-using ZendeVio.Admin.Models.OemCharge.Output;
+using static ZendeVio.Admin.Models.OemCharge.Input;
+using static ZendeVio.Admin.Models.OemCharge.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -14,9 +14,9 @@ using Microsoft.EntityFrameworkCore;
 namespace ZendeVio.Admin.WebApi
 {
     /// <summary>
-    /// Only admins holding the OemCharge permission code reach these actions.
+    /// Only admins holding the 代工_清消費用管理 permission code reach these actions.
     /// </summary>
-    [AdminAuthorizeFilter(Code.OemCharge)]
+    [AdminAuthorizeFilter(Code.代工_清消費用管理)]
     public class OemChargeController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -90,7 +90,7 @@ namespace ZendeVio.Admin.WebApi
             // MarketId plus ModelNo must be unique among non-deleted charges. ModelNo is compared
             // exactly here.
             var isExist = await _oemChargeRepo.ReadOnly().AnyAsync(r => r.DeleteDatetime == null && r.MarketId == postBody.MarketId && r.ModelNo == postBody.ModelNo);
-            if (isExist) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DuplicateData);
+            if (isExist) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataRepeat);
 
             var entity = new OemCharge();
             entity = ConvertHelper.Reflection(entity, postBody);
@@ -106,7 +106,7 @@ namespace ZendeVio.Admin.WebApi
             // The same uniqueness rule applies, with the charge being updated excluded from the
             // check.
             var isExist = await _oemChargeRepo.ReadOnly().AnyAsync(r => r.DeleteDatetime == null && r.MarketId == patchBody.MarketId && r.ModelNo == patchBody.ModelNo && r.Id != patchBody.Id);
-            if (isExist) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DuplicateData);
+            if (isExist) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataRepeat);
 
 
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);

@@ -1,12 +1,7 @@
-using ZendeVio.Admin.Models.Oem.Enum;
-using ZendeVio.Infrastructure.Wording;
-using ZendeVio.Admin.Models.Oem.Report.StockEvent;
+using static ZendeVio.Admin.Models.Oem.Report.StockEvent;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Core.Errors;
-using ZendeVio.Core.Interface;
 using ZendeVio.Core.Constants;
-using ZendeVio.Core.Data;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using System;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Helpers.Extensions;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;

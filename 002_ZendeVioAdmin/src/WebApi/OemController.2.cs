@@ -5,15 +5,15 @@ using System.Threading.Tasks;
 using System.Transactions;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Oem;
-using ZendeVio.Admin.Models.Oem.Recycle;
+using static ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Oem.Recycle;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Oem.Stock;
-using ZendeVio.Core.Enums.Product;
-using ZendeVio.Core.Enums.ProductAttributes;
-using ZendeVio.Core.Enums.Report;
+using static ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Oem.Stock;
+using static ZendeVio.Core.Enums.Product;
+using static ZendeVio.Core.Enums.ProductAttributes;
+using static ZendeVio.Core.Enums.Report;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -25,6 +25,8 @@ using core = ZendeVio.Core;
 using recycleEnum = ZendeVio.Core.Enums.Recycle;
 using PendingStock = ZendeVio.Admin.Models.Oem.PendingStock;
 using OemBill = ZendeVio.Admin.Models.Oem.Report.OemBill;
+using Market = ZendeVio.Core.Entities.Market;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -86,7 +88,7 @@ namespace ZendeVio.Admin.WebApi
             await _recycleMainRepo.UpdateAsync(recycleMain, _admin.Id);
         }
 
-        [AdminAuthorizeFilter(Code.代客處理)]
+        [AdminAuthorizeFilter(Code.代工_回收管理)]
         [HttpPost]
         public async Task<decimal> HandleRecycleFreightage([FromBody] RecycleFreightage postBody)
         {
@@ -101,7 +103,7 @@ namespace ZendeVio.Admin.WebApi
             return freightage;
         }
 
-        [AdminAuthorizeFilter(Code.代客處理)]
+        [AdminAuthorizeFilter(Code.代工_回收管理)]
         [HttpDelete]
         public async Task<IActionResult> DeleteRecycle([FromQuery] long id)
         {
@@ -119,7 +121,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok(rcToken);
         }
 
-        [AdminAuthorizeFilter(Code.租售中輔具報廢, Code.待處理明細)]
+        [AdminAuthorizeFilter(Code.代工_待確認執行管理, Code.代工_待確認執行管理)]
         [HttpGet]
         public async Task<object> GetStockItrm([FromQuery] long id)
         {
@@ -163,7 +165,7 @@ namespace ZendeVio.Admin.WebApi
             };
         }
 
-        [AdminAuthorizeFilter(Code.代工追蹤, Code.租售中輔具維護, Code.待處理明細, Code.租售中輔具報廢, Code.待分類轉歸還審核中)]
+        [AdminAuthorizeFilter(Code.代工_待確認執行管理, Code.代工_待確認執行管理, Code.代工_待確認執行管理, Code.代工_待確認執行管理, Code.代工_待確認執行管理)]
         [HttpGet]
         public async Task<object> GetStockHistory(
             [FromQuery] int currentPage,
@@ -174,7 +176,7 @@ namespace ZendeVio.Admin.WebApi
             return pageList;
         }
 
-        [AdminAuthorizeFilter(Code.待處理輔具轉租售中)]
+        [AdminAuthorizeFilter(Code.代工_待確認執行管理)]
         [HttpPost]
         public async Task<object> GetPendingStock([FromBody] PendingStock.Query postBody)
         {
@@ -187,7 +189,7 @@ namespace ZendeVio.Admin.WebApi
                 postBody.MarketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             }
 
-            List<int> ltEventTypes = new List<int>() { (int)EventType.生活輔具清洗完成, (int)EventType.生活輔具維修, (int)EventType.生活輔具待報廢 };
+            List<int> ltEventTypes = new List<int>() { (int)EventType.待確認售出, (int)EventType.待確認維修, (int)EventType.待確認報廢 };
 
             // A MarketId still -1 after the lookup above lists every market. A stock qualifies if
             // its last event is in ltEventTypes, or if it is 100 with a received date set.
@@ -221,7 +223,7 @@ namespace ZendeVio.Admin.WebApi
             return ConvertHelper.GetPageList<PendingStock.ResultItem>(convertedData, total, postBody.CurrentPage, postBody.PageSize);
         }
 
-        [AdminAuthorizeFilter(Code.待處理輔具轉租售中)]
+        [AdminAuthorizeFilter(Code.代工_待確認執行管理)]
         [HttpGet]
         public async Task<object> ConfirmStock([FromQuery] long stockId)
         {
@@ -238,26 +240,26 @@ namespace ZendeVio.Admin.WebApi
 
             // 生活輔具送洗 doubles as "no match": a status outside the four below skips every write and
             // still returns Ok.
-            EventType enEventType = EventType.生活輔具送洗;
+            EventType enEventType = EventType.待確認清消;
 
-            if (stock.EN_StockStatus == (int)core.Enums.Oem.Stock.Status.送洗中)
+            if (stock.EN_StockStatus == (int)core.Enums.Stock.Status.已回收)
             {
-                enEventType = EventType.生活輔具送修;
+                enEventType = EventType.已確認清消;
             }
-            else if (stock.EN_StockStatus == (int)core.Enums.Oem.Stock.Status.維修中)
+            else if (stock.EN_StockStatus == (int)core.Enums.Stock.Status.維修待確認)
             {
-                enEventType = EventType.生活輔具報修;
+                enEventType = EventType.已確認維修;
             }
-            else if (stock.EN_StockStatus == (int)core.Enums.Oem.Stock.Status.報廢確認中)
+            else if (stock.EN_StockStatus == (int)core.Enums.Stock.Status.報廢待確認)
             {
-                enEventType = EventType.生活輔具報廢;
+                enEventType = EventType.已確認報廢;
             }
-            else if (stock.EN_StockStatus == (int)core.Enums.Oem.Stock.Status.售出確認中)
+            else if (stock.EN_StockStatus == (int)core.Enums.Stock.Status.租轉售待確認)
             {
-                enEventType = EventType.生活輔具售出;
+                enEventType = EventType.已確認轉售出;
             }
 
-            if (enEventType != EventType.生活輔具送洗)
+            if (enEventType != EventType.待確認清消)
             {
                 // AsyncFlowOption.Enabled lets the ambient transaction follow the awaits below.
                 // Complete is called only after every write, so an exception leaves the scope
@@ -283,7 +285,7 @@ namespace ZendeVio.Admin.WebApi
                         {
                             RecycleMain? recycleMainObj = await _recycleMainRepo.FirstOrDefaultAsync(r => r.Id == stock.LastRecycleId && r.DeleteDatetime == null);
                             // Pickups in the 已結算 or 派送歸還中 status are left untouched.
-                            if (recycleMainObj != null && recycleMainObj.EN_Status != (int)recycleEnum.RecycleStatus.已結算 && recycleMainObj.EN_Status != (int)recycleEnum.RecycleStatus.派送歸還中)
+                            if (recycleMainObj != null && recycleMainObj.EN_Status != (int)recycleEnum.Status.已回收 && recycleMainObj.EN_Status != (int)recycleEnum.Status.確認中止回收)
                             {
                                 // recycleDetailIds and stockIds stay IQueryable, so EF Core folds
                                 // them into the count below as subqueries. Nothing is loaded until
@@ -322,7 +324,7 @@ namespace ZendeVio.Admin.WebApi
                         ltActLogs.Add(new Create()
                         {
                             StockId = stock.Id,
-                            Status = (short)core.Enums.Oem.Stock.Status.已售出,
+                            Status = (short)core.Enums.Stock.Status.租轉售,
                             Memo = "輔具待確認執行-轉為已售出"
                         });
                         await _stockService.CreateLog(ltActLogs, _admin.Id);
@@ -334,7 +336,7 @@ namespace ZendeVio.Admin.WebApi
                         ltActLogs.Add(new Create()
                         {
                             StockId = stock.Id,
-                            Status = (short)core.Enums.Oem.Stock.Status.已報廢,
+                            Status = (short)core.Enums.Stock.Status.報廢,
                             Memo = "輔具待確認執行-轉為報廢"
                         });
                         await _stockService.CreateLog(ltActLogs, _admin.Id);
@@ -363,7 +365,7 @@ namespace ZendeVio.Admin.WebApi
 
             Velvevio.Debug.AppendLog(stock.ToJson(), true);
 
-            EventType enEventType = EventType.生活輔具免送洗;
+            EventType enEventType = EventType.不清消轉可租用;
 
             Velvevio.Debug.AppendLog(stock.PropertyNo + " => " + enEventType.ToString(), true);
 
@@ -382,7 +384,7 @@ namespace ZendeVio.Admin.WebApi
                 ltActLogs.Add(new Create()
                 {
                     StockId = stock.Id,
-                    Status = (short)core.Enums.Oem.Stock.Status.可租用,
+                    Status = (short)core.Enums.Stock.Status.可租用,
                     Memo = "不需清洗-轉可租用"
                 });
                 await _stockService.CreateLog(ltActLogs, _admin.Id);
@@ -393,7 +395,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPost]
         public async Task<object> GetShipmentBill([FromBody] OemBill.Query postBody)
         {
@@ -411,7 +413,7 @@ namespace ZendeVio.Admin.WebApi
             return entities;
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPost]
         public async Task<object> GetCleanBill([FromBody] OemBill.Query postBody)
         {
@@ -427,7 +429,7 @@ namespace ZendeVio.Admin.WebApi
             return entities;
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPost]
         public async Task<object> GetRepairBill([FromBody] OemBill.Query postBody)
         {
@@ -443,7 +445,7 @@ namespace ZendeVio.Admin.WebApi
             return entities;
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPatch]
         public async Task<IActionResult> UpdateVerified([FromBody] List<OemBill.UpdateVerified> postData)
         {
@@ -456,7 +458,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPatch]
         public async Task<IActionResult> RestoreVerified([FromBody] List<OemBill.UpdateVerified> postData)
         {
@@ -467,7 +469,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPost]
         public async Task<object> GetShipmentBillInvoice([FromBody] OemBill.Query postBody)
         {
@@ -486,7 +488,7 @@ namespace ZendeVio.Admin.WebApi
             return _oemService.GetShipmentBillInvoiceObj(entities, market);
         }
 
-        [AdminAuthorizeFilter(Code.代工對帳報表)]
+        [AdminAuthorizeFilter(Code.代工_對帳報表)]
         [HttpPost]
         public async Task<object> GetCleanBillInvoice([FromBody] OemBill.Query postBody)
         {

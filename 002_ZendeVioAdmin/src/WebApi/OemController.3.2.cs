@@ -1,6 +1,5 @@
-using ZendeVio.Admin.Models.Export;
-using ZendeVio.Admin.Models.Oem.Report.OemBill;
-using ZendeVio.Admin.Models.Response;
+using static ZendeVio.Admin.Models.Export;
+using static ZendeVio.Admin.Models.Oem.Report.OemBill;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using Microsoft.AspNetCore.Http;
@@ -8,20 +7,20 @@ using Microsoft.AspNetCore.Mvc;
 using NPOI.HSSF.UserModel;
 using System.Text;
 using System.Web;
-using ZendeVio.Admin.Models.Member;
-using ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Member;
+using static ZendeVio.Admin.Models.Oem;
 using NPOI.SS.UserModel;
 using NPOI.SS.Util;
 using NPOI.XSSF.UserModel;
 using CellType = NPOI.SS.UserModel.CellType;
-using ZendeVio.Admin.Models.Store;
 using ZendeVio.Admin.Filters;
+using Market = ZendeVio.Core.Entities.Market;
 
 namespace ZendeVio.Admin.WebApi
 {
 	public partial class OemController : BaseApiController
 	{
-		[AdminAuthorizeFilter(Auth.Code.OEM_Report_Bill_Query)]
+		[AdminAuthorizeFilter(Auth.Code.代工_對帳報表)]
 		[HttpPost]
 		public async Task<object> GetRepairBillInvoice([FromBody] Query postBody)
 		{
@@ -40,7 +39,7 @@ namespace ZendeVio.Admin.WebApi
 			return _oemService.GetRepairBillInvoiceObj(entities, market);
 		}
 
-		[AdminAuthorizeFilter(Auth.Code.OEM_Report_Bill_Query)]
+		[AdminAuthorizeFilter(Auth.Code.代工_對帳報表)]
 		[HttpPost]
 		public async Task<object> ExportBill([FromBody] Query postBody)
 		{
@@ -138,7 +137,7 @@ namespace ZendeVio.Admin.WebApi
             Velvevio.ExcelUtil.SetCell(sheet, rowTitle, stTitle, postBody.StartDate.Month.ToString() + "月份運費對帳單", 0, true, row_index, row_index, 0, cols.Count - 1, rowHeight: 20);
 
             // 指標頭
-            _reportHelperService.SetMarketHeader(sheet, ref row_index, stTitle, market, rangeStart: 0, rangeEnd: cols.Count - 1);
+            _reportHelperService.SetMarketHeader(sheet, ref row_index, stTitle, market, null, firstCol: 0, lastCol: cols.Count - 1);
 
             short back = IndexedColors.White.Index;
             short forecolor = IndexedColors.Grey50Percent.Index;
@@ -307,7 +306,7 @@ namespace ZendeVio.Admin.WebApi
             Velvevio.ExcelUtil.SetCell(sheet, rowTitle, stTitle, postBody.StartDate.Month.ToString() + "月份清潔費對帳單", 0, true, row_index, row_index, 0, cols.Count - 1, rowHeight: 20);
 
 			// 指標頭
-			_reportHelperService.SetMarketHeader(sheet, ref row_index, stTitle, market, rangeStart: 0, rangeEnd: cols.Count - 1);
+			_reportHelperService.SetMarketHeader(sheet, ref row_index, stTitle, market, null, firstCol: 0, lastCol: cols.Count - 1);
 
 			short back = IndexedColors.White.Index;
             short forecolor = IndexedColors.Grey50Percent.Index;

@@ -5,23 +5,21 @@ using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Models;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Items;
-using ZendeVio.Core.Enums.Logs;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Routing;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Admin.Models.Oem.Report;
-using ZendeVio.Admin.Models.Export;
-using static ZendeVio.Core.Helpers.ProjectHelper;
+using static ZendeVio.Admin.Models.Oem.Report;
+using static ZendeVio.Admin.Models.Export;
 using NPOI.XSSF.UserModel;
 using NPOI.SS.UserModel;
 using OemBillModels = ZendeVio.Admin.Models.Oem.Report.OemBill;
 using RepairHistoryModels = ZendeVio.Admin.Models.ReportService.RepairHistory;
 using MaintenanceModels = ZendeVio.Admin.Models.Report.Maintenance;
+using Market = ZendeVio.Core.Entities.Market;
 
 
 namespace ZendeVio.Admin.WebApi;
@@ -241,7 +239,7 @@ public partial class OemController : BaseApiController
 
     #endregion
 
-    [AdminAuthorizeFilter(Code.代工_輔具清消維修記錄,Code.全部權限)]
+    [AdminAuthorizeFilter(Code.代工_輔具清消維修記錄,Code.系統管理員)]
     [HttpPost]
     public async Task<object> GetRepairHistory([FromBody] RepairHistoryModels.Query postBody)
     {
@@ -279,7 +277,7 @@ public partial class OemController : BaseApiController
         }
     }
 
-    [AdminAuthorizeFilter(Code.全部權限)]
+    [AdminAuthorizeFilter(Code.系統管理員)]
     [HttpPost]
     public async Task<object> ExportStock([FromBody] RepairHistoryModels.Query postBody)
     {
@@ -351,7 +349,7 @@ public partial class OemController : BaseApiController
         return File(ms.ToArray(), "application/vnd.openxmlformats-officedocument.spreadsheetml.sheet", filename);
     }
 
-    [AdminAuthorizeFilter(Code.代工_維修費用明細表)]
+    [AdminAuthorizeFilter(Code.代工_輔具清消維修統計)]
     [HttpPost]
     public async Task<object> GetMaintenance([FromBody] MaintenanceModels.Query postBody)
     {

@@ -2,29 +2,21 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Oem;
-using ZendeVio.Core.Tools;
+using static ZendeVio.Core.Models.Oem;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System.Dynamic;
 using System.Transactions;
-using ZendeVio.Admin.Models.Area;
-using ZendeVio.Admin.Models.Oem;
-using ZendeVio.Admin.Models.Oem.MarketAndCategory;
-using ZendeVio.Admin.Models.Oem.OrderDetails;
-using ZendeVio.Admin.Middlewares;
+using static ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Oem.MarketAndCategory;
 using ZendeVio.Admin.Services;
 using ZendeVio.Core.Models;
 using NPOI.OpenXmlFormats.Dml.WordProcessing;
-using QuestPDF.Drawing;
 using System.Reflection.Emit;
 using Microsoft.EntityFrameworkCore.Metadata.Internal;
-using ZendeVio.Admin.Models.Market;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -43,7 +35,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (recycleMain == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NoDataError);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
@@ -54,7 +46,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 if (recycleMain.ScheduleDate != null)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.CannotDeleteRecordError);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleModifyError);
                 }
             }
 
@@ -76,7 +68,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 //先抓取物流資訊
                 var centerDeliveryInfo = await _oemDeliveryService
-                   .GetDeliveryObj(recycleMain.OrderMainId, OrderAddress.Type.Center);
+                   .GetDeliveryObj(recycleMain.OrderMainId, Core.Enums.OrderAddress.Type.出貨);
 
                 // The order may have no center address yet, and then only the new one is added.
                 if (centerDeliveryInfo != null)
@@ -86,7 +78,7 @@ namespace ZendeVio.Admin.WebApi
 
                 //先抓取物流資訊
                 var recycleDeliveryInfo = await _oemDeliveryService
-                    .GetDeliveryObj(recycleMain.OrderMainId, OrderAddress.Type.Recycle);
+                    .GetDeliveryObj(recycleMain.OrderMainId, Core.Enums.OrderAddress.Type.回收);
 
                 var orderMain = await _oemService.CheckAndReadOemOrderMain(recycleMain.OrderMainId);
 
@@ -94,7 +86,7 @@ namespace ZendeVio.Admin.WebApi
                     .AddAsync(new OemOrderAddress
                     {
                         OrderId = recycleMain.OrderMainId,
-                        EN_Type = (int)OrderAddress.Type.Center,
+                        EN_Type = (int)Core.Enums.OrderAddress.Type.出貨,
                         Receiver = recycleDeliveryInfo.Receiver,
                         Mobile = recycleDeliveryInfo.Mobile,
                         Phone = recycleDeliveryInfo.Phone,

@@ -1,19 +1,14 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
-using ZendeVio.Admin.Models.Oem.OrderAddress;
-using ZendeVio.Admin.Models.Oem.OrderDeliver;
-using ZendeVio.Admin.Models.Oem.OrderDetail;
-using ZendeVio.Admin.Models.Oem.OrderDetailStock;
-using ZendeVio.Admin.Models.Oem.OrderMain;
-using ZendeVio.Admin.Models.Oem.ProductSpecification;
-using ZendeVio.Admin.Models.Oem.ProductStock;
-using ZendeVio.Admin.Services.Supplier;
+using static ZendeVio.Admin.Models.Oem.OrderAddress;
+using static ZendeVio.Admin.Models.Oem.OrderDetail;
+using static ZendeVio.Admin.Models.Oem.OrderDetailStock;
+using static ZendeVio.Admin.Models.Oem.OrderMain;
 using ZendeVio.Core;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.ProductAttributes;
-using ZendeVio.Core.Utils;
-using ZendeVio.Infrastructure.Utils;
+using ZendeVio.Admin.Filters;
+using static ZendeVio.Core.Models.ProductAttributes;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -22,7 +17,7 @@ namespace ZendeVio.Admin.WebApi;
 
 public partial class OemController : BaseApiController
 {
-    [OemAuth]
+    [AdminAuthorizeFilter]
     [HttpPost]
     public async Task<object> GetMarketAndCategory()//得出可出現的產品分類及運費(Step1)
     {

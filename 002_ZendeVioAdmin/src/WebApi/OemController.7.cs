@@ -1,4 +1,4 @@
-using ZendeVio.Admin.Models.Oem;
+using static ZendeVio.Admin.Models.Oem;
 using ZendeVio.Core.Constants;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
@@ -11,6 +11,7 @@ using Velvevio;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -19,6 +20,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 列印訂單地址
         /// </summary>
+        [HttpPost]
         public async Task<object> GetOrderAddress(Models.Oem.OrderAddress.Query postBody)
         {
             Debug.AppendLog("=================================== OemController.GetOrderAddress ====================================", true);
@@ -53,7 +55,7 @@ namespace ZendeVio.Admin.WebApi
                     r.City,
                     r.Address
                 })
-                .Select(g => new OrderAddress.ResultItem
+                .Select(g => new Models.Oem.OrderAddress.ResultItem
                 {
                     Receiver = g.Key.Receiver,
                     Mobile = g.Key.Mobile,

@@ -1,4 +1,3 @@
-using ZendeVio.Core.Domain.Oem;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Services;
 using Microsoft.AspNetCore.Mvc;
@@ -17,7 +16,7 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="marketId">-1 預設，自動抓會員廠商</param>
         /// <returns></returns>
-        [Route("product-category/get")]
+        [HttpGet("product-category/get")]
         public async Task<dynamic?> GetMarketProductCategoryWithParent(
             long marketId,
             long? parentId
@@ -32,7 +31,7 @@ namespace ZendeVio.Admin.WebApi
             var res = await _categoryRepo.ReadOnly()
                 .Where(r => 
                 r.DeleteDatetime == null
-                && r.Status == (int)EnumProductCategoryStatus.Normal
+                && r.Status == (int)Core.Enums.ProductCategory.Status.顯示
                 && (
                     (marketId == -1 || r.MarketId == marketId) 
                     && 

@@ -1,7 +1,8 @@
-using ZendeVio.Admin.Models.Oem.Recycle;
+using static ZendeVio.Admin.Models.Oem.Recycle;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
+using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Velvevio;
 using System;
@@ -15,6 +16,7 @@ namespace ZendeVio.Admin.WebApi
     {
         #region --- Recycle ---
 
+        [HttpGet]
         public async Task<object> GetRecycle(long id)
         {
             Debug.AppendLog("=============== OemController.GetRecycle ===============");
@@ -23,7 +25,7 @@ namespace ZendeVio.Admin.WebApi
             var entity = await _recycleMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Type == 200 && r.Id == id).FirstOrDefaultAsync();
             if (entity is null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Error_DataNull);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             var result = new RecycleItem();
@@ -33,13 +35,13 @@ namespace ZendeVio.Admin.WebApi
             result.CreatorName = await _adminService.GetMemberName(entity.CreatorId);
             result.ModifierName = await _adminService.GetMemberName(entity.ModifierId);
 
-            var delivery = await _oemDeliveryService.GetDeliveryObj(entity.OrderMainId, OrderAddress.Type.Oem_Recycle);
+            var delivery = await _oemDeliveryService.GetDeliveryObj(entity.OrderMainId, OrderAddress.Type.回收);
             // A missing address comes back as an object with a negative Id rather than null, so
             // the Id is tested.
             if (delivery.Id < 0)
             {
                 Debug.AppendLog($"回收 OemOrderAddress == null, OrderMainId: {entity.OrderMainId}");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Error_DataNull);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             result.Delivery = delivery;
@@ -82,7 +84,7 @@ namespace ZendeVio.Admin.WebApi
             if (orderMain is null)
             {
                 Debug.AppendLog($"回收 OemOrderMain == null, OrderMainId: {entity.OrderMainId}");
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Error_DataNull);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             result.OemMarketId = orderMain.OemMarketId;
@@ -109,7 +111,7 @@ namespace ZendeVio.Admin.WebApi
                 // SeatWidth attribute leaves the name unset.
                 if (detail.SeatWidthAttrId is > 0)
                 {
-                    var attributes = ltAttributes.FirstOrDefault(o => o.EN_Type == (int)ProductAttributes.Type.SeatWidth && o.Id == detail.SeatWidthAttrId);
+                    var attributes = ltAttributes.FirstOrDefault(o => o.EN_Type == (int)ProductAttributes.Type.座寬 && o.Id == detail.SeatWidthAttrId);
                     if (attributes is not null)
                     {
                         detail.SeatWidthAttrName = attributes.Name;
@@ -124,7 +126,7 @@ namespace ZendeVio.Admin.WebApi
                         PropertyNo = o.propertyNo,
                         OrderMainId = o.orderMainId,
                         OrderDetailId = o.orderDetailId,
-                        Status = o.status,
+                        EN_Status = o.status,
                     })
                     .OrderBy(o => o.PropertyNo)
                     .ToList();

@@ -2,37 +2,23 @@ using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Helpers;
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.Oem.Cargo;
-using ZendeVio.Admin.Models.Oem.MarketAndCategory;
-using ZendeVio.Admin.Models.Oem.Packing;
-using ZendeVio.Admin.Models.Oem.ProductCategory;
-using ZendeVio.Admin.Models.Oem.Recycle;
-using ZendeVio.Admin.Models.Oem.StockAddQty;
-using ZendeVio.Admin.Models.Oem.StockRepairing;
-using ZendeVio.Admin.Models.Oem.VendorContractPriceItem;
-using ZendeVio.Admin.Models.OemChangeLog;
-using ZendeVio.Admin.Models.OemFreightType;
-using ZendeVio.Admin.Models.OemProductBrand;
-using ZendeVio.Admin.Models.OemProductColor;
-using ZendeVio.Admin.Models.OemProductMain;
-using ZendeVio.Admin.Models.OemStock;
-using ZendeVio.Admin.Models.OemVendor;
-using ZendeVio.Admin.Models.StockEventLog;
+using static ZendeVio.Admin.Models.Oem.MarketAndCategory;
+using static ZendeVio.Admin.Models.Oem.Packing;
+using static ZendeVio.Admin.Models.Oem.Recycle;
+using static ZendeVio.Admin.Models.OemFreightType;
+using static ZendeVio.Admin.Models.OemProductMain;
+using static ZendeVio.Admin.Models.OemStock;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Extensions;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Models;
-using ZendeVio.Core.Models.Oem;
+using static ZendeVio.Core.Models.Oem;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -40,10 +26,14 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using System.Data;
 using System.Transactions;
-using ZendeVio.Core.Helpers.Reports;
 using static NPOI.POIFS.Crypt.CryptoFunctions;
 using Market = ZendeVio.Core.Entities.Market;
 using MarketItem = ZendeVio.Admin.Models.Oem.MarketAndCategory.Market;
+using OemFreightType = ZendeVio.Core.Entities.OemFreightType;
+using OemProductCategory = ZendeVio.Core.Entities.OemProductCategory;
+using OemProductMain = ZendeVio.Core.Entities.OemProductMain;
+using OemStock = ZendeVio.Core.Entities.OemStock;
+using Stock = ZendeVio.Core.Entities.Stock;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -142,21 +132,20 @@ namespace ZendeVio.Admin.WebApi
         }
 
         /// <summary>
-        /// Returns true for AdminNoRole and AdminOnlyLogin without looking at roles, and for any
-        /// code when the user has the SiteAdmin role. Otherwise the user needs a role whose name is
+        /// Returns true for Login without looking at roles, and for any code when the user has
+        /// the 系統管理員 role. Otherwise the user needs a role whose name is
         /// exactly the enum name of the code. With no user on the context, every code gives false.
         /// </summary>
         private bool IsAuth(Code auth)
         {
             if (HttpContext?.User != null)
             {
-                if (auth == Code.AdminNoRole
-                    || auth == Code.AdminOnlyLogin)
+                if (auth == Code.Login)
                 {
                     return true;
                 }
 
-                if (HttpContext.User.IsInRole(Code.SiteAdmin.ToString()))
+                if (HttpContext.User.IsInRole(Code.系統管理員.ToString()))
                 {
                     return true;
                 }
@@ -168,13 +157,13 @@ namespace ZendeVio.Admin.WebApi
         }
 
         #region Market
-        [AdminAuthorizeFilter(Code.ModifyOemProduct, Code.ModifyOemStock, Code.ModifyOemOrder, Code.ReadOemStockMain)]
+        [AdminAuthorizeFilter(Code.代工_輔具管理, Code.代工_庫存管理, Code.代工_出貨管理, Code.代工_庫存管理)]
         [HttpGet]
         public async Task<object> GetMarketAndCategoryAndFreightType()
         {
             // Markets must be not deleted, active (Status 1) and OEM agency. Sorting by Id after
-            // Name keeps the order stable when names repeat. Freight types are split by IsRecycle
-            // 0 and 1, so rows with any other IsRecycle value appear in neither list.
+            // Name keeps the order stable when names repeat. Delivery and recycle use the same
+            // freight types, so both lists hold every live type.
             return new
             {
                 Markets = await _marketRepo.ReadOnly().Where(r => r.DeleteDatetime == null
@@ -188,19 +177,17 @@ namespace ZendeVio.Admin.WebApi
                         Name = r.Name
                     }).ToListAsync(),
                 Category1st = await GetProductCategory(-1, null),
-                FreightTypes = await _freightTypeRepo.ReadOnly().Where(r => r.IsRecycle == 0 && r.DeleteDatetime == null).Select(r => new OemFreightTypeItem
+                FreightTypes = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null).Select(r => new Models.Oem.MarketAndCategory.FreightType
                 {
                     Id = r.Id,
                     Name = r.Name,
-                    EN_Area = r.EN_Area,
-                    Is_CarryBed = r.Is_CarryBed
+                    MarketId = r.MarketId
                 }).ToListAsync(),
-                FreightRecycleTypes = await _freightTypeRepo.ReadOnly().Where(r => r.IsRecycle == 1 && r.DeleteDatetime == null).Select(r => new OemFreightTypeItem
+                FreightRecycleTypes = await _freightTypeRepo.ReadOnly().Where(r => r.DeleteDatetime == null).Select(r => new Models.Oem.MarketAndCategory.FreightType
                 {
                     Id = r.Id,
                     Name = r.Name,
-                    EN_Area = r.EN_Area,
-                    Is_CarryBed = r.Is_CarryBed
+                    MarketId = r.MarketId
                 }).ToListAsync()
             };
         }
@@ -209,27 +196,27 @@ namespace ZendeVio.Admin.WebApi
         /// With a null parentId, every non-deleted active category of the market is returned at any
         /// depth, not only the top level. With a parentId, only its direct children are returned.
         /// </summary>
-        [AdminAuthorizeFilter(Code.ReadOemProductMarket, Code.ModifyOemOrder)]
+        [AdminAuthorizeFilter(Code.代工_輔具管理, Code.代工_出貨管理)]
         [HttpGet]
         public async Task<object> GetProductCategory([FromQuery] long marketId, [FromQuery] long? parentId = null)
         {
-            return await _categoryRepo.ReadOnly().Where(r => r.OemMarketId == marketId
-                    && (parentId == null || r.OemProductCategoryID == parentId)
+            return await _categoryRepo.ReadOnly().Where(r => r.MarketId == marketId
+                    && (parentId == null || r.ParentId == parentId)
                     && r.DeleteDatetime == null && r.Status == 1)
                 .OrderBy(o => o.Name)
                 .ThenBy(o => o.Id)
-                .Select(o => new ProductCategoryItem
+                .Select(o => new Models.Oem.MarketAndCategory.Category
                 {
                     Id = o.Id,
                     Name = o.Name,
-                    EngName = o.EngName,
-                    ParentId = o.OemProductCategoryID
+                    MarketId = o.MarketId,
+                    ParentId = o.ParentId
                 }).ToListAsync();
         }
         #endregion Market
 
         #region Common
-        [AdminAuthorizeFilter(Code.ReadOemStockUpdateAmount, Code.ReadOemStockRepairing, Code.ReadOemProduct, Code.ReadOemProductMarket, Code.ReadOemStock, Code.ModifyOemOrder, Code.ModifyOemRecycle, Code.ReadOemOrder, Code.ReadOemRecycle)]
+        [AdminAuthorizeFilter(Code.代工_庫存管理, Code.代工_庫存管理, Code.代工_輔具管理, Code.代工_輔具管理, Code.代工_庫存管理, Code.代工_出貨管理, Code.代工_回收管理, Code.代工_出貨管理, Code.代工_回收管理)]
         [HttpGet]
         public async Task<object> GetOemMarketList()
         {
@@ -248,7 +235,7 @@ namespace ZendeVio.Admin.WebApi
             return markets;
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemProduct, Code.ModifyOemStock, Code.ModifyOemOrder, Code.ReadOemStockMain, Code.ModifyOemStockRepairing)]
+        [AdminAuthorizeFilter(Code.代工_輔具管理, Code.代工_庫存管理, Code.代工_出貨管理, Code.代工_庫存管理, Code.代工_庫存管理)]
         [HttpGet]
         public async Task<object> GetProduct([FromQuery] long id)
         {
@@ -258,7 +245,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (item == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecordNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             return ConvertHelper.Reflection<OemProductMain, ZendeVio.Admin.Models.OemProductMain.Output.Item>(item);
@@ -270,35 +257,35 @@ namespace ZendeVio.Admin.WebApi
         /// These checks only report a bool to the caller and grant nothing by themselves. Each
         /// modifying endpoint carries its own filter.
         /// </summary>
-        [AdminAuthorizeFilter(Code.AdminLogin)]
+        [AdminAuthorizeFilter(Code.Login)]
         [HttpGet]
         public object IsAuthModifyOrder()
         {
-            return IsAuth(Code.ModifyOemOrder);
+            return IsAuth(Code.代工_出貨管理);
         }
 
-        [AdminAuthorizeFilter(Code.AdminLogin)]
+        [AdminAuthorizeFilter(Code.Login)]
         [HttpGet]
         public object IsAuthModifyProduct()
         {
-            return IsAuth(Code.ModifyOemProduct);
+            return IsAuth(Code.代工_輔具管理);
         }
 
-        [AdminAuthorizeFilter(Code.AdminLogin)]
+        [AdminAuthorizeFilter(Code.Login)]
         [HttpGet]
         public object IsAuthModifyStock()
         {
-            return IsAuth(Code.ModifyOemStock);
+            return IsAuth(Code.代工_庫存管理);
         }
 
-        [AdminAuthorizeFilter(Code.AdminLogin)]
+        [AdminAuthorizeFilter(Code.Login)]
         [HttpGet]
         public object IsAuthModifyStockRepairing()
         {
-            return IsAuth(Code.ModifyOemStockRepairing);
+            return IsAuth(Code.代工_庫存管理);
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemStockRepairing)]
+        [AdminAuthorizeFilter(Code.代工_庫存管理)]
         [HttpGet]
         public async Task<object> GetByBarcode([FromQuery] string barcode)
         {
@@ -307,76 +294,52 @@ namespace ZendeVio.Admin.WebApi
             return stocks;
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemOrder)]
+        [AdminAuthorizeFilter(Code.代工_出貨管理)]
         [HttpGet]
         public async Task<object> GetOrder([FromQuery] long id)
         {
             var orderObj = await _oemService.CheckAndReadOemOrderMain(id);
             if (orderObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecordNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
-            var result = ConvertHelper.Reflection<OemOrderMain, ZendeVio.Admin.Models.Oem.Order.Item>(orderObj);
+            var result = ConvertHelper.Reflection<OemOrderMain, ZendeVio.Admin.Models.Oem.OrderMain.Output.Item>(orderObj);
             result.CreatorName = await _adminService.GetMemberName(orderObj.CreatorId);
             result.ModifierName = await _adminService.GetMemberName(orderObj.ModifierId);
 
-            // The deliver and recycle addresses are looked up separately. A missing one leaves its
-            // field unset instead of failing.
-            OemOrderAddress? deliverAddress = await _oemDeliveryService.GetOemOrderAddressByOemOrderAddress(orderObj.Id,
-                (int)OrderAddress.Type.Deliver);
-            if (deliverAddress != null)
-            {
-                result.DeliverAddress = deliverAddress.ReceiverAddress;
-            }
-
-            OemOrderAddress? recycleAddress = await _oemDeliveryService.GetOemOrderAddressByOemOrderAddress(orderObj.Id,
-                (int)OrderAddress.Type.Recycle);
-            if (recycleAddress != null)
-            {
-                result.RecycleAddress = recycleAddress.ReceiverAddress;
-            }
-
-            // Here DeliveryObj is asked for with Type.Unknown, while the recycle create and update
-            // paths ask for Type.Deliver.
-            result.DeliveryObj = await _oemDeliveryService.GetDeliveryObj(orderObj.Id, OrderAddress.Type.Unknown);
+            // The delivery address of the order, as the recycle create and update paths read it.
+            result.Delivery = await _oemDeliveryService.GetDeliveryObj(orderObj.Id, Core.Enums.OrderAddress.Type.出貨);
 
             return result;
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemRecycle)]
+        [AdminAuthorizeFilter(Code.代工_回收管理)]
         [HttpGet]
         public async Task<object> GetRecycleOrder([FromQuery] long id)
         {
             var orderObj = await _oemService.CheckAndReadOemOrderMain(id);
             if (orderObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecordNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
-            var result = ConvertHelper.Reflection<OemOrderMain, RecycleOrderItem>(orderObj);
+            var result = ConvertHelper.Reflection<OemOrderMain, ZendeVio.Admin.Models.Oem.Recycle.RecycleItem>(orderObj);
             result.CreatorName = await _adminService.GetMemberName(orderObj.CreatorId);
             result.ModifierName = await _adminService.GetMemberName(orderObj.ModifierId);
 
-            OemOrderAddress? recycleAddress = await _oemDeliveryService.GetOemOrderAddressByOemOrderAddress(orderObj.Id,
-                (int)OrderAddress.Type.Recycle);
-            if (recycleAddress != null)
-            {
-                result.RecycleAddress = recycleAddress.ReceiverAddress;
-            }
-
-            result.DeliveryObj = await _oemDeliveryService.GetDeliveryObj(orderObj.Id, OrderAddress.Type.Unknown);
+            result.Delivery = await _oemDeliveryService.GetDeliveryObj(orderObj.Id, Core.Enums.OrderAddress.Type.出貨);
 
             return result;
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemOrder, Code.ModifyOemRecycle)]
+        [AdminAuthorizeFilter(Code.代工_出貨管理, Code.代工_回收管理)]
         [HttpGet]
         public async Task<ZendeVio.Admin.Models.Oem.Packing.MainObj> GetPackingByOrderId([FromQuery] long id)
         {
             // Only Repack packing is read. When the order has none, an empty MainObj is returned
             // instead of RecordNotFound.
-            var entity = await _packingService.GetOneByOrderId(id, Core.Enums.Packing.Type.Repack);
+            var entity = await _packingService.GetOneByOrderId(id, Core.Enums.Packing.Type.代工);
             ZendeVio.Admin.Models.Oem.Packing.MainObj item = new ZendeVio.Admin.Models.Oem.Packing.MainObj();
             if (entity != null)
             {
@@ -389,7 +352,7 @@ namespace ZendeVio.Admin.WebApi
             return item;
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemRecycle)]
+        [AdminAuthorizeFilter(Code.代工_回收管理)]
         [HttpPost]
         public async Task<object> CreateRecycle([FromBody] CreateObj postBody)
         {
@@ -414,32 +377,32 @@ namespace ZendeVio.Admin.WebApi
                     }
                     if (recycleStocks.Count <= 0)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Invalid_RecycleCreate_StocksStatus);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleStocksError);
                     }
 
                     // stocks
                     List<OemStock>? stocks = await _stockService.GetStockByIds(recycleStocks.Select(o => o.StockId).ToList());
                     if (stocks == null || stocks.Count == 0)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Invalid_RecycleCreate_StocksStatus);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleStocksError);
                     }
-                    // Every checked stock must be found and be in AdminConfirmInStock. Counts are
+                    // Every checked stock must be found and be out on rent. Counts are
                     // compared, so an unknown id and a stock in another status both reject. For
                     // example, with 3 stocks checked and only 2 found in stock, 2 != 3 rejects the
                     // request.
-                    if (stocks.Where(o => o.Status == (int)Stock.StockEventStatus.AdminConfirmInStock).Count() != recycleStocks.Count)
+                    if (stocks.Where(o => o.Status == (int)Core.Enums.Stock.Status.出租中).Count() != recycleStocks.Count)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Invalid_RecycleCreate_StocksStatus);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecycleStocksError);
                     }
 
                     // delivery info
-                    var deliveryObj = await _oemDeliveryService.GetDeliveryObj(mainObj.Id, OrderAddress.Type.Deliver);
+                    var deliveryObj = await _oemDeliveryService.GetDeliveryObj(mainObj.Id, Core.Enums.OrderAddress.Type.出貨);
                     // The zip code of the order's delivery address feeds the freight step. It is
                     // checked before the transaction opens, so a missing address writes nothing.
                     if (deliveryObj == null)
                     {
                         Velvevio.Debug.AppendLog("找不到回收地址, OrderId: " + mainObj.Id.ToString(), consoleLog: true);
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Invalid_RecycleCreate_NoDeliveryInfo);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.AddressEmptyError);
                     }
 
                     // AsyncFlowOption.Enabled lets the ambient transaction follow the awaits
@@ -449,18 +412,18 @@ namespace ZendeVio.Admin.WebApi
                     using (var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
                     {
                         // main
-                        string num = await _sequenceService.GetNum(Core.Enums.Sequence.Type.OemOrderRecycle, _admin.Id);
+                        string num = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Recycle, _admin.Id);
 
-                        // A new recycle always starts as AutoRecycle in Apply status with
+                        // A new recycle always starts as an OEM recycle, pending, with
                         // Is_CarryBed 0. FreightTypeId and FreightAreaId start at -1, the value
                         // UpdateRecycle tests when choosing whether to call the freight step.
                         recycleMain = new RecycleMain()
                         {
-                            EN_Type = (int)Recycle.RecycleType.AutoRecycle,
+                            EN_Type = (int)Core.Enums.Recycle.Type.代工,
                             OrderMainId = mainObj.Id,
                             RecycleNum = num,
                             ApplyDate = postBody.ApplyDate,
-                            EN_Status = (int)Recycle.RecycleStatus.Apply,
+                            EN_Status = (int)Core.Enums.Recycle.Status.待回收,
                             Is_CarryBed = 0,
                             FreightTypeId = -1,
                             FreightAreaId = -1,
@@ -543,33 +506,7 @@ namespace ZendeVio.Admin.WebApi
             }
         }
 
-        [AdminAuthorizeFilter(Code.ModifyOemRecycle)]
-        [HttpGet]
-        public async Task<object> GetRecycle([FromQuery] long id)
-        {
-            var orderObj = await _oemService.CheckAndReadOemOrderMain(id);
-            if (orderObj == null)
-            {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecordNotFound);
-            }
-
-            var result = ConvertHelper.Reflection<OemOrderMain, RecycleOrderItem>(orderObj);
-            result.CreatorName = await _adminService.GetMemberName(orderObj.CreatorId);
-            result.ModifierName = await _adminService.GetMemberName(orderObj.ModifierId);
-
-            OemOrderAddress? recycleAddress = await _oemDeliveryService.GetOemOrderAddressByOemOrderAddress(orderObj.Id,
-                (int)OrderAddress.Type.Recycle);
-            if (recycleAddress != null)
-            {
-                result.RecycleAddress = recycleAddress.ReceiverAddress;
-            }
-
-            result.DeliveryObj = await _oemDeliveryService.GetDeliveryObj(orderObj.Id, OrderAddress.Type.Unknown);
-
-            return result;
-        }
-
-        [AdminAuthorizeFilter(Code.ModifyOemRecycle)]
+        [AdminAuthorizeFilter(Code.代工_回收管理)]
         [HttpPatch]
         public async Task<IActionResult> UpdateRecycle([FromBody] UpdateObj patchBody)
         {
@@ -580,26 +517,22 @@ namespace ZendeVio.Admin.WebApi
             var recycleMain = await _recycleMainRepo.Where(r => r.Id == patchBody.Id && r.DeleteDatetime == null).FirstOrDefaultAsync();
             if (recycleMain == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.RecordNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // The recycle uses the delivery address of its order, not a recycle address. It is
             // checked before the transaction, so a missing address changes nothing.
-            var deliveryObj = await _oemDeliveryService.GetDeliveryObj(recycleMain.OrderMainId, OrderAddress.Type.Deliver);
+            var deliveryObj = await _oemDeliveryService.GetDeliveryObj(recycleMain.OrderMainId, Core.Enums.OrderAddress.Type.出貨);
             if (deliveryObj == null)
             {
                 Velvevio.Debug.AppendLog("找不到回收地址, OrderId: " + recycleMain.OrderMainId.ToString(), consoleLog: true);
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Invalid_RecycleUpdate_NoDeliveryInfo);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.AddressEmptyError);
             }
 
-            // Status moves one step per update. From Recycling it goes to
-            // CompleteAndUploadFeeCert, and from any other status it goes to Recycling. The stock
-            // statuses and event statuses below are chosen from this original value, so read it
-            // before the status is changed.
+            // Status moves one step per update. From 待回收 it goes to 已回收, and from any other
+            // status it goes back to 待回收. The stock statuses below are chosen from this
+            // original value, so read it before the status is changed.
             var originalStatus = recycleMain.EN_Status;
-            // This is the event status logged for the first pass, which moves every stock already
-            // on the recycle order back to its earlier state.
-            var originalEventStatus = originalStatus == (int)Recycle.RecycleStatus.Recycling ? (int)Stock.StockEventStatus.UserConfirmRecycleOrder : (int)Stock.StockEventStatus.AdminConfirmInStock;
 
             using var tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
             // A null or empty Details list changes nothing and returns only a message.
@@ -610,32 +543,18 @@ namespace ZendeVio.Admin.WebApi
                                              from rds in _recycleDetailStockRepo.Where(r => r.RecycleDetailId == rd.Id && r.DeleteDatetime == null)
                                              select rds).AsNoTracking().ToListAsync();
 
-                // update all recycle stock to "管理者確認實際庫存已入倉" or "用戶確認回收單內容" status
-                DateTime now = DateTime.Now;
                 // The old links must be read before the soft delete below, so stocks that the new
-                // body no longer checks are still moved back. If the original status is Recycling
-                // they go to UserConfirming, otherwise to Stocked.
-                foreach (var item in allRecycleStock)
+                // body no longer checks are still moved back to 出租中, with a status log each.
+                await _stockService.CreateLog(allRecycleStock.Select(item => new Core.Models.OemStockService.Input.Create
                 {
-                    object logData = await _stockService.GetStockLogData(item.StockId, _admin.Id, OemChangeLogTableCode.生產商歸倉單, recycleMain.Id);
-
-                    await _stockService.UpdateStockStatus(item.StockId, originalStatus == (int)Recycle.RecycleStatus.Recycling ? (int)Stock.StockStatus.UserConfirming : (int)Stock.StockStatus.Stocked);
-
-                    // All events in this pass share the timestamp `now`.
-                    await _stockService.AddEventLog(item.StockId, new OemStockEventLog()
-                    {
-                        OccurDatetime = now,
-                        EN_Event = (int)Stock.EventCode.UpdateRecycleOrder,
-                        SourceTableCode = (int)OemStockSourceTableCode.生產商歸倉單,
-                        SourceTableId = recycleMain.Id,
-                        Memo = "",
-                        Status = originalEventStatus,
-                        NewJson = JsonHelper.ToJson(logData),
-                    }, _admin.Id);
-                }
+                    StockId = item.StockId,
+                    Status = (short)Core.Enums.Stock.Status.出租中,
+                    Memo = "回收單變更-" + recycleMain.RecycleNum
+                }).ToList(), _admin.Id);
 
                 // clear old data
-                await _recycleDetailStockRepo.Where(r => r.RecycleDetail!.RecycleId == recycleMain.Id && r.DeleteDatetime == null)
+                var oldDetailIds = allRecycleStock.Select(o => o.RecycleDetailId).Distinct().ToList();
+                await _recycleDetailStockRepo.Where(r => oldDetailIds.Contains(r.RecycleDetailId) && r.DeleteDatetime == null)
                         .ForEachAsync(o => o.DeleteDatetime = DateTime.Now);
                 // The detail-stock rows were marked just above through their detail's RecycleId,
                 // and the details are marked here. Both stay in the table with DeleteDatetime set.
@@ -682,43 +601,26 @@ namespace ZendeVio.Admin.WebApi
                 }
 
                 // update recycle status
-                recycleMain.EN_Status = originalStatus == (int)Recycle.RecycleStatus.Recycling ? (int)Recycle.RecycleStatus.CompleteAndUploadFeeCert : (int)Recycle.RecycleStatus.Recycling;
+                recycleMain.EN_Status = originalStatus == (int)Core.Enums.Recycle.Status.待回收 ? (int)Core.Enums.Recycle.Status.已回收 : (int)Core.Enums.Recycle.Status.待回收;
                 // The status is saved before the stock pass, so the logs below are written against
                 // the new status of the recycle.
                 recycleMain = await _recycleMainRepo.UpdateAsync(recycleMain, _admin.Id);
-
-                // update all recycle stock to "歸倉管理中" or "委託回收" status
-                DateTime now2 = DateTime.Now;
 
                 // get all recycle stock of this recycle order
                 var allRecycleStock2 = await (from rd in _recycleDetailRepo.Where(r => r.RecycleId == recycleMain.Id && r.DeleteDatetime == null)
                                               from rds in _recycleDetailStockRepo.Where(r => r.RecycleDetailId == rd.Id && r.DeleteDatetime == null)
                                               select rds).AsNoTracking().ToListAsync();
 
-                // stock status and event log
-                Stock.StockEventStatus eventStatus = originalStatus == (int)Recycle.RecycleStatus.Recycling ? Stock.StockEventStatus.UserConfirmRecycleOrder : Stock.StockEventStatus.AdminConfirmInStock;
-
                 // The second pass covers only the rebuilt set. Stocks that were on the order but
                 // are not checked now keep the status set in the first pass. For example, suppose
-                // the order held A, B and C and its status was not Recycling. If the body checks A
-                // and B, then C ends at Stocked, while A and B end at Recycling.
-                foreach (var item in allRecycleStock2)
+                // the order held A, B and C and was 待回收. If the body checks A and B, then C ends
+                // at 出租中, while A and B end at 已回收 (which logs their 待確認清消 event).
+                await _stockService.CreateLog(allRecycleStock2.Select(item => new Core.Models.OemStockService.Input.Create
                 {
-                    object logData = await _stockService.GetStockLogData(item.StockId, _admin.Id, OemChangeLogTableCode.生產商歸倉單, recycleMain.Id);
-
-                    await _stockService.UpdateStockStatus(item.StockId, originalStatus == (int)Recycle.RecycleStatus.Recycling ? (int)Stock.StockStatus.Recycled : (int)Stock.StockStatus.Recycling);
-
-                    await _stockService.AddEventLog(item.StockId, new OemStockEventLog()
-                    {
-                        OccurDatetime = now2,
-                        EN_Event = (int)Stock.EventCode.UpdateRecycleOrder,
-                        SourceTableCode = (int)OemStockSourceTableCode.生產商歸倉單,
-                        SourceTableId = recycleMain.Id,
-                        Memo = "",
-                        Status = (int)eventStatus,
-                        NewJson = JsonHelper.ToJson(logData),
-                    }, _admin.Id);
-                }
+                    StockId = item.StockId,
+                    Status = (short)(originalStatus == (int)Core.Enums.Recycle.Status.待回收 ? Core.Enums.Stock.Status.已回收 : Core.Enums.Stock.Status.出租中),
+                    Memo = "回收單變更-" + recycleMain.RecycleNum
+                }).ToList(), _admin.Id);
 
                 // The order main is read again here only for its OemMarketId, which the freight
                 // step uses.

@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemFreightArea;
+using static ZendeVio.Admin.Models.OemFreightArea;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -10,11 +10,11 @@ using ZendeVio.Core.Models;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using IResult = ZendeVio.Core.Models.IResult;
+using PostCode = ZendeVio.Core.Models.PostCode;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Auth.Code.ProductFreight)]
+    [AdminAuthorizeFilter(Auth.Code.代工_運費管理)]
     public class OemFreightAreaController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -56,7 +56,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightAreaRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             var resultItem = entity.Reflection<OemFreightArea, Output.Item>();
             if (entity.ZipCodes != null)
             {
@@ -92,7 +92,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightAreaRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             entity.Reflection(patchBody);
             entity.ZipCodes = JsonHelper.ToJson(patchBody.ZipCodes);
             await _freightAreaRepo.UpdateAsync(entity, _admin.Id);
@@ -109,7 +109,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightAreaRepo.FirstOrDefaultAsync(r => r.Id == id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             await _freightAreaRepo.MarkDeleteAsync(entity, _admin.Id);
             return Ok();
         }

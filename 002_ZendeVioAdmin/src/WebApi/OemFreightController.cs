@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemFreight;
+using static ZendeVio.Admin.Models.OemFreight;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Auth.Code.ProductFreight)]
+    [AdminAuthorizeFilter(Auth.Code.代工_運費管理)]
     public class OemFreightController : BaseApiController
     {
         private readonly IRepository<OemFreight> _freightRepo;
@@ -29,7 +29,7 @@ namespace ZendeVio.Admin.WebApi
         public async Task<object> GetList([FromQuery] long typeId)
         {
             var marketId = await GetMemberMarketId();
-            if (!await IsTypeInMarket(typeId, marketId)) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (!await IsTypeInMarket(typeId, marketId)) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             var entities = await _freightRepo.ReadOnly()
                .Where(r => r.DeleteDatetime == null && r.TypeId == typeId)
                .OrderBy(r => r.AreaId).ThenBy(r => r.Id).ToListAsync();
@@ -58,7 +58,7 @@ namespace ZendeVio.Admin.WebApi
                 if (entity is null)
                 {
                     if (!await IsTypeInMarket(item.TypeId, marketId) || !await IsAreaInMarket(item.AreaId, marketId))
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                     entity = await _freightRepo.AddAsync(new OemFreight()
                     {
                         TypeId = item.TypeId,
@@ -69,7 +69,7 @@ namespace ZendeVio.Admin.WebApi
                 else
                 {
                     if (!await IsTypeInMarket(entity.TypeId, marketId))
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                     entity.Freightage = item.Freightage;
                 }
             }

@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemFreightType;
+using static ZendeVio.Admin.Models.OemFreightType;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -9,10 +9,11 @@ using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Market = ZendeVio.Core.Entities.Market;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Auth.Code.ProductFreight)]
+    [AdminAuthorizeFilter(Auth.Code.代工_運費管理)]
     public class OemFreightTypeController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -68,7 +69,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightTypeRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             var resultItem = entity.Reflection<OemFreightType, Output.Item>();
             var currentMarket = await _marketRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == entity.MarketId);
             if (currentMarket != null)
@@ -104,7 +105,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightTypeRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             entity.Reflection(patchBody);
             await _freightTypeRepo.UpdateAsync(entity, _admin.Id);
             return Ok();
@@ -120,7 +121,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = await _freightTypeRepo.FirstOrDefaultAsync(r => r.Id == id && (marketId == -1 || r.MarketId == marketId) && r.DeleteDatetime == null); //有軟刪除之方式
-            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            if (entity is null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             var freights = await _freightRepo.Where(r => r.DeleteDatetime == null && r.TypeId == id).ToListAsync();
             await _freightRepo.MarkDeleteRangeAsync(freights, _admin.Id);
             await _freightTypeRepo.MarkDeleteAsync(entity, _admin.Id);

@@ -8,19 +8,19 @@ using Microsoft.EntityFrameworkCore;
 
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Oem.OrderMain.Input;
+using static ZendeVio.Admin.Models.Oem.OrderMain.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Oem;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.Oem;
+using static ZendeVio.Core.Models.StockService.Output;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(new Code[] { Code.OEM訂單管理 })]
+    [AdminAuthorizeFilter(new Code[] { Code.代工_出貨管理 })]
     public class OemOrderController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -89,7 +89,7 @@ namespace ZendeVio.Admin.WebApi
         public async Task<object> Create([FromBody] CreateObj postBody)
         {
             if (postBody.Delivery.ZipCode == null || postBody.Delivery.ZipCode.Length == 0) // 郵遞區號錯誤
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.郵遞區號錯誤);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ZipCodeError);
 
             OemOrderMain? mainObj = null;
             try
@@ -130,14 +130,14 @@ namespace ZendeVio.Admin.WebApi
                     // A packing number is drawn from the sequence for this order type. If the
                     // transaction later rolls back, whether the number is consumed depends on the
                     // sequence service.
-                    var packingNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.代工單, _admin.Id);
+                    var packingNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Packing, _admin.Id);
                     var packingMain = new PackingMain
                     {
-                        EN_Type      = (short)Core.Enums.Packing.Type.代工單,
+                        EN_Type      = (short)Core.Enums.Packing.Type.代工,
                         OrderMainId  = mainObj.Id,
                         PackingNum   = packingNum,
                         ScheduleDate = mainObj.ShippingDate,
-                        EN_Status    = (short)Core.Enums.Packing.Status.待處理,
+                        EN_Status    = (short)Core.Enums.Packing.Status.待出貨,
                         Memo         = mainObj.Memo
                     };
                     packingMain = await _packingMainRepo.AddAsync(packingMain, _admin.Id);
@@ -151,7 +151,7 @@ namespace ZendeVio.Admin.WebApi
                         if (ltAvailableStock == null || ltAvailableStock.Count == 0)
                         {
                             await _exceptionLogService.Create(new Core.Models.ExceptionLog.Input.Create { Source = "OemOrderController.Create" }, _admin.Id);
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.輔具無庫存數);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                         }
 
                         await HandleDetailAndStocks(mainObj, packingMain, postBody.Details);
@@ -190,14 +190,14 @@ namespace ZendeVio.Admin.WebApi
                 var oemMain = await _oemService.CheckAndGetOemOrderMain(patchBody.Id);
                 if (oemMain != null)
                 {
-                    var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工單);
+                    var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工);
                     // If no packing exists for the order, the update is skipped without error.
                     if (packingMain != null)
                     {
                         // Editing is allowed only while the packing is still pending; after QC has
                         // been confirmed it must be restored first.
-                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待處理)
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.代工單狀態異常);
+                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨)
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
 
                         try
                         {
@@ -292,7 +292,7 @@ namespace ZendeVio.Admin.WebApi
                     // OemProductMain
                     var productObj = ltProductAll.FirstOrDefault(o => o.Id == detail.ProductId);
                     if (productObj == null)
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.查無產品);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
 
                     // An input line that has no stocks creates or updates nothing here. It still
                     // matches in the removal pass, so an existing line with the same key is kept
@@ -380,7 +380,7 @@ namespace ZendeVio.Admin.WebApi
                                     }, _admin.Id);
                                     #endregion
 
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.輔具無庫存數);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                                 }
                                 // The stock id alone is not accepted; its PropertyNo must also
                                 // match what is currently recorded, so a stale selection on the
@@ -395,7 +395,7 @@ namespace ZendeVio.Admin.WebApi
                                     }, _admin.Id);
                                     #endregion
 
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.輔具無庫存數);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                                 }
 
                                 ltCreateDetailStocks.Add(new OemOrderDetailStock()
@@ -410,7 +410,7 @@ namespace ZendeVio.Admin.WebApi
                                 ltCreateSstockLogs.Add(new Core.Models.OemStockService.Input.Create
                                 {
                                     StockId       = stock.StockId,
-                                    Status        = (short)Core.Enums.Stock.Status.代工_使用中,
+                                    Status        = (short)Core.Enums.Stock.Status.出租中,
                                     Memo          = "建立代工單-加入輔具",
                                     OrderMainId   = mainObj.Id,
                                     OrderDetailId = detailObj.Id
@@ -453,7 +453,7 @@ namespace ZendeVio.Admin.WebApi
                             ltCreateSstockLogs.AddRange(oemDetailStocks.Select(stock => { return new Core.Models.OemStockService.Input.Create
                                 {
                                     StockId       = stock.StockId,
-                                    Status        = (short)Core.Enums.Stock.Status.舊貨_待處理orBook_可出貨,
+                                    Status        = (short)Core.Enums.Stock.Status.已被預約,
                                     Memo          = "出貨單編輯-刪除品項"
                                 };
                             }).ToList());
@@ -472,7 +472,7 @@ namespace ZendeVio.Admin.WebApi
                                 ltCreateSstockLogs.Add(new Core.Models.OemStockService.Input.Create
                                 {
                                     StockId       = stock.StockId,
-                                    Status        = (short)Core.Enums.Stock.Status.舊貨_待處理orBook_可出貨,
+                                    Status        = (short)Core.Enums.Stock.Status.已被預約,
                                     Memo          = "出貨單編輯-刪除品項"
                                 });
                             }
@@ -518,7 +518,7 @@ namespace ZendeVio.Admin.WebApi
                 {
                     var ltLogs = ltOemDetailStocks.Select(o => { return new Core.Models.OemStockService.Input.Create {
                             StockId       = o.StockId,
-                            Status        = (short)Core.Enums.Stock.Status.舊貨_待處理orBook_可出貨,
+                            Status        = (short)Core.Enums.Stock.Status.已被預約,
                             Memo          = "出貨單編輯-刪除品項"
                         };
                     }).ToList();
@@ -544,10 +544,10 @@ namespace ZendeVio.Admin.WebApi
                 var oemMain = await _oemService.CheckAndGetOemOrderMain(id);
                 if (oemMain != null)
                 {
-                    PackingMain? packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工單);
+                    PackingMain? packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工);
                     // Deletion is refused once the packing has left the pending status.
-                    if (packingMain != null && packingMain.EN_Status != (short)Core.Enums.Packing.Status.待處理)
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.代工單狀態異常);
+                    if (packingMain != null && packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨)
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
 
                     try
                     {
@@ -562,7 +562,7 @@ namespace ZendeVio.Admin.WebApi
                             {
                                 var ltLogs = ltOemDetailStocks.Select(o => { return new Core.Models.OemStockService.Input.Create {
                                         StockId       = o.StockId,
-                                        Status        = (short)Core.Enums.Stock.Status.舊貨_待處理orBook_可出貨,
+                                        Status        = (short)Core.Enums.Stock.Status.已被預約,
                                         Memo          = "出貨單編輯-刪除出貨單"
                                     };
                                 }).ToList();
@@ -678,13 +678,13 @@ namespace ZendeVio.Admin.WebApi
                 // 取出OemStock
                 var ltStocks   = await _stockRepo.ReadOnly()
                                                  .Where(r =>   r.DeleteDatetime == null
-                                                            && r.Status == (short)Core.Enums.Stock.Status.舊貨_待處理orBook_可出貨 // 舊貨預訂
+                                                            && r.Status == (short)Core.Enums.Stock.Status.已被預約 // 舊貨預訂
                                                             && ltIds.Contains(r.ProductId)).ToListAsync(); // List<OemStock>
                 // Products whose category is in this configured set are listed per seat width, not
                 // with a single total.
                 var seatWidthAttrIds = await _sysConfigService.GetOemCategoryIds_Wheelchair(); // 輪椅類別
                 
-                var ltAttributes = await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.代工, null); // ProductAttributes
+                var ltAttributes = await _productService.GetltAttributes(Core.Enums.ProductAttributes.Type.代工_尺寸, null); // ProductAttributes
 
                 // 處理 OemProductMain.Stocks (available + reserved) + OemProductMain.SeatWidthAttrs.Stocks (available + reserved)
                 var ltResult = new List<Models.OemProductMain.Output.ListItem>();
@@ -843,11 +843,11 @@ namespace ZendeVio.Admin.WebApi
             var oemMain = await _oemService.CheckAndGetOemOrderMain(id);
             if (oemMain != null)
             {
-                var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工單);
+                var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工);
                 if (packingMain != null)
                 {
-                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待處理)
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.代工單狀態異常);
+                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨)
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                     packingMain.EN_Status = (short)Core.Enums.Packing.Status.已出貨;
                     packingMain.QcDate    = System.DateTime.Now;
                     await _packingMainRepo.UpdateAsync(packingMain, _admin.Id);
@@ -864,12 +864,12 @@ namespace ZendeVio.Admin.WebApi
             var oemMain = await _oemService.CheckAndGetOemOrderMain(id);
             if (oemMain != null)
             {
-                var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工單);
+                var packingMain = await _packingService.GetOneByOrderId(oemMain.Id, Core.Enums.Packing.Type.代工);
                 if (packingMain != null)
                 {
                     if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.已出貨)
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.代工單狀態異常);
-                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.待處理;
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
+                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.待出貨;
                     packingMain.QcDate    = null;
                     await _packingMainRepo.UpdateAsync(packingMain, _admin.Id);
                 }

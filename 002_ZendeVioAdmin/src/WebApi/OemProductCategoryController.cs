@@ -3,10 +3,10 @@ using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemProductCategory.Input;
+using static ZendeVio.Admin.Models.OemProductCategory.Input;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Admin.Models.OemProductCategory.Output;
+using static ZendeVio.Admin.Models.OemProductCategory.Output;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
@@ -16,7 +16,7 @@ namespace ZendeVio.Admin.WebApi;
 /// <summary>
 /// OemProductCategory
 /// </summary>
-[AdminAuthorizeFilter(Auth.Code.OemProductCategory)]
+[AdminAuthorizeFilter(Auth.Code.代工_分類管理)]
 public class OemProductCategoryController : BaseApiController
 {
     private readonly IAdminService _adminService;
@@ -103,7 +103,7 @@ public class OemProductCategoryController : BaseApiController
             .FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum._404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
 
         var output = ConvertHelper.Reflection<OemProductCategory, Item>(entity);
@@ -135,7 +135,7 @@ public class OemProductCategoryController : BaseApiController
             await _categoryRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum._404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
 
         ConvertHelper.Reflection(entity, patchBody);
@@ -153,7 +153,7 @@ public class OemProductCategoryController : BaseApiController
             await _categoryRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum._404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
 
         // The row is marked, not removed; the reads above then treat it as missing.

@@ -1,12 +1,11 @@
-using ZendeVio.Admin.Attributes;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemProductMain.Input;
-using ZendeVio.Admin.Models.OemProductMain.Output;
+using static ZendeVio.Admin.Models.OemProductMain.Input;
+using static ZendeVio.Admin.Models.OemProductMain.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Stock;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 
@@ -19,7 +18,7 @@ using static ZendeVio.Core.Helpers.ConvertHelper;
 
 namespace ZendeVio.Admin.WebApi;
 
-[AdminAuthorizeFilter(Code.OemProductMain)]
+[AdminAuthorizeFilter(Code.代工_輔具管理)]
 public class OemProductMainController : BaseApiController
 {
     private readonly IAdminService _adminService;
@@ -100,7 +99,7 @@ public class OemProductMainController : BaseApiController
         // the next 20.
         var entities = await queries.Skip(pageSize * (currentPage - 1)).Take(pageSize).ToListAsync();
 
-        var items = entities.Select((Func<OemProductMain, ListItem>)(dto => Reflection<OemProductMain, ListItem>(dto))).ToList();
+        var items = entities.Select((Func<OemProductMain, ListItem>)(dto => ConvertHelper.Reflection<OemProductMain, ListItem>(dto))).ToList();
 
         var model = items.GetPageList(total, currentPage, pageSize);
 
@@ -188,7 +187,7 @@ public class OemProductMainController : BaseApiController
         {
             var dto = new StockListItem();
 
-            Reflection(dto, entity);
+            ConvertHelper.Reflection(dto, entity);
 
             // A SeatWidthAttrId of zero or less means no seat width. If the attribute is not
             // found, the name is left unset.
@@ -250,10 +249,10 @@ public class OemProductMainController : BaseApiController
             // the scan link.
             if ((entity.AblNo is not null) && (entity.AblNo.Length > 0))
             {
-                entity.BarCode = BarCodeHelper.GetBarCode(entity.AblNo);
+                entity.BarCode = (byte[])BarCodeHelper.GetBarCode(entity.AblNo);
             }
 
-            entity.QrCode = QRCodeHelper.GetQRCode(entity.scanUrl);
+            entity.QrCode = (byte[])QRCodeHelper.GetQRCode(entity.scanUrl);
 
             lt.Add(entity);
         }
@@ -272,10 +271,10 @@ public class OemProductMainController : BaseApiController
         var entity = await _productRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ApiStatus404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
 
-        var model = Reflection<OemProductMain, Item>(entity);
+        var model = ConvertHelper.Reflection<OemProductMain, Item>(entity);
         // Pictures are stored as a JSON string of paths and turned back into a list here.
         if (entity.Pictures != null)
         {
@@ -286,7 +285,7 @@ public class OemProductMainController : BaseApiController
         model.ModifierName = await _adminService.GetMemberName(entity.ModifierId);
 
         // 獲取每個 產品 的 庫存尺寸規格
-        var ltStocks = await _stockService.GetProductStocks(model.Id, status: Status.Instock);
+        var ltStocks = await _stockService.GetProductStocks(model.Id, enStatus: Status.可租用);
 
 
         model.ltSeatWidthAttrs = await _oemService.GetltSeatWidthAttrs(model.Id, ltStocks);
@@ -301,7 +300,7 @@ public class OemProductMainController : BaseApiController
     public async Task<dynamic> Create([FromBody] Create postBody)
     {
         var entity = new OemProductMain();
-        Reflection(entity, postBody);
+        ConvertHelper.Reflection(entity, postBody);
         // Pictures are saved as JSON text. Update below does the same.
         entity.Pictures = postBody.Pictures.ToJson();
         var product = await _productRepo.AddAsync(entity, _admin.Id);
@@ -319,11 +318,11 @@ public class OemProductMainController : BaseApiController
         var entity = await _productRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ApiStatus404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
         // Fields from the patch body are copied onto the entity. Pictures is always overwritten
         // from the body.
-        Reflection(entity, patchBody);
+        ConvertHelper.Reflection(entity, patchBody);
         entity.Pictures = patchBody.Pictures.ToJson();
         await _productRepo.UpdateAsync(entity, _admin.Id);
 
@@ -340,7 +339,7 @@ public class OemProductMainController : BaseApiController
         var entity = await _productRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.ApiStatus404);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
         }
         // This is a soft delete: the row stays in the database, and the queries above skip it
         // because they filter on DeleteDatetime.

@@ -1,10 +1,10 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OemStock.Input;
-using ZendeVio.Admin.Models.OemStock.Output;
+using static ZendeVio.Admin.Models.OemStock.Input;
+using static ZendeVio.Admin.Models.OemStock.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -14,7 +14,7 @@ using Microsoft.EntityFrameworkCore;
 
 namespace ZendeVio.Admin.WebApi;
 
-[AdminAuthorizeFilter(Code.SET_OEM_STOCK_READ)]
+[AdminAuthorizeFilter(Code.代工_庫存管理)]
 public class OemStockController : BaseApiController
 {
     private readonly IAdminService _adminService;
@@ -74,7 +74,7 @@ public class OemStockController : BaseApiController
             && r.PropertyNo == postBody.PropertyNo);
 
         if (hasSameData)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DUPLICATED_CONTRIBUTION);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataRepeat);
 
         var entity = new OemStock();
         entity.Reflection(postBody);
@@ -99,7 +99,7 @@ public class OemStockController : BaseApiController
             && r.Id != patchBody.Id);
 
         if (hasSameData)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DUPLICATED_CONTRIBUTION);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataRepeat);
 
         var entity = await _stockRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
         if (entity == null)
@@ -109,9 +109,9 @@ public class OemStockController : BaseApiController
         await _stockRepo.UpdateAsync(entity, _admin.Id);
 
         var memo = "輔具管理-庫存異動";
-        if (entity.Status == (int)OemStock.StatusOption.Sold)
+        if (entity.Status == (int)Core.Enums.Stock.Status.租轉售)
             memo = patchBody.Memo;
-        if (entity.Status == (int)OemStock.StatusOption.Scrapping)
+        if (entity.Status == (int)Core.Enums.Stock.Status.報廢)
             memo = patchBody.Memo;
 
         await _stockService.CreateLog(new ZendeVio.Core.Models.OemStockService.Input.Create
@@ -121,23 +121,23 @@ public class OemStockController : BaseApiController
             Memo = memo,
         }, _admin.Id);
 
-        if (entity.Status == (int)OemStock.StatusOption.Sold)
+        if (entity.Status == (int)Core.Enums.Stock.Status.租轉售)
             await _stockEventLogRepo.AddAsync(new OemStockEventLog
             {
                 StockId = entity.Id,
                 EventDate = DateTime.Now,
                 Charge = 0,
-                EN_Type = (int)OemStockEventLog.EnumType.Sold,
+                EN_Type = (int)Core.Enums.Oem.Stock.EventType.已確認轉售出,
                 Memo = memo,
             }, _admin.Id);
 
-        if (entity.Status == (int)OemStock.StatusOption.Scrapping)
+        if (entity.Status == (int)Core.Enums.Stock.Status.報廢)
             await _stockEventLogRepo.AddAsync(new OemStockEventLog
             {
                 StockId = entity.Id,
                 EventDate = DateTime.Now,
                 Charge = 0,
-                EN_Type = (int)OemStockEventLog.EnumType.Scrapping,
+                EN_Type = (int)Core.Enums.Oem.Stock.EventType.轉報廢,
                 Memo = memo,
             }, _admin.Id);
 

@@ -1,10 +1,10 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.StockRepairing.Input;
-using ZendeVio.Admin.Models.StockRepairing.Output;
+using static ZendeVio.Admin.Models.StockRepairing.Input;
+using static ZendeVio.Admin.Models.StockRepairing.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -27,7 +27,7 @@ public class OemStockRepairingController : BaseApiController
         _stockRepairingRepo = stockRepairingRepo;
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ, Code.MAINTENANCE_RECORD_READ, Code.MAINTENANCE_AUDIT, Code.SET_STOCK_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理, Code.代工_庫存管理, Code.代工_庫存管理, Code.代工_庫存管理)]
     [HttpGet]
     public async Task<object> GetList(
         [FromQuery] int currentPage,
@@ -54,7 +54,7 @@ public class OemStockRepairingController : BaseApiController
         return itemList.GetPageList(total, currentPage, pageSize);
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理)]
     [HttpGet]
     public async Task<object> Get([FromQuery] long id)
     {
@@ -69,7 +69,7 @@ public class OemStockRepairingController : BaseApiController
         return dto;
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理)]
     [HttpPost]
     public async Task<IActionResult> Create([FromBody] Create postBody)
     {
@@ -80,7 +80,7 @@ public class OemStockRepairingController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理)]
     [HttpPatch]
     public async Task<IActionResult> Update([FromBody] Update patchBody)
     {
@@ -96,7 +96,7 @@ public class OemStockRepairingController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理)]
     [HttpDelete]
     public async Task<IActionResult> Delete([FromQuery] long id)
     {
@@ -110,7 +110,7 @@ public class OemStockRepairingController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Code.SET_DETAIL_READ)]
+    [AdminAuthorizeFilter(Code.代工_庫存管理)]
     [HttpGet]
     public async Task<object> GetTotalCost([FromQuery] long stockId)
     {

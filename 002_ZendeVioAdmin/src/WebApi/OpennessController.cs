@@ -1,6 +1,6 @@
 using System.Threading.Tasks;
 using ZendeVio.Admin.Filters;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Mvc;
 
@@ -10,7 +10,7 @@ namespace ZendeVio.Admin.WebApi
     /// Every action here runs behind the admin authorisation filter; removing it exposes the system
     /// name to unauthenticated callers.
     /// </summary>
-    [AdminAuthorizeFilter(Code.CodeFilterAuth)]
+    [AdminAuthorizeFilter(Code.Login)]
     public class OpennessController : BaseApiController
     {
         private readonly ISysConfigService _sysConfigService;

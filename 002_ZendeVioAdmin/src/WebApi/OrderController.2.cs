@@ -1,17 +1,20 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.OrderMain.Input;
+using static ZendeVio.Admin.Models.OrderMain.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Packing;
+using static ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Packing;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Models.OrderMain;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.OrderMain;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using System.Transactions;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -26,7 +29,7 @@ namespace ZendeVio.Admin.WebApi
         /// - 暫存. Admin.(5100)
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.AdminOrderData, Code.ShopOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<dynamic> GetMain([FromQuery] long id)
         {
@@ -35,7 +38,7 @@ namespace ZendeVio.Admin.WebApi
             ConvertHelper.Reflection(detail, entity);
             // The takeback address is returned with the detail view so staff can see where the
             // goods come back to.
-            detail.Takeback = await _orderService.GetDeliveryObj(entity.Id, OrderAddress.Type.Takeback);
+            detail.Takeback = await _orderService.GetDeliveryObj(entity.Id, Core.Enums.OrderAddress.Type.回收);
             detail.Details = new DetailCharge();
 
             // 原出貨方式
@@ -65,7 +68,7 @@ namespace ZendeVio.Admin.WebApi
         /// - 暫存. Admin.(5100)
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.AdminOrderData, Code.ShopOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Update patchBody)
         {
@@ -101,10 +104,10 @@ namespace ZendeVio.Admin.WebApi
                 // With no shipping, the existing delivery addresses are kept and only the invoice
                 // address is replaced. With any other method, every address is soft-deleted and
                 // rebuilt from the patch body.
-                if (patchBody.EN_ShippingMethod == (int)OrderMain.ShippingMethodEnum.NoShipping)
+                if (patchBody.EN_ShippingMethod == Core.Enums.OrderMain.ShippingMethod.續租)
                 {
                     // 僅刪除原發票地址
-                    await _orderAddressRepo.MarkDeleteRangeAsync(ltOrderAddress.Where(o => o.EN_Type == (int)OrderAddress.Type.Invoice), _admin.Id);
+                    await _orderAddressRepo.MarkDeleteRangeAsync(ltOrderAddress.Where(o => o.EN_Type == (int)Core.Enums.OrderAddress.Type.發票), _admin.Id);
                 }
                 else
                 {
@@ -119,11 +122,11 @@ namespace ZendeVio.Admin.WebApi
                         Mobile = patchBody.Delivery.Mobile,
                         Phone = patchBody.Delivery.Phone
                     };
-                    if (patchBody.EN_ShippingMethod == (int)OrderMain.ShippingMethodEnum.Store) // 門市自取
+                    if (patchBody.EN_ShippingMethod == Core.Enums.OrderMain.ShippingMethod.到店自取及歸還) // 門市自取
                     {
                         // A store-scheduled order always uses its owner store, whatever store the
                         // patch body sends.
-                        if (entity.EN_Source == (int)OrderMain.OrderSourceEnum.StoreSchedule) // 預排單
+                        if (entity.EN_Source == (int)Core.Enums.OrderMain.Source.通路) // 預排單
                         {
                             deliveryObj.StoreId = entity.OwnerStoreId;
                         }
@@ -132,7 +135,7 @@ namespace ZendeVio.Admin.WebApi
                             deliveryObj.StoreId = patchBody.Delivery.StoreId;
                         }
                     }
-                    else if (patchBody.EN_ShippingMethod == (int)OrderMain.ShippingMethodEnum.Shipping) // 貨運寄送
+                    else if (patchBody.EN_ShippingMethod == Core.Enums.OrderMain.ShippingMethod.到府收送) // 貨運寄送
                     {
                         long freightAreaId = await _freightService.GetFreightAreaId(patchBody.Delivery.ZipCode);
                         // For courier delivery, -1 stands for "no store". The freight area is
@@ -149,12 +152,12 @@ namespace ZendeVio.Admin.WebApi
                 }
 
                 // 是客人下單時，發票地址
-                if (entity.EN_Source != (int)OrderMain.OrderSourceEnum.StoreSchedule)
+                if (entity.EN_Source != (int)Core.Enums.OrderMain.Source.通路)
                 {
                     OrderAddress storeInvoiceAddress = new OrderAddress();
                     ConvertHelper.Reflection(storeInvoiceAddress, patchBody.Invoice);
                     storeInvoiceAddress.OrderId = entity.Id;
-                    storeInvoiceAddress.EN_Type = (int)OrderAddress.Type.Invoice;
+                    storeInvoiceAddress.EN_Type = (int)Core.Enums.OrderAddress.Type.發票;
                     storeInvoiceAddress.StoreId = -1;
                     ltAddress.Add(storeInvoiceAddress);
                 }
@@ -169,9 +172,9 @@ namespace ZendeVio.Admin.WebApi
                 entity.EN_BillType = patchBody.Invoice.EN_BillType;
 
                 // 狀態流轉 - 已付訂金 -> 尾款待繳
-                if (entity.EN_PaymentStatus == (int)OrderMain.PaymentStatusEnum.DepositPaid && entity.EN_Status == (int)OrderMain.StatusEnum.Order)
+                if (entity.EN_PaymentStatus == (int)Core.Enums.OrderMain.PaymentStatus.已付款 && entity.EN_Status == (int)Core.Enums.OrderMain.Status.待付款)
                 {
-                    entity.EN_Status = (int)OrderMain.StatusEnum.PayRemaining;
+                    entity.EN_Status = (int)Core.Enums.OrderMain.Status.待確認;
                 }
 
                 await _orderMainRepo.UpdateAsync(entity, _admin.Id);
@@ -199,7 +202,7 @@ namespace ZendeVio.Admin.WebApi
         /// 所需權限
         /// - 暫存. Admin.(5100)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.AdminOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpPatch]
         public async Task<IActionResult> TransToOrder([FromQuery] long id)
         {
@@ -208,13 +211,13 @@ namespace ZendeVio.Admin.WebApi
             {
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
-            mainObj.EN_Status = (int)OrderMain.StatusEnum.Order;
+            mainObj.EN_Status = (int)Core.Enums.OrderMain.Status.待付款;
             await _orderMainRepo.UpdateAsync(mainObj, _admin.Id);
 
             List<OrderDetail> details = await _orderDetailRepo.Where(r => r.OrderId == mainObj.Id && r.DeleteDatetime == null).ToListAsync();
             foreach (OrderDetail detail in details)
             {
-                detail.EN_Status = (int)OrderDetail.StatusEnum.Order;
+                detail.EN_Status = (int)Core.Enums.OrderDetail.Status.已確認;
             }
             await _orderDetailRepo.UpdateRangeAsync(details, _admin.Id);
 
@@ -228,7 +231,7 @@ namespace ZendeVio.Admin.WebApi
         /// 所需權限
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.ShopOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<IActionResult> TransToInquiry([FromQuery] long id)
         {
@@ -237,7 +240,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
-            mainObj.EN_Status = (int)OrderMain.StatusEnum.Inquiry;
+            mainObj.EN_Status = (int)Core.Enums.OrderMain.Status.詢問中;
             await _orderMainRepo.UpdateAsync(mainObj, _admin.Id);
 
             List<OrderDetail> details = await _orderDetailRepo.Where(r => r.OrderId == mainObj.Id && r.DeleteDatetime == null).ToListAsync();
@@ -245,7 +248,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 // An inquiry moves the order header to Inquiry, but each detail line is set to
                 // Order status, the same as in TransToOrder.
-                detail.EN_Status = (int)OrderDetail.StatusEnum.Order;
+                detail.EN_Status = (int)Core.Enums.OrderDetail.Status.已確認;
             }
             await _orderDetailRepo.UpdateRangeAsync(details, _admin.Id);
 
@@ -260,7 +263,7 @@ namespace ZendeVio.Admin.WebApi
         /// 所需權限
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.ShopOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<List<PackingMain>> TransToShip([FromQuery] long id)
         {
@@ -303,14 +306,14 @@ namespace ZendeVio.Admin.WebApi
                         // two beds gets only the bed slip.
                         if (dateObj.list.Any(o => o.FreightTypeId != bedFreightTypeId))
                         {
-                            packingMain = await _packingService.Create(mainObj.Id, dateObj.dd, CarryBed.General, _admin.Id);
+                            packingMain = await _packingService.Create(mainObj.Id, dateObj.dd, CarryBed.否, _admin.Id);
                             ltPackingMain.Add(packingMain);
                         }
 
                         PackingMain? bedPackingMain = null;
                         if (dateObj.list.Any(o => o.FreightTypeId == bedFreightTypeId))
                         {
-                            bedPackingMain = await _packingService.Create(mainObj.Id, dateObj.dd, CarryBed.Bed, _admin.Id);
+                            bedPackingMain = await _packingService.Create(mainObj.Id, dateObj.dd, CarryBed.是, _admin.Id);
                             ltPackingMain.Add(bedPackingMain);
                         }
 
@@ -328,7 +331,7 @@ namespace ZendeVio.Admin.WebApi
                                 if (bedPackingMain == null)
                                 {
                                     Velvevio.Debug.AppendLog($"品項為床，但無床的出貨單!", true);
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NoBed_PackingMain);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                                 }
                                 packingId = bedPackingMain.Id;
                             }
@@ -337,13 +340,13 @@ namespace ZendeVio.Admin.WebApi
                                 if (packingMain == null)
                                 {
                                     Velvevio.Debug.AppendLog($"品項為一般品，但無一般品的出貨單!", true);
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NoBed_PackingMain);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                                 }
                                 packingId = packingMain.Id;
                             }
 
                             // 狀態變更 備貨
-                            orderDetail.EN_Status = (int)OrderDetail.StatusEnum.Ship;
+                            orderDetail.EN_Status = (int)Core.Enums.OrderDetail.Status.已出貨;
 
                             details.Add(new PackingDetail
                             {
@@ -361,7 +364,7 @@ namespace ZendeVio.Admin.WebApi
                                 foreach (OrderDetail accessory in ltAccessory)
                                 {
                                     // 狀態變更 備貨
-                                    accessory.EN_Status = (int)OrderDetail.StatusEnum.Ship;
+                                    accessory.EN_Status = (int)Core.Enums.OrderDetail.Status.已出貨;
 
                                     details.Add(new PackingDetail
                                     {
@@ -385,7 +388,7 @@ namespace ZendeVio.Admin.WebApi
                     await _orderDetailRepo.UpdateRangeAsync(ltDetailAll, _admin.Id);
 
                     // 更新訂單
-                    mainObj.EN_Status = (int)OrderMain.StatusEnum.Ship;
+                    mainObj.EN_Status = (int)Core.Enums.OrderMain.Status.已出貨;
                     await _orderMainRepo.UpdateAsync(mainObj, _admin.Id);
 
                     // Nothing is committed unless every slip, detail and status update succeeds.
@@ -413,7 +416,7 @@ namespace ZendeVio.Admin.WebApi
         /// 所需權限
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.ShopOrderData)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<IActionResult> TransToRenew([FromQuery] long id)
         {
@@ -427,7 +430,7 @@ namespace ZendeVio.Admin.WebApi
             using (TransactionScope tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled))
             {
                 // 母單狀態 -> 續租
-                mainObj.EN_Status = (int)OrderMain.StatusEnum.Renew;
+                mainObj.EN_Status = (int)Core.Enums.OrderMain.Status.使用中;
                 await _orderMainRepo.UpdateAsync(mainObj, _admin.Id);
 
 
@@ -436,7 +439,7 @@ namespace ZendeVio.Admin.WebApi
                 foreach (OrderDetail item in details)
                 {
                     // 修改原訂單明細狀態為 -> 續租
-                    item.EN_Status = (int)OrderDetail.StatusEnum.Renew;
+                    item.EN_Status = (int)Core.Enums.OrderDetail.Status.使用中;
 
                     // 續訂時原品項狀態 -> 取消續租
                     if (item.OriginalId > 0)
@@ -444,7 +447,7 @@ namespace ZendeVio.Admin.WebApi
                         OrderDetail? originalDetail = await _orderDetailRepo.Where(r => r.Id == item.OriginalId && r.DeleteDatetime == null).FirstOrDefaultAsync();
                         if (originalDetail != null)
                         {
-                            originalDetail.EN_Status = (int)OrderDetail.StatusEnum.RejectClosed;
+                            originalDetail.EN_Status = (int)Core.Enums.OrderDetail.Status.轉續租;
                             await _orderDetailRepo.UpdateAsync(originalDetail, _admin.Id);
                         }
                     }

@@ -7,7 +7,7 @@ using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Services;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Admin.Filters;
@@ -20,29 +20,25 @@ using Npgsql;
 using Microsoft.EntityFrameworkCore;
 using System.Linq;
 using static ZendeVio.Core.Helpers.ProductHelper.StockUtil;
-using ZendeVio.Admin.Models.Order;
-using ZendeVio.Core.Enums.Stock;
-using ZendeVio.Core.Models.Order;
-using ZendeVio.Core.Enums.ProductRelation;
-using ZendeVio.Core.Enums.ProductAttributes;
-using ZendeVio.Core.Exceptions;
-using QuestPDF.Infrastructure;
-using ZendeVio.Infrastructure.Services.PdfContracts.Components;
-using ZendeVio.Admin.Specifications;
-using ZendeVio.Admin.Models.OrderDetail.Output;
-using ZendeVio.Admin.Models.OrderDetail.Input;
-using ZendeVio.Admin.Helpers.Order;
+using static ZendeVio.Core.Enums.Stock;
+using static ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Enums.ProductRelation;
+using static ZendeVio.Core.Enums.ProductAttributes;
+using static ZendeVio.Admin.Models.OrderDetail.Output;
+using static ZendeVio.Admin.Models.OrderDetail.Input;
+using TransformTo = ZendeVio.Core.Models.OrderDetail.TransformTo;
 using ZendeVio.Core.Constants;
 using System.Transactions;
-using ZendeVio.Admin.Models.OrderPaymentRecord.Output;
-using ZendeVio.Admin.Models.OrderPaymentRecord.Input;
+using static ZendeVio.Admin.Models.OrderPaymentRecord.Output;
+using static ZendeVio.Admin.Models.OrderPaymentRecord.Input;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
 
 
 namespace ZendeVio.Admin.WebApi;
 
 public partial class OrderController : BaseApiController
 {
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW, Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理, Auth.Code.訂單_訂單管理)]
     [HttpGet]
     public async Task<object> GetDetail([FromQuery] long id)
     {
@@ -63,7 +59,7 @@ public partial class OrderController : BaseApiController
             if (seatWidthAttrId > 0)
             {
                 var attrsObjs = await _productService.GetProductAttributes();
-                var attrsObj = attrsObjs.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.CODE && o.Id == seatWidthAttrId);
+                var attrsObj = attrsObjs.FirstOrDefault(o => o.EN_Type == (int)ZendeVio.Core.Enums.ProductAttributes.Type.座寬 && o.Id == seatWidthAttrId);
                 if (attrsObj != null)
                 {
                     output.SeatWidthAttrName = attrsObj.Name;
@@ -96,9 +92,9 @@ public partial class OrderController : BaseApiController
             // -1 and a null status are passed through unchanged so the list is not narrowed by
             // store or product status.
             var ltProductAll = await _productService.GetList(productMainIds, -1, (ZendeVio.Core.Enums.Product.Status?)null);
-            var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.ACTIVE, -1);
+            var ltStockAll = await _stockService.GetStocks(productMainIds, ZendeVio.Core.Enums.Stock.Status.可租用, -1);
             long wheelchairCateId = await _sysConfigService.GetCateId_Wheelchair();
-            var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.CODE);
+            var ltSeatWidthAttrAll = await _productService.GetltAttributes(ZendeVio.Core.Enums.ProductAttributes.Type.座寬);
 
 
             if (ltProductAll != null && ltProductAll.Count > 0)
@@ -123,10 +119,10 @@ public partial class OrderController : BaseApiController
                     };
 
                     // 租品必要
-                    output.ltRelationsGifts = dto.GetltRelationItems(RelationType.GIFT); // 贈品
-                    output.ltRelationsSupplies = dto.GetltRelationItems(RelationType.SUPPLIES); // 耗材
-                    output.ltRelationsAdditions = dto.GetltRelationItems(RelationType.ADDITIONS); // 延長使用
-                    output.ltRelationsBundles = dto.GetltRelationItems(RelationType.BUNDLES); // 主要配件
+                    output.ltRelationsGifts = dto.GetltRelationItems(RelationType.贈品); // 贈品
+                    output.ltRelationsSupplies = dto.GetltRelationItems(RelationType.耗材); // 耗材
+                    output.ltRelationsAdditions = dto.GetltRelationItems(RelationType.加購); // 延長使用
+                    output.ltRelationsBundles = dto.GetltRelationItems(RelationType.組合品); // 主要配件
                     output.ltSeatWidthAttrs = dto.GetltSeatWidthAttrs();
                 }
             }
@@ -137,14 +133,14 @@ public partial class OrderController : BaseApiController
         // An unknown or deleted detail id returns a null body rather than NOT_FOUND.
         return null;
     }
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW, Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理, Auth.Code.訂單_訂單管理)]
     [HttpPost]
     public async Task<IActionResult> CreateDetail([FromBody] Core.Models.OrderDetail.Input.Create postBody)
     {
         await _orderService.CreateDetail(postBody, _admin.Id);
         return Ok();
     }
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpPatch]
     public async Task<IActionResult> UpdateDetail([FromBody] ZendeVio.Admin.Models.OrderDetail.Input.Update patchBody)
     {
@@ -153,13 +149,13 @@ public partial class OrderController : BaseApiController
         var detailObj = await _orderDetailRepo.FirstOrDefaultAsync(r =>
                 r.Id == patchBody.Id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         var mainObj = await _orderService.CheckAndGetOrderMain(detailObj.OrderId);
         if (mainObj is not null)
         {
-            var userObj = await _userService.GetOne(mainObj.UserId) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
-            var orderProductObj = await _productService.GetOne(patchBody.ProductId, mainObj.OwnerStoreId, true) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+            var userObj = await _userService.GetOne(mainObj.UserId) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
+            var orderProductObj = await _productService.GetOne(patchBody.ProductId, mainObj.OwnerStoreId, true) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             detailObj = ConvertHelper.Reflection<OrderDetail, ZendeVio.Admin.Models.OrderDetail.Input.Update>(detailObj, patchBody);
             // -1 marks this row as a main rental line; accessory rows instead carry the main
             // line's ProductId in ParentProductId, which is how every sub-line query in this
@@ -176,7 +172,7 @@ public partial class OrderController : BaseApiController
             detailObj.DeliveryFreightage = 0;
             detailObj.TakebackFreightage = 0;
 
-            if (userObj.Type == (int)ZendeVio.Core.Enums.User.Type.AI_CONSULTANT)
+            if (userObj.Type == (int)ZendeVio.Core.Enums.User.Type.通路轉介)
             {
                 // Cost is 10% of unit price, rounded half away from zero: UnitPrice 1255 gives
                 // 125.5, stored as 126.
@@ -232,14 +228,14 @@ public partial class OrderController : BaseApiController
 
         return Ok();
     }
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW, Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理, Auth.Code.訂單_訂單管理)]
     [HttpDelete]
     public async Task<IActionResult> DeleteDetail([FromQuery] long id)
     {
         var detailObj = await _orderDetailRepo.FirstOrDefaultAsync(r =>
                 r.Id == id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         var mainObj = await _orderService.CheckAndGetOrderMain(detailObj.OrderId);
         if (mainObj is not null)
@@ -265,21 +261,21 @@ public partial class OrderController : BaseApiController
 
         return Ok();
     }
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW, Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理, Auth.Code.訂單_訂單管理)]
     [HttpPatch]
     public async Task<IActionResult> UpdateDetailDate([FromBody] ZendeVio.Admin.Models.OrderDetail.Input.Update patchBody)
     {
         var detailObj = await _orderDetailRepo.FirstOrDefaultAsync(r =>
                 r.Id == patchBody.Id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         var mainObj = await _orderService.CheckAndGetOrderMain(detailObj.OrderId);
         if (mainObj is not null)
         {
             // Only the product's existence in the owning store is checked; its fields are not
             // copied, and only the dates change.
-            var orderProductObj = await _productService.GetOne(patchBody.ProductId, mainObj.OwnerStoreId, true) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+            var orderProductObj = await _productService.GetOne(patchBody.ProductId, mainObj.OwnerStoreId, true) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             // 主租品
             detailObj.StartDate = patchBody.StartDate;
@@ -317,7 +313,7 @@ public partial class OrderController : BaseApiController
     }
 
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpGet]
     public async Task<object> GetReceiptList([FromQuery] long orderId)
     {
@@ -327,7 +323,7 @@ public partial class OrderController : BaseApiController
         return ltData;
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpGet]
     public async Task<object> GetPaymentRecordList([FromQuery] long orderId)
     {
@@ -336,7 +332,7 @@ public partial class OrderController : BaseApiController
         return ltData;
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpGet]
     public async Task<object> GetContractList([FromQuery] long orderId)
     {
@@ -345,7 +341,7 @@ public partial class OrderController : BaseApiController
         return ltData;
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpPost]
     public async Task<object> UploadImage()
     {
@@ -360,11 +356,11 @@ public partial class OrderController : BaseApiController
         // quality 90.
         if (f.ContentType == "application/pdf")
         {
-            filename = await FileHelper._UploadFile(Request, _uploadDirectory);
+            filename = (string)await FileHelper._UploadFile(Request, _uploadDirectory);
         }
         else
         {
-            filename = FileHelper._UploadImage(null, null, 90, Request, _uploadDirectory);
+            filename = (string)FileHelper._UploadImage(null, null, 90, Request, _uploadDirectory);
         }
 
         // Any type other than "contract" or "receipt" still stores the file and returns its name,
@@ -393,14 +389,14 @@ public partial class OrderController : BaseApiController
         return filename;
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpDelete]
     public async Task<IActionResult> DeleteReceipt([FromQuery] long id)
     {
         var entity = await _orderReceiptRepo.FirstOrDefaultAsync(r =>
                 r.Id == id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         // The order check runs before the soft delete, so a receipt whose order fails the check is
         // left untouched.
@@ -410,14 +406,14 @@ public partial class OrderController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpDelete]
     public async Task<IActionResult> DeleteContract([FromQuery] long id)
     {
         var entity = await _orderContractRepo.FirstOrDefaultAsync(r =>
                 r.Id == id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         await _orderService.CheckAndGetOrderMain(entity.OrderId);
 
@@ -425,14 +421,14 @@ public partial class OrderController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpGet]
     public async Task<object> GetPaymentRecord([FromQuery] long id)
     {
         var entity = await _orderPaymentRecordRepo.FirstOrDefaultAsync(r =>
                 r.Id == id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         await _orderService.CheckAndGetOrderMain(entity.OrderId);
 
@@ -442,7 +438,7 @@ public partial class OrderController : BaseApiController
         return output;
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpPost]
     public async Task<IActionResult> CreatePaymentRecord([FromBody] ZendeVio.Admin.Models.OrderPaymentRecord.Input.Create postBody)
     {
@@ -456,14 +452,14 @@ public partial class OrderController : BaseApiController
         return Ok();
     }
 
-    [AdminAuthorizeFilter(Auth.Code.ORDER_SHOW_V2)]
+    [AdminAuthorizeFilter(Auth.Code.訂單_訂單管理)]
     [HttpPatch]
     public async Task<IActionResult> UpdatePaymentRecord([FromBody] ZendeVio.Admin.Models.OrderPaymentRecord.Input.Update patchBody)
     {
         var obj = await _orderPaymentRecordRepo.FirstOrDefaultAsync(r =>
                 r.Id == patchBody.Id
                 && r.DeleteDatetime == null
-        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+        ) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         await _orderService.CheckAndGetOrderMain(obj.OrderId);
 

@@ -7,23 +7,20 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Net.Http.Headers;
 using Microsoft.EntityFrameworkCore;
-using Su = ZendeVio.Core.Helpers.Utilities.SuUtility;
+using Su = ZendeVio.Core.Su;
 using AEnum = ZendeVio.Core.Enums;
 using AEx = ZendeVio.Core.Middlewares;
 using AModel = ZendeVio.Admin.Models;
-using AExt = ZendeVio.Core.Extensions;
 using AIn = ZendeVio.Core.Interfaces;
 using AM = ZendeVio.Core.Models;
 using AE = ZendeVio.Core.Entities;
 using AF = ZendeVio.Admin.Filters;
 using AI = ZendeVio.Admin.Interfaces;
 using AH = ZendeVio.Core.Helpers;
-using ACHE = ZendeVio.Core.Helpers.Cache;
 using ACNST = ZendeVio.Core.Constants;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Enums.OrderAddress;
-using ZendeVio.Core.Extensions;
+using static ZendeVio.Core.Enums.OrderAddress;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Models;
 using ZendeVio.Core.Entities;
@@ -32,8 +29,10 @@ using ZendeVio.Admin.Constants;
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Services;
 using ZendeVio.Admin.Models;
-using ZendeVio.Admin.Models.OrderMain.Input;
+using static ZendeVio.Admin.Models.OrderMain.Input;
 using ZendeVio.Admin.WebApi;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -41,14 +40,14 @@ namespace ZendeVio.Admin.WebApi
     {
         #region OrderPaymentRecord
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpDelete]
         public async Task<IActionResult> DeletePaymentRecord([FromQuery] long id)
         {
             // Rows that are already soft-deleted count as missing, so deleting twice returns
             // InvalidId instead of succeeding again.
             var entity = await _orderPaymentRecordRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
-            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidId);
+            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidParameter);
             // This is a soft delete stamped with the acting admin; the row stays in the table.
             await _orderPaymentRecordRepo.MarkDeleteAsync(entity, _admin.Id);
             return Ok();
@@ -60,10 +59,10 @@ namespace ZendeVio.Admin.WebApi
         #region Market
 
         [AdminAuthorizeFilter(
-            AEnum.Auth.Code.OrderList_View,
-            AEnum.Auth.Code.OrderList_Modify,
-            AEnum.Auth.Code.OrderList_Review,
-            AEnum.Auth.Code.OrderList_Export
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理
         )]
         [HttpGet]
         public async Task<object> GetMarketList()
@@ -74,11 +73,11 @@ namespace ZendeVio.Admin.WebApi
         }
 
         [AdminAuthorizeFilter(
-            AEnum.Auth.Code.OrderList_View,
-            AEnum.Auth.Code.OrderList_Modify,
-            AEnum.Auth.Code.OrderList_Plan,
-            AEnum.Auth.Code.OrderList_Collect,
-            AEnum.Auth.Code.OrderList_Review
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理,
+            AEnum.Auth.Code.訂單_訂單管理
         )]
         [HttpGet]
         public async Task<object> GetMarketStoreList([FromQuery] long marketId)
@@ -94,12 +93,12 @@ namespace ZendeVio.Admin.WebApi
 
         #region OrderOther
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpGet]
         public async Task<object> GetOther([FromQuery] long id)
         {
             var entity = await _orderOtherRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
-            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidId);
+            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidParameter);
             // Fields with matching names are copied onto the output model. Creator and modifier
             // names are then looked up separately, because the entity holds only their ids.
             var res = AH.ConvertHelper.Reflection<OrderOther, AModel.OrderOther.Output.Item>(entity);
@@ -111,7 +110,7 @@ namespace ZendeVio.Admin.WebApi
             return res;
         }
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpPost]
         public async Task<IActionResult> CreateOther([FromBody] AModel.OrderOther.Input.Create postBody)
         {
@@ -119,12 +118,12 @@ namespace ZendeVio.Admin.WebApi
             OrderAddress deliveryObj = null;
             // A surcharge carries its own delivery address. Other charge types get no address and
             // store -1 as the address id.
-            if (postBody.EN_Type == (short) AEnum.OrderOther.Type.Surcharge)
+            if (postBody.EN_Type == AEnum.OrderOther.Type.運費)
             {
                 // Every live delivery address on the order is soft-deleted first, so the new
                 // surcharge address becomes the only delivery row for the order.
                 var orgs = await _orderAddressRepo.Where(r =>
-                    r.OrderId == mainObj.Id && r.EN_Type == (short) AEnum.OrderAddress.Type.Delivery &&
+                    r.OrderId == mainObj.Id && r.EN_Type == (short) AEnum.OrderAddress.Type.出貨 &&
                     r.DeleteDatetime == null).ToListAsync();
                 if (orgs.Count > 0)
                 {
@@ -134,7 +133,7 @@ namespace ZendeVio.Admin.WebApi
                 deliveryObj = new OrderAddress
                 {
                     OrderId = mainObj.Id,
-                    EN_Type = (short) AEnum.OrderAddress.Type.Delivery,
+                    EN_Type = (short) AEnum.OrderAddress.Type.出貨,
                     Receiver = postBody.Delivery.Receiver,
                     Mobile = postBody.Delivery.Mobile,
                     Phone = postBody.Delivery.Phone
@@ -142,13 +141,13 @@ namespace ZendeVio.Admin.WebApi
                 // Store pickup and on-site methods store only the chosen store id.
                 // Delivery.StoreId must be set for these methods, because the cast from the
                 // nullable value throws when it is empty.
-                if (postBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.ToStore ||
-                    postBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.OnSite)
+                if (postBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.到府改到店 ||
+                    postBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.配送到店)
                 {
                     deliveryObj.StoreId = (long) postBody.Delivery.StoreId;
                 }
-                else if (postBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.AddressC64 ||
-                         postBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.AddressHomelife)
+                else if (postBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.到店改到府 ||
+                         postBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.更換回收地址)
                 {
                     // Home-address methods use -1 as the store id and take the freight area from
                     // the zip code. Any other shipping method leaves the store and address fields
@@ -182,17 +181,17 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpPatch]
         public async Task<IActionResult> UpdateOther([FromBody] AModel.OrderOther.Input.Update patchBody)
         {
             var entity = await _orderOtherRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
-            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidId);
+            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidParameter);
             OrderAddress deliveryObj = null;
             // The type stored on the charge decides this branch, not the type in the request body.
             // The old address is retired and a fresh one is added, rather than being edited in
             // place.
-            if (entity.EN_Type == (short) AEnum.OrderOther.Type.Surcharge)
+            if (entity.EN_Type == (short) AEnum.OrderOther.Type.運費)
             {
                 // -1 means the charge had no address, so there is nothing to retire.
                 if (entity.OrderAddressId > 0)
@@ -204,18 +203,18 @@ namespace ZendeVio.Admin.WebApi
                 deliveryObj = new OrderAddress
                 {
                     OrderId = mainObj.Id,
-                    EN_Type = (short) AEnum.OrderAddress.Type.Delivery,
+                    EN_Type = (short) AEnum.OrderAddress.Type.出貨,
                     Receiver = patchBody.Delivery.Receiver,
                     Mobile = patchBody.Delivery.Mobile,
                     Phone = patchBody.Delivery.Phone
                 };
-                if (patchBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.ToStore ||
-                    patchBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.OnSite)
+                if (patchBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.到府改到店 ||
+                    patchBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.配送到店)
                 {
                     deliveryObj.StoreId = (long) patchBody.Delivery.StoreId;
                 }
-                else if (patchBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.AddressC64 ||
-                         patchBody.EN_ShippingMethod == (short) AEnum.OrderMain.ShippingMethod.AddressHomelife)
+                else if (patchBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.到店改到府 ||
+                         patchBody.EN_ShippingMethod == AEnum.OrderOther.ShippingMethod.更換回收地址)
                 {
                     deliveryObj.StoreId = -1;
                     deliveryObj.ZipCode = patchBody.Delivery.ZipCode;
@@ -244,27 +243,27 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpDelete]
         public async Task<IActionResult> DeleteOther([FromQuery] long id)
         {
             var entity = await _orderOtherRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
-            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidId);
+            if (entity == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidParameter);
             // Only a surcharge with a real address row (id above zero) owns a delivery address.
             // Deleting that charge retires its address and rebuilds the order's delivery address
             // from the customer address, so the order still has a delivery row afterwards.
-            if (entity.EN_Type == (short) AEnum.OrderOther.Type.Surcharge && entity.OrderAddressId > 0)
+            if (entity.EN_Type == (short) AEnum.OrderOther.Type.運費 && entity.OrderAddressId > 0)
             {
                 await _orderAddressRepo.MarkDeleteByIdAsync(entity.OrderAddressId, _admin.Id);
                 var deliveryObj =
-                    await _orderService.GetOrderAddress(entity.OrderId, AEnum.OrderAddress.Type.Customer);
+                    await _orderService.GetOrderAddress(entity.OrderId, AEnum.OrderAddress.Type.出貨);
                 var mainObj = await _orderService.CheckAndGetOrderMain(entity.OrderId);
                 // Every address field is copied from the customer address, so the rebuilt delivery
                 // row matches the customer's store or home address.
                 var newObj = new OrderAddress()
                 {
                     OrderId = mainObj.Id,
-                    EN_Type = (short) AEnum.OrderAddress.Type.Delivery,
+                    EN_Type = (short) AEnum.OrderAddress.Type.出貨,
                     Receiver = deliveryObj.Receiver,
                     Mobile = deliveryObj.Mobile,
                     Phone = deliveryObj.Phone,
@@ -288,7 +287,7 @@ namespace ZendeVio.Admin.WebApi
 
         #region Print
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpGet]
         public async Task<object> GetPrint([FromQuery] long orderId)
         {
@@ -306,7 +305,7 @@ namespace ZendeVio.Admin.WebApi
 
         #region OrderDetail
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpPost]
         public async Task<List<PackingMain>> AppendDetail(
             [FromBody] AM.OrderDetail.Input.Create postBody)
@@ -316,7 +315,7 @@ namespace ZendeVio.Admin.WebApi
             return data.packages;
         }
 
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_View, AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理, AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpGet]
         public async Task<object> GetProduct([FromQuery] long pid, [FromQuery] long oid)
         {
@@ -327,7 +326,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 var orderSto = entity.OwnerStoreId;
                 var productObj = await _productService.GetOne(pid, orderSto, true);
-                if (productObj == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidId);
+                if (productObj == null) throw new CustomException<AEnum.ApiStatus>(AEnum.ApiStatus.ApiStatusEnum.InvalidParameter);
                 var res = AH.ConvertHelper.Reflection<AE.ProductMain, AModel.ProductMain.Output.Item>(productObj);
                 // Pictures are stored as a JSON string array and are only deserialized when
                 // present.
@@ -342,7 +341,7 @@ namespace ZendeVio.Admin.WebApi
                 // options.
                 var ltStock =
                     await _stockService.GetProductStocksWithRelations(res.Id,
-                        AEnum.Stock.Status.InWarehouse);
+                        AEnum.Stock.Status.可租用);
                 res.ltSeatWidthAttrs = await _productService.GetltSeatWidthAttrs(res.Id, ltStock);
                 // The electric-bed flag compares the product's category with a configured category
                 // id.
@@ -361,7 +360,7 @@ namespace ZendeVio.Admin.WebApi
 
         /// <summary>取付款狀態列表</summary>
         /// <returns></returns>
-        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.OrderList_Modify })]
+        [AdminAuthorizeFilter(new[] { AEnum.Auth.Code.訂單_訂單管理 })]
         [HttpGet]
         public async Task<object> GetPaymentStatus()
         {
@@ -373,7 +372,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 var count = 0;
                 // 付款未完成, 要多一個數量
-                if (status == AEnum.OrderMain.PaymentStatus.Failed)
+                if (status == AEnum.OrderMain.PaymentStatus.待付款)
                 {
                     // Failed orders are counted only for Web and Bid sources, excluding
                     // soft-deleted orders. This query is read-only.
@@ -381,8 +380,8 @@ namespace ZendeVio.Admin.WebApi
                         _orderMainRepo.ReadOnly().Where(r =>
                             r.DeleteDatetime == null
                             && r.EN_PaymentStatus == (short) status
-                            && (r.EN_Source == (short) AEnum.OrderMain.Source.Web ||
-                                r.EN_Source == (short) AEnum.OrderMain.Source.Bid)
+                            && (r.EN_Source == (short) AEnum.OrderMain.Source.直客 ||
+                                r.EN_Source == (short) AEnum.OrderMain.Source.通路轉介)
                         );
                     count = await mainQuery.CountAsync();
                 }

@@ -5,15 +5,19 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Models.Order;
+using static ZendeVio.Core.Models.Order;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
-using ZendeVio.Core.Helpers.OrderHelper;
+using static ZendeVio.Core.Helpers.OrderHelper;
+using OrderDetail = ZendeVio.Core.Models.OrderDetail;
+using OrderMain = ZendeVio.Core.Models.OrderMain;
+using OrderOther = ZendeVio.Core.Models.OrderOther;
 
 namespace ZendeVio.Admin.WebApi
 {
     public partial class OrderController : BaseApiController
     {
+        [HttpGet]
         public async Task<OrderMain.FullItem?> GetFullOrderMain(long id)
         {
             // Returns null when CheckAndGetOrderMain yields no order.
@@ -25,7 +29,7 @@ namespace ZendeVio.Admin.WebApi
                 // fill in what the entity cannot supply.
                 ConvertHelper.Reflection(result, entity);
 
-                result.Delivery = await _orderService.GetDeliveryObj(entity.Id, OrderAddress.Type.Main_100);
+                result.Delivery = await _orderService.GetDeliveryObj(entity.Id, Core.Enums.OrderAddress.Type.出貨);
                 result.Invoice = await _orderService.GetInvoiceObj(entity);
 
                 var ltAttrAll = await _productService.GetProductAttributes();
@@ -69,7 +73,7 @@ namespace ZendeVio.Admin.WebApi
                     {
                         // The attribute must both be of the SeatWidth_100 type and match the Id;
                         // an Id with no matching seat-width attribute leaves the name unset.
-                        var seatWidthAttr = ltAttrAll.FirstOrDefault(o => o.EN_Type == (int)ProductAttributes.Type.SeatWidth_100 && o.Id == detail.SeatWidthAttrId);
+                        var seatWidthAttr = ltAttrAll.FirstOrDefault(o => o.EN_Type == (int)Core.Enums.ProductAttributes.Type.座寬 && o.Id == detail.SeatWidthAttrId);
                         if (seatWidthAttr != null)
                         {
                             detail.SeatWidthAttrName = seatWidthAttr.Name;
@@ -111,10 +115,10 @@ namespace ZendeVio.Admin.WebApi
                     // SubDetail receives the full detail, stock-link, stock and product lists so
                     // each sub-list is filtered in memory without further queries per row.
                     var dic = new TransformTo.SubDetail() { mainDetailItem = detailObj, ltDetailAll = ltDetailAll, ltDetailStocksAll = ltDetailStocksAll, ltStockAll = ltStockAll, ltProducAll = ltProducAll };
-                    detail.ltGifts = dic.ltSubDetails(OrderDetail.BuyType.Gift_200);                // 贈品
-                    detail.ltBundles = dic.ltSubDetails(OrderDetail.BuyType.Bundle_400);            // 綑綁
-                    detail.ltSupplies = dic.ltSubDetails(OrderDetail.BuyType.Supply_300);           // 配件
-                    detail.ltAdditions = dic.ltSubDetails(OrderDetail.BuyType.Addition_500);        // 附加服務
+                    detail.ltGifts = dic.ltSubDetails(Core.Enums.OrderDetail.BuyType.贈送_耗材);                // 贈品
+                    detail.ltBundles = dic.ltSubDetails(Core.Enums.OrderDetail.BuyType.租借_組合品);            // 綑綁
+                    detail.ltSupplies = dic.ltSubDetails(Core.Enums.OrderDetail.BuyType.加租_配件耗材);           // 配件
+                    detail.ltAdditions = dic.ltSubDetails(Core.Enums.OrderDetail.BuyType.加購);        // 附加服務
 
                     result.Details.List.Add(detail);
                 }
@@ -157,8 +161,8 @@ namespace ZendeVio.Admin.WebApi
                 // 判斷訂單是否全部的包裏都有到貨，有一個未到貨就是 false
                 var ltPackingMain = await _packingMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null
                                                                             && r.OrderMainId == entity.Id
-                                                                            && r.EN_Type == (int)PackingMain.Type.NewSelf_100
-                                                                            && r.EN_Status != (int)PackingMain.Status.Cancel_500
+                                                                            && r.EN_Type == (int)Core.Enums.Packing.Type.租賃
+                                                                            && r.EN_Status != (int)Core.Enums.Packing.Status.確認出貨中止
                                                                             ).ToListAsync();
                 // An order with no live NewSelf_100 packings reports false, not true, because All
                 // on an empty list would otherwise claim everything arrived; cancelled packings

@@ -2,22 +2,23 @@ using System.Security.Claims;
 using System.Text.Json;
 using System.Transactions;
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.OrderMain.Input;
+using static ZendeVio.Admin.Models.OrderMain.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Order;
+using static ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Order;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.Freight;
-using ZendeVio.Core.Models.OrderDetail;
-using ZendeVio.Core.Models.OrderDetailStockService;
-using ZendeVio.Core.Models.OrderMain;
-using ZendeVio.Core.Models.StockService;
+using static ZendeVio.Core.Models.Freight;
+using static ZendeVio.Core.Models.OrderDetail;
+using static ZendeVio.Core.Models.OrderMain;
+using static ZendeVio.Core.Models.StockService;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using Order = ZendeVio.Core.Models.Freight.Order;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -26,20 +27,20 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 訂單管理-暫緩出貨通知
         /// </summary>
-        [AdminAuthorizeFilter(Code.訂單管理_查詢)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<IActionResult> PauseOrder([FromQuery] long id)
         {
             var orderMainObj = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMainObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             using TransactionScope tran = new(TransactionScopeAsyncFlowOption.Enabled);
 
             var ltDetailAll = await _orderDetailRepo.Where(r => (r.OrderId == orderMainObj.Id) && r.DeleteDatetime == null).ToListAsync();
-            var packings = await _packingMainRepo.Where(o => o.DeleteDatetime == null && o.EN_Type == (int)PackingType.訂單 && o.OrderMainId == id).ToListAsync();
+            var packings = await _packingMainRepo.Where(o => o.DeleteDatetime == null && o.EN_Type == (int)Core.Enums.Packing.Type.租賃 && o.OrderMainId == id).ToListAsync();
             var ltPackingDetails = await _packingDetailRepo.Where(r => r.DeleteDatetime == null && packings.Select(o => o.Id).Contains(r.PackingId) && ltDetailAll.Select(o => o.Id).Contains(r.OrderDetailId)).ToListAsync();
             await _packingDetailRepo.MarkDeleteRangeAsync(ltPackingDetails, _admin.Id);
             await _packingMainRepo.MarkDeleteRangeAsync(packings, _admin.Id);
@@ -54,14 +55,14 @@ namespace ZendeVio.Admin.WebApi
                     ltInput.Add(new()
                     {
                         StockId = item.StockId,
-                        Status = (short)Core.Enums.Stock.Status.待通知,
+                        Status = (short)Core.Enums.Stock.Status.可租用,
                         Memo = "訂單管理-轉待通知訂單",
                         OrderMainId = null,
                         OrderDetailId = null,
                         StoreId = -1,
                     });
                 }
-                _ = await _stockService.CreateLog(ltInput, _admin.Id);
+                await _stockService.CreateLog(ltInput, _admin.Id);
 
                 //刪除原本訂單的自取
                 await _orderDetailStockRepo.MarkDeleteRangeAsync(ltOrderDetailStocks, _admin.Id);
@@ -70,10 +71,10 @@ namespace ZendeVio.Admin.WebApi
             // 原本訂單商品狀態 刪除
             foreach (var item in ltDetailAll)
             {
-                item.EN_Status = (int)Core.Enums.OrderDetail.DetailStatus.庫存刪除;
+                item.EN_Status = (int)Core.Enums.OrderDetail.Status.訂單中止;
             }
             await _orderDetailRepo.UpdateRangeAsync(ltDetailAll, _admin.Id);
-            orderMainObj.EN_Status = (int)Core.Enums.OrderMain.MainStatus.暫緩出貨通知;
+            orderMainObj.EN_Status = (int)Core.Enums.OrderMain.Status.訂單中止;
             await _orderMainRepo.UpdateAsync(orderMainObj, _admin.Id);
 
             tran.Complete();
@@ -84,14 +85,14 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 訂單管理-還原訂單
         /// </summary>
-        [AdminAuthorizeFilter(Code.訂單管理_查詢)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<IActionResult> RestoreOrder([FromQuery] long id)
         {
             var orderMainObj = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMainObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             using TransactionScope tran = new(TransactionScopeAsyncFlowOption.Enabled);
@@ -100,24 +101,24 @@ namespace ZendeVio.Admin.WebApi
 
             foreach (var item in ltDetailAll)
             {
-                item.EN_Status = (int)DetailStatus.待通知;
+                item.EN_Status = (int)Core.Enums.OrderDetail.Status.已確認;
             }
             await _orderDetailRepo.UpdateRangeAsync(ltDetailAll, _admin.Id);
 
-            if (orderMainObj.EN_Source == (int)OrderMain.Source.廠商 || orderMainObj.EN_Source == (int)OrderMain.Source.平台)
+            if (orderMainObj.EN_Source == (int)Core.Enums.OrderMain.Source.通路 || orderMainObj.EN_Source == (int)Core.Enums.OrderMain.Source.直客)
             {
                 if (orderMainObj.EN_PaymentStatus == (short)Core.Enums.OrderMain.PaymentStatus.已付款)
                 {
-                    orderMainObj.EN_Status = (int)MainStatus.進貨完成;
+                    orderMainObj.EN_Status = (int)Core.Enums.OrderMain.Status.待出貨;
                 }
                 else
                 {
-                    orderMainObj.EN_Status = (int)MainStatus.待處理;
+                    orderMainObj.EN_Status = (int)Core.Enums.OrderMain.Status.待付款;
                 }
             }
             else
             {
-                orderMainObj.EN_Status = (int)MainStatus.進貨完成;
+                orderMainObj.EN_Status = (int)Core.Enums.OrderMain.Status.待出貨;
             }
             await _orderMainRepo.UpdateAsync(orderMainObj, _admin.Id);
 
@@ -129,7 +130,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 訂單管理-刪除作廢(狀態改為9999)
         /// </summary>
-        [AdminAuthorizeFilter(Code.訂單管理_查詢)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<IActionResult> ClosedOrder([FromQuery] long id)
         {
@@ -138,7 +139,7 @@ namespace ZendeVio.Admin.WebApi
             var orderMainObj = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (orderMainObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
             List<OrderMain> ltOrderMainAll = await _orderService.GetGroupOrderMains(orderMainObj.OrderNum);
             var orderIds = ltOrderMainAll.Select(o => o.Id).ToList();
@@ -149,14 +150,14 @@ namespace ZendeVio.Admin.WebApi
             /// 300:購買
             /// 400:舊新品
             /// </summary>
-            var ltRentBuyType = new List<int> { (int)Core.Enums.Order.RentBuyType.長租, (int)Core.Enums.Order.RentBuyType.購買, (int)Core.Enums.Order.RentBuyType.舊新品 };
+            var ltRentBuyType = new List<int> { (int)Core.Enums.OrderDetail.BuyType.租借_主產品, (int)Core.Enums.OrderDetail.BuyType.加購, (int)Core.Enums.OrderDetail.BuyType.加租_配件耗材 };
 
-            var hasRentBuy = await _orderDetailRepo.Where(r => r.DeleteDatetime == null && orderIds.Contains(r.OrderId) && r.EN_Status != (short)DetailStatus.訂單刪除 && ltRentBuyType.Contains(r.EN_BuyType)).CountAsync();
+            var hasRentBuy = await _orderDetailRepo.Where(r => r.DeleteDatetime == null && orderIds.Contains(r.OrderId) && r.EN_Status != (short)Core.Enums.OrderDetail.Status.訂單中止 && ltRentBuyType.Contains(r.EN_BuyType)).CountAsync();
 
             if (hasRentBuy > 0)
             {
-                Velvevio.Debug.AppendLog("" + _orderDetailRepo.Where(r => r.DeleteDatetime == null && orderIds.Contains(r.OrderId) && r.EN_Status != (short)DetailStatus.訂單刪除 && ltRentBuyType.Contains(r.EN_BuyType)).ToQueryString());
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.訂單管理_刪除作廢_租賃或購買出貨);
+                Velvevio.Debug.AppendLog("" + _orderDetailRepo.Where(r => r.DeleteDatetime == null && orderIds.Contains(r.OrderId) && r.EN_Status != (short)Core.Enums.OrderDetail.Status.訂單中止 && ltRentBuyType.Contains(r.EN_BuyType)).ToQueryString());
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAllowDeleteOrder);
             }
 
 
@@ -164,33 +165,33 @@ namespace ZendeVio.Admin.WebApi
             /// 100:未付款(一律未付款)
             /// 300:已付款
             /// </summary>
-            if (orderMainObj.EN_Source != (int)OrderMain.Source.ERP)
+            if (orderMainObj.EN_Source != (int)Core.Enums.OrderMain.Source.匯入)
             {
                 var ltPaymentStatus = ltOrderMainAll.GroupBy(o => o.EN_PaymentStatus).Select(g => new { status = g.Key, count = g.Count() }).ToList();
                 if (ltPaymentStatus.Count > 1)
                 {
                     Velvevio.Debug.AppendLog("PaidError: ");
                     Velvevio.Debug.AppendLog(JsonHelper.ToJson(ltPaymentStatus), false);
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.訂單管理_刪除作廢_支付方式不同);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAllowDeleteOrder);
                 }
-                if (ltPaymentStatus.Count == 1 && ltPaymentStatus[0].status != (short)PaymentStatus.已付款)
+                if (ltPaymentStatus.Count == 1 && ltPaymentStatus[0].status != (short)Core.Enums.OrderMain.PaymentStatus.已付款)
                 {
                     Velvevio.Debug.AppendLog("PaidError,  PaymentStatus: " + ltPaymentStatus[0].status);
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.訂單管理_刪除作廢_支付方式不同);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAllowDeleteOrder);
                 }
             }
 
             var ltOrderContracts = await _orderService.GetOrderContracts(orderIds);
             if (ltOrderContracts == null || ltOrderContracts.Count == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.訂單管理_刪除作廢_存在合約);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAllowDeleteOrder);
             }
 
             using TransactionScope tran = new(TransactionScopeAsyncFlowOption.Enabled);
 
             foreach (var item in ltOrderMainAll)
             {
-                item.EN_Status = (int)MainStatus.訂單刪除;
+                item.EN_Status = (int)Core.Enums.OrderMain.Status.訂單中止;
                 Velvevio.Debug.AppendLog(JsonHelper.ToJson(item));
                 await _orderMainRepo.UpdateAsync(item, _admin.Id);
             }
@@ -202,19 +203,19 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 刪除訂單
         /// </summary>
-        [AdminAuthorizeFilter(Code.訂單管理_刪除, Code.訂單管理_查詢)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery] long id)
         {
             var entity = await _orderMainRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             using TransactionScope tran = new(TransactionScopeAsyncFlowOption.Enabled);
 
-            var packings = await _packingMainRepo.Where(r => r.DeleteDatetime == null && r.EN_Type == (int)PackingType.訂單 && r.OrderMainId == id).ToListAsync();
+            var packings = await _packingMainRepo.Where(r => r.DeleteDatetime == null && r.EN_Type == (int)Core.Enums.Packing.Type.租賃 && r.OrderMainId == id).ToListAsync();
             var ltPackingDetails = await _packingDetailRepo.Where(r => r.DeleteDatetime == null && packings.Select(p => p.Id).Contains(r.PackingId)).ToListAsync();
             await _packingDetailRepo.MarkDeleteRangeAsync(ltPackingDetails, _admin.Id);
             await _packingMainRepo.MarkDeleteRangeAsync(packings, _admin.Id);
@@ -241,7 +242,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.訂單管理_刪除, Code.訂單管理_查詢)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
         [HttpPost]
         public async Task<object?> Calculate([FromBody] CalculateOrder patchBody)
         {

@@ -1,24 +1,17 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.OrderMain.Input;
-using ZendeVio.Admin.Models.OrderMain.Inquiry;
-using ZendeVio.Admin.Models.OrderMain.Output;
-using ZendeVio.Admin.Models.OrderMain.Transfer;
+using static ZendeVio.Admin.Models.OrderMain.Input;
+using static ZendeVio.Admin.Models.OrderMain.Inquiry;
+using static ZendeVio.Admin.Models.OrderMain.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.GridExports;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.SignalR;
-using ZendeVio.Core.Models.Store.Output;
+using static ZendeVio.Core.Models.Store.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
-using QuestPDF.Drawing;
-using QuestPDF.Fluent;
-using QuestPDF.Helpers;
-using QuestPDF.Infrastructure;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -26,6 +19,12 @@ using System.Threading.Tasks;
 using static ZendeVio.Core.Enums.Order;
 using InquiryModel = ZendeVio.Admin.Models.OrderMain.Inquiry;
 using OutputModel = ZendeVio.Admin.Models.OrderMain.Output;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderDetailStock = ZendeVio.Core.Entities.OrderDetailStock;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using OrderOther = ZendeVio.Core.Entities.OrderOther;
+using Stock = ZendeVio.Core.Entities.Stock;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -116,7 +115,7 @@ namespace ZendeVio.Admin.WebApi
         ///<summary>
         /// 詢價列表
         ///</summary>
-        [AdminAuthorizeFilter(Code.Admin_OrderInquiry_Main)]
+        [AdminAuthorizeFilter(Code.訂單_詢問單管理)]
         [HttpPost]
         public async Task<object> GetInquiryList([FromBody] Query postBody)
         {
@@ -143,8 +142,8 @@ namespace ZendeVio.Admin.WebApi
                     && (postBody.CreateDateS == null || r.CreateDatetime >= postBody.CreateDateS)
                     && (postBody.CreateDateE == null || r.CreateDatetime < ((DateTime)postBody.CreateDateE).AddDays(1))
                     && (postBody.Sources == null || postBody.Sources.Count == 0 || postBody.Sources.Contains(r.EN_Source))
-                    && r.EN_Type == (int)OrderType.Inquiry
-                    && r.EN_Status == (int)OrderStatus.Inquiry
+                    && r.EN_Type == (int)Core.Enums.OrderMain.Type.一般
+                    && r.EN_Status == (int)Core.Enums.OrderMain.Status.詢問中
                     && (storeIds == null || (storeIds != null && storeIds.Contains(r.OwnerStoreId)))
                     && (
                         keyword == ""
@@ -153,7 +152,7 @@ namespace ZendeVio.Admin.WebApi
                                 || r.TenantName.ToLower().Contains(keyword)
                                 || r.TenantPhone.ToLower().Contains(keyword)
                                 || r.TenantMobile.ToLower().Contains(keyword)
-                                || (r.EN_Source != (int)OrderSource.Tenant && r.Email.ToLower().Contains(keyword))
+                                || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
                                )
                            )
                         || (keywordOrderIds == null || (keywordOrderIds != null && keywordOrderIds.Contains(r.Id)))
@@ -221,7 +220,7 @@ namespace ZendeVio.Admin.WebApi
         ///<summary>
         /// 列表(不含詢價)
         ///</summary>
-        [AdminAuthorizeFilter(Code.Admin_Order_Main)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpPost]
         public async Task<object> GetList([FromBody] GetList postBody)
         {
@@ -260,7 +259,7 @@ namespace ZendeVio.Admin.WebApi
                 // an order matches on its own fields or on an address hit.
                 var query = _orderMainRepo.ReadOnly()
                     .Where(r => r.DeleteDatetime == null
-                        && r.EN_Status != (int)OrderStatus.Inquiry
+                        && r.EN_Status != (int)Core.Enums.OrderMain.Status.詢問中
                         && (postBody.CreateDateS == null || r.CreateDatetime >= postBody.CreateDateS)
                         && (postBody.CreateDateE == null || r.CreateDatetime < ((DateTime)postBody.CreateDateE).AddDays(1))
                         && (postBody.Types == null || postBody.Types.Count == 0 || postBody.Types.Contains(r.EN_Type))
@@ -277,7 +276,7 @@ namespace ZendeVio.Admin.WebApi
                                     || r.TenantName.ToLower().Contains(keyword)
                                     || r.TenantPhone.ToLower().Contains(keyword)
                                     || r.TenantMobile.ToLower().Contains(keyword)
-                                    || (r.EN_Source != (int)OrderSource.Tenant && r.Email.ToLower().Contains(keyword))
+                                    || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
                                    )
                                )
                             || (keywordOrderIds == null || (keywordOrderIds != null && keywordOrderIds.Contains(r.Id)))

@@ -4,21 +4,22 @@ using Microsoft.EntityFrameworkCore;
 
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.PackingSaleOrder;
+using static ZendeVio.Admin.Models.PackingSaleOrder;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Packing;
-using ZendeVio.Core.Enums.ProductMain;
-using ZendeVio.Core.Enums.Sequence;
-using ZendeVio.Core.Enums.StockService;
+using static ZendeVio.Core.Enums.Packing;
+using static ZendeVio.Core.Enums.Sequence;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.StockService.Output;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using Stock = ZendeVio.Core.Entities.Stock;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(ZendeVio.Core.Enums.Auth.Code.C5300_PACKING_WMS_SALE_ORDER)]
+    [AdminAuthorizeFilter(ZendeVio.Core.Enums.Auth.Code.訂單_出貨管理)]
     public class PackingSaleOrderController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -103,7 +104,7 @@ namespace ZendeVio.Admin.WebApi
                 );
                 if (obj == null)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_NO_EXIST);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
 
                 return obj;
@@ -151,13 +152,13 @@ namespace ZendeVio.Admin.WebApi
             // the bill type is 100.
             if (postBody.Delivery.ZipCode == null || postBody.Delivery.ZipCode.Length == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_REQUIRED_FILED);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
             if (postBody.Invoice.EN_BillType == 100)
             {
                 if (postBody.Invoice.ZipCode == null || postBody.Invoice.ZipCode.Length == 0)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_REQUIRED_FILED);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
                 }
             }
 
@@ -187,16 +188,16 @@ namespace ZendeVio.Admin.WebApi
                     /** 寫入地址 end **/
 
                     // 出貨編號
-                    string packingNum = await _sequenceService.GetNum(ZendeVio.Core.Enums.Sequence.Type.C200_PACKING_SALE_ORDER, _admin.Id);
+                    string packingNum = await _sequenceService.GetNum(ZendeVio.Core.Enums.Sequence.Type.Packing, _admin.Id);
                     // Each sale order gets exactly one packing record, starting in the build
                     // status and sharing the order's memo and shipping date.
                     PackingMain packingMain = new PackingMain
                     {
-                        EN_Type = (short)ZendeVio.Core.Enums.Packing.Type.C300_SALE_ORDER,
+                        EN_Type = (short)ZendeVio.Core.Enums.Packing.Type.銷售,
                         OrderMainId = orderMainObj.Id,
                         PackingNum = packingNum,
                         ScheduleDate = postBody.ShippingDate,
-                        EN_Status = (short)ZendeVio.Core.Enums.Packing.Status.C100_BUILD,
+                        EN_Status = (short)ZendeVio.Core.Enums.Packing.Status.待出貨,
                         Memo = orderMainObj.Memo
                     };
                     packingMain = await _packingMainRepo.AddAsync(packingMain, _admin.Id);
@@ -214,7 +215,7 @@ namespace ZendeVio.Admin.WebApi
                         {
                             Source = "PackingSaleOrderController.Create"
                         }, _admin.Id);
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_SALE_ORDER_NO_AVAILABLE_STOCK_TO_OUT);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                     }
                     /** 檢查 end **/
 
@@ -235,7 +236,7 @@ namespace ZendeVio.Admin.WebApi
                     ErrMsg = ex.ToString()
                 }, _admin.Id);
 
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_ERROR);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
 
             return orderMainObj;
@@ -291,7 +292,7 @@ namespace ZendeVio.Admin.WebApi
                     );
                     if (productObj == null)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_PRODUCT_NOT_FOUND);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                     }
 
                     // A line with no stock units creates and updates nothing here, but its
@@ -378,7 +379,7 @@ namespace ZendeVio.Admin.WebApi
                                         Source = "PackingSaleOrderController.Create",
                                         ErrMsg = "建立銷售出貨單(main = " + mainObj.Id + "), " + productObj.ProductCode + " 無可出貨產編(stockItem.StockId = " + stockItem.StockId + ")"
                                     }, _admin.Id);
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_SALE_ORDER_NO_AVAILABLE_STOCK_TO_OUT);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                                 }
                                 else if (stockObj.PropertyNo != stockItem.PropertyNo)
                                 {
@@ -387,7 +388,7 @@ namespace ZendeVio.Admin.WebApi
                                         Source = "PackingSaleOrderController.Create",
                                         ErrMsg = "建立銷售出貨單(main = " + mainObj.Id + "), " + productObj.ProductCode + " 無可出貨產編(stockItem.PropertyNo = " + stockItem.PropertyNo + ", stockObj.PropertyNo = " + stockObj.PropertyNo + ")"
                                     }, _admin.Id);
-                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_SALE_ORDER_NO_AVAILABLE_STOCK_TO_OUT);
+                                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyStock);
                                 }
 
                                 ltCreateDetailStocks.Add(new SaleOrderDetailStock
@@ -398,7 +399,7 @@ namespace ZendeVio.Admin.WebApi
                                 ltCreateSstockLogs.Add(new Core.Models.StockService.Input.Create
                                 {
                                     StockId = stockItem.StockId,
-                                    Status = (short)ZendeVio.Core.Enums.StockService.Status.C200_PACKING_WMS_SALE_ORDER,
+                                    Status = (short)ZendeVio.Core.Enums.Stock.Status.已被預約,
                                     Memo = "建立銷售出貨單-加入輔具",
                                     OrderMainId = (-1) * mainObj.Id,
                                     OrderDetailId = (-1) * detailObj.Id,
@@ -444,7 +445,7 @@ namespace ZendeVio.Admin.WebApi
                                 stock => new Core.Models.StockService.Input.Create
                                 {
                                     StockId = stock.StockId,
-                                    Status = (short)ZendeVio.Core.Enums.StockService.Status.C100_IN_STOCK,
+                                    Status = (short)ZendeVio.Core.Enums.Stock.Status.可租用,
                                     Memo = "銷售出貨單編輯-刪除品項",
                                     OrderMainId = null,
                                     OrderDetailId = null,
@@ -468,7 +469,7 @@ namespace ZendeVio.Admin.WebApi
                                 ltCreateSstockLogs.Add(new Core.Models.StockService.Input.Create
                                 {
                                     StockId = stock.StockId,
-                                    Status = (short)ZendeVio.Core.Enums.StockService.Status.C100_IN_STOCK,
+                                    Status = (short)ZendeVio.Core.Enums.Stock.Status.可租用,
                                     Memo = "銷售出貨單編輯-刪除品項",
                                     OrderMainId = null,
                                     OrderDetailId = null,
@@ -521,7 +522,7 @@ namespace ZendeVio.Admin.WebApi
                         o => new Core.Models.StockService.Input.Create
                         {
                             StockId = o.StockId,
-                            Status = (short)ZendeVio.Core.Enums.StockService.Status.C100_IN_STOCK,
+                            Status = (short)ZendeVio.Core.Enums.Stock.Status.可租用,
                             Memo = "銷售出貨單編輯-刪除品項",
                             OrderMainId = null,
                             OrderDetailId = null,
@@ -555,7 +556,7 @@ namespace ZendeVio.Admin.WebApi
             return new List<SaleOrderAddress>() {
                 new SaleOrderAddress {
                     OrderId = orderId,
-                    EN_Type = (short)ZendeVio.Core.Enums.OrderMain.AddressType.C100_DELIVERY,
+                    EN_Type = (short)ZendeVio.Core.Enums.OrderAddress.Type.出貨,
                     Receiver = deliveryObj.Receiver,
                     Mobile = deliveryObj.Mobile,
                     Phone = deliveryObj.Phone,
@@ -566,7 +567,7 @@ namespace ZendeVio.Admin.WebApi
                 },
                 new SaleOrderAddress {
                     OrderId = orderId,
-                    EN_Type = (short)ZendeVio.Core.Enums.OrderMain.AddressType.C300_INVOICE,
+                    EN_Type = (short)ZendeVio.Core.Enums.OrderAddress.Type.發票,
                     Receiver = invoiceObj.Receiver,
                     Mobile = invoiceObj.Mobile,
                     ZipCode = invoiceObj.ZipCode,
@@ -591,17 +592,17 @@ namespace ZendeVio.Admin.WebApi
                 SaleOrderMain? mainObj = await GetSaleOrderMain(patchBody.Id, isReadOnly: false);
                 if (mainObj != null)
                 {
-                    PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.C300_SALE_ORDER);
+                    PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.銷售);
                     // With no sale-order packing record, nothing is changed and the call still
                     // returns Ok.
                     if (packingMain != null)
                     {
                         // Editing is allowed only while packing is in build or QC status; later
                         // statuses are refused.
-                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.C100_BUILD
-                            && packingMain.EN_Status != (short)Core.Enums.Packing.Status.C200_QC)
+                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨
+                            && packingMain.EN_Status != (short)Core.Enums.Packing.Status.出貨準備中)
                         {
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_STATE_INCORRECTLY);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                         }
 
                         using (var tran = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
@@ -649,7 +650,7 @@ namespace ZendeVio.Admin.WebApi
                     ErrMsg = ex.ToString()
                 }, _admin.Id);
 
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_ERROR);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
 
             return Ok();
@@ -667,15 +668,15 @@ namespace ZendeVio.Admin.WebApi
                 SaleOrderMain? mainObj = await GetSaleOrderMain(id, isReadOnly: false);
                 if (mainObj != null)
                 {
-                    PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.C300_SALE_ORDER);
+                    PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.銷售);
                     if (packingMain != null)
                     {
                         // Same status rule as Update: deleting is allowed only in build or QC
                         // status.
-                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.C100_BUILD
-                            && packingMain.EN_Status != (short)Core.Enums.Packing.Status.C200_QC)
+                        if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨
+                            && packingMain.EN_Status != (short)Core.Enums.Packing.Status.出貨準備中)
                         {
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_STATE_INCORRECTLY);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                         }
 
                         using (var tran = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled))
@@ -696,7 +697,7 @@ namespace ZendeVio.Admin.WebApi
                                     o => new Core.Models.StockService.Input.Create
                                     {
                                         StockId = o.StockId,
-                                        Status = (short)ZendeVio.Core.Enums.StockService.Status.C100_IN_STOCK,
+                                        Status = (short)ZendeVio.Core.Enums.Stock.Status.可租用,
                                         Memo = "銷售出貨單-刪除出貨單",
                                         OrderMainId = null,
                                         OrderDetailId = null,
@@ -748,7 +749,7 @@ namespace ZendeVio.Admin.WebApi
                     ErrMsg = ex.ToString()
                 }, _admin.Id);
 
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_ERROR);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
 
             return Ok();
@@ -786,7 +787,7 @@ namespace ZendeVio.Admin.WebApi
             );
             var q = _orderMainRepo.ReadOnly().Where(
                 r => r.DeleteDatetime == null
-                && r.EN_ShippingMethod == (short)Core.Enums.OrderMain.ShippingMethodType.C200_EXPRESS
+                && r.EN_ShippingMethod == (short)Core.Enums.OrderMain.ShippingMethod.到府收送
                 && (keyword == "" || keyword.Length <= 0
                     || r.TenantName.ToLower().Contains(keyword)
                     || r.TenantMobile.ToLower().Contains(keyword)
@@ -811,7 +812,7 @@ namespace ZendeVio.Admin.WebApi
                 List<PackingMain> ltPacking = await _packingMainRepo.ReadOnly().Where(
                     r => r.DeleteDatetime == null
                     && entities.Select(o => o.Id).Contains(r.OrderMainId)
-                    && r.EN_Type == (short)ZendeVio.Core.Enums.Packing.Type.C300_SALE_ORDER
+                    && r.EN_Type == (short)ZendeVio.Core.Enums.Packing.Type.銷售
                 ).ToListAsync();
                 List<OrderAddress> ltAddresssAll = await _orderAddressRepo.ReadOnly().Where(
                     r => r.DeleteDatetime == null
@@ -838,7 +839,7 @@ namespace ZendeVio.Admin.WebApi
                     }
 
                     OrderAddress? orderAddressObj = ltAddresssAll.FirstOrDefault(
-                        o => o.EN_Type == (short)ZendeVio.Core.Enums.OrderMain.AddressType.C100_DELIVERY && o.OrderId == item.Id
+                        o => o.EN_Type == (short)ZendeVio.Core.Enums.OrderAddress.Type.出貨 && o.OrderId == item.Id
                     );
                     if (orderAddressObj != null)
                     {
@@ -846,7 +847,7 @@ namespace ZendeVio.Admin.WebApi
                     }
 
                     OrderAddress? invoiceAddressObj = ltAddresssAll.FirstOrDefault(
-                        o => o.EN_Type == (short)ZendeVio.Core.Enums.OrderMain.AddressType.C300_INVOICE && o.OrderId == item.Id
+                        o => o.EN_Type == (short)ZendeVio.Core.Enums.OrderAddress.Type.發票 && o.OrderId == item.Id
                     );
                     if (invoiceAddressObj != null)
                     {
@@ -875,7 +876,7 @@ namespace ZendeVio.Admin.WebApi
         {
             PackingMain? entity = await _packingService.GetOneByOrderId(
                 orderMainId: id,
-                type: Core.Enums.Packing.Type.C300_SALE_ORDER
+                enType: Core.Enums.Packing.Type.銷售
             );
             ZendeVio.Admin.Models.PackingSaleOrder.MainObj obj = new ZendeVio.Admin.Models.PackingSaleOrder.MainObj();
             // When no packing record exists, an empty object is returned instead of an error.
@@ -899,17 +900,17 @@ namespace ZendeVio.Admin.WebApi
             SaleOrderMain? mainObj = await GetSaleOrderMain(id, isReadOnly: false);
             if (mainObj != null)
             {
-                PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.C300_SALE_ORDER);
+                PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.銷售);
                 if (packingMain != null)
                 {
                     // QC can be confirmed only from build status; QcDate records local server
                     // time.
-                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.C100_BUILD)
+                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.待出貨)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_STATE_INCORRECTLY);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                     }
 
-                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.C200_QC;
+                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.出貨準備中;
                     packingMain.QcDate = DateTime.Now;
                     await _packingMainRepo.UpdateAsync(packingMain, _admin.Id);
                 }
@@ -928,17 +929,17 @@ namespace ZendeVio.Admin.WebApi
             SaleOrderMain? mainObj = await GetSaleOrderMain(id, isReadOnly: false);
             if (mainObj != null)
             {
-                PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.C300_SALE_ORDER);
+                PackingMain? packingMain = await _packingService.GetOneByOrderId(mainObj.Id, Core.Enums.Packing.Type.銷售);
                 if (packingMain != null)
                 {
                     // QC can be undone only from QC status; QcDate is cleared so the order counts
                     // as unchecked again.
-                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.C200_QC)
+                    if (packingMain.EN_Status != (short)Core.Enums.Packing.Status.出貨準備中)
                     {
-                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.API_STATUS_CHANGE_STATE_INCORRECTLY);
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Shipment_PackingError);
                     }
 
-                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.C100_BUILD;
+                    packingMain.EN_Status = (short)Core.Enums.Packing.Status.待出貨;
                     packingMain.QcDate = null;
                     await _packingMainRepo.UpdateAsync(packingMain, _admin.Id);
                 }

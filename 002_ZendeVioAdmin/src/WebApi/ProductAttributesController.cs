@@ -1,20 +1,21 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.ProductAttributes.Input;
-using ZendeVio.Admin.Models.ProductAttributes.Output;
+using static ZendeVio.Admin.Models.ProductAttributes.Input;
+using static ZendeVio.Admin.Models.ProductAttributes.Output;
 using ZendeVio.Admin.WebApi;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.ProductAttributesRead)]
+    [AdminAuthorizeFilter(Code.輔具_規格管理)]
     public class ProductAttributesController : BaseApiController
     {
         private readonly IAdminService _adminService;

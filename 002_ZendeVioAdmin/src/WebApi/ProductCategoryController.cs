@@ -1,22 +1,23 @@
 using System.Linq.Expressions;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.ProductCategory.Input;
+using static ZendeVio.Admin.Models.ProductCategory.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
 
 namespace ZendeVio.Admin.WebApi;
 
 /// <summary>
 /// 商品類別管理
 /// </summary>
-[AdminAuthorizeFilter(Code.商品類別管理_檢視)]
+[AdminAuthorizeFilter(Code.輔具_分類管理)]
 public class ProductCategoryController : BaseApiController
 {
     private readonly IAdminService _adminService;
@@ -98,7 +99,7 @@ public class ProductCategoryController : BaseApiController
         // Soft-deleted rows count as not found.
         var entity = await _categoryRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.操作資料不存在);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         var output = entity.Reflection<ProductCategory, Models.ProductCategory.Output.Item>();
         output.CreatorName  = await _adminService.GetMemberName(entity.CreatorId);
@@ -118,7 +119,7 @@ public class ProductCategoryController : BaseApiController
     {
         var entity = await _categoryRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.操作資料不存在);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         await _categoryRepo.UpdateAsync(entity.Reflection(patchBody), _admin.Id);
         return Ok();
@@ -129,7 +130,7 @@ public class ProductCategoryController : BaseApiController
     {
         var entity = await _categoryRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
         if (entity == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.操作資料不存在);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         // Only this row is marked deleted; its child categories are left unchanged.
         await _categoryRepo.MarkDeleteAsync(entity, _admin.Id);

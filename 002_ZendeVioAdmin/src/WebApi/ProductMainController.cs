@@ -1,10 +1,10 @@
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Admin.Interfaces;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Helpers;
-using ZendeVio.Admin.Models.ProductMain.Input;
-using ZendeVio.Admin.Models.ProductMain.Output;
+using static ZendeVio.Admin.Models.ProductMain.Input;
+using static ZendeVio.Admin.Models.ProductMain.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using Microsoft.AspNetCore.Mvc;
@@ -14,6 +14,7 @@ using ZendeVio.Core.Middlewares;
 using Output = ZendeVio.Admin.Models.ProductMain.Output;
 using Stock = ZendeVio.Core.Entities.Stock;
 using StockStatus = ZendeVio.Core.Enums.Stock.Status;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
 
 namespace ZendeVio.Admin.WebApi;
 
@@ -53,9 +54,9 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductCreate,
-        Code.ProductDelete,
-        Code.OrderCreate
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.訂單_訂單管理
     )]
     [HttpGet]
     public async Task<object> GetList(
@@ -123,8 +124,8 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductView,
-        Code.ProductChange
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理
     )]
     [HttpGet]
     public async Task<object> GetListWithStock(
@@ -175,7 +176,7 @@ public class ProductMainController : BaseApiController
             ltProductId.AddRange(ltRelation.Select(o => o.ProductId).ToList());
         }
 
-        var ltStock = await _stockService.GetProductStocks(ltProductId);
+        var ltStock = await _stockService.GetProductStocks(ltProductId, null);
 
         var ltReservedDetail = await _orderService.GetReservedOrderDetails(ltProductId);
 
@@ -196,7 +197,7 @@ public class ProductMainController : BaseApiController
                     MainProductId = item.Id,
                     ProductType = item.EN_ProductType,
                     ltRelationAll = ltRelation,
-                    ltStockAll = ltStock.Where(o => o.Status == (int)StockStatus.NoSale).ToList(),
+                    ltStockAll = ltStock.Where(o => o.Status == (int)StockStatus.可租用).ToList(),
                     ltReservedDetailAll = ltReservedDetail
                 };
 
@@ -212,13 +213,13 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductCreate,
-        Code.ProductView,
-        Code.ProductChange,
-        Code.HotelNewCase,
-        Code.ProductStockView,
-        Code.HotelCaseChange,
-        Code.RetailKeepView
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理
     )]
     [HttpGet]
     public async Task<object> Get(
@@ -231,7 +232,7 @@ public class ProductMainController : BaseApiController
         //判斷出不出存在
         if (entity == null) throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
-        Output.Item dto = ConvertHelper.Reflection<Output.Item>(entity);
+        Output.Item dto = ConvertHelper.Reflection<ProductMain, Output.Item>(entity);
 
         // Pictures is stored as a JSON array of strings. When it is null, dto.Pictures is left
         // unset rather than given an empty list.
@@ -246,7 +247,7 @@ public class ProductMainController : BaseApiController
 
         // Only NoSale stock, including stock of related products, is passed in to build the
         // seat-width attributes.
-        List<Stock> ltStockAll = await _stockService.GetProductStocksWithRelations(dto.Id, StockStatus.NoSale);
+        List<Stock> ltStockAll = await _stockService.GetProductStocksWithRelations(dto.Id, StockStatus.可租用);
         dto.ltSeatWidthAttrs = await _productService.GetltSeatWidthAttrs(dto.Id, ltStockAll);
 
         var electricBedCateId = await _sysConfigService.GetCateId_ElectricBed();
@@ -262,7 +263,7 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductCreate
+        Code.輔具_輔具管理
     )]
     [HttpPost]
     public async Task<object> Create(
@@ -291,7 +292,7 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductCreate
+        Code.輔具_輔具管理
     )]
     [HttpPatch]
     public async Task<IActionResult> Update(
@@ -323,7 +324,7 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductCreate
+        Code.輔具_輔具管理
     )]
     [HttpDelete]
     public async Task<IActionResult> Delete(
@@ -345,8 +346,8 @@ public class ProductMainController : BaseApiController
     /// </summary>
     [AdminAuthorizeFilter
     (
-        Code.ProductView,
-        Code.ProductChange
+        Code.輔具_輔具管理,
+        Code.輔具_輔具管理
     )]
     [HttpGet]
     public async Task<Output.Item> GetRelations(

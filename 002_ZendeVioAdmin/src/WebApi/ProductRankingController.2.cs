@@ -2,11 +2,11 @@
 
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.ProductMain.Output;
-using ZendeVio.Admin.Models.ProductRanking.Input;
+using static ZendeVio.Admin.Models.ProductMain.Output;
+using static ZendeVio.Admin.Models.ProductRanking.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
@@ -25,7 +25,7 @@ namespace ZendeVio.Admin.WebApi;
 /// Every action here requires the device-ranking permission; requests without it never reach the
 /// methods.
 /// </summary>
-[AdminAuthorizeFilter(Code.會員_廠商專區_輔具推薦_輔具排序)]
+[AdminAuthorizeFilter(Code.輔具_排行榜管理)]
 public class ProductRankingController : BaseApiController
 {
     private readonly IAdminService _adminService;
@@ -80,7 +80,7 @@ public class ProductRankingController : BaseApiController
         // re-adding.
         if (await _productRankingRepo.ReadOnly().AnyAsync(r => r.DeleteDatetime == null && r.MainId == postBody.MainId))
         {
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.輔具ID已存在);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PropertyNoRepeat);
         }
 
         ProductRanking by = new()

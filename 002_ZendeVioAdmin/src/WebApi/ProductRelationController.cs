@@ -1,19 +1,20 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.ProductRelation.Input;
-using ZendeVio.Admin.Models.ProductRelation.Output;
+using static ZendeVio.Admin.Models.ProductRelation.Input;
+using static ZendeVio.Admin.Models.ProductRelation.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using ProductRelation = ZendeVio.Core.Entities.ProductRelation;
 
 namespace ZendeVio.Admin.WebApi
 {
     // 商品相關
-    [AdminAuthorizeFilter(Code.商品管理)]
+    [AdminAuthorizeFilter(Code.輔具_輔具管理)]
     public class ProductRelationController : BaseApiController
     {
         private readonly IRepository<ProductRelation> _productRelationRepo;
@@ -98,7 +99,7 @@ namespace ZendeVio.Admin.WebApi
             // 檢查關聯
             if (postBody.List == null || postBody.List.Count == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.缺少參數資料);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
 
             // 查詢重復
@@ -155,7 +156,7 @@ namespace ZendeVio.Admin.WebApi
             var entity = await _productRelationRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (entity == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.HttpNotFound);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             // Read before the soft delete so the fee sync still knows the main product and type.
@@ -187,7 +188,7 @@ namespace ZendeVio.Admin.WebApi
             // 檢查關聯
             if (postBody.List == null || postBody.List.Count == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.缺少參數資料);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
 
             // Tracked query, not ReadOnly, because these entities are handed back to the
@@ -237,7 +238,7 @@ namespace ZendeVio.Admin.WebApi
             // 檢查關聯
             if (postBody.List == null || postBody.List.Count == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.缺少參數資料);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
 
             // Tracked so the changed BundleQty values are saved by UpdateRangeAsync.

@@ -6,18 +6,18 @@ using System.Transactions;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Helpers;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.RentToSale;
+using static ZendeVio.Admin.Models.RentToSale;
 using ZendeVio.Core.Entities;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
-using ZendeVio.Core.Models.Stock.Input;
+using static ZendeVio.Core.Models.Stock.Input;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.Stock, Code.RentOrder, Code.SaleOrder)]
+    [AdminAuthorizeFilter(Code.輔具_庫存管理, Code.訂單_訂單管理, Code.訂單_出貨管理)]
     public class RentToSaleController : BaseApiController
     {
         private readonly IRepository<RentToSale> _rentToSaleRepo;
@@ -143,7 +143,7 @@ namespace ZendeVio.Admin.WebApi
             // 取得租賃轉銷售歷程
             RentToSale entity = await _rentToSaleRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             // Soft-deleted records are treated as missing and answered with 404.
-            if (entity is null) throw new Core.Middlewares.CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.Code404);
+            if (entity is null) throw new Core.Middlewares.CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.NotFound);
 
             // 租賃轉銷售（更新）
             ConvertHelper.Reflection(entity, patchBody);

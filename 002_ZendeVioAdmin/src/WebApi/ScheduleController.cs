@@ -5,6 +5,9 @@ using ZendeVio.Core.Interfaces;
 using Velvevio;
 using NPOI.HPSF;
 using ZendeVio.Core.Enums;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Admin.WebApi;
 
@@ -57,7 +60,7 @@ public class ScheduleController : BaseApiController
         Velvevio.Debug.AppendLog($"\r\n===========================================================\r\n[即將到期通知]續租簡訊提醒:\r\n===========================================================", true);
         // Upcoming and expiry use the same query path and differ only in the date checked and the
         // SMS template.
-        await SendSmsNotify(Core.Enums.Notify.Type.Upcoming_Expiry_Notify);
+        await SendSmsNotify(Core.Enums.Notify.Type.即將到期通知);
 
         return base.Ok();
     }
@@ -71,7 +74,7 @@ public class ScheduleController : BaseApiController
     {
         //-- 寄送簡訊
         Velvevio.Debug.AppendLog($"\r\n===========================================================\r\n[到期通知]續租簡訊提醒:\r\n===========================================================", true);
-        await SendSmsNotify(Core.Enums.Notify.Type.Expiry_Notify);
+        await SendSmsNotify(Core.Enums.Notify.Type.已到期通知);
 
         return base.Ok();
     }
@@ -100,9 +103,9 @@ public class ScheduleController : BaseApiController
             // Upcoming means an end date exactly two days ahead, e.g. run today for items ending
             // two days from now; expiry means items ending today. Items ending on other days are
             // never picked up, so the job has to run daily to cover every date.
-            if (enType == Core.Enums.Notify.Type.Upcoming_Expiry_Notify)
+            if (enType == Core.Enums.Notify.Type.即將到期通知)
                 checkDate = DateTime.Today.AddDays(2);
-            else if(enType == Core.Enums.Notify.Type.Expiry_Notify)
+            else if(enType == Core.Enums.Notify.Type.已到期通知)
                 checkDate = DateTime.Today;
 
             // The order-id list is sent to the database as an IN list, so a very large ltMainAll
@@ -166,7 +169,7 @@ public class ScheduleController : BaseApiController
                 {
                     // Payment reminders for agent orders are not sent at all: tenantMobile stays
                     // empty and nothing is added to the combined list.
-                    if (enType != Core.Enums.Notify.Type.Payment)
+                    if (enType != Core.Enums.Notify.Type.付款通知)
                     {
                         //-- 要統整當作一則簡訊
                         agentOrderTenantList.Add(mainObj.OrderNum + " " + mainObj.TenantName);
@@ -191,7 +194,7 @@ public class ScheduleController : BaseApiController
                 //-- 檢查是手機號碼
                 if (!string.IsNullOrEmpty(tenantMobile) && !tenantMobile.StartsWith("010") && Velvevio.StringExtension.IsMobile(tenantMobile))
                 {
-                    if (enType == Core.Enums.Notify.Type.Upcoming_Expiry_Notify)
+                    if (enType == Core.Enums.Notify.Type.即將到期通知)
                     {
                         Velvevio.Debug.AppendLog(mainObj.OrderNum + $", 即將到期通知 SendUpcomingExpiryNotify: {tenantMobile}", true);
                         // The count passed is the number of matching detail rows on this order,
@@ -199,12 +202,12 @@ public class ScheduleController : BaseApiController
                         // of 3.
                         await _smsModelService.SendUpcomingExpiryNotify(tenantMobile, ltDetailList.Count, isMemberPlatform);
                     }
-                    else if(enType == Core.Enums.Notify.Type.Expiry_Notify)
+                    else if(enType == Core.Enums.Notify.Type.已到期通知)
                     {
                         Velvevio.Debug.AppendLog(mainObj.OrderNum + $", 已到期通知 SendExpiryNotify: {tenantMobile}", true);
                         await _smsModelService.SendExpiryNotify(tenantMobile, ltDetailList.Count, isMemberPlatform);
                     }
-                    else if(enType == Core.Enums.Notify.Type.Payment)
+                    else if(enType == Core.Enums.Notify.Type.付款通知)
                     {
                         Velvevio.Debug.AppendLog(mainObj.OrderNum + $", 付款通知 SendPayment: {tenantMobile}", true);
                         await _smsModelService.SendPayment(tenantMobile, mainObj.Id);
@@ -226,11 +229,11 @@ public class ScheduleController : BaseApiController
 
                 // Payment never reaches this block because agent orders are never added to the
                 // list for that type.
-                if (enType == Core.Enums.Notify.Type.Upcoming_Expiry_Notify)
+                if (enType == Core.Enums.Notify.Type.即將到期通知)
                 {
                     await _smsModelService.SendUpcomingExpiryNotifyAgent(agentMobile, agentOrderTenantList);
                 }
-                else if (enType == Core.Enums.Notify.Type.Expiry_Notify)
+                else if (enType == Core.Enums.Notify.Type.已到期通知)
                 {
                     await _smsModelService.SendExpiryNotifyAgent(agentMobile, agentOrderTenantList);
                 }
@@ -279,7 +282,7 @@ public class ScheduleController : BaseApiController
 
             Velvevio.Debug.AppendLog($"ltDetailAll: " + ltDetailAll.Count, true);
 
-            await SendSmsNotify(Core.Enums.Notify.Type.Payment, ltMainAll, ltDetailAll);
+            await SendSmsNotify(Core.Enums.Notify.Type.付款通知, ltMainAll, ltDetailAll);
         }
         else
         {

@@ -1,27 +1,18 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.MemberCollection.Input;
-using ZendeVio.Admin.Models.Perm.Output;
-using ZendeVio.Admin.Models.SysConfig;
-using ZendeVio.Admin.Models.SysConfig.Output;
-using ZendeVio.Admin.Models.Stock.Input;
-using ZendeVio.Admin.Models.Stock.Output;
+using static ZendeVio.Admin.Models.SysConfig;
+using static ZendeVio.Admin.Models.Stock.Input;
+using static ZendeVio.Admin.Models.Stock.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
-using ZendeVio.Core.Enums.Oem.Stock;
-using ZendeVio.Core.Enums.ProductAttributes;
+using static ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Oem.Stock;
+using static ZendeVio.Core.Enums.ProductAttributes;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
-using ZendeVio.Core.Models.AccountAudit.Input;
-using ZendeVio.Core.Models.AccountAudit.Output;
-using ZendeVio.Core.Models.AccountAuditTaskLog.Input;
-using ZendeVio.Core.Models.AccountAuditTaskLog.Output;
-using ZendeVio.Core.Models.ProductAttributes.Input;
-using ZendeVio.Core.Models.ProductBillData.Input;
-using ZendeVio.Core.Models.StockService.Input;
-using ZendeVio.Core.Models.StockService.Output;
+using static ZendeVio.Core.Models.StockService.Input;
+using static ZendeVio.Core.Models.StockService.Output;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using Velvevio;
@@ -29,6 +20,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Transactions;
+using ProductAttributes = ZendeVio.Core.Entities.ProductAttributes;
+using Stock = ZendeVio.Core.Entities.Stock;
+using ListItem = ZendeVio.Admin.Models.Stock.Output.ListItem;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -60,7 +54,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-取得庫存列表
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<object> GetStockList([FromBody] GetStockList postBody)
         {
@@ -134,7 +128,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-取得庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ, Code.STOCK_LOG_LIST, Code.OEM_STOCK_READ, Code.OEM_STOCK_LOG, Code.BARCODE_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> Get([FromQuery] long id)
         {
@@ -155,7 +149,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-新增庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Models.Stock.Input.Create postBody)
         {
@@ -171,7 +165,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (any)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PropertyNoAlreadyExisted);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PropertyNoRepeat);
             }
 
             Stock entity = new Stock();
@@ -194,7 +188,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-編輯庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Update patchBody)
         {
@@ -209,7 +203,7 @@ namespace ZendeVio.Admin.WebApi
 
             if (any)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PropertyNoAlreadyExisted);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.PropertyNoRepeat);
             }
 
             Stock? entity = await _stockRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id
@@ -234,7 +228,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-刪除庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery] long id)
         {
@@ -261,7 +255,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-取得庫存LOG
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LOG_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<object> GetList([FromBody] Core.Models.StockService.Input.Query postBody)
         {
@@ -272,7 +266,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具管理-取得庫存割分/滅菌單
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ, Code.STOCK_LOG_LIST, Code.OEM_STOCK_READ, Code.OEM_STOCK_LOG, Code.BARCODE_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理, Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetHistory([FromQuery] int currentPage, [FromQuery] int pageSize, [FromQuery] long stockId)
         {
@@ -286,7 +280,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 滅菌/檢測IOT-取得庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.SDQC_IOT_SCAN_LIST, Code.OEM_STOCK_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理, Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetByBarcode([FromQuery] string barcode)
         {
@@ -301,7 +295,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 輔具列管-可領用的庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.OEM_STOCK_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetAvailableList([FromQuery] long productId)
         {
@@ -314,7 +308,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 用於輔具列管庫存數量
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetStockStatusList([FromQuery] long productId)
         {
@@ -325,9 +319,9 @@ namespace ZendeVio.Admin.WebApi
                 .ToListAsync();
 
             List<Core.Enums.Stock.Status> ltExcludeStockStatus = new() {
-                Core.Enums.Stock.Status.LEGACY,
-                Core.Enums.Stock.Status.COMPANY_LEGACY,
-                Core.Enums.Stock.Status.DEVICE_DISPOSAL
+                Core.Enums.Stock.Status.轉回代工倉庫,
+                Core.Enums.Stock.Status.零配件出售,
+                Core.Enums.Stock.Status.報廢
             };
 
             var ltStock = new List<StockStatusListItem>();
@@ -371,7 +365,7 @@ namespace ZendeVio.Admin.WebApi
         /// 600:送修&滅菌
         /// 700:待廠商
         /// </summary>
-        [AdminAuthorizeFilter(Code.SDQC_IOT_SCAN_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<object> GetMaintainQcList([FromBody] MaintainQcQuery postBody)
         {
@@ -383,49 +377,49 @@ namespace ZendeVio.Admin.WebApi
             if (postBody.ListType == 100)
             {
                 // 庫存管理
-                ltStatus.Add(Core.Enums.Stock.Status.DUE_TO_QC);
-                ltEventTypes.Add(EventType.DUE_TO_QC_OEM);
+                ltStatus.Add(Core.Enums.Stock.Status.已回收);
+                ltEventTypes.Add(EventType.待確認清消);
             }
             else if (postBody.ListType == 200)
             {
                 // 輔具列管 -> 儲存/出租 -> 待檢測IOT
-                ltEventTypes.Add(EventType.DUE_TO_QC_OEM_RETURNED);
+                ltEventTypes.Add(EventType.已確認清消);
             }
             else if (postBody.ListType == 300)
             {
                 // 送修
-                ltStatus.Add(Core.Enums.Stock.Status.DUE_TO_QC);
-                ltStatus.Add(Core.Enums.Stock.Status.IN_REPAIR);
-                ltEventTypes.Add(EventType.BACK_REPAIR);
+                ltStatus.Add(Core.Enums.Stock.Status.已回收);
+                ltStatus.Add(Core.Enums.Stock.Status.維修中);
+                ltEventTypes.Add(EventType.待確認維修);
             }
             else if (postBody.ListType == 400)
             {
                 // 滅菌
-                ltStatus.Add(Core.Enums.Stock.Status.IN_QC);
-                ltEventTypes.Add(EventType.LEND_DISINFECTION);
+                ltStatus.Add(Core.Enums.Stock.Status.清潔中);
+                ltEventTypes.Add(EventType.開始清消);
             }
             else if (postBody.ListType == 500)
             {
                 // 檢測
-                ltStatus.Add(Core.Enums.Stock.Status.IN_REPAIR);
-                ltStatus.Add(Core.Enums.Stock.Status.IN_QC);
-                ltEventTypes.Add(EventType.DUE_TO_QC_OEM_RETURNED);
-                ltEventTypes.Add(EventType.LEND_DISINFECTION);
+                ltStatus.Add(Core.Enums.Stock.Status.維修中);
+                ltStatus.Add(Core.Enums.Stock.Status.清潔中);
+                ltEventTypes.Add(EventType.已確認清消);
+                ltEventTypes.Add(EventType.開始清消);
             }
             else if (postBody.ListType == 600)
             {
                 // 送修&滅菌
-                ltEventTypes.Add(EventType.DUE_TO_QC_OEM);
-                ltEventTypes.Add(EventType.DUE_TO_QC_OEM_RETURNED);
-                ltEventTypes.Add(EventType.LEND_DISINFECTION);
+                ltEventTypes.Add(EventType.待確認清消);
+                ltEventTypes.Add(EventType.已確認清消);
+                ltEventTypes.Add(EventType.開始清消);
             }
             else if (postBody.ListType == 700)
             {
                 // 待廠商
-                ltStatus.Add(Core.Enums.Stock.Status.DUE_TO_QC);
-                ltStatus.Add(Core.Enums.Stock.Status.IN_REPAIR);
-                ltStatus.Add(Core.Enums.Stock.Status.IN_QC);
-                ltEventTypes.Add(EventType.OEM_RECIVE);
+                ltStatus.Add(Core.Enums.Stock.Status.已回收);
+                ltStatus.Add(Core.Enums.Stock.Status.維修中);
+                ltStatus.Add(Core.Enums.Stock.Status.清潔中);
+                ltEventTypes.Add(EventType.開始維修);
             }
 
             List<MaintainQcItem> dtos = new List<MaintainQcItem>();
@@ -482,7 +476,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 送修/滅菌-送修/滅菌確認
         /// </summary>
-        [AdminAuthorizeFilter(Code.SDQC_IOT_SCAN_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<object> ConfirmQC([FromBody] Core.Models.Stock.Input.ConfirmQC postBody)
         {
@@ -492,9 +486,9 @@ namespace ZendeVio.Admin.WebApi
             {
                 using TransactionScope tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
 
-                await _stockService.ConfirmQC(postBody, admin_id: _admin.Id);
+                await _stockService.ConfirmQC(postBody, creatorId: _admin.Id);
 
-                await _oemStockService.ConfirmQC(postBody, admin_id: _admin.Id);
+                await _oemStockService.ConfirmQC(postBody, creatorId: _admin.Id);
 
                 tran.Complete();
             }
@@ -514,7 +508,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 送修/滅菌/檢測IOT-取得列印資料
         /// </summary>
-        [AdminAuthorizeFilter(Code.SDQC_IOT_SCAN_LIST)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetStockItrm([FromQuery] long id)
         {
@@ -555,7 +549,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 送修/滅菌/檢測IOT-取得庫存PrintList
         /// </summary>
-        [AdminAuthorizeFilter(Code.STOCK_LIST_READ)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpPost]
         public async Task<object> GetPrintList([FromBody] List<ListItem> list)
         {
@@ -581,10 +575,10 @@ namespace ZendeVio.Admin.WebApi
                 // but every item still gets a QR code for its scan link.
                 if (entity.AblNo != null && entity.AblNo.Length > 0)
                 {
-                    entity.BarCode = BarCodeHelper.GetBarCode(entity.AblNo, isSimple: false, 0f, 265, 35);
+                    entity.BarCode = (byte[])BarCodeHelper.GetBarCode(entity.AblNo, isSimple: false, 0f, 265, 35);
                 }
 
-                entity.QrCode = QRCodeHelper.GetQRCode(entity.scanUrl);
+                entity.QrCode = (byte[])QRCodeHelper.GetQRCode(entity.scanUrl);
 
                 ltStock.Add(entity);
             }

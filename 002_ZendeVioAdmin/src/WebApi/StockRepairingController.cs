@@ -42,7 +42,7 @@ namespace ZendeVio.Admin.WebApi
         /// <param name="pageSize">每頁數量</param>
         /// <param name="stockId">庫存ID</param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate, AuthCode.StockDroneUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理, AuthCode.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetList([FromQuery] int currentPage, [FromQuery] int pageSize, [FromQuery] long stockId)
         {
@@ -72,7 +72,7 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="id">維修ID</param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> Get([FromQuery] long id)
         {
@@ -81,7 +81,7 @@ namespace ZendeVio.Admin.WebApi
             StockRepairing entity = await _stockRepairingRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
 
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataEmpty);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             Output.Item model = entity.Reflection<StockRepairing, Output.Item>();
             // Creator and editor names are looked up one after the other after the record is
@@ -97,7 +97,7 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="postBody"></param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理)]
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Input.Create postBody)
         {
@@ -114,7 +114,7 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="patchBody"></param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Input.Update patchBody)
         {
@@ -123,7 +123,7 @@ namespace ZendeVio.Admin.WebApi
             StockRepairing entity = await _stockRepairingRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
 
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataEmpty);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             // Values from the patch body are copied onto the stored record, and the editor is
             // passed as the current admin.
@@ -139,14 +139,14 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="id">維修ID</param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery] long id)
         {
             StockRepairing entity = await _stockRepairingRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
 
             if (entity is null)
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataEmpty);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             // The record is marked deleted rather than removed, so the list, detail and total cost
             // calls stop returning it.
@@ -160,7 +160,7 @@ namespace ZendeVio.Admin.WebApi
         /// </summary>
         /// <param name="stockId">庫存ID</param>
         /// <returns></returns>
-        [AdminAuthorizeFilter(AuthCode.StockUpdate)]
+        [AdminAuthorizeFilter(AuthCode.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetTotalCost([FromQuery] long stockId)
         {

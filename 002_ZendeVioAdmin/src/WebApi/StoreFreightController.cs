@@ -1,5 +1,5 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.StoreFreight;
+using static ZendeVio.Admin.Models.StoreFreight;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -7,10 +7,13 @@ using ZendeVio.Core.Interfaces;
 using ZendeVio.Core.Middlewares;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
+using Freight = ZendeVio.Core.Entities.Freight;
+using FreightType = ZendeVio.Core.Entities.FreightType;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.WebApi;
 
-[AdminAuthorizeFilter(Auth.Code.StoreFreight_Manage)]
+[AdminAuthorizeFilter(Auth.Code.輔具_運費管理)]
 public class StoreFreightController : BaseApiController
 {
     private readonly IRepository<Store> _storeRepo;
@@ -34,7 +37,7 @@ public class StoreFreightController : BaseApiController
         Store? store = await _storeRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == storeId && r.DeleteDatetime == null);
         // A deleted or unknown store ends the request instead of returning an empty list.
         if (store == null)
-            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NOT_FOUND);
+            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
         List<FreightObj> storeFreights = await _storeFreightRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.StoreId == store.Id)
             .Select(r => new FreightObj()

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZendeVio.Admin.Filters;
 using ZendeVio.Core.Enums;
-using ZendeVio.Core.Enums.Auth;
+using static ZendeVio.Core.Enums.Auth;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Middlewares;
 using ZendeVio.Core.Entities;
@@ -12,12 +12,14 @@ using ZendeVio.Core.Interfaces;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
-using ZendeVio.Admin.Models.StoreProductPrice.Input;
-using ZendeVio.Admin.Models.StoreProductPrice.Output;
+using static ZendeVio.Admin.Models.StoreProductPrice.Input;
+using static ZendeVio.Admin.Models.StoreProductPrice.Output;
+using ProductCategory = ZendeVio.Core.Entities.ProductCategory;
+using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.Enum7_3_2_0_100)]
+    [AdminAuthorizeFilter(Code.門市_門市管理)]
     public class StoreProductPriceController : BaseApiController
     {
         private readonly IRepository<Store> _storeRepo;
@@ -101,12 +103,12 @@ namespace ZendeVio.Admin.WebApi
             var mainObj = await _storeRepo.ReadOnly().FirstOrDefaultAsync(r => r.Id == postBody.StoreId && r.DeleteDatetime == null);
             if (mainObj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.READ_NULL);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             if (postBody.List == null || postBody.List.Count == 0)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Enum7_2_0_0_800);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.InvalidParameter);
             }
 
 
@@ -159,7 +161,7 @@ namespace ZendeVio.Admin.WebApi
             var obj = await _storeProductPriceRepo.FirstOrDefaultAsync(r => r.Id == patchBody.Id && r.DeleteDatetime == null);
             if (obj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.READ_NULL);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
             // The patch body's matching properties are copied onto the loaded row, and the row is
             // then saved.
@@ -181,7 +183,7 @@ namespace ZendeVio.Admin.WebApi
             var obj = await _storeProductPriceRepo.FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null);
             if (obj == null)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.READ_NULL);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             }
 
             await _storeProductPriceRepo.MarkDeleteAsync(obj, _admin.Id);
@@ -202,7 +204,7 @@ namespace ZendeVio.Admin.WebApi
                 var storeProduct = await _storeProductPriceRepo.FirstOrDefaultAsync(r => r.Id == item.Id && r.DeleteDatetime == null);
                 if (storeProduct == null)
                 {
-                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.READ_NULL);
+                    throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
                 ConvertHelper.Reflection(storeProduct, item);
                 ltUpdates.Add(storeProduct);

@@ -1,5 +1,5 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.SysConfig.Input;
+using static ZendeVio.Admin.Models.SysConfig.Input;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -24,7 +24,7 @@ namespace ZendeVio.Admin.WebApi
             _sysConfigRepo = sysConfigRepo;
         }
 
-        [AdminAuthorizeFilter(Auth.Code.SysConfigAll)]
+        [AdminAuthorizeFilter(Auth.Code.系統管理員)]
         [HttpGet]
         public async Task<object> GetList()
         {
@@ -37,18 +37,18 @@ namespace ZendeVio.Admin.WebApi
             return data;
         }
 
-        [AdminAuthorizeFilter(Auth.Code.SysConfigAll)]
+        [AdminAuthorizeFilter(Auth.Code.系統管理員)]
         [HttpGet]
         public async Task<object> Get([FromQuery] long id)
         {
             var data = await _sysConfigRepo.ReadOnly()
                 .FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null)
-            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             return data;
         }
 
-        [AdminAuthorizeFilter(Auth.Code.SysConfigAll)]
+        [AdminAuthorizeFilter(Auth.Code.系統管理員)]
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Create postBody)
         {
@@ -62,14 +62,14 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Auth.Code.SysConfigAll)]
+        [AdminAuthorizeFilter(Auth.Code.系統管理員)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Update patchBody)
         {
             // This lookup does not filter on DeleteDatetime, so a soft-deleted row can still be
             // found here.
             var data = (await _sysConfigRepo.GetByKeyAsync(patchBody.Id))
-            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             // A locked setting is skipped without an error and the caller still gets 200, so a
             // client cannot tell the write was ignored.
@@ -86,13 +86,13 @@ namespace ZendeVio.Admin.WebApi
         /// Needs only value-write permission, so this path changes Value alone and leaves every
         /// other column untouched.
         /// </summary>
-        [AdminAuthorizeFilter(Auth.Code.SysConfigValueWrite)]
+        [AdminAuthorizeFilter(Auth.Code.系統管理員)]
         [HttpPatch]
         public async Task<IActionResult> UpdateValue([FromBody] Update patchBody)
         {
             // Looks the setting up by Key rather than Id, and the Id in the body is ignored.
             var data = (await _sysConfigRepo.FirstOrDefaultAsync(r => r.Key == patchBody.Key && r.DeleteDatetime == null))
-            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+            ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             if (data.Modiable == true)
             {

@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Filters;
-using ZendeVio.Admin.Models.SysMenu.Input;
-using ZendeVio.Admin.Models.Universal.Output;
+using static ZendeVio.Admin.Models.SysMenu.Input;
+using static ZendeVio.Admin.Models.Universal.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Enums;
 using ZendeVio.Core.Helpers;
@@ -15,7 +15,7 @@ namespace ZendeVio.Admin.WebApi
     /// <summary>
     /// Every endpoint needs the menu permission; rows with a DeleteDatetime count as deleted.
     /// </summary>
-    [AdminAuthorizeFilter(Auth.Code.SysMenuAll)]
+    [AdminAuthorizeFilter(Auth.Code.後台選單管理)]
     public class SysMenuController : BaseApiController
     {
         private readonly IRepository<SysMenu> _sysMenuRepo;
@@ -31,7 +31,7 @@ namespace ZendeVio.Admin.WebApi
         {
             var data = await _sysMenuRepo.ReadOnly()
                 .FirstOrDefaultAsync(r => r.Id == id && r.DeleteDatetime == null)
-                ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Status404NotFound);
+                ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
 
             return data;
         }
@@ -62,7 +62,7 @@ namespace ZendeVio.Admin.WebApi
             // entries pointing at a removed parent.
             var queryChild = _sysMenuRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.ParentFolder == id);
             if (queryChild.Count() > 0)
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SysMenuHaveChild);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DeleteMenuError);
 
             await _sysMenuRepo.MarkDeleteByIdAsync(id, _admin.Id);
 

@@ -9,6 +9,12 @@ using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using NPOI.XSSF.UserModel;
 using System.Transactions;
+using OrderAddress = ZendeVio.Core.Entities.OrderAddress;
+using OrderDetail = ZendeVio.Core.Entities.OrderDetail;
+using OrderMain = ZendeVio.Core.Entities.OrderMain;
+using Stock = ZendeVio.Core.Entities.Stock;
+using Store = ZendeVio.Core.Entities.Store;
+using User = ZendeVio.Core.Entities.User;
 
 namespace ZendeVio.Admin.WebApi
 {
@@ -135,7 +141,7 @@ namespace ZendeVio.Admin.WebApi
                             var ltProducts = new List<productDto>();
 
                             //如果是訂購，則只要有一個主品項，子品項都歸在此品項
-                            if (productObj.EN_ProductType == (int)ProductType.TypeEnum.訂購)
+                            if (productObj.EN_ProductType == (int)Core.Enums.Product.ProductType.組合)
                             {
                                 ltProducts.Add(new productDto
                                 {
@@ -152,7 +158,7 @@ namespace ZendeVio.Admin.WebApi
                                     StockId = -1,
                                     PropertyNo = "",
                                     SeatWidthAttrId = null,
-                                    enBuyType = OrderDetail.BuyType.租借
+                                    enBuyType = Core.Enums.OrderDetail.BuyType.租借_主產品
                                 });
                             }
 
@@ -164,7 +170,7 @@ namespace ZendeVio.Admin.WebApi
                                 // with parent -1. Stock of any other product is attached under the
                                 // row's product as a purchased child line.
                                 var newParentProductId = stockObj.ProductId == productObj.Id ? -1 : productObj.Id;
-                                var newBuyType = OrderDetail.BuyType.租借;
+                                var newBuyType = Core.Enums.OrderDetail.BuyType.租借_主產品;
                                 if (newParentProductId > 0)
                                 {
                                     // Child lines whose product category is in this list are
@@ -172,11 +178,11 @@ namespace ZendeVio.Admin.WebApi
                                     var ltBuyTypeIds = new List<long> { 20, 21, 22, 23, 24, 25 };
                                     if (ltBuyTypeIds.Contains(productObj3.CategoryId))
                                     {
-                                        newBuyType = OrderDetail.BuyType.訂購介護用品;
+                                        newBuyType = Core.Enums.OrderDetail.BuyType.加購;
                                     }
                                     else
                                     {
-                                        newBuyType = OrderDetail.BuyType.訂購一般用品;
+                                        newBuyType = Core.Enums.OrderDetail.BuyType.加購;
                                     }
                                 }
 
@@ -207,8 +213,8 @@ namespace ZendeVio.Admin.WebApi
                             var isTenantEmpty = string.IsNullOrWhiteSpace(tenant);
 
                             //取出:起迄
-                            var startDate = row.GetCell(6).DateCellValue;
-                            var endDate = row.GetCell(7).DateCellValue;
+                            var startDate = row.GetCell(6).DateCellValue.Value;
+                            var endDate = row.GetCell(7).DateCellValue.Value;
                             var remark = row.GetCell(8)?.ToString();
                             Velvevio.Debug.AppendLog($"{i}::{startDate.ToString("yyyy/MM/dd")} - {endDate.ToString("yyyy/MM/dd")} - {propertyNos} - {productObj.Name}", true);
 
@@ -304,24 +310,24 @@ namespace ZendeVio.Admin.WebApi
 
             // The negated user id is passed as the acting user for the number sequence and for
             // every repository write below.
-            var orderNum = await _sequenceService.GetNum(Sequence.Type.新租單號, -userObj.Id);
-            var enStatus = OrderMain.Status.租借中;
-            var enDetailStatus = OrderDetail.Status.租借中;
-            var enRenewStatus = OrderDetail.RenewStatus.不是續租單;
+            var orderNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Order, -userObj.Id);
+            var enStatus = Core.Enums.OrderMain.Status.使用中;
+            var enDetailStatus = Core.Enums.OrderDetail.Status.使用中;
+            var enRenewStatus = Core.Enums.OrderDetail.RenewStatus.未確認;
             // Before the last period the order stays 租借中. A later renewal closes it. On the last
             // period, a return closes it here, and a renewal only marks its details as renewed.
             if (isLastMonth)
             {
-                if (input.enRenewStatus == OrderDetail.RenewStatus.歸還)
+                if (input.enRenewStatus == Core.Enums.OrderDetail.RenewStatus.歸還)
                 {
-                    enStatus = OrderMain.Status.不續租;
-                    enDetailStatus = OrderDetail.Status.已歸還;
-                    enRenewStatus = OrderDetail.RenewStatus.歸還;
+                    enStatus = Core.Enums.OrderMain.Status.待結案;
+                    enDetailStatus = Core.Enums.OrderDetail.Status.轉退租;
+                    enRenewStatus = Core.Enums.OrderDetail.RenewStatus.歸還;
                 }
-                else if (input.enRenewStatus == OrderDetail.RenewStatus.續租)
+                else if (input.enRenewStatus == Core.Enums.OrderDetail.RenewStatus.續租)
                 {
-                    enDetailStatus = OrderDetail.Status.已續租;
-                    enRenewStatus = OrderDetail.RenewStatus.續租;
+                    enDetailStatus = Core.Enums.OrderDetail.Status.轉續租;
+                    enRenewStatus = Core.Enums.OrderDetail.RenewStatus.續租;
                 }
             }
 
@@ -331,23 +337,23 @@ namespace ZendeVio.Admin.WebApi
             {
                 OrderNum = orderNum,
                 OriginalId = -1,
-                EN_Type = (int)OrderMain.Type.新租,
+                EN_Type = (int)Core.Enums.OrderMain.Type.一般,
                 UserId = userObj.Id,
                 Email = userObj.Username,
                 EN_RentedFor = (int)input.enRentedFor,
-                EN_PayMethod = (int)OrderMain.PayMethod.通路付款,
-                EN_ShippingMethod = (int)OrderMain.ShippingMethod.門市自取,
+                EN_PayMethod = (int)Core.Enums.OrderMain.PayMethod.月結,
+                EN_ShippingMethod = (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還,
                 OwnerStoreId = userObj.StoreId,
                 EN_BillType = -1,
                 EN_InvoiceType = -1,
                 EN_Status = (int)enStatus,
-                EN_PaymentStatus = (int)OrderMain.PaymentStatus.付款成功,
-                EN_Source = (int)OrderMain.Source.匯入,
+                EN_PaymentStatus = (int)Core.Enums.OrderMain.PaymentStatus.已付款,
+                EN_Source = (int)Core.Enums.OrderMain.Source.匯入,
                 Remark = $"整批匯入\r\n{input.Remark}"
             };
 
             //若為租借違反，則同一經銷單位之個人姓名共用
-            if (input.enRentedFor == OrderMain.RentedFor.租借)
+            if (input.enRentedFor == Core.Enums.OrderMain.RentedFor.客人租用)
             {
                 // A blank tenant is stored as "*", and mobile and relation are always "*" for
                 // imported rentals.
@@ -355,7 +361,7 @@ namespace ZendeVio.Admin.WebApi
                 mainObj.TenantMobile = "*";
                 mainObj.TenantRelation = "*";
             }
-            else if (input.enRentedFor == OrderMain.RentedFor.展示)
+            else if (input.enRentedFor == Core.Enums.OrderMain.RentedFor.門市展示)
             {
                 mainObj.TenantName = userObj.Name;
                 mainObj.TenantPhone = userObj.Phone;
@@ -393,19 +399,19 @@ namespace ZendeVio.Admin.WebApi
                     ProductName = productObj.Name,
                     ProductCode = productObj.ProductCode,
                     CoverImage = productObj.CoverImage,
-                    FreightTypeId = productObj.enBuyType == OrderDetail.BuyType.租借 ? productObj.FreightTypeId : -1,
-                    EN_PeriodType = (int)OrderDetail.PeriodType.月租,
-                    UnitPrice = productObj.enBuyType == OrderDetail.BuyType.租借 ? (int)productObj.MonthlyCharge : 0,
+                    FreightTypeId = productObj.enBuyType == Core.Enums.OrderDetail.BuyType.租借_主產品 ? productObj.FreightTypeId : -1,
+                    EN_PeriodType = (int)Core.Enums.OrderDetail.PeriodType.月租,
+                    UnitPrice = productObj.enBuyType == Core.Enums.OrderDetail.BuyType.租借_主產品 ? (int)productObj.MonthlyCharge : 0,
                     Qty = 1,
                     StartDate = input.StartDate,
                     EndDate = input.EndDate,
                     ConsumableFee = (int)productObj.ConsumableFee,
-                    Deposit = productObj.enBuyType == OrderDetail.BuyType.租借 ? (int)productObj.Deposit : 0,
+                    Deposit = productObj.enBuyType == Core.Enums.OrderDetail.BuyType.租借_主產品 ? (int)productObj.Deposit : 0,
                     DepositRefund = 0,
                     DeliveryFreightage = 0,
                     TakebackFreightage = 0,
                     EN_RenewStatus = (int)enRenewStatus,
-                    EN_ShipPlace = (int)OrderDetail.ShipPlace.門市,
+                    EN_ShipPlace = (int)Core.Enums.OrderDetail.ShipPlace.門市,
                     EN_BuyType = (int)productObj.enBuyType,
                     IsAddedAirMattress = false,
                     EN_Status = (int)enDetailStatus,
@@ -413,7 +419,7 @@ namespace ZendeVio.Admin.WebApi
                 };
                 // Monthly cost is recorded only for rental lines on 租借 orders. Display orders and
                 // purchased lines keep cost 0.
-                if (input.enRentedFor == OrderMain.RentedFor.租借 && productObj.enBuyType == OrderDetail.BuyType.租借)
+                if (input.enRentedFor == Core.Enums.OrderMain.RentedFor.客人租用 && productObj.enBuyType == Core.Enums.OrderDetail.BuyType.租借_主產品)
                 {
                     newDetailObj.Cost = (int)productObj.MonthlyCost;
                 }
@@ -428,7 +434,7 @@ namespace ZendeVio.Admin.WebApi
                         new ZendeVio.Core.Models.StockService.Input.Create
                         {
                             StockId = productObj.StockId,
-                            Status = (short)Stock.StatusEnum.租借中,
+                            Status = (short)Core.Enums.Stock.Status.出租中,
                             Memo = "整批匯入",
                             OrderMainId = orderMainObj.Id,
                             OrderDetailId = orderDetailObj.Id,
@@ -449,7 +455,7 @@ namespace ZendeVio.Admin.WebApi
             #endregion
 
             //若明細狀態為已歸還，則新增回收單
-            if (enDetailStatus == OrderDetail.Status.已歸還)
+            if (enDetailStatus == Core.Enums.OrderDetail.Status.轉退租)
             {
                 await CreateRecycle(orderMainObj, userObj);
             }
@@ -461,43 +467,43 @@ namespace ZendeVio.Admin.WebApi
         {
             #region 新增續租單
 
-            var orderNum = await _sequenceService.GetNum(Sequence.Type.續租單號, mainObj.OrderNum, -userObj.Id);
-            var enStatus = OrderMain.Status.租借中;
-            var enDetailStatus = OrderDetail.Status.租借中;
-            var enRenewStatus = OrderDetail.RenewStatus.不是續租單;
+            var orderNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.RenewOrder, mainObj.OrderNum, -userObj.Id);
+            var enStatus = Core.Enums.OrderMain.Status.使用中;
+            var enDetailStatus = Core.Enums.OrderDetail.Status.使用中;
+            var enRenewStatus = Core.Enums.OrderDetail.RenewStatus.未確認;
             if (isLastMonth)
             {
-                if (input.enRenewStatus == OrderDetail.RenewStatus.歸還)
+                if (input.enRenewStatus == Core.Enums.OrderDetail.RenewStatus.歸還)
                 {
-                    enStatus = OrderMain.Status.不續租;
-                    enDetailStatus = OrderDetail.Status.已歸還;
-                    enRenewStatus = OrderDetail.RenewStatus.歸還;
+                    enStatus = Core.Enums.OrderMain.Status.待結案;
+                    enDetailStatus = Core.Enums.OrderDetail.Status.轉退租;
+                    enRenewStatus = Core.Enums.OrderDetail.RenewStatus.歸還;
                 }
             }
             else
             {
                 // A renewal that is not the last period is followed by another one, so it is
                 // created already closed and marked as renewed.
-                enStatus = OrderMain.Status.不續租;
-                enDetailStatus = OrderDetail.Status.已續租;
-                enRenewStatus = OrderDetail.RenewStatus.續租;
+                enStatus = Core.Enums.OrderMain.Status.待結案;
+                enDetailStatus = Core.Enums.OrderDetail.Status.轉續租;
+                enRenewStatus = Core.Enums.OrderDetail.RenewStatus.續租;
             }
             Velvevio.Debug.AppendLog($"◎{enStatus.ToString()}, {enDetailStatus.ToString()}, {enRenewStatus.ToString()}", true);
             var newMainObj = new OrderMain
             {
                 OrderNum = orderNum,
                 OriginalId = mainObj.OriginalId == null || mainObj.OriginalId == -1 ? mainObj.Id : mainObj.OriginalId,
-                EN_Type = (int)OrderMain.Type.續租,
+                EN_Type = (int)Core.Enums.OrderMain.Type.續租,
                 UserId = userObj.Id,
                 Email = mainObj.Email,
                 EN_RentedFor = mainObj.EN_RentedFor,
                 EN_PayMethod = mainObj.EN_PayMethod,
-                EN_ShippingMethod = (int)OrderMain.ShippingMethod.未知,
+                EN_ShippingMethod = (int)Core.Enums.OrderMain.ShippingMethod.續租,
                 OwnerStoreId = mainObj.OwnerStoreId,
                 EN_BillType = mainObj.EN_BillType,
                 EN_InvoiceType = mainObj.EN_InvoiceType,
                 EN_Status = (int)enStatus,
-                EN_PaymentStatus = (int)OrderMain.PaymentStatus.付款成功,
+                EN_PaymentStatus = (int)Core.Enums.OrderMain.PaymentStatus.已付款,
                 EN_Source = mainObj.EN_Source,
                 TenantName = mainObj.TenantName,
                 TenantPhone = mainObj.TenantPhone,
@@ -516,7 +522,7 @@ namespace ZendeVio.Admin.WebApi
             var ltNewAddress = new List<OrderAddress>();
             // 寄件 addresses belong only to the outbound delivery of the first order, so they are
             // not copied onto renewals.
-            var ltAddress = (await _orderService.GetOrderAddressList(mainObj.Id)).Where(o => o.EN_Type != (int)OrderAddress.Type.寄件).ToList();
+            var ltAddress = (await _orderService.GetOrderAddressList(mainObj.Id)).Where(o => o.EN_Type != (int)Core.Enums.OrderAddress.Type.回收).ToList();
             foreach (var addrObj in ltAddress)
             {
                 var newAdrObj = new OrderAddress
@@ -569,39 +575,39 @@ namespace ZendeVio.Admin.WebApi
                     EN_ShipPlace = detailObj.EN_ShipPlace,
                     EN_BuyType = detailObj.EN_BuyType,
                     SeatWidthAttrId = detailObj.SeatWidthAttrId,
-                    Cost = input.enRentedFor == OrderMain.RentedFor.租借 ? detailObj.Cost : 0
+                    Cost = input.enRentedFor == Core.Enums.OrderMain.RentedFor.客人租用 ? detailObj.Cost : 0
                 }, -userObj.Id);
 
                 //更新舊明細
-                detailObj.EN_Status = (int)OrderDetail.Status.已續租;
-                detailObj.EN_RenewStatus = (int)OrderDetail.RenewStatus.續租;
+                detailObj.EN_Status = (int)Core.Enums.OrderDetail.Status.轉續租;
+                detailObj.EN_RenewStatus = (int)Core.Enums.OrderDetail.RenewStatus.續租;
             }
 
             await _orderDetailRepo.UpdateRangeAsync(ltDetailAll, -userObj.Id);
 
             //檢查，若全部歸還，則更新狀態
-            var query = _orderDetailRepo.ReadOnly().Where(r => r.OrderId == mainObj.Id && r.DeleteDatetime == null && r.EN_Status == (int)OrderDetail.Status.租借中);
+            var query = _orderDetailRepo.ReadOnly().Where(r => r.OrderId == mainObj.Id && r.DeleteDatetime == null && r.EN_Status == (int)Core.Enums.OrderDetail.Status.使用中);
             var inUseCount = await query.CountAsync();
             if (inUseCount == 0)
             {
-                mainObj.EN_Status = (int)OrderMain.Status.不續租;
+                mainObj.EN_Status = (int)Core.Enums.OrderMain.Status.待結案;
                 await _orderMainRepo.UpdateAsync(mainObj, -userObj.Id);
             }
 
             if (isLastMonth)
             {
                 //更新其他在用的主單與明細
-                var ltInUseMainAll = await _orderMainRepo.Where(r => r.Id != renewMainObj.Id && (r.Id == mainObj.Id || r.OriginalId == mainObj.Id) && r.DeleteDatetime == null && r.EN_Status == (int)OrderMain.Status.租借中).ToListAsync();
-                var ltInUseDetail = await _orderDetailRepo.Where(r => ltInUseMainAll.Select(x => x.Id).Contains(r.OrderId) && r.DeleteDatetime == null && r.EN_Status == (int)OrderDetail.Status.租借中).ToListAsync();
+                var ltInUseMainAll = await _orderMainRepo.Where(r => r.Id != renewMainObj.Id && (r.Id == mainObj.Id || r.OriginalId == mainObj.Id) && r.DeleteDatetime == null && r.EN_Status == (int)Core.Enums.OrderMain.Status.使用中).ToListAsync();
+                var ltInUseDetail = await _orderDetailRepo.Where(r => ltInUseMainAll.Select(x => x.Id).Contains(r.OrderId) && r.DeleteDatetime == null && r.EN_Status == (int)Core.Enums.OrderDetail.Status.使用中).ToListAsync();
                 ltInUseDetail.ForEach(d =>
                 {
-                    d.EN_Status = (int)OrderDetail.Status.已續租;
-                    d.EN_RenewStatus = (int)OrderDetail.RenewStatus.續租;
+                    d.EN_Status = (int)Core.Enums.OrderDetail.Status.轉續租;
+                    d.EN_RenewStatus = (int)Core.Enums.OrderDetail.RenewStatus.續租;
                 });
                 await _orderDetailRepo.UpdateRangeAsync(ltInUseDetail, -userObj.Id);
                 ltInUseMainAll.ForEach(o =>
                 {
-                    o.EN_Status = (int)OrderMain.Status.不續租;
+                    o.EN_Status = (int)Core.Enums.OrderMain.Status.待結案;
                 });
                 await _orderMainRepo.UpdateRangeAsync(ltInUseMainAll, -userObj.Id);
             }
@@ -609,7 +615,7 @@ namespace ZendeVio.Admin.WebApi
             #endregion
 
             //若明細狀態為已歸還，則新增回收單
-            if (enDetailStatus == OrderDetail.Status.已歸還)
+            if (enDetailStatus == Core.Enums.OrderDetail.Status.轉退租)
             {
                 await CreateRecycle(renewMainObj, userObj);
             }
@@ -629,14 +635,14 @@ namespace ZendeVio.Admin.WebApi
             // lines turns out to need recovery.
             if (ltOrderDetails.Any(o => o.FreightTypeId != bedFreightTypeId))
             {
-                var recycleNum = await _sequenceService.GetNum(Sequence.Type.回收單號, -userObj.Id);
+                var recycleNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Recycle, -userObj.Id);
                 recycleMain = new RecycleMain
                 {
-                    EN_Type = (int)RecycleMain.Type.一般,
+                    EN_Type = (int)Core.Enums.Recycle.Type.租賃,
                     OrderMainId = mainObj.Id,
                     RecycleNum = recycleNum,
                     ApplyDate = DateTime.Today,
-                    EN_Status = (int)RecycleMain.Status.申請中,
+                    EN_Status = (int)Core.Enums.Recycle.Status.待回收,
                     Is_CarryBed = 0,
                     FreightTypeId = -1,
                     FreightAreaId = -1,
@@ -650,14 +656,14 @@ namespace ZendeVio.Admin.WebApi
             // recycle number.
             if (ltOrderDetails.Any(o => o.FreightTypeId == bedFreightTypeId))
             {
-                var recycleNum = await _sequenceService.GetNum(Sequence.Type.回收單號, -userObj.Id);
+                var recycleNum = await _sequenceService.GetNum(Core.Enums.Sequence.Type.Recycle, -userObj.Id);
                 recycleMainForBed = new RecycleMain
                 {
-                    EN_Type = (int)RecycleMain.Type.一般,
+                    EN_Type = (int)Core.Enums.Recycle.Type.租賃,
                     OrderMainId = mainObj.Id,
                     RecycleNum = recycleNum,
                     ApplyDate = DateTime.Today,
-                    EN_Status = (int)RecycleMain.Status.申請中,
+                    EN_Status = (int)Core.Enums.Recycle.Status.待回收,
                     Is_CarryBed = 1,
                     FreightTypeId = -1,
                     FreightAreaId = -1,
@@ -682,7 +688,7 @@ namespace ZendeVio.Admin.WebApi
                             Velvevio.Debug.AppendLog("品項為床，但無床的回收單!", true);
                             // This cannot happen while the headers above use the same freight
                             // test. Throwing here rolls back the whole import.
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.查無此品項);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                         }
                         newRecycleId = recycleMainForBed.Id;
                     }
@@ -691,7 +697,7 @@ namespace ZendeVio.Admin.WebApi
                         if (recycleMain == null)
                         {
                             Velvevio.Debug.AppendLog("品項為一般品，但無一般品的出貨單!", true);
-                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.查無此品項);
+                            throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
                         }
                         newRecycleId = recycleMain.Id;
                     }
@@ -724,31 +730,31 @@ namespace ZendeVio.Admin.WebApi
                     return string.IsNullOrWhiteSpace(Tenant);
                 }
             }
-            public OrderMain.RentedFor enRentedFor
+            public Core.Enums.OrderMain.RentedFor enRentedFor
             {
                 get
                 {
                     // Any value other than "展示", including 續租 and 歸還, is treated as a rental.
                     if (RentedFor == "展示")
                     {
-                        return OrderMain.RentedFor.展示;
+                        return Core.Enums.OrderMain.RentedFor.門市展示;
                     }
-                    return OrderMain.RentedFor.租借;
+                    return Core.Enums.OrderMain.RentedFor.客人租用;
                 }
             }
-            public OrderDetail.RenewStatus enRenewStatus
+            public Core.Enums.OrderDetail.RenewStatus enRenewStatus
             {
                 get
                 {
                     //將新租設為 0，因新租不可能再匯入
-                    var reVal = OrderDetail.RenewStatus.不是續租單;
+                    var reVal = Core.Enums.OrderDetail.RenewStatus.未確認;
                     if (RentedFor == "續租")
                     {
-                        reVal = OrderDetail.RenewStatus.續租;
+                        reVal = Core.Enums.OrderDetail.RenewStatus.續租;
                     }
                     else if (RentedFor == "歸還" || RentedFor == "退租")
                     {
-                        reVal = OrderDetail.RenewStatus.歸還;
+                        reVal = Core.Enums.OrderDetail.RenewStatus.歸還;
                     }
 
                     return reVal;
@@ -772,7 +778,7 @@ namespace ZendeVio.Admin.WebApi
             public decimal MonthlyCost { get; set; }
             public decimal ConsumableFee { get; set; }
             public decimal Deposit { get; set; }
-            public OrderDetail.BuyType enBuyType { get; set; }
+            public Core.Enums.OrderDetail.BuyType enBuyType { get; set; }
         }
     }
 }

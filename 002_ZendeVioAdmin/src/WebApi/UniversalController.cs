@@ -1,6 +1,6 @@
 using ZendeVio.Admin.Filters;
 using ZendeVio.Admin.Interfaces;
-using ZendeVio.Admin.Models.Universal.Output;
+using static ZendeVio.Admin.Models.Universal.Output;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using ZendeVio.Core.Interfaces;
@@ -13,15 +13,16 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Member = ZendeVio.Core.Entities.Member;
+using Store = ZendeVio.Core.Entities.Store;
 namespace ZendeVio.Admin.WebApi
 {
     using Enums = ZendeVio.Core.Enums;
 
     /// <summary>
-    /// Every action in this controller sits behind the UniversalController permission code. IsAuth
+    /// Every action in this controller is open to any signed-in user (the Login code). IsAuth
     /// below then narrows the menu and shortcut output further by role.
     /// </summary>
-    [AdminAuthorizeFilter(Enums.Auth.Code.UniversalController)]
+    [AdminAuthorizeFilter(Enums.Auth.Code.Login)]
     public class UniversalController : BaseApiController
     {
         private readonly IAdminService _adminService;
@@ -113,10 +114,10 @@ namespace ZendeVio.Admin.WebApi
         }
         private bool IsAuth(Enums.Auth.Code auth)
         {
-            // There is no user: always false. NoLogin and OnlyLogin pass for any user, and a
-            // SuperAdmin passes every code. Otherwise the user must hold a role whose name is
-            // exactly the enum member name, such as "StockController".
-            return HttpContext?.User != null && (auth == Enums.Auth.Code.NoLogin || auth == Enums.Auth.Code.OnlyLogin || HttpContext.User.IsInRole(Enums.Auth.Code.SuperAdmin.ToString()) || HttpContext.User.IsInRole(auth.ToString()));
+            // There is no user: always false. NotLogin and Login pass for any user, and a
+            // 系統管理員 passes every code. Otherwise the user must hold a role whose name is
+            // exactly the enum member name, such as "輔具_庫存管理".
+            return HttpContext?.User != null && (auth == Enums.Auth.Code.NotLogin || auth == Enums.Auth.Code.Login || HttpContext.User.IsInRole(Enums.Auth.Code.系統管理員.ToString()) || HttpContext.User.IsInRole(auth.ToString()));
         }
         [HttpGet]
         public async Task<object> GetMenuTrees()
@@ -151,7 +152,7 @@ namespace ZendeVio.Admin.WebApi
                 var pull = BuildMenuTree(lt, n, 1);
                 // AuthId is turned into its text and parsed back as an Auth.Code. A number with no
                 // named member still parses, but its ToString is then the number itself. Such a
-                // menu is therefore visible only to SuperAdmin or to a role named after that
+                // menu is therefore visible only to 系統管理員 or to a role named after that
                 // number.
                 var auth = (Enums.Auth.Code)Enum.Parse(typeof(Enums.Auth.Code), pull.AuthId.ToString());
                 if (IsAuth(auth))
@@ -492,12 +493,12 @@ namespace ZendeVio.Admin.WebApi
         {
             // The own-product list asks for SeatWidth attributes. GetOemltSeatWidthAttrs asks the
             // OEM service for the separate OemSeatWidth type.
-            return await _productService.GetltAttributes(Enums.ProductAttributes.Type.SeatWidth);
+            return await _productService.GetltAttributes(Enums.ProductAttributes.Type.座寬);
         }
         [HttpGet]
         public async Task<List<ZendeVio.Core.Models.ProductAttributes.ListItem>> GetOemltSeatWidthAttrs()
         {
-            return await _oemService.GetltAttributes(Enums.ProductAttributes.Type.OemSeatWidth);
+            return await _oemService.GetltAttributes(Enums.ProductAttributes.Type.代工_尺寸);
         }
         [HttpGet]
         public object GetUserType()
@@ -550,7 +551,7 @@ namespace ZendeVio.Admin.WebApi
                     // delivery, and reports. Each group is emitted only if the user holds at least
                     // one of its permissions, so group order in the output never changes.
                     var ltNeedAuth = new List<SubShortcut>();
-                    if (IsAuth(Enums.Auth.Code.ProductController))
+                    if (IsAuth(Enums.Auth.Code.輔具_輔具管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -560,7 +561,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.RankingController))
+                    if (IsAuth(Enums.Auth.Code.輔具_排行榜管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -570,7 +571,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.StockController))
+                    if (IsAuth(Enums.Auth.Code.輔具_庫存管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -594,7 +595,7 @@ namespace ZendeVio.Admin.WebApi
                     // A non-empty name links a shortcut to the entry with the same Name in
                     // GetOrderCount. The client fills cnt from it. Here "inquiry" pairs with the
                     // count of orders at the initial step.
-                    if (IsAuth(Enums.Auth.Code.InquiryController))
+                    if (IsAuth(Enums.Auth.Code.訂單_詢問單管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "inquiry",
@@ -606,7 +607,7 @@ namespace ZendeVio.Admin.WebApi
                         });
                     // "order" pairs with the awaiting-deposit and awaiting-payment count.
                     // payRecheckOrders pairs with the GetOrderCount entry of the same name.
-                    if (IsAuth(Enums.Auth.Code.OrderController))
+                    if (IsAuth(Enums.Auth.Code.訂單_訂單管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "order",
@@ -619,7 +620,7 @@ namespace ZendeVio.Admin.WebApi
                         });
                     // This is the same permission as the entry above. Both order shortcuts appear
                     // together or not at all.
-                    if (IsAuth(Enums.Auth.Code.OrderController))
+                    if (IsAuth(Enums.Auth.Code.訂單_訂單管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "detaillist",
@@ -631,7 +632,7 @@ namespace ZendeVio.Admin.WebApi
                         });
                     // "packing" pairs with the count of packing records that are at the initial
                     // step or waiting to ship.
-                    if (IsAuth(Enums.Auth.Code.PackingController))
+                    if (IsAuth(Enums.Auth.Code.訂單_出貨管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "packing",
@@ -642,7 +643,7 @@ namespace ZendeVio.Admin.WebApi
                             cnt = 0
                         });
                     // "recycle" pairs with the count of recycle records at the initial step.
-                    if (IsAuth(Enums.Auth.Code.RecycleController))
+                    if (IsAuth(Enums.Auth.Code.訂單_回收管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "recycle",
@@ -652,7 +653,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "待回收單數量",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.PendingController))
+                    if (IsAuth(Enums.Auth.Code.訂單_回收清消維修報廢))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -671,7 +672,7 @@ namespace ZendeVio.Admin.WebApi
                             ltChild = ltNeedAuth
                         });
                     ltNeedAuth = new List<SubShortcut>();
-                    if (IsAuth(Enums.Auth.Code.ProductCategoryController))
+                    if (IsAuth(Enums.Auth.Code.代工_分類管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -681,7 +682,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ChargeController))
+                    if (IsAuth(Enums.Auth.Code.代工_清消費用管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -691,7 +692,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemProductController))
+                    if (IsAuth(Enums.Auth.Code.代工_輔具管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -701,7 +702,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemStockController))
+                    if (IsAuth(Enums.Auth.Code.代工_庫存管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -711,7 +712,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemPackingController))
+                    if (IsAuth(Enums.Auth.Code.代工_出貨管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -721,7 +722,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemRecycleController))
+                    if (IsAuth(Enums.Auth.Code.代工_回收管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -732,7 +733,7 @@ namespace ZendeVio.Admin.WebApi
                             cnt = 0
                         });
                     // "oemPendings" pairs with the OEM pending-stock count from GetOrderCount.
-                    if (IsAuth(Enums.Auth.Code.OemPendingController))
+                    if (IsAuth(Enums.Auth.Code.代工_待確認執行管理))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "oemPendings",
@@ -742,7 +743,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemReportController))
+                    if (IsAuth(Enums.Auth.Code.代工_對帳報表))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -752,7 +753,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemReportStock))
+                    if (IsAuth(Enums.Auth.Code.代工_輔具清消維修記錄))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -762,7 +763,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemReportMaintain))
+                    if (IsAuth(Enums.Auth.Code.代工_輔具清消維修統計))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -772,7 +773,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.OemReportStockEvent))
+                    if (IsAuth(Enums.Auth.Code.代工_輔具執行記錄))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -791,7 +792,7 @@ namespace ZendeVio.Admin.WebApi
                             ltChild = ltNeedAuth
                         });
                     ltNeedAuth = new List<SubShortcut>();
-                    if (IsAuth(Enums.Auth.Code.ReportController))
+                    if (IsAuth(Enums.Auth.Code.報表_輔具出租記錄))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -801,7 +802,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportStock))
+                    if (IsAuth(Enums.Auth.Code.報表_輔具清消維修記錄))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -811,7 +812,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportMaintain))
+                    if (IsAuth(Enums.Auth.Code.報表_輔具清消維修統計))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -821,7 +822,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportRentToSale))
+                    if (IsAuth(Enums.Auth.Code.報表_租轉售記錄))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -831,7 +832,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportStoreBill))
+                    if (IsAuth(Enums.Auth.Code.報表_門市對帳報表))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -841,7 +842,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportUserList))
+                    if (IsAuth(Enums.Auth.Code.報表_直客對帳報表))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -851,7 +852,7 @@ namespace ZendeVio.Admin.WebApi
                             cntTitle = "",
                             cnt = 0
                         });
-                    if (IsAuth(Enums.Auth.Code.ReportOperating))
+                    if (IsAuth(Enums.Auth.Code.報表_營業報表))
                         ltNeedAuth.Add(new SubShortcut
                         {
                             name = "",
@@ -891,7 +892,7 @@ namespace ZendeVio.Admin.WebApi
                 orders = orders.Where(o => storeIds.Contains(o.OwnerStoreId)).ToList();
             }
             // The inquiry count is the number of orders still at the initial status step.
-            var inquiryCnt = orders.Where(o => o.EN_Status == (int)Enums.OrderMain.Status.InitStep).Count();
+            var inquiryCnt = orders.Where(o => o.EN_Status == (int)Enums.OrderMain.Status.詢問中).Count();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "inquiry",
@@ -899,7 +900,7 @@ namespace ZendeVio.Admin.WebApi
             });
             // Orders waiting for either a deposit or a full payment are counted together under
             // "order".
-            var orderCnt = orders.Where(o => o.EN_Status == (int)Enums.OrderMain.Status.WaitForDepositStep || o.EN_Status == (int)Enums.OrderMain.Status.WaitForPaymentStep).Count();
+            var orderCnt = orders.Where(o => o.EN_Status == (int)Enums.OrderMain.Status.待付款 || o.EN_Status == (int)Enums.OrderMain.Status.待確認).Count();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "order",
@@ -907,7 +908,7 @@ namespace ZendeVio.Admin.WebApi
             });
             // This counts orders whose payment is marked Processed, excluding orders from the
             // OutCustomer source.
-            var depositCnt = orders.Where(o => o.EN_Source != (int)Enums.OrderMain.Source.OutCustomer && o.EN_PaymentStatus == (int)Enums.OrderMain.PaymentStatus.Processed).Count();
+            var depositCnt = orders.Where(o => o.EN_Source != (int)Enums.OrderMain.Source.通路 && o.EN_PaymentStatus == (int)Enums.OrderMain.PaymentStatus.已付款).Count();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "payRecheckOrders",
@@ -915,7 +916,7 @@ namespace ZendeVio.Admin.WebApi
             });
             // Packing records at the initial step and those waiting to ship are counted together,
             // across all markets.
-            var packingCnt = await _packingMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && (r.EN_Status == (int)Enums.Packing.Status.InitStep || r.EN_Status == (int)Enums.Packing.Status.WaitForShipStep)).CountAsync();
+            var packingCnt = await _packingMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && (r.EN_Status == (int)Enums.Packing.Status.待出貨 || r.EN_Status == (int)Enums.Packing.Status.出貨準備中)).CountAsync();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "packing",
@@ -923,14 +924,14 @@ namespace ZendeVio.Admin.WebApi
             });
             // Cancellation requests are counted only when another market raised them. Requests
             // raised by the caller's own market are excluded.
-            var packingApplyCnt = await _packingMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Packing.Status.CancelApprovalStep && r.CancelApplyMarketId != marketId).CountAsync();
+            var packingApplyCnt = await _packingMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Packing.Status.申請出貨中止 && r.CancelApplyMarketId != marketId).CountAsync();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "packingApply",
                 Count = packingApplyCnt
             });
             // The recycle count covers records at the initial step, across all markets.
-            var recycleCnt = await _recycleMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Recycle.Status.InitStep).CountAsync();
+            var recycleCnt = await _recycleMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Recycle.Status.待回收).CountAsync();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "recycle",
@@ -938,7 +939,7 @@ namespace ZendeVio.Admin.WebApi
             });
             // The same rule as packingApply applies: cancellation requests raised by the caller's
             // own market are not counted.
-            var recycleApplyCnt = await _recycleMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Recycle.Status.CancelApprovalStep && r.CancelApplyMarketId != marketId).CountAsync();
+            var recycleApplyCnt = await _recycleMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.EN_Status == (int)Enums.Recycle.Status.申請中止回收 && r.CancelApplyMarketId != marketId).CountAsync();
             ltRes.Add(new MenuQtyItem
             {
                 Name = "recycleApply",
@@ -950,11 +951,11 @@ namespace ZendeVio.Admin.WebApi
             // counted: either a type from the list above, or a Recycle event whose received date
             // is set.
             var oemPendingsCnt = await _pendingStockRepo.ReadOnly().Where(r => (marketId == -1 || r.MarketId == marketId) &&
-            r.EN_StockType == (int)Enums.Stock.Type.Oem
+            r.EN_StockType == (int)Enums.Stock.Type.代工
             && (
                 r.EN_LastEventType != null &&
                 (ltEventTypes.Contains((int)r.EN_LastEventType)
-                || (r.EN_LastEventType == (int)Enums.Oem.Stock.EventType.Recycle && r.LastRecycleReceivedDate != null)))
+                || (r.EN_LastEventType == (int)Enums.Oem.Stock.EventType.待確認清消 && r.LastRecycleReceivedDate != null)))
             ).CountAsync();
             ltRes.Add(new MenuQtyItem
             {
@@ -974,21 +975,21 @@ namespace ZendeVio.Admin.WebApi
             // One entry is produced per Stock.Type value, in the enum's declared order.
             foreach (Enums.Stock.Type enStockType in Enum.GetValues(typeof(Enums.Stock.Type)))
             {
-                var enRecycleType = Enums.Recycle.Type.Mobility;
+                var enRecycleType = Enums.Recycle.Type.租賃;
                 // OEM stock takes its recycle count from the Oem recycle type. Every other stock
                 // type uses the Mobility count, so two non-OEM types would each report the same
                 // RecycleCnt.
-                if (enStockType == Enums.Stock.Type.Oem) enRecycleType = Enums.Recycle.Type.Oem;
+                if (enStockType == Enums.Stock.Type.代工) enRecycleType = Enums.Recycle.Type.代工;
                 ltRes.Add(new StockMaintain
                 {
                     StockType = enStockType,
                     RecycleCnt = ltRecycleTypes.Count(recycleType => recycleType == (int)enRecycleType),
-                    PendingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.Pending),
-                    CleaningCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.OnQC),
-                    PendingCleaningCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Stock.EventType.Test),
-                    RepairingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.OnRepair),
-                    PendingRepairingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Stock.EventType.Repair),
-                    PendingJunkCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Stock.EventType.Scrapped)
+                    PendingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.已回收),
+                    CleaningCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.清潔中),
+                    PendingCleaningCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Oem.Stock.EventType.待確認清消),
+                    RepairingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_StockStatus == (int)Enums.Stock.Status.維修中),
+                    PendingRepairingCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Oem.Stock.EventType.待確認維修),
+                    PendingJunkCnt = ltStockStatus.Count(o => o.EN_StockType == (int)enStockType && o.EN_LastEventType == (int)Enums.Oem.Stock.EventType.待確認報廢)
                 });
             }
             return ltRes;

@@ -57,6 +57,11 @@ namespace ZendeVio.Core.Interfaces
         Task<List<OrderDetail>> CreateDetail(Create postBody, long modifierId);
 
         /// <summary>
+        /// 追加訂單細項：建立細項，並依開始日排入當日的出貨單（一般、床類分開），出貨單已出貨則拒絕.
+        /// </summary>
+        Task<(List<OrderDetail> details, List<PackingMain> packages)> AppendOrderDetail(Create postBody, long modifierId);
+
+        /// <summary>
         /// Takes the full order number and returns the master order of its group.
         /// </summary>
         Task<OrderMain> GetMasterOrderMain(string fullOrderNum);

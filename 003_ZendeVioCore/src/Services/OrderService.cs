@@ -33,6 +33,9 @@ namespace ZendeVio.Core.Services
         private readonly IFreightService _freightService;
         private readonly IUserService _userService;
         private readonly ISysConfigService _sysConfigService;
+        private readonly IRepository<PackingMain> _packingMainRepo;
+        private readonly IRepository<PackingDetail> _packingDetailRepo;
+        private readonly ISequenceService _sequenceService;
 
         public OrderService(
             IRepository<OrderMain> orderMainRepo,
@@ -45,7 +48,10 @@ namespace ZendeVio.Core.Services
             IProductService productService,
             IFreightService freightService,
             IUserService userService,
-            ISysConfigService sysConfigService
+            ISysConfigService sysConfigService,
+            IRepository<PackingMain> packingMainRepo,
+            IRepository<PackingDetail> packingDetailRepo,
+            ISequenceService sequenceService
             ) : base()
         {
             _orderMainRepo = orderMainRepo;
@@ -59,6 +65,9 @@ namespace ZendeVio.Core.Services
             _freightService = freightService;
             _userService = userService;
             _sysConfigService = sysConfigService;
+            _packingMainRepo = packingMainRepo;
+            _packingDetailRepo = packingDetailRepo;
+            _sequenceService = sequenceService;
         }
 
         /// <summary>
@@ -227,6 +236,67 @@ namespace ZendeVio.Core.Services
         /// <param name="postBody"></param>
         /// <param name="modifierId"></param>
         /// <exception cref="CustomException{ApiStatus}"></exception>
+        public async Task<(List<OrderDetail> details, List<PackingMain> packages)> AppendOrderDetail(Create postBody, long modifierId)
+        {
+            var list = await CreateDetail(postBody, modifierId);
+            var mainObj = await CheckAndGetOrderMain(postBody.OrderId);
+            var ltPackingMain = new List<PackingMain>();
+            var bedFreightTypeId = await _sysConfigService.GetBedFreightTypeId();
+
+            using var tran = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
+            // Top-level lines are filed by start date; each date gets one ordinary slip and, when it
+            // has a bed line, one bed slip. A slip already past 出貨準備中 cannot take new lines.
+            foreach (var dateObj in list.Where(o => o.ParentProductId == -1).GroupBy(o => o.StartDate.Value).OrderBy(g => g.Key))
+            {
+                var ltDetails = new List<PackingDetail>();
+                foreach (var orderDetail in dateObj.OrderBy(o => o.ProductName))
+                {
+                    var enCarryBed = orderDetail.FreightTypeId == bedFreightTypeId ? Enums.Packing.CarryBed.是 : Enums.Packing.CarryBed.否;
+                    var packingMain = ltPackingMain.FirstOrDefault(o => o.ScheduleDate == dateObj.Key && o.Is_CarryBed == (int)enCarryBed)
+                        ?? await _packingMainRepo.FirstOrDefaultAsync(r => r.DeleteDatetime == null && r.OrderMainId == mainObj.Id
+                            && r.EN_Type == (int)Enums.Packing.Type.租賃 && r.ScheduleDate == dateObj.Key && r.Is_CarryBed == (int)enCarryBed);
+                    if (packingMain == null)
+                    {
+                        packingMain = await _packingMainRepo.AddAsync(new PackingMain()
+                        {
+                            EN_Type = (int)Enums.Packing.Type.租賃,
+                            OrderMainId = mainObj.Id,
+                            PackingNum = await _sequenceService.GetNum(Enums.Sequence.Type.Packing, modifierId),
+                            ScheduleDate = dateObj.Key,
+                            EN_Status = (int)Enums.Packing.Status.待出貨,
+                            Is_CarryBed = (int)enCarryBed,
+                            Memo = "訂單追加細項"
+                        }, modifierId);
+                    }
+                    else if (packingMain.EN_Status > (int)Enums.Packing.Status.出貨準備中)
+                    {
+                        throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.OrderDetailAppendShipped);
+                    }
+                    if (!ltPackingMain.Contains(packingMain)) ltPackingMain.Add(packingMain);
+
+                    // The line and its accessories go on the same slip and wait for shipping.
+                    foreach (var o in list.Where(o => o == orderDetail || o.ParentOrderDetailId == orderDetail.Id))
+                    {
+                        o.EN_Status = (int)Enums.OrderDetail.Status.待出貨;
+                        ltDetails.Add(new PackingDetail
+                        {
+                            PackingId = packingMain.Id,
+                            OrderDetailId = o.Id,
+                            ProductId = o.ProductId,
+                            Qty = o.Qty,
+                            ParentProductId = o.ParentProductId,
+                            ParentOrderDetailId = o.ParentOrderDetailId
+                        });
+                    }
+                }
+                await _packingDetailRepo.AddRangeAsync(ltDetails, modifierId);
+            }
+            await _orderDetailRepo.UpdateRangeAsync(list, modifierId);
+            tran.Complete();
+
+            return (list, ltPackingMain);
+        }
+
         public async Task<List<OrderDetail>> CreateDetail(Create postBody, long modifierId)
         {
             List<OrderDetail> ltRes = new();

@@ -149,7 +149,9 @@ namespace ZendeVio.Web.Controllers
             // extensions.
             if (file.Contains('.'))
             {
-                var absFileName = Velvevio.Template.AdminAssetsFileRoot + path + file;
+                // The callers join folders with '\'; this machine's separator is used instead.
+                path = Velvevio.Template.ToLocalPath(path);
+                var absFileName = Velvevio.Template.FrontEndAssetsFileRoot + path + file;
                 var ext = System.IO.Path.GetExtension(file).ToLower();
 
                 if (!AllowFileExts.Any(x => x == ext))
@@ -161,8 +163,8 @@ namespace ZendeVio.Web.Controllers
                 // existence, so ReadAllText throws on a missing file.
                 if (ext == ".js")
                 {
-                    absFileName = Velvevio.Template.AdminAssetsFileRoot + path + file;
-                    if (!FileExistsUnder(Velvevio.Template.AdminAssetsFileRoot, absFileName))
+                    absFileName = Velvevio.Template.FrontEndAssetsFileRoot + path + file;
+                    if (!FileExistsUnder(Velvevio.Template.FrontEndAssetsFileRoot, absFileName))
                     {
                         absFileName = Velvevio.Template.TemplateRoot + path + file;
                         if (!IsUnderRoot(Velvevio.Template.TemplateRoot, absFileName))
@@ -171,7 +173,7 @@ namespace ZendeVio.Web.Controllers
                         }
                     }
                 }
-                else if (!FileExistsUnder(Velvevio.Template.AdminAssetsFileRoot, absFileName))
+                else if (!FileExistsUnder(Velvevio.Template.FrontEndAssetsFileRoot, absFileName))
                 {
                     absFileName = Velvevio.Template.TemplateRoot + path + file;
                     if (!FileExistsUnder(Velvevio.Template.TemplateRoot, absFileName))
@@ -221,15 +223,14 @@ namespace ZendeVio.Web.Controllers
             // from matching "C:\web2\x".
             var rootFull = System.IO.Path.GetFullPath(string.IsNullOrEmpty(root) ? "." : root)
                 .TrimEnd('\\', '/') + System.IO.Path.DirectorySeparatorChar;
-            var full = System.IO.Path.GetFullPath(absFileName);
-            // Case is ignored, which fits Windows paths; the "\\" joins elsewhere also assume
-            // Windows.
+            var full = System.IO.Path.GetFullPath(Velvevio.Template.ToLocalPath(absFileName));
+            // Case is ignored, which fits Windows paths.
             return full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase);
         }
 
         private static bool FileExistsUnder(string root, string absFileName)
         {
-            return IsUnderRoot(root, absFileName) && System.IO.File.Exists(absFileName);
+            return IsUnderRoot(root, absFileName) && System.IO.File.Exists(Velvevio.Template.ToLocalPath(absFileName));
         }
     }
 }

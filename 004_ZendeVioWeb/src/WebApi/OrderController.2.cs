@@ -74,7 +74,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 // Email is required only for customer and store accounts.
-                if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路)
+                if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路轉介)
                 {
                     if (postBody.Email is null)
                     {
@@ -770,7 +770,7 @@ namespace ZendeVio.Web.WebApi
 
                         // Status and source depend on the user type. Customer and store accounts
                         // copy the full tenant block from the body.
-                        if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路)
+                        if (userObj.enType == Core.Enums.User.Type.直客 || userObj.enType == Core.Enums.User.Type.通路轉介)
                         {
                             entityMain.EN_Status = 100;
                             entityMain.TenantName = postBody.TenantName;
@@ -782,7 +782,7 @@ namespace ZendeVio.Web.WebApi
                             entityMain.TenantAddress = postBody.TenantAddress;
                             entityMain.Email = postBody.Email;
                             entityMain.TenantRelation = postBody.TenantRelation;
-                            if (userObj.enType == Core.Enums.User.Type.通路)
+                            if (userObj.enType == Core.Enums.User.Type.通路轉介)
                             {
                                 entityMain.EN_Source = 300;
                             }
@@ -961,7 +961,7 @@ namespace ZendeVio.Web.WebApi
                             {
                                 orderDetailObj.EN_Status = 100;
                             }
-                            else if (userObj.enType == Core.Enums.User.Type.通路)
+                            else if (userObj.enType == Core.Enums.User.Type.通路轉介)
                             {
                                 // Store accounts get a cost of 10% of the unit price, rounded away
                                 // from zero. Example: 1234 gives 123.

@@ -34,11 +34,11 @@ public partial class OrderController : BaseApiController
             // status from another store's order.
             if (orderMainObj.EN_Status != (int)Core.Enums.OrderMain.Status.待確認) //只有訂單編輯中，才可以刪除訂購單
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
             if (orderMainObj.OwnerStoreId != storeId)
             {
-                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotLogin);
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotAuth);
             }
 
             using TransactionScope tran = new TransactionScope(TransactionScopeAsyncFlowOption.Enabled);
