@@ -48,11 +48,7 @@ public class PageTests : IClassFixture<WebFactory>
     [Fact]
     public async Task StoreReferralLinkSetsTheCookieThatLoginReads()
     {
-        Store store;
-        using (var db = TestDb.Context())
-        {
-            store = await new EFRepository<Store>(db).AddAsync(new Store { MarketId = -1, Name = "Referral store", Status = 1, ReferrerCode = "R" + Guid.NewGuid().ToString("N")[..11] }, -1);
-        }
+        var store = await TestData.NewStore((await TestData.NewMarket()).Id);
         var code = ZendeVio.Core.Helpers.StoreHelper.GetReferrerCodeEncode(store.Id, store.ReferrerCode);
         var (client, username) = await _web.NewCustomer();
         await client.PostAsync("/api/Auth/Logout", null);
