@@ -15,7 +15,7 @@ INSERT INTO "SysConfig" ("Key", "Value", "Modiable", "Memo", "CreatorId", "Creat
 ('開放租賃縣市', '["臺北市","新北市","桃園市","基隆市"]', true, 'JSON 字串陣列', 1, now()),
 ('國定假日', '1/1;2/16-2/20;2/27;4/3;4/6;5/1;6/19;9/25;9/28;10/9;10/26;12/25/2026', true, 'M/D;M/D-M/D/YYYY，多年以 # 分隔', 1, now()),
 ('UrlZendeVio', 'http://127.0.0.1:5080/', true, '前台網址，以 / 結尾', 1, now()),
-('UrlZendeVioAdmin', 'http://127.0.0.1:5081/', true, '後台網址，以 / 結尾', 1, now()),
+('UrlZendeVioAdmin', 'http://127.0.0.1:5090/', true, '後台網址，以 / 結尾', 1, now()),
 ('簡訊範本_付款通知', '您的租賃訂單已成立，請於期限內完成付款：{webRoot}order/{orderId}', true, '{webRoot} {orderId}', 1, now()),
 ('簡訊範本_忘記密碼', '您的驗證碼為 {Captcha}，請於 10 分鐘內至 {webRoot} 重設密碼。', true, '{webRoot} {Captcha}', 1, now()),
 ('簡訊範本_即將到期通知', '您有 {DetailCount} 項租賃輔具即將到期，續租或歸還請至 {webRoot}', true, '{webRoot} {DetailCount}', 1, now()),
