@@ -17,7 +17,7 @@ INSERT INTO "SysConfig" ("Key", "Value", "Modiable", "Memo", "CreatorId", "Creat
 ('UrlZendeVio', 'http://127.0.0.1:5080/', true, '前台網址，以 / 結尾', 1, now()),
 ('UrlZendeVioAdmin', 'http://127.0.0.1:5090/', true, '後台網址，以 / 結尾', 1, now()),
 ('簡訊範本_付款通知', '您的租賃訂單已成立，請於期限內完成付款：{webRoot}order/{orderId}', true, '{webRoot} {orderId}', 1, now()),
-('簡訊範本_忘記密碼', '您的驗證碼為 {Captcha}，請於 10 分鐘內至 {webRoot} 重設密碼。', true, '{webRoot} {Captcha}', 1, now()),
+('簡訊範本_忘記密碼', '您的驗證碼為 {Captcha}，請於 1 小時內至 {webRoot} 重設密碼。', true, '{webRoot} {Captcha}', 1, now()),
 ('簡訊範本_即將到期通知', '您有 {DetailCount} 項租賃輔具即將到期，續租或歸還請至 {webRoot}', true, '{webRoot} {DetailCount}', 1, now()),
 ('簡訊範本_到期通知', '您有 {DetailCount} 項租賃輔具今日到期，續租或歸還請至 {webRoot}', true, '{webRoot} {DetailCount}', 1, now()),
 ('簡訊範本_即將到期通知_佳醫代客下單', '您有 {DetailCount} 項代客租賃輔具即將到期，請與客服聯繫：{webRoot}', true, '{webRoot} {DetailCount}', 1, now()),

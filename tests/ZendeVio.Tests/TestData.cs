@@ -1,4 +1,3 @@
-using Microsoft.EntityFrameworkCore;
 using ZendeVio.Core.Entities;
 using ZendeVio.Core.Helpers;
 using Store = ZendeVio.Core.Entities.Store;

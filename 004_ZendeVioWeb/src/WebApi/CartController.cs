@@ -219,7 +219,7 @@ public class CartController : BaseApiController
                     r.ParentCartId == -1 &&
                     r.UserId == userId &&
                     r.ProductId == postBody.ProductId &&
-                    r.SeatWidthAttrId == postBody.SeatWidthAttrId &&
+                    r.SeatWidthAttrId == (postBody.SeatWidthAttrId ?? -1) &&
                     r.StartDate == postBody.StartDate &&
                     r.EndDate == postBody.EndDate &&
                     r.EN_PeriodType == postBody.EN_PeriodType &&

@@ -86,7 +86,7 @@ public partial class OrderController : BaseApiController
             foreach (var item in orderDetails)
             {
                 var odsStockIds = ods.Where(o => o.OrderDetailId == item.detail.Id).Select(o => o.StockId).ToList();
-                var transferredStockIds = transferredStocks.Where(s => odsStockIds.Contains(s.Id)).Select(s => s.Id).ToList();
+                var transferredStockIds = transferredStocks.Where(s => odsStockIds.Contains(s.Id) && ltNewOrderDetailStocks.Any(n => n.StockId == s.Id)).Select(s => s.Id).ToList();
                 var remainingStockIds = transferredStocks.Where(s => odsStockIds.Contains(s.Id) && !transferredStockIds.Contains(s.Id)).Select(s => s.Id).ToList();
 
                 // A detail whose stock ids are not found among the loaded stock is left unchanged.

@@ -478,7 +478,7 @@ namespace ZendeVio.Web.WebApi
                 }
 
                 //外部取得配送Obj
-                orderObj.Delivery = await _orderService.GetDeliveryObj(orderObj.Id);
+                orderObj.Delivery = await _orderService.GetDeliveryObj(orderObj.Id, ZendeVio.Core.Enums.OrderAddress.Type.出貨);
 
                 //外部取得發票Obj
                 orderObj.Invoice = await _orderService.GetInvoiceObj(entity);

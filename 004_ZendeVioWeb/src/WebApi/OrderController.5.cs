@@ -173,7 +173,7 @@ namespace ZendeVio.Web.WebApi
 
               // 抓出「有效的」主商品
               var ltMainItems = orderObj.Details.List
-                .Where(o => o.EN_Status < (int)Core.Enums.OrderDetail.Status.訂單中止 && o.ParentProductId == -1)
+                .Where(o => o.EN_Status < (int)Core.Enums.OrderDetail.Status.轉續租 && o.ParentProductId == -1)
                 .OrderBy(o => o.StartDate).ThenBy(o => o.EndDate).ThenBy(o => o.ProductName)
                 .ToList();
               foreach (var item in ltMainItems)

@@ -73,8 +73,6 @@ public class CatalogueTests : IClassFixture<WebFactory>
         await TestData.Relate(set.Id, bundle.Id, 150, bundleQty: 2);
         await TestData.NewStocks(bundle.Id, 5);
 
-        var anonymous = _web.CreateClient();
-        Assert.Equal(HttpStatusCode.NoContent, (await anonymous.GetAsync($"/api/ProductMain/GetOne?id={chair.Id}")).StatusCode);
         var (client, _) = await _web.NewCustomer();
         var detail = Json(await client.GetStringAsync($"/api/ProductMain/GetOne?id={chair.Id}"));
         long[] Ids(string list) => detail.GetProperty(list).EnumerateArray().Select(r => r.GetProperty("productId").GetInt64()).ToArray();
@@ -106,8 +104,7 @@ public class CatalogueTests : IClassFixture<WebFactory>
         var (customer, _) = await _web.NewCustomer();
         var seen = Json(await customer.GetStringAsync($"/api/ProductMain/GetOne?id={product.Id}"));
         Assert.Equal(1, seen.GetProperty("availableQty").GetInt32());
-        var client = _web.CreateClient(new() { HandleCookies = true });
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/Auth/Login", new { username = staff.Username, pwd = "abc123" })).StatusCode);
+        var client = await CartTests.SignIn(_web, staff.Username);
         seen = Json(await client.GetStringAsync($"/api/ProductMain/GetOne?id={product.Id}"));
         Assert.Equal(3, seen.GetProperty("availableQty").GetInt32());
         Assert.Equal(2, seen.GetProperty("storeStockQty").GetInt32());

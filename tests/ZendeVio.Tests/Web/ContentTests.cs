@@ -45,8 +45,8 @@ public class ContentTests : IClassFixture<WebFactory>
         Assert.Equal(new[] { early.Id, late.Id }, ads.EnumerateArray().Select(a => a.GetProperty("id").GetInt64()));
         Assert.Equal("pc.jpg", ads[0].GetProperty("pcImgSrc").GetString());
 
-        // Sorted first of all news (lowest Sort), so the pages below hold these rows.
-        const int top = -2_000_000_000;
+        // Sorted first of all news (a Sort lower than any earlier run's), so the pages below hold these rows.
+        var top = -1_000_000_000 - 4 * (int)(DateTime.UtcNow - new DateTime(2026, 1, 1)).TotalSeconds;
         News Item(int sort, short status = 1, DateTime? start = null, DateTime? end = null) => new()
         { Sort = top + sort, Title = TestData.Unique("News"), Brief = "b", Content = "content", ImgSrc = "n.jpg", IssueDate = now, Status = status, StartDatetime = start, EndDatetime = end };
         var news = new[] { Item(1), Item(2), Item(3) };

@@ -94,11 +94,12 @@ public class ResetPasswordTests : IClassFixture<WebFactory>
         var (_, _, staff) = await TestData.NewShop();
         var client = _web.CreateClient();
         var points = await client.GetStringAsync("/api/TEST/SmQuery");
-        Assert.Matches(@"\d+", points);
+        Assert.Matches(@"^\d+$", points);
 
         var r = await client.GetAsync("/api/TEST/SendResetPasswordSmsBody?username=" + user.Username);
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
         Assert.Contains("驗證碼", await StandIns.LastSms(user.Username));
+        Assert.True(int.Parse(await client.GetStringAsync("/api/TEST/SmQuery")) < int.Parse(points));
 
         var body = await client.GetStringAsync("/api/TEST/SendResetPasswordMailBody?username=" + Uri.EscapeDataString(staff.Username));
         Assert.Contains("密碼", body);
