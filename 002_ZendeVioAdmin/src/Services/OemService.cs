@@ -376,6 +376,7 @@ namespace ZendeVio.Admin.Services
 
                 //出貨單
                 var queryPacking = _shipMainListRepo.ReadOnly().Where(r => r.EN_PackingType == (int)Core.Enums.Packing.Type.代工
+                    && (postBody.MarketId == -1 || r.OemMarketId == postBody.MarketId)
                     && ((r.EN_Status == (int)Core.Enums.Packing.Status.已出貨 && r.ReceivedDate >= postBody.StartDate && r.ReceivedDate < ((DateTime)postBody.EndDate).AddDays(1)) ||
                     (r.EN_Status == (int)Core.Enums.Packing.Status.申請出貨中止 || r.EN_Status == (int)Core.Enums.Packing.Status.確認出貨中止) && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1))
                     && (postBody.Verified == -1 || r.EN_Verified == postBody.Verified)
@@ -443,7 +444,7 @@ namespace ZendeVio.Admin.Services
                 }
 
                 //回收單
-                var queryRecycle = _recycleMainListRepo.ReadOnly().Where(r => r.EN_RecycleType == (int)Core.Enums.Recycle.Type.代工 && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1) && (r.EN_Status == (int)Core.Enums.Recycle.Status.已回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.申請中止回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.確認中止回收)
+                var queryRecycle = _recycleMainListRepo.ReadOnly().Where(r => r.EN_RecycleType == (int)Core.Enums.Recycle.Type.代工 && (postBody.MarketId == -1 || r.OemMarketId == postBody.MarketId) && r.ScheduleDate >= postBody.StartDate && r.ScheduleDate < ((DateTime)postBody.EndDate).AddDays(1) && (r.EN_Status == (int)Core.Enums.Recycle.Status.已回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.申請中止回收 || r.EN_Status == (int)Core.Enums.Recycle.Status.確認中止回收)
                     && (postBody.Verified == -1 || r.EN_Verified == postBody.Verified)    
                 ).Select(r => new ResultItem()
                 {

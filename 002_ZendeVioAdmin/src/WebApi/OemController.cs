@@ -540,7 +540,7 @@ namespace ZendeVio.Admin.WebApi
             {
                 // get all recycle stock of this recycle order
                 var allRecycleStock = await (from rd in _recycleDetailRepo.Where(r => r.RecycleId == recycleMain.Id && r.DeleteDatetime == null)
-                                             from rds in _recycleDetailStockRepo.Where(r => r.RecycleDetailId == rd.Id && r.DeleteDatetime == null)
+                                             join rds in _recycleDetailStockRepo.Where(r => r.DeleteDatetime == null) on rd.Id equals rds.RecycleDetailId
                                              select rds).AsNoTracking().ToListAsync();
 
                 // The old links must be read before the soft delete below, so stocks that the new
@@ -581,7 +581,7 @@ namespace ZendeVio.Admin.WebApi
                         var recycleDetail = await _recycleDetailRepo.AddAsync(new RecycleDetail()
                         {
                             RecycleId = recycleMain.Id,
-                            OrderDetailId = 0,
+                            OrderDetailId = detail.OrderDetailId,
                             ParentProductId = 0,
                             ParentOrderDetailId = 0,
                             ProductId = detail.ProductId,
@@ -608,7 +608,7 @@ namespace ZendeVio.Admin.WebApi
 
                 // get all recycle stock of this recycle order
                 var allRecycleStock2 = await (from rd in _recycleDetailRepo.Where(r => r.RecycleId == recycleMain.Id && r.DeleteDatetime == null)
-                                              from rds in _recycleDetailStockRepo.Where(r => r.RecycleDetailId == rd.Id && r.DeleteDatetime == null)
+                                              join rds in _recycleDetailStockRepo.Where(r => r.DeleteDatetime == null) on rd.Id equals rds.RecycleDetailId
                                               select rds).AsNoTracking().ToListAsync();
 
                 // The second pass covers only the rebuilt set. Stocks that were on the order but
@@ -646,6 +646,7 @@ namespace ZendeVio.Admin.WebApi
 
                 // update page
                 var nowMain = await _recycleMainRepo.Where(r => r.Id == recycleMain.Id).FirstOrDefaultAsync();
+                tran.Complete();
                 // The response carries the debug log text as consoleLog next to the serialized
                 // row.
                 return Ok(new

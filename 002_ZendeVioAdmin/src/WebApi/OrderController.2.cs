@@ -97,6 +97,11 @@ namespace ZendeVio.Admin.WebApi
 
                 // 寫入
                 ConvertHelper.Reflection(entity, patchBody);
+                // Reflection skips enum-typed fields: shipping method, pay method and payment status are
+                // copied here, as the status flow and the freight refresh below read them.
+                entity.EN_ShippingMethod = (int)patchBody.EN_ShippingMethod;
+                entity.EN_PayMethod = (int)patchBody.EN_PayMethod;
+                entity.EN_PaymentStatus = (int)patchBody.EN_PaymentStatus;
 
                 List<OrderAddress> ltAddress = new List<OrderAddress>();
 

@@ -251,6 +251,8 @@ namespace ZendeVio.Admin.WebApi
             {
                 var returnData = new Core.Models.OrderMain.FullItem();
                 ConvertHelper.Reflection(returnData, patchBody);
+                // Reflection skips enum-typed fields; the shipping method decides whether freight applies.
+                returnData.EN_ShippingMethod = (int)patchBody.EN_ShippingMethod;
                 Velvevio.Debug.AppendLog("======================== OrderController.Calculate ========================", true);
                 Velvevio.Debug.AppendLog("ZipCode: " + returnData.Delivery.ZipCode, true);
 

@@ -134,30 +134,31 @@ namespace ZendeVio.Admin.WebApi
             }
             IQueryable<long>? keywordOrderIds = _orderService.GetAddressOrderIds(keyword);
 
-            // The keyword clause is true whenever keywordOrderIds is null, so a non-empty keyword
-            // filters rows only when GetAddressOrderIds returns a query. When it does, an order
-            // matches on its own fields or on an address hit.
-            var query = _orderMainRepo.ReadOnly()
+            // A non-empty keyword matches an order on its own fields or on an address hit.
+            IQueryable<OrderMain> filtered = _orderMainRepo.ReadOnly()
                 .Where(r => r.DeleteDatetime == null
                     && (postBody.CreateDateS == null || r.CreateDatetime >= postBody.CreateDateS)
                     && (postBody.CreateDateE == null || r.CreateDatetime < ((DateTime)postBody.CreateDateE).AddDays(1))
                     && (postBody.Sources == null || postBody.Sources.Count == 0 || postBody.Sources.Contains(r.EN_Source))
                     && r.EN_Type == (int)Core.Enums.OrderMain.Type.一般
                     && r.EN_Status == (int)Core.Enums.OrderMain.Status.詢問中
-                    && (storeIds == null || (storeIds != null && storeIds.Contains(r.OwnerStoreId)))
-                    && (
-                        keyword == ""
-                        || (keyword.Length > 0
-                            && (r.OrderNum.ToLower().Contains(keyword)
-                                || r.TenantName.ToLower().Contains(keyword)
-                                || r.TenantPhone.ToLower().Contains(keyword)
-                                || r.TenantMobile.ToLower().Contains(keyword)
-                                || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
-                               )
-                           )
-                        || (keywordOrderIds == null || (keywordOrderIds != null && keywordOrderIds.Contains(r.Id)))
-                    )
-                ).OrderByDescending(r => r.CreateDatetime).ThenByDescending(r => r.Id);
+                );
+            // EF Core cannot compare a query with null inside the expression, so the store, keyword and
+            // property number filters are added only when their id queries exist.
+            if (storeIds != null)
+            {
+                filtered = filtered.Where(r => storeIds.Contains(r.OwnerStoreId));
+            }
+            if (keywordOrderIds != null)
+            {
+                filtered = filtered.Where(r => r.OrderNum.ToLower().Contains(keyword)
+                    || r.TenantName.ToLower().Contains(keyword)
+                    || r.TenantPhone.ToLower().Contains(keyword)
+                    || r.TenantMobile.ToLower().Contains(keyword)
+                    || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
+                    || keywordOrderIds.Contains(r.Id));
+            }
+            var query = filtered.OrderByDescending(r => r.CreateDatetime).ThenByDescending(r => r.Id);
 
             Velvevio.Debug.AppendLog(query.ToQueryString());
             // Count runs as its own query before the page is fetched, so total reflects all
@@ -178,6 +179,9 @@ namespace ZendeVio.Admin.WebApi
                 {
                     InquiryModel.ListItem itemObj = new InquiryModel.ListItem();
                     (itemObj as InquiryModel.ListItem).Reflection(orderMainObj);
+                    // Reflection copies only same-typed fields; the enum-typed ones are set here.
+                    itemObj.EN_ShippingMethod = (Core.Enums.OrderMain.ShippingMethod)orderMainObj.EN_ShippingMethod;
+                    itemObj.EN_Source = (Core.Enums.OrderMain.Source)orderMainObj.EN_Source;
 
                     // Orders with no owning store keep OwnerStoreName unset; an id with no match
                     // in the store list is left unset too.
@@ -254,10 +258,8 @@ namespace ZendeVio.Admin.WebApi
                 }
                 IQueryable<long>? keywordOrderIds = _orderService.GetAddressOrderIds(keyword);
 
-                // The keyword clause is true whenever keywordOrderIds is null, so a non-empty
-                // keyword filters rows only when GetAddressOrderIds returns a query. When it does,
-                // an order matches on its own fields or on an address hit.
-                var query = _orderMainRepo.ReadOnly()
+                // A non-empty keyword matches an order on its own fields or on an address hit.
+                IQueryable<OrderMain> filtered = _orderMainRepo.ReadOnly()
                     .Where(r => r.DeleteDatetime == null
                         && r.EN_Status != (int)Core.Enums.OrderMain.Status.詢問中
                         && (postBody.CreateDateS == null || r.CreateDatetime >= postBody.CreateDateS)
@@ -268,21 +270,27 @@ namespace ZendeVio.Admin.WebApi
                         && (postBody.Statuss == null || postBody.Statuss.Count == 0 || postBody.Statuss.Contains(r.EN_Status))
                         && (postBody.Payments == null || postBody.Payments.Count == 0 || postBody.Payments.Contains(r.EN_PaymentStatus))
                         && (postBody.Paymethods == null || postBody.Paymethods.Count == 0 || postBody.Paymethods.Contains(r.EN_PayMethod))
-                        && (storeIds == null || (storeIds != null && storeIds.Contains(r.OwnerStoreId)))
-                        && (
-                            keyword == ""
-                            || (keyword.Length > 0
-                                && (r.OrderNum.ToLower().Contains(keyword)
-                                    || r.TenantName.ToLower().Contains(keyword)
-                                    || r.TenantPhone.ToLower().Contains(keyword)
-                                    || r.TenantMobile.ToLower().Contains(keyword)
-                                    || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
-                                   )
-                               )
-                            || (keywordOrderIds == null || (keywordOrderIds != null && keywordOrderIds.Contains(r.Id)))
-                        )
-                        && (propertyNoOrderIds == null || (propertyNoOrderIds != null && propertyNoOrderIds.Contains(r.Id)))
-                    ).OrderByDescending(r => r.CreateDatetime).ThenByDescending(r => r.Id);
+                    );
+                // EF Core cannot compare a query with null inside the expression, so the store, keyword and
+                // property number filters are added only when their id queries exist.
+                if (storeIds != null)
+                {
+                    filtered = filtered.Where(r => storeIds.Contains(r.OwnerStoreId));
+                }
+                if (keywordOrderIds != null)
+                {
+                    filtered = filtered.Where(r => r.OrderNum.ToLower().Contains(keyword)
+                        || r.TenantName.ToLower().Contains(keyword)
+                        || r.TenantPhone.ToLower().Contains(keyword)
+                        || r.TenantMobile.ToLower().Contains(keyword)
+                        || (r.EN_Source != (int)Core.Enums.OrderMain.Source.直客 && r.Email.ToLower().Contains(keyword))
+                        || keywordOrderIds.Contains(r.Id));
+                }
+                if (propertyNoOrderIds != null)
+                {
+                    filtered = filtered.Where(r => propertyNoOrderIds.Contains(r.Id));
+                }
+                var query = filtered.OrderByDescending(r => r.CreateDatetime).ThenByDescending(r => r.Id);
 
                 Velvevio.Debug.AppendLog(query.ToQueryString());
                 int total = query.Count();
@@ -303,6 +311,14 @@ namespace ZendeVio.Admin.WebApi
                 {
                     OutputModel.ListItem itemObj = new OutputModel.ListItem();
                     (itemObj as OutputModel.ListItem).Reflection(orderMainObj);
+                    // Reflection copies only same-typed fields; the enum-typed ones are set here.
+                    itemObj.EN_Type = (Core.Enums.OrderMain.Type)orderMainObj.EN_Type;
+                    itemObj.EN_ShippingMethod = (Core.Enums.OrderMain.ShippingMethod)orderMainObj.EN_ShippingMethod;
+                    itemObj.EN_Status = (Core.Enums.OrderMain.Status)orderMainObj.EN_Status;
+                    itemObj.EN_RentedFor = (Core.Enums.OrderMain.RentedFor)orderMainObj.EN_RentedFor;
+                    itemObj.EN_PayMethod = (Core.Enums.OrderMain.PayMethod)orderMainObj.EN_PayMethod;
+                    itemObj.EN_PaymentStatus = (Core.Enums.OrderMain.PaymentStatus)orderMainObj.EN_PaymentStatus;
+                    itemObj.EN_Source = (Core.Enums.OrderMain.Source)orderMainObj.EN_Source;
 
                     // Orders with no owning store keep OwnerStoreName unset; an id with no match
                     // in the store list is left unset too.

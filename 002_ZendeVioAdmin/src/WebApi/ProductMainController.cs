@@ -366,7 +366,7 @@ public class ProductMainController : BaseApiController
 
             if (ltRelation != null && ltRelation.Count > 0)
             {
-                // Relation type codes: 100 means gifts, 200 supplies, 300 add-ons and 400 bundles.
+                // Relation type codes: 100 means gifts, 200 supplies, 300 add-ons and 150 bundles.
                 // Each group is ordered by Sort, then by ProductId for a stable order when Sort
                 // values tie.
                 dto.ltGifts = ltRelation
@@ -376,7 +376,7 @@ public class ProductMainController : BaseApiController
                     .ToList();
 
                 dto.ltBundles = ltRelation
-                    .Where(o => o.EN_RelationType == 400)
+                    .Where(o => o.EN_RelationType == (int)ZendeVio.Core.Enums.ProductRelation.RelationType.組合品)
                     .OrderBy(o => o.Sort) //排序
                     .ThenBy(o => o.ProductId) //排序
                     .ToList();

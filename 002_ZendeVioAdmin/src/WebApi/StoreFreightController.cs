@@ -52,7 +52,7 @@ public class StoreFreightController : BaseApiController
         List<FreightObj> marketFreights = await _marketFreightRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.MarketId == store.MarketId)
             .Select(r => new FreightObj()
             {
-                Id = r.Id,
+                Id = -1,
                 StoreId = storeId,
                 TypeId = r.TypeId,
                 AreaId = r.AreaId,

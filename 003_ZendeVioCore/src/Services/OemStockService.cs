@@ -98,7 +98,8 @@ namespace ZendeVio.Core.Services
         public async Task CreateLog(List<Models.OemStockService.Input.Create> inputs, long creatorId)
         {
             #region 商品是否需清潔
-            var ltStocks = await _stockRepo.ReadOnly()
+            // Tracked, so a second batch in the same request updates the stocks the first one attached.
+            var ltStocks = await _stockRepo
                 .Where(r => r.DeleteDatetime == null
                     && inputs.Select(o => o.StockId).Contains(r.Id))
                 .ToListAsync();

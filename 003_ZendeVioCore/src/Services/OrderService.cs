@@ -238,12 +238,13 @@ namespace ZendeVio.Core.Services
         /// <exception cref="CustomException{ApiStatus}"></exception>
         public async Task<(List<OrderDetail> details, List<PackingMain> packages)> AppendOrderDetail(Create postBody, long modifierId)
         {
+            // The new lines are written in the same transaction, so a refused append leaves none behind.
+            using var tran = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
             var list = await CreateDetail(postBody, modifierId);
             var mainObj = await CheckAndGetOrderMain(postBody.OrderId);
             var ltPackingMain = new List<PackingMain>();
             var bedFreightTypeId = await _sysConfigService.GetBedFreightTypeId();
 
-            using var tran = new System.Transactions.TransactionScope(System.Transactions.TransactionScopeAsyncFlowOption.Enabled);
             // Top-level lines are filed by start date; each date gets one ordinary slip and, when it
             // has a bed line, one bed slip. A slip already past 出貨準備中 cannot take new lines.
             foreach (var dateObj in list.Where(o => o.ParentProductId == -1).GroupBy(o => o.StartDate.Value).OrderBy(g => g.Key))
@@ -473,7 +474,9 @@ namespace ZendeVio.Core.Services
                     County = postBody.County,
                     City = postBody.City,
                     Address = postBody.Address,
-                    FreightAreaId = postBody.FreightAreaId
+                    FreightAreaId = postBody.FreightAreaId,
+                    EN_Elevator = postBody.EN_Elevator,
+                    Floor = postBody.Floor
                 },
 
                 // #訂單地址-收貨
@@ -489,7 +492,9 @@ namespace ZendeVio.Core.Services
                     County = postBody.County,
                     City = postBody.City,
                     Address = postBody.Address,
-                    FreightAreaId = postBody.FreightAreaId
+                    FreightAreaId = postBody.FreightAreaId,
+                    EN_Elevator = postBody.EN_Elevator,
+                    Floor = postBody.Floor
                 }
             };
 
