@@ -1,5 +1,5 @@
 -- ZendeVio report views: the 15 V* DbSets of DBContext, computed from the tables of schema.sql.
--- Address types: 100 delivery, 200 takeback, 300 invoice. Stock types: 100 rental (Stock), 200 OEM (OemStock, Id negated).
+-- Address types: 100 delivery, 200 takeback, 300 invoice. Stock types: 100 rental (Stock), 200 OEM (OemStock; Id negated in VRecycleQcList).
 
 -- Helper: newest live address of each order and address type.
 CREATE OR REPLACE VIEW "VOrderAddressLatest" AS
@@ -132,7 +132,7 @@ LEFT JOIN "ProductCategory" pc ON pc."Id" = c."ParentId"
 LEFT JOIN "ProductAttributes" pa ON pa."Id" = d."SeatWidthAttrId"
 WHERE d."DeleteDatetime" IS NULL;
 
--- Live rental stock (type 100) and OEM stock (type 200, Id negated) with last OEM event and last recycle slip.
+-- Live rental stock (type 100) and OEM stock (type 200; the OemController reads Id as the OEM stock id) with last OEM event and last recycle slip.
 CREATE OR REPLACE VIEW "VPendingStock" AS
 SELECT s."Id", s."CreateDatetime", s."CreatorId", s."DeleteDatetime", s."ModifierId", s."ModifyDatetime",
     100 AS "EN_StockType", s."Id" AS "StockId", s."PropertyNo", s."Status" AS "EN_StockStatus",
@@ -148,7 +148,7 @@ LEFT JOIN "ProductAttributes" pa ON pa."Id" = s."SeatWidthAttrId"
 LEFT JOIN "VStockLastRecycle" lr ON lr."EN_Type" = 100 AND lr."StockId" = s."Id"
 WHERE s."DeleteDatetime" IS NULL
 UNION ALL
-SELECT -o."Id", o."CreateDatetime", o."CreatorId", o."DeleteDatetime", o."ModifierId", o."ModifyDatetime",
+SELECT o."Id", o."CreateDatetime", o."CreatorId", o."DeleteDatetime", o."ModifierId", o."ModifyDatetime",
     200, o."Id", o."PropertyNo", o."Status", le."EN_Type", le."Memo", le."EventDate", o."ProductId",
     p."Name", p."ProductCode", COALESCE(o."CoverImage", p."CoverImage"), COALESCE(p."MarketId", -1),
     o."SeatWidthAttrId", pa."Name", lr."RecycleMainId", lr."ReceivedDate"

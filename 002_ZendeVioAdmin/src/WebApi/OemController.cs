@@ -569,9 +569,8 @@ namespace ZendeVio.Admin.WebApi
                 foreach (var detail in patchBody.Details)
                 {
                     // Qty is the number of checked stocks. A detail with none checked gets no row
-                    // and adds nothing to productIds. Rebuilt details store 0 for OrderDetailId
-                    // and the parent ids, whereas CreateRecycle stores the request's detail id and
-                    // -1.
+                    // and adds nothing to productIds. Rebuilt details keep the order line's
+                    // OrderDetailId, which GetRecycle joins on, and store 0 for the parent ids.
                     int recycled = detail.Stocks!.Count(o => o.ckd);
                     if (recycled > 0)
                     {
