@@ -159,12 +159,12 @@ public partial class OrderController : BaseApiController
                     if(ltFreight != null)
                     {
                         // Each distinct return date is priced once. Of the rates of the takeback
-                        // area, the highest Freightage wins.
+                        // area for the freight types returned that day, the highest Freightage wins.
                         foreach (var dateObj in ItemList)
                         {
                             // 1. 使用 FirstOrDefault 直接取得運費資料，若無資料就返回 null
                             Core.Models.Freight.Output? freigt = ltFreight
-                                .Where(o => o.AreaId == takebackAreaId)
+                                .Where(o => o.AreaId == takebackAreaId && dateObj.list.Any(d => d.FreightTypeId == o.TypeId))
                                 .OrderByDescending(o => o.Freightage)
                                 .FirstOrDefault();
 

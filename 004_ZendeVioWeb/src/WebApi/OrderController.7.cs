@@ -500,9 +500,9 @@ public partial class OrderController : BaseApiController
                     if (hasBed) //若有居家照顧床，用前端切換的才更新
                     {
                         deliveryObj.EN_Elevator = patchBody.Delivery.EN_Elevator;
-                        // Floor is stored only when the elevator answer is Yes, otherwise -1. The
+                        // Floor is stored only when there is no elevator (無電梯), otherwise -1. The
                         // elevator and floor are written only for orders holding a bed.
-                        deliveryObj.Floor = patchBody.Delivery.EN_Elevator == (int)Core.Enums.OrderAddress.Elevator.有電梯 ? patchBody.Delivery.Floor : -1;
+                        deliveryObj.Floor = patchBody.Delivery.EN_Elevator == (int)Core.Enums.OrderAddress.Elevator.無電梯 ? patchBody.Delivery.Floor : -1;
                     }
                 }
                 else if (patchBody.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還)

@@ -15,16 +15,17 @@ namespace ZendeVio.Tests.Web;
 /// </summary>
 public static class OrderFlow
 {
-    /// <summary> A published product with count warehouse stocks, freight to a fresh zip code; returns product id and zip. </summary>
-    public static async Task<(long productId, string zip, long freightTypeId)> NewRentable(int stocks = 2, decimal freightage = 500)
+    /// <summary> A published, recoverable product with count warehouse stocks, freight to a fresh zip code; returns product id and zip. </summary>
+    public static async Task<(long productId, string zip, long freightTypeId)> NewRentable(int stocks = 2, decimal freightage = 500, long? freightTypeId = null)
     {
         var cat = await TestData.NewCategory();
-        var ft = await TestData.NewFreightType();
+        var ftId = freightTypeId ?? (await TestData.NewFreightType()).Id;
         var zip = TestData.NewZip();
-        await TestData.NewFreightArea(ft.Id, freightage, zip);
-        var product = await TestData.NewProduct(cat.Id, ft.Id);
+        await TestData.NewFreightArea(ftId, freightage, zip);
+        var product = await TestData.NewProduct(cat.Id, ftId);
+        await Update<ProductMain>(product.Id, p => p.EN_Recovery = 1); // taken back at the end of the rental
         await TestData.NewStocks(product.Id, stocks);
-        return (product.Id, zip, ft.Id);
+        return (product.Id, zip, ftId);
     }
 
     /// <summary> A client signed in as the given user. </summary>
@@ -84,7 +85,7 @@ public static class OrderFlow
     /// The back-office's part (shipping moves an order to 使用中): no Core service does it, so the rows are updated through
     /// the program's repositories. endDate, when given, moves the rental period of every line to end on it.
     /// </summary>
-    public static async Task SetState(long orderId, int mainStatus, int detailStatus, DateTime? endDate = null, int? paymentStatus = null)
+    public static async Task SetState(long orderId, int mainStatus, int detailStatus, DateTime? endDate = null, int? paymentStatus = null, int renewStatus = 0)
     {
         using var db = TestDb.Context();
         var mains = new EFRepository<OrderMain>(db);
@@ -97,9 +98,20 @@ public static class OrderFlow
         foreach (var d in lines)
         {
             d.EN_Status = detailStatus;
+            d.EN_RenewStatus = renewStatus;
             if (endDate != null) { d.StartDate = endDate.Value.AddMonths(-1).AddDays(1); d.EndDate = endDate; }
         }
         await details.UpdateRangeAsync(lines, 1);
+    }
+
+    /// <summary> Changes a stored row through the program's repository (the back-office's edits). </summary>
+    public static async Task<T> Update<T>(long id, Action<T> change) where T : class, IBaseEntity
+    {
+        using var db = TestDb.Context();
+        var repo = new EFRepository<T>(db);
+        var row = await repo.GetByKeyAsync(id);
+        change(row);
+        return await repo.UpdateAsync(row, 1);
     }
 
     /// <summary> The error code of a refused call (400 with the BaseApiResponse envelope). </summary>

@@ -15,12 +15,12 @@ public class OrderReceiptTests : IClassFixture<WebFactory>
 
     private static readonly byte[] Png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8BQDwAEhQGAhKmMIQAAAABJRU5ErkJggg==");
 
-    private static Task<HttpResponseMessage> Upload(HttpClient c, long orderId, string type)
+    internal static Task<HttpResponseMessage> Upload(HttpClient c, long orderId, string type, string fileName = "receipt.png")
     {
         var form = new MultipartFormDataContent { { new StringContent(orderId.ToString()), "orderId" }, { new StringContent(type), "type" } };
         var file = new ByteArrayContent(Png);
         file.Headers.ContentType = new MediaTypeHeaderValue("image/png");
-        form.Add(file, "file", "receipt.png");
+        form.Add(file, "file", fileName);
         return c.PostAsync("/api/Order/UploadImage", form);
     }
 
@@ -35,7 +35,7 @@ public class OrderReceiptTests : IClassFixture<WebFactory>
         var r = await Upload(client, id, "receipt");
         var path = await r.Content.ReadAsStringAsync();
         Assert.True(r.IsSuccessStatusCode, path);
-        Assert.StartsWith("\"/upload/", path);
+        Assert.StartsWith("/upload/", path);
         Assert.Equal(HttpStatusCode.OK, (await Upload(client, id, "contract")).StatusCode);
 
         var receipts = JsonNode.Parse(await client.GetStringAsync("/api/Order/GetReceiptList?id=" + id))!.AsArray();
@@ -53,5 +53,30 @@ public class OrderReceiptTests : IClassFixture<WebFactory>
         var receiptId = receipts.Single()!["id"]!.GetValue<long>();
         Assert.Equal(HttpStatusCode.OK, (await client.DeleteAsync("/api/Order/DeleteReceipt?id=" + receiptId)).StatusCode);
         Assert.Empty(JsonNode.Parse(await client.GetStringAsync("/api/Order/GetReceiptList?id=" + id))!.AsArray());
+    }
+
+    [Fact]
+    public async Task OnlyTheOrdersOwnerHandlesItsReceipts()
+    {
+        var (productId, zip, _) = await NewRentable();
+        var (client, _) = await _web.NewCustomer();
+        var (other, _) = await _web.NewCustomer();
+        var id = (await PlaceOrder(client, productId, zip))["id"]!.GetValue<long>();
+        Assert.Equal(HttpStatusCode.OK, (await Upload(client, id, "receipt")).StatusCode);
+        var receiptId = JsonNode.Parse(await client.GetStringAsync("/api/Order/GetReceiptList?id=" + id))!.AsArray().Single()!["id"]!.GetValue<long>();
+
+        Assert.Equal(404, await ErrorCode(await Upload(other, id, "receipt")));
+        Assert.Equal(404, await ErrorCode(await other.GetAsync("/api/Order/GetReceiptList?id=" + id)));
+        Assert.Equal(404, await ErrorCode(await other.GetAsync("/api/Order/GetContractList?id=" + id)));
+        Assert.Equal(404, await ErrorCode(await other.DeleteAsync("/api/Order/DeleteReceipt?id=" + receiptId)));
+        Assert.Equal(404, await ErrorCode(await other.PatchAsync("/api/Order/ReceiptReply?id=" + id, null)));
+        Assert.Equal(999, await ErrorCode(await Upload(client, id, "receipt", "receipt.pdf"))); // only images are taken
+        Assert.Single(JsonNode.Parse(await client.GetStringAsync("/api/Order/GetReceiptList?id=" + id))!.AsArray());
+
+        // A reply on an order not yet awaiting payment marks the payment only.
+        Assert.Equal(HttpStatusCode.OK, (await client.PatchAsync("/api/Order/ReceiptReply?id=" + id, null)).StatusCode);
+        using var db = TestDb.Context();
+        var main = await db.OrderMain.SingleAsync(o => o.Id == id);
+        Assert.Equal((100, 200), (main.EN_Status, main.EN_PaymentStatus));
     }
 }
