@@ -40,7 +40,7 @@ public class FreightTypeController : BaseApiController {
     /// <summary>
     /// 取得運送方式列表
     /// </summary>
-    [AdminAuthorizeFilter(Code.輔具_運費管理, Code.輔具_運費管理)]
+    [AdminAuthorizeFilter(Code.輔具_運費管理)]
     [HttpGet]
     public async Task<object> GetList() {
         var entities = await _freightTypeRepo.ReadOnly()

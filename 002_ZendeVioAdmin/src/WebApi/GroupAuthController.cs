@@ -36,7 +36,7 @@ public class GroupAuthController : BaseApiController {
     /// <summary>
     /// 更新群組權限
     /// </summary>
-    [AdminAuthorizeFilter(Code.權限管理, Code.權限管理)]
+    [AdminAuthorizeFilter(Code.權限管理)]
     [HttpPost]
     public async Task<IActionResult> Update([FromBody] Update patchBody) {
         // DeleteDatetime is not filtered here, so a retired row is found and reused rather than

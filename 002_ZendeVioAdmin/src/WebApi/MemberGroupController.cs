@@ -9,7 +9,7 @@ using static ZendeVio.Core.Enums.Auth;
 
 namespace ZendeVio.Admin.WebApi
 {
-    [AdminAuthorizeFilter(Code.群組管理, Code.群組管理)]
+    [AdminAuthorizeFilter(Code.群組管理)]
     public class MemberGroupController : BaseApiController
     {
         private readonly IRepository<MemberGroup>  _memberGroupRepo;

@@ -121,7 +121,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok(rcToken);
         }
 
-        [AdminAuthorizeFilter(Code.代工_待確認執行管理, Code.代工_待確認執行管理)]
+        [AdminAuthorizeFilter(Code.代工_待確認執行管理)]
         [HttpGet]
         public async Task<object> GetStockItrm([FromQuery] long id)
         {

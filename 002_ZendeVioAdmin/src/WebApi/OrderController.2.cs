@@ -29,7 +29,7 @@ namespace ZendeVio.Admin.WebApi
         /// - 暫存. Admin.(5100)
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpGet]
         public async Task<dynamic> GetMain([FromQuery] long id)
         {
@@ -68,7 +68,7 @@ namespace ZendeVio.Admin.WebApi
         /// - 暫存. Admin.(5100)
         /// - 已結帳. 店家.(5200)
         /// </remarks>
-        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpPatch]
         public async Task<IActionResult> Update([FromBody] Update patchBody)
         {

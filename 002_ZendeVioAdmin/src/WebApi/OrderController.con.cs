@@ -203,7 +203,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 刪除訂單
         /// </summary>
-        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpDelete]
         public async Task<IActionResult> Delete([FromQuery] long id)
         {
@@ -242,7 +242,7 @@ namespace ZendeVio.Admin.WebApi
             return Ok();
         }
 
-        [AdminAuthorizeFilter(Code.訂單_訂單管理, Code.訂單_訂單管理)]
+        [AdminAuthorizeFilter(Code.訂單_訂單管理)]
         [HttpPost]
         public async Task<object?> Calculate([FromBody] CalculateOrder patchBody)
         {

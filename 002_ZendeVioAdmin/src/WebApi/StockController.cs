@@ -280,7 +280,7 @@ namespace ZendeVio.Admin.WebApi
         /// <summary>
         /// 滅菌/檢測IOT-取得庫存
         /// </summary>
-        [AdminAuthorizeFilter(Code.輔具_庫存管理, Code.輔具_庫存管理)]
+        [AdminAuthorizeFilter(Code.輔具_庫存管理)]
         [HttpGet]
         public async Task<object> GetByBarcode([FromQuery] string barcode)
         {

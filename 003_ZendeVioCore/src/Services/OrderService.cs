@@ -231,11 +231,8 @@ namespace ZendeVio.Core.Services
         }
 
         /// <summary>
-        /// 新增訂單細項，內容有變動注意同時異動「RenewStatus」方法.
+        /// 訂單追加細項：新增細項（CreateDetail）並依起租日放入出貨單.
         /// </summary>
-        /// <param name="postBody"></param>
-        /// <param name="modifierId"></param>
-        /// <exception cref="CustomException{ApiStatus}"></exception>
         public async Task<(List<OrderDetail> details, List<PackingMain> packages)> AppendOrderDetail(Create postBody, long modifierId)
         {
             // The new lines are written in the same transaction, so a refused append leaves none behind.
@@ -298,6 +295,12 @@ namespace ZendeVio.Core.Services
             return (list, ltPackingMain);
         }
 
+        /// <summary>
+        /// 新增訂單細項，內容有變動注意同時異動「RenewStatus」方法.
+        /// </summary>
+        /// <param name="postBody"></param>
+        /// <param name="modifierId"></param>
+        /// <exception cref="CustomException{ApiStatus}"></exception>
         public async Task<List<OrderDetail>> CreateDetail(Create postBody, long modifierId)
         {
             List<OrderDetail> ltRes = new();

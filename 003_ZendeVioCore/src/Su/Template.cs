@@ -58,7 +58,7 @@ namespace ZendeVio.Core.Su {
 
         private static string StartMark(string name) => "<!--" + name + "-->";
         private static string EndMark(string name) => "<!--/" + name + "-->";
-        private static Regex BlockRegex(string name) =>
+        internal static Regex BlockRegex(string name) =>
             new Regex(Regex.Escape(StartMark(name)) + "(.*?)" + Regex.Escape(EndMark(name)), RegexOptions.Singleline);
 
         public Template ReplaceString(string oldValue, string newValue) {

@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
-using System.Text.RegularExpressions;
 
 namespace Velvevio {
     /// <summary>
@@ -33,7 +32,7 @@ namespace Velvevio {
         }
 
         private static string TakeBlock(ref string text, string name) {
-            var re = new Regex(Regex.Escape("<!--" + name + "-->") + "(.*?)" + Regex.Escape("<!--/" + name + "-->"), RegexOptions.Singleline);
+            var re = ZendeVio.Core.Su.Template.BlockRegex(name);
             var m = re.Match(text);
             if (!m.Success) {
                 return "";
