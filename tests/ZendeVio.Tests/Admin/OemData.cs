@@ -13,13 +13,7 @@ public static class OemData
 {
     public static JsonElement Json(string s) => JsonDocument.Parse(s).RootElement;
 
-    public static async Task<JsonElement> Ok(this Task<HttpResponseMessage> call)
-    {
-        var r = await call;
-        var body = await r.Content.ReadAsStringAsync();
-        Assert.True(r.StatusCode == HttpStatusCode.OK, $"{r.RequestMessage!.RequestUri}: {(int)r.StatusCode} {body}");
-        return body.Length == 0 ? default : Json(body);
-    }
+    public static async Task<JsonElement> Ok(this Task<HttpResponseMessage> call) => await Catalogue.Ok(await call);
 
     public static Task<HttpResponseMessage> Patch(this HttpClient c, string url, object body) => c.PatchAsJsonAsync(url, body);
 

@@ -34,14 +34,6 @@ public class CartTests : IClassFixture<WebFactory>
         return JsonNode.Parse(await r.Content.ReadAsStringAsync())!.AsObject();
     }
 
-    /// <summary> A client signed in as the user (password abc123, as TestData makes them). </summary>
-    internal static async Task<HttpClient> SignIn(WebFactory web, string username)
-    {
-        var client = web.CreateClient(new() { HandleCookies = true });
-        Assert.Equal(HttpStatusCode.OK, (await client.PostAsJsonAsync("/api/Auth/Login", new { username, pwd = "abc123" })).StatusCode);
-        return client;
-    }
-
     private static int Floor() => Random.Shared.Next(100, 100000);
 
     [Fact]
@@ -117,8 +109,8 @@ public class CartTests : IClassFixture<WebFactory>
         await TestData.MarketFloorFees(market.Id, (floor, 222));
 
         var (customer, _) = await _web.NewCustomer();
-        foreach (var (client, monthly, freight, fee, cod) in new[] { (await SignIn(_web, staff1.Username), 800, 350m, 111m, true),
-                     (await SignIn(_web, staff2.Username), 900, 450m, 222m, true), (customer, 1000, 500m, 300m, false) })
+        foreach (var (client, monthly, freight, fee, cod) in new[] { (await OrderFlow.SignIn(_web, staff1.Username), 800, 350m, 111m, true),
+                     (await OrderFlow.SignIn(_web, staff2.Username), 900, 450m, 222m, true), (customer, 1000, 500m, 300m, false) })
         {
             Assert.Equal(HttpStatusCode.OK, (await Add(client, Line(product.Id, 1))).StatusCode);
             Assert.Equal(monthly, (int)(await Info(client))["ltCartItems"]![0]!["monthlyCharge"]!);

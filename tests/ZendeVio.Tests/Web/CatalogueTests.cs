@@ -104,7 +104,7 @@ public class CatalogueTests : IClassFixture<WebFactory>
         var (customer, _) = await _web.NewCustomer();
         var seen = Json(await customer.GetStringAsync($"/api/ProductMain/GetOne?id={product.Id}"));
         Assert.Equal(1, seen.GetProperty("availableQty").GetInt32());
-        var client = await CartTests.SignIn(_web, staff.Username);
+        var client = await OrderFlow.SignIn(_web, staff.Username);
         seen = Json(await client.GetStringAsync($"/api/ProductMain/GetOne?id={product.Id}"));
         Assert.Equal(3, seen.GetProperty("availableQty").GetInt32());
         Assert.Equal(2, seen.GetProperty("storeStockQty").GetInt32());

@@ -94,7 +94,7 @@ public class StoreTests : IClassFixture<WebFactory>
         var (rentedStock, _) = await StoreOrder(store, staff, rented, supply, 700, 400);
         var (doneStock, doneSupply) = await StoreOrder(store, staff, done, supply, 9999, 900);
 
-        var client = await CartTests.SignIn(_web, staff.Username);
+        var client = await OrderFlow.SignIn(_web, staff.Username);
         async Task<JsonElement> Post(string action, int page = 1, int size = 10, long? storeId = null)
         {
             var r = await client.PostAsJsonAsync("/api/Store/" + action, new { storeId = storeId ?? store.Id, currentPage = page, pageSize = size });
