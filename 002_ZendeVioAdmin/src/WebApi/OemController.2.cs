@@ -110,15 +110,16 @@ namespace ZendeVio.Admin.WebApi
             // The service result's Value is serialized and reparsed so its HttpStatusCode field
             // can be read. The same body is returned on both success and failure.
             JToken rcToken = JToken.Parse((await _oemService.DeleteRecycle(id, _admin.Id)).Value.ToString());
+            var rcBody = rcToken.ToObject<Dictionary<string, object>>();
 
             // Any status other than 200 OK is passed back as a 400, with the service payload
             // unchanged.
             if (((System.Net.HttpStatusCode)rcToken["HttpStatusCode"].ToObject<long>()) != System.Net.HttpStatusCode.OK)
             {
-                return BadRequest(rcToken);
+                return BadRequest(rcBody);
             }
 
-            return Ok(rcToken);
+            return Ok(rcBody);
         }
 
         [AdminAuthorizeFilter(Code.代工_待確認執行管理)]

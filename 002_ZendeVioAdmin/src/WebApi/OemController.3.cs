@@ -306,22 +306,7 @@ public partial class OemController : BaseApiController
             };
         var ltStatus = _stockService.OemStockStatus();
 
-        // Adds one summary column per status, in the order OemStockStatus returns them.
-        foreach (dynamic status in ltStatus)
-        {
-            // A null or empty Status filter keeps every status; otherwise only the requested ones
-            // get a column.
-            if (postBody.Status != null && postBody.Status.Count != 0 && !postBody.Status.Contains((int)status.Value))
-            {
-                continue;
-            }
-            // Statuses with no rows in the result get no column.
-            if (ltRes.Count(o => o.Status == (int)status.Value) > 0)
-            {
-                cols.Add(new ItemsTitle {Name = status.Display, Width = 26});
-            }
-        }
-        // The full status list is passed on even though only some statuses became columns.
+        // The summary sheet adds a column per status that passes the filter and has rows.
         _reportService.SetStockSummarySheet(xssfworkbook, ltRes, postBody, cols, ltStatus);
 
         cols = new List<ItemsTitle>()

@@ -453,7 +453,7 @@ namespace ZendeVio.Admin.WebApi
                             ltCreateSstockLogs.AddRange(oemDetailStocks.Select(stock => { return new Core.Models.OemStockService.Input.Create
                                 {
                                     StockId       = stock.StockId,
-                                    Status        = (short)Core.Enums.Stock.Status.已被預約,
+                                    Status        = (short)Core.Enums.Stock.Status.可租用,
                                     Memo          = "出貨單編輯-刪除品項"
                                 };
                             }).ToList());
@@ -472,7 +472,7 @@ namespace ZendeVio.Admin.WebApi
                                 ltCreateSstockLogs.Add(new Core.Models.OemStockService.Input.Create
                                 {
                                     StockId       = stock.StockId,
-                                    Status        = (short)Core.Enums.Stock.Status.已被預約,
+                                    Status        = (short)Core.Enums.Stock.Status.可租用,
                                     Memo          = "出貨單編輯-刪除品項"
                                 });
                             }
@@ -518,7 +518,7 @@ namespace ZendeVio.Admin.WebApi
                 {
                     var ltLogs = ltOemDetailStocks.Select(o => { return new Core.Models.OemStockService.Input.Create {
                             StockId       = o.StockId,
-                            Status        = (short)Core.Enums.Stock.Status.已被預約,
+                            Status        = (short)Core.Enums.Stock.Status.可租用,
                             Memo          = "出貨單編輯-刪除品項"
                         };
                     }).ToList();
@@ -562,7 +562,7 @@ namespace ZendeVio.Admin.WebApi
                             {
                                 var ltLogs = ltOemDetailStocks.Select(o => { return new Core.Models.OemStockService.Input.Create {
                                         StockId       = o.StockId,
-                                        Status        = (short)Core.Enums.Stock.Status.已被預約,
+                                        Status        = (short)Core.Enums.Stock.Status.可租用,
                                         Memo          = "出貨單編輯-刪除出貨單"
                                     };
                                 }).ToList();
@@ -610,7 +610,7 @@ namespace ZendeVio.Admin.WebApi
                 await _orderDetailRepo.UpdateRangeAsync(ltDetails, _admin.Id);
 
                 // OemOrderMain 少運費最高的品項
-                mainObj.FreightTypeId = ltDetails.Where(o => o.Freightage > 0).Select(o => o.FreightTypeId).Min();
+                mainObj.FreightTypeId = ltDetails.Where(o => o.Freightage > 0).OrderByDescending(o => o.Freightage).Select(o => o.FreightTypeId).FirstOrDefault(-1);
                 mainObj.FreightAreaId = await _oemService.GetFreightAreaId(mainObj.OemMarketId, zipCode);
                 mainObj.Freightage    = ltDetails.Select(o => o.Freightage).Max();
                 await _orderMainRepo.UpdateAsync(mainObj, _admin.Id);
@@ -678,7 +678,7 @@ namespace ZendeVio.Admin.WebApi
                 // 取出OemStock
                 var ltStocks   = await _stockRepo.ReadOnly()
                                                  .Where(r =>   r.DeleteDatetime == null
-                                                            && r.Status == (short)Core.Enums.Stock.Status.已被預約 // 舊貨預訂
+                                                            && r.Status == (short)Core.Enums.Stock.Status.可租用 // 舊貨預訂
                                                             && ltIds.Contains(r.ProductId)).ToListAsync(); // List<OemStock>
                 // Products whose category is in this configured set are listed per seat width, not
                 // with a single total.

@@ -13,11 +13,11 @@ public class OemOrderTests : IClassFixture<AdminFactory>
     private readonly AdminFactory _admin;
     public OemOrderTests(AdminFactory admin) => _admin = admin;
 
-    public static object Order(OemCatalogue cat, int stocks, long id = 0, string zip = null, string receiver = "Ann") => new
+    public static object Order(OemCatalogue cat, int stocks, long id = 0, string zip = null, string receiver = "Ann", params object[] moreDetails) => new
     {
         Id = id, OemMarketId = cat.MarketId, ShippingDate = DateTime.Today.AddDays(1), Receiver = receiver, Mobile = "0911222333", Memo = "m",
         Delivery = new { ZipCode = zip ?? cat.Zip, County = "臺北市", City = "中正區", Address = "Oem Rd 1" },
-        Details = new[] { new { ProductId = cat.ProductId, SeatWidthAttrId = (long?)null, Stocks = cat.StockIds.Take(stocks).Select((s, i) => new { StockId = s, PropertyNo = cat.PropertyNos[i] }).ToArray() } },
+        Details = new object[] { new { ProductId = cat.ProductId, SeatWidthAttrId = (long?)null, Stocks = cat.StockIds.Take(stocks).Select((s, i) => new { StockId = s, PropertyNo = cat.PropertyNos[i] }).ToArray() } }.Concat(moreDetails).ToArray(),
     };
 
     /// <summary> An OEM order of the first n stock units of the catalogue, made through OemOrder/Create. </summary>
@@ -40,7 +40,7 @@ public class OemOrderTests : IClassFixture<AdminFactory>
         var cat = await NewCatalogue(c, stocks: 3);
         Assert.Equal(3, (await c.GetAsync($"/api/OemOrder/GetAvailableStockList?productId={cat.ProductId}").Ok()).GetArrayLength());
         var picker = await c.PostAsJsonAsync("/api/OemOrder/GetProductListWithStock", new { CurrentPage = 1, PageSize = 10, MarketId = cat.MarketId }).Ok();
-        Assert.Equal(cat.ProductId, picker.GetProperty("list")[0].GetProperty("id").GetInt64());
+        Assert.Equal((cat.ProductId, 3), (picker.GetProperty("list")[0].GetProperty("id").GetInt64(), picker.GetProperty("list")[0].GetProperty("availableQty").GetInt32()));
 
         var id = await NewOrder(c, cat, 2);
         var (main, packing, statuses) = await Read(id, cat);
@@ -52,9 +52,13 @@ public class OemOrderTests : IClassFixture<AdminFactory>
         await c.Patch("/api/OemOrder/Update", Order(cat, 1, id, receiver: "Bob")).Ok();
         (main, _, statuses) = await Read(id, cat);
         Assert.Equal("Bob", main.Receiver);
-        Assert.Equal(new short[] { 400, 200, 100 }, statuses);
+        Assert.Equal(new short[] { 400, 100, 100 }, statuses);
         using (var db = TestDb.Context())
             Assert.Equal(1, (await db.Set<OemOrderDetail>().SingleAsync(d => d.OrderId == id && d.DeleteDatetime == null)).Qty);
+        // The released unit is available again and can be put back.
+        Assert.Equal(2, (await c.GetAsync($"/api/OemOrder/GetAvailableStockList?productId={cat.ProductId}").Ok()).GetArrayLength());
+        await c.Patch("/api/OemOrder/Update", Order(cat, 2, id, receiver: "Bob")).Ok();
+        Assert.Equal(new short[] { 400, 400, 100 }, (await Read(id, cat)).statuses);
 
         await c.Patch($"/api/OemOrder/ConfirmQC?id={id}", new { }).Ok();
         Assert.Equal(400, (await Read(id, cat)).packing.EN_Status);
@@ -67,7 +71,7 @@ public class OemOrderTests : IClassFixture<AdminFactory>
         (main, packing, statuses) = await Read(id, cat);
         Assert.NotNull(main.DeleteDatetime);
         Assert.NotNull(packing.DeleteDatetime);
-        Assert.Equal(new short[] { 200, 200, 100 }, statuses);
+        Assert.Equal(new short[] { 100, 100, 100 }, statuses);
         Assert.Equal(HttpStatusCode.BadRequest, (await c.Patch($"/api/OemOrder/ConfirmQC?id={id}", new { })).StatusCode);
     }
 
@@ -91,6 +95,18 @@ public class OemOrderTests : IClassFixture<AdminFactory>
         Assert.Equal(new[] { 150m, 400m }, r.GetProperty("ltDetails").EnumerateArray().Select(d => d.GetProperty("freightage").GetDecimal()));
         Assert.Equal(400m, r.GetProperty("mainObj").GetProperty("freightage").GetDecimal());
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/OemOrder/CalculateFreightage", Calc("00000"))).StatusCode);
+
+        // A saved order takes the freight type of its dearest line; an order whose freight is 0 is made too.
+        var p2No = TestData.Unique("OPN");
+        await c.PostAsJsonAsync("/api/OemStock/Create", new { ProductId = p2, PropertyNo = p2No, AblNo = TestData.Unique("AB"), Status = 100, SeatWidthAttrId = -1 }).Ok();
+        long p2Stock;
+        using (var ctx = TestDb.Context()) p2Stock = ctx.Set<OemStock>().Single(s => s.PropertyNo == p2No).Id;
+        var both = (await c.PostAsJsonAsync("/api/OemOrder/Create", Order(cat, 1, moreDetails: new { ProductId = p2, Stocks = new[] { new { StockId = p2Stock, PropertyNo = p2No } } })).Ok()).GetProperty("id").GetInt64();
+        var (main, _, _) = await Read(both, cat);
+        Assert.Equal((400m, type2), (main.Freightage, main.FreightTypeId));
+        await c.DeleteAsync($"/api/OemOrder/Delete?id={both}").Ok();
+        var free = await NewCatalogue(c, stocks: 1, freightage: 0);
+        Assert.Equal(0m, (await Read(await NewOrder(c, free, 1), free)).main.Freightage);
 
         Assert.Equal(HttpStatusCode.BadRequest, (await c.PostAsJsonAsync("/api/OemOrder/Create", Order(cat, 1, zip: ""))).StatusCode);
         // A unit that is no longer available is refused, and nothing of the order stays.

@@ -65,9 +65,12 @@ public class OemRecycleTests : IClassFixture<AdminFactory>
         using (var db = TestDb.Context())
             Assert.Equal(2, await db.Set<OemStockEventLog>().CountAsync(e => cat.StockIds.Contains(e.StockId) && e.EN_Type == 100));
         // A received slip can't be deleted; updating it again puts it (and its units) back to 待回收, and then it can.
-        Assert.Equal(HttpStatusCode.BadRequest, (await c.DeleteAsync($"/api/Oem/DeleteRecycle?id={recycleId}")).StatusCode);
+        var refused = await c.DeleteAsync($"/api/Oem/DeleteRecycle?id={recycleId}");
+        var refusal = Json(await refused.Content.ReadAsStringAsync());
+        Assert.Equal((HttpStatusCode.BadRequest, 400, 836), (refused.StatusCode, refusal.GetProperty("HttpStatusCode").GetInt32(), refusal.GetProperty("Code").GetInt32()));
         await c.Patch("/api/Oem/UpdateRecycle", Recycle(recycleId, detailId, cat, 2, 0, 1)).Ok();
-        await c.DeleteAsync($"/api/Oem/DeleteRecycle?id={recycleId}").Ok();
+        var deleted = await c.DeleteAsync($"/api/Oem/DeleteRecycle?id={recycleId}").Ok();
+        Assert.Equal((200, 0), (deleted.GetProperty("HttpStatusCode").GetInt32(), deleted.GetProperty("Code").GetInt32()));
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/Oem/GetRecycle?id={recycleId}")).StatusCode);
 
         // The other delete (RecordDelete) also drops the slip and restores the shipping address from the take-back one.

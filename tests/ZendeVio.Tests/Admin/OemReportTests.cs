@@ -36,6 +36,9 @@ public class OemReportTests : IClassFixture<AdminFactory>
 
         var stockBook = Book(await (await c.PostAsJsonAsync("/api/Oem/ExportStock", new { MarketId = m, StockId = -1 })).Content.ReadAsByteArrayAsync());
         Assert.Equal(new[] { "輔具數量統計", "輔具清單" }, Enumerable.Range(0, stockBook.NumberOfSheets).Select(i => stockBook.GetSheetName(i)));
+        // The summary has the four leading columns and one per status in use (清潔中, 維修中), each once.
+        var head = stockBook.GetSheet("輔具數量統計").GetRow(0).Cells.Select(x => x.ToString()).ToList();
+        Assert.Equal((6, 6), (head.Count, head.Distinct().Count()));
         var list = OemBillTests.Cells(stockBook.GetSheet("輔具清單")).ToList();
         Assert.Contains(cat.PropertyNos[0], list);
         Assert.Contains("500", list);
