@@ -102,6 +102,12 @@ namespace ZendeVio.Admin.WebApi
             // Fields with matching names are copied onto the output model. Creator and modifier
             // names are then looked up separately, because the entity holds only their ids.
             var res = AH.ConvertHelper.Reflection<OrderOther, AModel.OrderOther.Output.Item>(entity);
+            // Reflection skips enum-typed fields: they are copied here.
+            res.EN_Type = (AEnum.OrderOther.Type) entity.EN_Type;
+            res.EN_BillingTarget = (AEnum.OrderOther.BillingTarget) entity.EN_BillingTarget;
+            res.EN_PaymentStatus = (AEnum.OrderMain.PaymentStatus) entity.EN_PaymentStatus;
+            res.EN_ShippingMethod = (AEnum.OrderOther.ShippingMethod) entity.EN_ShippingMethod;
+            res.EN_Verified = (AEnum.Report.Verified) entity.EN_Verified;
             res.CreatorName = await _adminService.GetMemberName(entity.CreatorId);
             res.ModifierName = await _adminService.GetMemberName(entity.ModifierId);
             // For charges that are not surcharges, the address id here is -1.
@@ -166,6 +172,11 @@ namespace ZendeVio.Admin.WebApi
 
             var entity = new OrderOther();
             AH.ConvertHelper.Reflection(entity, postBody);
+            // Reflection skips enum-typed fields: they are copied here.
+            entity.EN_Type = (int) postBody.EN_Type;
+            entity.EN_BillingTarget = (int) postBody.EN_BillingTarget;
+            entity.EN_PaymentStatus = (int) postBody.EN_PaymentStatus;
+            entity.EN_ShippingMethod = (int) postBody.EN_ShippingMethod;
             if (deliveryObj != null)
             {
                 entity.OrderAddressId = deliveryObj.Id;
@@ -230,6 +241,10 @@ namespace ZendeVio.Admin.WebApi
             // Request fields are copied onto the charge after the address work. The address id is
             // then overwritten, so the body cannot set it directly.
             AH.ConvertHelper.Reflection(entity, patchBody);
+            entity.EN_Type = (int) patchBody.EN_Type;
+            entity.EN_BillingTarget = (int) patchBody.EN_BillingTarget;
+            entity.EN_PaymentStatus = (int) patchBody.EN_PaymentStatus;
+            entity.EN_ShippingMethod = (int) patchBody.EN_ShippingMethod;
             if (deliveryObj != null)
             {
                 entity.OrderAddressId = deliveryObj.Id;
@@ -255,24 +270,22 @@ namespace ZendeVio.Admin.WebApi
             if (entity.EN_Type == (short) AEnum.OrderOther.Type.運費 && entity.OrderAddressId > 0)
             {
                 await _orderAddressRepo.MarkDeleteByIdAsync(entity.OrderAddressId, _admin.Id);
-                var deliveryObj =
-                    await _orderService.GetOrderAddress(entity.OrderId, AEnum.OrderAddress.Type.出貨);
                 var mainObj = await _orderService.CheckAndGetOrderMain(entity.OrderId);
-                // Every address field is copied from the customer address, so the rebuilt delivery
-                // row matches the customer's store or home address.
+                // Every address field is copied from the customer address kept on the order
+                // (its Tenant fields), so the rebuilt delivery row is the customer's home address.
                 var newObj = new OrderAddress()
                 {
                     OrderId = mainObj.Id,
                     EN_Type = (short) AEnum.OrderAddress.Type.出貨,
-                    Receiver = deliveryObj.Receiver,
-                    Mobile = deliveryObj.Mobile,
-                    Phone = deliveryObj.Phone,
-                    StoreId = deliveryObj.StoreId,
-                    ZipCode = deliveryObj.ZipCode,
-                    County = deliveryObj.County,
-                    City = deliveryObj.City,
-                    Address = deliveryObj.Address,
-                    FreightAreaId = deliveryObj.FreightAreaId
+                    Receiver = mainObj.TenantName,
+                    Mobile = mainObj.TenantMobile,
+                    Phone = mainObj.TenantPhone,
+                    StoreId = -1,
+                    ZipCode = mainObj.TenantZipCode,
+                    County = mainObj.TenantCounty,
+                    City = mainObj.TenantCity,
+                    Address = mainObj.TenantAddress,
+                    FreightAreaId = await _freightService.GetFreightAreaId(mainObj.TenantZipCode)
                 };
                 await _orderAddressRepo.AddAsync(newObj, _admin.Id);
             }

@@ -109,11 +109,11 @@ public class ScheduleController : BaseApiController
                 checkDate = DateTime.Today;
 
             // The order-id list is sent to the database as an IN list, so a very large ltMainAll
-            // gives a long query. Buy-back lines, lines with renew status 100 and products whose
+            // gives a long query. Bought lines (加購), lines with renew status 100 and products whose
             // EN_Recovery is not 1 are left out.
             var qDetailAll = _orderDetailRepo.ReadOnly()
                                                 .Where(r => r.DeleteDatetime == null &&
-                                                            r.EN_BuyType != 100 &&      //-- 不寄送買回的
+                                                            r.EN_BuyType != (int)Core.Enums.OrderDetail.BuyType.加購 &&      //-- 不寄送買回的
                                                             ltMainAll.Select(o => o.Id).Contains(r.OrderId) &&
                                                             qProduct.Select(o => o.Id).Contains(r.ProductId) &&
                                                             r.EN_Status >= 700 &&

@@ -94,10 +94,11 @@ public class NotifyTests : IClassFixture<AdminFactory>
     {
         var (_, store, _) = await TestData.NewShop();
         var (soon, today, unpaid) = (await TestData.NewUser(100, store.Id), await TestData.NewUser(100, store.Id), await TestData.NewUser(100, store.Id));
-        // counted: lines in use, ending on the day; not counted: another end day, a line already renewed
-        await NewOrder(soon, 700, 300, 700, 300, DateTime.Today.AddDays(2), DateTime.Today.AddDays(2), DateTime.Today.AddDays(3));
-        var renewed = await NewOrder(soon, 700, 300, 700, 300, DateTime.Today.AddDays(2));
-        await NewOrder(today, 700, 300, 700, 300, DateTime.Today);
+        // counted: rented lines in use, ending on the day; not counted: another end day, a line already renewed, a bought line (加購)
+        await NewOrder(soon, 700, 300, 700, 100, DateTime.Today.AddDays(2), DateTime.Today.AddDays(2), DateTime.Today.AddDays(3));
+        var renewed = await NewOrder(soon, 700, 300, 700, 100, DateTime.Today.AddDays(2));
+        await NewOrder(soon, 700, 300, 700, 500, DateTime.Today.AddDays(2));
+        await NewOrder(today, 700, 300, 700, 100, DateTime.Today);
         var late = await NewOrder(unpaid, 200, 100, 200, 100, DateTime.Today.AddMonths(1));
         using (var db = TestDb.Context())
         {
@@ -111,7 +112,7 @@ public class NotifyTests : IClassFixture<AdminFactory>
         using (var db = TestDb.Context())
             agent = await db.User.FirstOrDefaultAsync(u => u.Username == agentName && u.DeleteDatetime == null)
                 ?? await new EFRepository<User>(db).AddAsync(new User { Username = agentName, Name = "Agent", Mobile = agentName, Type = 100, Status = 1, StoreId = -1 }, 1);
-        var byAgent = await NewOrder(agent, 700, 300, 700, 300, DateTime.Today.AddDays(2));
+        var byAgent = await NewOrder(agent, 700, 300, 700, 100, DateTime.Today.AddDays(2));
 
         var anon = await _admin.SignedIn(null);
         var webRoot = await Config("UrlZendeVio");

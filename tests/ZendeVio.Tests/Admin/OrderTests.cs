@@ -398,17 +398,20 @@ public class OrderLineTests : IClassFixture<WebFactory>, IClassFixture<AdminFact
         List<OrderOther> others;
         using (var db = TestDb.Context())
             others = await db.OrderOther.Where(o => o.OrderId == id && o.DeleteDatetime == null).OrderBy(o => o.Id).ToListAsync();
-        Assert.Equal(-1, others[1].OrderAddressId);
+        Assert.Equal((-1, 200, 200, 100, 600), (others[1].OrderAddressId, others[1].EN_Type, others[1].EN_BillingTarget, others[1].EN_PaymentStatus, others[1].EN_ShippingMethod));
         var charge = await AdminOrders.Get(admin, $"/api/Order/GetOther?id={others[0].Id}");
         Assert.Equal(("Charge Rd 7", 300m), (charge!["delivery"]!["address"]!.GetValue<string>(), charge["fee"]!.GetValue<decimal>()));
+        Assert.Equal((100, 100, 100, 600), (charge["enType"]!.GetValue<int>(), charge["enBillingTarget"]!.GetValue<int>(), charge["enPaymentStatus"]!.GetValue<int>(), charge["enShippingMethod"]!.GetValue<int>()));
         Assert.Equal("Charge Rd 7", (await AdminOrders.Get(admin, $"/api/Order/GetFullOrderMain?id={id}"))!["delivery"]!["address"]!.GetValue<string>());
 
         await AdminOrders.Patch(admin, "/api/Order/UpdateOther", new { id = others[0].Id, orderId = id, orderDetailId = -1, enType = 100, enBillingTarget = 100, fee = 350, enPaymentStatus = 300, enShippingMethod = 600, delivery = delivery with { } });
-        Assert.Equal(350m, (await AdminOrders.Get(admin, $"/api/Order/GetOther?id={others[0].Id}"))!["fee"]!.GetValue<decimal>());
+        charge = await AdminOrders.Get(admin, $"/api/Order/GetOther?id={others[0].Id}");
+        Assert.Equal((350m, 300), (charge!["fee"]!.GetValue<decimal>(), charge["enPaymentStatus"]!.GetValue<int>()));
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/Order/DeleteOther?id={others[0].Id}")).StatusCode);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync($"/api/Order/DeleteOther?id={others[1].Id}")).StatusCode);
         Assert.Equal(470, await AdminOrders.Refused(admin.GetAsync($"/api/Order/GetOther?id={others[0].Id}")));
-        Assert.NotNull((await AdminOrders.Get(admin, $"/api/Order/GetFullOrderMain?id={id}"))!["delivery"]);
+        // Deleting the freight charge put the delivery back to the customer's address.
+        Assert.Equal("Tenant Rd 1", (await AdminOrders.Get(admin, $"/api/Order/GetFullOrderMain?id={id}"))!["delivery"]!["address"]!.GetValue<string>());
     }
 
     [Fact]
