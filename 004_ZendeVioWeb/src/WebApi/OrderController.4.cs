@@ -98,6 +98,12 @@ namespace ZendeVio.Web.WebApi
                                 detailItem.ProductCode = productMainObj.ProductCode;
                                 detailItem.WeeklyCharge = productMainObj.WeeklyCharge;
                                 detailItem.MonthlyCharge = productMainObj.MonthlyCharge;
+                                // UpdateOrder saves these as the line's cost; as in Create, only rented items carry the store's cost.
+                                if (detail.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
+                                {
+                                    detailItem.WeeklyCost = productMainObj.WeeklyCost;
+                                    detailItem.MonthlyCost = productMainObj.MonthlyCost;
+                                }
 
                                 var stockUtilObj = new StockUtil.Item()
                                 {

@@ -18,6 +18,7 @@ public class OrderDraftTests : IClassFixture<WebFactory>
     {
         var (productId, zip, _) = await NewRentable(stocks: 3, freightage: 400);
         var (staff, store, _) = await NewStaff(_web);
+        await TestData.StorePrice(store.Id, productId, 1200, 400); // the store's monthly cost: 600
         var id = (await PlaceOrder(staff, productId, zip))["id"]!.GetValue<long>();
 
         var order = JsonNode.Parse(await staff.GetStringAsync("/api/Order/GetOrder?id=" + id))!.AsObject();
@@ -38,7 +39,8 @@ public class OrderDraftTests : IClassFixture<WebFactory>
         Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
         using var db = TestDb.Context();
         Assert.Equal("Edited", (await db.OrderMain.SingleAsync(o => o.Id == id)).TenantName);
-        Assert.Equal(2, (await db.OrderDetail.SingleAsync(d => d.OrderId == id && d.DeleteDatetime == null)).Qty);
+        var saved = await db.OrderDetail.SingleAsync(d => d.OrderId == id && d.DeleteDatetime == null);
+        Assert.Equal((2, 600), (saved.Qty, saved.Cost));
     }
 
     [Fact]
