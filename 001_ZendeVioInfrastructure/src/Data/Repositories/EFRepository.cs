@@ -215,13 +215,17 @@ public class EFRepository<T> : IRepository<T>
                     if ((bool)value!)
                         targetProperty.SetValue(target, 1);
                 }
+                else if (targetProperty.PropertyType == typeof(bool) || targetProperty.PropertyType == typeof(bool?))
+                {
+                    targetProperty.SetValue(target, value);
+                }
             }
             else
                 targetProperty.SetValue(target, value);
 
             // Each copied property is flagged modified, so it is written even when the new value
-            // equals the stored one. A bool copied onto a target that is neither string nor int
-            // sets nothing but is still flagged.
+            // equals the stored one. A bool copied onto a target that is neither string, int nor
+            // bool sets nothing but is still flagged.
             entry.Property(targetProperty.Name).IsModified = true;
         }
 
