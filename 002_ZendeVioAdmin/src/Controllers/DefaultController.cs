@@ -60,7 +60,7 @@ namespace ZendeVio.Admin.Controllers
             // Rejects empty, dot and separator-bearing segments so the name cannot leave the
             // template folders when joined into a path.
             if (!IsPlainName(file))
-                return null;
+                return new NotFoundResult();
 
             var chkFile = CheckFile("", file);
             if (chkFile != null)
@@ -91,7 +91,7 @@ namespace ZendeVio.Admin.Controllers
         public IActionResult Html([FromRoute] string dir, [FromRoute] string file)
         {
             if (!IsPlainName(dir) || !IsPlainName(file))
-                return null;
+                return new NotFoundResult();
 
             var chkFile = CheckFile(dir + @"\", file);
             if (chkFile != null)
@@ -129,10 +129,10 @@ namespace ZendeVio.Admin.Controllers
         {
             // Three-segment paths under Upload are never served from here.
             if (dir == "Upload")
-                return null;
+                return new NotFoundResult();
 
             if (!IsPlainName(dir) || !IsPlainName(file) || !IsPlainName(parameter))
-                return null;
+                return new NotFoundResult();
 
             // The asset lookup path here uses dir and file as folders and parameter as the file
             // name.
@@ -145,8 +145,8 @@ namespace ZendeVio.Admin.Controllers
             var path = Velvevio.Template.ToLocalPath($@"{Velvevio.Template.TemplateRoot}\{dir}\{file}\{parameter}.html");
             if (!System.IO.File.Exists(path))
             {
-                // Unlike the shorter routes, a missing template here returns null without logging.
-                return null;
+                // Unlike the shorter routes, a missing template here returns a not-found result without logging.
+                return new NotFoundResult();
             }
 
             if (parameter.StartsWith("_"))
