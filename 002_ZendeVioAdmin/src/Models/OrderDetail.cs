@@ -309,9 +309,8 @@ namespace ZendeVio.Admin.Models
                         var c = UnitPrice * PeriodQty * Qty;
                         if (ltRenews != null && ltRenews.Count > 0)
                         {
-                            // Each renewal's price and quantity are used, but the period count is
-                            // this line's PeriodQty, not the renewal's own.
-                            c += ltRenews.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            // Each renewal's price, quantity and own period count are used.
+                            c += ltRenews.Sum(o => o.UnitPrice * o.PeriodQty * o.Qty);
                         }
                         return c;
                     }
