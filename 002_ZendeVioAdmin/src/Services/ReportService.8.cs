@@ -188,11 +188,24 @@ namespace ZendeVio.Admin.Services
 
         private async Task<List<VOrderOtherReport>> GetOtherFees(Models.Report.Operating.Query postBody, bool skipOrderIdsCheck = false)
         {
+            var hasFilter = (postBody.Sources != null && postBody.Sources.Count > 0) ||
+                (postBody.PayMethods != null && postBody.PayMethods.Count > 0) ||
+                (postBody.PaymentStatuss != null && postBody.PaymentStatuss.Count > 0) ||
+                postBody.MarketId > 0 || postBody.StoreId > 0;
+            var rentals = this._operatingRentalReportRepo.ReadOnly()
+                .Where(r =>
+                    (postBody.Sources == null || postBody.Sources.Count == 0 || postBody.Sources.Contains(r.EN_Source)) &&
+                    (postBody.PayMethods == null || postBody.PayMethods.Count == 0 || postBody.PayMethods.Contains(r.EN_PayMethod)) &&
+                    (postBody.PaymentStatuss == null || postBody.PaymentStatuss.Count == 0 || postBody.PaymentStatuss.Contains(r.EN_PaymentStatus)) &&
+                    (postBody.MarketId <= 0 || (postBody.MarketId > 0 && r.OwnerMarketId == postBody.MarketId)) &&
+                    (postBody.StoreId <= 0 || (postBody.StoreId > 0 && r.OwnerStoreId == postBody.StoreId))
+                );
             var items = this._orderOtherReportRepo.ReadOnly()
                 .Where(r =>
                     (
                         r.VerifiedMonth >= postBody.StartMonth && r.VerifiedMonth < postBody.EndMonth.AddMonths(1)
-                    )
+                    ) &&
+                    (skipOrderIdsCheck || !hasFilter || rentals.Any(o => o.OrderId == r.OrderId))
                 )
                 .OrderBy(o => o.OrderId)
                 .ThenBy(o => o.Id);
