@@ -400,7 +400,7 @@ namespace ZendeVio.Admin.Services
                 o.EN_Authentication != -1 &&
                 o.EN_Verified != (int)CheckVerified.Deny &&
                 o.EN_RentedFor == (int)RentalServiceType.Rental &&
-                o.VerifiedMonth >= startMonth &&
+                (startMonth == null || o.VerifiedMonth >= startMonth) &&
                 o.VerifiedMonth <= endMonth &&
                 (
                     (
@@ -621,7 +621,7 @@ namespace ZendeVio.Admin.Services
             o.SpecialField != AdjustType.VehicleHandoverDelivery &&
             o.SpecialField != AdjustType.VehicleHandoverPickup &&
             o.SpecialField != AdjustType.FeesCollected &&
-            o.VerifiedMonth >= startMonth &&
+            (startMonth == null || o.VerifiedMonth >= startMonth) &&
             o.VerifiedMonth <= endMonth &&
             (
                 (
@@ -708,6 +708,7 @@ namespace ZendeVio.Admin.Services
                 OrderIds = o.Select(o => o.OrderId).ToList(),
                 OrderNum = o.Key.GroupOrderNum,
                 TenantName = o.First().TenantName,
+                DeliveryReceiver = o.First().DeliveryReceiver,
                 OwnerStoreId = o.First().OwnerStoreId,
                 OwnerStoreName = o.First().OwnerStoreName,
                 OrderDetailIds = o.Select(o => o.DetailId).ToList(),
@@ -760,7 +761,7 @@ namespace ZendeVio.Admin.Services
                                         out DateTime endMonth, string verifiedMonth)
         {
             // With no month range given, the start stays null and the end is today; the bill
-            // queries then compare VerifiedMonth against a null start.
+            // queries then apply no lower bound on VerifiedMonth.
             startMonth = null;
             endMonth = DateTime.Today;
 
