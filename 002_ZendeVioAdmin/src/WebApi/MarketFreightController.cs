@@ -109,14 +109,16 @@ public class MarketFreightController : BaseApiController
         {
             //是否有創過
             var entity = await _marketFreightRepo
-                .FirstOrDefaultAsync(r => item.Id > 0 && r.Id == item.Id && r.DeleteDatetime == null);
+                .FirstOrDefaultAsync(r => r.DeleteDatetime == null
+                    && ((item.Id > 0 && r.Id == item.Id)
+                        || (item.Id <= 0 && r.MarketId == item.MarketId && r.TypeId == item.TypeId && r.AreaId == item.AreaId)));
 
             //如果從未設定過
             if (entity == null)
             {
-                // Rows sent with Id -1 (the defaults shown by GetList), zero, or an Id with no
-                // live match are all added as new market rows, so posting the same default twice
-                // adds two rows.
+                // Rows sent with Id -1 (the defaults shown by GetList) or zero that have no live
+                // row for the same market, type and area, or an Id with no live match, are added
+                // as new market rows.
                 entity = await _marketFreightRepo.AddAsync(
                     new MarketFreight()
                     {
