@@ -127,11 +127,11 @@ namespace ZendeVio.Admin.WebApi
                     newObj.SeatWidth = attr == null ? null : Convert.ToInt32(attr.Name);
                 }
                 newObj.BrandName = qBrand.FirstOrDefault(o => o.Id == entity.product.BrandId).Name;
-                var categories = qCategory.Where(o=>o.Id == entity.product.CategoryId);
+                var categories = qCategory.Where(o=>o.Id == entity.product.CategoryId || qCategory.Any(c => c.Id == entity.product.CategoryId && c.ParentId == o.Id));
                 // A top-level category entry supplies the stock type name, and a child entry
                 // supplies the category name.
-                newObj.StockTypeName = categories.FirstOrDefault(o => o.ParentId == null).Name;
-                newObj.CategoryName = categories.FirstOrDefault(o => o.ParentId != null).Name;
+                newObj.StockTypeName = categories.FirstOrDefault(o => o.ParentId == null)?.Name;
+                newObj.CategoryName = categories.FirstOrDefault(o => o.ParentId != null)?.Name;
                 newObj.ProductName = entity.product.Name;
                 newObj.Model = entity.stock.Model;
                 list.Add(newObj);
@@ -303,6 +303,10 @@ namespace ZendeVio.Admin.WebApi
                                       SpecIds = specs.Where(o=>o.OrderDetailId == detail.Id).Select(o=>o.Id).ToList(),
                                       StockNos =stock.Where(o=>o.OrderDetailId == detail.Id).Select(o=>o.OemStock.PropertyNo).ToList()
                                   }).FirstOrDefault();
+                if (matchDetail == null)
+                {
+                    continue;
+                }
                 List<long> marketIds = new List<long>();
                 // The parent's MarketId is preferred. Otherwise the MarketId read back for the
                 // stock type id is used, or 0 when none is found.
