@@ -16,7 +16,7 @@ using System.Threading.Tasks;
 
 namespace ZendeVio.Admin.WebApi
 {
-    public class OemController : BaseApiController
+    public partial class OemController : BaseApiController
     {
         #region 列表分页
         /// <summary>
