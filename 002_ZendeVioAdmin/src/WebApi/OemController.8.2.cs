@@ -79,14 +79,14 @@ public partial class OemController
       var itms = (from recycleDetail in recycleDetails
         join orderDetail in orderDetails on recycleDetail.RelatedOrderDetailNumber equals orderDetail.OrderDetailNumber
         join productMain in productMains on orderDetail.ProdSampleNumber equals productMain.ParentProdNumber
-        select productMain.ParentProdNumber).ToList();
+        select (ProdNumber: productMain.ParentProdNumber, Detail: orderDetail)).ToList();
       List<RecycleReceiverObj> itemList = [];
-      foreach (var item in itms)
+      foreach (var (item, detail) in itms)
       {
         var procMain = productMains.FirstOrDefault(r => r.ParentProdNumber == item);
-        // Matched by product sample number only, so when several order details share a product,
-        // every row for it takes the first detail's Id, order number and quantity.
-        var orderDetail = orderDetails.FirstOrDefault(r => r.ProdSampleNumber == item);
+        // Each row keeps the order detail it was joined with, so details sharing a product keep
+        // their own Id, order number and quantity.
+        var orderDetail = detail;
         if (procMain == null || orderDetail == null)
         {
           continue;
