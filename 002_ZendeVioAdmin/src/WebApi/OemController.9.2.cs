@@ -129,6 +129,7 @@ namespace ZendeVio.Admin.WebApi
                   (_detailStock, _stock) => new
                   {
                       detailId = _detailStock.RecycleDetailId,
+                      detailStockId = _detailStock.Id,
                       stockId = _stock.Id,
                       propertyNo = _stock.PropertyNo,
                       status = _stock.Status,
@@ -197,7 +198,7 @@ namespace ZendeVio.Admin.WebApi
                    .Where(o => o.detailId == item.recycleDetail.Id)
                    .Select(o => new Models.Recycle.Output.OemDetailStock()
                    {
-                       RecycleDetailStockId = o.detailId,
+                       RecycleDetailStockId = o.detailStockId,
                        StockId = o.stockId,
                        PropertyNo = o.propertyNo,
                        StockStatus = (StockStatus.StatusEnum)o.status,
