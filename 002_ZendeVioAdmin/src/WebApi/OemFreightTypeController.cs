@@ -36,7 +36,8 @@ namespace ZendeVio.Admin.WebApi
         [HttpGet]
         public async Task<object> GetList([FromQuery] long marketId)
         {
-            if (marketId == -1) marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
+            var memberMarketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
+            if (marketId == -1 || memberMarketId != -1) marketId = memberMarketId;
             var entities = await _freightTypeRepo.ReadOnly()
                .Where(r => r.DeleteDatetime == null && (marketId == -1 || r.MarketId == marketId))
                .OrderBy(r => r.MarketId).ThenBy(r => r.Id).ToListAsync();
