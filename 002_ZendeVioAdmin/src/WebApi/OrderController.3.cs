@@ -156,6 +156,7 @@ public partial class OrderController : BaseApiController
         {
             var userObj = await _userService.GetOne(mainObj.UserId) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
             var orderProductObj = await _productService.GetOne(patchBody.ProductId, mainObj.OwnerStoreId, true) ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
+            var oldProductId = detailObj.ProductId;
             detailObj = ConvertHelper.Reflection<OrderDetail, ZendeVio.Admin.Models.OrderDetail.Input.Update>(detailObj, patchBody);
             // -1 marks this row as a main rental line; accessory rows instead carry the main
             // line's ProductId in ParentProductId, which is how every sub-line query in this
@@ -181,12 +182,12 @@ public partial class OrderController : BaseApiController
 
             await _orderDetailRepo.UpdateAsync(detailObj, _admin.Id);
 
-            // Sub-lines are found by the old ProductId, read after the patch was copied onto
-            // detailObj. If the patch changes ProductId, the lookup uses the new id, so
-            // accessories attached under the previous product are not matched here.
+            // Sub-lines are found by the old ProductId, read before the patch was copied onto
+            // detailObj. If the patch changes ProductId, accessories attached under the
+            // previous product are still matched here.
             var ltSubDetails = await _orderDetailRepo.Where(r =>
                     r.OrderId == detailObj.OrderId
-                    && r.ParentProductId == detailObj.ProductId
+                    && r.ParentProductId == oldProductId
                     && r.DeleteDatetime == null
                 ).ToListAsync();
 
@@ -347,6 +348,10 @@ public partial class OrderController : BaseApiController
     {
         var orderId = Request.Form["orderId"].ToString();
         var type = Request.Form["type"].ToString();
+        if (type == "contract" || type == "receipt")
+        {
+            await _orderService.CheckAndGetOrderMain(long.Parse(orderId));
+        }
         var filename = "";
         // Only the first uploaded file decides the upload path. A request with no files throws
         // here.
