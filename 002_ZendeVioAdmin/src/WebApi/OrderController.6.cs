@@ -213,8 +213,6 @@ namespace ZendeVio.Admin.WebApi
 
                     r.Privacy.IsCustomer = isOwnerOfRequest || isPublicStore;
 
-                    r.Privacy.IsSupplier = true;
-
                     if(dataOrder.Status.GetValueOrDefault() == (int)OrderStatus.WaitConfirm)
                     {
                         r.Privacy.CanAddProduct = false;
