@@ -296,7 +296,7 @@ namespace ZendeVio.Core.Helpers
 					if (item.PropertyType == p.PropertyType)
 					{
 						if (ltExcludeColumn == null || !ltExcludeColumn.Contains(item.Name))
-							if (item.SetMethod != null) p.SetValue(target, val);
+							if (p.SetMethod != null) p.SetValue(target, val);
 					}
 				}
 			}
