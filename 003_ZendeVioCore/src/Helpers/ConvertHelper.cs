@@ -322,7 +322,7 @@ namespace ZendeVio.Core.Helpers
                         // Excluded names are skipped even when the types match.
                         if (ltExcludeColumn != null && ltExcludeColumn.Contains(cust.Name)) { continue; }
 
-                        if (cust.SetMethod != null)
+                        if (local.SetMethod != null)
                             local.SetValue(target, custValue);
                     }
                 }
