@@ -43,7 +43,7 @@ namespace ZendeVio.Core.Helpers
 
 			public CustomException(ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum errorCode, string debugInfo, HttpStatusCode code = HttpStatusCode.BadRequest)
 			{
-				this.errorCode = ZendeVio.Core.Enums.ApiStatus.ApiStatusEnum.Exception;
+				this.errorCode = errorCode;
 				this.debugInfo = debugInfo;
 				this.code = code;
 			}
