@@ -72,7 +72,7 @@ namespace ZendeVio.Core.Helpers
             /// <param name="code">Http status code</param>
             public CustomException(ApiStatus.ApiStatusEnum errorCode, string debugInfo, HttpStatusCode code = HttpStatusCode.BadRequest)
             {
-                this.errorCode = ApiStatus.ApiStatusEnum.Exception;
+                this.errorCode = errorCode;
                 this.debugInfo = debugInfo;
                 this.code = code;
             }
