@@ -145,6 +145,8 @@ public class FileHelper
                 Height = newHeight.Value;
             }
 
+            if (Width != image.Width || Height != image.Height)
+                image.Mutate(a => a.Resize(Width, Height));
             // The encoder is chosen from the extension of outPath.
             image.Save(outPath);
         }
