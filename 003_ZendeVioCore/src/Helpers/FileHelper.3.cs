@@ -8,6 +8,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZendeVio.Core.Middlewares;
 using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.Processing;
 
 namespace ZendeVio.Core.Helpers
 {
@@ -80,6 +81,10 @@ namespace ZendeVio.Core.Helpers
 					{
 						width = (int)Math.Floor((double)width * (double)newHeight.Value / height);
 						height = newHeight.Value;
+					}
+					if (width != image.Width || height != image.Height)
+					{
+						image.Mutate(x => x.Resize(width, height));
 					}
 					image.Save(outPath);
 				}
