@@ -130,10 +130,13 @@ namespace ZendeVio.Core.Helpers
                 }
                 else if (periodType == (int)OrderDetail.PeriodType.月租)
                 {
-                    // Months are counted as 30-day blocks here, not calendar months. 45 days gives
-                    // ceil(45/30) = 2, so the period ends two calendar months after the start,
-                    // less one day.
-                    int totalMonths = Convert.ToInt32(Math.Ceiling(Convert.ToDecimal(totalDays) / 30));
+                    // Months are counted as calendar months: the smallest number of whole months
+                    // whose last day, counted from the start, is on or after today.
+                    int totalMonths = 1;
+                    while (startDate.AddMonths(totalMonths).AddDays(-1) < DateTime.Today)
+                    {
+                        totalMonths++;
+                    }
                     res = startDate.AddMonths(totalMonths).AddDays(-1);
                 }
             }
