@@ -270,9 +270,12 @@ namespace ZendeVio.Core.Helpers
                                 {
                                     item.BuyQty = obj.Qty;
                                     item.EN_BuyType = obj.EN_BuyType;
-                                    item.EN_PeriodType = mainDetailItem.EN_PeriodType;
-                                    item.StartDate = mainDetailItem.StartDate;
-                                    item.EndDate = mainDetailItem.EndDate;
+                                    if (mainDetailItem != null)
+                                    {
+                                        item.EN_PeriodType = mainDetailItem.EN_PeriodType;
+                                        item.StartDate = mainDetailItem.StartDate;
+                                        item.EndDate = mainDetailItem.EndDate;
+                                    }
                                 }
 
                             }
@@ -284,7 +287,8 @@ namespace ZendeVio.Core.Helpers
                                 ltRelationAll = ltRelationAll,
                                 ltStockAll = ltStockAll,
                                 ltStoreStockAll = ltStoreStockAll,
-                                ltReservedDetailAll = ltReservedDetailAll
+                                ltReservedDetailAll = ltReservedDetailAll,
+                                ExcludeOrderId = ExcludeOrderId
                             };
                             item.AvailableQty = subItem.AvailableQty;
                             item.StoreStockQty = subItem.StoreStockQty;
