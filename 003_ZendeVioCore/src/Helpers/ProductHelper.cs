@@ -247,17 +247,20 @@ namespace ZendeVio.Core.Helpers
                                 {
                                     item.BuyQty = iihDetailObj.Qty;
                                     item.EN_BuyType = iihDetailObj.EN_BuyType;
-                                    item.EN_PeriodType = mainDetailItem.EN_PeriodType;
-                                    item.StartDate = mainDetailItem.StartDate;
-                                    item.EndDate = mainDetailItem.EndDate;
+                                    if (mainDetailItem != null)
+                                    {
+                                        item.EN_PeriodType = mainDetailItem.EN_PeriodType;
+                                        item.StartDate = mainDetailItem.StartDate;
+                                        item.EndDate = mainDetailItem.EndDate;
+                                    }
                                 }
                             }
 
                             // Each related product is counted as its own Item. Seat width is
                             // passed on only for bundle relations; other types are counted across
-                            // all widths. ExcludeOrderId is not passed, so that order's
-                            // reservations count against these items.
-                            ProductHelper.StockUtil.Item obj = new Item { MainProductId = item.ProductId, ProductType = item.EN_ProductType, ltRelationAll = this.ltRelationAll, ltStockAll = this.ltStockAll, ltStoreStockAll = this.ltStoreStockAll, ltReservedDetailAll = this.ltReservedDetailAll, SeatWidthAttrId = enRelationType == Enums.ProductRelation.RelationType.組合品 ? this.SeatWidthAttrId : null };
+                            // all widths. ExcludeOrderId is passed on, so that order's
+                            // reservations do not count against these items.
+                            ProductHelper.StockUtil.Item obj = new Item { MainProductId = item.ProductId, ProductType = item.EN_ProductType, ltRelationAll = this.ltRelationAll, ltStockAll = this.ltStockAll, ltStoreStockAll = this.ltStoreStockAll, ltReservedDetailAll = this.ltReservedDetailAll, SeatWidthAttrId = enRelationType == Enums.ProductRelation.RelationType.組合品 ? this.SeatWidthAttrId : null, ExcludeOrderId = this.ExcludeOrderId };
                             item.AvailableQty = obj.AvailableQty;
                             item.StoreStockQty = obj.StoreStockQty;
 
