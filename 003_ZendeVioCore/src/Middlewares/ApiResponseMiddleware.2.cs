@@ -48,9 +48,11 @@ namespace ZendeVio.Core.Middlewares
 				if (context.Response.Body.CanRead)
 				{
 					BaseApiResponse obj;
-					using (var reader = new StreamReader(context.Response.Body))
+					using (var reader = new StreamReader(context.Response.Body, System.Text.Encoding.UTF8, true, 1024, true))
 					{
+						if (context.Response.Body.CanSeek) context.Response.Body.Seek(0, SeekOrigin.Begin);
 						var body = await reader.ReadToEndAsync();
+						if (context.Response.Body.CanSeek) context.Response.Body.SetLength(0);
 
 						obj = new BaseApiResponse(body);
 					}
@@ -62,7 +64,7 @@ namespace ZendeVio.Core.Middlewares
 				//取得Response body中的字串並反序列化為Object類型
 				if (context.Response.Body.CanRead)
 				{
-					using var reader = new StreamReader(context.Response.Body);
+					using var reader = new StreamReader(context.Response.Body, System.Text.Encoding.UTF8, true, 1024, true);
 					var body = await reader.ReadToEndAsync();
 					var obj = new BaseApiResponse(body);
 
