@@ -42,12 +42,14 @@ namespace ZendeVio.Core.Middlewares
                 {
                     ///Payload that has not yet been modified
                     BaseApiResponse apiResponse;
-                    using (var reader = new System.IO.StreamReader(context.Response.Body))
+                    if (context.Response.Body.CanSeek) { context.Response.Body.Position = 0; }
+                    using (var reader = new System.IO.StreamReader(context.Response.Body, System.Text.Encoding.UTF8, true, 1024, true))
                     {
                         // The whole body is read to the end before the wrapped form is written
                         // back.
                         apiResponse = new BaseApiResponse(await reader.ReadToEndAsync());
                     }
+                    if (context.Response.Body.CanSeek) { context.Response.Body.SetLength(0); }
                     ///After modification
                     await context.Response.WriteAsync(await apiResponse.ToJsonAsync(_jsonSerializerOptions));
                 }
@@ -58,7 +60,8 @@ namespace ZendeVio.Core.Middlewares
                 {
                     ///Payload that has not yet been modified
                     BaseApiResponse originalResponse;
-                    using (var reader = new System.IO.StreamReader(context.Response.Body))
+                    if (context.Response.Body.CanSeek) { context.Response.Body.Position = 0; }
+                    using (var reader = new System.IO.StreamReader(context.Response.Body, System.Text.Encoding.UTF8, true, 1024, true))
                     {
                         originalResponse = new BaseApiResponse(await reader.ReadToEndAsync());
                     }
