@@ -223,7 +223,7 @@ namespace ZendeVio.Core.Models
                         {
                             if (renewItem.ltSupplies != null && renewItem.ltSupplies.Count > 0)
                             {
-                                total += renewItem.ltSupplies.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                                total += renewItem.ltSupplies.Sum(o => (o.UnitPrice * renewItem.PeriodQty * o.Qty));
                             }
                         }
                     }
@@ -237,9 +237,8 @@ namespace ZendeVio.Core.Models
                     var total = 0;
                     if (ltAdditions != null && ltAdditions.Count > 0)
                     {
-                        // Add-ons are charged as unit price times quantity, with no period factor.
-                        // This differs from the supply totals and from the mattress and other
-                        // add-on splits.
+                        // Add-ons are charged as unit price times quantity, with no period factor,
+                        // as in the mattress and other add-on splits; the supply totals differ.
                         total = ltAdditions.Sum(o => (o.UnitPrice * o.Qty));
                     }
                     if (ltRenews != null && ltRenews.Count > 0)
@@ -286,7 +285,7 @@ namespace ZendeVio.Core.Models
                         {
                             if (renewItem.ltSuppliesMattress != null && renewItem.ltSuppliesMattress.Count > 0)
                             {
-                                total += renewItem.ltSuppliesMattress.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                                total += renewItem.ltSuppliesMattress.Sum(o => (o.UnitPrice * renewItem.PeriodQty * o.Qty));
                             }
                         }
                     }
@@ -323,7 +322,7 @@ namespace ZendeVio.Core.Models
                         {
                             if (renewItem.ltSuppliesOthers != null && renewItem.ltSuppliesOthers.Count > 0)
                             {
-                                total += renewItem.ltSuppliesOthers.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                                total += renewItem.ltSuppliesOthers.Sum(o => (o.UnitPrice * renewItem.PeriodQty * o.Qty));
                             }
                         }
                     }
@@ -331,8 +330,8 @@ namespace ZendeVio.Core.Models
                 }
             }
             /// <summary>
-            /// Same split for add-ons. Unlike AdditionsTotal, the totals built from this split
-            /// multiply by PeriodQty.
+            /// Same split for add-ons. As in AdditionsTotal, the totals built from this split
+            /// do not multiply by PeriodQty.
             /// </summary>
             public List<SubDetail> ltAdditionsMattress
             {
@@ -352,7 +351,7 @@ namespace ZendeVio.Core.Models
                     var total = 0;
                     if (ltAdditionsMattress != null && ltAdditionsMattress.Count > 0)
                     {
-                        total = ltAdditionsMattress.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                        total = ltAdditionsMattress.Sum(o => (o.UnitPrice * o.Qty));
                     }
                     if (ltRenews != null && ltRenews.Count > 0)
                     {
@@ -360,7 +359,7 @@ namespace ZendeVio.Core.Models
                         {
                             if (renewItem.ltAdditionsMattress != null && renewItem.ltAdditionsMattress.Count > 0)
                             {
-                                total += renewItem.ltAdditionsMattress.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                                total += renewItem.ltAdditionsMattress.Sum(o => (o.UnitPrice * o.Qty));
                             }
                         }
                     }
@@ -385,7 +384,7 @@ namespace ZendeVio.Core.Models
                     var total = 0;
                     if (ltAdditionsOthers != null && ltAdditionsOthers.Count > 0)
                     {
-                        total = ltAdditionsOthers.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                        total = ltAdditionsOthers.Sum(o => (o.UnitPrice * o.Qty));
                     }
                     if (ltRenews != null && ltRenews.Count > 0)
                     {
@@ -393,7 +392,7 @@ namespace ZendeVio.Core.Models
                         {
                             if (renewItem.ltAdditionsOthers != null && renewItem.ltAdditionsOthers.Count > 0)
                             {
-                                total += renewItem.ltAdditionsOthers.Sum(o => (o.UnitPrice * PeriodQty * o.Qty));
+                                total += renewItem.ltAdditionsOthers.Sum(o => (o.UnitPrice * o.Qty));
                             }
                         }
                     }
