@@ -340,13 +340,13 @@ public class OrderDetail
             {
                 int v = 0;
                 if (ltAdditionsMattress != null && ltAdditionsMattress.Count > 0)
-                    v = ltAdditionsMattress.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                    v = ltAdditionsMattress.Sum(o => o.UnitPrice * o.Qty);
                 if (ltRenews != null && ltRenews.Count > 0)
                 {
                     foreach (var o in ltRenews)
                     {
                         if (o.ltAdditionsMattress != null)
-                            v += o.ltAdditionsMattress.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            v += o.ltAdditionsMattress.Sum(o => o.UnitPrice * o.Qty);
                     }
                 }
                 return v;
@@ -370,13 +370,13 @@ public class OrderDetail
             {
                 int v = 0;
                 if (ltAdditionsOthers != null && ltAdditionsOthers.Count > 0)
-                    v = ltAdditionsOthers.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                    v = ltAdditionsOthers.Sum(o => o.UnitPrice * o.Qty);
                 if (ltRenews != null && ltRenews.Count > 0)
                 {
                     foreach (var o in ltRenews)
                     {
                         if (o.ltAdditionsOthers != null)
-                            v += o.ltAdditionsOthers.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            v += o.ltAdditionsOthers.Sum(o => o.UnitPrice * o.Qty);
                     }
                 }
                 return v;
