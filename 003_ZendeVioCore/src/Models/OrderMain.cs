@@ -80,7 +80,7 @@ namespace ZendeVio.Core.Models
             /// Details.Total applies the COD flags held on Details, not the flags on this item.
             /// Others is added only when it is set.
             /// </summary>
-            public decimal Total { get { var total = Details.Total; if (Others != null) total += Others.Total; return total; } }
+            public decimal Total { get { var total = Details?.Total ?? 0; if (Others != null) total += Others.Total; return total; } }
             public int ConsumableFee { get { return Details == null ? 0 : Details.ConsumableFee; } }
             public decimal Freightage { get { return Details == null ? 0 : Details.Freightage; } }
             /// <summary>
