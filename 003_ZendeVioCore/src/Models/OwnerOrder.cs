@@ -304,8 +304,8 @@ namespace ZendeVio.Core.Models
                 }
             }
             /// <summary>
-            /// Supplies in both loops are priced with this item's PeriodQty, including supplies
-            /// listed under a renewal.
+            /// Supplies in both loops are priced with the PeriodQty of the item or renewal they
+            /// are listed under.
             /// </summary>
             public int SuppliesTotal  // 備配品總金額
             {
@@ -321,7 +321,7 @@ namespace ZendeVio.Core.Models
                         foreach (var obj in ltRenews)
                         {
                             if (obj.ltSupplies != null && obj.ltSupplies.Count > 0)
-                                totalAmount += obj.ltSupplies.Sum(o => o.UnitPrice * PeriodQty * o.Qty);  // 備配品租金小計
+                                totalAmount += obj.ltSupplies.Sum(o => o.UnitPrice * obj.PeriodQty * o.Qty);  // 備配品租金小計
                         }
                     }
 
