@@ -316,7 +316,7 @@ namespace ZendeVio.Core.Services
                 {
                     foreach (var freightArea in freightAreas.Where(o => o.Id == freight.AreaId))
                     {
-                        foreach (var zipCode in JsonHelper.Deserialize<List<PostCode>>(freightArea.ZipCodes))
+                        foreach (var zipCode in freightArea.ZipCodes == null ? new List<PostCode>() : JsonHelper.Deserialize<List<PostCode>>(freightArea.ZipCodes))
                         {
                             res.Add(new Models.Freight.Output
                             {
@@ -528,6 +528,10 @@ namespace ZendeVio.Core.Services
                             {
                                 // Same rule as above: the highest matching rate per start date,
                                 // charged once on the first matching line by product name.
+                                if (takeZipCode == null)
+                                {
+                                    break;
+                                }
                                 var freight = freights.Where(o => o.Zip == takeZipCode.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId)).OrderByDescending(o => o.Freightage).FirstOrDefault();
                                 if (freight == null)
                                 {
@@ -548,6 +552,10 @@ namespace ZendeVio.Core.Services
                             foreach (var dateObj in details.GroupBy(o => o.EndDate)
                                 .Select(g => new { Key = g.Key, list = g.OrderBy(o => o.ProductName).ToList() }))
                             {
+                                if (returnZipCode == null)
+                                {
+                                    break;
+                                }
                                 var freight = freights.Where(o => o.Zip == returnZipCode.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId)).OrderByDescending(o => o.Freightage).FirstOrDefault();
                                 if (freight == null)
                                 {
