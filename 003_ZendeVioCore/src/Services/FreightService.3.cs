@@ -165,9 +165,9 @@ namespace ZendeVio.Core.Services
                 {
                     foreach (var area in areas.Where(o => o.Id == freight.AreaId))
                     {
-                        // This assumes the area's postal code list is set. A null list here is not
-                        // guarded, unlike the check in the area listing.
-                        foreach (var zipCode in JsonHelper.Deserialize<List<Models.PostCode>>(area.ZipCodes))
+                        // An area with no stored postal code list adds no rows, matching the check
+                        // in the area listing.
+                        foreach (var zipCode in area.ZipCodes == null ? new List<Models.PostCode>() : JsonHelper.Deserialize<List<Models.PostCode>>(area.ZipCodes))
                         {
                             ltRes.Add(new Models.Freight.Output()
                             {
@@ -318,8 +318,8 @@ namespace ZendeVio.Core.Services
                         if (ltOrderAddress != null)
                         {
                             // Delivery is priced by the take address's postal code and pick-up by
-                            // the return address's. Both are looked up here but not checked for
-                            // null.
+                            // the return address's. A missing address finds no price, so the
+                            // pass throws the area error.
                             var takeZipCode = ltOrderAddress.FirstOrDefault(o => o.EN_Type == (int)AddressTypeEnum.TakeAddress);
                             var returnZipCode = ltOrderAddress.FirstOrDefault(o => o.EN_Type == (int)AddressTypeEnum.ReturnAddress);
 
@@ -347,7 +347,7 @@ namespace ZendeVio.Core.Services
                                 foreach (var dateObj in ltDetails.GroupBy(o => o.StartDate)
                                     .Select(g => new { Key = g.Key, list = g.OrderBy(o => o.ProductName).ToList() }))
                                 {
-                                    var rr = r.Where(o => o.Zip == takeZipCode.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId))
+                                    var rr = r.Where(o => o.Zip == takeZipCode?.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId))
                                         .OrderByDescending(o => o.Freightage).FirstOrDefault();
                                     if (rr == null)
                                         throw new CustomException<ApiStatus>(ApiStatusEnum.FreightAreaError);
@@ -367,7 +367,7 @@ namespace ZendeVio.Core.Services
                                 foreach (var dateObj in ltDetails.GroupBy(o => o.EndDate)
                                     .Select(g => new { Key = g.Key, list = g.OrderBy(o => o.ProductName).ToList() }))
                                 {
-                                    var rr = r.Where(o => o.Zip == returnZipCode.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId))
+                                    var rr = r.Where(o => o.Zip == returnZipCode?.ZipCode && dateObj.list.Select(x => x.FreightTypeId).Contains(o.TypeId))
                                         .OrderByDescending(o => o.Freightage).FirstOrDefault();
                                     if (rr == null)
                                         throw new CustomException<ApiStatus>(ApiStatusEnum.FreightAreaError);
