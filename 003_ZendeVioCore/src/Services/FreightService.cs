@@ -540,6 +540,7 @@ public class FreightService : IFreightService
                         }
 
                         // 取回
+                        if (takebackZipCode != null)
                         foreach (var dateObj in ltOrderDetails.GroupBy(o => o.EndDate).Select(g => new { key = g.Key, list = g.OrderBy(o => o.ProductName).ToList() }))
                         {
                             // Takeback uses the takeback address zip, grouped by end date.
