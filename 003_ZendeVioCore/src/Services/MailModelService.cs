@@ -302,11 +302,26 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception e)
             {
-                // The exception message is deserialized as an exception-log record. The caller
-                // gets only the generic exception status.
-                var createObj = JsonHelper.Deserialize<Create>(e.Message);
-                await _exceptionLogService.Create(createObj);
+                // The exception message is deserialized as an exception-log record, or logged as
+                // it stands when it is plain text. The caller gets only the generic exception status.
+                var createObj = TryReadExceptionLog(e.Message);
+                if (createObj != null)
+                {
+                    await _exceptionLogService.Create(createObj);
+                }
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
+            }
+        }
+
+        private static Create? TryReadExceptionLog(string message)
+        {
+            try
+            {
+                return JsonHelper.Deserialize<Create>(message);
+            }
+            catch
+            {
+                return new Create { Source = "MailModelService", ErrMsg = message };
             }
         }
 
@@ -345,8 +360,11 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception e)
             {
-                var createObj = JsonHelper.Deserialize<Create>(e.Message);
-                await _exceptionLogService.Create(createObj);
+                var createObj = TryReadExceptionLog(e.Message);
+                if (createObj != null)
+                {
+                    await _exceptionLogService.Create(createObj);
+                }
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
         }
