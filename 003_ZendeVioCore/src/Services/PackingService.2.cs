@@ -209,19 +209,19 @@ namespace ZendeVio.Core.Services
             // fields are returned.
             if (entity.EN_Type == (int)Enums.Packing.Type.一般)
             {
-                // The order lookup skips soft-deleted orders, so the GetPacking overload below can
-                // receive a null order.
-                var orderMainObj = await _orderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
+                // The order lookup skips soft-deleted orders, so a missing order is reported as not
+                // found.
+                var orderMainObj = await _orderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync() ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 await this.GetPacking(resObj, entity, orderMainObj);
             }
             else if (entity.EN_Type == (int)Enums.Packing.Type.OEM)
             {
-                var oemOrderMainObj = await _oemOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
+                var oemOrderMainObj = await _oemOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync() ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 await this.GetPacking(resObj, entity, oemOrderMainObj);
             }
             else if (entity.EN_Type == (int)Enums.Packing.Type.販售)
             {
-                var saleOrderMainObj = await _saleOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
+                var saleOrderMainObj = await _saleOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync() ?? throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 await this.GetPacking(resObj, entity, saleOrderMainObj);
             }
 
