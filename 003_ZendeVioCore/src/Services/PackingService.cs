@@ -204,17 +204,26 @@ namespace ZendeVio.Core.Services
                 // orders or sales orders. Any other type returns only the header fields, with no
                 // order object filled in.
                 var orderMain = await _orderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
-                await GetPacking(resObj, entity, orderMain);
+                if (orderMain != null)
+                {
+                    await GetPacking(resObj, entity, orderMain);
+                }
             }
             else if (entity.EN_Type == (int)Packing.Type.代工)
             {
                 var oemOrderMain = await _oemOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
-                await GetPacking(resObj, entity, oemOrderMain);
+                if (oemOrderMain != null)
+                {
+                    await GetPacking(resObj, entity, oemOrderMain);
+                }
             }
             else if (entity.EN_Type == (int)Packing.Type.銷售)
             {
                 var saleOrderMain = await _saleOrderMainRepo.ReadOnly().Where(r => r.DeleteDatetime == null && r.Id == entity.OrderMainId).FirstOrDefaultAsync();
-                await GetPacking(resObj, entity, saleOrderMain);
+                if (saleOrderMain != null)
+                {
+                    await GetPacking(resObj, entity, saleOrderMain);
+                }
             }
 
             return resObj;
