@@ -38,6 +38,23 @@ namespace ZendeVio.Core.Services
             _notifyLogService = notifyLogService;
         }
 
+        private async Task LogException(Exception exception)
+        {
+            ExceptionLogCreate createException = null;
+            try
+            {
+                createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
+            }
+            catch (Exception)
+            {
+                createException = new ExceptionLogCreate { Source = "SmsModelService", ErrMsg = exception.ToString() };
+            }
+            if (createException != null)
+            {
+                await _exceptionLogService.Create(createException, -1L);
+            }
+        }
+
         /// <summary>
         /// Every Send method follows this order. The body is built outside the try, so a config or
         /// template failure reaches the caller unchanged. Next the notify log is written, and only
@@ -54,11 +71,10 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                // The catch expects the exception message to hold JSON for an exception log entry.
-                // Once it is logged, the caller gets SendSMSError rather than the original
+                // An exception message holding JSON for an exception log entry is logged as that
+                // entry, any other as its text. The caller then gets SendSMSError rather than the original
                 // exception. The full exception text goes to the debug log.
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
@@ -88,8 +104,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
@@ -120,8 +135,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
@@ -161,8 +175,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
@@ -196,8 +209,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
@@ -237,8 +249,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception exception)
             {
-                ExceptionLogCreate createException = JsonHelper.Deserialize<ExceptionLogCreate>(exception.Message);
-                await _exceptionLogService.Create(createException, -1L);
+                await LogException(exception);
                 Debug.AppendLog(exception.ToString());
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.SendSMSError);
             }
