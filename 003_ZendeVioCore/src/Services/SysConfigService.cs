@@ -86,9 +86,9 @@ namespace ZendeVio.Core.Services
             var response = new List<string>();
             if (configValue.Length > 0)
             {
-                // Pieces are neither trimmed nor deduplicated, so "alice, bob" yields "alice" and
-                // " bob" and the second account will never match in IsSystemManager.
-                response = configValue.Split(',').ToList();
+                // Pieces are trimmed but not deduplicated, so "alice, bob" yields "alice" and
+                // "bob", and both accounts match in IsSystemManager.
+                response = configValue.Split(',').Select(account => account.Trim()).ToList();
             }
             return response;
         }
