@@ -16,7 +16,7 @@ namespace ZendeVio.Web.Filters
         {
             if (!(authContext.HttpContext.User.Identity?.IsAuthenticated ?? false))
             {
-                authContext.Result = new RedirectResult(authContext.HttpContext.Request.Scheme + "://" + authContext.HttpContext.Request.Host.ToString() + "/Login?ref=" + authContext.HttpContext.Request.GetEncodedUrl());
+                authContext.Result = new RedirectResult(authContext.HttpContext.Request.Scheme + "://" + authContext.HttpContext.Request.Host.ToString() + "/Login?ref=" + Uri.EscapeDataString(authContext.HttpContext.Request.GetEncodedUrl()));
             }
         }
     }
