@@ -7,7 +7,7 @@ namespace ZendeVio.Web.Models {
         /// Request shapes posted by the cart pages; the server recomputes prices and checks
         /// relations from these ids and quantities.
         /// </summary>
-        public class Input {
+        public partial class Input {
             public Input() {
             }
 
