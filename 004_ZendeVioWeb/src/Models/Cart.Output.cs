@@ -111,8 +111,8 @@ namespace ZendeVio.Web.Models {
 
                     rsObj = await _freightService.HandleOrderFreightage(rsObj, storeId, marketId);
 
-                    // Shipping to a shop clears any store id chosen on the delivery.
-                    if (rsObj.EN_ShippingMethod == (int)ShippingMethod.ShippingToShop) {
+                    // Any shipping method other than shipping to a shop clears any store id chosen on the delivery.
+                    if (rsObj.EN_ShippingMethod != (int)ShippingMethod.ShippingToShop) {
                         Delivery.StoreId = -1;
                     }
 
