@@ -510,7 +510,7 @@ namespace ZendeVio.Web.Models
 			{
 				get
 				{
-					if (Details != null && Details.Count > 0)
+					if (Details != null && Details.Any(o => o.StartDate != null))
 					{
 						return Details.Where(o => o.StartDate != null).Min(o => o.StartDate.Value);
 					}
