@@ -140,13 +140,13 @@ namespace ZendeVio.Web.Models
                     if (Details != null && Details.Count > 0)
                     {
                         // Only details with a StartDate count, and the latest EndDate among them
-                        // is taken; Max throws when no detail has a StartDate.
-                        enddate = Details.Where(o => o.StartDate.HasValue).Max(o => o.EndDate.Value);
+                        // is taken; MaxValue is kept when no such detail has an EndDate.
+                        enddate = Details.Where(o => o.StartDate.HasValue).Max(o => o.EndDate) ?? DateTime.MaxValue;
                     }
 
                     // Open through three days after the latest end date, e.g. an end date of the
                     // 10th allows reports up to the 13th inclusive.
-                    return enddate.AddDays(3) >= DateTime.Today;
+                    return enddate == DateTime.MaxValue || enddate.AddDays(3) >= DateTime.Today;
                 }
             }
 
@@ -159,11 +159,11 @@ namespace ZendeVio.Web.Models
                     DateTime enddate = DateTime.MaxValue;
                     if (Details != null && Details.Count > 0)
                     {
-                        enddate = Details.Where(o => o.StartDate.HasValue).Max(o => o.EndDate.Value);
+                        enddate = Details.Where(o => o.StartDate.HasValue).Max(o => o.EndDate) ?? DateTime.MaxValue;
                     }
-                    // With no details this is MaxValue.AddDays(3), which throws
-                    // ArgumentOutOfRangeException.
-                    return enddate.AddDays(3);
+                    // With no dated details the window never closes, so MaxValue is returned
+                    // as is.
+                    return enddate == DateTime.MaxValue ? enddate : enddate.AddDays(3);
                 }
             }
         }
@@ -314,11 +314,11 @@ namespace ZendeVio.Web.Models
             /// <summary>
             /// 是否可異常回報
             /// </summary>
-            public bool IsAllowReturn { get { return EndDate.Value.AddDays(3) >= DateTime.Today; } }
+            public bool IsAllowReturn { get { return !EndDate.HasValue || EndDate.Value.AddDays(3) >= DateTime.Today; } }
             /// <summary>
             /// 最晚啟動異常回報日
             /// </summary>
-            public DateTime LastestReturnDate { get { return EndDate.Value.AddDays(3); } }
+            public DateTime LastestReturnDate { get { return EndDate.HasValue ? EndDate.Value.AddDays(3) : DateTime.MaxValue; } }
         }
     }
 }
