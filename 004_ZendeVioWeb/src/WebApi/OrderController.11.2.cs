@@ -103,7 +103,7 @@ namespace ZendeVio.Web.WebApi
 
       Validate.IsNotNull(orderMain, "找不到對應訂單資料");
 
-      var ltMainAll = await (await QueryOrderMainQueryWithUser()).Where(r => r.Id > orderMain.Id && r.EN_Status < 800).ToListAsync();
+      var ltMainAll = await (await QueryOrderMainQueryWithUser()).Where(r => r.Id == orderMain.Id && r.EN_Status < 800).ToListAsync();
      
       var ltDetails = await _orderDetailRepo.ReadOnly().Where(r =>
           r.DeleteDatetime == null &&
@@ -228,9 +228,11 @@ namespace ZendeVio.Web.WebApi
       , "您非月結付款，請輸入付款方式");
       Validate.IsNotNull(addrId, "宅配類請輸入地址");
 
+      var ltMainIds = await (await QueryOrderMainQueryWithUser()).Select(o => o.Id).ToListAsync();
       var ltDetails = await _orderDetailRepo.ReadOnly().Where(r =>
         r.DeleteDatetime == null &&
-        orderObj.SK.Contains(r.EndDate.ToString())
+        ltMainIds.Contains(r.OrderId) &&
+        orderObj.SK.Contains(r.StartDate.ToString())
       ).ToListAsync();
 
       if (ltDetails != null && ltDetails.Count > 0)
