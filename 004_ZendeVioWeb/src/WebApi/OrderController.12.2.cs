@@ -192,10 +192,10 @@ public partial class OrderController : BaseApiController
                         
                         foreach (RenewOrder.Detail item in orderObj.Details)
                         {
-                            // Every request line Id is expected to appear among the merged lines.
-                            RenewOrder.Detail detailAll = ltMergeDetails.First(o => o.Id == item.Id);
+                            // A request line Id may be absent from the merged lines; such a line keeps 0.
+                            RenewOrder.Detail? detailAll = ltMergeDetails.FirstOrDefault(o => o.Id == item.Id);
 
-                            if (detailAll.RenewTakebackFreightage != detailAll.TakebackFreightage)
+                            if (detailAll != null && detailAll.RenewTakebackFreightage != detailAll.TakebackFreightage)
                             {
                                 // The request line gets only the difference from the freight
                                 // already charged for that product. For example, a rate of 500
