@@ -83,7 +83,7 @@ namespace ZendeVio.Web.WebApi
 
                 foreach (var item in ltRenewDetails)
                 {
-                    var productObj = ltProductObj.FirstOrDefault(o => o.Id == item.ProductId);
+                    var productObj = ltProductObj.FirstOrDefault(o => o.Id == ltDetailObj.First(d => d.Id == item.Id).ProductId);
                     if (productObj == null)
                         throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.AssetDataError);
 
@@ -425,7 +425,7 @@ namespace ZendeVio.Web.WebApi
                             transformRenewOrderDetailStaus = null;
                             #endregion
                             break;
-                        default:
+                        case OrderDetail.EN_RenewStatusList.Return:
 
                             detailObj.EN_Status = OrderDetail.EN_StatusList.ReturnApply;    //退租中
 
