@@ -180,7 +180,7 @@ namespace ZendeVio.Web.WebApi
                 if (productList != null && orderObj.Details.List != null)
                 {
                     // Only rows that have an EndDate count toward the latest end date.
-                    headRes.LastlyEndDate = orderObj.Details.List.Where(r => r.EndDate != null).Max(r => r.EndDate.Value);
+                    headRes.LastlyEndDate = orderObj.Details.List.Where(r => r.EndDate != null).Max(r => r.EndDate);
                     headRes.ApplyDate = DateTime.Today;
                     // Rows in any of the four listed EN_Return states are skipped. The sort by
                     // StartDate, EndDate and then ParentOrderDetailCode fixes the row order of the
@@ -253,9 +253,9 @@ namespace ZendeVio.Web.WebApi
                             foreach (var child in childDetailList.Where(r => r.EN_Status < 600 && r.ParentOrderDetailId == item.Id).OrderBy(r => r.EN_Building).ThenBy(r => r.RoomNo).ToList())
                             {
                                 // A child adds one attached part for each property-numbered stock
-                                // row in the same order whose ParentOrderDetailId is the child's
+                                // row in the same order whose OrderDetailId is the child's
                                 // Id. A child with no such rows adds nothing.
-                                var attachKey = cdetailList.Where(r => r.OrderId == child.OrderId && r.ParentOrderDetailId == child.Id).OrderBy(r => r.ProductName).ToList();
+                                var attachKey = cdetailList.Where(r => r.OrderId == child.OrderId && r.OrderDetailId == child.Id).OrderBy(r => r.ProductName).ToList();
                                 foreach (var a in attachKey)
                                 {
                                     // The name and buy type come from the child detail, while the
