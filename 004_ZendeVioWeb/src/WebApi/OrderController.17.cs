@@ -42,7 +42,8 @@ public partial class OrderController : BaseApiController
                 // lowest Id among matches is taken as the master order.
                 var mainOrderNum = orderMain.OrderNum.Split('#')[0];
 
-                var ltOrderMains = await _orderMainRepo.ReadOnly().Where(o => o.OrderNum.Contains(mainOrderNum)).OrderBy(o => o.Id).ToListAsync();
+                var mainOrderPrefix = mainOrderNum + "#";
+                var ltOrderMains = await _orderMainRepo.ReadOnly().Where(o => o.OrderNum == mainOrderNum || o.OrderNum.StartsWith(mainOrderPrefix)).OrderBy(o => o.Id).ToListAsync();
                 var masterOrder = ltOrderMains.First();
 
                 #endregion
