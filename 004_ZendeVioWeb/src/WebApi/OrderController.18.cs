@@ -178,14 +178,14 @@ namespace ZendeVio.Web.WebApi
                     continue;
                 }
                 // While an excess return is pending, the quantity is cut to MaxQty minus the held
-                // quantity when that is below the excess. For example, MaxQty 5, held 3 and excess
+                // quantity when that is not negative and is below the excess. For example, MaxQty 5, held 3 and excess
                 // 4 give 2.
                 if (excessQty > 0)
                 {
                     relationType = ZendeVio.Core.Enums.ProductRelation.RelationType.Product;
                     var maxQty = stockUtil.MaxQty;
                     var balance = maxQty - detail.PickUpQty.GetValueOrDefault();
-                    if (balance < excessQty)
+                    if (balance >= 0 && balance < excessQty)
                     {
                         renewProduct.Quantity = balance;
                     }
