@@ -240,13 +240,13 @@ namespace ZendeVio.Web.WebApi
                     #region === Store, 租期內展示訂單 ===
 
                     // Picking specific stock items applies only to store staff shipping a rental
-                    // with shipping to store allowed.
+                    // from the Store ship place.
                     if (userObj.enType == User.Type.Store) // 門市訂單（服務人員登入）
                     {
-                        if (postBody.EN_RentedFor == OrderMain.RentedFor.Shipping && postBody.IsAllowShippingToStore)
+                        if (postBody.EN_RentedFor == OrderMain.RentedFor.Shipping)
                         {
                             // Zero or negative means no ship place was chosen.
-                            if (cartItem.EN_ShipPlace <= 0)
+                            if (postBody.IsAllowShippingToStore && cartItem.EN_ShipPlace <= 0)
                             {
                                 await CreateExceptionLog(userObj.Id, "OrderController.Create", "ASE.EmptyPickPlace, 請選擇出貨點");
                                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.EmptyPickPlace);
