@@ -536,6 +536,9 @@ namespace ZendeVio.Web.WebApi
                                 // took. Example: 10 in stock, 3 reserved and 4 allocated leaves 3,
                                 // so a requirement of 5 is a shortage.
                                 int availableCentralLeft = availableCentral - reservedQty - alreadyAllocated;
+                                // The product as a whole, across every seat width, must also have stock left.
+                                int availableProductLeft = ltCentralAvailableStockAll.Count(s => s.ProductId == productItem.ProductId) - (ltReservedDetailAll?.Where(o => o.ProductId == productItem.ProductId).Sum(o => o.Qty) ?? 0) - dcCentralAllocated.Where(kv => kv.Key.StartsWith(productItem.ProductId + "_")).Sum(kv => kv.Value);
+                                if (availableProductLeft < availableCentralLeft) availableCentralLeft = availableProductLeft;
 
                                 // Every availability calculation is written to the exception log,
                                 // even when stock is sufficient.
