@@ -116,7 +116,7 @@ namespace ZendeVio.Web.WebApi
                                 detailItem.ltSeatWidthAttrs = stockUtil.GetltSeatWidthAttrs();
                                 if (detailItem.ltSeatWidthAttrs != null && detailItem.ltSeatWidthAttrs.Count > 0)
                                 {
-                                    detailItem.AvailableQty = detailItem.ltSeatWidthAttrs.Where(o => o.AvailableQty > 0).Min(o => o.AvailableQty);
+                                    detailItem.AvailableQty = detailItem.ltSeatWidthAttrs.Where(o => o.AvailableQty > 0).Select(o => o.AvailableQty).DefaultIfEmpty().Min();
                                 }
                             }
                         }
