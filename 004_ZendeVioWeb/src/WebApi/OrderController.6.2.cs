@@ -442,6 +442,12 @@ namespace ZendeVio.Web.WebApi
             Velvevio.Debug.AppendLog("===== GetPrint =====", true);
             Velvevio.Debug.AppendLog("orderId: " + orderId, true);
 
+            var orderMainObj = await (await QueryOrderMainQueryWithUser()).FirstOrDefaultAsync(r => r.Id == orderId);
+            if (orderMainObj == null)
+            {
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.DataNotFound);
+            }
+
             var ltRes = await _packingService.GetOneByOrderId(orderId);
             ltRes.AddRange(await _transferService.GetOneByOrder(orderId));
 
