@@ -537,11 +537,12 @@ public partial class OrderController : BaseApiController
 
                 // 找出被刪除的主項（top-level，ParentOrderDetailId=-1）
                 HashSet<long> setKeepIds = patchBody.Details.List
-                    .Where(o => o.Id > 0)
+                    .Where(o => o.Id > 0 && dcExistingTopById.TryGetValue(o.Id, out OrderDetail? keepTop)
+                        && keepTop.ProductId == o.ProductId)
                     .Select(o => o.Id)
                     .ToHashSet();
                 // Request lines with Id <= 0 are new, so only existing main rows whose id is
-                // absent from the request are removed.
+                // absent from the request, or whose product changed, are removed.
                 List<OrderDetail> ltRemovedTopLevel = ltExistingTops.Where(o => !setKeepIds.Contains(o.Id)).ToList();
 
                 //被刪除的主項與所有既有關聯項一起軟刪，關聯項於下方重建
