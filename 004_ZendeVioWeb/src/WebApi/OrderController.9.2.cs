@@ -13,7 +13,7 @@ using ZendeVio.Web.Helper;
 
 namespace ZendeVio.Web.WebApi;
 
-public class OrderController : BaseApiController
+public partial class OrderController : BaseApiController
 {
     /// <param name="status">null: all, 0: Cancel, 1:被拒絕, 2: 待審核,待付款,3: 待出貨,出貨中, 4: 出貨錯誤, 5: 出貨, 6: 將到期, 7: 到期, 8: 出租中, 9: 租賃預約</param>
     [HttpGet, Route("GetOrders")]
@@ -177,7 +177,7 @@ public class OrderController : BaseApiController
 
     /// <param name="datetype">stardate; createdate</param>
     /// <param name="type">applynumber; uf_name; orderno</param>
-    [HttpGet, Route("GetOrder"), AllowAnonymous]
+    [HttpGet, Route("GetOrder"), Authorize]
     public async Task<object> GetOrder(string start, string end, string datetype, string type, string keyword)
     {
         IQueryable<OrderMain> q = Db.OrderMain;
@@ -189,14 +189,14 @@ public class OrderController : BaseApiController
                 var a = DateTimeHelper.SpecificParse(start).Date;
                 var b = DateTimeHelper.SpecificParse(end).Date.AddDays(1);
 
-                q = q.Where(r => r.STARDATE >= a.Date && r.STARDATE <= b.Date);
+                q = q.Where(r => r.STARDATE >= a.Date && r.STARDATE < b.Date);
             }
             else if (datetype == "createdate")
             {
                 var a = DateTimeHelper.SpecificParse(start).Date;
                 var b = DateTimeHelper.SpecificParse(end).Date.AddDays(1);
 
-                q = q.Where(r => r.EN_Date >= a.Date && r.EN_Date <= b.Date);
+                q = q.Where(r => r.EN_Date >= a.Date && r.EN_Date < b.Date);
             }
         }
 
