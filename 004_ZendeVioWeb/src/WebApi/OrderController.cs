@@ -37,7 +37,7 @@ namespace ZendeVio.Web.WebApi
     /// Order endpoints covering addresses, receipts, contracts, carts, stock, transfers, recycling,
     /// packing and freight. Each caller is checked through CheckAndGetUser.
     /// </summary>
-    public class OrderController : BaseApiController
+    public partial class OrderController : BaseApiController
     {
         private readonly IRepository<OrderMain> _orderMainRepo;
         private readonly IRepository<OrderAddress> _orderAddressRepo;
