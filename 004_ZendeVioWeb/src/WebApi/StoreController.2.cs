@@ -163,6 +163,7 @@ namespace ZendeVio.Web.WebApi
                         {
                             ltSingleStock = ltStock.Where(o =>
                                 o.ProductId == prodObj.Id
+                                && o.OrderDetailId.HasValue
                                 && ltOrderDetailsAll.Where(d => d.ProductId == prodObj.Id).Select(d => d.Id).Contains(o.OrderDetailId.Value)
                             ).Select(o =>
                                 new ListItem()
@@ -200,6 +201,7 @@ namespace ZendeVio.Web.WebApi
                                     // therefore does not appear under a bundle.
                                     List<ListItem> ltSingleStocks = ltStock.Where(o =>
                                         o.ProductId == obj.ProductId
+                                        && o.OrderDetailId.HasValue
                                         && ltOrderDetails.Where(d => d.ProductId == obj.ProductId).Select(d => d.Id).Contains(o.OrderDetailId.Value)
                                     ).Select(o =>
                                         new ListItem()
