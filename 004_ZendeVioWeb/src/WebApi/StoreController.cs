@@ -224,6 +224,7 @@ namespace ZendeVio.Web.WebApi
                     {
                         //單一商品
                         ltStock = ltStoreStockAll.Where(o => o.ProductId == prodObj.Id
+                                && o.OrderDetailId.HasValue
                                 && ltOrderDetailsAll.Where(d => d.ProductId == prodObj.Id).Select(d => d.Id).Contains(o.OrderDetailId.Value))
                             .Select(o =>
                             {
@@ -271,6 +272,7 @@ namespace ZendeVio.Web.WebApi
                                 // ordered under several bundles in these orders can therefore show
                                 // up under each of them.
                                 var ltStockOfSetSub = ltStoreStockAll.Where(o => o.ProductId == obj.ProductId
+                                    && o.OrderDetailId.HasValue
                                     && ltOrderDetails.Where(d => d.ProductId == obj.ProductId).Select(d => d.Id).Contains(o.OrderDetailId.Value))
                                     .Select(o => new ListItem()
                                 {
