@@ -196,7 +196,7 @@ namespace ZendeVio.Admin.Services
                         // there is one FreightObj per zip, per area and per freight row. The
                         // result can hold several rows for the same zip with different types or
                         // areas.
-                        foreach(PostCode pc in JsonHelper.Deserialize<List<PostCode>>(area.ZipCodes)) //針對郵遞區號拆成多組進行比對
+                        foreach(PostCode pc in JsonHelper.Deserialize<List<PostCode>>(area.ZipCodes ?? "[]") ?? new List<PostCode>()) //針對郵遞區號拆成多組進行比對
                         {
                             tempList.Add(new FreightObj()
                             {

@@ -190,7 +190,7 @@ public class FreightService : IFreightService
 
             // A null ZipCodes column yields an empty list rather than null.
             if (item.ZipCodes != null)
-                obj.ZipCodes = JsonHelper.Deserialize<List<PostCode>>(item.ZipCodes);
+                obj.ZipCodes = JsonHelper.Deserialize<List<PostCode>>(item.ZipCodes) ?? new();
 
             result.Add(obj);
         }
@@ -317,7 +317,7 @@ public class FreightService : IFreightService
                 {
                     // One output row per zip code, so a zip listed in two areas yields two rows,
                     // and both compete in the highest-rate pick.
-                    foreach (var zipCode in JsonHelper.Deserialize<List<PostCode>>(area.ZipCodes!))
+                    foreach (var zipCode in JsonHelper.Deserialize<List<PostCode>>(area.ZipCodes ?? "[]") ?? new List<PostCode>())
                     {
                         result.Add(new Output
                         {
@@ -520,6 +520,7 @@ public class FreightService : IFreightService
                     if (dlFreights != null && dlFreights.Count > 0)
                     {
                         // 租賃
+                        if (deliveryZipCode != null)
                         foreach (var dateObj in ltOrderDetails.GroupBy(o => o.StartDate).Select(g => new { key = g.Key, list = g.OrderBy(o => o.ProductName).ToList() }))
                         {
                             // Same rule as in HandleOrderFreightage, except that only amounts are
