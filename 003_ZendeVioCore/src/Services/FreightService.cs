@@ -611,7 +611,8 @@ public class FreightService : IFreightService
         // Renewal order numbers share the part before '#', so this loads the first order together
         // with all its renewals. Ordered by Id, the first one is treated as the master order.
         // First throws when nothing matches.
-        var ltMainOrders = await _orderMainRepo.ReadOnly().Where(o => o.OrderNum.Contains(mainOrderNum)).OrderBy(o => o.Id).ToListAsync();
+        var mainOrderPrefix = mainOrderNum + "#";
+        var ltMainOrders = await _orderMainRepo.ReadOnly().Where(o => o.OrderNum == mainOrderNum || o.OrderNum.StartsWith(mainOrderPrefix)).OrderBy(o => o.Id).ToListAsync();
         var masterOrder = ltMainOrders.First();
         if (masterOrder.EN_ShippingMethod != (int)Enums.OrderMain.ShippingMethod.到府收送)
             return new List<RenewTakeback>();

@@ -449,9 +449,10 @@ namespace ZendeVio.Core.Services
             if (fullOrderNum.Contains('#'))
                 orderNum = fullOrderNum.Split('#')[0];
         
+            string orderPrefix = orderNum + "#";
             return await _orderMainRepo.Where(r => 
                     r.DeleteDatetime == null
-                    && r.OrderNum.Contains(orderNum))
+                    && (r.OrderNum == orderNum || r.OrderNum.StartsWith(orderPrefix)))
                 .OrderBy(r => r.Id)
                 .ToListAsync();
         }

@@ -49,12 +49,13 @@ public partial class OrderController : BaseApiController
                     throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
                 }
 
-                // The part before '#' is the shared order number, so Contains pulls in every
-                // linked order. Sorting by Id makes the first entry the one with the lowest Id,
-                // which is treated as the main order.
+                // The part before '#' is the shared order number, so that number and the ones
+                // that start with it and '#' are every linked order. Sorting by Id makes the first
+                // entry the one with the lowest Id, which is treated as the main order.
                 string mainOrderNum = mainOrderObj.OrderNum.Split('#')[0];
+                string mainOrderPrefix = mainOrderNum + "#";
                 List<OrderMain> ltOrderMains = await _orderMainRepo.ReadOnly()
-                    .Where(o => o.OrderNum.Contains(mainOrderNum))
+                    .Where(o => o.OrderNum == mainOrderNum || o.OrderNum.StartsWith(mainOrderPrefix))
                     .OrderBy(o => o.Id)
                     .ToListAsync();
 
