@@ -120,15 +120,15 @@ namespace ZendeVio.Web.Controllers
         [Route("{dir}/{file}/{parameter}")]
         public async Task<IActionResult> Html([FromRoute] string dir, [FromRoute] string file, [FromRoute] string parameter)
         {
-            // Upload paths and missing templates return null here instead of the 404 the shorter
-            // routes throw.
+            // Upload paths and missing templates return a not-found result here instead of the
+            // 404 the shorter routes throw.
             if (dir == "Upload")
             {
-                return null;
+                return new NotFoundResult();
             }
             if (!FileExistsUnder(Velvevio.Template.TemplateRoot, $"{Velvevio.Template.TemplateRoot}\\{dir}\\{file}.html"))
             {
-                return null;
+                return new NotFoundResult();
             }
 
             if (file.StartsWith("@"))
