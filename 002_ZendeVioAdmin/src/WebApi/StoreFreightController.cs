@@ -107,9 +107,12 @@ public class StoreFreightController : BaseApiController
         var ltUpdates = new List<StoreFreight>();
         foreach (var item in patchBody)
         {
-            // Only a positive Id is looked up, so rows listed with Id -1 (the default rates) are
-            // saved as new shop rates rather than matched to an existing row.
-            var entity = await _storeFreightRepo.FirstOrDefaultAsync(r => item.Id > 0 && r.Id == item.Id && r.DeleteDatetime == null);
+            // A positive Id is looked up by Id; rows listed with Id -1 (the default rates) match
+            // the live shop rate of the same store, type and area, and are saved as new shop rates
+            // only when there is none.
+            var entity = await _storeFreightRepo.FirstOrDefaultAsync(r => r.DeleteDatetime == null
+                && ((item.Id > 0 && r.Id == item.Id)
+                    || (item.Id <= 0 && r.StoreId == item.StoreId && r.TypeId == item.TypeId && r.AreaId == item.AreaId)));
             if (entity == null)
             {
                 entity = await _storeFreightRepo.AddAsync(new StoreFreight()
