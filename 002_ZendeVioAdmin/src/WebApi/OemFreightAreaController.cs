@@ -76,8 +76,10 @@ namespace ZendeVio.Admin.WebApi
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Input.Create postBody)
         {
+            var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = new OemFreightArea();
             entity.Reflection(postBody);
+            if (marketId != -1) entity.MarketId = marketId;
             entity.ZipCodes = JsonHelper.ToJson(postBody.ZipCodes);
             await _freightAreaRepo.AddAsync(entity, _admin.Id);
             return Ok();

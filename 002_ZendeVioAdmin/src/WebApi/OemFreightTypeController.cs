@@ -90,8 +90,10 @@ namespace ZendeVio.Admin.WebApi
         [HttpPost]
         public async Task<IActionResult> Create([FromBody] Input.Create postBody)
         {
+            var marketId = await _adminService.CheckAndGetMemberMarketId(_admin.Id);
             var entity = new OemFreightType();
             entity.Reflection(postBody);
+            if (marketId != -1) entity.MarketId = marketId;
             await _freightTypeRepo.AddAsync(entity, _admin.Id);
             return Ok();
         }
