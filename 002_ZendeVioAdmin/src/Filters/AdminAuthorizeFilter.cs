@@ -69,7 +69,7 @@ namespace ZendeVio.Admin.Filters
                 }
                 // Sends the user back to Login with the full requested URL encoded in ref, so the
                 // user returns there after signing in.
-                authContext.Result = new RedirectResult(authContext.HttpContext.Request.Scheme + "://" + authContext.HttpContext.Request.Host.ToString() + "/Login?ref=" + authContext.HttpContext.Request.GetEncodedUrl());
+                authContext.Result = new RedirectResult(authContext.HttpContext.Request.Scheme + "://" + authContext.HttpContext.Request.Host.ToString() + "/Login?ref=" + Uri.EscapeDataString(authContext.HttpContext.Request.GetEncodedUrl()));
 
                 return;
             }
