@@ -317,8 +317,8 @@ namespace ZendeVio.Admin.Models
                 }
 
                 /// <summary>
-                /// Supplies are charged for each period, just as the main item is, and at this
-                /// line's PeriodQty. This includes the supplies on renewals.
+                /// Supplies are charged for each period, just as the main item is, at the
+                /// PeriodQty of the line or renewal they are listed under.
                 /// </summary>
                 public int SuppliesTotal
                 {
@@ -338,7 +338,7 @@ namespace ZendeVio.Admin.Models
                             {
                                 if (f.ltSupplies != null && f.ltSupplies.Count > 0)
                                 {
-                                    c += f.ltSupplies.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                                    c += f.ltSupplies.Sum(o => o.UnitPrice * f.PeriodQty * o.Qty);
                                 }
                             }
                         }

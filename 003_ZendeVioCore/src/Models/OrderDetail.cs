@@ -218,7 +218,7 @@ public class OrderDetail
                     foreach (var o in ltRenews)
                     {
                         if (o.ltSupplies != null)
-                            v += o.ltSupplies.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            v += o.ltSupplies.Sum(s => s.UnitPrice * o.PeriodQty * s.Qty);
                     }
                 }
                 return v;
@@ -280,7 +280,7 @@ public class OrderDetail
                     foreach (var o in ltRenews)
                     {
                         if (o.ltSuppliesMattress != null)
-                            v += o.ltSuppliesMattress.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            v += o.ltSuppliesMattress.Sum(s => s.UnitPrice * o.PeriodQty * s.Qty);
                     }
                 }
                 return v;
@@ -314,7 +314,7 @@ public class OrderDetail
                     foreach (var o in ltRenews)
                     {
                         if (o.ltSuppliesOthers != null)
-                            v += o.ltSuppliesOthers.Sum(o => o.UnitPrice * PeriodQty * o.Qty);
+                            v += o.ltSuppliesOthers.Sum(s => s.UnitPrice * o.PeriodQty * s.Qty);
                     }
                 }
                 return v;
