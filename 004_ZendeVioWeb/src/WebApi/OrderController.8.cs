@@ -1,6 +1,9 @@
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.EntityFrameworkCore;
 using Velvevio;
+using ZendeVio.Core.Middlewares;
+using ApiStatus = ZendeVio.Core.Enums.ApiStatus;
 
 namespace ZendeVio.Web.WebApi {
     public partial class OrderController : BaseApiController {
@@ -13,6 +16,12 @@ namespace ZendeVio.Web.WebApi {
         public async Task<object> GetPrint([FromQuery] long orderId) {
             "===== GetPrint =====".AppendLog();
             $"orderId: {orderId}".AppendLog();
+
+            // Only an order that the signed-in user may see is printed.
+            if (await (await QueryOrderMainQueryWithUser()).FirstOrDefaultAsync(r => r.Id == orderId) == null)
+            {
+                throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotFound);
+            }
 
             // This list is extended in place and returned as the response.
             var ltRes = await _packingService.GetOneByOrderId(orderId);
