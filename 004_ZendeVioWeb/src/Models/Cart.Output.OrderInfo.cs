@@ -222,12 +222,6 @@ namespace ZendeVio.Web.Models
                     if(this.ltCartItems != null)
                         order.ltDetailItems = ltDetailItemsAll.Select(p=>p.p).ToList();
                     order = await _freightService.HandleOrderFreightage(order, storeId, marketId);
-                    // The check uses the shipping method on the order the service returned. For
-                    // store pickup, the delivery store id is reset to -1.
-                    if (order.EN_ShippingMethod == (int)Core.Enums.OrderMain.ShippingMethod.到店自取及歸還)
-                    {
-                        Delivery.StoreId = -1;
-                    }
                     // The write-back runs only when there are cart lines and the returned order
                     // still has a detail list. Otherwise the lines keep their earlier freight
                     // values.
