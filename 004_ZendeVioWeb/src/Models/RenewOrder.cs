@@ -134,14 +134,14 @@ namespace ZendeVio.Web.Models
             }
 
             /// <summary>
-            /// Looks only at details with a StartDate, and expects each of them to also have an
-            /// EndDate. Returns null when no detail has a StartDate.
+            /// Looks only at details with a StartDate and an EndDate. Returns null when no detail
+            /// has both.
             /// </summary>
             private DateTime? MaxEndDate()
             {
                 if (Details == null || Details.Count == 0) return null;
 
-                var dates = Details.Where(o=>o.StartDate !=null).Select(o => o.EndDate.Value).ToList();
+                var dates = Details.Where(o=>o.StartDate !=null && o.EndDate != null).Select(o => o.EndDate.Value).ToList();
                 if (dates.Count == 0)
                 {
                     return null;
@@ -316,9 +316,8 @@ namespace ZendeVio.Web.Models
             {
                 get
                 {
-                    // Needs EndDate to be set. Unlike Main, there is no fallback when it is null.
-                    var dateLimit = this.EndDate.Value.AddDays(RenewOrder.ReturnGraceDays);
-                    return dateLimit >= DateTime.Today;
+                    // As in Main, a line with no EndDate is not returnable.
+                    return this.EndDate.HasValue && this.EndDate.Value.AddDays(RenewOrder.ReturnGraceDays) >= DateTime.Today;
                 }
             }
             /// <summary>
@@ -328,7 +327,7 @@ namespace ZendeVio.Web.Models
             {
                 get
                 {
-                    return this.EndDate.Value.AddDays(RenewOrder.ReturnGraceDays);
+                    return this.EndDate?.AddDays(RenewOrder.ReturnGraceDays) ?? DateTime.MaxValue;
                 }
             }
 
