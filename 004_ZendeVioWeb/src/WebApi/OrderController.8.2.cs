@@ -75,7 +75,7 @@ namespace ZendeVio.Web.WebApi
                     }
                     foreach (var item in ltRenewDetails)
                     {
-                        var productObj = ltProductAll.FirstOrDefault(o => o.Id == item.ProductId);
+                        var productObj = ltProductAll.FirstOrDefault(o => o.Id == ltDetailAll.First(d => d.Id == item.Id).ProductId);
                         if (productObj == null)
                         {
                             throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.NotExistProduct);
@@ -345,13 +345,13 @@ namespace ZendeVio.Web.WebApi
                                 }
                                 // 上一個配件轉續租結束
                             }
-                            else
+                            else if (item.EN_RenewStatus == 200)
                             {
                                 // 不續租, 不建立續租單清單
                                 // 原訂單狀態改 900
                                 detailObj.EN_Status = 900;
 
-                                var productObj = ltProductAll.FirstOrDefault(o => o.Id == item.ProductId); // 依 續租單明細 找到商品, 檢查是否要歸還
+                                var productObj = ltProductAll.FirstOrDefault(o => o.Id == detailObj.ProductId); // 依 續租單明細 找到商品, 檢查是否要歸還
                                 if (productObj != null && productObj.EN_Recovery == 1)
                                 {
                                     // 回收單(配件)
