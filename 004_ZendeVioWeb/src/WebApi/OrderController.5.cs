@@ -166,7 +166,7 @@ namespace ZendeVio.Web.WebApi
             {
               var lastlyEndDate = orderObj.Details.List
                 .Where(o => o.EN_BuyType == (int)Core.Enums.OrderDetail.BuyType.租借_主產品)
-                .Max(o => o.EndDate.Value);
+                .Max(o => o.EndDate);
               renewOrder.LastlyEndDate = lastlyEndDate;
               // The renewal is always applied from tomorrow, whatever LastlyEndDate is.
               renewOrder.ApplyDate = System.DateTime.Today.AddDays(1);
