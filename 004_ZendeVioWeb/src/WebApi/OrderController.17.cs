@@ -159,10 +159,11 @@ public partial class OrderController : BaseApiController
                         }
 
                         // Returns new minus already charged, e.g. 300 charged and 0 now gives
-                        // -300. Every client detail Id must be a merged Id, or First throws.
+                        // -300. A client detail Id that is no merged Id keeps 0.
                         foreach (var item in orderObj.Details)
                         {
-                            var renewDetail = ltMergeDetails.First(o => o.Id == item.Id);
+                            var renewDetail = ltMergeDetails.FirstOrDefault(o => o.Id == item.Id);
+                            if (renewDetail == null) continue;
                             // Equal amounts leave the reset 0 in place.
                             if (renewDetail.RenewTakebackFreightage != renewDetail.TakebackFreightage)
                             {
@@ -209,7 +210,8 @@ public partial class OrderController : BaseApiController
                     // gives -500.
                     foreach (var item in orderObj.Details)
                     {
-                        var renewDetail = ltMergeDetails.First(o => o.Id == item.Id);
+                        var renewDetail = ltMergeDetails.FirstOrDefault(o => o.Id == item.Id);
+                        if (renewDetail == null) continue;
                         item.RenewTakebackFloorFee = renewDetail.RenewTakebackFloorFee - renewDetail.TakebackFloorFee;
                     }
                 }
