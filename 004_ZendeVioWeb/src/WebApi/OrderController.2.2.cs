@@ -25,7 +25,7 @@ namespace ZendeVio.Web.WebApi
     /// staff take different paths: only store staff with a Shipping rental and Store ship place get
     /// stock picking, a transfer record and stock log entries.
     /// </summary>
-    public class OrderController : BaseApiController
+    public partial class OrderController : BaseApiController
     {
         /// <summary>
         /// 建立訂單
