@@ -13,10 +13,11 @@ public class FreightTests : IClassFixture<AdminFactory>
     private readonly AdminFactory _admin;
     public FreightTests(AdminFactory admin) => _admin = admin;
 
+    /// <summary> An area on the shelf; zips null sends no zip codes at all. </summary>
     private static async Task<long> NewArea(HttpClient admin, params string[] zips)
     {
         var name = TestData.Unique("Area");
-        await Post(admin, "/api/FreightArea/Create", new { name, modelNo = "", status = 1, zipCodes = zips.Select(z => new { zip = z, name = "Z" + z }) });
+        await Post(admin, "/api/FreightArea/Create", new { name, modelNo = "", status = 1, zipCodes = zips?.Select(z => new { zip = z, name = "Z" + z }) });
         return (await Get(admin, "/api/FreightArea/GetList")).EnumerateArray().Single(a => a.GetProperty("name").GetString() == name).GetProperty("id").GetInt64();
     }
 
@@ -66,6 +67,31 @@ public class FreightTests : IClassFixture<AdminFactory>
     }
 
     [Fact]
+    public async Task AnAreaSavedWithoutZipCodesChargesNothingAndLeavesTheOtherRates()
+    {
+        var admin = await _admin.SignedIn();
+        var type = await NewFreightType(admin);
+        var zip = TestData.NewZip();
+        var area = await NewArea(admin, zip);
+        var empty = await NewArea(admin, null);
+        try
+        {
+            await Patch(admin, "/api/Freight/Update", new[]
+            {
+                new { id = 0L, typeId = type, areaId = area, freightage = 100m },
+                new { id = 0L, typeId = type, areaId = empty, freightage = 50m },
+            });
+            Assert.Equal(new[] { 100m }, await Charged(type, zip));
+            Assert.Empty(await Charged(type, TestData.NewZip()));
+        }
+        finally
+        {
+            // An active area is read by every freight lookup.
+            await Delete(admin, $"/api/FreightArea/Delete?id={empty}");
+        }
+    }
+
+    [Fact]
     public async Task StoreRatesOverMarketRatesOverTheGridAndDeletingATypeTakesThemAll()
     {
         var admin = await _admin.SignedIn();
@@ -79,7 +105,10 @@ public class FreightTests : IClassFixture<AdminFactory>
         // With no rates of their own, market and store lists offer the grid's (id -1, to be added on save).
         Assert.Equal(new[] { (-1L, area, 100m) }, Rates(Type(await Get(admin, $"/api/MarketFreight/GetList?marketId={market.Id}"), type)));
         Assert.Equal(new[] { (-1L, area, 100m) }, Rates(Type(await Get(admin, $"/api/StoreFreight/GetList?storeId={store.Id}"), type)));
+        // Saving the offered row (id -1) again changes the market's rate rather than adding a second one.
+        await Patch(admin, "/api/MarketFreight/Update", new[] { new { id = -1L, marketId = market.Id, typeId = type, areaId = area, freightage = 75m } });
         await Patch(admin, "/api/MarketFreight/Update", new[] { new { id = -1L, marketId = market.Id, typeId = type, areaId = area, freightage = 80m } });
+        Assert.Equal(new[] { (area, 80m) }, Rates(Type(await Get(admin, $"/api/MarketFreight/GetList?marketId={market.Id}"), type)).Select(r => (r.area, r.fee)));
         var marketRate = Rates(Type(await Get(admin, $"/api/MarketFreight/GetList?marketId={market.Id}"), type)).Single();
         Assert.Equal(80m, marketRate.fee);
         await Patch(admin, "/api/MarketFreight/Update", new[] { new { id = marketRate.id, marketId = market.Id, typeId = type, areaId = area, freightage = 90m } });
@@ -88,7 +117,9 @@ public class FreightTests : IClassFixture<AdminFactory>
         // store rate that happens to share the market rate's id.
         Assert.Equal(new[] { (-1L, area, 90m) }, Rates(Type(await Get(admin, $"/api/StoreFreight/GetList?storeId={store.Id}"), type)));
 
+        await Patch(admin, "/api/StoreFreight/Update", new[] { new { id = -1L, storeId = store.Id, typeId = type, areaId = area, freightage = 55m } });
         await Patch(admin, "/api/StoreFreight/Update", new[] { new { id = -1L, storeId = store.Id, typeId = type, areaId = area, freightage = 60m } });
+        Assert.Equal(new[] { (area, 60m) }, Rates(Type(await Get(admin, $"/api/StoreFreight/GetList?storeId={store.Id}"), type)).Select(r => (r.area, r.fee)));
         var storeRate = Rates(Type(await Get(admin, $"/api/StoreFreight/GetList?storeId={store.Id}"), type)).Single();
         Assert.Equal(60m, storeRate.fee);
         await Patch(admin, "/api/StoreFreight/Update", new[] { new { id = storeRate.id, storeId = store.Id, typeId = type, areaId = area, freightage = 70m } });

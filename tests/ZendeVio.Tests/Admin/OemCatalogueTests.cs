@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using ZendeVio.Core.Entities;
@@ -86,5 +87,29 @@ public class OemCatalogueTests : IClassFixture<AdminFactory>
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/OemProductMain/Get?id={cat.ProductId}")).StatusCode);
         await c.DeleteAsync($"/api/OemProductCategory/Delete?id={cat.CategoryId}").Ok();
         Assert.Equal(HttpStatusCode.BadRequest, (await c.GetAsync($"/api/OemProductCategory/Get?id={cat.CategoryId}")).StatusCode);
+    }
+
+    [Fact]
+    public async Task MarketBoundMemberListsAndCreatesFreightOnlyInItsOwnMarket()
+    {
+        var c = await _admin.SignedIn();
+        var (a, b) = (await NewCatalogue(c, stocks: 0), await NewCatalogue(c, stocks: 0));
+        var (memberId, username) = await c.NewMember(a.MarketId);
+        await c.Send(HttpMethod.Post, "/api/MemberAuth/Update", new { memberId, authId = 6100, isChecked = true }); // 代工_運費管理
+        var member = await _admin.SignedIn(username, "Pass1234");
+        static IEnumerable<string> Names(JsonElement list) => list.EnumerateArray().Select(x => x.GetProperty("name").GetString());
+
+        // Asking for market B's types/areas gives the member its own market A's.
+        Assert.Equal(new[] { a.TypeId }, (await member.GetAsync($"/api/OemFreightType/GetList?marketId={b.MarketId}").Ok()).EnumerateArray().Select(x => x.GetProperty("id").GetInt64()));
+        Assert.Equal(new[] { a.AreaId }, (await member.GetAsync($"/api/OemFreightArea/GetList?marketId={b.MarketId}").Ok()).EnumerateArray().Select(x => x.GetProperty("id").GetInt64()));
+
+        // Creating with MarketId = B puts the type/area in A.
+        var (type, area) = (TestData.Unique("OemFT"), TestData.Unique("OemArea"));
+        await member.PostAsJsonAsync("/api/OemFreightType/Create", new { Name = type, MarketId = b.MarketId, Status = 1 }).Ok();
+        await member.PostAsJsonAsync("/api/OemFreightArea/Create", new { Name = area, ModelNo = "FA", MarketId = b.MarketId, Status = 0, ZipCodes = new[] { new { Zip = TestData.NewZip(), Name = "Zip" } } }).Ok();
+        Assert.Contains(type, Names(await c.GetAsync($"/api/OemFreightType/GetList?marketId={a.MarketId}").Ok()));
+        Assert.DoesNotContain(type, Names(await c.GetAsync($"/api/OemFreightType/GetList?marketId={b.MarketId}").Ok()));
+        Assert.Contains(area, Names(await c.GetAsync($"/api/OemFreightArea/GetList?marketId={a.MarketId}").Ok()));
+        Assert.DoesNotContain(area, Names(await c.GetAsync($"/api/OemFreightArea/GetList?marketId={b.MarketId}").Ok()));
     }
 }

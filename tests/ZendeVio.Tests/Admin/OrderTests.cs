@@ -335,6 +335,29 @@ public class OrderLineTests : IClassFixture<WebFactory>, IClassFixture<AdminFact
         Assert.Empty(await AdminOrders.Lines(id));
     }
 
+    [Fact]
+    public async Task ChangingALinesProductDropsTheOldProductsRelatedItems()
+    {
+        var (id, _, productId, _, ft) = await AdminOrders.WebOrderWithFreight(_web);
+        var admin = await _admin.SignedIn();
+        var gift = await AdminOrders.NewProduct(admin, ft);
+        await AdminOrders.Post(admin, "/api/ProductRelation/AddProduct", new { productId, enRelationType = 100, list = new[] { gift } });
+        var line = (await AdminOrders.Lines(id)).Single();
+        var gifts = (await AdminOrders.Get(admin, $"/api/Order/GetDetail?id={line.Id}"))!["ltRelationsGifts"]!.AsArray();
+        await AdminOrders.Patch(admin, "/api/Order/UpdateDetail", new
+        {
+            id = line.Id, productId, enPeriodType = 200, unitPrice = 1000, qty = 1, startDate = line.StartDate, endDate = line.EndDate, ltRelationsGifts = gifts,
+        });
+        Assert.Single(await AdminOrders.Lines(id), d => d.ParentProductId == productId);
+
+        // Switching the line to another product takes the old product's gift off the order with it.
+        var other = await AdminOrders.NewProduct(admin, ft);
+        await AdminOrders.Patch(admin, "/api/Order/UpdateDetail", AdminOrders.Line(id, other, line.StartDate!.Value, id: line.Id));
+        var lines = await AdminOrders.Lines(id);
+        Assert.DoesNotContain(lines, d => d.ParentProductId == productId);
+        Assert.Equal(other, lines.Single().ProductId);
+    }
+
     private static async Task<string> Upload(HttpClient admin, long orderId, string type, string name, string contentType, byte[] bytes)
     {
         var form = new MultipartFormDataContent { { new StringContent(orderId.ToString()), "orderId" }, { new StringContent(type), "type" } };
@@ -375,6 +398,7 @@ public class OrderLineTests : IClassFixture<WebFactory>, IClassFixture<AdminFact
         Assert.Empty((await AdminOrders.Get(admin, $"/api/Order/GetReceiptList?orderId={id}"))!.AsArray());
         Assert.Equal(404, await AdminOrders.Refused(admin.DeleteAsync($"/api/Order/DeleteContract?id={contractId}")));
         Assert.Equal(404, await AdminOrders.Refused(admin.GetAsync("/api/Order/GetReceiptList?orderId=-5")));
+        Assert.Equal(404, await AdminOrders.Refused(admin.PostAsync("/api/Order/UploadImage", new MultipartFormDataContent { { new StringContent("-5"), "orderId" }, { new StringContent("contract"), "type" }, { new ByteArrayContent(pdf) { Headers = { ContentType = new("application/pdf") } }, "file", "c.pdf" } })));
     }
 
     [Fact]

@@ -167,6 +167,7 @@ public class OrderCreateTests : IClassFixture<WebFactory>
             var transfer = await db.TransferMain.SingleAsync(t => t.OrderMainId == rental);
             Assert.True(await db.TransferDetail.AnyAsync(t => t.TransferId == transfer.Id && t.OrderDetailId == line.Id));
             Assert.Equal(display, (await db.OrderDetailStock.SingleAsync(o => o.OrderDetailId == line.Id && o.StockId == stocks[0].Id)).RefOrderMainId);
+            Assert.Equal(store.Id, (await db.OrderAddress.SingleAsync(a => a.OrderId == rental && a.EN_Type == 100)).StoreId); // picked up at the store
             var rented = await db.Stock.SingleAsync(s => s.Id == stocks[0].Id);
             Assert.Equal((400, rental, line.Id), (rented.Status, rented.OrderMainId ?? 0, rented.OrderDetailId ?? 0)); // 出租中
             Assert.True(await db.StockLog.AnyAsync(l => l.StockId == stocks[0].Id && l.Status == 400 && l.OrderMainId == rental));
@@ -190,6 +191,22 @@ public class OrderCreateTests : IClassFixture<WebFactory>
             Assert.Equal(9999, main.EN_Status);
             Assert.Contains("門市展示轉客人租用", main.Remark);
         }
+    }
+
+    [Fact]
+    public async Task StockOfASeatWidthIsNotPromisedAgainToALineWithoutOne()
+    {
+        var (productId, zip, _) = await NewRentable(stocks: 0);
+        var (a, b) = (await TestData.NewSeatWidth(), await TestData.NewSeatWidth());
+        await TestData.NewStocks(productId, 2, seatWidthAttrId: a.Id);
+        await TestData.NewStocks(productId, 1, seatWidthAttrId: b.Id);
+        var (client, _) = await _web.NewCustomer();
+        var start = DateTime.Today.AddDays(2);
+        var r = await client.PostAsJsonAsync("/api/Cart/AddToCart", new { productId, enPeriodType = 200, buyQty = 2, startDate = start, endDate = start.AddMonths(1).AddDays(-1), seatWidthAttrId = a.Id });
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        await AddToCart(client, productId, qty: 2);
+        // Width A x2 takes both A stocks; the line of any width x2 has only the B stock left: 4 wanted of 3.
+        Assert.Equal(801, await ErrorCode(await Create(client, await Checkout(client, zip)))); // EmptyStock
     }
 
     [Fact]

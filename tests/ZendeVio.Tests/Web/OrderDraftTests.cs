@@ -44,6 +44,23 @@ public class OrderDraftTests : IClassFixture<WebFactory>
     }
 
     [Fact]
+    public async Task SwitchingALineToAnotherProductReplacesIt()
+    {
+        var (productId, zip, freightTypeId) = await NewRentable();
+        var (otherId, _, _) = await NewRentable(freightTypeId: freightTypeId);
+        var (staff, _, _) = await NewStaff(_web);
+        var id = (await PlaceOrder(staff, productId, zip))["id"]!.GetValue<long>();
+
+        var order = JsonNode.Parse(await staff.GetStringAsync("/api/Order/GetOrder?id=" + id))!.AsObject();
+        order["details"]!["list"]![0]!["productId"] = otherId; // the same line (Id kept), another product
+        var r = await staff.PatchAsJsonAsync("/api/Order/UpdateOrder", order);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        using var db = TestDb.Context();
+        var main = await db.OrderDetail.SingleAsync(d => d.OrderId == id && d.ParentOrderDetailId == -1 && d.DeleteDatetime == null);
+        Assert.Equal(otherId, main.ProductId);
+    }
+
+    [Fact]
     public async Task OnlyTheStoresOwnDraftCanBeChangedAndWithinStock()
     {
         var (productId, zip, _) = await NewRentable(stocks: 2);

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
 using Xunit;
 using static ZendeVio.Tests.Web.OrderFlow;
 
@@ -96,5 +97,20 @@ public class OrderListTests : IClassFixture<WebFactory>
         var count = (await Get(client, "/api/Order/GetCount"))["qzAll"]!;
         Assert.Equal((1, 4), (count["100"]!.GetValue<int>(), count["700"]!.GetValue<int>()));
         Assert.DoesNotContain(inquiry, await Ids(client, "/api/Order/GetUnpaidList"));
+    }
+
+    [Fact]
+    public async Task AnOrderWhoseLinesHaveNoStartDateIsStillListed()
+    {
+        var (productId, zip, _) = await NewRentable();
+        var (client, _) = await _web.NewCustomer();
+        var id = (await PlaceOrder(client, productId, zip))["id"]!.GetValue<long>();
+        await SetState(id, 700, 700, paymentStatus: 100);
+        using (var db = TestDb.Context())
+            foreach (var line in await db.OrderDetail.Where(d => d.OrderId == id).Select(d => d.Id).ToListAsync())
+                await Update<ZendeVio.Core.Entities.OrderDetail>(line, d => d.StartDate = null);
+
+        Assert.Equal(new[] { id }, await Ids(client, "/api/Order/GetUnpaidList"));
+        Assert.Equal(new[] { id }, await Ids(client, "/api/Order/GetRentedList"));
     }
 }

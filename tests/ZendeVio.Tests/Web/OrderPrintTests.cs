@@ -35,5 +35,10 @@ public class OrderPrintTests : IClassFixture<WebFactory>
         Assert.Equal(id, slip["orderMainId"]!.GetValue<long>());
         Assert.Equal("Home Rd 9", slip["orderObj"]!["delivery"]!["address"]!.GetValue<string>());
         Assert.Equal(productId, slip["orderObj"]!["details"]!["list"]![0]!["productId"]!.GetValue<long>());
+
+        // Another customer, or a caller not signed in, gets no slips (and no delivery address) of this order.
+        var (other, _) = await _web.NewCustomer();
+        Assert.Equal(404, await ErrorCode(await other.GetAsync("/api/Order/GetPrint?orderId=" + id)));
+        Assert.Equal(100, await ErrorCode(await _web.CreateClient().GetAsync("/api/Order/GetPrint?orderId=" + id))); // NotLogin
     }
 }

@@ -108,6 +108,10 @@ public class OrderRenewTests : IClassFixture<WebFactory>
         var renew = await Load(client, id);
         renew["details"]![0]!["enRenewStatus"] = 200;
         Assert.Equal(839, await ErrorCode(await client.PatchAsJsonAsync("/api/Order/Renew", renew))); // NotAllowReturn
+        // A line left unmarked (0) is neither renewed nor returned.
+        renew["details"]![0]!["enRenewStatus"] = 0;
+        var kept = await client.PatchAsJsonAsync("/api/Order/Renew", renew);
+        Assert.True(kept.IsSuccessStatusCode, await kept.Content.ReadAsStringAsync());
         using (var db = TestDb.Context())
         {
             var line = await db.OrderDetail.SingleAsync(d => d.OrderId == id);
@@ -120,6 +124,31 @@ public class OrderRenewTests : IClassFixture<WebFactory>
         Assert.Equal(404, await ErrorCode(await other.PatchAsJsonAsync("/api/Order/Renew", renew)));
         Assert.Equal(404, await ErrorCode(await other.GetAsync($"/api/Order/GetRenewOrder?orderId={id}&listType=200")));
         Assert.True((await client.PatchAsJsonAsync("/api/Order/Renew", renew)).IsSuccessStatusCode);
+    }
+
+    [Fact]
+    public async Task TwoRentalsOfOneProductAreRenewedTogether()
+    {
+        var (productId, zip, _) = await NewRentable(freightage: 500);
+        var (client, _) = await _web.NewCustomer();
+        await AddToCart(client, productId, periodType: 100);
+        var id = (await PlaceOrder(client, productId, zip))["id"]!.GetValue<long>();
+        await SetState(id, 700, 700, DateTime.Today.AddDays(2));
+
+        var renew = await Load(client, id);
+        var lines = renew["details"]!.AsArray();
+        Assert.Equal(2, lines.Count);
+        foreach (var line in lines) line!["enRenewStatus"] = 100;
+        var calc = await client.PostAsJsonAsync("/api/Order/CalculateRenew", renew);
+        var priced = JsonNode.Parse(await calc.Content.ReadAsStringAsync())!;
+        Assert.True(calc.IsSuccessStatusCode, priced.ToJsonString());
+        Assert.Equal(new[] { 300, 1000 }, priced["details"]!.AsArray().Select(d => d!["unitPrice"]!.GetValue<int>()).Order());
+
+        var r = await client.PatchAsJsonAsync("/api/Order/Renew", renew);
+        Assert.True(r.IsSuccessStatusCode, await r.Content.ReadAsStringAsync());
+        using var db = TestDb.Context();
+        var renewal = await db.OrderMain.SingleAsync(o => o.OriginalId == id && o.EN_Type == 200);
+        Assert.Equal(new[] { 300, 1000 }, (await db.OrderDetail.Where(d => d.OrderId == renewal.Id).Select(d => d.UnitPrice).ToListAsync()).Order());
     }
 
     [Fact]

@@ -123,7 +123,8 @@ public class StoreTests : IClassFixture<WebFactory>
         Assert.Equal(new[] { rented.Id }, Products(renting));
         Assert.Equal(rentedStock.Id, Stocks(renting, rented.Id)[0].GetProperty("id").GetInt64());
 
-        // To ship: stock of the store's finished orders, still at the store.
+        // To ship: stock of the store's finished orders, still at the store; a stock of the same product on no order is skipped.
+        await TestData.NewStocks(done.Id, 1, 900, store.Id);
         var ship = Json(await client.GetStringAsync("/api/Store/GetStockListForShip")).EnumerateArray().ToList();
         var item = ship.Single(s => s.GetProperty("productId").GetInt64() == done.Id).GetProperty("ltStocks").EnumerateArray().Single();
         Assert.Equal(doneStock.Id, item.GetProperty("id").GetInt64());
