@@ -1,6 +1,0 @@
-namespace ZendeVio.Admin.WebApi
-{
-    public partial class OemController : BaseApiController
-    {
-    }
-}
