@@ -8,7 +8,7 @@ using AttributesType = ZendeVio.Core.Enums.ProductAttributes.Type;
 namespace ZendeVio.Admin.Services
 {
     /// <summary>
-    /// OEM twin of ReportService.3.cs: the same repair history built on the OEM stock, product,
+    /// OEM twin of ReportService.RepairHistory.cs: the same repair history built on the OEM stock, product,
     /// category and repair tables, limited to one market unless MarketId is -1.
     /// </summary>
     public partial class ReportService : IReportService

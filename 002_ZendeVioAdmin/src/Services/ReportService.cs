@@ -127,7 +127,7 @@ namespace ZendeVio.Admin.Services
             return query;
         }
 
-#if RENTAL_LIST_PER_STOCK_UNIT // other version: it reads columns that VOrderRentalReport lacks; ReportService.10.cs holds the built GetRentalList
+#if RENTAL_LIST_PER_STOCK_UNIT // other version: it reads columns that VOrderRentalReport lacks; ReportService.RentalList.cs holds the built GetRentalList
         public async Task<List<Models.Report.Rental.Result.ListItem>> GetRentalList(List<VOrderRentalReport> entities)
         {
             var result = new List<Models.Report.Rental.Result.ListItem>();
