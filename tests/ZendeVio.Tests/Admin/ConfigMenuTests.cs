@@ -4,7 +4,7 @@ using ZendeVio.Core.Entities;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A4: system settings, the back-office menu and the system name. </summary>
+/// <summary> System settings, the back-office menu and the system name. </summary>
 public class ConfigMenuTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A9: advertisements, news and fixed pages. </summary>
+/// <summary> Advertisements, news and fixed pages. </summary>
 public class ContentTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -7,7 +7,7 @@ using static ZendeVio.Core.Models.ExceptionLog.Input;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A6: the exception log. </summary>
+/// <summary> The exception log. </summary>
 public class ExceptionLogTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A12 freight grid per type, freight types, areas, market and store freight. </summary>
+/// <summary> Freight grid per type, freight types, areas, market and store freight. </summary>
 public class FreightTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

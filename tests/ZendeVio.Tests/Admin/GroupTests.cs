@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A3: groups, group and member permission codes, member groups. </summary>
+/// <summary> Groups, group and member permission codes, member groups. </summary>
 public class GroupTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -8,7 +8,7 @@ using Enums = ZendeVio.Core.Enums;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A8: TEST/UploadOrder imports rental orders of store accounts from the sheet "Import" of an Excel file. </summary>
+/// <summary> TEST/UploadOrder imports rental orders of store accounts from the sheet "Import" of an Excel file. </summary>
 public class ImportTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

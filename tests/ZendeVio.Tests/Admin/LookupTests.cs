@@ -9,7 +9,7 @@ using Enums = ZendeVio.Core.Enums;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A5: the Universal look-ups, menu trees by role, shortcuts, counts, uploads, QR codes and barcodes. </summary>
+/// <summary> The Universal look-ups, menu trees by role, shortcuts, counts, uploads, QR codes and barcodes. </summary>
 public class LookupTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

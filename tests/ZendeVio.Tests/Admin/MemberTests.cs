@@ -7,7 +7,7 @@ using ZendeVio.Infrastructure.Data.Repositories;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A2: CreateAdmin, members and member passwords. </summary>
+/// <summary> CreateAdmin, members and member passwords. </summary>
 public class MemberTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -6,7 +6,7 @@ using ZendeVio.Tests.Web;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A7: payment notices by mail and SMS (Notify), and the scheduled SMS notices (Schedule), through the stand-ins. </summary>
+/// <summary> Payment notices by mail and SMS (Notify), and the scheduled SMS notices (Schedule), through the stand-ins. </summary>
 public class NotifyTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -10,7 +10,7 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A22: OEM bills: shipment, cleaning and repair bills and invoices, verify and restore, ExportBill (.xlsx). </summary>
+/// <summary> OEM bills: shipment, cleaning and repair bills and invoices, verify and restore, ExportBill (.xlsx). </summary>
 public class OemBillTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -8,7 +8,7 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A19: OEM products, categories, freight, stock with its event log, repairs with total cost, cleaning charges. </summary>
+/// <summary> OEM products, categories, freight, stock with its event log, repairs with total cost, cleaning charges. </summary>
 public class OemCatalogueTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

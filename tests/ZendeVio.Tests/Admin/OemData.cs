@@ -7,7 +7,7 @@ namespace ZendeVio.Tests.Admin;
 
 /// <summary>
 /// An OEM market (no back-office CRUD: inserted through EFRepository) with its catalogue, freight and stock made through the
-/// back-office's own OEM jobs (A19), for the OEM order, take-back, bill and report tests.
+/// back-office's own OEM jobs, for the OEM order, take-back, bill and report tests.
 /// </summary>
 public static class OemData
 {

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A18: OEM orders (OemOrder): create, update, delete, stock pickers, freight, ConfirmQC and RestoreQC. </summary>
+/// <summary> OEM orders (OemOrder): create, update, delete, stock pickers, freight, ConfirmQC and RestoreQC. </summary>
 public class OemOrderTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

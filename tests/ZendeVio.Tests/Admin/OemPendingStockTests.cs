@@ -7,13 +7,13 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A21: OEM pending stock (VPendingStock): list, confirm, release, item, history. </summary>
+/// <summary> OEM pending stock (VPendingStock): list, confirm, release, item, history. </summary>
 public class OemPendingStockTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;
     public OemPendingStockTests(AdminFactory admin) => _admin = admin;
 
-    /// <summary> The QC job (A13, Stock/ConfirmQC) puts an OEM unit in a to-be-confirmed status: 750 repair, 9900 scrap, 5100 sale. </summary>
+    /// <summary> The QC job (Stock/ConfirmQC) puts an OEM unit in a to-be-confirmed status: 750 repair, 9900 scrap, 5100 sale. </summary>
     public static Task QC(HttpClient c, long stockId, short status) =>
         c.PostAsJsonAsync("/api/Stock/ConfirmQC", new { Status = status, List = new[] { new { StockId = stockId, enStockType = 200, IsChecked = true, Memo = "qc " + status } } }).Ok();
 

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A20: /api/Oem look-ups, order and packing views, and take-back: create, get, update, delete, freight. </summary>
+/// <summary> /api/Oem look-ups, order and packing views, and take-back: create, get, update, delete, freight. </summary>
 public class OemRecycleTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -6,7 +6,7 @@ using static ZendeVio.Tests.Admin.OemData;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A23: OEM reports: repair history, stock export, maintenance and its export, stock event logs, order addresses, category tree. </summary>
+/// <summary> OEM reports: repair history, stock export, maintenance and its export, stock event logs, order addresses, category tree. </summary>
 public class OemReportTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -10,7 +10,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> Orders placed on the storefront (W8), then taken up by the back-office order jobs. </summary>
+/// <summary> Orders placed on the storefront, then taken up by the back-office order jobs. </summary>
 public static class AdminOrders
 {
     public static async Task<JsonNode> Ok(HttpResponseMessage r)
@@ -78,7 +78,7 @@ public static class AdminOrders
         (await Post(admin, url, query))!["list"]!.AsArray().Select(o => o!["id"]!.GetValue<long>()).ToList();
 }
 
-/// <summary> A15: rental orders, inquiry and order lists, main data and state changes. </summary>
+/// <summary> Rental orders, inquiry and order lists, main data and state changes. </summary>
 public class RentalOrderTests : IClassFixture<WebFactory>, IClassFixture<AdminFactory>
 {
     private readonly WebFactory _web;
@@ -276,7 +276,7 @@ public class RentalOrderRuleTests : IClassFixture<WebFactory>, IClassFixture<Adm
     }
 }
 
-/// <summary> A16: order lines, receipts and contracts, payment records, other charges, print, append and freight. </summary>
+/// <summary> Order lines, receipts and contracts, payment records, other charges, print, append and freight. </summary>
 public class OrderLineTests : IClassFixture<WebFactory>, IClassFixture<AdminFactory>
 {
     private readonly WebFactory _web;
@@ -499,7 +499,7 @@ public class OrderLineTests : IClassFixture<WebFactory>, IClassFixture<AdminFact
     }
 }
 
-/// <summary> A17: sale orders with their packing (PackingSaleOrder). </summary>
+/// <summary> Sale orders with their packing (PackingSaleOrder). </summary>
 public class PackingSaleOrderTests : IClassFixture<WebFactory>, IClassFixture<AdminFactory>
 {
     private readonly WebFactory _web;

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A24: the back-office's HTML pages. </summary>
+/// <summary> The back-office's HTML pages. </summary>
 public class PageTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

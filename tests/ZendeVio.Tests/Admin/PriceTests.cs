@@ -5,7 +5,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A11 prices per market and per store (the storefront's use of them is in StorefrontTests). </summary>
+/// <summary> Prices per market and per store (the storefront's use of them is in StorefrontTests). </summary>
 public class PriceTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

@@ -5,7 +5,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A10 products, categories, attributes, relations and ranking. </summary>
+/// <summary> Products, categories, attributes, relations and ranking. </summary>
 public class ProductTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

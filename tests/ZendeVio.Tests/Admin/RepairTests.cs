@@ -6,7 +6,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A14 stock repairs and rent-to-sale. </summary>
+/// <summary> Stock repairs and rent-to-sale. </summary>
 public class RepairTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

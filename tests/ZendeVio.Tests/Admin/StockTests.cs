@@ -5,7 +5,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> A13 stock: list, detail, create, update, delete, history, barcode, available, status counts, QC, labels. </summary>
+/// <summary> Stock: list, detail, create, update, delete, history, barcode, available, status counts, QC, labels. </summary>
 public class StockTests : IClassFixture<AdminFactory>
 {
     private readonly AdminFactory _admin;

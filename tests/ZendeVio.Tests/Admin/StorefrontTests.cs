@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Admin.Catalogue;
 
 namespace ZendeVio.Tests.Admin;
 
-/// <summary> What the back-office makes (A10, A11, A13) is what the storefront's catalogue (W3) shows, priced per store and market. </summary>
+/// <summary> What the back-office makes is what the storefront's catalogue shows, priced per store and market. </summary>
 public class StorefrontTests : IClassFixture<AdminFactory>, IClassFixture<WebFactory>
 {
     private readonly AdminFactory _admin;

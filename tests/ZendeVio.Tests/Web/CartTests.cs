@@ -7,7 +7,7 @@ using ZendeVio.Core.Entities;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W7 cart: add, view, delete, count, calculate with freight and floor fees, floor fee list. </summary>
+/// <summary> Cart: add, view, delete, count, calculate with freight and floor fees, floor fee list. </summary>
 public class CartTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

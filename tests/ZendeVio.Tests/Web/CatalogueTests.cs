@@ -5,7 +5,7 @@ using Xunit;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W3 categories, product list and product detail. </summary>
+/// <summary> Categories, product list and product detail. </summary>
 public class CatalogueTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -5,7 +5,7 @@ using ZendeVio.Core.Entities;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W4 product ranking, advertisements by position, news list and item, fixed page. </summary>
+/// <summary> Product ranking, advertisements by position, news list and item, fixed page. </summary>
 public class ContentTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -8,7 +8,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W8: place a rental order from the cart (Order/Create). </summary>
+/// <summary> Place a rental order from the cart (Order/Create). </summary>
 public class OrderCreateTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;
@@ -178,7 +178,7 @@ public class OrderCreateTests : IClassFixture<WebFactory>
             Assert.True(await db.OrderDetailStock.AnyAsync(o => o.OrderDetailId == displayLines[1].Id && o.StockId == stocks[0].Id));
             Assert.Equal(700, (await db.OrderMain.SingleAsync(o => o.Id == display)).EN_Status);
         }
-        // W12: the order's transfer slip prints.
+        // The order's transfer slip prints.
         var slip = Assert.Single(JsonNode.Parse(await staff.GetStringAsync("/api/Order/GetPrint?orderId=" + rental))!.AsArray())!;
         Assert.Equal(rental, slip["orderMainId"]!.GetValue<long>());
 

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W10: store staff edit or cancel a draft order (GetOrder, GetProduct, CalculateOrder, UpdateOrder, DeleteOrder). </summary>
+/// <summary> Store staff edit or cancel a draft order (GetOrder, GetProduct, CalculateOrder, UpdateOrder, DeleteOrder). </summary>
 public class OrderDraftTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

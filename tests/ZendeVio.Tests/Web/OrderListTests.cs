@@ -6,7 +6,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W9: my orders — lists, counts, detail, and the lists by rental state. </summary>
+/// <summary> My orders — lists, counts, detail, and the lists by rental state. </summary>
 public class OrderListTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W12: packing and transfer slips of an order (GetPrint). </summary>
+/// <summary> Packing and transfer slips of an order (GetPrint). </summary>
 public class OrderPrintTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

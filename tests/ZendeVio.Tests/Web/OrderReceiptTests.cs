@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W11: payment receipts and contracts (UploadImage, GetReceiptList, GetContractList, DeleteReceipt, ReceiptReply). </summary>
+/// <summary> Payment receipts and contracts (UploadImage, GetReceiptList, GetContractList, DeleteReceipt, ReceiptReply). </summary>
 public class OrderReceiptTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -7,7 +7,7 @@ using static ZendeVio.Tests.Web.OrderFlow;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W13: renew or return rented items (GetRenewOrder, CalculateRenew, Renew, HandleRenewFreightage). </summary>
+/// <summary> Renew or return rented items (GetRenewOrder, CalculateRenew, Renew, HandleRenewFreightage). </summary>
 public class OrderRenewTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

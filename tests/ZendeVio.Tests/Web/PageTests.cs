@@ -8,7 +8,7 @@ using ZendeVio.Infrastructure.Data.Repositories;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W15: the storefront's HTML pages. </summary>
+/// <summary> The storefront's HTML pages. </summary>
 public class PageTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

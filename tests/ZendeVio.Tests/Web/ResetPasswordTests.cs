@@ -8,7 +8,7 @@ using ZendeVio.Infrastructure.Data.Repositories;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W2 forgot password (Auth/SendResetCaptcha, VerifyCaptcha, ResetPassword) and W14 the TEST hooks. </summary>
+/// <summary> Forgot password (Auth/SendResetCaptcha, VerifyCaptcha, ResetPassword) and the TEST hooks. </summary>
 public class ResetPasswordTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -10,7 +10,7 @@ using Store = ZendeVio.Core.Entities.Store;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W6 markets and stores, the store QR code, display and renting stock lists and groups, stock to ship. </summary>
+/// <summary> Markets and stores, the store QR code, display and renting stock lists and groups, stock to ship. </summary>
 public class StoreTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;

@@ -8,7 +8,7 @@ using ZendeVio.Infrastructure.Data.Repositories;
 
 namespace ZendeVio.Tests.Web;
 
-/// <summary> W5 the Universal look-ups and UploadImage. </summary>
+/// <summary> The Universal look-ups and UploadImage. </summary>
 public class UniversalTests : IClassFixture<WebFactory>
 {
     private readonly WebFactory _web;
