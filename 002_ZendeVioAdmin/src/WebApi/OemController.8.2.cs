@@ -81,12 +81,11 @@ public partial class OemController
         join productMain in productMains on orderDetail.ProdSampleNumber equals productMain.ParentProdNumber
         select (ProdNumber: productMain.ParentProdNumber, Detail: orderDetail)).ToList();
       List<RecycleReceiverObj> itemList = [];
-      foreach (var (item, detail) in itms)
+      // Each row keeps the order detail it was joined with, so details sharing a product keep
+      // their own Id, order number and quantity.
+      foreach (var (item, orderDetail) in itms)
       {
         var procMain = productMains.FirstOrDefault(r => r.ParentProdNumber == item);
-        // Each row keeps the order detail it was joined with, so details sharing a product keep
-        // their own Id, order number and quantity.
-        var orderDetail = detail;
         if (procMain == null || orderDetail == null)
         {
           continue;
