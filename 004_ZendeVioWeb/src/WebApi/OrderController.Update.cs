@@ -571,10 +571,9 @@ public partial class OrderController : BaseApiController
                     OrderDetail? orderDetailObj = null;
                     // An existing row is reused, keeping its Id, only when both its id and its
                     // product match. Otherwise a new row is built.
-                    if (item.Id > 0 && dcExistingTopById.TryGetValue(item.Id, out OrderDetail? existingTop)
-                        && existingTop.ProductId == item.ProductId)
+                    if (setKeepIds.Contains(item.Id))
                     {
-                        orderDetailObj = existingTop;
+                        orderDetailObj = dcExistingTopById[item.Id];
                     }
 
                     bool isAddNew = orderDetailObj == null;
