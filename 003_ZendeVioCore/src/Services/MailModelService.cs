@@ -304,24 +304,25 @@ namespace ZendeVio.Core.Services
             {
                 // The exception message is deserialized as an exception-log record, or logged as
                 // it stands when it is plain text. The caller gets only the generic exception status.
-                var createObj = TryReadExceptionLog(e.Message);
-                if (createObj != null)
-                {
-                    await _exceptionLogService.Create(createObj);
-                }
+                await LogException(e.Message);
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
         }
 
-        private static Create? TryReadExceptionLog(string message)
+        private async Task LogException(string message)
         {
+            Create createObj;
             try
             {
-                return JsonHelper.Deserialize<Create>(message);
+                createObj = JsonHelper.Deserialize<Create>(message);
             }
             catch
             {
-                return new Create { Source = "MailModelService", ErrMsg = message };
+                createObj = new Create { Source = "MailModelService", ErrMsg = message };
+            }
+            if (createObj != null)
+            {
+                await _exceptionLogService.Create(createObj);
             }
         }
 
@@ -360,11 +361,7 @@ namespace ZendeVio.Core.Services
             }
             catch (Exception e)
             {
-                var createObj = TryReadExceptionLog(e.Message);
-                if (createObj != null)
-                {
-                    await _exceptionLogService.Create(createObj);
-                }
+                await LogException(e.Message);
                 throw new CustomException<ApiStatus>(ApiStatus.ApiStatusEnum.Exception);
             }
         }
