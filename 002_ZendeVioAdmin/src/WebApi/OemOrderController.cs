@@ -465,7 +465,7 @@ namespace ZendeVio.Admin.WebApi
                         {
                             // Within a kept line, any stored stock that is missing from the input
                             // is released and soft-deleted.
-                            var dic = obj.Stocks.FirstOrDefault(o => o.StockId == stock.StockId);
+                            var dic = obj.Stocks?.FirstOrDefault(o => o.StockId == stock.StockId);
                             if (dic == null) // 已經刪除的產品產編(捨棄)
                             {
                                 ltDeleteDetailStocks.Add(stock);

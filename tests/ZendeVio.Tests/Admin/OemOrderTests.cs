@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Xunit;
 using ZendeVio.Core.Entities;
@@ -57,6 +58,11 @@ public class OemOrderTests : IClassFixture<AdminFactory>
             Assert.Equal(1, (await db.Set<OemOrderDetail>().SingleAsync(d => d.OrderId == id && d.DeleteDatetime == null)).Qty);
         // The released unit is available again and can be put back.
         Assert.Equal(2, (await c.GetAsync($"/api/OemOrder/GetAvailableStockList?productId={cat.ProductId}").Ok()).GetArrayLength());
+        // A line sent with no stock list is kept, and its units are released as for an empty list.
+        var noStocks = JsonSerializer.SerializeToNode(Order(cat, 1, id, receiver: "Bob"))!;
+        noStocks["Details"]![0]!["Stocks"] = null;
+        await c.Patch("/api/OemOrder/Update", noStocks).Ok();
+        Assert.Equal(new short[] { 100, 100, 100 }, (await Read(id, cat)).statuses);
         await c.Patch("/api/OemOrder/Update", Order(cat, 2, id, receiver: "Bob")).Ok();
         Assert.Equal(new short[] { 400, 400, 100 }, (await Read(id, cat)).statuses);
 
