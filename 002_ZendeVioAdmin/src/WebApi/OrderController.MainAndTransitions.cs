@@ -251,9 +251,7 @@ namespace ZendeVio.Admin.WebApi
             List<OrderDetail> details = await _orderDetailRepo.Where(r => r.OrderId == mainObj.Id && r.DeleteDatetime == null).ToListAsync();
             foreach (OrderDetail detail in details)
             {
-                // An inquiry moves the order header to Inquiry, but each detail line is set to
-                // Order status, the same as in TransToOrder.
-                detail.EN_Status = (int)Core.Enums.OrderDetail.Status.已確認;
+                detail.EN_Status = (int)Core.Enums.OrderDetail.Status.待確認;
             }
             await _orderDetailRepo.UpdateRangeAsync(details, _admin.Id);
 

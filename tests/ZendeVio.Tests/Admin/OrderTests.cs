@@ -166,6 +166,7 @@ public class RentalOrderRuleTests : IClassFixture<WebFactory>, IClassFixture<Adm
 
         await AdminOrders.Get(admin, $"/api/Order/TransToInquiry?id={id}");
         Assert.Equal(100, (await AdminOrders.Main(id)).EN_Status);
+        Assert.All(await AdminOrders.Lines(id), d => Assert.Equal(100, d.EN_Status));
         Assert.Contains(id, await AdminOrders.Ids(admin, "/api/Order/GetInquiryList", new { keyword = num, currentPage = 1, pageSize = 10 }));
     }
 
