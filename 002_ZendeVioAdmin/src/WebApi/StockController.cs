@@ -421,11 +421,17 @@ namespace ZendeVio.Admin.WebApi
                 ltStatus.Add(Core.Enums.Stock.Status.清潔中);
                 ltEventTypes.Add(EventType.開始維修);
             }
+            else if (postBody.ListType == 0)
+            {
+                // 全部
+                ltStatus.AddRange(new[] { Core.Enums.Stock.Status.已回收, Core.Enums.Stock.Status.維修中, Core.Enums.Stock.Status.清潔中 });
+                ltEventTypes.AddRange(new[] { EventType.待確認清消, EventType.已確認清消, EventType.開始清消, EventType.待確認維修, EventType.開始維修 });
+            }
 
             List<MaintainQcItem> dtos = new List<MaintainQcItem>();
             Debug.AppendLog(ltStatus.ToJson());
             Debug.AppendLog(ltEventTypes.ToJson());
-            // When ListType is 0 or any value not listed, both lists stay empty, so the query is
+            // When ListType is any value not listed, both lists stay empty, so the query is
             // skipped and the result is an empty list with stock and oem counts of zero.
             if (ltStatus.Count > 0 || ltEventTypes.Count > 0)
             {

@@ -95,7 +95,7 @@ public class StockTests : IClassFixture<AdminFactory>
         Assert.Equal(stocks.OrderBy(s => s.propertyNo, StringComparer.Ordinal).Select(s => s.id), await Listed(100));
         Assert.True(pending.GetProperty("stock").GetInt32() >= 2);
         Assert.Empty(await Listed(400));
-        Assert.Empty(await Listed(0));
+        Assert.Equal(await Listed(100), await Listed(0));
 
         await Post(admin, "/api/Stock/ConfirmQC", new
         {
