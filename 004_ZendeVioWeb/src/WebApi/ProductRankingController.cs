@@ -68,10 +68,9 @@ namespace ZendeVio.Web.WebApi
         {
             #region 權限判斷
             var user = await CheckAndGetUser();
-            // -1 is passed as the store id when no valid user is signed in. The stock and relation
-            // services receive it as is.
+            // -1 selects the main store. Only Trustee users get their own store.
             long currentStoreId = -1;
-            if (user != null)
+            if (user != null && user.Type == (short)Core.Enums.User.Type.通路)
             {
                 currentStoreId = user.StoreId;
             }

@@ -110,5 +110,11 @@ public class CatalogueTests : IClassFixture<WebFactory>
         Assert.Equal(2, seen.GetProperty("storeStockQty").GetInt32());
         var list = Json(await client.GetStringAsync($"/api/ProductMain/GetList?cate={product.CategoryId}"));
         Assert.Equal(3, list.GetProperty("list")[0].GetProperty("availableQty").GetInt32());
+
+        // A customer referred by the store is offered the warehouse's stock, on the ranked list too.
+        await TestData.Add(new ZendeVio.Core.Entities.ProductRanking { MainId = product.Id, Sort = 1 });
+        var referred = await OrderFlow.SignIn(_web, (await TestData.NewUser(300, store.Id)).Username);
+        var ranked = Json(await referred.GetStringAsync("/api/ProductRanking/GetList")).EnumerateArray().Single(p => p.GetProperty("id").GetInt64() == product.Id);
+        Assert.Equal(1, ranked.GetProperty("availableQty").GetInt32());
     }
 }
