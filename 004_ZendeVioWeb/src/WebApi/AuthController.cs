@@ -120,7 +120,7 @@ namespace ZendeVio.Web.WebApi
             {
                 Debug.AppendLog(ex.ToString());
 
-                throw new CustomException<Core.Enums.ApiStatus>(Core.Enums.ApiStatus.ApiStatusEnum.LoginFail);
+                throw;
             }
         }
 

@@ -30,7 +30,8 @@ public class AuthTests : IClassFixture<WebFactory>
         Assert.NotEqual(HttpStatusCode.OK, (await client.GetAsync("/api/Auth/Me")).StatusCode);
 
         r = await client.PostAsJsonAsync("/api/Auth/Login", new { username, pwd = "abc123" });
-        Assert.NotEqual(HttpStatusCode.OK, r.StatusCode);
+        Assert.Equal(650, await OrderFlow.ErrorCode(r));
+        Assert.Equal(405, await OrderFlow.ErrorCode(await client.PostAsJsonAsync("/api/Auth/Login", new { username = username + "9", pwd = "XYZ789" })));
         r = await client.PostAsJsonAsync("/api/Auth/Login", new { username, pwd = "XYZ789" });
         Assert.Equal(HttpStatusCode.OK, r.StatusCode);
     }
