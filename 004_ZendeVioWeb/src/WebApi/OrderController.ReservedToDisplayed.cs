@@ -140,7 +140,7 @@ public partial class OrderController : BaseApiController
                 Velvevio.Debug.AppendLog($">>UPDATE ORDER DETAIL (remain displaying, Qty-={transferredStockIds.Count})<< {JsonHelper.ToJson(item.detail)}");
 
                 // 轉讓的 stock 重新綁到 split
-                var pulled = ods.Where(o => transferredStockIds.Contains(o.StockId)).ToList();
+                var pulled = ods.Where(o => o.OrderDetailId == item.detail.Id && transferredStockIds.Contains(o.StockId)).ToList();
                 // The transferred stock moves with the displayed quantity onto the split line.
                 foreach (var o in pulled) o.OrderDetailId = split.Id;
                 if (pulled.Count > 0)
