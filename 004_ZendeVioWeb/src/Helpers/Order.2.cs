@@ -510,12 +510,14 @@ namespace ZendeVio.Web.Helpers
                         {
                             if (productObj.EN_Recovery == (int)Core.Enums.Product.Recovery.Recovery)
                             {
-                                // The child lookup receives all of the order's details. Children
-                                // are filtered by the parent ProductId inside GetRelationItems.
+                                // The order's list holds top-level lines only, so the line's own
+                                // children are passed in under its ProductId, by which
+                                // GetRelationItems filters them.
                                 TransformTo.ListTypeItem objTranform = new TransformTo.ListTypeItem
                                 {
                                     mainItem = detailObj,
-                                    ltDetailItemAll = item.Details.List,
+                                    ltDetailItemAll = new[] { itemDetail.ltGifts, itemDetail.ltBundles, itemDetail.ltSupplies }.Where(l => l != null).SelectMany(l => l)
+                                        .Select(o => ConvertHelper.Reflection(new Core.Models.OrderDetail.DetailItem { ParentProductId = itemDetail.ProductId }, o)).ToList(),
                                     ltProductAll = ltProductAll
                                 };
                                 detailObj.ltGifts = objTranform.GetRelationItems(Core.Enums.OrderDetail.BuyType.Purchase);

@@ -89,12 +89,14 @@ namespace ZendeVio.Web.Helpers
                         var productObj = ltProductAll.Where(o => o.Id == item.ProductId).FirstOrDefault();
                         if (productObj != null && productObj.EN_Recovery == 1)
                         {
-                            // The whole detail list of the order is passed in, because relation
-                            // items are found by ParentOrderDetailId equal to this line's Id.
+                            // The order's list holds top-level lines only, so the line's own gifts,
+                            // bundles and supplies are passed in, under this line's Id, by which
+                            // relation items are found.
                             var opt = new Order.TransformTo.ListTypeItem()
                             {
                                 mainItem = mainDetailOutput,
-                                ltDetailItemAll = mainItem.Details.List,
+                                ltDetailItemAll = new[] { item.ltGifts, item.ltBundles, item.ltSupplies }.Where(l => l != null).SelectMany(l => l)
+                                    .Select(o => ZendeVio.Core.Helpers.ConvertHelper.Reflection(new ZendeVio.Core.Models.OrderDetail.DetailItem { ParentOrderDetailId = item.Id }, o)).ToList(),
                                 ltProductAll = ltProductAll
                             };
                             mainDetailOutput.ltGifts = opt.GetRelationItems(ZendeVio.Core.Enums.OrderDetail.BuyType.贈送_耗材);
