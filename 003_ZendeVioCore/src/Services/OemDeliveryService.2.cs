@@ -40,7 +40,7 @@ namespace ZendeVio.Core.Services
                 },
                 new OemOrderAddress() {
                     OrderId = postBody.OrderId,
-                    EN_Type = (int)Type.收貨,
+                    EN_Type = (int)Type.回收,
                     Receiver = postBody.Receiver,
                     Mobile = postBody.Mobile,
                     ZipCode = postBody.ZipCode,
