@@ -183,7 +183,7 @@ namespace Velvevio
         /// </summary>
         public static void SendMail_TLS(string Subject, string Body, string FromMail, string ToMails, string SendMail_Username = null, string SendMail_Password = null, string SendMail_Port = "587", string CCMails = "", string BccMails = "", MailPriority Priority = MailPriority.Normal, string PathFileName = "", ArrayList alPathFileName = null, Hashtable htNewAttachmentFilename = null, Encoding BodyEncoding = null)
         {
-            MailMessage mailMessage = new MailMessage();
+            using MailMessage mailMessage = new MailMessage();
             try
             {
                 mailMessage.Subject = Subject.Replace("\r\n", " ").Replace("\r", " ").Replace("\n", " ");
@@ -229,7 +229,7 @@ namespace Velvevio
                     }
                 }
 
-                SmtpClient smtpClient = new SmtpClient();
+                using SmtpClient smtpClient = new SmtpClient();
                 smtpClient.Host = SMTP_SERVER_NAME;
                 // SendMail_Port must parse as an integer. A non-numeric value throws, and the
                 // catch below reports it as FailSendEmail.
