@@ -122,7 +122,7 @@ public partial class OrderController : BaseApiController
     /// <summary>
     /// 拒絕訂單
     /// </summary>
-    [HttpGet, Route("Reject"), AllowAnonymous]
+    [HttpGet, Route("Reject"), Authorize]
     public async Task<object> Reject(string id, int rejectType, string reason)
     {
         if (rejectType == 1 && string.IsNullOrEmpty(reason)) return Stop("拒絕原因不可為空");
@@ -156,7 +156,7 @@ public partial class OrderController : BaseApiController
     /// <summary>
     /// 回傳核准，回復違約金
     /// </summary>
-    [HttpGet, Route("ReturnApprove"), AllowAnonymous]
+    [HttpGet, Route("ReturnApprove"), Authorize]
     public async Task<object> ReturnApprove(string id)
     {
         var msg = await _api.ReturnApprove(id);
