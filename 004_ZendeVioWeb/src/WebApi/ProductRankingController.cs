@@ -68,7 +68,7 @@ namespace ZendeVio.Web.WebApi
         {
             #region 權限判斷
             var user = await CheckAndGetUser();
-            // -1 selects the main store. Only Trustee users get their own store.
+            // -1 selects the main store. Only store staff (通路) get their own store.
             long currentStoreId = -1;
             if (user != null && user.Type == (short)Core.Enums.User.Type.通路)
             {
